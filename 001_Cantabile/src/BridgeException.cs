@@ -1,0 +1,9 @@
+using System;
+
+/// <summary>
+/// Carries no message or inner exception.
+/// </summary>
+internal sealed class BridgeException : Exception {
+    public BridgeException() {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Cantabile.Core
+{
+    // Enum used to store state time sync mode in the racks
+    enum TimeSyncMode
+    {
+        Realtime,
+        Musical,
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Label attribute marking the "Default" page.
+/// </summary>
+internal sealed class DefaultPage : LabelAttribute
+{
+    public DefaultPage() : base("Default")
+    {
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+
+/// <summary>
+/// Undoable edit that snapshots the item's serialised state before and after the edit callback.
+/// </summary>
+internal sealed class IdentityRestoreAction : ReversibleAction<SetListModel>
+{
+    ColoredItemBase _item;
+    string _before;
+    string _after;
+    Action _edit;
+
+    public IdentityRestoreAction(ColoredItemBase item, Action edit)
+    {
+        SetName(Localizer.Localize(StringTable2.cca(-1952091962)));
+        _item = item;
+        _before = Serializer.vik(item, SerializeOptions.None);
+        _edit = edit;
+    }
+
+    public ColoredItemBase GetItem()
+    {
+        return _item;
+    }
+
+    public override void Apply(SetListModel model)
+    {
+        // The first apply runs the edit and captures the result; later applies (redo) restore that
+        // snapshot instead.
+        if (_edit != null)
+        {
+            _edit();
+            _edit = null;
+            _after = Serializer.vik(_item, SerializeOptions.None);
+            // An edit that changed nothing throws, so no empty undo step is kept.
+            if (_after == _before)
+                throw new BridgeException();
+        }
+        else
+        {
+            Serializer.vim(_after, _item, SerializeOptions.None);
+        }
+        model.OnSongUpdated(ItemActionKind.Changed, _item);
+    }
+
+    public override void __nc440d94e6112b5aadfe3ae2b(SetListModel model)
+    {
+        Serializer.vim(_before, _item, SerializeOptions.None);
+        model.OnSongUpdated(ItemActionKind.Changed, _item);
+    }
+}

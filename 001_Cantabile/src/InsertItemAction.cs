@@ -1,0 +1,34 @@
+internal sealed class InsertItemAction : ReversibleAction<RackDocument>
+{
+	// Fields
+
+	private ItemCollection collection;
+
+	private int index;
+
+	private TextNote item;
+
+	// Methods
+
+	public InsertItemAction(ItemCollection a, int b, TextNote o)
+	{
+		SetName(Localizer.Localize(StringTable2.cca(-1952181125)));
+		collection = a;
+		index = b;
+		item = o;
+	}
+
+	/// <summary>
+	/// Undo removes at the same index, so it relies on the collection being back in its state after
+	/// Apply.
+	/// </summary>
+	public override void Apply(RackDocument a)
+	{
+		collection.Insert(index, item);
+	}
+
+	public override void __nc440d94e6112b5aadfe3ae2b(RackDocument a)
+	{
+		collection.RemoveAt(index);
+	}
+}

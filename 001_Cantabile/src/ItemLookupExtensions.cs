@@ -1,0 +1,37 @@
+using Cantabile;
+using Cantabile.Core;
+
+internal static class ItemLookupExtensions {
+	public static BindingPoint FindItemByName(this BindingSource source, bool isOutput, string name) {
+		if (source is IPathResolver resolver) {
+			int code = resolver.__nec3b12e7a3f1fdc3d299e36c(isOutput, name);
+			// Only a code of 0 or more replaces name; otherwise the name as given is searched.
+			if (code >= 0) {
+				name = resolver.__n835efde98bad407fc46a9b76(isOutput, code);
+			}
+		}
+		foreach (BindingPoint item in source.__nc6135a8a190dc6da04dde951(!isOutput, isOutput)) {
+			if (item.Name == name) {
+				return item;
+			}
+		}
+		// When nothing matches, this returns BindingPoint.None, not null.
+		return BindingPoint.None;
+	}
+
+	public static string GetNameByCode(this BindingSource source, bool isOutput, int code) {
+		if (source is IPathResolver resolver) {
+			string text = resolver.__n835efde98bad407fc46a9b76(isOutput, code);
+			// A null from the resolver falls back to scanning the items by Id.
+			if (text != null) {
+				return text;
+			}
+		}
+		foreach (BindingPoint item in source.__nc6135a8a190dc6da04dde951(!isOutput, isOutput)) {
+			if (item.Id == code) {
+				return item.Name;
+			}
+		}
+		return null;
+	}
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+
+public sealed class NativeWindowItem : AttachableObject, IClockDevice, IAttachable, IHandleProvider
+{
+    string _name;
+    IAttachable _parent;
+    NativeHookHost _host;
+    bool _selected;
+    SlotNode _slot;
+    object _attachedOwner;
+
+    /// <summary>
+    /// Whether the port starts selected depends on its name being in the static registry.
+    /// </summary>
+    public NativeWindowItem(string name) : base(CoreInterop.Interop_Construct(HandleKind.MidiOutPort, IntPtr.Zero))
+    {
+        _name = name;
+        omi(0, name);
+        SetSelected(registry.Contains(name));
+    }
+
+    public static List<string> registry = new List<string>();
+
+    public string GetName()
+    {
+        return _name;
+    }
+
+    public IAttachable GetParentHandle()
+    {
+        return _parent;
+    }
+
+    public void SetParentHandle(IAttachable parent)
+    {
+        // The previous parent is detached before the new one is attached.
+        if (_parent != null)
+            _parent.__n5e98ab16f030d9167e02323f();
+        _parent = parent;
+        omi(2, _parent == null ? IntPtr.Zero : _parent.__ncca4c36de2b291511b068807(this));
+    }
+
+    public NativeHookHost GetHost()
+    {
+        return _host;
+    }
+
+    public void SetHost(NativeHookHost host)
+    {
+        _host = host;
+    }
+
+    public bool IsSelected()
+    {
+        return _selected;
+    }
+
+    public void SetSelected(bool selected)
+    {
+        _selected = selected;
+        omi(6, _selected);
+    }
+
+    public static void Register(string name)
+    {
+        registry.Add(name);
+    }
+
+    /// <summary>
+    /// Registered names come first, then the native MIDI-out devices; a name in both is reported
+    /// twice.
+    /// </summary>
+    public static void ForEachRegistered(Action<string> callback)
+    {
+        registry.ForEach(name => callback(name));
+        CoreInterop.EnumerateMidiOutDevices(new StringCallback(name => callback(name)));
+    }
+
+    public static List<string> GetSortedRegistered()
+    {
+        var results = new List<string>();
+        ForEachRegistered(results.Add);
+        // Sorted case-insensitively and culture-independently.
+        results.Sort(StringComparer.InvariantCultureIgnoreCase);
+        return results;
+    }
+
+    IntPtr IClockDevice.__n2e360e7af3384eeba8aa76ab()
+    {
+        return MakeArgument(3);
+    }
+
+    SlotNode IClockDevice.__n7e1a581190330f39acb44084()
+    {
+        return _slot;
+    }
+
+    void IClockDevice.__nffe4d2b854c97bd757ea06bc(SlotNode slot)
+    {
+        _slot = slot;
+    }
+
+    /// <summary>
+    /// Records the owner that attached this object.
+    /// </summary>
+    IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
+    {
+        _attachedOwner = owner;
+        return MakeArgument(4);
+    }
+
+    void IAttachable.__n5e98ab16f030d9167e02323f()
+    {
+        _attachedOwner = null;
+    }
+
+    IntPtr IHandleProvider.__n19e47021c51335edb26b5c1f()
+    {
+        return MakeArgument(5);
+    }
+}

@@ -1,0 +1,24 @@
+using Cantabile.Core;
+
+internal sealed class SwapItemsAction2 : ReversibleAction<RackDocument> {
+	private int firstIndex;
+
+	private int secondIndex;
+
+	public SwapItemsAction2(int first, int second) {
+		SetName(Localizer.Localize(StringTable2.cca(-1952155237)));
+		firstIndex = first;
+		secondIndex = second;
+	}
+
+	public override void Apply(RackDocument document) {
+		document.GetStates().gcb(firstIndex, secondIndex);
+	}
+
+	/// <summary>
+	/// Undo calls gcb with the same two indices in reverse order.
+	/// </summary>
+	public override void __nc440d94e6112b5aadfe3ae2b(RackDocument document) {
+		document.GetStates().gcb(secondIndex, firstIndex);
+	}
+}

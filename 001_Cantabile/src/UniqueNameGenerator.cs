@@ -1,0 +1,37 @@
+using System;
+
+static class UniqueNameGenerator
+{
+    /// <summary>
+    /// Finds an available non-blank name following the pattern of xxx1, xxx2, xxx3 etc...
+    /// </summary>
+    public static string NextUniqueName(string originalName, Func<string, bool> isAvailable)
+    {
+        // Get name and number
+        int n = originalName.Length;
+        while (n > 0 && Char.IsDigit(originalName[n - 1]))
+            n--;
+
+        int num = 1;
+        if (n < originalName.Length)
+        {
+            num = int.Parse(originalName.Substring(n));
+            originalName = originalName.Substring(0, n);
+        }
+        else
+        {
+            originalName = originalName + " ";
+        }
+
+        // Loop until find an available one
+        num++;
+        while (true)
+        {
+            var str = originalName + num.ToString();
+            if (isAvailable(str))
+                return str;
+
+            num++;
+        }
+    }
+}

@@ -1,0 +1,78 @@
+namespace GuiKit.Composited
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Linq;
+
+	public partial class GridListLayout : IListLayout
+	{
+		/// <summary>
+		/// Emits header and item rectangles from the first row touching bounds.Top down to
+		/// bounds.Bottom. Column -1 marks a section's header row.
+		/// </summary>
+		IEnumerable<ListItemLayout> Layout(Rectangle bounds)
+		{
+			int i = CalculateRowIndex(0d, bounds.Top);
+
+			if (i < 0)
+				i = 0;
+
+			int row;
+			int column;
+
+			IndexToPosition(i, out row, out column);
+
+			var y = CalculateYOffsetOfRow(row, column);
+
+			var y_end = bounds.Bottom;
+			// Item height is snapped to the pixel scale so rows line up on device pixels.
+			var item_height = GeometryUtils.Snap(this.ItemHeight, this._owner.PixelScale);
+			var item_width = this.ColumnWidth;
+
+			while (y <= y_end && row < _sections.Count)
+			{
+				var section = _sections[row];
+
+				// Headers occupy a full row.
+				if (column == -1)
+				{
+					// A header uses the index just before the section's first item.
+					yield return new ListItemLayout
+					{
+						item = section.GlobalIndex - 1,
+						position = new Rectangle(0d, y, bounds.Width, this.SectionHeaderHeight),
+					};
+
+					y += this.SectionHeaderHeight;
+					column++;
+					continue;
+				}
+
+				if (column >= section.RowCount)
+				{
+					row++;
+					column = -1;
+					continue;
+				}
+
+				for (int col = 0; col < _columnCount; col++)
+				{
+					// Items fill each section column by column. With RowCount 3, row 1 shows items
+					// 1, 4, 7.
+					var j = column + col * section.RowCount;
+					if (j >= section.ItemCount)
+						break; // No more items to show.
+
+					yield return new ListItemLayout
+					{
+						item = section.GlobalIndex + j,
+						position = new Rectangle(col * item_width, y, item_width, item_height),
+					};
+				}
+
+				y += item_height;
+				column++;
+			}
+		}
+	}
+}

@@ -1,0 +1,4 @@
+namespace GuiKit.Composited {
+	public partial class View {
+	}
+}

@@ -1,0 +1,39 @@
+namespace GuiKit.Forms
+{
+	using System;
+	using System.Collections.Generic;
+
+	public abstract partial class View : LayoutElement, IDisposable
+	{
+		/// <summary>
+		/// Depth-first, with each parent before its children. With includeForms false, a nested
+		/// Form is yielded but its subtree is skipped.
+		/// </summary>
+		IEnumerable<View> AllSubViews(bool includeSelf, bool includeForms)
+		{
+			if (includeSelf)
+				yield return this;
+
+			foreach (var v in GetSubViews())
+			{
+				yield return v;
+
+				if (!includeForms && v is Form)
+					continue;
+
+				foreach (var x in v.AllSubViews(false, includeForms))
+					yield return x;
+			}
+		}
+
+		IEnumerable<IntPtr> AllEventHandles()
+		{
+			yield return Handle;
+		}
+
+		IEnumerable<View> EmptySubViews()
+		{
+			yield break;
+		}
+	}
+}
