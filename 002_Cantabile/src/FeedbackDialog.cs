@@ -98,21 +98,21 @@ public sealed class FeedbackDialog : Dialog
                         MarginTop = 10,
                     },
 
-                    email = new TextField()
+                    (email = new TextField()
                     {
                         MarginTop = -5,
                         Width = Length.Star(1),
                         Text = new EmailDefaults().ciy()
-                    },
+                    }),
 
                     // User entered info
                     new Label(ResourceStrings.byg(-1339222159)),
-                    userInfo = new TextArea()
+                    (userInfo = new TextArea()
                     {
                         MarginTop = -5,
                         Width = Length.Star(1),
                         Height = 60
-                    },
+                    }),
 
                     // Bottom row
                     new LinearLayout(Orientation.Horizontal)

@@ -32,7 +32,7 @@ internal interface IRefreshable
 {
     bool IsVisible();
 
-    void Refresh();
+    void PerformClick();
 }
 
 /// <summary>

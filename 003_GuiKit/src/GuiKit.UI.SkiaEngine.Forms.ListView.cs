@@ -1,8 +1,8 @@
 using GuiKit.Forms;
-using GuiKit.WinInterop.Win32;
-using GuiKit.WinInterop.Win32.CommCtrl;
+using static GuiKit.WinInterop.Win32;
+using static GuiKit.WinInterop.Win32.CommCtrl;
 using GuiKit.Debug;
-using static GuiKit.WinInterop.Win32.CommCtrl.CommCtrl;
+using static GuiKit.WinInterop.Win32.CommCtrl;
 using static GuiKit.WinInterop.Win32.User32;
 using static GuiKit.WinInterop.Win32.GDI32;
 using System;

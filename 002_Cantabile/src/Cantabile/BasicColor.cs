@@ -3,7 +3,7 @@ namespace Cantabile
     /// <summary>
     /// A colors that can be specified by name
     /// </summary>
-    internal enum BasicColor
+    public enum BasicColor
     {
         /// <summary>
         /// No color specified, used the auto colour

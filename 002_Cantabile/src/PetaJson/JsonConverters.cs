@@ -52,7 +52,7 @@ namespace PetaJson
 	/// EOF is the first member and therefore default(Token), so an unset token reads as end of
 	/// input.
 	/// </summary>
-	internal enum Token
+	public enum Token
 	{
 		EOF,
 		Identifier,
@@ -68,7 +68,7 @@ namespace PetaJson
 	}
 
 	// Parser class
-	internal interface IJsonReader
+	public interface IJsonReader
 	{
 		// Parse json data and return an object
 		object Parse(Type type);
@@ -102,7 +102,7 @@ namespace PetaJson
 	}
 
 	// Writer class
-	internal interface IJsonWriter
+	public interface IJsonWriter
 	{
 		// Write a literal string
 		void WriteStringLiteral(string str);

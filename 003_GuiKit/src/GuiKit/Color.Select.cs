@@ -5,7 +5,7 @@ namespace GuiKit
     {
         public SelectColor() { }
 
-        public SelectColor(IEnumerable<Option> entries)
+        public SelectColor(params IEnumerable<Option> entries)
             : base(entries)
         { }
 

@@ -26,6 +26,8 @@ namespace GuiKit
 			this.Left = this.Top = this.Right = this.Bottom = allEdges;
 		}
 
+		public static implicit operator EdgeInsets(double allEdges) => new EdgeInsets(allEdges);
+
 		/// <summary>
 		/// Total horizontal inset. Example: left 4 and right 6 give 10.
 		/// </summary>

@@ -34,8 +34,8 @@ namespace GuiKit
 		private IEnumerable<string> CollectFilenames()
 		{
 			// Each name is joined to the chosen directory to give a full path.
-			foreach (var fn in _fileNames)
-				yield return Path.Combine(_directory, fn);
+			foreach (var fn in fileNames)
+				yield return Path.Combine(directory, fn);
 		}
 	}
 }

@@ -13,7 +13,7 @@ namespace GuiKit
 	/// Wraps the native open and save dialogs. The titles and fileTypes lists are parallel and stay
 	/// in step only through AddFileType.
 	/// </summary>
-	public class FileDialog
+	public partial class FileDialog
 	{
 		List<string> fileNames;
 		string fileName;

@@ -135,7 +135,7 @@ namespace GuiKit
 			if (This.FamilyName == ResourceStrings.kz(65668260) && !This.Bold) {
 				name = ResourceStrings.kz(65668237);
 			}
-			return SKTypeface.FromFamilyName(name, This.Bold ? SKTypefaceStyle.Bold : SKTypefaceStyle.Normal);
+			return SKTypeface.FromFamilyName(name, This.Bold ? SKFontStyle.Bold : SKFontStyle.Normal);
 		}
 		public static void ToSKPaint(this Font This, double scale, SKPaint paint)
 		{

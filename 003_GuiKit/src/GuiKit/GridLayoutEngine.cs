@@ -60,7 +60,7 @@ namespace GuiKit
 					var width = me.ColumnMetrics[i].resolvedSize;
 
 					var item = me.CellAt(i, j);
-					var element = item.element;
+					var element = item.FirstElement;
 					if (element != null)
 					{
 						cellBounds = new Rectangle(x, y, width, height);

@@ -3,7 +3,7 @@ namespace GuiKit
 	using System.Collections.Generic;
 	using GuiKit.WinInterop;
 
-	public static class SystemMetrics
+	public static partial class SystemMetrics
 	{
 		/// <summary>
 		/// Yields the standard mode always, then each mode the running OS supports, in increasing

@@ -52,14 +52,14 @@ namespace GuiKit.Composited
 		{
 			if (id == ValuePatternIdentifiers.Pattern.Id)
 			{
-				var txt = Owner as TextBase;
+				var txt = (object)Owner as TextBase;
 				if (txt != null && txt.IsEditable)
 					return this;
 			}
 
 			if (id == TogglePatternIdentifiers.Pattern.Id)
 			{
-				var chk = Owner as CheckBox;
+				var chk = (object)Owner as CheckBox;
 				if (chk != null)
 					return this;
 			}
@@ -203,7 +203,7 @@ namespace GuiKit.Composited
 		{
 			get
 			{
-				var view = Owner as TextBase;
+				var view = (object)Owner as TextBase;
 				// Any owner that is not a TextBase reports read-only, which matches SetValue
 				// ignoring it.
 				return view == null || view.IsReadOnly;
@@ -212,7 +212,7 @@ namespace GuiKit.Composited
 
 		void IValueProvider.SetValue(string value)
 		{
-			var view = Owner as TextBase;
+			var view = (object)Owner as TextBase;
 			if (view != null && !view.IsReadOnly)
 				view.Text = value;
 		}
@@ -221,7 +221,7 @@ namespace GuiKit.Composited
 		{
 			get
 			{
-				var view = Owner as TextBase;
+				var view = (object)Owner as TextBase;
 				if (view != null)
 					return view.Text;
 				return null;
@@ -230,7 +230,7 @@ namespace GuiKit.Composited
 
 		void IToggleProvider.Toggle()
 		{
-			var view = Owner as CheckBox;
+			var view = (object)Owner as CheckBox;
 			if (view != null) view.Toggle();
 		}
 
@@ -238,7 +238,7 @@ namespace GuiKit.Composited
 		{
 			get
 			{
-				var view = Owner as CheckBox;
+				var view = (object)Owner as CheckBox;
 				if (view != null)
 				{
 					var st = view.IsChecked;
@@ -255,7 +255,7 @@ namespace GuiKit.Composited
 		{
 			var view = Owner as Button;
 			if (view != null)
-				view.PerformExecute();
+				((IRefreshable)view).PerformClick();
 		}
 	}
 }

@@ -13,7 +13,7 @@ namespace GuiKit.Composited
 	using GuiKit.WinInterop;
 	using SkiaSharp;
 	
-	public class CompositedHost : GenericClient, IOpenGLClientRendererSite, ISkiaClientRendererSite, IViewHost, IDropHandler, Win32.IDropTarget
+	public partial class CompositedHost : GenericClient, IOpenGLClientRendererSite, ISkiaClientRendererSite, IViewHost, IDropHandler, Win32.IDropTarget
 	{
 		public static bool HighlightRedraws
 		{
@@ -251,7 +251,7 @@ namespace GuiKit.Composited
 		
 		protected override void OnKeyEvent(Key key)
 		{
-			if (key.EventKind == KeyEvent.Down)
+			if (key.EventKind == KeyEventKind.Down)
 				HideTooltip();
 			
 			if (this.KeyboardFilter != null && this.KeyboardFilter(key))
@@ -859,13 +859,13 @@ namespace GuiKit.Composited
 		/// </summary>
 		public void ViewDetaching(View view)
 		{
-			if (view.MousePresence != MousePresence.None)
+			if (view.MousePresence != Presence.None)
 				PresenceUpdater.UpdatePresence(view.Superview, m_overView);
 			
 			if (view == m_focusView || view.IsSuperviewOf(m_focusView))
 				this.SetFocus(view.FocusableSuperview);
 			
-			if (view.FocusPresence != FocusPresence.None)
+			if (view.FocusPresence != Presence.None)
 				PresenceUpdater.UpdateFocusPresence(null, m_focusView);
 			
 			if (m_leakyFocusView != null)

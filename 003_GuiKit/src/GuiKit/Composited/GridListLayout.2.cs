@@ -12,7 +12,7 @@ namespace GuiKit.Composited
 		/// </summary>
 		IEnumerable<ListItemLayout> Layout(Rectangle bounds)
 		{
-			int i = CalculateRowIndex(0d, bounds.Top);
+			int i = ItemFromPoint(0d, bounds.Top);
 
 			if (i < 0)
 				i = 0;
@@ -20,18 +20,18 @@ namespace GuiKit.Composited
 			int row;
 			int column;
 
-			IndexToPosition(i, out row, out column);
+			GetSectionNumberOfItem(i, out row, out column);
 
 			var y = CalculateYOffsetOfRow(row, column);
 
 			var y_end = bounds.Bottom;
 			// Item height is snapped to the pixel scale so rows line up on device pixels.
-			var item_height = GeometryUtils.Snap(this.ItemHeight, this._owner.PixelScale);
+			var item_height = SnapExtensions.Snap(this.RowHeight, this.listview.PixelScale);
 			var item_width = this.ColumnWidth;
 
-			while (y <= y_end && row < _sections.Count)
+			while (y <= y_end && row < sections.Count)
 			{
-				var section = _sections[row];
+				var section = sections[row];
 
 				// Headers occupy a full row.
 				if (column == -1)
@@ -39,7 +39,7 @@ namespace GuiKit.Composited
 					// A header uses the index just before the section's first item.
 					yield return new ListItemLayout
 					{
-						item = section.GlobalIndex - 1,
+						item = section.firstItemIndex - 1,
 						position = new Rectangle(0d, y, bounds.Width, this.SectionHeaderHeight),
 					};
 
@@ -48,24 +48,24 @@ namespace GuiKit.Composited
 					continue;
 				}
 
-				if (column >= section.RowCount)
+				if (column >= section.columnCount)
 				{
 					row++;
 					column = -1;
 					continue;
 				}
 
-				for (int col = 0; col < _columnCount; col++)
+				for (int col = 0; col < cols; col++)
 				{
 					// Items fill each section column by column. With RowCount 3, row 1 shows items
 					// 1, 4, 7.
-					var j = column + col * section.RowCount;
-					if (j >= section.ItemCount)
+					var j = column + col * section.columnCount;
+					if (j >= section.itemCount)
 						break; // No more items to show.
 
 					yield return new ListItemLayout
 					{
-						item = section.GlobalIndex + j,
+						item = section.firstItemIndex + j,
 						position = new Rectangle(col * item_width, y, item_width, item_height),
 					};
 				}

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace GuiKit.Composited
 {
-	public class GridListLayout : IListLayout
+	public partial class GridListLayout : IListLayout
 	{
 		private List<Section> sections = new List<Section>();
 		private IListLayoutSite listview;

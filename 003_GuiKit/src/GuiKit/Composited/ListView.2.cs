@@ -10,7 +10,7 @@ namespace GuiKit.Composited
 	/// </summary>
 	public partial class ListView : ScrollView, IListLayoutSite, IDragContainer
 	{
-		sealed partial class MoveSupportProvider : IListProviderWithMoveSupport
+		sealed partial class MoveSupportAdapter : IListProviderWithMoveSupport
 		{
 			/// <summary>
 			/// Turns moving a set of items to toIndex into single remove-and-insert steps. Each

@@ -7,7 +7,7 @@ namespace GuiKit.Composited
     /// <summary>
     /// Scrolling container that displays a list of items
     /// </summary>
-    public class ListView : ScrollView, IListLayoutSite, IDragContainer
+    public partial class ListView : ScrollView, IListLayoutSite, IDragContainer
     {
         /// <summary>
         /// Create a list view
@@ -2717,7 +2717,7 @@ namespace GuiKit.Composited
         /// <summary>
         /// Adapts a provider with simple move support to the full move interface
         /// </summary>
-        class MoveSupportAdapter : IListProviderWithMoveSupport
+        partial class MoveSupportAdapter : IListProviderWithMoveSupport
         {
             ListView _listView;
             IListProviderWithSimpleMoveSupport _simpleProvider;

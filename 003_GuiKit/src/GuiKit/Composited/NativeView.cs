@@ -202,7 +202,7 @@ namespace GuiKit.Composited
 			base.OnDraw(ctx);
 		}
 		
-		internal override void OnHostChanged(IHostRenderCallbacks host)
+		internal override void OnHostChanged(IViewHost host)
 		{
 			// GetHost still returns the host from before base.OnHostChanged runs below.
 			if(GetHost() != null)

@@ -348,7 +348,7 @@ namespace GuiKit.Composited
 			var innerBox = GetPathBounds(range.ApplyInsets(ContentInsets));
 			// Shrinks by two corner radii each side so the pointer base keeps clear of the corner
 			// arcs.
-			innerBox.Inflate(-cornerRadius*2, -cornerRadius*2);
+			innerBox = innerBox.Inflate(-cornerRadius*2, -cornerRadius*2);
 			switch(PointerEdge)
 			{
 				case Gravity.Left:

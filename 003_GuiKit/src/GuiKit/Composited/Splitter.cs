@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using KitVisibility = GuiKit.Visibility;
 
 namespace GuiKit.Composited
 {

@@ -16,7 +16,7 @@ namespace GuiKit.Composited
 
 				InitSubViews = new View[]
 				{
-					_titleLabel = new Label() { Font = DefaultBoldFont, Width = -2, /* Auto */ MaxWidth = 200 },
+					_titleLabel = new Label() { Font = View.DefaultBoldFont, Width = -2, /* Auto */ MaxWidth = 200 },
 					_labelDescription = new Label() { MaxWidth = 200, Width = -2} // Auto
 				}
 			};

@@ -10,7 +10,7 @@ namespace GuiKit.Composited
 		/// </summary>
 		IEnumerable<ListItemLayout> _Layout(Rectangle bounds)
 		{
-			var index = CalculateIndexOfOffset(bounds.Top);
+			var index = ItemAt(bounds.Top);
 
 			if (index < 0)
 				index = 0;
@@ -20,18 +20,18 @@ namespace GuiKit.Composited
 			var width = bounds.Width;
 
 			// Take the maximum content width, if available.
-			if (_maxContentWidth.HasValue)
-				width = System.Math.Max(bounds.Width, _maxContentWidth.Value);
+			if (_fixedContentWidth.HasValue)
+				width = System.Math.Max(bounds.Width, _fixedContentWidth.Value);
 
 			var zero_height = 0d;
 			// With a fixed ItemSize the height is snapped once. ItemSize 0 means variable heights,
 			// taken from consecutive entries of _itemOffsets.
-			if (ItemSize != 0)
-				zero_height = GeometryUtils.Snap(ItemSize, this._owner.PixelScale);
+			if (_fixedItemHeight != 0)
+				zero_height = SnapExtensions.Snap(_fixedItemHeight, this._listview.PixelScale);
 
 			while (y <= y_end && index < _itemCount)
 			{
-				if (ItemSize == 0)
+				if (_fixedItemHeight == 0)
 					zero_height = _itemOffsets[index + 1] - _itemOffsets[index];
 
 				yield return new ListItemLayout

@@ -6,7 +6,7 @@ namespace GuiKit.Composited
 	/// <summary>
 	/// This class manages a cached scrolling virtual list of items that are arranged vertically.
 	/// </summary>
-	public class VerticalListLayout : IListLayout
+	public partial class VerticalListLayout : IListLayout
 	{
 		IListLayoutSite _listview;
 		/// <summary>

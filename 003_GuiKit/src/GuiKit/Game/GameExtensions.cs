@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 namespace GuiKit.Game
 {
-  public static class GameExtensions
+  public static partial class GameExtensions
   {
     /// <summary>Draws a single sprite.</summary>
     public static void DrawSprite(this DrawingContext ctx, Sprite sprite) { sprite.Draw(ctx); }

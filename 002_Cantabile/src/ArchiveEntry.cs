@@ -1,0 +1,30 @@
+/// <summary>
+/// One entry of a tar archive: its header fields, read through the header.
+/// </summary>
+internal sealed class ArchiveEntry
+{
+	readonly EntryHeaderWriter m_Header = new EntryHeaderWriter();
+
+	public EntryHeaderWriter ckm() { return m_Header; }
+	public int cko() { return m_Header.UserId; }
+	public int anw() { return m_Header.GroupId; }
+	public string anx() { return m_Header.GroupName; }
+	public string ckv() { return m_Header.UserName; }
+	public long ckq() { return m_Header.Size; }
+
+	/// <summary>
+	/// Directories are typed '5' or have a name ending in '/'.
+	/// </summary>
+	public bool ckr()
+	{
+		return m_Header.TypeFlag == (byte)'5' || m_Header.Name.EndsWith("/");
+	}
+
+	/// <summary>
+	/// Writes the entry's 512-byte header into buffer.
+	/// </summary>
+	public void anv(byte[] buffer)
+	{
+		m_Header.bec(buffer);
+	}
+}

@@ -1,0 +1,9 @@
+namespace GuiKit
+{
+	public enum AnimationState
+	{
+		Running,
+		Finished,
+		Stopped,
+	}
+}

@@ -1,0 +1,6 @@
+namespace GuiKit.Audio.WinInterop {
+	public enum AUDCLNT_SHAREMODE {
+		SHARED = 0,
+		EXCLUSIVE = 1,
+	}
+}

@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+
+namespace GuiKit.Forms
+{
+	/// <summary>
+	/// Base of the forms views that only arrange other views; it has no native window of its own,
+	/// so its children's windows live in the window of the form it is in.
+	/// </summary>
+	public class ViewGroup : View
+	{
+		ObservableList<View> subviews = new ObservableList<View>();
+		EdgeInsets padding;
+		Gravity gravity;
+
+		public ViewGroup()
+		{
+			subviews.onItemAdded = (i, child) =>
+			{
+				AttachChild(child);
+				OnMeasureChanged();
+				OnLayoutChanged();
+			};
+			subviews.onItemRemoved = (i, child) =>
+			{
+				DetachChild(child);
+				OnMeasureChanged();
+				OnLayoutChanged();
+			};
+			subviews.onItemMoved = (from, to) => OnLayoutChanged();
+		}
+
+		public IList<View> SubViews => subviews;
+
+		/// <summary>
+		/// Setting replaces the children; the getter allows a collection initializer.
+		/// </summary>
+		public IList<View> InitSubViews
+		{
+			get { return subviews; }
+			set
+			{
+				subviews.Clear();
+				if (value != null)
+					subviews.AddRange(value);
+			}
+		}
+
+		public EdgeInsets Padding
+		{
+			get { return padding; }
+			set
+			{
+				padding = value;
+				OnMeasureChanged();
+				OnLayoutChanged();
+			}
+		}
+
+		/// <summary>
+		/// Default placement of the children; a child's GravityOverride takes precedence.
+		/// </summary>
+		public Gravity Gravity
+		{
+			get { return gravity; }
+			set
+			{
+				gravity = value;
+				OnLayoutChanged();
+			}
+		}
+
+		protected override IEnumerable<View> GetSubViews()
+		{
+			return subviews;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace GuiKit.WinInterop
+{
+	/// <summary>
+	/// GetWindow relationship codes.
+	/// </summary>
+	public enum GetWindowType : uint
+	{
+		GW_CHILD = 5,
+	}
+}

@@ -1,0 +1,644 @@
+/*
+ * CantabileCore.dll - a plain STAND-IN for the native engine library, not the engine.
+ *
+ * It exports the entry points that 001 declares with DllImport("CantabileCore") (CoreInterop.cs,
+ * CantabileApp.dll.cs, AudioDriverSettings.cs, ShellRegistration.cs), with the same signatures
+ * (x64 Windows: one calling convention; strings are UTF-16; a C# bool is a 4-byte BOOL unless the
+ * C# says MarshalAs(I1), which is a one-byte return here). It processes no audio, hosts no plug-ins,
+ * opens no device and touches no registry. Unknown or null handles are tolerated everywhere: reads
+ * give 0 / "" / nothing, writes are dropped.
+ *
+ * Handles: Interop_Construct and AudioDriver_construct return a new object. A handle is an id that
+ * is never reused (not a pointer), so a handle freed by Dispose and freed again by the finalizer, or
+ * any stale value, is simply ignored. Interop_dispose and Interop_destroy both free the object.
+ *
+ * The set/get rule (one table of values per handle, keyed by method number):
+ *  - Interop_InvokeBool/Int/Int64/Float/Double/String/Object/Ptr(h, m, v) and
+ *    Interop_SetByteArray(h, m, ...) store v under m, replacing what m held; they return 0
+ *    (0 = success where the C# reads a status, "not done" where it tests for non-zero).
+ *    Both Interop_InvokePtr forms land here: the IntPtr form stores the value; the
+ *    "out NativeResult" form stores the address and writes nothing, so the caller's struct keeps
+ *    its default value.
+ *  - Interop_invoke(h, m) returns the integer value (bool 0/1, int, int64, pointer, handle,
+ *    callback) stored under m, else 0. Only m: in the C# a no-argument call next to a setter is
+ *    an action or another query (ChannelLink sets 12 = buffer size, reads 13 = pending sync).
+ *  - Typed reads - Interop_GetString, Interop_GetFloat/GetDouble, Interop_GetInt64,
+ *    Interop_GetByteArray (h, m, ...) - return the value of their own type (string; float/double;
+ *    integer; bytes) stored under m, else the one stored under m - 1, since the C# pairs a
+ *    property's setter N with its getter N + 1 (ButtonBankFilterItem 60/61 and 64/65,
+ *    DeviceControl 2000/2001). Nothing found: "" / 0 / the value passed in (GetInt64) / no bytes.
+ *    The index argument is ignored.
+ *  - Interop_ConvertDouble returns its value unchanged; ticks <-> musical time assume 4/4 at
+ *    960 ticks per beat.
+ *  - Plugin_SetParameterValue(h, i, v) stores v as parameter i; Plugin_GetAllParameters reads them.
+ *  - Interop_InsertItem/UpdateItem/RemoveItem/MoveItem keep a list of items per handle; the
+ *    AudioDriver_Enum* callbacks get that handle's items (none unless inserted). No audio drivers,
+ *    MIDI devices, plug-ins or plug-in classes are ever enumerated.
+ * Callbacks are called outside the lock: string callbacks get the stored string or "",
+ * Interop_Stop and InjectCallback call theirs at once, the UI-block completion callback runs when
+ * the block count returns to zero. Callbacks stored with a method number are kept, never called.
+ * The log (SetLogFileName) is written to that file as UTF-8.
+ */
+#define _WIN32_WINNT 0x0601
+#include <windows.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+#include <stdio.h>
+
+#define API __declspec(dllexport)
+#define HBASE 0x10000
+enum { T_INT = 1, T_REAL, T_STR, T_BYTES };
+
+typedef void (*StrCb)(const wchar_t *);
+typedef void (*IntCb)(int);
+typedef void (*ChanCb)(int, const wchar_t *);
+typedef void (*BytesCb)(int, const void *);
+typedef void (*DataCb)(int, const void *, const wchar_t *);
+typedef void (*MacroCb)(const wchar_t *, const wchar_t *);
+typedef void (*VoidCb)(void);
+
+typedef struct { int space, key, type, len; int64_t i; double d; void *p; } Slot; /* p: string or bytes */
+typedef struct { int kind; wchar_t *name; int flag; Slot *slots; int nslots, cslots;
+	intptr_t *items; int nitems, citems; } Obj;
+typedef struct { int32_t Measure; double Beat; } MusicalPosition;
+typedef struct { int32_t MinimumSize, MaximumSize, GranularitySize, PreferredSize; } BufferSizeRange;
+
+static SRWLOCK lk = SRWLOCK_INIT;
+static Obj **objs;
+static size_t nobjs, cobjs;
+static int uiBlock, debugFlags, pagingMode, dpiMode, profileLevel, logIndent;
+static VoidCb uiComplete;
+static void *uiFilter;
+static HANDLE logFile = INVALID_HANDLE_VALUE;
+static wchar_t **macros; /* name, value pairs */
+static int nmacros;
+
+#define LOCK() AcquireSRWLockExclusive(&lk)
+#define UNLOCK() ReleaseSRWLockExclusive(&lk)
+
+static void *grow(void *p, int *cap, int need, size_t size)
+{
+	if (need <= *cap) return p;
+	int c = *cap ? *cap * 2 : 8;
+	while (c < need) c *= 2;
+	void *q = realloc(p, c * size);
+	if (q) *cap = c;
+	return q ? q : p;
+}
+
+static wchar_t *wdup(const wchar_t *s)
+{
+	if (!s) s = L"";
+	size_t n = (wcslen(s) + 1) * sizeof(wchar_t);
+	wchar_t *r = malloc(n);
+	if (r) memcpy(r, s, n);
+	return r;
+}
+
+static Obj *get(intptr_t h)
+{
+	if (h < HBASE || (h - HBASE) % 16) return NULL;
+	size_t i = (size_t)(h - HBASE) / 16;
+	return i < nobjs ? objs[i] : NULL;
+}
+
+static intptr_t make(int kind, const wchar_t *name)
+{
+	intptr_t h = 0;
+	LOCK();
+	Obj *o = calloc(1, sizeof(Obj));
+	if (o && nobjs == cobjs) {
+		size_t c = cobjs ? cobjs * 2 : 256;
+		Obj **q = realloc(objs, c * sizeof(Obj *));
+		if (q) { objs = q; cobjs = c; }
+	}
+	if (o && nobjs < cobjs) {
+		o->kind = kind;
+		o->name = name ? wdup(name) : NULL;
+		objs[nobjs] = o;
+		h = HBASE + (intptr_t)nobjs++ * 16;
+	} else free(o);
+	UNLOCK();
+	return h;
+}
+
+static void release(intptr_t h)
+{
+	LOCK();
+	Obj *o = get(h);
+	if (o) {
+		objs[(h - HBASE) / 16] = NULL;
+		for (int i = 0; i < o->nslots; i++) free(o->slots[i].p);
+		free(o->slots); free(o->items); free(o->name); free(o);
+	}
+	UNLOCK();
+}
+
+static Slot *find(Obj *o, int space, int key, int type)
+{
+	for (int i = 0; o && i < o->nslots; i++)
+		if (o->slots[i].space == space && o->slots[i].key == key && (!type || o->slots[i].type == type))
+			return &o->slots[i];
+	return NULL;
+}
+
+/* typed read: own type under m, else under m - 1 (setter N / getter N+1) */
+static Slot *lookup(Obj *o, int m, int type)
+{
+	Slot *s = find(o, 0, m, type);
+	return s ? s : find(o, 0, m - 1, type);
+}
+
+/* store a value; p (string or bytes, already copied) is owned by the slot afterwards */
+static intptr_t put(intptr_t h, int space, int m, int type, int64_t i, double d, void *p, int len)
+{
+	LOCK();
+	Obj *o = get(h);
+	Slot *s = find(o, space, m, 0);
+	if (o && !s) {
+		o->slots = grow(o->slots, &o->cslots, o->nslots + 1, sizeof(Slot));
+		if (o->nslots < o->cslots) s = &o->slots[o->nslots++];
+	}
+	if (s) {
+		if (s->p != p) free(s->p);
+		*s = (Slot){ space, m, type, len, i, d, p };
+		p = NULL;
+	}
+	UNLOCK();
+	free(p);
+	return 0;
+}
+
+static void callStr(StrCb cb, wchar_t *copy)
+{
+	if (cb) cb(copy ? copy : L"");
+	free(copy);
+}
+
+/* ---- handles and the per-handle table ---- */
+
+API intptr_t Interop_Construct(int kind, intptr_t owner) { (void)owner; return make(kind, NULL); }
+API void Interop_destroy(intptr_t h) { release(h); }
+API void Interop_dispose(intptr_t h) { release(h); }
+
+API intptr_t Interop_InvokeBool(intptr_t h, int m, BOOL v) { return put(h, 0, m, T_INT, v != 0, 0, NULL, 0); }
+API intptr_t Interop_InvokeInt(intptr_t h, int m, int v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
+API intptr_t Interop_InvokeInt64(intptr_t h, int m, int64_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
+API intptr_t Interop_InvokeFloat(intptr_t h, int m, float v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
+API intptr_t Interop_InvokeDouble(intptr_t h, int m, double v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
+API intptr_t Interop_InvokeObject(intptr_t h, int m, intptr_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
+API intptr_t Interop_InvokePtr(intptr_t h, int m, intptr_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
+API intptr_t Interop_InvokeString(intptr_t h, int m, const wchar_t *v)
+{
+	wchar_t *c = wdup(v);
+	return put(h, 0, m, T_STR, 0, 0, c, c ? (int)wcslen(c) : 0);
+}
+
+API unsigned char Interop_SetByteArray(intptr_t h, int m, int len, const void *data)
+{
+	if (len < 0 || (len && !data)) len = 0;
+	void *c = malloc(len ? len : 1);
+	if (!c) return 0;
+	if (len) memcpy(c, data, len);
+	put(h, 0, m, T_BYTES, 0, 0, c, len);
+	return 1;
+}
+
+API intptr_t Interop_invoke(intptr_t h, int m)
+{
+	LOCK();
+	Slot *s = find(get(h), 0, m, T_INT);
+	intptr_t r = s ? (intptr_t)s->i : 0;
+	UNLOCK();
+	return r;
+}
+
+API void Interop_GetString(intptr_t h, int m, int index, StrCb cb)
+{
+	(void)index;
+	LOCK();
+	Slot *s = lookup(get(h), m, T_STR);
+	wchar_t *c = s ? wdup(s->p) : NULL;
+	UNLOCK();
+	callStr(cb, c);
+}
+
+static double getReal(intptr_t h, int m)
+{
+	LOCK();
+	Slot *s = lookup(get(h), m, T_REAL);
+	double r = s ? s->d : 0;
+	UNLOCK();
+	return r;
+}
+API float Interop_GetFloat(intptr_t h, int m, int index) { (void)index; return (float)getReal(h, m); }
+API double Interop_GetDouble(intptr_t h, int m, int index) { (void)index; return getReal(h, m); }
+API double Interop_ConvertDouble(intptr_t h, int m, double v) { (void)h; (void)m; return v; }
+
+API int64_t Interop_GetInt64(intptr_t h, int m, int64_t v)
+{
+	LOCK();
+	Slot *s = lookup(get(h), m, T_INT);
+	if (s) v = s->i;
+	UNLOCK();
+	return v;
+}
+
+API unsigned char Interop_GetByteArray(intptr_t h, int m, BytesCb cb)
+{
+	static const char empty[1];
+	LOCK();
+	Slot *s = lookup(get(h), m, T_BYTES);
+	int len = s ? s->len : 0;
+	void *c = len ? malloc(len) : NULL;
+	if (c) memcpy(c, s->p, len); else len = 0;
+	UNLOCK();
+	if (cb) cb(len, c ? c : empty);
+	free(c);
+	return 1;
+}
+
+API intptr_t Interop_SetDebugName(intptr_t h, const wchar_t *name)
+{
+	wchar_t *c = wdup(name);
+	LOCK();
+	Obj *o = get(h);
+	if (o) { free(o->name); o->name = c; c = NULL; }
+	UNLOCK();
+	free(c);
+	return 0;
+}
+
+API intptr_t Interop_SetDebugFlag(intptr_t h, BOOL flag)
+{
+	LOCK();
+	Obj *o = get(h);
+	if (o) o->flag = flag != 0;
+	UNLOCK();
+	return 0;
+}
+
+/* ---- item lists ---- */
+
+API void Interop_InsertItem(intptr_t h, int index, intptr_t item)
+{
+	LOCK();
+	Obj *o = get(h);
+	if (o) {
+		o->items = grow(o->items, &o->citems, o->nitems + 1, sizeof(intptr_t));
+		if (o->nitems < o->citems) {
+			if (index < 0 || index > o->nitems) index = o->nitems;
+			memmove(o->items + index + 1, o->items + index, (o->nitems - index) * sizeof(intptr_t));
+			o->items[index] = item;
+			o->nitems++;
+		}
+	}
+	UNLOCK();
+}
+
+API void Interop_UpdateItem(intptr_t h, int index, intptr_t item)
+{
+	LOCK();
+	Obj *o = get(h);
+	if (o && index >= 0 && index < o->nitems) o->items[index] = item;
+	UNLOCK();
+}
+
+static intptr_t takeItem(Obj *o, int index)
+{
+	intptr_t item = o->items[index];
+	memmove(o->items + index, o->items + index + 1, (o->nitems - index - 1) * sizeof(intptr_t));
+	o->nitems--;
+	return item;
+}
+
+API void Interop_RemoveItem(intptr_t h, int index)
+{
+	LOCK();
+	Obj *o = get(h);
+	if (o && index >= 0 && index < o->nitems) takeItem(o, index);
+	UNLOCK();
+}
+
+API void Interop_MoveItem(intptr_t h, int from, int to)
+{
+	LOCK();
+	Obj *o = get(h);
+	if (o && from >= 0 && from < o->nitems && to >= 0 && to < o->nitems) {
+		intptr_t item = takeItem(o, from);
+		memmove(o->items + to + 1, o->items + to, (o->nitems - to) * sizeof(intptr_t));
+		o->items[to] = item;
+		o->nitems++;
+	}
+	UNLOCK();
+}
+
+/* copy of a handle's items, so callbacks run outside the lock */
+static int items(intptr_t h, intptr_t **out)
+{
+	LOCK();
+	Obj *o = get(h);
+	int n = o ? o->nitems : 0;
+	*out = n ? malloc(n * sizeof(intptr_t)) : NULL;
+	if (*out) memcpy(*out, o->items, n * sizeof(intptr_t)); else n = 0;
+	UNLOCK();
+	return n;
+}
+
+API void Interop_Start(intptr_t h, intptr_t param) { (void)h; (void)param; }
+API void Interop_Stop(intptr_t h, VoidCb cb) { (void)h; if (cb) cb(); }
+
+/* ---- audio driver (no device is opened) ---- */
+
+API intptr_t AudioDriver_construct(intptr_t owner, int host, const wchar_t *type, const wchar_t *name)
+{
+	(void)owner; (void)type;
+	return make(host, name);
+}
+
+static void enumInts(intptr_t h, IntCb cb)
+{
+	intptr_t *it;
+	int n = items(h, &it);
+	for (int i = 0; cb && i < n; i++) cb((int)it[i]);
+	free(it);
+}
+
+static void enumChannels(intptr_t h, ChanCb cb)
+{
+	intptr_t *it;
+	int n = items(h, &it);
+	for (int i = 0; cb && i < n; i++) cb(i, L"");
+	free(it);
+}
+
+API void AudioDriver_EnumInputChannels(intptr_t h, ChanCb cb) { enumChannels(h, cb); }
+API void AudioDriver_EnumOutputChannels(intptr_t h, ChanCb cb) { enumChannels(h, cb); }
+API void AudioDriver_EnumSampleRates(intptr_t h, IntCb cb) { enumInts(h, cb); }
+API void AudioDriver_EnumBufferSizes(intptr_t h, IntCb cb) { enumInts(h, cb); }
+API void AudioDriver_EnableChannel(intptr_t h, BOOL input, int channel, BOOL enable) { (void)h; (void)input; (void)channel; (void)enable; }
+API void AudioDriver_GetBufferSizeRange(intptr_t h, int rate, BufferSizeRange *r) { (void)h; (void)rate; if (r) memset(r, 0, sizeof *r); }
+API void BufferSyncTestDriver_Drive(intptr_t h, BOOL synced, int64_t samples) { (void)h; (void)synced; (void)samples; }
+API void EnumerateAudioDrivers(void *cb) { (void)cb; }
+API void EnumerateMidiInDevices(StrCb cb) { (void)cb; }
+API void EnumerateMidiOutDevices(StrCb cb) { (void)cb; }
+
+/* ---- plug-ins (none are hosted) ---- */
+
+API intptr_t Vst2Plugin_construct(const wchar_t *path, int *error) { (void)path; if (error) *error = (int)E_NOTIMPL; return 0; }
+API intptr_t Vst3Plugin_construct(const wchar_t *path, GUID classId, int *error) { (void)path; (void)classId; if (error) *error = (int)E_NOTIMPL; return 0; }
+API int Vst3Plugin_enumerateClasses(const wchar_t *path, void *collector) { (void)path; (void)collector; return 0; }
+API unsigned char Vst2Plugin_GetPluginInfo(intptr_t h, void *cb) { (void)h; (void)cb; return 0; }
+API unsigned char Vst2Plugin_EnumShellPlugins(intptr_t h, void *cb) { (void)h; (void)cb; return 0; }
+API unsigned char Plugin_GetAudioPortInfo(intptr_t h, BOOL input, int index, void *cb) { (void)h; (void)input; (void)index; (void)cb; return 0; }
+API unsigned char Plugin_GetMidiPortInfo(intptr_t h, BOOL input, int index, void *cb) { (void)h; (void)input; (void)index; (void)cb; return 0; }
+API void Plugin_SetParameterValue(intptr_t h, int index, float v, BOOL notify) { (void)notify; put(h, 1, index, T_REAL, 0, v, NULL, 0); }
+
+API void Plugin_GetAllParameters(intptr_t h, int count, float *values)
+{
+	LOCK();
+	Obj *o = get(h);
+	for (int i = 0; values && i < count; i++) {
+		Slot *s = find(o, 1, i, T_REAL);
+		values[i] = s ? (float)s->d : 0;
+	}
+	UNLOCK();
+}
+
+API void GetDefaultVstPluginPath(StrCb cb) { callStr(cb, NULL); }
+API int GetModulePlatform(const wchar_t *path) { (void)path; return 0; }
+
+/* ---- MIDI, blobs, transport ---- */
+
+typedef struct { uint32_t magic; volatile LONG refs; int size, pad; } Blob;
+#define BLOB_MAGIC 0xB10B5EEDu
+
+API void *BlobAlloc(const void *data, int size)
+{
+	if (size < 0) return NULL;
+	Blob *b = malloc(sizeof(Blob) + (size ? size : 1));
+	if (!b) return NULL;
+	*b = (Blob){ BLOB_MAGIC, 1, size, 0 };
+	if (data && size) memcpy(b + 1, data, size);
+	else memset(b + 1, 0, size);
+	return b + 1;
+}
+
+API void BlobRetain(void *p) { if (p && ((Blob *)p - 1)->magic == BLOB_MAGIC) InterlockedIncrement(&((Blob *)p - 1)->refs); }
+API void BlobRelease(void *p)
+{
+	Blob *b = p ? (Blob *)p - 1 : NULL;
+	if (b && b->magic == BLOB_MAGIC && InterlockedDecrement(&b->refs) == 0) { b->magic = 0; free(b); }
+}
+
+API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, void *ev) { (void)h; (void)target; (void)flag; (void)ev; }
+API void InjectCallback(intptr_t h, uint32_t time, BOOL flag, VoidCb cb) { (void)h; (void)time; (void)flag; if (cb) cb(); }
+
+#define TICKS_PER_BEAT 960
+API MusicalPosition ConvertPositionToMusicalPosition(intptr_t h, int64_t pos)
+{
+	(void)h;
+	int64_t beats = pos / TICKS_PER_BEAT - (pos % TICKS_PER_BEAT < 0);
+	int64_t measure = beats / 4 - (beats % 4 < 0);
+	return (MusicalPosition){ (int32_t)measure, (double)(pos - measure * 4 * TICKS_PER_BEAT) / TICKS_PER_BEAT };
+}
+API int64_t ConvertMusicalPositionToPosition(intptr_t h, const MusicalPosition *p)
+{
+	(void)h;
+	return p ? (int64_t)p->Measure * 4 * TICKS_PER_BEAT + (int64_t)(p->Beat * TICKS_PER_BEAT + (p->Beat < 0 ? -0.5 : 0.5)) : 0;
+}
+API unsigned char GetTransportTimeSignatureEntry(intptr_t h, int index, void *entry) { (void)h; (void)index; (void)entry; return 0; }
+
+/* ---- byte strings and macros ---- */
+
+static int hexval(wchar_t c) { return c >= '0' && c <= '9' ? c - '0' : (c | 32) >= 'a' && (c | 32) <= 'f' ? (c | 32) - 'a' + 10 : -1; }
+
+/* hex bytes separated by spaces or commas, each optionally with 0x: "F0 7E 7F 06 01 F7" */
+API unsigned char ParseBytes(const wchar_t *s, DataCb cb)
+{
+	if (!s) s = L"";
+	unsigned char *buf = malloc(wcslen(s) / 2 + 1);
+	int n = 0, ok = buf != NULL;
+	while (ok && *s) {
+		if (*s == ' ' || *s == ',' || *s == '\t' || *s == '\r' || *s == '\n') { s++; continue; }
+		if (s[0] == '0' && (s[1] | 32) == 'x' && hexval(s[2]) >= 0) s += 2;
+		int v = 0, d = 0;
+		while (d < 2 && hexval(*s) >= 0) v = v * 16 + hexval(*s++), d++;
+		if (!d || (*s && !wcschr(L" ,\t\r\n", *s))) ok = 0;
+		else buf[n++] = (unsigned char)v;
+	}
+	if (!ok) n = 0;
+	if (cb) cb(n, buf ? (void *)buf : (void *)L"", L"");
+	free(buf);
+	return (unsigned char)ok;
+}
+
+API void AddMacro(const wchar_t *name, const wchar_t *value)
+{
+	if (!name || !*name) return;
+	LOCK();
+	int i = 0;
+	while (i < nmacros && wcscmp(macros[2 * i], name)) i++;
+	if (i == nmacros) {
+		wchar_t **q = realloc(macros, (nmacros + 1) * 2 * sizeof(wchar_t *));
+		if (q) { macros = q; macros[2 * i] = wdup(name); macros[2 * i + 1] = NULL; nmacros++; }
+	}
+	if (i < nmacros) { free(macros[2 * i + 1]); macros[2 * i + 1] = wdup(value); }
+	UNLOCK();
+}
+
+/* replaces each occurrence of a macro name added with AddMacro by its value */
+API unsigned char ExpandMacros(const wchar_t *s, MacroCb cb)
+{
+	LOCK();
+	wchar_t *r = wdup(s);
+	for (int i = 0; r && i < nmacros; i++) {
+		const wchar_t *name = macros[2 * i], *val = macros[2 * i + 1] ? macros[2 * i + 1] : L"";
+		size_t nl = wcslen(name), vl = wcslen(val), cnt = 0;
+		for (wchar_t *p = wcsstr(r, name); p; p = wcsstr(p + nl, name)) cnt++;
+		if (!cnt) continue;
+		wchar_t *o = malloc((wcslen(r) + cnt * vl + 1) * sizeof(wchar_t)), *w = o;
+		if (!o) break;
+		for (wchar_t *p = r, *q; ; p = q + nl) {
+			q = wcsstr(p, name);
+			size_t k = q ? (size_t)(q - p) : wcslen(p);
+			memcpy(w, p, k * sizeof(wchar_t)); w += k;
+			if (!q) break;
+			memcpy(w, val, vl * sizeof(wchar_t)); w += vl;
+		}
+		*w = 0;
+		free(r);
+		r = o;
+	}
+	UNLOCK();
+	unsigned char ok = r != NULL;
+	if (cb) cb(r ? r : L"", L"");
+	free(r);
+	return ok;
+}
+
+/* ---- UI block ---- */
+
+API void EnterUIBlock(void) { LOCK(); uiBlock++; UNLOCK(); }
+API void LeaveUIBlock(void)
+{
+	LOCK();
+	VoidCb cb = uiBlock > 0 && --uiBlock == 0 ? uiComplete : NULL;
+	UNLOCK();
+	if (cb) cb();
+}
+API int IsUIBlocked(void) { LOCK(); int r = uiBlock; UNLOCK(); return r; }
+API void SetUIBlockCompleteCallback(VoidCb cb) { LOCK(); uiComplete = cb; UNLOCK(); }
+API void SetUIBlockFilterCallback(void *cb) { LOCK(); uiFilter = cb; UNLOCK(); }
+
+/* ---- log ---- */
+
+static void logLine(const wchar_t *line)
+{
+	if (logFile == INVALID_HANDLE_VALUE) return;
+	int n = WideCharToMultiByte(CP_UTF8, 0, line ? line : L"", -1, NULL, 0, NULL, NULL);
+	char *b = malloc(logIndent * 2 + n + 2);
+	if (!b) return;
+	memset(b, ' ', logIndent * 2);
+	WideCharToMultiByte(CP_UTF8, 0, line ? line : L"", -1, b + logIndent * 2, n, NULL, NULL);
+	memcpy(b + logIndent * 2 + n - 1, "\r\n", 2);
+	DWORD w;
+	WriteFile(logFile, b, logIndent * 2 + n + 1, &w, NULL);
+	free(b);
+}
+
+API int GetLogLevel(void) { return 0; }
+API void Interop_WriteLogLineRaw(int level, const wchar_t *line) { (void)level; LOCK(); logLine(line); UNLOCK(); }
+API void IndentLog(void) { LOCK(); logIndent++; UNLOCK(); }
+API void UnindentLog(void) { LOCK(); if (logIndent > 0) logIndent--; UNLOCK(); }
+API void CloseLog(void)
+{
+	LOCK();
+	if (logFile != INVALID_HANDLE_VALUE) CloseHandle(logFile);
+	logFile = INVALID_HANDLE_VALUE;
+	UNLOCK();
+}
+API void SetLogFileName(const wchar_t *name)
+{
+	CloseLog();
+	if (!name || !*name) return;
+	LOCK();
+	logFile = CreateFileW(name, FILE_APPEND_DATA, FILE_SHARE_READ | FILE_SHARE_WRITE, NULL, OPEN_ALWAYS, FILE_ATTRIBUTE_NORMAL, NULL);
+	UNLOCK();
+}
+
+static RTL_OSVERSIONINFOW osVersion(void)
+{
+	RTL_OSVERSIONINFOW v = { sizeof v };
+	LONG (WINAPI *f)(RTL_OSVERSIONINFOW *) = (void *)GetProcAddress(GetModuleHandleW(L"ntdll.dll"), "RtlGetVersion");
+	if (f) f(&v);
+	return v;
+}
+API void LogOSVersion(void)
+{
+	RTL_OSVERSIONINFOW v = osVersion();
+	wchar_t line[64] = { 0 };
+	_snwprintf(line, 63, L"Windows %lu.%lu build %lu", v.dwMajorVersion, v.dwMinorVersion, v.dwBuildNumber);
+	LOCK(); logLine(line); UNLOCK();
+}
+API void SetDebugFlags(int flags) { debugFlags = flags; }
+
+/* ---- errors and crash reporting (nothing is sent, nothing is thrown) ---- */
+
+API void Interop_GetErrorString(int code, StrCb cb) { (void)code; callStr(cb, NULL); }
+API void GetErrorMessage(StrCb cb) { callStr(cb, NULL); }
+API void CrashReporting_init(const wchar_t *a, const wchar_t *b) { (void)a; (void)b; }
+API void CrashReporting_close(void) { }
+API void CrashReporting_throwNativeException(void) { }
+API void CrashReporting_sendCrashReport(const wchar_t *report, BOOL flag) { (void)report; (void)flag; }
+API int UpdateShellRegistry(BOOL a, BOOL b, const wchar_t *p2, const wchar_t *p3, const wchar_t *p4,
+	const wchar_t *p5, const wchar_t *p6, const wchar_t *p7, const wchar_t *p8)
+{
+	(void)a; (void)b; (void)p2; (void)p3; (void)p4; (void)p5; (void)p6; (void)p7; (void)p8;
+	return 0;
+}
+
+/* ---- system and settings ---- */
+
+API void SetPagingThreadMode(int mode) { pagingMode = mode; }
+API void SetPluginDpiMode(int mode) { dpiMode = mode; }
+API uint64_t GetOsBuildNumber(void) { return osVersion().dwBuildNumber; }
+API int GetProcessorVirtualCount(void) { SYSTEM_INFO si; GetSystemInfo(&si); return (int)si.dwNumberOfProcessors; }
+API int GetProcessorCoreCount(void)
+{
+	DWORD len = 0;
+	int cores = 0;
+	GetLogicalProcessorInformation(NULL, &len);
+	SYSTEM_LOGICAL_PROCESSOR_INFORMATION *p = len ? malloc(len) : NULL;
+	if (p && GetLogicalProcessorInformation(p, &len))
+		for (DWORD i = 0; i < len / sizeof *p; i++) cores += p[i].Relationship == RelationProcessorCore;
+	free(p);
+	return cores ? cores : GetProcessorVirtualCount();
+}
+API uint32_t SystemTimeMS(void) { return GetTickCount(); }
+API int64_t SystemTimeUS(void)
+{
+	LARGE_INTEGER c, f;
+	QueryPerformanceCounter(&c);
+	QueryPerformanceFrequency(&f);
+	return c.QuadPart / f.QuadPart * 1000000 + c.QuadPart % f.QuadPart * 1000000 / f.QuadPart;
+}
+/* out ProductKeyData (24 bytes) and out CacheStats (40 bytes): zeros, "not measured" */
+API unsigned char GetMemoryUsage(void *usage) { if (usage) memset(usage, 0, 24); return 0; }
+API unsigned char GetCpuTimes(void *times) { if (times) memset(times, 0, 40); return 0; }
+
+/* ---- profiler (no audio thread to sample) ---- */
+
+API void SetProfileLevel(int level) { profileLevel = level; }
+API unsigned char IsProfilerRunning(void) { return 0; }
+API void *GetProfileData(int *count) { if (count) *count = 0; return NULL; }
+API void GetProfileTimeFactor(int64_t *start, int64_t *perSecond)
+{
+	LARGE_INTEGER c, f;
+	QueryPerformanceCounter(&c);
+	QueryPerformanceFrequency(&f);
+	if (start) *start = c.QuadPart;
+	if (perSecond) *perSecond = f.QuadPart;
+}
+API int GetProfilerQueueSize(void) { return 0; }

@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Builds the tests self-contained for win-x64 and runs them under Wine on a virtual display.
+# Prints the runner's summary and the plain line "P passed, F failed"; exits with the runner's code.
+set -u
+here=$(cd "$(dirname "$0")" && pwd)
+out="$here/bin/publish"
+dotnet publish "$here/Tests.csproj" -c Release -o "$out" -nologo -v quiet || exit 1
+export WINEDEBUG=-all WINEPREFIX="${WINEPREFIX:-$here/bin/wineprefix}"
+log="$here/bin/test.log"
+xvfb-run -a wine "$out/Tests.exe" "$@" 2>&1 | grep -v '^X connection' | tee "$log"
+rc=${PIPESTATUS[0]}
+summary=$(grep -E 'Total: [0-9]+' "$log" | tail -n 1)
+num() { echo "$summary" | sed -nE "s/.*$1: ([0-9]+).*/\1/p"; }
+total=$(num Total); failed=$(num Failed); errors=$(num Errors); skipped=$(num Skipped); notrun=$(num 'Not Run')
+if [ -z "$total" ]; then echo "0 passed, 1 failed"; exit 1; fi
+echo "$((total - failed - errors - skipped - notrun)) passed, $((failed + errors)) failed"
+exit "$rc"
