@@ -47,7 +47,7 @@ internal abstract class PlaybackBinding
         OnLoopCountChanged();
         // The global transpose is followed only when the song does not ignore it.
         if (!GetModel().GetIgnoreGlobalTranspose())
-            HostController.GetInstance().GetTransposeTracker().yck(OnTransposeChanged);
+            HostController.GetInstance().GetTransposeTracker().AddChangeHandler(OnTransposeChanged);
     }
 
     private void OnTransposeChanged()
@@ -78,7 +78,7 @@ internal abstract class PlaybackBinding
             GetModel().RemoveLoopCountChangedHandler(OnLoopCountChanged);
         }
         if (!GetModel().GetIgnoreGlobalTranspose())
-            HostController.GetInstance().GetTransposeTracker().ycl(OnTransposeChanged);
+            HostController.GetInstance().GetTransposeTracker().RemoveChangeHandler(OnTransposeChanged);
     }
 
     public virtual AudioOutput2 GetOutput()
@@ -91,7 +91,7 @@ internal abstract class PlaybackBinding
         return null;
     }
 
-    public virtual void SetLevel(float value)
+    public virtual void SetGain(float value)
     {
     }
 
@@ -116,6 +116,6 @@ internal abstract class PlaybackBinding
         if (GetModel().GetIgnoreGlobalTranspose())
             return GetModel().GetTranspose();
 
-        return HostController.GetInstance().GetTransposeTracker().ycj() + GetModel().GetTranspose();
+        return HostController.GetInstance().GetTransposeTracker().ReadValue() + GetModel().GetTranspose();
     }
 }

@@ -69,11 +69,11 @@ internal sealed class AboutPanel : HostedLayout
                         // Activation and Account pages open through the host; all three buttons
                         // share a width of 160.
                         Width = 160,
-                        Click = () => host.mtn(new SelectionPage(true)),
+                        Click = () => host.NavigateTo(new SelectionPage(true)),
                     },
                     new Button(Localizer.Localize("Account"))
                     {
-                        Click = () => host.mtn(new LoginView()),
+                        Click = () => host.NavigateTo(new LoginView()),
                         Width = 160,
                     },
                     new Button(Localizer.Localize("Website"))

@@ -25,7 +25,7 @@ internal sealed class AboutView : HostedLayout
                 MarginTop = 30,
                 IsDefault = true,
                 Width = 250,
-                Click = () => host.mtn(new LoginView()),
+                Click = () => host.NavigateTo(new LoginView()),
             },
             new FrameLayout() { Height = -1 },
             new TitleLabel(Localizer.Localize(StringTable2.cca(-1952113010))),
@@ -37,7 +37,7 @@ internal sealed class AboutView : HostedLayout
                 Width= -2,
                 InitSubViews = new View[]
                 {
-                    new Button(Localizer.Localize(StringTable2.cca(-1952111403))) { Click = () => host.mtn(new LoginView()), Width = 160 },
+                    new Button(Localizer.Localize(StringTable2.cca(-1952111403))) { Click = () => host.NavigateTo(new LoginView()), Width = 160 },
                     new Button(Localizer.Localize(StringTable2.cca(-1952112821))) { Click = () => GuiKit.Platform.OpenURL(StringTable2.cca(-1952114298)), Width = 160 }
                 }
             }

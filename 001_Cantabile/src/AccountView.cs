@@ -130,7 +130,7 @@ sealed class AccountView : HostedLayout
             }
             else
             {
-                host.Show(new AboutView());
+                host.NavigateTo(new AboutView());
             }
         });
     }
@@ -139,12 +139,12 @@ sealed class AccountView : HostedLayout
     {
         // The help page gets a factory rather than an instance, so it can build a fresh account
         // view when returning here.
-        host.Show(new HelpPage(() => new AccountView()));
+        host.NavigateTo(new HelpPage(() => new AccountView()));
     }
 
     void Continue()
     {
-        host.Show(new LoginView());
+        host.NavigateTo(new LoginView());
     }
 
     TextField _archtopOrHollowBody;

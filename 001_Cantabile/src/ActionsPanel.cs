@@ -26,7 +26,7 @@ internal sealed class ActionsPanel : NavigableListRow
                 {
                     ID = 6,
                     Click = OnAddClicked,
-                    MenuFactory = GetAddMenu,
+                    MenuProvider = GetAddMenu,
                     TooltipInfo = new GuiKit.TooltipInfo(Localizer.Localize(StringTable2.cca(-1952066949)), Localizer.Localize(StringTable2.cca(-1952066965))),
                 }),
             },
@@ -42,7 +42,7 @@ internal sealed class ActionsPanel : NavigableListRow
 
         // Inserting at -1 puts the new item into the document that owns this row's tree
         // controller, and needs this row to sit inside a TreeListController.
-        ItemList items = SuperviewOfType<TreeListController>().GetDocument().GetItems();
+        ItemList items = SuperviewOfType<TreeListController>().GetDocument().GetMidiAssignments();
         items.Insert(-1, item);
     }
 

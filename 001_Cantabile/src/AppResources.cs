@@ -3,7 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
-internal static class AppResources
+internal static partial class AppResources
 {
     /// <summary>
     /// Synchronized so concurrent first calls create only one shared store; every call still

@@ -18,12 +18,12 @@ public sealed class AudioPort : MonitorItemBase, IChannelCollection, ConnectionI
 
     public PluginHost GetParent { get { return _parent; } }
 
-    public void SetParent(PluginHost parent)
+    public void lnr(PluginHost parent)
     {
         _parent = parent;
     }
 
-    public List<AssignmentBlock> GetChannels()
+    public List<AssignmentBlock> lns()
     {
         return _channels;
     }
@@ -38,9 +38,14 @@ public sealed class AudioPort : MonitorItemBase, IChannelCollection, ConnectionI
 
     public bool IsReadOnly { get { return false; } }
 
-    public override bool IsRunning { get { return false; } }
+    public override bool IsRunning() { return false; }
 
-    public override bool IsAll { get { return _all; } }
+    public bool IsAll { get { return _all; } }
+
+    public override bool IsInput() { return _all; }
+
+    // Input port (all) rather than output port
+    public bool __ne097eceea17289181e32b985() => _all;
 
     public ConfigurationBase CreateItem()
     {

@@ -21,7 +21,7 @@ internal sealed class AudioPortBinding : PlaybackBinding
             _stream.SetChannel(settings.GetTempo().Value);
         // Playback level is the player speed times the song's own speed, e.g. 1.0 × 0.5 gives 0.5;
         // SetMaximum recomputes it the same way.
-        _stream.SetLevel(player.Speed() * settings.GetSpeed());
+        _stream.SetLevel(player.Speed * settings.GetSpeed());
         _stream.SetLatency(GetPosition());
 
         _meter = new MeterNode();
@@ -86,7 +86,7 @@ internal sealed class AudioPortBinding : PlaybackBinding
                 effect.SetBaseGain(route.MixLevel * _settings.GetGain());
                 effect.SetOutputGain(1f);
 
-                ItemContainer container = port.GetOutput().GetSlots()[index];
+                ItemContainer container = port.GetOutput().GetChannels()[index];
                 container.GetChildren().Append(effect);
                 _effects.Add(effect);
             }
@@ -113,7 +113,7 @@ internal sealed class AudioPortBinding : PlaybackBinding
             effect.GetOwner().GetChildren().Remove(effect);
         }
 
-        _player.GetHostInfo().GetAudioEngine().Release();
+        _player.GetHostInfo().GetAudioCore().Release();
         // After this, _stream is null and any further call that uses it throws.
         _stream.Dispose();
         _stream = null;

@@ -93,19 +93,19 @@ internal sealed class AudioRouteObject : Connection, IStatefulObject, IStateful<
         {
             // Mono source feeds every target channel
             for (int i = 0; i < group.GetChannels().Count; i++)
-                group.GetChannels()[i].GetEffects().Attach(createCable(0, 1f));
+                group.GetChannels()[i].GetChildren().Add(createCable(0, 1f));
         }
         else if (group.GetChannels().Count == 1 && sourceNode.GetChannelCount() > 1)
         {
             // Mix all source channels down into the single target channel
             for (int i = 0; i < sourceNode.GetChannelCount(); i++)
-                group.GetChannels()[0].GetEffects().Attach(createCable(i, 1f / sourceNode.GetChannelCount()));
+                group.GetChannels()[0].GetChildren().Add(createCable(i, 1f / sourceNode.GetChannelCount()));
         }
         else
         {
             // Channel to channel
             for (int i = 0; i < Math.Min(sourceNode.GetChannelCount(), group.GetChannels().Count); i++)
-                group.GetChannels()[i].GetEffects().Attach(createCable(i, 1f));
+                group.GetChannels()[i].GetChildren().Add(createCable(i, 1f));
         }
 
         // Fade in
@@ -155,7 +155,7 @@ internal sealed class AudioRouteObject : Connection, IStatefulObject, IStateful<
                 // Each cable is removed from the effect list of its own owner, so cables attached
                 // to different target channels are all detached.
                 foreach (var cable in connection.cables)
-                    cable.GetOwner().GetEffects().Remove(cable);
+                    cable.GetOwner().GetChildren().Remove(cable);
 
                 // The processor is detached from its container and source before it is dropped
                 // from the list, so nothing still points at the old source node.
@@ -302,9 +302,9 @@ internal sealed class AudioRouteObject : Connection, IStatefulObject, IStateful<
 
     #region IStatefulObject Members
 
-    public string Name => string.Format(StringTable2.Lookup(-1952163289), ((IStatefulObject)GetSourceObject()).Name, sourcePort);
+    public string __n4b52f7df25d4610ce5a07d19() => string.Format(StringTable2.Lookup(-1952163289), ((IStatefulObject)GetSourceObject()).__n4b52f7df25d4610ce5a07d19(), sourcePort);
 
-    IEnumerable<IndexedText> IStatefulObject.GetStateKinds()
+    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
     {
         return new[] {
             new IndexedText(1, Localizer.Localize(StringTable2.Lookup(-1952088050))),
@@ -315,12 +315,12 @@ internal sealed class AudioRouteObject : Connection, IStatefulObject, IStateful<
         };
     }
 
-    IStateManager IStatefulObject.GetStateManager()
+    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
     {
         return _stateStore;
     }
 
-    string IStatefulObject.GetDisplayName()
+    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
     {
         return Localizer.Localize(StringTable2.Lookup(-1952163318));
     }

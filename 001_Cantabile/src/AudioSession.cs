@@ -49,7 +49,7 @@ public partial class AudioSession : NativeObject {
         capacity = QueryBufferSize();
         // The delegate is kept in a field so it stays alive while native code holds it.
         nativeCallback = OnNativeChanged;
-        omi(1, nativeCallback);
+        MakeArgument(1, nativeCallback);
     }
 
     /// <summary>
@@ -112,7 +112,7 @@ public partial class AudioSession : NativeObject {
     }
 
     public void ShowControlPanel(nint parentWindow) {
-        omi(2, parentWindow);
+        MakeArgument(2, parentWindow);
     }
 
     public bool HasControlPanel() {
@@ -131,7 +131,7 @@ public partial class AudioSession : NativeObject {
     }
 
     public void SetSampleRate(int value) {
-        omi(3, selectedIndex = value);
+        MakeArgument(3, selectedIndex = value);
     }
 
     public int GetLatency() {
@@ -147,7 +147,7 @@ public partial class AudioSession : NativeObject {
     }
 
     public void SetBufferSize(int value) {
-        omi(6, limit = value);
+        MakeArgument(6, limit = value);
     }
 
     public int QueryBufferSize() {

@@ -65,7 +65,7 @@ class AudioSettingsPage : OptionsPage
         // Tidy up
         if (session != null)
         {
-            session.hjj(RefreshDriverUI);
+            session.Changed -= RefreshDriverUI;
             session.Dispose();
             session = null;
         }
@@ -81,7 +81,7 @@ class AudioSettingsPage : OptionsPage
         // Try and create
         try
         {
-            session = HostController.GetInstance().GetAudioEngine().qyk(GetSelectedDriver());
+            session = HostController.GetInstance().GetAudioEngine().CreateDriverInstance(GetSelectedDriver());
         }
         catch (Exception x)
         {
@@ -92,9 +92,9 @@ class AudioSettingsPage : OptionsPage
 
         // Did it
         failedDriver = null;
-        // Hooked only after a successful open. Every hook must be paired with the hjj in
+        // Hooked only after a successful open. Every hook must be paired with the unhook in
         // CreateSession or OnWillUnload.
-        session.hji(RefreshDriverUI);
+        session.Changed += RefreshDriverUI;
     }
 
     public override void OnDidLoad()
@@ -112,7 +112,7 @@ class AudioSettingsPage : OptionsPage
         // Null, and then between each group of consecutive same-type devices. The list is assumed
         // to be grouped by type.
         var last = AudioDriverHost.Null;
-        foreach (var d in HostController.GetInstance().GetAudioEngine().qyi())
+        foreach (var d in HostController.GetInstance().GetAudioEngine().ListDriverSpecs())
         {
             if (d.GetDeviceType() != last)
                 m.Items.Add(new MenuSeparator());
@@ -170,7 +170,7 @@ class AudioSettingsPage : OptionsPage
     {
         if ( session != null)
         {
-            session.hjj(RefreshDriverUI);
+            session.Changed -= RefreshDriverUI;
             session.Dispose();
             session = null;
         }
@@ -189,8 +189,8 @@ class AudioSettingsPage : OptionsPage
         }
 
         SampleRateCombo.Enabled = true;
-        SampleRateCombo.Items.AddRange(session.hjo());
-        SampleRateCombo.SelectedItem = session.hjz();
+        SampleRateCombo.Items.AddRange(session.GetSampleRates());
+        SampleRateCombo.SelectedItem = session.GetSampleRate();
 
         // Fall backs
         if (SampleRateCombo.SelectedIndex < 0)
@@ -211,8 +211,8 @@ class AudioSettingsPage : OptionsPage
         }
 
         BufferSizeCombo.Enabled = true;
-        BufferSizeCombo.Items.AddRange(session.hjp());
-        BufferSizeCombo.SelectedItem = session.hjv();
+        BufferSizeCombo.Items.AddRange(session.GetBufferSizes());
+        BufferSizeCombo.SelectedItem = session.GetBufferSize();
 
         // Fall backs
         if (BufferSizeCombo.SelectedIndex < 0)
@@ -322,7 +322,7 @@ class AudioSettingsPage : OptionsPage
         // offered.
         if (session != null)
         {
-            s.qyt(selectedDriver, new AudioConfig()
+            s.SetDriverSettings(selectedDriver, new AudioConfig()
             {
                 BufferSize = BufferSizeCombo.SelectedItem,
                 SampleRate = SampleRateCombo.SelectedItem,
@@ -350,17 +350,17 @@ class AudioSettingsPage : OptionsPage
     {        
         if (session != null)
         {
-            // Depending on hjt, the driver's own panel is shown or an in-app settings dialog. The
+            // Depending on HasControlPanel, the driver's own panel is shown or an in-app settings dialog. The
             // panel route marks the driver as changed, so the session is reopened when the page
             // disappears and the settings made there are picked up.
-            if (session.hjt())
+            if (session.HasControlPanel())
             {
-                session.hjs(IntPtr.Zero);
+                session.ShowControlPanel(IntPtr.Zero);
                 driverChanged = true;
             }
             else
             {
-                var d = HostController.GetInstance().GetAudioEngine().qyj(selectedDriver) as AudioDriverSetup;
+                var d = HostController.GetInstance().GetAudioEngine().FindMultiDriverConfig(selectedDriver) as AudioDriverSetup;
                 if (d != null)
                 {
                     var dlg = new DeviceSettingsDialog(d);
@@ -376,7 +376,7 @@ class AudioSettingsPage : OptionsPage
         {
             // The new rate is sent to the session before the buffer list is rebuilt, because the
             // allowed sizes are read back from the session.
-            session.hka(SampleRateCombo.SelectedItem);
+            session.SetSampleRate(SampleRateCombo.SelectedItem);
             UpdateBufferSizeUI();
         }
         UpdateLatency();
@@ -386,7 +386,7 @@ class AudioSettingsPage : OptionsPage
     {
         if (session != null)
         {
-            session.hjw(BufferSizeCombo.SelectedItem);
+            session.SetBufferSize(BufferSizeCombo.SelectedItem);
         }
         UpdateLatency();
     }
@@ -597,9 +597,9 @@ class AudioSettingsPage : OptionsPage
 
     IEnumerable<DriverItem> GetPowerPlans()
     {
-        // The two qwz calls can read different states if plans change between them.
-        var li = HostController.GetInstance().GetAudioEngine().qwz().GetRegisteredNames().OrderBy(a => a);
-        var current = HostController.GetInstance().GetAudioEngine().qwz().GetStatusText();
+        // The two GetAudioCore calls can read different states if plans change between them.
+        var li = HostController.GetInstance().GetAudioEngine().GetAudioCore().GetRegisteredNames().OrderBy(a => a);
+        var current = HostController.GetInstance().GetAudioEngine().GetAudioCore().GetStatusText();
         if (string.IsNullOrEmpty(current))
             current = null;
 

@@ -40,7 +40,7 @@ public sealed class AudioStreamHost : DeviceControl, AudioNode
         MakeArgument(4, _latency = value);
     }
 
-    IntPtr AudioNode.GetNodeHandle()
+    IntPtr AudioNode.__n19e47021c51335edb26b5c1f()
     {
         return MakeArgument(0);
     }

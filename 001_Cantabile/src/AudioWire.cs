@@ -19,7 +19,7 @@ public sealed class AudioWire : AttachableObject, IAttachable, ILifecycle
             this.target.__n5e98ab16f030d9167e02323f();
         }
         this.target = value;
-        this.omi(1, this.target != null ? this.target.__ncca4c36de2b291511b068807(this) : default(System.IntPtr));
+        this.MakeArgument(1, this.target != null ? this.target.__ncca4c36de2b291511b068807(this) : default(System.IntPtr));
     }
 
     public bool IsLocked()
@@ -30,23 +30,23 @@ public sealed class AudioWire : AttachableObject, IAttachable, ILifecycle
     public void SetLocked(bool value)
     {
         this.locked = value;
-        this.omi(2, value);
+        this.MakeArgument(2, value);
     }
 
-    public void QueueAction(global::System.Action action)
+    public void __n0e099b0d55e841bd63c54cf8(global::System.Action action)
     {
         // The field keeps the wrapper referenced until it runs, and the wrapper clears the field
         // afterwards. A newer call replaces any pending action.
         this.pendingAction = ()=>{ action (); this.pendingAction = null; };
-        this.omi(3, this.pendingAction);
+        this.MakeArgument(3, this.pendingAction);
     }
 
     public void __n12ffcab87ee8cb704e57cd40()
     {
-        this.omi(4);
+        this.MakeArgument(4);
     }
 
-    public void Unlock()
+    public void __n59c1b104470c58c201b87c9b()
     {
         this.SetLocked(false);
     }
@@ -55,7 +55,7 @@ public sealed class AudioWire : AttachableObject, IAttachable, ILifecycle
     {
         // The owner is recorded on attach and cleared by the detach method below.
         this.attachedOwner = owner;
-        return base.omi(0);
+        return base.MakeArgument(0);
     }
 
     void IAttachable.__n5e98ab16f030d9167e02323f()

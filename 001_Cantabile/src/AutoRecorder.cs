@@ -14,7 +14,7 @@ public sealed class AutoRecorder : IJsonWriting, IJsonLoaded, SamplingProfiler.I
         return Localizer.Localize(StringTable2.Get(-1952060399));
     }
 
-    int SamplingProfiler.INamedTarget.GetVersion()
+    int SamplingProfiler.INamedTarget.GetDepth()
     {
         return 100;
     }
@@ -159,13 +159,13 @@ public sealed class AutoRecorder : IJsonWriting, IJsonLoaded, SamplingProfiler.I
 
         var engine = HostController.GetInstance().GetAudioEngine();
 
-        foreach (var port in engine.MidiInputs.Where(x => x.Enabled))
+        foreach (var port in engine.MidiInputPorts.Where(x => x.Enabled))
             port.GetTarget().SetIsBypassed((AutoRecordPorts & AutoRecordPortFlags.MidiInput) == AutoRecordPortFlags.MidiInput);
-        foreach (var port in engine.MidiOutputs.Where(x => x.Enabled))
+        foreach (var port in engine.MidiOutputPorts.Where(x => x.Enabled))
             port.GetTarget().SetIsBypassed((AutoRecordPorts & AutoRecordPortFlags.MidiOutput) == AutoRecordPortFlags.MidiOutput);
-        foreach (var port in engine.AudioInputs.Where(x => x.Enabled))
+        foreach (var port in engine.AudioInputPorts.Where(x => x.Enabled))
             port.GetParameters().SetEnabled((AutoRecordPorts & AutoRecordPortFlags.AudioInput) == AutoRecordPortFlags.AudioInput);
-        foreach (var port in engine.AudioOutputs.Where(x => x.Enabled))
+        foreach (var port in engine.AudioOutputPorts.Where(x => x.Enabled))
             port.GetParameters().SetEnabled((AutoRecordPorts & AutoRecordPortFlags.AudioOutput) == AutoRecordPortFlags.AudioOutput);
 
         UpdateChannels();
@@ -173,7 +173,7 @@ public sealed class AutoRecorder : IJsonWriting, IJsonLoaded, SamplingProfiler.I
         _waveRecorder.SetContainer(_chain);
         _voiceHost.SetContainer(_chain);
         _transport.SetContainer(_chain);
-        _chain.Attach(engine.GetEngine());
+        _chain.Attach(engine.GetAudioCore());
 
         _initialized = true;
 
@@ -485,7 +485,7 @@ public sealed class AutoRecorder : IJsonWriting, IJsonLoaded, SamplingProfiler.I
             });
         }
 
-        string name = HostController.GetInstance().GetAudioEngine().GetFormatter().Format(Filename, null);
+        string name = HostController.GetInstance().GetAudioEngine().GetBindingTemplate().Resolve(Filename, null);
 
         // The variables are removed again so the counter placeholders exist only while this name
         // is being formatted.
@@ -600,13 +600,13 @@ public sealed class AutoRecorder : IJsonWriting, IJsonLoaded, SamplingProfiler.I
 
     void UpdateChannels()
     {
-        var audioPorts = HostController.GetInstance().GetAudioEngine().GetAudioPorts()
+        var audioPorts = HostController.GetInstance().GetAudioEngine().EnumerateAudioPorts()
             .Where(x => x.Enabled && IsPortEnabled(x))
             .Select(x => x.GetParameters())
             .ToList();
         SyncList(_waveRecorder.GetOutputs(), audioPorts);
 
-        var midiPorts = HostController.GetInstance().GetAudioEngine().GetMidiPorts()
+        var midiPorts = HostController.GetInstance().GetAudioEngine().EnumerateMidiPorts()
             .Where(x => x.Enabled && IsPortEnabled(x))
             .Select(x => x.GetTarget())
             .ToList();

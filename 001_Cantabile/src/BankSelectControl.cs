@@ -38,6 +38,12 @@ internal sealed class BankSelectControl : TextField
         this.Text = ProgramNumberConverter.FormatProgramNumber(value);
     }
 
+    public int SelectedBankNumber
+    {
+        get { return GetValue(); }
+        set { SetValue(value); }
+    }
+
     protected override void OnKillFocus()
     {
         // Leaving the field rewrites the text in the canonical program-number format.

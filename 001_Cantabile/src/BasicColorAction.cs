@@ -25,7 +25,7 @@ internal sealed class BasicColorAction : ReversibleAction<SetListModel>
         model.OnSongUpdated(ItemActionKind.Changed, _item);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(SetListModel model)
+    public override void Revert(SetListModel model)
     {
         _item.SetColor(_oldColor);
         model.OnSongUpdated(ItemActionKind.Changed, _item);

@@ -120,12 +120,12 @@ public abstract class ListPanelBase : LinearLayout, IListPanel
     /// <summary>
     /// The type argument is ignored; one value is shared for all types.
     /// </summary>
-    public virtual int GetStoredIndex(Type type)
+    public virtual int RestoreFocusId(Type type)
     {
         return _lastExpandHeight;
     }
 
-    public virtual void SetStoredIndex(Type type, int height)
+    public virtual void SaveFocusId(Type type, int height)
     {
         _lastExpandHeight = height;
     }
@@ -346,7 +346,7 @@ public sealed partial class TempoFlashController : AnimationTimer.IListener, IFl
 
     private void ProcessStoppedFlash()
     {
-        var transport = HostController.GetInstance().GetAudioEngine().GetActiveTransport();
+        var transport = HostController.GetInstance().GetAudioEngine().GetTransport();
         if (transport == null)
         {
             SetFlashState(FlashState.None);
@@ -402,7 +402,7 @@ public sealed partial class TempoFlashController : AnimationTimer.IListener, IFl
 
     void AnimationTimer.IListener.OnAnimationTimer()
     {
-        var transport = HostController.GetInstance().GetAudioEngine().GetActiveTransport();
+        var transport = HostController.GetInstance().GetAudioEngine().GetTransport();
         if (transport == null || transport.GetTransportState() != Cantabile.Core.TransportState.Playing)
         {
             // Manage stopped flash

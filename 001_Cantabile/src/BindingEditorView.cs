@@ -693,7 +693,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         // A leading null item stands for "learn". Choosing it opens the learn dialog instead of
         // setting an object.
         selector.AddItems(Enumerable.Repeat<IBindingSource>(null, 1)
-            .Concat(binding.GetSourceContainer().__n5a4291d1cca8e971be959c3d(true).Where(item => item.__n7b1c92a38126d36a3ff79155()).OrderBy(item => item.__n85c92a235eb4ba2cc6043d49())));
+            .Concat(binding.GetSourceContainer().EnumerateRoutes(true).Where(item => item.__n7b1c92a38126d36a3ff79155()).OrderBy(item => item.__n85c92a235eb4ba2cc6043d49())));
         BindingSource source = binding.FindSourceTarget();
         selector.SelectItem(source?.__nca16e56a6977fe8dc0ed0c96());
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952068183)));
@@ -715,7 +715,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             binding.SetSourceBindingPointName(point.Name);
             // Parameter editing is posted, so it runs after the popup has closed and not from
             // inside the item action.
-            PostedCallback.Invoke(new Action(EditSourceParameter));
+            GuiKit.PostedCallback.Invoke(new Action(EditSourceParameter));
         });
         selector.AddItems(source.__nc6135a8a190dc6da04dde951(true, false));
         selector.SetSelectedIndex(EnumerableExtensions.FindFirstIndex(source.__nc6135a8a190dc6da04dde951(true, false), point => point.Name == binding.GetSourceBindingPointName()));
@@ -942,7 +942,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 }
             }
         });
-        selector.AddItems(binding.GetSourceContainer().__n5a4291d1cca8e971be959c3d(true).Where(item => item.__nc33d0a79aac608246642db13()).OrderBy(item => item.__n85c92a235eb4ba2cc6043d49()));
+        selector.AddItems(binding.GetSourceContainer().EnumerateRoutes(true).Where(item => item.__nc33d0a79aac608246642db13()).OrderBy(item => item.__n85c92a235eb4ba2cc6043d49()));
         BindingSource target = binding.FindTargetBindingPoint();
         selector.SelectItem(target?.__nca16e56a6977fe8dc0ed0c96());
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084492)));
@@ -1264,7 +1264,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         return false;
     }
 
-    object IBindingHost.GetModel()
+    object IBindingHost.__n2199850ec9b582bccaaf36a4()
     {
         return binding;
     }

@@ -1664,12 +1664,12 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
                 object result;
                 if (_isFunctionCall)
                 {
-                    if (index.TryInvokeMethod(_identifier, _evaledargs, out result))
+                    if (index.TryCallChild(_identifier, _evaledargs, out result))
                         return parser.AddChangeWatcher(result);
                 }
                 else
                 {
-                    if (index.TryGetMember(_identifier, out result))
+                    if (index.TryGetChildValue(_identifier, out result))
                         return parser.AddChangeWatcher(result);
                 }
             }

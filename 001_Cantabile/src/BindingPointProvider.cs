@@ -59,27 +59,27 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             }
         }
 
-        string IBindingSource.Identifier()
+        string IBindingSource.__nd289ea480e73ac87b084f36e()
         {
             return StringTable2.Lookup(-1952059732);
         }
 
-        string IBindingSource.DisplayName()
+        string IBindingSource.__n85c92a235eb4ba2cc6043d49()
         {
-            return DisplayName();
+            return __n85c92a235eb4ba2cc6043d49();
         }
 
-        System.Collections.Generic.IEnumerable<string> IBindingSource.EntryNames()
+        System.Collections.Generic.IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
         {
             yield break;
         }
 
-        bool IBindingSource.IsAvailable()
+        bool IBindingSource.__n7b1c92a38126d36a3ff79155()
         {
             return AppInfo.HasEdition(FeatureFlag.Bindings);
         }
 
-        bool IBindingSource.IsVisible()
+        bool IBindingSource.__nc33d0a79aac608246642db13()
         {
             return true;
         }
@@ -88,22 +88,22 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         /// With zero groups, callers are not expected to call the group accessors below, which
         /// throw.
         /// </summary>
-        int IBindingSource.GroupCount()
+        int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
         {
             return 0;
         }
 
-        string IBindingSource.GetGroupName(int group)
+        string IBindingSource.__n76a298253528f84c9280ebb9(int group)
         {
             throw new System.NotImplementedException();
         }
 
-        System.Collections.Generic.IEnumerable<int> IBindingSource.GetGroupItems(int group)
+        System.Collections.Generic.IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int group)
         {
             throw new System.NotImplementedException();
         }
 
-        string IBindingSource.GetItemLabel(int group, int index)
+        string IBindingSource.__nbd824af3c355cc4531522082(int group, int index)
         {
             throw new System.NotImplementedException();
         }
@@ -111,22 +111,22 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         /// <summary>
         /// The path is ignored; this provider is its own single view.
         /// </summary>
-        BindingSource IBindingSource.CreateView(int[] path)
+        BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] path)
         {
             return this;
         }
-        IBindingSource BindingSource.GetSource()
+        IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
         {
             return this;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public string DisplayName()
+        public string __n85c92a235eb4ba2cc6043d49()
         {
             return Localizer.Localize(StringTable2.Lookup(-1952059743));
         }
 
-        public string GetStateLabel(bool state)
+        public string __n1e45798f8283c76fdcc6dc64(bool state)
         {
             if (state)
             {
@@ -139,7 +139,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         /// Ids 0 and 1 are always present; 2 and 3 only with commands; 4 also requires the
         /// rack-states edition flag.
         /// </summary>
-        public System.Collections.Generic.IEnumerable<BindingPoint> EnumerateBindingPoints(bool includeCommands, bool includeExtended)
+        public System.Collections.Generic.IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeCommands, bool includeExtended)
         {
             yield return new BindingPoint(0, StringTable2.Lookup(-1952061715), Localizer.Localize(StringTable2.Lookup(-1952059857)), Cantabile.BindingPointKind.GainLevel, Cantabile.BindingPointParameterKind.None);
             yield return new BindingPoint(1, StringTable2.Lookup(-1952061817), Localizer.Localize(StringTable2.Lookup(-1952059687)), Cantabile.BindingPointKind.GainLevel, Cantabile.BindingPointParameterKind.None);
@@ -160,12 +160,12 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public SubscriptionTable GetChangeTracker()
+        public SubscriptionTable Notifier()
         {
             return _changeTracker;
         }
 
-        public void ApplyCommand(int bindingPoint, float value, uint timestamp, int source)
+        public void __n65a3c93ce8406ce44ad137a2(int bindingPoint, float value, uint timestamp, int source)
         {
             switch ((BindingPointId)bindingPoint)
             {
@@ -184,7 +184,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             }
         }
 
-        public float ReadValue(int bindingPoint)
+        public float __n21ff4eb60e60b9be9ee6a447(int bindingPoint)
         {
             switch ((BindingPointId)bindingPoint)
             {
@@ -197,7 +197,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             throw new System.NotImplementedException(StringTable2.Lookup(-1952059576));
         }
 
-        public FloatRange GetBindingPoint(int bindingPoint)
+        public FloatRange __nebcecbef9298a68c78d6a31e(int bindingPoint)
         {
             throw new System.NotImplementedException(StringTable2.Lookup(-1952059539));
         }

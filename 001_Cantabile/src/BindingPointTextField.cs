@@ -435,7 +435,7 @@ public sealed class BindingPointTextField : TextField
                 {
                     // Unlike Format, the float.MaxValue entry is shown here as the host gain
                     // curve's value at 1.0, not as a localized word.
-                    value = (float)HostController.GetInstance().GetMidiGainCurve().Map(1.0);
+                    value = (float)HostController.GetInstance().GetMidiGainCurve().CurveFromPosition(1.0);
                 }
                 return DecibelConverter.FormatDecibels(DecibelConverter.GainToDb(value), "0.#");
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 using Cantabile;
 
-internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingSource, IBindable, bbe
+internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingSource, IBindable, IMidiValueDecoder
 {
 	private HostController host;
 	private ValueSource valueSource;
@@ -38,12 +38,12 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		return ItemName;
 	}
 
-	public string GetDisplayText()
+	public string __n85c92a235eb4ba2cc6043d49()
 	{
 		return Localizer.Localize(StringTable2.cca(-1952087123));
 	}
 
-	public string GetStateText(bool state)
+	public string __n1e45798f8283c76fdcc6dc64(bool state)
 	{
 		if (state)
 		{
@@ -55,7 +55,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		}
 	}
 
-	public IEnumerable<BindingPoint> EnumerateBindingPoints(bool includeSecondary, bool includeTrigger)
+	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeSecondary, bool includeTrigger)
 	{
 		if (includeTrigger)
 		{
@@ -82,7 +82,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		host.NotifyDocuments(ItemName, 2, value);
 	}
 
-	public void Apply(int bindingPointKey, float value, uint source, int parameter)
+	public void __n65a3c93ce8406ce44ad137a2(int bindingPointKey, float value, uint source, int parameter)
 	{
 		// The returned song is not used.
 		host.GetCurrentSong();
@@ -105,7 +105,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		}
 	}
 
-	public float GetFloatValue(int bindingPointKey)
+	public float __n21ff4eb60e60b9be9ee6a447(int bindingPointKey)
 	{
 		// Only the off-sync index reports a value, always 0; reading any other key throws.
 		if ((BindingPointKeys)bindingPointKey == BindingPointKeys.OffSyncIndex)
@@ -115,12 +115,12 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		throw new NotImplementedException(StringTable2.cca(-1952087991));
 	}
 
-	public FloatRange GetBindingPoint(int bindingPointKey)
+	public FloatRange __nebcecbef9298a68c78d6a31e(int bindingPointKey)
 	{
 		throw new NotImplementedException(StringTable2.cca(-1952087950));
 	}
 
-	public IIndexProvider GetParameterSource(int bindingPointKey)
+	public IIndexProvider GetIndexProvider(int bindingPointKey)
 	{
 		switch ((BindingPointKeys)bindingPointKey)
 		{
@@ -143,7 +143,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 
 	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
 	{
-		return GetDisplayText();
+		return __n85c92a235eb4ba2cc6043d49();
 	}
 
 	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
@@ -186,7 +186,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		return this;
 	}
 
-	bool bbe.__n40588c7523f84c5d9bcb1877(int bindingPointKey, int current, int kind, int parameter, ref float value)
+	bool IMidiValueDecoder.TryDecode(int bindingPointKey, int current, int kind, int parameter, ref float value)
 	{
 		// For kind 2, key 3 takes the parameter as the value and reports success; key 2 reports
 		// success only when the current value equals the parameter; everything else reports false.
@@ -214,28 +214,28 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 			this.owner = owner;
 		}
 
-		public IEnumerable<int> GetChannelNumbers()
+		public IEnumerable<int> GetIndices()
 		{
 			// Range yields 16383 numbers, 0 to 16382, while ParseChannel also accepts 16383.
 			return Enumerable.Range(0, 16383);
 		}
 
-		public string FormatIndex(int index)
+		public string GetItemLabel(int index)
 		{
 			return string.Format(Localizer.Localize(StringTable2.cca(-1952087052)), index);
 		}
 
-		public string FormatTrigger(int trigger)
+		public string FormatIndexLabel(int trigger)
 		{
 			return string.Format(Localizer.Localize(StringTable2.cca(-1952057654)), trigger);
 		}
 
-		public string GetNoneText()
+		public string GroupTitle()
 		{
 			return StringTable2.cca(-1952087139);
 		}
 
-		public int ParseChannel(string text)
+		public int ParseIndex(string text)
 		{
 			int value;
 			// Text outside 0 to 16383 or not an integer throws a FormatException with a localized

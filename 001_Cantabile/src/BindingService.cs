@@ -60,15 +60,15 @@ internal sealed class BindingService : RouteHandler
 		// global flag equals includeFull. Invoke passes false, while Query and Watch pass true, so
 		// each can resolve a different set of points. The first match in enumeration order wins,
 		// so plugins take precedence over rack items with the same name.
-		return EnumerateBindingPoints().Where(x => x.GetName() == name && (x.IsGlobal() && x.IsUserEditable() || x.IsGlobal() == includeFull)).FirstOrDefault();
+		return EnumerateBindingPoints().Where(x => x.__nd289ea480e73ac87b084f36e() == name && (x.__n7b1c92a38126d36a3ff79155() && x.__nc33d0a79aac608246642db13() || x.__n7b1c92a38126d36a3ff79155() == includeFull)).FirstOrDefault();
 	}
 
 	IEnumerable<string> GetIndiciesAsStrings(IBindingSource t)
 	{
-		int c = t.GetIndexableArrayCyclingCount();
+		int c = t.__n0dcb05221b0b32f18cd81cb6();
 		for (int i = 0; i < c; i++)
 		{
-			yield return t.GetIndexableArrayCyclingIndexName(i);
+			yield return t.__n76a298253528f84c9280ebb9(i);
 		}
 	}
 
@@ -80,14 +80,14 @@ internal sealed class BindingService : RouteHandler
 			// A zeroed index array of the source's cycling count is used only to obtain a
 			// representative array for classifying the source. The descriptor itself lists the
 			// index names, so clients know how many indices to supply.
-			int[] i = new int[t.GetIndexableArrayCyclingCount()];
-			var a = t.GetIndexableArray(i);
+			int[] i = new int[t.__n0dcb05221b0b32f18cd81cb6()];
+			var a = t.__n934dbc3c738c3946ac501a42(i);
 
 			if (a is IHasInputPort)
 			{
 				yield return new ParameterDescriptor<string, string, bool, string[], string, string>(
-					Regex.Replace(t.GetName(), @"[^\w]", "_", RegexOptions.Singleline),
-					t.GetDisplayName(),
+					Regex.Replace(t.__nd289ea480e73ac87b084f36e(), @"[^\w]", "_", RegexOptions.Singleline),
+					t.__n85c92a235eb4ba2cc6043d49(),
 					false,
 					GetIndiciesAsStrings(t).ToArray(),
 					"MidiMessage",
@@ -97,12 +97,12 @@ internal sealed class BindingService : RouteHandler
 			{
 				// Whitespace is replaced first, then any remaining non-word character. Both map to
 				// "_", so "My Port!" becomes "My_Port_".
-				string name = Regex.Replace(t.GetName(), @"\s", "_", RegexOptions.Singleline);
+				string name = Regex.Replace(t.__nd289ea480e73ac87b084f36e(), @"\s", "_", RegexOptions.Singleline);
 				name = Regex.Replace(name, @"[^\w]", "_", RegexOptions.Singleline);
 
 				yield return new ParameterDescriptor<string, string, bool, string[], string, string>(
 					name,
-					t.GetDisplayName(),
+					t.__n85c92a235eb4ba2cc6043d49(),
 					true,
 					GetIndiciesAsStrings(t).ToArray(),
 					"MidiMessage",
@@ -115,15 +115,15 @@ internal sealed class BindingService : RouteHandler
 				// the pass 0 points always precede the pass 1 points for the same source.
 				for (int pass = 0; pass < 2; pass++)
 				{
-					foreach (var ep in a.GetBindingPoints(pass == 1, pass != 1))
+					foreach (var ep in a.__nc6135a8a190dc6da04dde951(pass == 1, pass != 1))
 					{
-						string name = t.GetName() + "." + ep.Name;
+						string name = t.__nd289ea480e73ac87b084f36e() + "." + ep.Name;
 						string kind = ToCamelCase(ep.Kind.ToString());
 						string param_type = ToCamelCase(ep.ParameterKind.ToString());
 
 						yield return new ParameterDescriptor<string, string, bool, string[], string, string>(
 							name,
-							t.GetDisplayName() + ":" + ep.Label,
+							t.__n85c92a235eb4ba2cc6043d49() + ":" + ep.Label,
 							pass == 1,
 							GetIndiciesAsStrings(t).ToArray(),
 							kind,
@@ -359,13 +359,13 @@ internal sealed class BindingService : RouteHandler
 		var ii = AsIndicies(indicies);
 		// The number of supplied indices must equal the target's cycling count exactly. A null or
 		// blank argument counts as zero indices.
-		if (target.GetIndexableArrayCyclingCount() != (ii == null ? 0 : ii.Length))
+		if (target.__n0dcb05221b0b32f18cd81cb6() != (ii == null ? 0 : ii.Length))
 		{
-			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.GetIndexableArrayCyclingCount(), ii == null ? 0 : ii.Length));
+			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.__n0dcb05221b0b32f18cd81cb6(), ii == null ? 0 : ii.Length));
 		}
 
 		// Get the target array
-		var arr = target.GetIndexableArray(ii);
+		var arr = target.__n934dbc3c738c3946ac501a42(ii);
 
 
 		// Is it a midi target?
@@ -403,7 +403,7 @@ internal sealed class BindingService : RouteHandler
 					throw new InvalidOperationException(string.Format("Invalid midi message length ({0})", data.Length));
 				}
 
-				HostController.GetInstance().GetAudioEngine().GetMidiInjector().Process(inputPort.GetMidiRouter(), false, msg);
+				HostController.GetInstance().GetAudioEngine().GetMidiRouter().Send(inputPort.GetMidiRouter(), false, msg);
 				return;
 			}
 			else
@@ -423,7 +423,7 @@ internal sealed class BindingService : RouteHandler
 						h = Serializer.Convert<MidiControllerMapping>(value);
 					}
 
-					HostController.GetInstance().GetAudioEngine().GetMidiInjector().Process(inputPort.GetMidiRouter(), false, h.Channel, h.Kind, h.Controller, h.Value, 0u);
+					HostController.GetInstance().GetAudioEngine().GetMidiRouter().Send(inputPort.GetMidiRouter(), false, h.Channel, h.Kind, h.Controller, h.Value, 0u);
 				}
 				catch (Exception x)
 				{
@@ -497,7 +497,7 @@ internal sealed class BindingService : RouteHandler
 			case BindingPointKind.Command:
 				// Commands always send 1. For Popup and TriggerNumber points, commandIndex selects
 				// the entry, and it stays 0 for every other parameter kind.
-				cp.SetControlProviderValue(ep.Id, 1f, AudioEngine.SystemTimeMS(), commandIndex);
+				cp.__n65a3c93ce8406ce44ad137a2(ep.Id, 1f, AudioEngine.SystemTimeMS(), commandIndex);
 				break;
 
 			case BindingPointKind.Switch:
@@ -506,7 +506,7 @@ internal sealed class BindingService : RouteHandler
 				{
 					// With no value, the switch toggles: a current value below 0.5 becomes on, and
 					// anything else becomes off.
-					v = cp.GetControlProviderValue(ep.Id) < 0.5f;
+					v = cp.__n21ff4eb60e60b9be9ee6a447(ep.Id) < 0.5f;
 				}
 				else
 				{
@@ -520,7 +520,7 @@ internal sealed class BindingService : RouteHandler
 					}
 				}
 
-				cp.SetControlProviderValue(ep.Id, v ? 1 : 0, AudioEngine.SystemTimeMS(), commandIndex);
+				cp.__n65a3c93ce8406ce44ad137a2(ep.Id, v ? 1 : 0, AudioEngine.SystemTimeMS(), commandIndex);
 				break;
 
 			case BindingPointKind.Float:
@@ -535,7 +535,7 @@ internal sealed class BindingService : RouteHandler
 					throw new InvalidOperationException("Binding expects a numeric value but a non numeric value was supplied");
 				}
 
-				cp.SetControlProviderValue(ep.Id, dblVal, AudioEngine.SystemTimeMS(), commandIndex);
+				cp.__n65a3c93ce8406ce44ad137a2(ep.Id, dblVal, AudioEngine.SystemTimeMS(), commandIndex);
 				break;
 
 
@@ -554,7 +554,7 @@ internal sealed class BindingService : RouteHandler
 					throw new InvalidOperationException("Binding expects a numeric value but a non numeric value was supplied");
 				}
 
-				cp.SetControlProviderValue(ep.Id, intVal, AudioEngine.SystemTimeMS(), commandIndex);
+				cp.__n65a3c93ce8406ce44ad137a2(ep.Id, intVal, AudioEngine.SystemTimeMS(), commandIndex);
 				break;
 
 			case BindingPointKind.Variant:		// Can't set variant/object
@@ -580,13 +580,13 @@ internal sealed class BindingService : RouteHandler
 		}
 
 		var ii = AsIndicies(indicies);
-		if (target.GetIndexableArrayCyclingCount() != (ii == null ? 0 : ii.Length))
+		if (target.__n0dcb05221b0b32f18cd81cb6() != (ii == null ? 0 : ii.Length))
 		{
-			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.GetIndexableArrayCyclingCount(), ii == null ? 0 : ii.Length));
+			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.__n0dcb05221b0b32f18cd81cb6(), ii == null ? 0 : ii.Length));
 		}
 
 		// Get the target array
-		var arr = target.GetIndexableArray(ii);
+		var arr = target.__n934dbc3c738c3946ac501a42(ii);
 
 		// Create watch data
 		var wd = new WatchHandler(this, _nextWatchId++);
@@ -629,11 +629,11 @@ internal sealed class BindingService : RouteHandler
 				// Switches read as on only strictly above 0.5. This differs from the toggle test
 				// in Invoke, so a stored value of exactly 0.5 reads as off here but is also
 				// switched off by a toggle.
-				return ((IBindingTarget)proc).GetControlProviderValue(bp.Id) > 0.5f;
+				return ((IBindingTarget)proc).__n21ff4eb60e60b9be9ee6a447(bp.Id) > 0.5f;
 
 			case BindingPointKind.Float:
 			case BindingPointKind.GainLevel:
-				return ((IBindingTarget)proc).GetControlProviderValue(bp.Id);
+				return ((IBindingTarget)proc).__n21ff4eb60e60b9be9ee6a447(bp.Id);
 
 			case BindingPointKind.Integer:
 			case BindingPointKind.Index:
@@ -641,11 +641,11 @@ internal sealed class BindingService : RouteHandler
 			case BindingPointKind.ProgramNumber:
 			case BindingPointKind.BankedProgramNumber:
 				// Integer kinds are stored as floats and truncated toward zero, so 3.9 reads as 3.
-				return (int)((IBindingTarget)proc).GetControlProviderValue(bp.Id);
+				return (int)((IBindingTarget)proc).__n21ff4eb60e60b9be9ee6a447(bp.Id);
 
 			case BindingPointKind.Variant:
 			case BindingPointKind.Object:
-				return ((IValueProvider)proc).GetObject(bp.Id);
+				return ((IValueProvider)proc).__nf15eec13b80012269ba64e0e(bp.Id);
 		}
 
 		return null;
@@ -674,13 +674,13 @@ internal sealed class BindingService : RouteHandler
 		}
 
 		var ii = AsIndicies(indicies);
-		if (target.GetIndexableArrayCyclingCount() != (ii == null ? 0 : ii.Length))
+		if (target.__n0dcb05221b0b32f18cd81cb6() != (ii == null ? 0 : ii.Length))
 		{
-			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.GetIndexableArrayCyclingCount(), ii == null ? 0 : ii.Length));
+			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.__n0dcb05221b0b32f18cd81cb6(), ii == null ? 0 : ii.Length));
 		}
 
 		// Get the target array
-		var arr = target.GetIndexableArray(ii);
+		var arr = target.__n934dbc3c738c3946ac501a42(ii);
 
 		// Make a watch data
 		var wd = new WatchHandler(this, _nextWatchId++);
@@ -722,7 +722,7 @@ internal sealed class BindingService : RouteHandler
 			wd.midiHook.SetValueChanged(new Action<MidiControllerEventInfo>(wd.OnMidiEvent));
 
 			// Register it
-			chainHolder.GetMidiRouter().GetSubscribers().Add(wd.midiHook);
+			chainHolder.GetChildHost().GetItems().Add(wd.midiHook);
 		}
 		else
 		{
@@ -741,11 +741,11 @@ internal sealed class BindingService : RouteHandler
 				|| ep.ParameterKind == BindingPointParameterKind.TransportPosition
 				|| ep.ParameterKind == BindingPointParameterKind.TransportRange)
 			{
-				(arr as IKeystrokeBinding).SubscribeToKeystokePortChanges(ep.Id, (string)condition, wd);
+				(arr as IKeystrokeBinding).AddListener(ep.Id, (string)condition, wd);
 			}
 			else
 			{
-				(arr as IBindingRangeProvider).GetEventManager().Register(ep.Id, wd);
+				(arr as IBindingRangeProvider).Notifier().Subscribe(ep.Id, wd);
 				// Only value-style points report an initial value. Keystroke, transport and MIDI
 				// watches return null until their first event.
 				initialValue = GetCurrentValue(arr, ep);
@@ -809,18 +809,18 @@ internal sealed class BindingService : RouteHandler
 			// Unregister with processor mechanism
 			if (midiHook != null)
 			{
-				midiHook.GetHostTarget().GetSubscribers().Remove(midiHook);
+				midiHook.GetHostTarget().GetItems().Remove(midiHook);
 			}
 			var b = bindingSource as IBindingRangeProvider;
 			if (b != null)
 			{
-				b.GetEventManager().Unregister(bindingInfo.Id, this);
+				b.Notifier().Unsubscribe(bindingInfo.Id, this);
 			}
 
 			var a = bindingSource as IKeystrokeBinding;
 			if (a != null)
 			{
-				a.UnsubscribeFromKeystokePortChanges(this);
+				a.RemoveListener(this);
 			}
 
 			midiHook = null;
@@ -840,17 +840,17 @@ internal sealed class BindingService : RouteHandler
 		/// Boolean changes carry no value, so the current value is re-read from the source before
 		/// posting.
 		/// </summary>
-		void ITriggerable.OnBoolChanged()
+		void ITriggerable.Trigger()
 		{
 			_parent.PostMessage("api:///watch_fired", new WatchedValue<int, object>(watchId, BindingService.GetCurrentValue(bindingSource, this.bindingInfo)));
 		}
 
-		void ITriggerable.OnDoubleChanged(float value)
+		void ITriggerable.Trigger(float value)
 		{
 			_parent.PostMessage("api:///watch_fired", new WatchedValue<int, float>(watchId, value));
 		}
 
-		void ITriggerable.OnObjectChanged(object value)
+		void ITriggerable.Trigger(object value)
 		{
 			_parent.PostMessage("api:///watch_fired", new WatchedValue<int, object>(watchId, value));
 		}

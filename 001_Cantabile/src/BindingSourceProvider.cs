@@ -14,37 +14,37 @@ sealed class BindingSourceProvider : IBindingSource
         this.host = host;
     }
 
-    public string GetName()
+    public string __nd289ea480e73ac87b084f36e()
     {
         return "AudioEngine";
     }
 
-    public string GetDisplayName()
+    public string __n85c92a235eb4ba2cc6043d49()
     {
         return Localizer.Localize("Audio Engine");
     }
 
-    public IEnumerable<string> GetNames()
+    public IEnumerable<string> __n9b169f024526e1b0b79ed45e()
     {
         yield break;
     }
 
-    public bool SupportsFeature()
+    public bool __n7b1c92a38126d36a3ff79155()
     {
         return AppInfo.HasEdition(FeatureFlag.EngineBindings);
     }
 
-    public bool IsAvailable()
+    public bool __nc33d0a79aac608246642db13()
     {
         return true;
     }
 
-    public int GetCount()
+    public int __n0dcb05221b0b32f18cd81cb6()
     {
         return 2;
     }
 
-    public string GetLabel(int index)
+    public string __n76a298253528f84c9280ebb9(int index)
     {
         switch (index)
         {
@@ -54,7 +54,7 @@ sealed class BindingSourceProvider : IBindingSource
         }
     }
 
-    public IEnumerable<int> GetIndexes(int level)
+    public IEnumerable<int> __n5858dddef8a5a5ed474e5e2b(int level)
     {
         switch (level)
         {
@@ -66,7 +66,7 @@ sealed class BindingSourceProvider : IBindingSource
         }
     }
 
-    public string GetIndexLabel(int level, int index)
+    public string __nbd824af3c355cc4531522082(int level, int index)
     {
         switch (level)
         {
@@ -92,7 +92,7 @@ sealed class BindingSourceProvider : IBindingSource
     /// <summary>
     /// Missing or short index arrays default to 0 for each level.
     /// </summary>
-    public BindingSource CreateDescriptor(int[] indexes)
+    public BindingSource __n934dbc3c738c3946ac501a42(int[] indexes)
     {
         var second = 0;
         var first = 0;

@@ -77,7 +77,7 @@ public sealed class BindingTemplate
                     // If parsing throws, the catch keeps the "[" as literal text and resumes right
                     // after it, so malformed tags never abort the parse.
                     var pse = new BindingExpression(null);
-                    if (pse.TryParse(input, ref pos))
+                    if (pse.ParsePartial(input, ref pos))
                     {
                         pointer.Position = pos;
 
@@ -174,7 +174,7 @@ public sealed class BindingTemplate
         {
             foreach (var p in parts.OfType<BindingSegment>())
             {
-                ((IBindingNotifier)p.binding).AddChangedListener(parts);
+                ((IBindingNotifier)p.binding).__n57ab0fb1529d74259422bbb2(parts);
             }
         }
     }
@@ -204,7 +204,7 @@ public sealed class BindingTemplate
                 // Remove bindings
                 foreach (var p in parts.OfType<BindingSegment>())
                 {
-                    ((IBindingNotifier)p.binding).RemoveChangedListener(parts);
+                    ((IBindingNotifier)p.binding).__n3e835acfcc040f178a48edf0(parts);
                 }
             }
         }
@@ -239,7 +239,7 @@ public sealed class BindingTemplate
             _owner = owner;
         }
 
-        void IChangeListener.OnChanged(IBindingNotifier source)
+        void IChangeListener.__n21818a748be5da238a0db9d7(IBindingNotifier source)
         {
             _owner.OnChanged(this);
         }

@@ -100,7 +100,7 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
         {
             Width = -2,
             Height = -2,
-            StateProvider = new Func<ActivityState>(HostController.GetInstance().GetAudioEngine().qwz().umj),
+            StateProvider = new Func<ActivityState>(HostController.GetInstance().GetAudioEngine().GetAudioCore().GetOutputPeaks),
             TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952131319)), Localizer.Localize(StringTable2.cca(-1952146416)))
         };
         meterRow.InitSubViews = meterViews;
@@ -129,7 +129,7 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
     private void Refresh()
     {
         this.SetAccentColor(this.block.Color);
-        this.expandButton.StateChecked = this.block.kem();
+        this.expandButton.StateChecked = this.block.IsExpanded();
         this.menuButton.Text = Localizer.Localize(StringTable2.cca(-1952146232));
         this.gainSlider.TrySetValue(this.block.GetOutputGain());
         // An empty note shows a placeholder text in its place.
@@ -142,7 +142,7 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
     /// </summary>
     protected override void OnViewRetired()
     {
-        this.block.__ne6b8529b70a3b338c15cbfbf(new Action(this.Refresh));
+        this.block.RemoveChangedHandler(new Action(this.Refresh));
         this.levelMeter.SetLevelProvider(null);
         this.block = null;
         this.portsHandler.SetProject(null);
@@ -156,7 +156,7 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
     public void Bind(OutputPortsBlock a)
     {
         this.block = a;
-        this.block.__n429cfbd3b2f6c2d113ee1ce1(new Action(this.Refresh));
+        this.block.AddChangedHandler(new Action(this.Refresh));
         this.levelMeter.SetLevelProvider(a.GetGainRouter());
         this.portsHandler.SetProject(this.block.ked() as Rack);
         this.Refresh();
@@ -218,7 +218,7 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
 
     private void ToggleExpanded()
     {
-        base.SuperviewOfType<TrackTreeView>().SetItemExpanded(this.block, !this.block.kem());
+        base.SuperviewOfType<TrackTreeView>().SetItemExpanded(this.block, !this.block.IsExpanded());
     }
 
     private void OnGainChanged(double value)

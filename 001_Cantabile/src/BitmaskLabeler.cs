@@ -6,12 +6,12 @@ static class BitmaskLabeler
     /// Formats a 16-bit mask as text. A single bit gives "Exciter 3", all 16 give the "all" label,
     /// and otherwise runs are listed: 0b1011 gives "Exciter #1, #2, #4".
     /// </summary>
-    public static string ResolveExcitersDispalyString(uint grid)
+    public static string Format(uint grid)
     {
-        return ResolveExcitersDispalyString(grid, Localizer.Localize("Exciter"), Localizer.Localize("Exciter"), Localizer.Localize("Auto Selected Exciter"));
+        return vxp(grid, Localizer.Localize("Exciter"), Localizer.Localize("Exciter"), Localizer.Localize("Auto Selected Exciter"));
     }
     
-    public static string ResolveExcitersDispalyString(uint grid, string singular, string plural, string all)
+    public static string vxp(uint grid, string singular, string plural, string all)
     {
         for (int i = 0; i < 16; i++)
         {

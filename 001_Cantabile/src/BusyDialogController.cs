@@ -13,12 +13,12 @@ public sealed class BusyDialogController : ILoadProgress
         this.host = host;
     }
 
-    public void MarkStart(FrameEventArgs e)
+    public void BeginLoad(FrameEventArgs e)
     {
         startTime = DateTime.UtcNow;
     }
 
-    public void EndDialog(FrameEventArgs e)
+    public void EndLoad(FrameEventArgs e)
     {
         if (dialog != null)
         {
@@ -32,7 +32,7 @@ public sealed class BusyDialogController : ILoadProgress
         }
     }
 
-    public bool PumpDialog(FrameEventArgs e)
+    public bool ReportProgress(FrameEventArgs e)
     {
         if (dialog == null && e.__n851d4e2e229b9e2fffaa2d44() > 0)
         {

@@ -24,8 +24,8 @@ sealed class ByteSequenceBuilder
             else
             {
                 var expression = new BindingExpression((string)null);
-                expression.SetAllowAssignments(true);
-                expression.Parse(text, ref position);
+                expression.SetDeclarationAllowed(true);
+                expression.ParsePartial(text, ref position);
                 expressions.Add(expression);
             }
         }

@@ -58,9 +58,8 @@ sealed class CCLatchItem : MidiFilterItem
 		set { SetValueAndNotify(13, _edgeTriggered = value); }
 	}
 
-	public override string GetTitle
+	public override string GetTitle()
 	{
-		get
 		{
 			// With an empty mask or a negative source there is nothing to summarise, so the text
 			// says the item is not configured.

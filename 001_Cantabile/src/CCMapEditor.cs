@@ -139,13 +139,13 @@ public sealed class CCMapEditor : MappingEditorBase
 
 	/// <summary>
 	/// Changes from the target controller and target range fields stop here and never reach
-	/// base.OnChildChanged. Every other control passes its message on.
+	/// base.ApplyMidiMessage. Every other control passes its message on.
 	/// </summary>
-	public override void OnChildChanged(View control, MidiMessage message)
+	public override void ApplyMidiMessage(View control, MidiMessage message)
 	{
 		if (control==targetController || control==targetMax || control == targetMin)
 			return;
-		base.OnChildChanged(control, message);
+		base.ApplyMidiMessage(control, message);
 	}
 
 	/// <summary>

@@ -298,7 +298,7 @@ public sealed class AudioEngine : NativeObject, AudioNode {
             // Needs a host plugin set before Open, because both of its values are read here. The
             // capacity is their ratio: for example, 512 over 256 gives 2.0. ToPercent divides by
             // this.
-            this.totalCapacity = (double) this.GetHostPlugin().hjy() / (double) this.GetHostPlugin().hkb();
+            this.totalCapacity = (double) this.GetHostPlugin().QueryBufferSize() / (double) this.GetHostPlugin().QuerySampleRate();
         }
         // Called after isOpen changes, so the profiler sees the new run state.
         this.profiler.UpdateRunState();
@@ -328,10 +328,10 @@ public sealed class AudioEngine : NativeObject, AudioNode {
     nint AudioNode.__n19e47021c51335edb26b5c1f() {
         return (System.IntPtr) base.MakeArgument(12);
     }
-    int AudioNode.__n1d48ce02dc02b3197989e811() {
+    int AudioNode.GetChannelCount() {
         if (this.GetHostPlugin() != null) {
             // Without a host plugin the count is 0, never an error.
-            return this.GetHostPlugin().hjq().Length;
+            return this.GetHostPlugin().GetInputChannels().Length;
         }
         return 0;
     }
@@ -544,7 +544,7 @@ public sealed class SubscriptionTable {
         }
         // Subscribing or unsubscribing on this key from inside a triggered target changes the list
         // during enumeration, and List then throws.
-        foreach (ITriggerable target in list) target.__nf5a22274b0c3db16478a2440(null);
+        foreach (ITriggerable target in list) target.Trigger();
     }
 }
 internal sealed class ScriptDescriptor : IBindingSource, IBindingTarget, BindingSource {

@@ -346,7 +346,7 @@ public sealed class HostTransport : AttachableObject, ITransportHost
 class CommandButton : GuiKit.Composited.Button, ITitled
 {
 	public string label;
-	string ITitled.__ne5d60c634afb32e3f74cd668()
+	string ITitled.GetTitle()
 	{
 		return label;
 	}
@@ -391,7 +391,7 @@ class WebSocketSession
 		m_cancelSource = new CancellationTokenSource();
 		// Receives and sends stop either when this session cancels or when the site's token is
 		// cancelled.
-		m_linkedCancelSource = CancellationTokenSource.CreateLinkedTokenSource(m_cancelSource.Token, context.Site().rtv());
+		m_linkedCancelSource = CancellationTokenSource.CreateLinkedTokenSource(m_cancelSource.Token, context.Site().GetCancellationToken());
 		
 		m_stopped = new ManualResetEventSlim();
 		m_sendSignal = new AutoResetEvent(false);

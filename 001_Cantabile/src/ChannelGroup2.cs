@@ -33,10 +33,10 @@ public sealed class ChannelGroup2 : MonitorItemBase, IChannelCollection
     }
 
     public bool IsReadOnly => false;
-    public override bool IsRunning => false;
-    public override bool IsSuspended => false;
+    public override bool IsRunning() => false;
+    public override bool IsInput() => false;
 
-    public ConfigurationBase CreateChannel()
+    public ConfigurationBase CreateItem()
     {
         return new PortAssignmentSet();
     }

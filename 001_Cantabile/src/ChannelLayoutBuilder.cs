@@ -250,7 +250,7 @@ internal sealed class ChannelLayoutBuilder
                 }
 
                 var stemConfig = new AssignmentBlock() { Name = channelName };
-                portConfig.GetAssignmentBlocks().Add(stemConfig);
+                portConfig.lns().Add(stemConfig);
 
                 var routing = new ChannelMixSettings()
                 {
@@ -301,15 +301,15 @@ internal sealed class ChannelLayoutBuilder
                 var iFirstInput = iDuplicateInputs[i];
                 var iFirstOutput = iDuplicateOutputs[i];
 
-                if (iFirstInput.GetAssignmentBlocks().Count == iFirstOutput.GetAssignmentBlocks().Count)
+                if (iFirstInput.lns().Count == iFirstOutput.lns().Count)
                 {
-                    for (int ich = 0; ich < iFirstInput.GetAssignmentBlocks().Count; ich++)
+                    for (int ich = 0; ich < iFirstInput.lns().Count; ich++)
                     {
                         // The input channel's first assignment is read for its source, which
                         // BuildPortConfigs always creates, giving strings such as "Group Input3".
-                        iFirstOutput.GetAssignmentBlocks()[ich].GetAssignments().Add(new ChannelMixSettings()
+                        iFirstOutput.lns()[ich].GetAssignments().Add(new ChannelMixSettings()
                         {
-                            AssignedChannel = "Group " + iFirstInput.GetAssignmentBlocks()[ich].GetAssignments()[0].AssignedChannel
+                            AssignedChannel = "Group " + iFirstInput.lns()[ich].GetAssignments()[0].AssignedChannel
                         });
                     }
                 }

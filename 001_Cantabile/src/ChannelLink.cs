@@ -3,7 +3,7 @@ using Cantabile.Core;
 
 /// <summary>
 /// Each setter caches the value in a field and passes it to the native object with its own fixed
-/// index. The getters return only the cached field, except HasPendingSync and HasSyncTarget, which
+/// index. The getters return only the cached field, except HasPendingSync and IsActive, which
 /// query the native side.
 /// </summary>
 public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
@@ -53,7 +53,7 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 		return MakeArgument(13) != IntPtr.Zero;
 	}
 
-	public bool HasSyncTarget()
+	public bool IsActive()
 	{
 		return MakeArgument(14) != IntPtr.Zero;
 	}
@@ -62,7 +62,7 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 	/// Clears the cached state directly instead of calling SetEnabled, so index 0 is not sent; only
 	/// index 2 reaches the native object.
 	/// </summary>
-	public void Shutdown()
+	public void __n12ffcab87ee8cb704e57cd40()
 	{
 		_syncCallback = null;
 		_enabled = false;
@@ -73,7 +73,7 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 	/// The wrapper is kept in _syncCallback, so it stays referenced until it has run or Shutdown
 	/// clears it. If the callback throws, the field is not cleared.
 	/// </summary>
-	public void BeginSync(Action callback)
+	public void __n0e099b0d55e841bd63c54cf8(Action callback)
 	{
 		_syncCallback = () =>
 		{
@@ -83,64 +83,64 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 		MakeArgument(1, _syncCallback);
 	}
 
-	public uint GetChannelMask()
+	public uint GetSourceChannelMask()
 	{
 		return _channelMask;
 	}
 
-	public void SetChannelMask(uint value)
+	public void SetSourceChannelMask(uint value)
 	{
 		// Widened to long before it is passed on. The default 0xFFFF sets the low 16 bits.
 		MakeArgument(3, (long)(_channelMask = value));
 	}
 
-	public int GetChannelFrom()
+	public int GetKeyRangeMin()
 	{
 		return _channelFrom;
 	}
 
-	public void SetChannelFrom(int value)
+	public void SetKeyRangeMin(int value)
 	{
 		MakeArgument(4, _channelFrom = value);
 	}
 
-	public int GetChannelTo()
+	public int GetKeyRangeMax()
 	{
 		return _channelTo;
 	}
 
-	public void SetChannelTo(int value)
+	public void SetKeyRangeMax(int value)
 	{
 		MakeArgument(5, _channelTo = value);
 	}
 
-	public int GetSourceIndex()
+	public int GetSourceProgram()
 	{
 		return _sourceIndex;
 	}
 
-	public void SetSourceIndex(int value)
+	public void SetSourceProgram(int value)
 	{
 		MakeArgument(6, _sourceIndex = value);
 	}
 
-	public int GetSyncCount()
+	public int GetTranspose()
 	{
 		return _syncCount;
 	}
 
-	public void SetSyncCount(int value)
+	public void SetTranspose(int value)
 	{
 		_syncCount = value;
 		MakeArgument(7, _syncCount);
 	}
 
-	public CurveMapping GetSyncSource()
+	public CurveMapping GetVelocityCurve()
 	{
 		return _syncSource;
 	}
 
-	public void SetSyncSource(CurveMapping value)
+	public void SetVelocityCurve(CurveMapping value)
 	{
 		// The field is assigned before the handle is read, so a null value throws but is still
 		// cached.
@@ -148,57 +148,57 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 		MakeArgument(16, _syncSource.GetNativeHandle());
 	}
 
-	public int GetTargetIndex()
+	public int GetTargetChannel()
 	{
 		return _targetIndex;
 	}
 
-	public void SetTargetIndex(int value)
+	public void SetTargetChannel(int value)
 	{
 		MakeArgument(9, _targetIndex = value);
 	}
 
-	public int GetTargetOffset()
+	public int GetConditionCC()
 	{
 		return _targetOffset;
 	}
 
-	public void SetTargetOffset(int value)
+	public void SetConditionCC(int value)
 	{
 		MakeArgument(10, _targetOffset = value);
 	}
 
-	public ComparisonOperator GetComparison()
+	public ComparisonOperator GetConditionOperator()
 	{
 		return _comparison;
 	}
 
-	public void SetComparison(ComparisonOperator value)
+	public void SetConditionOperator(ComparisonOperator value)
 	{
 		MakeArgument(11, (int)(_comparison = value));
 	}
 
-	public int GetBufferSize()
+	public int GetConditionValue()
 	{
 		return _bufferSize;
 	}
 
-	public void SetBufferSize(int value)
+	public void SetConditionValue(int value)
 	{
 		MakeArgument(12, _bufferSize = value);
 	}
 
-	public bool GetActive()
+	public bool GetNotesOnly()
 	{
 		return _active;
 	}
 
-	public void SetActive(bool value)
+	public void SetNotesOnly(bool value)
 	{
 		MakeArgument(17, _active = value);
 	}
 
-	public void FlushSync()
+	public void Refresh()
 	{
 		MakeArgument(15);
 	}
@@ -206,20 +206,20 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 	public override string ToString()
 	{
 		return string.Format("Enabled: {0}, ChannelMask: {1}, ChannelFrom: {2}, ChannelTo: {3}, SourceIndex: {4}, SyncCount: {5}, TargetIndex: {6}",
-			new object[] { GetEnabled(), GetChannelMask(), GetChannelFrom(), GetChannelTo(), GetSourceIndex(), GetSyncCount(), GetTargetIndex() });
+			new object[] { GetEnabled(), GetSourceChannelMask(), GetKeyRangeMin(), GetKeyRangeMax(), GetSourceProgram(), GetTranspose(), GetTargetChannel() });
 	}
 
 	/// <summary>
 	/// Attach stores the target and returns the native result for index 8. Detach only drops the
 	/// reference and sends nothing to the native object.
 	/// </summary>
-	IntPtr IAttachable.Attach(object target)
+	IntPtr IAttachable.__ncca4c36de2b291511b068807(object target)
 	{
 		_attachedTo = target;
 		return MakeArgument(8);
 	}
 
-	void IAttachable.Detach()
+	void IAttachable.__n5e98ab16f030d9167e02323f()
 	{
 		_attachedTo = null;
 	}
@@ -227,7 +227,7 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 	/// <summary>
 	/// This is the only path shown that turns the link back on after Shutdown.
 	/// </summary>
-	void ILifecycle.Activate()
+	void ILifecycle.__n59c1b104470c58c201b87c9b()
 	{
 		SetEnabled(true);
 	}

@@ -406,7 +406,7 @@ public sealed class ChannelListPanel
 									new MenuSeparator(),
 									new MenuItem(Localizer.Localize(StringTable2.Get(-1952099825)))
 									{
-										id = StringTable2.Get(-1952093596),
+										CommandId = StringTable2.Get(-1952093596),
 										Clicked = delegate
 										{
 											AddByDuplicating();
@@ -466,7 +466,7 @@ public sealed class ChannelListPanel
 		// item's id and then redraws the row.
 		menu.ContainedItemClicked = delegate(MenuItem _m)
 		{
-			PropertyBagExtensions.SetSingleString(item, owner, _m.id);
+			PropertyBagExtensions.SetSingleString(item, owner, _m.CommandId);
 			allItemsListView.UpdateItem(item);
 		};
 		return menu;

@@ -27,7 +27,7 @@ sealed class ChannelProcessor : PlaybackBinding {
         // Effective gain and speed are the rack value times the song's own factor, e.g. rack gain
         // 0.5 and song gain 0.8 give 0.4.
         device.SetGain(rack.Gain * settings.GetGain());
-        device.SetLevel(rack.Speed() * settings.GetSpeed());
+        device.SetLevel(rack.Speed * settings.GetSpeed());
         device.SetMuted(rack.GetResendControllers());
     }
     bool HasActiveNodes() {
@@ -75,10 +75,10 @@ sealed class ChannelProcessor : PlaybackBinding {
                         links.Add(link);
                         // New links start at the current position so they agree with links already
                         // following position changes.
-                        link.SetPosition(GetPosition());
+                        link.SetTranspose(GetPosition());
                         nodes[route.SourceTrack].GetItems().AddItem(link);
-                        route.GetMidiFilter().SetLink(link);
-                        port.Processor.GetFilters().AddItem(route.GetMidiFilter());
+                        route.GetMidiFilter().SetParent(link);
+                        port.Processor.GetHooks().AddItem(route.GetMidiFilter());
                         route.GetMidiFilter().SetContainer(chain);
                     }
                 }
@@ -116,9 +116,9 @@ sealed class ChannelProcessor : PlaybackBinding {
         if (settings.midiPortAssignments != null) {
             foreach (var route in settings.midiPortAssignments) {
                 rack.GetMidiPorts().ForEach(delegate (MidiEndpoint x) {
-                    x.Processor.GetFilters().Remove(route.GetMidiFilter());
+                    x.Processor.GetHooks().Remove(route.GetMidiFilter());
                 });
-                route.GetMidiFilter().SetLink(null);
+                route.GetMidiFilter().SetParent(null);
             }
         }
 
@@ -148,7 +148,7 @@ sealed class ChannelProcessor : PlaybackBinding {
     }
     public override void OnPositionChanged(int position) {
         links.ForEach((ChannelLink link) => {
-            link.SetPosition(position);
+            link.SetTranspose(position);
         });
     }
 }

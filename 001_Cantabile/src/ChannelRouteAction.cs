@@ -151,7 +151,7 @@ class ChannelRouteAction : ReversibleAction<RackDocument>
             SaveSelections(model);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(RackDocument model)
+    public override void Revert(RackDocument model)
     {
         if (Save)
             SaveSelections(model);

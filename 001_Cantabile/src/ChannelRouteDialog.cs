@@ -2,7 +2,7 @@ using Cantabile;
 using GuiKit.Forms;
 using System.Linq;
 
-internal sealed class ChannelRouteDialog : GuiKit.Dialog
+internal sealed partial class ChannelRouteDialog : GuiKit.Dialog
 {
 	bool _placeholderInserted;
 	AssignmentRecord _selectedRoute;

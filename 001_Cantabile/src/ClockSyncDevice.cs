@@ -47,7 +47,7 @@ public sealed class ClockSyncDevice : LinkedItemHost, IClockDevice
         _gridRows = rows;
         // Columns go in the high 16 bits and rows in the low 16. For example, 4 columns and 4 rows
         // give 0x00040004. A row count above 65535 loses its upper bits.
-        SetArgument(0, (int)((columns << 16) & 0xFFFF0000L) | (rows & 0xFFFF));
+        MakeArgument(0, (int)((columns << 16) & 0xFFFF0000L) | (rows & 0xFFFF));
     }
 
     public IClockDevice GetLinkedDevice()
@@ -59,7 +59,7 @@ public sealed class ClockSyncDevice : LinkedItemHost, IClockDevice
     {
         _linkedDevice = device;
         // A null device is sent as IntPtr.Zero, so clearing the link also clears argument 3.
-        SetArgument(3, _linkedDevice == null ? IntPtr.Zero : _linkedDevice.GetNativeHandle());
+        MakeArgument(3, _linkedDevice == null ? IntPtr.Zero : _linkedDevice.GetNativeHandle());
     }
 
     public MidiClockSensitivity GetClockSensitivity()
@@ -70,7 +70,7 @@ public sealed class ClockSyncDevice : LinkedItemHost, IClockDevice
     public void SetClockSensitivity(MidiClockSensitivity sensitivity)
     {
         _midiClockSensitivity = sensitivity;
-        SetArgument(1, (int)sensitivity);
+        MakeArgument(1, (int)sensitivity);
     }
 
     IntPtr IClockDevice.GetNativeHandle()
@@ -78,12 +78,12 @@ public sealed class ClockSyncDevice : LinkedItemHost, IClockDevice
         return MakeArgument(2);
     }
 
-    SlotNode IClockDevice.GetSlot()
+    SlotNode IClockDevice.GetOwner()
     {
         return _slot;
     }
 
-    void IClockDevice.SetSlot(SlotNode slot)
+    void IClockDevice.SetOwner(SlotNode slot)
     {
         _slot = slot;
     }

@@ -30,6 +30,20 @@ public sealed class CommandMenuItem : Menu
     }
 	
 	ColorTarget _colorTarget;
+
+	/// <summary>
+	/// Colour submenu for target: one item per colour from Default on; includeAuto adds a first
+	/// item for BasicColor.Auto titled autoTitle. A null title gives the standard menu title.
+	/// </summary>
+	public CommandMenuItem(ColorTarget colorTarget, string title, bool includeAuto, string autoTitle)
+		: base(title ?? Strings.BasicColorMenu_Title.Localize())
+	{
+		_colorTarget = colorTarget;
+		if (includeAuto)
+			Items.Add(new ColorMenuItem(BasicColor.Auto, autoTitle ?? ColorNames[0]));
+		for (int i = 0; i < ColorNames.Length; i++)
+			Items.Add(new ColorMenuItem((BasicColor)i, null));
+	}
 	
 	public ColorTarget GetColorTarget()
 	{

@@ -49,19 +49,19 @@ internal sealed class CompressedSongReader : IItemSource, IDisposable {
 		}
 	}
 
-	public IReadOnlyList<SamplingProfiler.SampleRecord> GetItems() {
+	public IReadOnlyList<SamplingProfiler.SampleRecord> GetHistory() {
 		return items;
 	}
 
-	public long GetStartPosition() {
+	public long GetStartTimestamp() {
 		return startPosition;
 	}
 
-	public long GetEndPosition() {
+	public long GetFrequency() {
 		return endPosition;
 	}
 
-	public int GetResolution() {
+	public int GetProcessorCount() {
 		return resolution;
 	}
 
@@ -69,7 +69,7 @@ internal sealed class CompressedSongReader : IItemSource, IDisposable {
 	/// Lock-free add: the compare-exchange is retried until no other thread has replaced the
 	/// handler in between.
 	/// </summary>
-	public void AddItemHandler(Action<SamplingProfiler.SampleRecord> handler) {
+	public void AddSampleHandler(Action<SamplingProfiler.SampleRecord> handler) {
 		Action<SamplingProfiler.SampleRecord> action = itemHandler;
 		Action<SamplingProfiler.SampleRecord> action2;
 		do {
@@ -84,7 +84,7 @@ internal sealed class CompressedSongReader : IItemSource, IDisposable {
 	/// Same retry loop as AddItemHandler; removing a handler that is not present leaves the list
 	/// unchanged.
 	/// </summary>
-	public void RemoveItemHandler(Action<SamplingProfiler.SampleRecord> handler) {
+	public void RemoveSampleHandler(Action<SamplingProfiler.SampleRecord> handler) {
 		Action<SamplingProfiler.SampleRecord> action = itemHandler;
 		Action<SamplingProfiler.SampleRecord> action2;
 		do {

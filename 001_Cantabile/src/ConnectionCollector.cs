@@ -20,7 +20,7 @@ internal sealed class ConnectionCollector
 		var unusedAudioInputs = new HashSet<AudioPort>();
 
 		// Start with every port of the scanned hosts
-		foreach (var host in document.yvc().OfType<PluginHost>().Where(scanHostFn))
+		foreach (var host in document.GetObjects().OfType<PluginHost>().Where(scanHostFn))
 		{
 			foreach (var port in host.GetAudioPorts())
 			{
@@ -52,7 +52,7 @@ internal sealed class ConnectionCollector
 		// from a set does nothing.
 		Action<RoutableObjectKind, string, string> removeMidiTarget = (kind, name, portName) =>
 		{
-			var target = document.__n680abc45c53b2928fdd73f19(kind, name) as PluginHost;
+			var target = document.FindObject(kind, name) as PluginHost;
 			if (target == null)
 				return;
 
@@ -80,11 +80,11 @@ internal sealed class ConnectionCollector
 
 		Action<RoutableObjectKind, string, string> removeAudioTarget = (kind, name, portName) =>
 		{
-			var target = document.__n680abc45c53b2928fdd73f19(kind, name) as PluginHost;
+			var target = document.FindObject(kind, name) as PluginHost;
 			if (target == null)
 				return;
 
-			var port = target.FindAudioPortByUid(target.__nfd56d64754206beda308b2f9(portName));
+			var port = target.FindAudioPortByUid(target.GetAuxiliaryLabel(portName));
 			if (port != null)
 				unusedAudioOutputs.Remove(port);
 		};
@@ -101,7 +101,7 @@ internal sealed class ConnectionCollector
 		};
 
 		// Remove every port that is used by a route, in any scene
-		foreach (RoutableObject source in document.yvc())
+		foreach (RoutableObject source in document.GetObjects())
 		{
 			foreach (Connection route in source.GetRoutes())
 			{

@@ -40,7 +40,7 @@ public sealed class ConnectionNode : AttachableObject
             }
             _target = target;
             // Argument slot 0 carries the attached target's handle, or zero when cleared.
-            SetArgument(0, (_target == null) ? System.IntPtr.Zero : _target.Attach(this));
+            MakeArgument(0, (_target == null) ? System.IntPtr.Zero : _target.Attach(this));
         }
 
         public BindableHandle GetView()

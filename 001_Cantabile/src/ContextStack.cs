@@ -21,7 +21,7 @@ internal sealed class ContextStack {
         stack.RemoveAt(stack.Count - 1);
     }
     public void ClearEngineState() {
-        GetEngine().GetContext().Reset(0);
+        GetEngine().GetContext().WriteBody(0);
     }
     public string RenderToString() {
         System.IO.StringWriter stringWriter = new System.IO.StringWriter();
@@ -31,7 +31,7 @@ internal sealed class ContextStack {
     public void Render(System.IO.TextWriter output) {
         try {
             writer = output;
-            GetEngine().GetContext().Render(this);
+            GetEngine().GetContext().AttachTarget(this);
         } finally {
             writer = null;
         }

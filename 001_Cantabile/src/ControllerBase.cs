@@ -133,17 +133,17 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
         }
     }
 
-    string IBindingSource.PrimaryText()
+    string IBindingSource.__nd289ea480e73ac87b084f36e()
     {
         return this.PrimaryText();
     }
 
-    string IBindingSource.SecondaryText()
+    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
     {
         return this.SecondaryText();
     }
 
-    IEnumerable<string> IBindingSource.GetIndexNames()
+    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
     {
         yield break;
     }
@@ -152,12 +152,12 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// Whether state bindings are offered depends on the edition, not on whether a rack is
     /// attached.
     /// </summary>
-    bool IBindingSource.IsAvailable()
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155()
     {
         return AppInfo.HasEdition(FeatureFlag.StateBindings);
     }
 
-    bool IBindingSource.IsEnabled()
+    bool IBindingSource.__nc33d0a79aac608246642db13()
     {
         return true;
     }
@@ -166,38 +166,40 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// The source has no index dimensions, so the index-name lookups below are never meant to be
     /// reached.
     /// </summary>
-    int IBindingSource.GetIndexCount()
+    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
     {
         return 0;
     }
 
-    string IBindingSource.GetIndexName(int index)
+    string IBindingSource.__n76a298253528f84c9280ebb9(int index)
     {
         throw new NotImplementedException();
     }
 
-    IEnumerable<int> IBindingSource.GetIndexValues(int index)
+    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
     {
         throw new NotImplementedException();
     }
 
-    string IBindingSource.FormatIndexValue(int index, int value)
+    string IBindingSource.__nbd824af3c355cc4531522082(int index, int value)
     {
         throw new NotImplementedException();
     }
 
-    BindingSource IBindingSource.Resolve(int[] indices)
+    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
     {
         return this;
     }
+
+    string BindingSource.__n85c92a235eb4ba2cc6043d49() => this.SecondaryText();
 
     [System.Runtime.CompilerServices.SpecialName]
-    public IBindingSource AsSource()
+    public IBindingSource __nca16e56a6977fe8dc0ed0c96()
     {
         return this;
     }
 
-    public string GetStateLabel(bool active)
+    public string __n1e45798f8283c76fdcc6dc64(bool active)
     {
         if (active)
         {
@@ -211,7 +213,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// Advanced points cover the selection and step commands; the disabled group holds remove,
     /// reload and the four current-value outputs. Ids 18 and 19 use unlocalized descriptions.
     /// </summary>
-    public IEnumerable<BindingPoint> GetBindingPoints(bool includeDisabled, bool includeAdvanced)
+    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeDisabled, bool includeAdvanced)
     {
         if (includeAdvanced)
         {
@@ -263,7 +265,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// Does nothing when no rack is attached. Remove and reload are matched first; every other id
     /// is treated as a pair.
     /// </summary>
-    public void ExecuteBinding(int id, float value, uint flags, int index)
+    public void __n65a3c93ce8406ce44ad137a2(int id, float value, uint flags, int index)
     {
         var source = this.CurrentSource();
         if (source == null)
@@ -385,7 +387,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// the current state. A missing state gives -1 from IndexOf, and a missing program gives -1 or
     /// 127 depending on the id.
     /// </summary>
-    public float GetPositionValue(int id)
+    public float __n21ff4eb60e60b9be9ee6a447(int id)
     {
         var source = this.CurrentSource();
         if (source == null)
@@ -440,7 +442,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// <summary>
     /// Only CurrentName has a text value; any other id throws.
     /// </summary>
-    public object GetTextValue(int id)
+    public object __nf15eec13b80012269ba64e0e(int id)
     {
         var source = this.CurrentSource();
         if (source == null)
@@ -462,7 +464,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
         throw new NotImplementedException(StringTable2.Get(-1952061835));
     }
 
-    public FloatRange GetValueRange(int id)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
     {
         switch ((BindingId)id)
         {
@@ -478,7 +480,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// <summary>
     /// Index sources are created on first request and then reused for this controller.
     /// </summary>
-    public IIndexProvider GetIndexSource(int id)
+    public IIndexProvider GetIndexProvider(int id)
     {
         switch ((BindingId)id)
         {

@@ -31,7 +31,7 @@ partial class ControllerBase
             return states.Select(x => x.GetBankedProgramNumber()).Distinct().OrderBy(x => x);
         }
 
-        public string FormatItemLabel(int index)
+        public string GetItemLabel(int index)
         {
             var source = this.owner.CurrentSource();
             if (source != null)
@@ -52,7 +52,7 @@ partial class ControllerBase
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public string LabelPrefix()
+        public string GroupTitle()
         {
             return StringTable2.Get(-1952055486);
         }

@@ -24,7 +24,7 @@ partial class ControllerBase
             return Enumerable.Range(0, 255);
         }
 
-        public string FormatItemLabel(int index)
+        public string GetItemLabel(int index)
         {
             var source = this.owner.CurrentSource();
             if (source != null && index >= 0 && index < source.GetStates().Count)
@@ -41,7 +41,7 @@ partial class ControllerBase
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public string LabelPrefix()
+        public string GroupTitle()
         {
             return StringTable2.Get(-1952055648);
         }

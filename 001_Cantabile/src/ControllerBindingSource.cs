@@ -71,7 +71,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
         HostController.GetInstance().RemoveObserver(this);
     }
 
-    void IEngineStateListener.NotifyBindingPointDataChanged()
+    void IEngineStateListener.OnEngineStateChanged()
     {
         SetTarget(GetTarget());
     }
@@ -156,14 +156,14 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             _cd.Notify((int)BindingCommand.Bypass);
         }
 
-        bool mute = plugin != null ? plugin.GetMute() : false;
+        bool mute = plugin != null ? plugin.__n093b196472beccbe064f86f3() : false;
         if (_mute == null || _mute != mute)
         {
             _mute = mute;
             _cd.Notify((int)BindingCommand.Mute);
         }
 
-        bool solo = plugin != null ? plugin.GetSoloControl() : false;
+        bool solo = plugin != null ? plugin.__n137c1e99a2edaaf005e7e4df() : false;
         if (_solo == null || _solo != solo)
         {
             _solo = solo;
@@ -177,14 +177,14 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             _cd.Notify((int)BindingCommand.Gain);
         }
 
-        float pan = plugin != null ? plugin.GetPan() : 0;
+        float pan = plugin != null ? plugin.__nff1aee3282b4c32d127a57bf() : 0;
         if (_pan != pan)
         {
             _pan = pan;
             _cd.Notify((int)BindingCommand.Pan);
         }
 
-        float balance = plugin != null ? plugin.GetBalance() : 0;
+        float balance = plugin != null ? plugin.__n63852d7d008ef8ccd1f2a8cb() : 0;
         if (_balance != balance)
         {
             _balance = balance;
@@ -212,7 +212,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             _cd.Notify((int)BindingCommand.ConstrainRandomization);
         }
 
-        float mix = plugin != null ? plugin.GetMix() : 0;
+        float mix = plugin != null ? plugin.__needb3e2b535bce136645f06b() : 0;
         if (_mix != mix)
         {
             _mix = mix;
@@ -259,22 +259,22 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
         }
     }
 
-    IBindingSource BindingSource.GetSource()
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
     {
         return GetDataSource();
     }
 
-    string BindingSource.GetName()
+    string BindingSource.__n85c92a235eb4ba2cc6043d49()
     {
         return GetDisplayName();
     }
 
-    public SubscriptionTable GetNotifier()
+    public SubscriptionTable Notifier()
     {
         return _cd;
     }
 
-    string BindingSource.GetPath(bool withType)
+    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool withType)
     {
         return Localizer.Localize(StringTable2.Get(-1952079013));
     }
@@ -283,7 +283,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// The order and the flags decide what a controller lists. Extended adds exclusive mute,
     /// program commands and the editors. Indexed adds the program, metadata and run state readouts.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.BindingPoints(bool includeIndexed, bool includeExtended)
+    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool includeIndexed, bool includeExtended)
     {
         yield return new BindingPoint(
             (int)BindingCommand.Suspend,
@@ -533,7 +533,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// Applies a controller value. Switch ids treat a value above one half as on. Any id without a
     /// case, or any call with no target, is ignored.
     /// </summary>
-    void IBindingTarget.Invoke(int id, float value, uint flags, int parameter)
+    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(int id, float value, uint flags, int parameter)
     {
         var plugin = GetTarget();
         if (plugin == null)
@@ -562,10 +562,10 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
                 plugin.SetAudioBypass(ParameterBinding.IsAboveHalf(value));
                 return;
             case BindingCommand.Mute:
-                plugin.SetMute(ParameterBinding.IsAboveHalf(value));
+                plugin.__nbb852997e54d0c8e3405192a(ParameterBinding.IsAboveHalf(value));
                 return;
             case BindingCommand.ExclusiveMute:
-                plugin.GetHost().SetExclusiveMute(plugin, ParameterBinding.IsAboveHalf(value));
+                plugin.GetHost().SetExclusiveEnabled(plugin, ParameterBinding.IsAboveHalf(value));
                 return;
             case BindingCommand.Solo:
                 plugin.SetSoloControl(ParameterBinding.IsAboveHalf(value));
@@ -609,13 +609,13 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
                 plugin.SetGain(value);
                 return;
             case BindingCommand.Mix:
-                plugin.SetMix(value);
+                plugin.__n7fcf63a93e03f399f30974d2(value);
                 return;
             case BindingCommand.Pan:
-                plugin.SetPan(value);
+                plugin.__na28d512e76b8b6dfedb77796(value);
                 return;
             case BindingCommand.Balance:
-                plugin.SetBalance(value);
+                plugin.__nb829e3141258ddbd8fde93b5(value);
                 return;
             case BindingCommand.MorphPosition:
                 plugin.SetMorphPosition(value);
@@ -650,7 +650,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// Returns 0 when there is no target or the level index is invalid. Ids with no numeric value
     /// throw, including the command points, Name, UserNotes and MetadataText.
     /// </summary>
-    public float ReadBindingValue(int id)
+    public float __n21ff4eb60e60b9be9ee6a447(int id)
     {
         var plugin = GetTarget();
         if (plugin == null)
@@ -679,9 +679,9 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             // Exclusive mute reads back the plain mute state, because both points share that one
             // flag.
             case BindingCommand.ExclusiveMute:
-                return plugin.GetMute() ? 1 : 0;
+                return plugin.__n093b196472beccbe064f86f3() ? 1 : 0;
             case BindingCommand.Solo:
-                return plugin.GetSoloControl() ? 1 : 0;
+                return plugin.__n137c1e99a2edaaf005e7e4df() ? 1 : 0;
             case BindingCommand.IsRunning:
                 return plugin.GetRunMode() == RunMode.Running ? 1 : 0;
             case BindingCommand.IsStopped:
@@ -695,11 +695,11 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             case BindingCommand.Gain:
                 return plugin.GetGain();
             case BindingCommand.Mix:
-                return plugin.GetMix();
+                return plugin.__needb3e2b535bce136645f06b();
             case BindingCommand.Pan:
-                return plugin.GetPan();
+                return plugin.__nff1aee3282b4c32d127a57bf();
             case BindingCommand.Balance:
-                return plugin.GetBalance();
+                return plugin.__n63852d7d008ef8ccd1f2a8cb();
             case BindingCommand.MorphPosition:
                 return plugin.GetMorphPosition();
             case BindingCommand.ConstrainRandomization:
@@ -723,7 +723,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// Serves only the text points. With no target it returns an empty string, even for ids it
     /// would otherwise reject.
     /// </summary>
-    object IValueProvider.GetValue(int id)
+    object IValueProvider.__nf15eec13b80012269ba64e0e(int id)
     {
         var plugin = GetTarget();
         if (plugin == null)
@@ -749,7 +749,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// Level ids always span 0..1. Ids not listed here throw, including Gain, ProgramIndex and the
     /// switches, so callers must not rely on a range for those.
     /// </summary>
-    public FloatRange GetBindingRange(int id)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
     {
         if (id >= 1000)
             return new FloatRange(0, 1);
@@ -778,7 +778,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     }
 
     #region Context menu action handling
-    IIndexProvider IBindable.GetContextMenu(int index)
+    IIndexProvider IBindable.GetIndexProvider(int index)
     {
         // Only SelectProgram has a picker. Any other index gets null.
         if (index == (int)BindingCommand.SelectProgram)
@@ -836,12 +836,12 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             _session = plugin == null ? null : plugin.GetPluginInstance();
         }
 
-        string IndexProviderBase.GetTitle()
+        string IndexProviderBase.GroupTitle()
         {
             return Localizer.Localize(StringTable2.Get(-1952141806));
         }
 
-        IEnumerable<int> IndexProviderBase.ListChoice()
+        IEnumerable<int> IndexProviderBase.GetIndices()
         {
             if (_session == null)
                 return Enumerable.Range(0, 128);
@@ -850,13 +850,13 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             return Enumerable.Range(0, _session.GetLatency());
         }
 
-        string IIndexProvider.GetShortName(int choice)
+        string IIndexProvider.FormatIndexLabel(int choice)
         {
             // Choices are zero-based but shown one-based, so choice 0 is shown as 1.
             return string.Format(StringTable2.Get(-1952159161), choice + 1);
         }
 
-        string IndexProviderBase.GetDescription(int choice)
+        string IndexProviderBase.GetItemLabel(int choice)
         {
             if (_session != null)
             {
@@ -868,7 +868,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             }
         }
 
-        int IIndexProvider.ConvertTextToChoice(string text)
+        int IIndexProvider.ParseIndex(string text)
         {
             // Accepts 1..128 typed by the user and returns zero-based, so "1" becomes 0. This
             // limit applies even when the instance has a different program count.

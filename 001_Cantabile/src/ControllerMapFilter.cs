@@ -249,7 +249,7 @@ internal sealed class ControllerMapFilter : MidiFilterItem, IJsonLoaded
     public bool Clamp
     {
         get { return m_outOfRangeMode == OutOfRangeMode.Clamp; }
-        set { OutOfRangeMode = value ? OutOfRangeMode.Clamp : OutOfRangeMode.Ignore; }
+        set { OutOfRangeMode = value ? OutOfRangeMode.Clamp : OutOfRangeMode.Discard; }
     }
 
     [Configurable("sourceMinValue")]

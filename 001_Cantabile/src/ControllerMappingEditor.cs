@@ -160,9 +160,9 @@ public sealed class ControllerMappingEditor : MappingEditorBase
         this.m_docs.Text = docs;
     }
 
-    public override void OnMidiInput(View v, MidiMessage value)
+    public override void ApplyMidiMessage(View v, MidiMessage value)
     {
-        base.OnMidiInput(v, value);
+        base.ApplyMidiMessage(v, value);
     }
 
     /// <summary>

@@ -101,9 +101,9 @@ public sealed class ControllerMappingEditor2 : MappingEditorBase
         }
         this.hintLabel.Text = text;
     }
-    public override void __nc712693937cd2fcea523c153(View view, MidiMessage message)
+    public override void ApplyMidiMessage(View view, MidiMessage message)
     {
-        base.__nc712693937cd2fcea523c153(view, message);
+        base.ApplyMidiMessage(view, message);
     }
     TextBase GetPatternField()
     {

@@ -20,7 +20,7 @@ public sealed class ControllerMappingPanel : MappingEditorBase
 
 	public override View BuildView()
 	{
-		var labelSource = _filter.GetOwner().GetLabelSource();
+		var labelSource = _filter.GetOwner().GetRouting();
 
 		_channelBar = new MidiChannelBar() { Changed = CommitChange };
 
@@ -33,7 +33,7 @@ public sealed class ControllerMappingPanel : MappingEditorBase
 
 		_param = new ComboBox<int>();
 		_param.SelectionChanged = CommitChange;
-		_param.FormatItem = index => labelSource.GetLabel(index);
+		_param.FormatItem = index => labelSource.GetText(index);
 
 		_paramMin = new DoubleField() { Width = 55, Changed = CommitChange, Step = 0.01, MinValue = 0.0, MaxValue = 1.0 };
 		_paramMax = new DoubleField() { Width = 55, Changed = CommitChange, Step = 0.01, MinValue = 0.0, MaxValue = 1.0 };
@@ -75,7 +75,7 @@ public sealed class ControllerMappingPanel : MappingEditorBase
 		}
 		else
 		{
-			_param.Items.AddRange(labelSource.GetLabels().Select(x => x.Key));
+			_param.Items.AddRange(labelSource.EnumerateEntries().Select(x => x.Key));
 		}
 
 		return layout;
@@ -103,7 +103,7 @@ public sealed class ControllerMappingPanel : MappingEditorBase
 		_filter.ParamMax = (float)_paramMax.Value;
 	}
 
-	public override void OnMidiMessage(View view, MidiMessage message)
+	public override void ApplyMidiMessage(View view, MidiMessage message)
 	{
 		if (view == _sourceMin || view == _sourceMax)
 		{
@@ -114,6 +114,6 @@ public sealed class ControllerMappingPanel : MappingEditorBase
 				field.OnChanged();
 			}
 		}
-		base.OnMidiMessage(view, message);
+		base.ApplyMidiMessage(view, message);
 	}
 }

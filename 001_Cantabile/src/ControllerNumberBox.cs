@@ -7,7 +7,7 @@ using System;
 /// Text box for a controller value that clamps to [minimum, maximum]. When any special text is
 /// enabled, a negative value is shown as that special entry instead of a number.
 /// </summary>
-internal sealed class ControllerNumberBox : TextField
+internal sealed partial class ControllerNumberBox : TextField
 {
     public ControllerNumberBox()
     {

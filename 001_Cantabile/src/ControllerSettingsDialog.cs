@@ -15,7 +15,7 @@ public sealed class ControllerSettingsDialog : Dialog, ChannelListPanel.IPanelOp
         this.m_rack = rack;
         m_panel = new ChannelListPanel();
         Resizeable = true;
-        Title = string.Format(Localizer.Localize("MuteSoloMapDialog_Title"), rack.GetName());
+        Title = string.Format(Localizer.Localize("MuteSoloMapDialog_Title"), rack.ReadName());
         MinimumSize = new Size(540, 300);
 
         var layout = new LinearLayout(Orientation.Vertical);
@@ -40,21 +40,21 @@ public sealed class ControllerSettingsDialog : Dialog, ChannelListPanel.IPanelOp
         m_rack.CommitMidiPorts(m_panel.GetItems().Cast<MidiEndpoint>().ToList());
     }
 
-    public bool IsGrouped
+    public bool IsGrouped()
     {
         // Panel options: grouped and secondary-only, with no primary entries, defaults, aliases,
         // sub-entries or per-item enabling.
-        get { return true; }
+        return true;
     }
 
-    public bool AllowsSecondary
+    public bool AllowsSecondary()
     {
-        get { return true; }
+        return true;
     }
 
-    public bool AllowsPrimary
+    public bool AllowsPrimary()
     {
-        get { return false; }
+        return false;
     }
 
     public bool SupportsDefault(bool bMapIn)
@@ -62,19 +62,19 @@ public sealed class ControllerSettingsDialog : Dialog, ChannelListPanel.IPanelOp
         return false;
     }
 
-    public bool ShowsAliases
+    public bool ShowsAliases()
     {
-        get { return false; }
+        return false;
     }
 
-    public bool HasSubEntries
+    public bool HasSubEntries()
     {
-        get { return false; }
+        return false;
     }
 
-    public bool SupportsEnabling
+    public bool SupportsEnabling()
     {
-        get { return false; }
+        return false;
     }
 
     public IEnumerable<ChannelBase> GetInitialItems()
@@ -98,14 +98,14 @@ public sealed class ControllerSettingsDialog : Dialog, ChannelListPanel.IPanelOp
         return label;
     }
 
-    public string GetClipboardFormat
+    public string GetClipboardFormat()
     {
-        get { return "MuteSoloMapDialog"; }
+        return "MuteSoloMapDialog";
     }
 
-    public Type ItemType
+    public Type GetItemType()
     {
-        get { return typeof(MidiBindingSource); }
+        return typeof(MidiBindingSource);
     }
 
     private ChannelListPanel m_panel;

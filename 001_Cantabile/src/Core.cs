@@ -11,6 +11,8 @@ public sealed class ChannelGroup : AttachableObject, IAttachable, PetaJson.IJson
 {
     public System.Action Updated;
     public System.Action AnyEnabledChanged;
+    // Raised after every change of the item list (views refresh their labels).
+    public event System.Action Changed;
     
     [Configurable("items", IsRequired = true)]
     private ObservableList2<MidiFilterItem> _items=new ObservableList2<MidiFilterItem>();
@@ -53,6 +55,8 @@ public sealed class ChannelGroup : AttachableObject, IAttachable, PetaJson.IJson
     {
         if (Updated != null)
             Updated();
+        if (Changed != null)
+            Changed();
         // Recomputed on every list change; an empty list gives false.
         SetAnyEnabled(System.Linq.Enumerable.Any((IEnumerable<MidiFilterItem>)_items, (a) => a.Enabled));
     }
@@ -101,7 +105,7 @@ public sealed class ChannelGroup : AttachableObject, IAttachable, PetaJson.IJson
     public void SetRouting(ILabelSource routing)
     {
         _routing=routing;
-        MakeArgument(5, routing==null ? IntPtr.Zero : routing.GetNodeHandle());
+        MakeArgument(5, routing==null ? IntPtr.Zero : routing.GetNativeHandle());
     }
 
     public BindableHandle GetInputs()
@@ -164,13 +168,13 @@ public sealed class ChannelGroup : AttachableObject, IAttachable, PetaJson.IJson
     /// Remembers the wrapper that attached, and returns this group's native handle so the parent
     /// can link to it.
     /// </summary>
-    IntPtr IAttachable.Attach(object wrapper)
+    IntPtr IAttachable.__ncca4c36de2b291511b068807(object wrapper)
     {
         _wrapper=wrapper;
         return MakeArgument(1);
     }
     
-    void IAttachable.Detach()
+    void IAttachable.__n5e98ab16f030d9167e02323f()
     {
         _wrapper=null;
     }

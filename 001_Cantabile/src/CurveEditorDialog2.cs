@@ -1,4 +1,5 @@
 using System;
+using Cantabile;
 using Cantabile.Core;
 using GuiKit;
 using GuiKit.Forms;

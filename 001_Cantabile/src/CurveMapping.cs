@@ -33,7 +33,7 @@ public sealed class CurveMapping : NativeObject
             // Each setter stores the field and pushes it to the native side under a fixed slot
             // index (0 to 5). The getters read only the C# copy, so the two stay in step only
             // through these setters.
-            omi(0, inputMin = value);
+            MakeArgument(0, inputMin = value);
         }
     }
 
@@ -46,7 +46,7 @@ public sealed class CurveMapping : NativeObject
         }
         set
         {
-            omi(1, inputMax = value);
+            MakeArgument(1, inputMax = value);
         }
     }
 
@@ -59,7 +59,7 @@ public sealed class CurveMapping : NativeObject
         }
         set
         {
-            omi(2, outputMin = value);
+            MakeArgument(2, outputMin = value);
         }
     }
 
@@ -72,7 +72,7 @@ public sealed class CurveMapping : NativeObject
         }
         set
         {
-            omi(3, outputMax = value);
+            MakeArgument(3, outputMax = value);
         }
     }
 
@@ -85,7 +85,7 @@ public sealed class CurveMapping : NativeObject
         }
         set
         {
-            omi(4, (int)(curveKind = value));
+            MakeArgument(4, (int)(curveKind = value));
         }
     }
 
@@ -98,7 +98,7 @@ public sealed class CurveMapping : NativeObject
         }
         set
         {
-            omi(5, curveAmount = value);
+            MakeArgument(5, curveAmount = value);
         }
     }
 

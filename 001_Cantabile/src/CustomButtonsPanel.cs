@@ -459,7 +459,7 @@ public sealed class CustomButtonsPanel : Splitter
             if (p != performer)
                 return;
 
-            performer.ChangeState(o, mo.UserSelected);
+            performer.ChangeState(o, MakeCurrentFlags.UserInterface);
         });
         popup.AddItems(performer.GetStates());
         popup.SelectItem(performer.GetCurrentState());
@@ -815,13 +815,13 @@ public sealed class CustomButtonsPanel : Splitter
         {
             // Find IO
             var engine = HostController.GetInstance().GetAudioEngine();
-            var performer = engine.qyc(Localizer.Localize(StringTable2.cca(-1952078528)));
+            var performer = engine.FindMidiSender(Localizer.Localize(StringTable2.cca(-1952078528)));
             // Without the named output port no event is sent.
             if (performer == null)
                 return;
     
             // Trigger the event
-            performer.kch().why(null, true, MidiChannel, MidiEventKind, MidiController, value, 0);
+            performer.GetControllerOutput().Send(null, true, MidiChannel, MidiEventKind, MidiController, value, 0);
         }
 
         private void OnInteractControllerClick()

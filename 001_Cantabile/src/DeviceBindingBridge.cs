@@ -76,7 +76,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         };
     }
 
-    void IEngineStateListener.RefreshFromSource()
+    void IEngineStateListener.OnEngineStateChanged()
     {
         SetSource(GetSource());
     }
@@ -128,7 +128,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
     void OnPropChanged()
     {
         var state = GetSource();
-        var newRunMode = state != null ? state.GetRunMode() : RunMode.Stopped;
+        var newRunMode = state != null ? state.GetRunMode() : RunMode.Unloaded;
 
         if (newRunMode != lastRunMode)
         {
@@ -146,7 +146,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
             updateDebouncer.Notify(12);
         }
 
-        var muted = state != null ? state.IsMuted() : false;
+        var muted = state != null ? state.GetSoloEnabled() : false;
         if (lastMuted == null || lastMuted.Value != muted)
         {
             lastMuted = muted;
@@ -220,12 +220,12 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         }
     }
 
-    IBindingSource BindingSource.GetBindingDescriptor()
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
     {
         return GetDescriptor();
     }
 
-    string BindingSource.GetBindingDisplayName()
+    string BindingSource.__n85c92a235eb4ba2cc6043d49()
     {
         return GetDisplayName();
     }
@@ -235,7 +235,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         return updateDebouncer;
     }
 
-    string BindingSource.GetOffLabel(bool a)
+    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool a)
     {
         return Localizer.Localize(StringTable2.Lookup(-1952079013));
     }
@@ -244,7 +244,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
     /// Point ids 4, 5 and 6 can be listed twice when both flags are set, once with the extended
     /// label and once with the meter label.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.GetBindingPoints(bool includeMeters, bool includeExtended)
+    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool includeMeters, bool includeExtended)
     {
         if (includeExtended)
         {
@@ -287,7 +287,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         yield return new BindingPoint(17, StringTable2.Lookup(-1952163479), StringTable2.Lookup(-1952088030), BindingPointKind.Integer, BindingPointParameterKind.None);
     }
 
-    void IBindingTarget.SetValue(int id, float value, uint mask, int sender)
+    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(int id, float value, uint mask, int sender)
     {
         var host = GetSource();
         if (host == null)
@@ -300,7 +300,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
             case PointId.Running:
                 // Switch points treat values above one half as on, so a 0 to 1 controller toggles
                 // around its midpoint.
-                host.ChangeRunMode(ParameterBinding.IsAboveHalf(value) ? RunMode.Running : RunMode.Stopped);
+                host.ChangeRunMode(ParameterBinding.IsAboveHalf(value) ? RunMode.Running : RunMode.Suspended);
                 return;
 
             // The Muted point writes the solo flag, while GetValue reports it from IsMuted.
@@ -383,7 +383,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         }
     }
 
-    float IBindingTarget.GetValue(int id)
+    float IBindingTarget.__n21ff4eb60e60b9be9ee6a447(int id)
     {
         var host = GetSource();
         if (host == null)
@@ -401,7 +401,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
 
             case PointId.Muted:
             case PointId.Exclusive:
-                return host.IsMuted() ? 1 : 0;
+                return host.GetSoloEnabled() ? 1 : 0;
 
             case PointId.SoloControl:
                 return host.GetSoloControlEnabled() ? 1 : 0;
@@ -436,7 +436,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         }
     }
 
-    object IValueProvider.GetText(int id)
+    object IValueProvider.__nf15eec13b80012269ba64e0e(int id)
     {
         var host = GetSource();
         if (host == null)
@@ -462,7 +462,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
     /// Only these three points declare a range. Any other id throws, so callers must ask only for
     /// these.
     /// </summary>
-    FloatRange IBindingTarget.GetRange(int id)
+    FloatRange IBindingTarget.__nebcecbef9298a68c78d6a31e(int id)
     {
         switch ((PointId)id)
         {

@@ -64,7 +64,7 @@ public class DeviceControl : LinkedItemHost
         // then notified.
         MakeArgument(2007, m_level = level);
         if (GetLink() != null)
-            GetLink().vte();
+            GetLink().RaiseTransportChanged();
     }
     public int GetRangeStart()
     {

@@ -70,7 +70,7 @@ public sealed class DiagnosticsPanel : LinearLayout, IListProvider
 		// the same number of rows either way.
 		if (HostController.GetInstance().GetAudioEngine().AudioDriverSpec != null)
 		{
-			items.Add(new DiagnosticItem(HostController.GetInstance().GetAudioEngine().AudioDriverSpec.nqm()));
+			items.Add(new DiagnosticItem(HostController.GetInstance().GetAudioEngine().AudioDriverSpec.GetDisplayName()));
 		}
 		else
 		{

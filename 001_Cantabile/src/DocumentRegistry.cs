@@ -15,7 +15,7 @@ public sealed class ItemRegistry
 	public ItemRegistry(HostController owner)
 	{
 		this.host = owner;
-		this.host.GetAudioEngine().qzp().gtq(StringTable2.cca(-1952157404), new Func<string>(this.GetCountText));
+		this.host.GetAudioEngine().GetVariables().SetVariable(StringTable2.cca(-1952157404), new Func<string>(this.GetCountText));
 	}
 	public void RenameItem(string title, string file)
 	{
@@ -87,7 +87,7 @@ public sealed class ItemRegistry
 					}
 				}
 				this.entries.Add(registryEntry);
-				this.host.GetAudioEngine().qzp().gts(StringTable2.cca(-1952157404));
+				this.host.GetAudioEngine().GetVariables().Notify(StringTable2.cca(-1952157404));
 			}
 			// A document is loaded or activated only on its first reference. Later acquires just
 			// raise the count, so loadAction is ignored for a document that is already held.
@@ -127,7 +127,7 @@ public sealed class ItemRegistry
 				registryEntry = new ItemRegistry.ItemEntry();
 				registryEntry.Item = document;
 				this.entries.Add(registryEntry);
-				this.host.GetAudioEngine().qzp().gts(StringTable2.cca(-1952157404));
+				this.host.GetAudioEngine().GetVariables().Notify(StringTable2.cca(-1952157404));
 			}
 			if (registryEntry.RefCount == 0)
 			{
@@ -251,7 +251,7 @@ public sealed class ItemRegistry
 			// The entry is removed before unloading, so handlers run during unload no longer see
 			// this document in GetItems or GetCount.
 			this.entries.Remove(registryEntry);
-			this.host.GetAudioEngine().qzp().gts(StringTable2.cca(-1952157404));
+			this.host.GetAudioEngine().GetVariables().Notify(StringTable2.cca(-1952157404));
 			this.LogCounts();
 			if (unloadAction != null)
 			{
@@ -290,7 +290,7 @@ public sealed class ItemRegistry
 				DebugLog.Error(StringTable2.cca(-1952155983));
 				this.LogCounts();
 				registryEntry.Item.OnInitialized();
-				this.host.GetLogManager().khj(registryEntry.Item);
+				this.host.GetLogManager().AddNode(registryEntry.Item);
 				registryEntry.Item.OnActivated();
 				DebugLog.Error(StringTable2.cca(-1952155809));
 			}
@@ -322,7 +322,7 @@ public sealed class ItemRegistry
 					((ILifecycle)doc).__n12ffcab87ee8cb704e57cd40();
 					registryEntry.Suspended = true;
 					registryEntry.Paused = true;
-					this.host.GetAudioEngine().qwz().umo();
+					this.host.GetAudioEngine().GetDispatcher().Flush();
 				}
 				DebugLog.Error(StringTable2.cca(-1952155857));
 				this.LogCounts();
@@ -330,7 +330,7 @@ public sealed class ItemRegistry
 				{
 					registryEntry.Item.OnDeactivated();
 				}
-				this.host.GetLogManager().khk(registryEntry.Item);
+				this.host.GetLogManager().RemoveNode(registryEntry.Item);
 				registryEntry.Item.OnUnloaded();
 				DebugLog.Error(StringTable2.cca(-1952155689));
 			}
@@ -432,7 +432,7 @@ public sealed class ItemRegistry
 		}
 	}
 }
-internal sealed class PropertyAccessor
+internal sealed partial class PropertyAccessor
 {
 	public string Name;
 	public bool IsEnabled;
@@ -480,7 +480,7 @@ internal sealed class IndexSwapCommand : ReversibleAction<RackDocument>
 	{
 		this.collection.Move(this.fromIndex, this.toIndex);
 	}
-	public override void __nc440d94e6112b5aadfe3ae2b(RackDocument document2)
+	public override void Revert(RackDocument document2)
 	{
 		// Undo repeats the move with the indices reversed. Moving an entry from a to b and then
 		// from b to a restores the list order.
@@ -756,9 +756,9 @@ public static class SongSaver
 				{
 					return false;
 				}
-				if (AppInfo.HasEdition(FeatureFlag.SetLists) && HostController.GetInstance().GetCurrentSetList() != null && !string.IsNullOrEmpty(HostController.GetInstance().GetCurrentSetList().mgg()) && MessageBox.PromptYesNo(string.Format(Localizer.Localize(StringTable2.cca(-1952178207)), Path.GetFileNameWithoutExtension(dialog.FileName), Path.GetFileNameWithoutExtension(HostController.GetInstance().GetCurrentSetList().mgg()))))
+				if (AppInfo.HasEdition(FeatureFlag.SetLists) && HostController.GetInstance().GetCurrentSetList() != null && !string.IsNullOrEmpty(HostController.GetInstance().GetCurrentSetList().GetFilePath()) && MessageBox.PromptYesNo(string.Format(Localizer.Localize(StringTable2.cca(-1952178207)), Path.GetFileNameWithoutExtension(dialog.FileName), Path.GetFileNameWithoutExtension(HostController.GetInstance().GetCurrentSetList().GetFilePath()))))
 				{
-					AppHost.Shell.iic().jjr().pyw().edd(new string[]
+					AppHost.Shell.iic().GetSetListPanel().GetCommands().AddSongFiles(new string[]
 					{
 						dialog.FileName
 					});

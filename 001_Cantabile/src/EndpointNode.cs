@@ -44,7 +44,7 @@ public sealed class EndpointNode : AttachableObject, IAttachable
             }
             _target = target;
             // Native argument slot 1 holds the target's attachment handle, or zero when cleared.
-            SetArgument(1, (_target == null) ? System.IntPtr.Zero : _target.Attach(this));
+            MakeArgument(1, (_target == null) ? System.IntPtr.Zero : _target.Attach(this));
         }
 
         private MidiEventCallback GetCallback()
@@ -57,7 +57,7 @@ public sealed class EndpointNode : AttachableObject, IAttachable
             _callback = callback;
             // Argument slot 0 passes the delegate to native code; the field keeps it referenced so
             // it is not collected while native code may call it.
-            SetArgument(0, callback);
+            MakeArgument(0, callback);
         }
 
         public System.Action<MidiMessage> GetHandler()
@@ -102,13 +102,13 @@ public sealed class EndpointNode : AttachableObject, IAttachable
         /// <summary>
         /// Records the owner and hands it argument slot 2 as the attachment handle.
         /// </summary>
-        nint IAttachable.Attach(object owner)
+        nint IAttachable.__ncca4c36de2b291511b068807(object owner)
         {
             _owner = owner;
             return MakeArgument(2);
         }
 
-        void IAttachable.Detach()
+        void IAttachable.__n5e98ab16f030d9167e02323f()
         {
             _owner = null;
         }

@@ -72,7 +72,7 @@ internal sealed class ExpressionDialog : Dialog
         // Skipping this would leave the previous binding subscribed and still pushing results into
         // the field.
         ReleaseBinding();
-        state.evaluator = HostController.GetInstance().GetAudioEngine().qzn();
+        state.evaluator = HostController.GetInstance().GetAudioEngine().GetBindingTemplate();
         binding = state.evaluator.Parse(inputField.Text);
         // Renders once right away so the field is filled even before the first change
         // notification.
@@ -86,7 +86,7 @@ internal sealed class ExpressionDialog : Dialog
     {
         if (binding != null)
         {
-            HostController.GetInstance().GetAudioEngine().qzn().Unsubscribe(binding, null);
+            HostController.GetInstance().GetAudioEngine().GetBindingTemplate().Unsubscribe(binding, null);
             binding = null;
         }
     }

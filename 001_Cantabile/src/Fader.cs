@@ -18,7 +18,7 @@ internal sealed class Fader : AttachableObject, AudioNode {
 	public void SetTarget(AudioNode node) {
 		target = node;
 		// A null target is forwarded as IntPtr.Zero, while the field still records null.
-		omi(0, (node == null) ? IntPtr.Zero : node.__n19e47021c51335edb26b5c1f());
+		MakeArgument(0, (node == null) ? IntPtr.Zero : node.__n19e47021c51335edb26b5c1f());
 	}
 
 	public float GetLevel() {
@@ -31,7 +31,7 @@ internal sealed class Fader : AttachableObject, AudioNode {
 	/// </summary>
 	public void SetLevel(float value) {
 		level = value;
-		omi(1, value);
+		MakeArgument(1, value);
 	}
 
 	public float GetRatio() {
@@ -40,7 +40,7 @@ internal sealed class Fader : AttachableObject, AudioNode {
 
 	public void SetRatio(float value) {
 		ratio = value;
-		omi(2, value);
+		MakeArgument(2, value);
 	}
 
 	IntPtr AudioNode.__n19e47021c51335edb26b5c1f() {
@@ -50,9 +50,9 @@ internal sealed class Fader : AttachableObject, AudioNode {
 	/// <summary>
 	/// Without a target this returns 0 instead of throwing.
 	/// </summary>
-	int AudioNode.__n1d48ce02dc02b3197989e811() {
+	int AudioNode.GetChannelCount() {
 		if (target != null) {
-			return target.__n1d48ce02dc02b3197989e811();
+			return target.GetChannelCount();
 		}
 		return 0;
 	}

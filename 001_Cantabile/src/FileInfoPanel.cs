@@ -213,22 +213,22 @@ sealed class FileInfoPanel : LinearLayout, IListProvider
         if (fileInfo.threadId == 0)
             return "";
         else
-            return String.Format("{0:F1}", fileInfo.stackSnapshot.GetTotal());
+            return String.Format("{0:F1}", fileInfo.stackSnapshot.GetHitPercent());
     }
     string GetBars()
     {
         if (fileInfo.threadId == 0)
             return "";
         else
-            return String.Format("{0:F1}", fileInfo.stackSnapshot.GetAverage());
+            return String.Format("{0:F1}", fileInfo.stackSnapshot.GetMissPercent());
     }
     private string GetPeakSize()
     {
-        return SizeToString(fileInfo.startState.PeakSize);
+        return SizeToString(fileInfo.startState.HighKey);
     }
     private string GetCurrentSize()
     {
-        return SizeToString(fileInfo.startState.CurrentSize);
+        return SizeToString(fileInfo.startState.LowKey);
     }
     private string GetTempoChangeCount()
     {

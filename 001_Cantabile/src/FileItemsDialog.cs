@@ -108,8 +108,8 @@ public sealed class FileItemsDialog : Dialog, RoutingPanel.IRoutingHost
         return StringTable2.cca(-1952092862);
     }
 
-    public Type MappingItemType => typeof(AudioPort2);
-    public Type PropertySheetType => typeof(PortSourceStub);
+    public Type GetGroupType() => typeof(AudioPort2);
+    public Type GetChannelType() => typeof(PortSourceStub);
 
     #endregion
 }

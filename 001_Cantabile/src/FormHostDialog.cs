@@ -33,7 +33,7 @@ internal sealed class FormHostDialog : Dialog
             },
         };
 
-        ShowForm(initial);
+        NavigateTo(initial);
 
         this.EscapeKeyCloses = true;
     }
@@ -52,7 +52,7 @@ internal sealed class FormHostDialog : Dialog
     /// Replaces the hosted page: stray subviews are removed, the old page is detached and its form
     /// disposed, then the new page is wrapped in a fresh form.
     /// </summary>
-    public void ShowForm(HostedLayout dlg)
+    public void NavigateTo(HostedLayout dlg)
     {
         foreach (var i in _dialog.SubViews.Where(a => _currentForm != a).ToList())
         {

@@ -20,7 +20,7 @@ class LocalizedButton : GuiKit.Composited.Button
 	public LocalizedButton(string keyCode = null)
 		: base (string.Empty)
 	{
-		this.monitor = HostController.GetInstance().GetAudioEngine().qzn();
+		this.monitor = HostController.GetInstance().GetAudioEngine().GetBindingTemplate();
 		SetKey(keyCode);
 	}
 

@@ -46,7 +46,7 @@ internal sealed class GridSizeControl : LinkedItemHost
             // bits is cut off.
             MakeArgument(0, (newWidth << 16) | (newHeight & 0xFFFF));
             if (GetLink() != null)
-                GetLink().vte();
+                GetLink().RaiseTransportChanged();
         }
     }
 
@@ -62,7 +62,7 @@ internal sealed class GridSizeControl : LinkedItemHost
             range = value;
             MakeArgument(1, range);
             if (GetLink() != null)
-                GetLink().vte();
+                GetLink().RaiseTransportChanged();
         }
     }
 }

@@ -492,7 +492,7 @@ public abstract class GroupedListBase : ListPanelBase, IListProvider
     {
         // Only when the current row is a child; the selection then moves to its group row.
         if (CurrentPosition().Value >= 0)
-            list.MoveCurrentItem(FindFlatIndex(CurrentPosition().Key), SelectMode.SetCurrent, true);
+            list.MoveCurrentItem(FindFlatIndex(CurrentPosition().Key), SelectMode.Move, true);
     }
 
     #region IListProvider Members

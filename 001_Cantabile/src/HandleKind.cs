@@ -45,4 +45,6 @@ public enum HandleKind
     Transport,
     VoiceSlotHost,
     WaveRecorder,
+    FileDevice,
+    MidiSender,
 }

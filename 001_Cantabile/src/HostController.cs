@@ -394,11 +394,11 @@ public sealed class HostController
         m_audioEngine = new MetronomeSettings();
         // Restart and transport handlers are attached before anything else can start the engine,
         // so no early event is missed.
-        m_audioEngine.GetDriver().AddRestartRequestedHandler(OnRestartRequested);
-        m_audioEngine.GetDriver().AddRestartNeededHandler(OnRestartNeeded);
+        m_audioEngine.GetAudioCore().AddReadyHandler(OnRestartRequested);
+        m_audioEngine.GetAudioCore().AddUpdateHandler(OnRestartNeeded);
         m_audioEngine.AddTransportChangedHandler(OnTransportChanged);
         m_audioEngine.AddTransportResetHandler(OnTransportChanged);
-        m_audioEngine.GetDriver().GetProfiler().SampleCompleted = OnProfilerSample;
+        m_audioEngine.GetAudioCore().GetBufferManager().SampleCompleted = OnProfilerSample;
 
         m_scheduler = new ReactiveScheduler(this);
         m_registry = new ItemRegistry(this);
@@ -434,7 +434,7 @@ public sealed class HostController
     {
         TransportState state = TransportState.Stopped;
         if (m_audioEngine.GetTransport() != null)
-            state = m_audioEngine.GetTransport().GetState();
+            state = m_audioEngine.GetTransport().GetTransportState();
 
         // When the state did not change, only the status text is refreshed and no event reaches
         // the documents.
@@ -510,7 +510,7 @@ public sealed class HostController
             return null;
         if (player.CurrentFile() == null)
             return null;
-        return player.CurrentFile().GetPath();
+        return player.CurrentFile().GetFilePath();
     }
 
     private string GetSelectedMediaFile()
@@ -520,17 +520,17 @@ public sealed class HostController
             return null;
         if (player.CurrentFile() == null)
             return null;
-        return player.CurrentFile().GetPath();
+        return player.CurrentFile().GetFilePath();
     }
 
     private string GetSessionMediaFile()
     {
-        MediaPlayerRack player = GetCurrentSong().GetSessionController().GetSelectedItem() as MediaPlayerRack;
+        MediaPlayerRack player = GetCurrentSong().GetSessionController().GetCurrent() as MediaPlayerRack;
         if (player == null)
             return null;
         if (player.CurrentFile() == null)
             return null;
-        return player.CurrentFile().GetPath();
+        return player.CurrentFile().GetFilePath();
     }
 
     [Configurable("musicalTransportPosition")]
@@ -607,7 +607,7 @@ public sealed class HostController
             if (GetCurrentSetList() != null)
             {
                 if (GetCurrentSetList().GetActiveItem() != null)
-                    return ProgramNumberConverter.FormatProgramNumber(GetCurrentSetList().GetActiveItem().GetProgramNumber());
+                    return ProgramNumberConverter.FormatProgramNumber(GetCurrentSetList().GetActiveItem().GetBankedProgramNumber());
                 return string.Empty;
             }
             return string.Empty;
@@ -617,7 +617,7 @@ public sealed class HostController
             if (GetCurrentSetList() != null)
             {
                 if (GetCurrentSetList().GetActiveItem() != null)
-                    return GetCurrentSetList().GetActiveItem().GetName();
+                    return GetCurrentSetList().GetActiveItem().GetSongName();
                 return string.Empty;
             }
             return string.Empty;
@@ -690,7 +690,7 @@ public sealed class HostController
         {
             if (GetAudioEngine().GetTransport() != null)
             {
-                TransportState state = GetAudioEngine().GetTransport().GetState();
+                TransportState state = GetAudioEngine().GetTransport().GetTransportState();
                 if (state == TransportState.Playing)
                     return Localizer.Localize(StringTable2.Get(-1952062789));
                 if (state == TransportState.Paused)
@@ -702,7 +702,7 @@ public sealed class HostController
         {
             if (GetAudioEngine().GetTransport() == null)
                 return StringTable2.Get(-1952062836);
-            NativeResult position = GetAudioEngine().GetTransport().GetPosition();
+            NativeResult position = GetAudioEngine().GetTransport().GetTimeSignature();
             if (m_musicalTransportPosition)
             {
                 // Converts the quarter-note distance from the bar start into beats of the current
@@ -713,47 +713,47 @@ public sealed class HostController
             }
             // The sample position is turned into microseconds and then divided by 1e6 to give
             // seconds for the formatter.
-            return TimeSpanFormatter.FormatTimeSpan(GetAudioEngine().GetTransport().SamplesToMicroseconds(position.SamplePosition) / 1e+06);
+            return TimeSpanFormatter.FormatTimeSpan(GetAudioEngine().GetTransport().TicksToMicros(position.SamplePosition) / 1e+06);
         });
         variables.SetVariable(StringTable2.Get(-1952064727), () =>
         {
             if (GetAudioEngine().GetTransport() == null)
                 return StringTable2.Get(-1952062836);
-            NativeResult position = GetAudioEngine().GetTransport().GetPosition();
+            NativeResult position = GetAudioEngine().GetTransport().GetTimeSignature();
             if (m_musicalTransportPosition)
             {
                 // Same beat conversion as the full position, passed to the truncated formatter.
                 double beats = (position.PpqPosition - position.BarStartPpq) * position.TimeSigDenominator / 4d;
                 return MusicalPosition.FormatTruncated(position.BarNumber, beats);
             }
-            return TimeSpanFormatter.FormatTimeSpanDetailed(GetAudioEngine().GetTransport().SamplesToMicroseconds(position.SamplePosition) / 1e+06);
+            return TimeSpanFormatter.FormatTimeSpanDetailed(GetAudioEngine().GetTransport().TicksToMicros(position.SamplePosition) / 1e+06);
         });
         variables.SetVariable(StringTable2.Get(-1952064564), () =>
         {
             if (GetAudioEngine().GetTransport() == null)
                 return StringTable2.Get(-1952062836);
-            NativeResult position = GetAudioEngine().GetTransport().GetPosition();
+            NativeResult position = GetAudioEngine().GetTransport().GetTimeSignature();
             return string.Format(StringTable2.Get(-1952062625), position.TimeSigNumerator, position.TimeSigDenominator);
         });
         variables.SetVariable(StringTable2.Get(-1952064520), () =>
         {
             if (GetAudioEngine().GetTransport() == null)
                 return StringTable2.Get(-1952062836);
-            NativeResult position = GetAudioEngine().GetTransport().GetPosition();
+            NativeResult position = GetAudioEngine().GetTransport().GetTimeSignature();
             return position.TimeSigNumerator.ToString();
         });
         variables.SetVariable(StringTable2.Get(-1952064609), () =>
         {
             if (GetAudioEngine().GetTransport() == null)
                 return StringTable2.Get(-1952062836);
-            NativeResult position = GetAudioEngine().GetTransport().GetPosition();
+            NativeResult position = GetAudioEngine().GetTransport().GetTimeSignature();
             return position.TimeSigDenominator.ToString();
         });
         variables.SetVariable(StringTable2.Get(-1952064580), () =>
         {
             if (GetAudioEngine().GetTransport() == null)
                 return StringTable2.Get(-1952062836);
-            NativeResult position = GetAudioEngine().GetTransport().GetPosition();
+            NativeResult position = GetAudioEngine().GetTransport().GetTimeSignature();
             return position.Tempo.ToString(StringTable2.Get(-1952062643));
         });
 
@@ -768,13 +768,13 @@ public sealed class HostController
         {
             if (!GetAudioEngine().IsRunning())
                 return StringTable2.Get(-1952062836);
-            return GetAudioEngine().GetDriver().GetFormat().GetSampleRate().ToString();
+            return GetAudioEngine().GetAudioCore().GetHostPlugin().GetSampleRate().ToString();
         });
         variables.SetVariable(StringTable2.Get(-1952065459), () =>
         {
             if (!GetAudioEngine().IsRunning())
                 return StringTable2.Get(-1952062836);
-            if (GetAudioEngine().GetDriver().GetDropoutCount() <= 0)
+            if (GetAudioEngine().GetDropoutCount() <= 0)
                 return Localizer.Localize(StringTable2.Get(-1952062652));
             return Localizer.Localize(StringTable2.Get(-1952062612));
         });
@@ -782,7 +782,7 @@ public sealed class HostController
         {
             if (!GetAudioEngine().IsRunning())
                 return StringTable2.Get(-1952062836);
-            return GetAudioEngine().GetDriver().GetFormat().GetLatency().ToString(StringTable2.Get(-1952062700));
+            return GetAudioEngine().GetAudioCore().GetHostPlugin().GetLatency().ToString(StringTable2.Get(-1952062700));
         });
 
         // Transpose
@@ -796,51 +796,51 @@ public sealed class HostController
 
     public void RefreshSongStatus()
     {
-        GetAudioEngine().GetNotifier().BeginUpdate();
+        GetAudioEngine().GetTimingProbe().BeginBatch();
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952066533));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952066552));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952066504));
         RefreshSelectionStatus();
-        GetAudioEngine().GetNotifier().EndUpdate();
+        GetAudioEngine().GetTimingProbe().EndBatch();
     }
 
     public void RefreshSelectionStatus()
     {
-        GetAudioEngine().GetNotifier().BeginUpdate();
+        GetAudioEngine().GetTimingProbe().BeginBatch();
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064679));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064694));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064642));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064658));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064836));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064851));
-        GetAudioEngine().GetNotifier().EndUpdate();
+        GetAudioEngine().GetTimingProbe().EndBatch();
     }
 
     public void RefreshSetListStatus()
     {
-        GetAudioEngine().GetNotifier().BeginUpdate();
+        GetAudioEngine().GetTimingProbe().BeginBatch();
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064804));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064818));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064829));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064784));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064867));
-        GetAudioEngine().GetNotifier().EndUpdate();
+        GetAudioEngine().GetTimingProbe().EndBatch();
     }
 
     private void RefreshSetListFileStatus()
     {
-        GetAudioEngine().GetNotifier().BeginUpdate();
+        GetAudioEngine().GetTimingProbe().BeginBatch();
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952065003));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952065017));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064976));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064884));
         RefreshSetListStatus();
-        GetAudioEngine().GetNotifier().EndUpdate();
+        GetAudioEngine().GetTimingProbe().EndBatch();
     }
 
     private void RefreshTransportStatus()
     {
-        GetAudioEngine().GetNotifier().BeginUpdate();
+        GetAudioEngine().GetTimingProbe().BeginBatch();
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064742));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064767));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064727));
@@ -848,17 +848,17 @@ public sealed class HostController
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064564));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064520));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064609));
-        GetAudioEngine().GetNotifier().EndUpdate();
+        GetAudioEngine().GetTimingProbe().EndBatch();
     }
 
     private void RefreshEngineStatus()
     {
-        GetAudioEngine().GetNotifier().BeginUpdate();
+        GetAudioEngine().GetTimingProbe().BeginBatch();
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064592));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952065416));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952064606));
         GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952065459));
-        GetAudioEngine().GetNotifier().EndUpdate();
+        GetAudioEngine().GetTimingProbe().EndBatch();
     }
 
     // Notify the position variables that have changed since the last update
@@ -882,9 +882,9 @@ public sealed class HostController
         }
 
         TimeVariableProvider variables = GetAudioEngine().GetVariables();
-        GetAudioEngine().GetNotifier().BeginUpdate();
+        GetAudioEngine().GetTimingProbe().BeginBatch();
 
-        NativeResult position = GetAudioEngine().GetTransport().GetPosition();
+        NativeResult position = GetAudioEngine().GetTransport().GetTimeSignature();
         // Only the values that differ from the last poll raise a notification, which keeps a
         // frequent position update cheap.
         if (position.Tempo != m_lastTempo)
@@ -938,7 +938,7 @@ public sealed class HostController
         m_lastPpqPosition = position.PpqPosition;
         m_lastBarStartPpq = position.BarStartPpq;
         m_lastSamplePosition = position.SamplePosition;
-        GetAudioEngine().GetNotifier().EndUpdate();
+        GetAudioEngine().GetTimingProbe().EndBatch();
     }
 
     // While suspended, requested restarts are held back until resumed
@@ -1093,9 +1093,9 @@ public sealed class HostController
             // Upgrade settings written by older builds
             if (GetLastRunBuild() >= 3000 && GetLastRunBuild() <= 3015)
             {
-                GetAudioEngine().MigrateInputs();
-                GetAudioEngine().MigrateOutputs();
-                GetAudioEngine().MigrateMidi();
+                GetAudioEngine().EnsureDefaultMidiInput();
+                GetAudioEngine().EnsureDefaultAudioOutput();
+                GetAudioEngine().EnsureDefaultMidiOutput();
             }
 
             // For settings from builds before 3209, these two options are switched on. Fresh
@@ -1229,7 +1229,7 @@ public sealed class HostController
                 DebugLog.Error(StringTable2.Get(-1952063620));
                 m_scheduler.Deactivate();
                 DebugLog.Error(StringTable2.Get(-1952063645));
-                GetAudioEngine().GetDriver().Reset();
+                GetAudioEngine().GetAudioCore().Reset();
                 DebugLog.Error(StringTable2.Get(-1952063737));
                 m_audioEngine.Stop();
                 DebugLog.Error(StringTable2.Get(-1952063704));
@@ -1268,7 +1268,7 @@ public sealed class HostController
 
     public void NotifyStopped()
     {
-        m_audioEngine.ProcessStopped();
+        m_audioEngine.SendAllNotesOff();
         m_scheduler.RefreshTimedNodes();
         if (m_stopped != null)
             m_stopped();
@@ -1663,7 +1663,7 @@ public sealed class HostController
 
                 Scene state = m_currentSong.FindStateByName(stateName);
                 if (state != null && m_currentSong.GetCurrentState() != state)
-                    m_currentSong.ChangeState(state, StateChangeReason.Reopen);
+                    m_currentSong.ChangeState(state, MakeCurrentFlags.Reopen);
                 GetAudioEngine().GetDispatcher().Flush();
 
                 m_currentSong.SendLoadEvents();
@@ -1694,9 +1694,9 @@ public sealed class HostController
                         {
                             Scene state = song.FindStateByName(stateName);
                             if (state != null)
-                                song.ChangeState(state, StateChangeReason.Load);
+                                song.ChangeState(state, MakeCurrentFlags.Load);
                             else
-                                song.ChangeState(song.GetCurrentState(), StateChangeReason.Load);
+                                song.ChangeState(song.GetCurrentState(), MakeCurrentFlags.Load);
                         }
 
                         loader.LoadChains();
@@ -1825,7 +1825,7 @@ public sealed class HostController
         {
             NewSong();
             GetCurrentSong().LoadRackFile(rackFile);
-            GetCurrentSong().GetUndoManager().Clear();
+            GetCurrentSong().GetUndoManager().Reset();
         }
         return true;
     }
@@ -1984,7 +1984,7 @@ public sealed class HostController
                     m_currentSong.SubscribeCurrentStateChanged(OnCurrentStateChanged);
                     m_currentSong.SubscribeStateRemoved(OnStateRemoved);
                     m_currentSong.SubscribeStateChanged(OnStateChanged);
-                    m_currentSong.GetFirstEntryPoint().AddChangeHandler(UpdateTranspose);
+                    m_currentSong.GetFirstEntryPoint().AddTransposeChangedHandler(UpdateTranspose);
                     m_registry.ActivateItem(m_currentSong);
                 }
 
@@ -1993,7 +1993,7 @@ public sealed class HostController
                     oldSong.UnsubscribeStateChanged(OnStateChanged);
                     oldSong.UnsubscribeStateRemoved(OnStateRemoved);
                     oldSong.UnsubscribeCurrentStateChanged(OnCurrentStateChanged);
-                    oldSong.GetFirstEntryPoint().RemoveChangeHandler(UpdateTranspose);
+                    oldSong.GetFirstEntryPoint().RemoveTransposeChangedHandler(UpdateTranspose);
                     oldSong.OnUnloaded();
                 }
 

@@ -43,7 +43,7 @@ internal sealed class IdentityRestoreAction : ReversibleAction<SetListModel>
         model.OnSongUpdated(ItemActionKind.Changed, _item);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(SetListModel model)
+    public override void Revert(SetListModel model)
     {
         Serializer.vim(_before, _item, SerializeOptions.None);
         model.OnSongUpdated(ItemActionKind.Changed, _item);

@@ -14,7 +14,7 @@ internal abstract class IndentedWriter2
 		Target = target;
 	}
 
-	public static void WriteIndented(int indent, string format, object[] args)
+	public static void WriteIndented(int indent, string format, params object[] args)
 	{
 		// Four spaces per indent level: level 2 prints eight spaces first.
 		Console.Write(new string(' ', 4 * indent));

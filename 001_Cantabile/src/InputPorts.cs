@@ -34,7 +34,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     {
         if (ked() is Rack)
             return _meters;
-        return kej().qxd();
+        return kej().GetAudioInputMeters();
     }
 
     #region IRackComponent
@@ -85,7 +85,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         {
             if (ked().CanActivate() && kej() != null)
             {
-                a = kej().qve.Where(apt => apt.Enabled).Select(apt => apt.Name);
+                a = kej().MidiInputPorts.Where(apt => apt.Enabled).Select(apt => apt.Name);
             }
         }
 
@@ -111,7 +111,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
         if (ked().CanActivate() && kej() != null)
         {
-            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().qve, name);
+            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().MidiInputPorts, name);
             if (bdp != null)
                 return bdp.GetInputBindings();
         }
@@ -127,7 +127,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
         if (ked().CanActivate() && kej() != null)
         {
-            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().qve, name);
+            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().MidiInputPorts, name);
             if (bdp != null)
                 return mp_to_midi_in[bdp].GetDisplayNode();
         }
@@ -141,7 +141,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         if (ked().CanDeactivate() || !excludeLockedTargets)
         {
             if (kej() != null && ked().CanActivate())
-                a = kej().qvc.Where(apt => apt.Enabled).Select(apt => apt.Name);
+                a = kej().AudioInputPorts.Where(apt => apt.Enabled).Select(apt => apt.Name);
         }
 
         // Rack outputs
@@ -167,7 +167,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
         if (kej() != null && ked().CanActivate())
         {
-            MidiRouterNode mp = (MidiRouterNode)RackObjectBase.yka(kej().qvc, name);
+            MidiRouterNode mp = (MidiRouterNode)RackObjectBase.yka(kej().AudioInputPorts, name);
             if (mp != null)
                 return mp.GetInputBus();
         }
@@ -182,7 +182,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
         if (kej() != null && ked().CanActivate())
         {
-            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().qve, name);
+            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().MidiInputPorts, name);
             if (bdp != null)
                 return bdp.Name;
         }
@@ -197,7 +197,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
         if (kej() != null && ked().CanActivate())
         {
-            MidiRouterNode mp = (MidiRouterNode)RackObjectBase.yka(kej().qvc, name);
+            MidiRouterNode mp = (MidiRouterNode)RackObjectBase.yka(kej().AudioInputPorts, name);
             if (mp != null)
                 return mp.Name;
         }
@@ -245,7 +245,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         }
 
         if (kej() != null)
-            kej().qzg(_inputGain);
+            kej().SetInputGainScale(_inputGain);
     }
 
     [Configurable("transpose")]
@@ -283,7 +283,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         _meters.Reset();
         if (ked().CanActivate())
         {
-            foreach (MidiRouterNode port in kej().qvc.Where(port => port.Enabled))
+            foreach (MidiRouterNode port in kej().AudioInputPorts.Where(port => port.Enabled))
             {
                 ChannelGroup ds = new ChannelGroup(kej(), port);
                 // Overwrites by key, so a port already present from an earlier build without
@@ -304,7 +304,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
         if (ked().CanActivate())
         {
-            foreach (MidiInputTrack port in kej().qve.Where(port => port.Enabled))
+            foreach (MidiInputTrack port in kej().MidiInputPorts.Where(port => port.Enabled))
             {
                 PortBinding ds = new PortBinding(kej(), port.GetRouter(), port.Name);
                 // Only enabled tracks get a binding; GetInputDisplay relies on this set.
@@ -403,7 +403,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     #endregion
 
     #region IHaveDefaultObjectName
-    public string GetFormattedTitle()
+    public string __n4b52f7df25d4610ce5a07d19()
     {
         return string.Format(StringTable2.cca(-1952163064), kdf);
     }
@@ -432,7 +432,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         return Localizer.Localize(StringTable2.cca(-1952115309));
     }
 
-    RackDocument IStatefulObject.__nfef0f9ce1e315279181afeff()
+    RackDocument IStatefulObject.GetDocument()
     {
         return ked() as RackDocument;
     }
@@ -501,14 +501,14 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
             _link = new ChannelLink();
             // The link is added to the source's items here and removed again in Detach through its
             // owner.
-            source.GetItems().gbx(_link);
+            source.GetItems().Add(_link);
 
             _node = new ConnectionNode();
             _node.SetTarget(_link);
             // This first label is replaced two lines below; only the objectName-based label
             // remains.
             _node.SetLabel(StringTable2.cca(-1952162981));
-            _node.SetContainer(settings.qxa());
+            _node.SetContainer(settings.GetMainGraph());
             _node.SetLabel(objectName + StringTable2.cca(-1952163164));
         }
 
@@ -518,7 +518,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
             // unattached but still usable until ReleaseResources disposes it.
             _node.SetTarget(null);
             _node.SetContainer(null);
-            _link.loi().GetItems().Remove(_link);
+            _link.GetOwner().GetItems().Remove(_link);
         }
 
         public void ReleaseResources()
@@ -570,7 +570,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
                 AssignmentMap ch = port.GetChannels()[i];
                 var item = new ItemContainer();
                 item.SetLabel(ch.Name);
-                _group.GetChannels().gbx(item);
+                _group.GetChannels().Add(item);
 
                 var fader = new PanFadeEffect();
                 fader.SetTarget(port.GetInputBus());
@@ -578,15 +578,15 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
                 fader.SetOutputGain(1.0f);
                 Faders.Add(fader);
 
-                _group.GetChannels()[i].GetChildren().gbx(fader);
+                _group.GetChannels()[i].GetChildren().Add(fader);
             }
 
             _meter = new MeterNode();
             _meter.SetSourceNode(_group);
 
-            _group.SetContainer(settings.qxa());
+            _group.SetContainer(settings.GetMainGraph());
             _group.SetLabel(port.Name + StringTable2.cca(-1952163164));
-            _meter.SetContainer(settings.qxa());
+            _meter.SetContainer(settings.GetMainGraph());
             _meter.SetLabel(port.Name + StringTable2.cca(-1952163164));
         }
 

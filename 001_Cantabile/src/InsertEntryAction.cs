@@ -25,7 +25,7 @@ sealed class InsertEntryAction : ReversibleAction<RackDocument>
         m_mgr.GetRoutes().Insert(m_index, m_ar);
     }
 
-    public override void Undo(RackDocument settings)
+    public override void Revert(RackDocument settings)
     {
         // Assumes no other insertions or removals have happened since Apply.
         m_mgr.GetRoutes().RemoveAt(m_index);

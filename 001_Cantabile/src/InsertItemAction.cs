@@ -27,7 +27,7 @@ internal sealed class InsertItemAction : ReversibleAction<RackDocument>
 		collection.Insert(index, item);
 	}
 
-	public override void __nc440d94e6112b5aadfe3ae2b(RackDocument a)
+	public override void Revert(RackDocument a)
 	{
 		collection.RemoveAt(index);
 	}

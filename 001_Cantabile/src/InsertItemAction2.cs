@@ -24,7 +24,7 @@ sealed class InsertItemAction2 : ReversibleAction<RackDocument>
     /// <summary>
     /// Removes by index, so the list must be in the same state as right after Apply.
     /// </summary>
-    public override void Undo(RackDocument settings)
+    public override void Revert(RackDocument settings)
     {
         m_mgr.GetItems().RemoveAt(m_index);
     }

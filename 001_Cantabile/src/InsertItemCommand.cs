@@ -26,7 +26,7 @@ internal sealed class InsertItemCommand : ReversibleAction<SetListModel>
         ctx.OnSongUpdated(ItemActionKind.Self, song);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(SetListModel ctx)
+    public override void Revert(SetListModel ctx)
     {
         song.SetBankedProgramNumber(oldProgram);
         ctx.OnSongUpdated(ItemActionKind.Self, song);

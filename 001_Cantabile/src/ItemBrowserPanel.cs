@@ -268,7 +268,7 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
             if (cell != null)
                 cell.SetSelected(true);
 
-            _searchResultsList.MoveCurrentItem(index, SelectMode.Replace, true);
+            _searchResultsList.MoveCurrentItem(index, SelectMode.Select, true);
         }
     }
 
@@ -580,12 +580,12 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
         return _setList;
     }
 
-    IEnumerable<int> IListHost.GetSelectedIndices()
+    IEnumerable<int> IListHost.GetSelectedIndicies()
     {
         return _searchResultsList.SelectedItems;
     }
 
-    int IListHost.GetInsertIndex()
+    int IListHost.GetInsertLocation()
     {
         // With nothing selected, new items are appended at the end of the set list.
         if (!_searchResultsList.SelectedItems.Any())
@@ -593,12 +593,12 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
         return _searchResultsList.SelectedItems.First();
     }
 
-    void IListHost.ReloadList()
+    void IListHost.ReloadSong()
     {
         _searchResultsList.ReloadData();
     }
 
-    void IListHost.AddNew()
+    void IListHost.CheckSetListLock()
     {
         AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952081975), null);
     }
@@ -621,8 +621,8 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
             previous.RemoveStateChangedHandler(OnStateChanged);
             previous.RemoveContentsChangedHandler(OnContentsChanged);
             previous.RemoveCurrentSongChangedHandler(OnCurrentSongChanged);
-            previous.GetHistory().zcb(OnHistoryBeginUpdate);
-            previous.GetHistory().zcd(OnHistoryEndUpdate);
+            previous.GetHistory().RemoveChanging(OnHistoryBeginUpdate);
+            previous.GetHistory().RemoveChanged(OnHistoryEndUpdate);
         }
 
         _setList = HostController.GetInstance().GetCurrentSetList();
@@ -635,8 +635,8 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
             _setList.AddStateChangedHandler(OnStateChanged);
             _setList.AddContentsChangedHandler(OnContentsChanged);
             _setList.AddCurrentSongChangedHandler(OnCurrentSongChanged);
-            _setList.GetHistory().zca(OnHistoryBeginUpdate);
-            _setList.GetHistory().zcc(OnHistoryEndUpdate);
+            _setList.GetHistory().AddChanging(OnHistoryBeginUpdate);
+            _setList.GetHistory().AddChanged(OnHistoryEndUpdate);
         }
 
         // Clears the search and reloads before restoring the selection, so the row count and
@@ -805,7 +805,7 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
             _selected = value;
             // A song with its own colour keeps the same background whether or not it is selected;
             // only the text colour then shows selection.
-            if (_song.GetColor() != ColorTarget.None)
+            if (_song.GetColor() != Cantabile.BasicColor.Default)
             {
                 _button.Background = MakeBackground(GuiTheme.InputImage.Recolor(GuiTheme.ControlStateColors[(int)_song.GetColor()]));
             }

@@ -32,7 +32,7 @@ public sealed class ItemListPanel : LinearLayout, IListProvider
 
         // A snapshot, not a live view: items enabled or disabled later appear only after the next
         // session change.
-        _triggers = HostController.GetInstance().GetAudioEngine().qyp().Where(x => x.Enabled).ToList();
+        _triggers = HostController.GetInstance().GetAudioEngine().EnumerateAllPorts().Where(x => x.Enabled).ToList();
 
         // The handler is registered on the controller singleton and never removed here, so the
         // controller keeps this panel reachable.
@@ -45,7 +45,7 @@ public sealed class ItemListPanel : LinearLayout, IListProvider
     {
         // Replace the list before ReloadData so the view asks for counts and rows against the new
         // snapshot.
-        _triggers = HostController.GetInstance().GetAudioEngine().qyp().Where(x => x.Enabled).ToList();
+        _triggers = HostController.GetInstance().GetAudioEngine().EnumerateAllPorts().Where(x => x.Enabled).ToList();
         ((ListView)this.SubViews[1]).ReloadData();
     }
 
@@ -61,10 +61,10 @@ public sealed class ItemListPanel : LinearLayout, IListProvider
                     if (key.CharCode == 'A' && Keyboard.IsKeyPressed(VirtualKeyControl) && _triggers.Count > 0)
                     {
                         var list = (ListView)this.SubViews[1];
-                        // First clear the selection at row 0, then extend to the last row, so the
+                        // First select row 0 alone, then extend to the last row, so the
                         // whole range ends up selected.
-                        list.MoveCurrentItem(0, SelectMode.Unselect, true);
-                        list.MoveCurrentItem(_triggers.Count - 1, SelectMode.Select, true);
+                        list.MoveCurrentItem(0, SelectMode.Select, true);
+                        list.MoveCurrentItem(_triggers.Count - 1, SelectMode.Extend, true);
                     }
                     break;
             }
@@ -174,7 +174,7 @@ public sealed class ItemListPanel : LinearLayout, IListProvider
             _check.StateChecked = !_check.StateChecked;
             // The checkbox state is flipped locally first and then pushed to the autosave service,
             // which is treated as the store of record; Bind reads it back from there.
-            HostController.GetInstance().GetAutosaveService().qkv(_cue, _check.StateChecked);
+            HostController.GetInstance().GetAutosaveService().SetPortEnabled(_cue, _check.StateChecked);
         }
 
         protected override void OnViewRetired()
@@ -186,14 +186,14 @@ public sealed class ItemListPanel : LinearLayout, IListProvider
         {
             _cue = cue;
 
-            string text = string.Format("{0} ({1} {2})", cue.Name, cue.IsRunning() ? Localizer.Localize("Yes") : Localizer.Localize("No"), cue.__ne097eceea17289181e32b985() ? Localizer.Localize("Yes") : Localizer.Localize("No"));
+            string text = string.Format("{0} ({1} {2})", cue.Name, cue.IsRunning() ? Localizer.Localize("Yes") : Localizer.Localize("No"), cue.IsInput() ? Localizer.Localize("Yes") : Localizer.Localize("No"));
 
             // Set label
             _label.Text = text;
 
             // Read from the service on every bind so a recycled row never shows the previous
             // item's checkbox.
-            _check.StateChecked = HostController.GetInstance().GetAutosaveService().qku(_cue);
+            _check.StateChecked = HostController.GetInstance().GetAutosaveService().IsPortEnabled(_cue);
         }
     }
 }

@@ -41,11 +41,11 @@ public sealed class ItemPickerDialog3 : Dialog, RoutingPanel.IRoutingHost
 		// CreateGroup; any other type throws here.
 		pluginHost.SetAudioPorts(routingPanel.EnumerateGroups().Cast<AudioPort>().ToList());
 	}
-	public bool IsPrimaryAllowed =>
+	public bool IsPrimaryAllowed() =>
 		true;
-	public bool IsSecondaryAllowed =>
+	public bool IsSecondaryAllowed() =>
 		true;
-	public bool IsRoutingEnabled =>
+	public bool IsRoutingEnabled() =>
 		true;
 	public IEnumerable<IChannelCollection> GetGroups()
 	{
@@ -70,17 +70,17 @@ public sealed class ItemPickerDialog3 : Dialog, RoutingPanel.IRoutingHost
 
 		if (includeAll)
 		{
-			for (i = 0; i < pluginHost.GetPluginInstance().xft(); i++)
-				yield return new KeyValuePair2(string.Format(StringTable2.cca(-1952057654), i), pluginHost.GetPluginInstance().xfv(i));
+			for (i = 0; i < pluginHost.GetPluginInstance().GetTrackCount(); i++)
+				yield return new KeyValuePair2(string.Format(StringTable2.cca(-1952057654), i), pluginHost.GetPluginInstance().GetChannelName(i));
 
 			yield break;
 		}
 
-		for (i = 0; i < pluginHost.GetPluginInstance().xfu(); i++)
-			yield return new KeyValuePair2(string.Format(StringTable2.cca(-1952093817), i), string.Format(Localizer.Localize(StringTable2.cca(-1952093777)), pluginHost.GetPluginInstance().xfw(i)));
+		for (i = 0; i < pluginHost.GetPluginInstance().GetBusCount(); i++)
+			yield return new KeyValuePair2(string.Format(StringTable2.cca(-1952093817), i), string.Format(Localizer.Localize(StringTable2.cca(-1952093777)), pluginHost.GetPluginInstance().GetChannelLabel(i)));
 		
-		for (i = 0; i < pluginHost.GetPluginInstance().xft(); i++)
-			yield return new KeyValuePair2(string.Format(StringTable2.cca(-1952092591), i), string.Format(Localizer.Localize(StringTable2.cca(-1952092546)), pluginHost.GetPluginInstance().xfv(i)));
+		for (i = 0; i < pluginHost.GetPluginInstance().GetTrackCount(); i++)
+			yield return new KeyValuePair2(string.Format(StringTable2.cca(-1952092591), i), string.Format(Localizer.Localize(StringTable2.cca(-1952092546)), pluginHost.GetPluginInstance().GetChannelName(i)));
 
 		foreach (IChannelCollection relay in routingPanel.EnumerateGroups().Where(group => group.__ne097eceea17289181e32b985()))
 		{
@@ -92,14 +92,14 @@ public sealed class ItemPickerDialog3 : Dialog, RoutingPanel.IRoutingHost
 				yield return new KeyValuePair2(string.Format(StringTable2.cca(-1952092575), relay.Name, channel.Name), string.Format(Localizer.Localize(StringTable2.cca(-1952078983)), relay.Name, channel.Name));
 		}
 	}
-	public bool ShouldResetCache =>
+	public bool ShouldResetCache() =>
 		true;
-	public bool IsAutoAssignEnabled =>
+	public bool IsAutoAssignEnabled() =>
 		false;
-	public string ClipboardFormat =>
+	public string ClipboardFormat() =>
 		StringTable2.cca(-1952092612);
-	public Type DocItemType =>
+	public Type GetGroupType() =>
 		typeof(AudioPort);
-	public Type EditorType =>
+	public Type GetChannelType() =>
 		typeof (AssignmentBlock);
 }

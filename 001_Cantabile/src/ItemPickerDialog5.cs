@@ -37,23 +37,23 @@ public sealed class ItemPickerDialog5 : GuiKit.Dialog, RoutingPanel.IRoutingHost
 	{
 		base.ApplyChanges();
 		// Commits only after base.ApplyChanges; every group is cast to ChannelGroup2, matching
-		// GroupType.
+		// GetGroupType.
 		rack.CommitAudioPorts(routingPanel.EnumerateGroups().Cast<ChannelGroup2>().ToList());
 	}
 
-	public bool IsPrimaryAllowed
+	public bool IsPrimaryAllowed()
 	{
-		get { return false; }
+		return false;
 	}
 
-	public bool IsSecondaryAllowed
+	public bool IsSecondaryAllowed()
 	{
-		get { return true; }
+		return true;
 	}
 
-	public bool IsRoutingEnabled
+	public bool IsRoutingEnabled()
 	{
-		get { return false; }
+		return false;
 	}
 
 	public IEnumerable<IChannelCollection> GetGroups()
@@ -78,28 +78,28 @@ public sealed class ItemPickerDialog5 : GuiKit.Dialog, RoutingPanel.IRoutingHost
 		yield break;
 	}
 
-	public bool ShouldResetCache
+	public bool ShouldResetCache()
 	{
-		get { return true; }
+		return true;
 	}
 
-	public bool IsAutoAssignEnabled
+	public bool IsAutoAssignEnabled()
 	{
-		get { return false; }
+		return false;
 	}
 
-	public string ClipboardFormat
+	public string ClipboardFormat()
 	{
-		get { return StringTable2.Get(-1952096466); }
+		return StringTable2.Get(-1952096466);
 	}
 
-	public Type GroupType
+	public Type GetGroupType()
 	{
-		get { return typeof(ChannelGroup2); }
+		return typeof(ChannelGroup2);
 	}
 
-	public Type AssignmentSetType
+	public Type GetChannelType()
 	{
-		get { return typeof(PortAssignmentSet); }
+		return typeof(PortAssignmentSet);
 	}
 }

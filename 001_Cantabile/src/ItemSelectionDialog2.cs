@@ -32,7 +32,7 @@ public sealed class ItemSelectionDialog2 : GuiKit.Dialog
         view.MinWidth = 380.0;
         view.MultiSelect = true;
         view.LoadColumns = new ListViewColumn[] { new ListViewColumn("DialogLblColumn1", 150.0, 0, Gravity.Left), new ListViewColumn("DialogLblColumn2", 150.0, 1, Gravity.Left) };
-        view.FormatItem = (item, col) => (col == 0) ? item.GetEndpoint().GetNotation() : item.Name;
+        view.FormatItem = (item, col) => (col == 0) ? item.GetEndpoint().ReadName() : item.Name;
         view.GetItemCheck = new Func<ConnectionItem, bool?>(this.lb_GetItemCheck);
         view.SetItemCheck = delegate (ConnectionItem item, bool check) {
             if (check)

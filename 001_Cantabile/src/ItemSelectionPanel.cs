@@ -48,7 +48,7 @@ public sealed class ItemSelectionPanel : LinearLayout, IListProvider, IProvideCo
 		};
 
 		_listview.Provider = this;
-		_listview.ListLayout.Cast<VerticalListLayout>().FixedItemHeight = 28;
+		((VerticalListLayout)_listview.ListLayout).FixedItemHeight = 28;
 
 		// Every shell selection change re-binds the panel, so the list always follows the selected
 		// object or is emptied when it is not stateful.
@@ -124,8 +124,8 @@ public sealed class ItemSelectionPanel : LinearLayout, IListProvider, IProvideCo
 			{
 				if (Keyboard.IsKeyPressed((int)VKey.Control))
 				{
-					_listview.MoveCurrentItem(0, SelectMode.MoveCurrent, true);
-					_listview.MoveCurrentItem(_items.Count - 1, SelectMode.ToggleRangeIn, true);
+					_listview.MoveCurrentItem(0, SelectMode.Move, true);
+					_listview.MoveCurrentItem(_items.Count - 1, SelectMode.Extend, true);
 				}
 			}
 		}
@@ -176,7 +176,7 @@ public sealed class ItemSelectionPanel : LinearLayout, IListProvider, IProvideCo
 		{
 			// View state is restored after moving to the first row so a saved selection wins over
 			// the default one.
-			_listview.MoveCurrentItem(0, SelectMode.MoveCurrent, true);
+			_listview.MoveCurrentItem(0, SelectMode.Move, true);
 
 			// Restore listivew state
 			if (_uiState.TryGetValue(_plugin, out object state))
@@ -212,6 +212,12 @@ public sealed class ItemSelectionPanel : LinearLayout, IListProvider, IProvideCo
 	int IListProvider.GetItemCount()
 	{
 		return _items?.Count ?? 0;
+	}
+
+	// The same as the layout's FixedItemHeight
+	double IListProvider.GetItemHeight(int index)
+	{
+		return 28;
 	}
 
 	bool IListProvider.IsHeaderItem(int index)

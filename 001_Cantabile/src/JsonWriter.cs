@@ -209,19 +209,19 @@ internal sealed class JsonWriter : IJsonWriter
 						m_writer.Write("\\/");
 						break;
 					case '\b':
-						m_writer.Write("\\x0008");
+						m_writer.Write("\\b");
 						break;
 					case '\f':
-						m_writer.Write("\\x000C");
+						m_writer.Write("\\f");
 						break;
 					case '\n':
-						m_writer.Write("\\x000A");
+						m_writer.Write("\\n");
 						break;
 					case '\r':
-						m_writer.Write("\\x000D");
+						m_writer.Write("\\r");
 						break;
 					case '\t':
-						m_writer.Write("\\x0009");
+						m_writer.Write("\\t");
 						break;
 					default:
 						m_writer.Write(string.Format("\\u{0:x04}", (int)str[need_escaping]));

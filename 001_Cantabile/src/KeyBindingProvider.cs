@@ -18,17 +18,17 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 
 	public static string ProviderLabel = StringTable2.Get(-1952059807);
 
-	string IBindingSource.GetName()
+	string IBindingSource.__nd289ea480e73ac87b084f36e()
 	{
 		return ProviderLabel;
 	}
 
-	string IBindingSource.GetDisplayName()
+	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
 	{
 		return Title;
 	}
 
-	IEnumerable<string> IBindingSource.GetNames()
+	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
 	{
 		yield break;
 	}
@@ -36,52 +36,54 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 	/// <summary>
 	/// Exposes no indexed items; CreateDescriptor returns this provider itself.
 	/// </summary>
-	bool IBindingSource.SupportsFeature()
+	bool IBindingSource.__n7b1c92a38126d36a3ff79155()
 	{
 		return true;
 	}
 
-	bool IBindingSource.IsAvailable()
+	bool IBindingSource.__nc33d0a79aac608246642db13()
 	{
 		return false;
 	}
 
-	int IBindingSource.GetCount()
+	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
 	{
 		return 0;
 	}
 
-	string IBindingSource.GetLabel(int index)
+	string IBindingSource.__n76a298253528f84c9280ebb9(int index)
 	{
 		return null;
 	}
 
-	IEnumerable<int> IBindingSource.GetIndices(int index)
+	IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
 	{
 		return Enumerable.Empty<int>();
 	}
 
-	string IBindingSource.GetIndexLabel(int index, int subIndex)
+	string IBindingSource.__nbd824af3c355cc4531522082(int index, int subIndex)
 	{
 		return null;
 	}
 
-	BindingSource IBindingSource.CreateDescriptor(int[] indices)
+	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
 	{
 		return this;
 	}
 
-	IBindingSource BindingSource.GetSource()
+	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
 	{
 		return this;
 	}
+
+	string BindingSource.__n85c92a235eb4ba2cc6043d49() => Title;
 
 	public string Title
 	{
 		get { return Localizer.Localize(StringTable2.Get(-1952059895)); }
 	}
 
-	public string GetDescription(bool detailed)
+	public string __n1e45798f8283c76fdcc6dc64(bool detailed)
 	{
 		return Localizer.Localize(StringTable2.Get(-1952059845));
 	}
@@ -90,7 +92,7 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 	/// Default key commands are numbered 0 to 5; these numbers are the command ids matched in
 	/// TriggerBinding.
 	/// </summary>
-	public IEnumerable<BindingPoint> GetDefaultBindings(bool forSource, bool forTarget)
+	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool forSource, bool forTarget)
 	{
 		yield return new BindingPoint(0, StringTable2.Get(-1952061115), Localizer.Localize(StringTable2.Get(-1952061062)), BindingPointKind.Command, BindingPointParameterKind.Keystoke) { IsCommand = false };
 		yield return new BindingPoint(1, StringTable2.Get(-1952061154), Localizer.Localize(StringTable2.Get(-1952061175)), BindingPointKind.Command, BindingPointParameterKind.Keystoke) { IsCommand = false };
@@ -116,7 +118,7 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 		return entries;
 	}
 
-	void IKeystrokeBinding.AddBinding(int commandId, string keyName, ITriggerable handler)
+	void IKeystrokeBinding.AddListener(int commandId, string keyName, ITriggerable handler)
 	{
 		// A resolved value of zero is treated as an unknown key and the binding is ignored.
 		int nameHash = HostController.GetInstance().NameToIndexResolver(keyName);
@@ -128,7 +130,7 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 		entries.Add(new BindingEntry { commandId = commandId, nameHash = nameHash, handler = handler });
 	}
 
-	void IKeystrokeBinding.RemoveBinding(ITriggerable handler)
+	void IKeystrokeBinding.RemoveListener(ITriggerable handler)
 	{
 		foreach (List<BindingEntry> entries in bindings.Values)
 		{

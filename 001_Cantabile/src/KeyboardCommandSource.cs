@@ -14,10 +14,12 @@ internal sealed class KeyboardCommandSource : IBindingTarget, BindingSource
         _source = source;
     }
 
-    public string GetDisplayName(bool web)
+    public string __n1e45798f8283c76fdcc6dc64(bool web)
     {
         return Localizer.Localize("control_surface_cantabile_auto");
     }
+
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() => Target;
 
     public IBindingSource Target
     {
@@ -27,6 +29,8 @@ internal sealed class KeyboardCommandSource : IBindingTarget, BindingSource
         }
     }
 
+    string BindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
+
     public string Caption
     {
         get
@@ -35,7 +39,7 @@ internal sealed class KeyboardCommandSource : IBindingTarget, BindingSource
         }
     }
 
-    public IEnumerable<BindingPoint> GetBindingPoints(bool forEditor, bool includeOptional)
+    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool forEditor, bool includeOptional)
     {
         // The key commands are optional, so a caller that asks only for required points gets an
         // empty sequence.
@@ -66,17 +70,17 @@ internal sealed class KeyboardCommandSource : IBindingTarget, BindingSource
     /// <summary>
     /// Command-only source: it has no ranged targets and no levels, so both lookups throw.
     /// </summary>
-    public FloatRange ResolveTarget(int id)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
     {
         throw new NotImplementedException("Not supported");
     }
 
-    public float GetLevel(int id)
+    public float __n21ff4eb60e60b9be9ee6a447(int id)
     {
         throw new NotImplementedException();
     }
 
-    public void ExecuteCommand(int id, float value, uint param, int controller)
+    public void __n65a3c93ce8406ce44ad137a2(int id, float value, uint param, int controller)
     {
         // Value, param and controller are ignored; any trigger of a known id sends its key once.
         switch (id)

@@ -95,14 +95,14 @@ public sealed class LearnBindingDialog : Dialog
 
                 return string.Format(Localizer.Localize("Learned Controller {0}, {1} on {2} / Channel {3}"),
                     MidiControllerEventInfo.GetKindName(EventKind), extra,
-                    Source.DisplayName(), this.Index + 1);
+                    Source.__n85c92a235eb4ba2cc6043d49(), this.Index + 1);
             }
             else
             {
                 // Non-message entries store a binding point Id in Index, so the label is looked up
                 // by Id here.
-                var preset = Source.GetBindingPoints(true, false).FirstOrDefault(x => x.Id == Index);
-                return string.Format("{0} / Preset {1}", Source.DisplayName(), preset.Label);
+                var preset = Source.__nc6135a8a190dc6da04dde951(true, false).FirstOrDefault(x => x.Id == Index);
+                return string.Format("{0} / Preset {1}", Source.__n85c92a235eb4ba2cc6043d49(), preset.Label);
             }
         }
     }
@@ -110,7 +110,7 @@ public sealed class LearnBindingDialog : Dialog
     public LearnBindingDialog()
     {
         Title = Localizer.Localize("Cantabile - Learn Binding");
-        Topmost = true;
+        TopMost = true;
 
         // Create the layout
         var rhsContents = new LinearLayout(Orientation.Vertical)
@@ -149,7 +149,7 @@ public sealed class LearnBindingDialog : Dialog
                         PortFilterElement = new ComboBox<BindingSource>()
                         {
                             Width = -1,
-                            FormatItem = (o) => o != null ? o.DisplayName() : Localizer.Localize("any"),
+                            FormatItem = (o) => o != null ? o.__n85c92a235eb4ba2cc6043d49() : Localizer.Localize("any"),
                         },
                     }
                 },
@@ -257,7 +257,7 @@ public sealed class LearnBindingDialog : Dialog
         if (TargetSource == null)
             return "default";
 
-        return TargetSource.DisplayName() + " on " + P.Label;
+        return TargetSource.__n85c92a235eb4ba2cc6043d49() + " on " + P.Label;
     }
 
     /// <summary>
@@ -269,13 +269,13 @@ public sealed class LearnBindingDialog : Dialog
         BindingPointElement.Items.Clear();
 
         Dictionary<int, BindingPoint> AvailablePortSpecs = new Dictionary<int, BindingPoint>();
-        foreach (var i in TargetSource.GetBindingPoints(false, true))
+        foreach (var i in TargetSource.__nc6135a8a190dc6da04dde951(false, true))
         {
             AvailablePortSpecs.Add(i.Id, i);
         }
 
         // Ordering comes from the session, not from the target's own enumeration.
-        foreach (int i in Data.Session.PortSpecsOrder)
+        foreach (int i in Data.Session.Indices)
         {
             BindingPoint v;
             if (AvailablePortSpecs.TryGetValue(i, out v))
@@ -293,7 +293,7 @@ public sealed class LearnBindingDialog : Dialog
     {
         // Unregister callbacks
         if (this.Data != null && this.Data.Session != null)
-            this.Data.Session.ControllerSelectorChanged = null;
+            this.Data.Session.OnChanged = null;
 
         // Store data
         this.Data = Data;
@@ -301,7 +301,7 @@ public sealed class LearnBindingDialog : Dialog
         // Target source
         if (Data != null && Data.Document != null)
         {
-            TargetSource = Data.Document.CreateView(null);
+            TargetSource = Data.Document.__n934dbc3c738c3946ac501a42(null);
         }
 
         // Clear data
@@ -320,10 +320,10 @@ public sealed class LearnBindingDialog : Dialog
         {
             EnsureDataUpToDate();
             RowSwitchKindElement.Gone = false;
-            if (Data.Session.UsesPortSpec)
+            if (Data.Session.IsSelected)
             {
                 // Only sessions with UsesPortSpec get live refresh of the binding point list.
-                Data.Session.ControllerSelectorChanged = EnsureDataUpToDate;
+                Data.Session.OnChanged = EnsureDataUpToDate;
             }
         }
         else
@@ -352,14 +352,14 @@ public sealed class LearnBindingDialog : Dialog
         var sources = new HashSet<BindingSource>();
 
         // Iterate the patches
-        foreach (var activeSwitch in SelectedPatch.EnumerateRoutes(true).Where((by) => by.IsAvailable() && by.GroupCount() == 0 && (by != Data.Document)))
+        foreach (var activeSwitch in SelectedPatch.EnumerateRoutes(true).Where((by) => by.__n7b1c92a38126d36a3ff79155() && by.__n0dcb05221b0b32f18cd81cb6() == 0 && (by != Data.Document)))
         {
             // Setup for joint learn
-            var wrapper = activeSwitch.CreateView(null);
+            var wrapper = activeSwitch.__n934dbc3c738c3946ac501a42(null);
             var ci = wrapper as IChainHolder;
             if (ci != null)
             {
-                var iir = ci.GetMessageHost();
+                var iir = ci.GetChildHost();
                 if (iir != null)
                 {
                     PortInputReceivers.Add(iir);
@@ -371,15 +371,15 @@ public sealed class LearnBindingDialog : Dialog
             var bpci = wrapper as IBindingRangeProvider;
             if (bpci != null)
             {
-                ControllerInputReceivers.Add(bpci.Bindings());
-                bpci.Bindings().KeyNotified = (value) => OnControllerInput(wrapper, value);
+                ControllerInputReceivers.Add(bpci.Notifier());
+                bpci.Notifier().KeyNotified = (value) => OnControllerInput(wrapper, value);
             }
         }
 
         PortFilterElement.Items.Clear();
         // A leading null entry means "any"; filters in OnControllerInput and OnPortEvent treat
         // null as accept-all.
-        PortFilterElement.Items.AddRange(Enumerable.Repeat<BindingSource>(null, 1).Concat(sources.OrderBy((s) => s.DisplayName())));
+        PortFilterElement.Items.AddRange(Enumerable.Repeat<BindingSource>(null, 1).Concat(sources.OrderBy((s) => s.__n85c92a235eb4ba2cc6043d49())));
         PortFilterElement.SelectedItem = null;
     }
 
@@ -442,13 +442,13 @@ public sealed class LearnBindingDialog : Dialog
             if (Data.Settings == null)
             {
                 Data.Settings = new ParameterBinding();
-                SelectedPatch.GetMidiAssignments().Insert(Data.Owner, -1, Data.Settings);
+                SelectedPatch.GetMidiAssignments().InsertBinding(Data.Owner, -1, Data.Settings);
             }
 
             BindingSource source = Result.Source;
 
             // Fill in the record
-            Data.Settings.SetSourceObject(source.GetNamedTarget().GetName());
+            Data.Settings.SetSourceObject(source.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e());
             Data.Settings.SetSourceBindingPointName(source.GetNameByCode(false, Result.Index));
             Data.Settings.SetSourceMidiEventKind(Result.EventKind);
             Data.Settings.SetSourceController(Result.Data);
@@ -457,7 +457,7 @@ public sealed class LearnBindingDialog : Dialog
             // side is written.
             if (BindingPointElement.SelectedIndex >= 0)
             {
-                Data.Settings.SetTargetObject(TargetSource.GetNamedTarget().GetName());
+                Data.Settings.SetTargetObject(TargetSource.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e());
                 Data.Settings.SetTargetBindingPointName(BindingPointElement.SelectedItem.Name);
             }
         }

@@ -7,7 +7,7 @@ using Cantabile.Core;
 
 public abstract class ProjectItem : IJsonWriting, ConnectionItem
 {
-    public abstract bool IsLicensed();
+    public abstract bool __ne097eceea17289181e32b985();
 
     public bool IsVisible() => true;
 
@@ -48,7 +48,7 @@ public abstract class ProjectItem : IJsonWriting, ConnectionItem
         // This key is what RegisterJsonReader reads back to choose the subclass, so the key name
         // and its boolean meaning have to stay in step with that factory.
         w.WriteKey("licensed");
-        w.WriteValue(IsLicensed());
+        w.WriteValue(__ne097eceea17289181e32b985());
     }
 
     public static void RegisterJsonReader()
@@ -234,7 +234,7 @@ public sealed class MidiControllerOutput : AttachableObject, IAttachable
         MidiEvent evt = message.ToNative();
         // A null source is passed to native code as IntPtr.Zero. Only a NativeHookHost source also
         // gets the message recorded, and that happens after injection.
-        CoreInterop.InjectMidi(GetHandle(), source == null ? IntPtr.Zero : source.GetHandle(), immediate, ref evt);
+        CoreInterop.InjectMidi(GetHandle(), source == null ? IntPtr.Zero : source.__n19e47021c51335edb26b5c1f(), immediate, ref evt);
 
         if (source is NativeHookHost hookHost)
             hookHost.RecordEvent(message);
@@ -263,13 +263,13 @@ public sealed class MidiControllerOutput : AttachableObject, IAttachable
     /// Attaching stores the owner and returns the native handle argument. Detach only clears the
     /// stored owner.
     /// </summary>
-    IntPtr IAttachable.Attach(object owner)
+    IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
     {
         m_Attached = owner;
         return MakeArgument(0);
     }
 
-    void IAttachable.Detach()
+    void IAttachable.__n5e98ab16f030d9167e02323f()
     {
         m_Attached = null;
     }
@@ -546,7 +546,7 @@ internal sealed class LicenseDialog : HostedLayout
 
     void OnCustomerSupport()
     {
-        host.PushPage(new SelectionPage(true));
+        host.NavigateTo(new SelectionPage(true));
     }
 
 

@@ -15,7 +15,7 @@ sealed class ListAddAction : ReversibleAction<SetListModel>
 		model.GetSongs().RemoveAt(_index);
 	}
 
-	public override void Undo(SetListModel model)
+	public override void Revert(SetListModel model)
 	{
 		model.GetSongs().Insert(_index, _item);
 	}

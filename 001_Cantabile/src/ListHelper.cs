@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 static class ListHelper
 {
-	public static void MoveListItem<T>(this List<T> list, int from, int to)
+	public static void Move<T>(this List<T> list, int from, int to)
 	{
 		if (from == to)
 			return;
@@ -13,7 +13,7 @@ static class ListHelper
 		list.Insert(to, item);
 	}
 
-	public static void Insert<T>(this IList<T> list, int index, IEnumerable<T> items)
+	public static void InsertRange<T>(this IList<T> list, int index, IEnumerable<T> items)
 	{
 		foreach (var i in items)
 		{

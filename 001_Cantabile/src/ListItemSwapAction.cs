@@ -12,16 +12,15 @@ internal sealed class ListItemSwapAction : ReversibleAction<RackDocument>
     }
 
     /// <summary>
-    /// Revert swaps the same two indices again; a swap is its own inverse, so the order of the pair
-    /// does not matter.
+    /// Revert moves the route back, from the target index to the original one.
     /// </summary>
     public override void Apply(RackDocument doc)
     {
-        m_target.GetRoutes().Swap(m_indexA, m_indexB);
+        m_target.GetRoutes().Move(m_indexA, m_indexB);
     }
 
     public override void Revert(RackDocument doc)
     {
-        m_target.GetRoutes().Swap(m_indexB, m_indexA);
+        m_target.GetRoutes().Move(m_indexB, m_indexA);
     }
 }

@@ -17,8 +17,8 @@ class ListPopup : Popup
     {
         ContentView = new LinearLayout(Orientation.Vertical)
         {
-            Width = WrapContent,
-            Height = WrapContent,
+            Width = LayoutSize.Content,
+            Height = LayoutSize.Content,
             Background = GuiTheme.ProgressTrackColor,
             SuppressLongTapEvents = true,
 
@@ -32,14 +32,14 @@ class ListPopup : Popup
                     Font = GuiTheme.BoldFont,
                     Background = GuiTheme.HeaderColor,
                     Padding = new EdgeInsets(5),
-                    Width = Fill,
+                    Width = LayoutSize.Fill,
                     TextColor = GuiTheme.NodeColor,
                 },
 
                 _popupLayout = new LinearLayout(Orientation.Horizontal)
                 {
-                    Width = WrapContent,
-                    Height = WrapContent,
+                    Width = LayoutSize.Content,
+                    Height = LayoutSize.Content,
                     Background = GuiTheme.ProgressTrackColor,
 
                     InitSubViews = new View[]
@@ -133,8 +133,8 @@ class ListPopup : Popup
     {
         public PopupListView()
         {
-            Width = WrapContent;
-            Height = WrapContent;
+            Width = LayoutSize.Content;
+            Height = LayoutSize.Content;
             MaxHeight = 450;
             MinWidth = 280;
 

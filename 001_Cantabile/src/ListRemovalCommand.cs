@@ -23,7 +23,7 @@ internal sealed class ListRemovalCommand : ReversibleAction<RackDocument>
         __owner.GetRoutes().Remove(__connection);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(RackDocument document)
+    public override void Revert(RackDocument document)
     {
         __owner.GetRoutes().Insert(__index, __connection);
     }

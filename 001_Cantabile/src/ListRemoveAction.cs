@@ -17,7 +17,7 @@ sealed class ListRemoveAction : ReversibleAction<RackDocument>
 		_items.RemoveAt(_index);
 	}
 
-	public override void Undo(RackDocument document)
+	public override void Revert(RackDocument document)
 	{
 		_items.Insert(_index, _item);
 	}

@@ -243,9 +243,16 @@ public class ObservableList2<T> : IList, ICollection, IEnumerable, IList<T>, ICo
 
     #region ICollection<T> Members
 
-    void ICollection<T>.Add(T item)
+    public void Add(T item)
     {
         AddItem(item);
+    }
+
+    // Adds the item only when the list does not hold it yet.
+    public void AddUnique(T item)
+    {
+        if (!Contains(item))
+            AddItem(item);
     }
 
     public bool Contains(T item)

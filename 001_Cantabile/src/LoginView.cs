@@ -95,7 +95,7 @@ internal sealed class LoginView : HostedLayout
                 return;
             }
 
-            host.Navigate(new SelectionPage(false));
+            host.NavigateTo(new SelectionPage(false));
         });
     }
 
@@ -131,12 +131,12 @@ internal sealed class LoginView : HostedLayout
     void OnHelpClicked()
     {
         // Help gets a factory for a new login view so it can come back to a fresh screen.
-        host.Navigate(new HelpPage(() => new LoginView()));
+        host.NavigateTo(new HelpPage(() => new LoginView()));
     }
 
     void OnAccountClicked()
     {
-        host.Navigate(new AccountView());
+        host.NavigateTo(new AccountView());
     }
 
     void OnSerialReceived(string error, string serial)

@@ -101,7 +101,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         return string.Format(Localizer.Localize(StringTable2.Lookup(-1952162782)), ReadName());
     }
 
-    int SamplingProfiler.INamedTarget.GetPriority()
+    int SamplingProfiler.INamedTarget.GetDepth()
     {
         return 0;
     }
@@ -409,7 +409,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
 
         var song = GetHost() as SongProject;
         if (song != null)
-            song.GetSessionController().NotifyPlayerChanged(this);
+            song.GetSessionController().ReplaceEntry(this);
 
         if (sourceChanged != null)
             sourceChanged(oldBinding == null ? null : oldBinding.GetIndicator(), newBinding == null ? null : newBinding.GetIndicator());
@@ -969,7 +969,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         if (audioPorts == null)
             return null;
 
-        var port = audioPorts.FirstOrDefault(x => !x.IsInternal() && x.Name == name);
+        var port = audioPorts.FirstOrDefault(x => !x.IsReadOnly && x.Name == name);
         if (port == null)
             return null;
 
@@ -1002,7 +1002,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         return null;
     }
 
-    public override string GetSendLabel(string name)
+    public override string GetAuxiliaryLabel(string name)
     {
         return null;
     }
@@ -1149,10 +1149,10 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
     /// <summary>
     /// Keeps the sync mode as it was before activation.
     /// </summary>
-    public override void OnActivating()
+    public override void OnChanging()
     {
         savedSyncMode = syncMode;
-        base.OnActivating();
+        base.OnChanging();
     }
 
     /// <summary>
@@ -1168,7 +1168,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
             pendingBinding = CreateBinding();
 
         pluginChain.SetLabel(ReadName());
-        pluginChain.Attach(GetHost().GetActivationContext().GetEngine());
+        pluginChain.Attach(GetHost().GetActivationContext().GetAudioCore());
     }
 
     /// <summary>
@@ -1199,9 +1199,9 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
     /// The outgoing binding is detached once the engine is stopping, not while it may still be
     /// processing.
     /// </summary>
-    public override void OnStopping()
+    public override void OnConnectionsChanged()
     {
-        base.OnStopping();
+        base.OnConnectionsChanged();
         if (retiringBinding != null)
             retiringBinding.Detach();
     }
@@ -1414,12 +1414,12 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         GetHost().MarkModified(modified, ModifySource.MediaPlayerStateManager);
     }
 
-    public string Title
+    public string __n4b52f7df25d4610ce5a07d19()
     {
-        get { return string.Format(StringTable2.Lookup(-1952162679), UniqueId); }
+        return string.Format(StringTable2.Lookup(-1952162679), UniqueId);
     }
 
-    IEnumerable<IndexedText> IStatefulObject.GetStateFields()
+    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
     {
         yield return new IndexedText(128, Localizer.Localize(StringTable2.Lookup(-1952161908)));
         yield return new IndexedText(512, Localizer.Localize(StringTable2.Lookup(-1952119031)));
@@ -1433,12 +1433,12 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         yield return new IndexedText(32, Localizer.Localize(StringTable2.Lookup(-1952088030)));
     }
 
-    IStateManager IStatefulObject.GetStateManager()
+    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
     {
         return stateManager;
     }
 
-    string IStatefulObject.GetObjectKindName()
+    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
     {
         return Localizer.Localize(StringTable2.Lookup(-1952162657));
     }
@@ -1452,32 +1452,32 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
 
     #region Bindings
 
-    string IBindingSource.GetName()
+    string IBindingSource.__nd289ea480e73ac87b084f36e()
     {
         return string.Format(StringTable2.Lookup(-1952162679), ReadName());
     }
 
-    string IBindingSource.GetDisplayName()
+    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
     {
         return ReadName();
     }
 
-    IEnumerable<string> IBindingSource.GetBindingNames()
+    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
     {
         yield break;
     }
 
-    bool IBindingSource.IsSupported()
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155()
     {
         return AppInfo.HasEdition(FeatureFlag.Bindings);
     }
 
-    bool IBindingSource.IsBindable()
+    bool IBindingSource.__nc33d0a79aac608246642db13()
     {
         return true;
     }
 
-    int IBindingSource.GetIndexCount()
+    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
     {
         return 0;
     }
@@ -1485,7 +1485,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
     /// <summary>
     /// The adapter is created on first request and reused after that.
     /// </summary>
-    BindingSource IBindingSource.GetBinding(int[] indices)
+    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
     {
         if (bindingSource == null)
             bindingSource = new BindingSourceAdapter(this);
@@ -1504,7 +1504,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
     public SyncMode GetSyncMode()
     {
         var song = GetHost() as SongProject;
-        if (song != null && song.GetSessionController().GetMasterPlayer() == this)
+        if (song != null && song.GetSessionController().GetCurrent() == this)
             return SyncMode.Master;
 
         return syncMode;
@@ -1522,7 +1522,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         {
             // Become the master player
             var song = GetHost() as SongProject;
-            song.GetSessionController().SetMasterPlayer(this);
+            song.GetSessionController().SetCurrent(this);
         }
         else
         {
@@ -1532,7 +1532,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
             {
                 // Clear the master player
                 var song = GetHost() as SongProject;
-                song.GetSessionController().SetMasterPlayer(null);
+                song.GetSessionController().SetCurrent(null);
                 return;
             }
 
@@ -1603,17 +1603,17 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
 
     #region View model
 
-    string IViewModel.GetObjectUniqueId()
+    string IViewModel.__na155cd8c11df9e12ada0a125()
     {
         return ReadName();
     }
 
-    string IViewModel.GetObjectDisplayName()
+    string IViewModel.GetDisplayName()
     {
         return StringTable2.Lookup(-1952162434) + ReadName();
     }
 
-    HostTransport IViewModel.GetTransportObserver()
+    HostTransport IViewModel.__n7d23cc72b56fa06b242692ea()
     {
         if (CurrentSource() != null)
             return CurrentSource().GetLink();
@@ -1621,12 +1621,12 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         return null;
     }
 
-    void IViewModel.OnTransportSlaveModeChanged()
+    void IViewModel.__n0026ab848d95e1f251fa32b2()
     {
         OnChanged();
     }
 
-    void IViewModel.OnTransportTimeFormatChanged()
+    void IViewModel.__n58c8b0c115d4e9efe78a8e02()
     {
         OnChanged();
     }

@@ -86,7 +86,7 @@ internal sealed class MediaPlaylistDialog : Dialog
                         return true;
                     },
                     DoubleClick = EditSelected,
-                    SelectedIndex = rack.nya(),
+                    SelectedIndex = rack.GetSelectedIndex(),
                 },
                 new LinearLayout(Orientation.Horizontal)
                 {

@@ -32,7 +32,7 @@ sealed class MeterNode : AttachableObject, AudioNode, AudioOutput2
     /// Acquire and Release must be paired; only the 0→1 and 1→0 transitions toggle the native
     /// active flag.
     /// </summary>
-    public void Acquire()
+    public void Activate()
     {
         this.useCount++;
         if (this.useCount == 1)
@@ -41,7 +41,7 @@ sealed class MeterNode : AttachableObject, AudioNode, AudioOutput2
         }
     }
 
-    public void Release()
+    public void Deactivate()
     {
         this.useCount--;
         if (this.useCount == 0)
@@ -75,7 +75,7 @@ sealed class MeterNode : AttachableObject, AudioNode, AudioOutput2
     /// Calls with the same frame number are ignored, so several readers per frame sample the native
     /// levels once. The starting uint.MaxValue ensures the first call always reads.
     /// </summary>
-    public void UpdateLevels(uint frame)
+    public void ProcessCycle(uint frame)
     {
         if (this.lastFrame == frame)
         {
@@ -97,12 +97,12 @@ sealed class MeterNode : AttachableObject, AudioNode, AudioOutput2
     /// UpdateLevels must have run first. Otherwise levels is null; a channel at or beyond the
     /// buffer length also throws.
     /// </summary>
-    public float GetGainAt(int channel)
+    public float GetLevel(int channel)
     {
         return this.levels[channel];
     }
 
-    nint AudioNode.GetNativeHandle()
+    nint AudioNode.__n19e47021c51335edb26b5c1f()
     {
         return base.MakeArgument(0);
     }

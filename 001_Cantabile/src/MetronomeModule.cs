@@ -196,7 +196,7 @@ public sealed class MetronomeModule : IStatefulObject, IStateful<MetronomeModule
 	/// </summary>
 	void SaveTrackStates()
 	{
-		PluginWindow player = HostController.GetInstance().GetAudioEngine().GetMetronomePlayer();
+		PluginWindow player = HostController.GetInstance().GetAudioEngine().GetMetronome();
 		if (IsCustomized())
 		{
 			// Measure sounds drive SetEnabled and the general sound flag drives SetHighlighted;
@@ -304,12 +304,12 @@ public sealed class MetronomeModule : IStatefulObject, IStateful<MetronomeModule
 		_song.MarkModified(modified, ModifySource.MetronomeStateManager);
 	}
 
-	public string ObjectKindTitle()
+	public string __n4b52f7df25d4610ce5a07d19()
 	{
 		return StringTable2.Get(-1952130471);
 	}
 
-	IEnumerable<IndexedText> IStatefulObject.GetMenuItems()
+	IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
 	{
 		yield return new IndexedText(1, Localizer.Localize(StringTable2.Get(-1952090133)));
 		yield return new IndexedText(2, Localizer.Localize(StringTable2.Get(-1952064580)));
@@ -320,12 +320,12 @@ public sealed class MetronomeModule : IStatefulObject, IStateful<MetronomeModule
 			yield return new IndexedText(8, Localizer.Localize(StringTable2.Get(-1952161718)));
 	}
 
-	string IStatefulObject.GetDisplayName()
+	string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
 	{
 		return Localizer.Localize(StringTable2.Get(-1952061379));
 	}
 
-	IStateManager IStatefulObject.GetStateManager()
+	IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
 	{
 		return _stateManager;
 	}
@@ -335,34 +335,34 @@ public sealed class MetronomeModule : IStatefulObject, IStateful<MetronomeModule
 		return _song;
 	}
 
-	string IViewModel.GetTitle()
+	string IViewModel.GetDisplayName()
 	{
 		return Localizer.Localize(StringTable2.Get(-1952061379));
 	}
 
-	string IViewModel.GetKindName()
+	string IViewModel.__na155cd8c11df9e12ada0a125()
 	{
 		return StringTable2.Get(-1952130471);
 	}
 
-	HostTransport IViewModel.GetEngineChannel()
+	HostTransport IViewModel.__n7d23cc72b56fa06b242692ea()
 	{
 		return _tempoMap.GetLink();
 	}
 
-	void IViewModel.HandleOpen()
+	void IViewModel.__n58c8b0c115d4e9efe78a8e02()
 	{
 	}
 
-	void IViewModel.HandleClose()
+	void IViewModel.__n0026ab848d95e1f251fa32b2()
 	{
 	}
 
 	[Configurable("masterTransportId")]
 	public string MasterTransportId
 	{
-		get => _song.GetSessionController().GetMasterTransportId();
-		set => _song.GetSessionController().SetMasterTransportId(value);
+		get => _song.GetSessionController().GetEffectiveName();
+		set => _song.GetSessionController().SetOverrideName(value);
 	}
 
 	/// <summary>
@@ -385,8 +385,8 @@ public sealed class MetronomeModule : IStatefulObject, IStateful<MetronomeModule
 	/// </summary>
 	internal void Attach()
 	{
-		_tempoMap.SetContainer(GetActiveSettings().GetContainer());
-		_tempoMap.GetLink().SetContainer(GetActiveSettings().GetContainer());
+		_tempoMap.SetContainer(GetActiveSettings().GetMonitorGraph());
+		_tempoMap.GetLink().SetContainer(GetActiveSettings().GetMonitorGraph());
 		SaveTrackStates();
 	}
 

@@ -9,7 +9,7 @@ using System.Threading;
 /// Holds the engine configuration and owns the engine it creates. It registers itself as a profiler
 /// target and publishes CPU, memory, error and index figures through the metric registry.
 /// </summary>
-public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarget
+public sealed partial class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarget
 {
     // Activity
     int _activityCount;
@@ -112,13 +112,13 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
     string _metronomeMeasureSound;
 
     [Configurable("metronomeSoundsGain")]
-    public float MetronomeSoundsGain;
+    public float SoundsGain;
     [Configurable("metronomeSoundsEnabled")]
-    public bool MetronomeSoundsEnabled = false;
+    public bool SoundsEnabled = false;
     [Configurable("metronomeMeasureSoundsEnabled")]
-    public bool MetronomeMeasureSoundsEnabled = false;
+    public bool MeasureSoundsEnabled = false;
     [Configurable("metronomePerSongSounds")]
-    public bool MetronomePerSongSounds = false;
+    public bool Customized = false;
 
     Action _clockSourceChanged;
     Action _profilerChanged;
@@ -133,11 +133,11 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
     public MetronomeSettings()
     {
         MeterNode mainRoot = new MeterNode();
-        mainRoot.SetName(StringTable2.Get(-1952118886));
+        mainRoot.SetLabel(StringTable2.Get(-1952118886));
         _mainRoot = mainRoot;
 
         MeterNode monitorRoot = new MeterNode();
-        monitorRoot.SetName(StringTable2.Get(-1952118906));
+        monitorRoot.SetLabel(StringTable2.Get(-1952118906));
         _monitorRoot = monitorRoot;
 
         MixerChannelBase.RegisterJsonTypes();
@@ -159,7 +159,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         RefreshAudioState();
 
         _midiRouter = new MidiControllerOutput();
-        _midiRouter.SetName(StringTable2.Get(-1952119744));
+        _midiRouter.SetLabel(StringTable2.Get(-1952119744));
 
         MidiClockSensitivity = MidiClockSensitivity.Balanced;
     }
@@ -253,20 +253,20 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
     {
         // These keys must match the keys passed to Notify in OnAudioCallback and
         // RefreshAudioState, or displays will not refresh.
-        GetMetricRegistry().SetVariable(StringTable2.Get(-1952119707), FormatHighMemory);
-        GetMetricRegistry().SetVariable(StringTable2.Get(-1952119785), FormatLowMemory);
-        GetMetricRegistry().SetVariable(StringTable2.Get(-1952119748), FormatErrorCount);
-        GetMetricRegistry().SetVariable(StringTable2.Get(-1952119771), FormatCpuLoad);
-        GetMetricRegistry().SetVariable(StringTable2.Get(-1952119586), () =>
+        GetVariables().SetVariable(StringTable2.Get(-1952119707), FormatHighMemory);
+        GetVariables().SetVariable(StringTable2.Get(-1952119785), FormatLowMemory);
+        GetVariables().SetVariable(StringTable2.Get(-1952119748), FormatErrorCount);
+        GetVariables().SetVariable(StringTable2.Get(-1952119771), FormatCpuLoad);
+        GetVariables().SetVariable(StringTable2.Get(-1952119586), () =>
         {
             return _cpuTimesDelta.GetMissPercent().ToString(StringTable2.Get(-1952118043));
         });
-        GetMetricRegistry().SetVariable(StringTable2.Get(-1952119606), () =>
+        GetVariables().SetVariable(StringTable2.Get(-1952119606), () =>
         {
             return _cpuTimesDelta.GetHitPercent().ToString(StringTable2.Get(-1952118043));
         });
-        GetMetricRegistry().SetVariable(StringTable2.Get(-1952119567), FormatFirstIndex);
-        GetMetricRegistry().SetVariable(StringTable2.Get(-1952119649), FormatLastIndex);
+        GetVariables().SetVariable(StringTable2.Get(-1952119567), FormatFirstIndex);
+        GetVariables().SetVariable(StringTable2.Get(-1952119649), FormatLastIndex);
     }
 
     public double GetCpuLoad()
@@ -291,47 +291,47 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         // Multiplying by doubles first keeps the whole product in double, so large counts cannot
         // overflow integer arithmetic. Example: 4 * 250 * 10 * 100 = 1,000,000, and a frequency of
         // 200,000 times threadId 10 gives 2,000,000, so load is 0.5.
-        double load = (double)record.sampleCount * (double)GetAudioCore().GetBufferManager().GetStartTimestamp() * record.processId * 100d / (GetAudioCore().GetBufferManager().GetFrequency() * record.threadId);
+        double load = (double)record.GetAverageTicks() * (double)GetAudioCore().GetBufferManager().GetStartTimestamp() * record.processId * 100d / (GetAudioCore().GetBufferManager().GetFrequency() * record.threadId);
         // The comparison is exact, so any change in the double notifies.
         if (load != _cpuLoad)
         {
             _cpuLoad = load;
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119771));
+            GetVariables().Notify(StringTable2.Get(-1952119771));
         }
 
         if (_memoryUsage.HighKey != previous.HighKey)
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119707));
+            GetVariables().Notify(StringTable2.Get(-1952119707));
 
         if (_memoryUsage.LowKey != previous.LowKey)
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119785));
+            GetVariables().Notify(StringTable2.Get(-1952119785));
 
         // On this path durationStamp is taken as the error figure as it stands. RefreshAudioState
         // instead derives it as the difference of two checksums.
         if (record.durationStamp != _errorCount)
         {
             _errorCount = record.durationStamp;
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119748));
+            GetVariables().Notify(StringTable2.Get(-1952119748));
         }
 
         int firstIndex = _engine.GetFirstIndex();
         if (firstIndex != _firstIndex)
         {
             _firstIndex = firstIndex;
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119567));
+            GetVariables().Notify(StringTable2.Get(-1952119567));
         }
 
         int lastIndex = _engine.GetLastIndex();
         if (lastIndex != _lastIndex)
         {
             _lastIndex = lastIndex;
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119649));
+            GetVariables().Notify(StringTable2.Get(-1952119649));
         }
 
         // The delta comes straight from the record, so hit and miss figures are notified every
         // callback, whether or not they changed.
         _cpuTimesDelta = record.stackSnapshot;
-        GetMetricRegistry().Notify(StringTable2.Get(-1952119586));
-        GetMetricRegistry().Notify(StringTable2.Get(-1952119606));
+        GetVariables().Notify(StringTable2.Get(-1952119586));
+        GetVariables().Notify(StringTable2.Get(-1952119606));
 
         // Refreshing _cpuTimes gives RefreshAudioState a fresh baseline for its next subtraction.
         AudioEngine.GetCpuTimes(out _cpuTimes);
@@ -348,7 +348,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         if (GetAudioCore().GetBufferManager().IsRunning())
         {
             GetTimingProbe().BeginBatch();
-            GetMetricRegistry().Tick();
+            GetVariables().Tick();
             GetTimingProbe().EndBatch();
             return;
         }
@@ -357,20 +357,20 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         AudioEngine.GetMemoryUsage(out _memoryUsage);
 
         GetTimingProbe().BeginBatch();
-        GetMetricRegistry().Tick();
+        GetVariables().Tick();
 
         double load = GetAudioCore().ToPercent(GetAudioCore().GetLoadPercent());
         if (load != _cpuLoad)
         {
             _cpuLoad = load;
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119771));
+            GetVariables().Notify(StringTable2.Get(-1952119771));
         }
 
         if (_memoryUsage.HighKey != previous.HighKey)
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119707));
+            GetVariables().Notify(StringTable2.Get(-1952119707));
 
         if (_memoryUsage.LowKey != previous.LowKey)
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119785));
+            GetVariables().Notify(StringTable2.Get(-1952119785));
 
         // Subtraction of uint values in the default unchecked context wraps when the checksum
         // drops. For example, 5 - 7 yields 4294967294, not a negative count.
@@ -378,29 +378,29 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         if (errors != _errorCount)
         {
             _errorCount = errors;
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119748));
+            GetVariables().Notify(StringTable2.Get(-1952119748));
         }
 
         int firstIndex = _engine.GetFirstIndex();
         if (firstIndex != _firstIndex)
         {
             _firstIndex = firstIndex;
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119567));
+            GetVariables().Notify(StringTable2.Get(-1952119567));
         }
 
         int lastIndex = _engine.GetLastIndex();
         if (lastIndex != _lastIndex)
         {
             _lastIndex = lastIndex;
-            GetMetricRegistry().Notify(StringTable2.Get(-1952119649));
+            GetVariables().Notify(StringTable2.Get(-1952119649));
         }
 
         CacheStats previousTimes = _cpuTimes;
         AudioEngine.GetCpuTimes(out _cpuTimes);
         // The argument order is (previous, current).
         _cpuTimesDelta = CacheStats.Subtract(previousTimes, _cpuTimes);
-        GetMetricRegistry().Notify(StringTable2.Get(-1952119586));
-        GetMetricRegistry().Notify(StringTable2.Get(-1952119606));
+        GetVariables().Notify(StringTable2.Get(-1952119586));
+        GetVariables().Notify(StringTable2.Get(-1952119606));
 
         GetTimingProbe().EndBatch();
     }
@@ -719,12 +719,12 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
             for (i = 0; i < session.GetOutputChannels().Length; i++)
             {
                 session.GetOutputChannels()[i].SetEnabled(false);
-                session.GetOutputChannels()[i].SetIndex(-1);
+                session.GetOutputChannels()[i].SetOrder(-1);
             }
             for (i = 0; i < session.GetInputChannels().Length; i++)
             {
                 session.GetInputChannels()[i].SetEnabled(false);
-                session.GetInputChannels()[i].SetIndex(-1);
+                session.GetInputChannels()[i].SetOrder(-1);
             }
 
             // Apply ports
@@ -745,28 +745,28 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
             for (i = 0; i < session.GetOutputChannels().Length; i++)
             {
                 if (session.GetOutputChannels()[i].IsEnabled())
-                    session.GetOutputChannels()[i].SetIndex(outputCount++);
+                    session.GetOutputChannels()[i].SetOrder(outputCount++);
             }
             int inputCount = 0;
             for (i = 0; i < session.GetInputChannels().Length; i++)
             {
                 if (session.GetInputChannels()[i].IsEnabled())
-                    session.GetInputChannels()[i].SetIndex(inputCount++);
+                    session.GetInputChannels()[i].SetOrder(inputCount++);
             }
 
             // Create graphs
             PluginChain mainGraph = new PluginChain(_mainTarget);
-            mainGraph.SetName(StringTable2.Get(-1952119502));
+            mainGraph.SetLabel(StringTable2.Get(-1952119502));
             _mainGraph = mainGraph;
 
             PluginChain monitorGraph = new PluginChain(_monitorTarget);
-            monitorGraph.SetName(StringTable2.Get(-1952119334));
+            monitorGraph.SetLabel(StringTable2.Get(-1952119334));
             _monitorGraph = monitorGraph;
 
             // Create mixer
             _mixer = new MixerChannelGroup();
-            _mixer.SetChain(_monitorGraph);
-            _mixer.SetName(StringTable2.Get(-1952119299));
+            _mixer.SetContainer(_monitorGraph);
+            _mixer.SetLabel(StringTable2.Get(-1952119299));
             // The mixer takes gain and scale separately, while each output port gets their
             // product. For example, 0.5 and 0.8 give 0.4.
             _mixer.SetGain(_masterOutputGain);
@@ -775,7 +775,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
             {
                 ItemContainer channel = new ItemContainer();
                 channel.SetActive(true);
-                channel.SetName(_mixer.GetName());
+                channel.SetLabel(_mixer.GetLabel());
                 _mixer.GetChannels().AddItem(channel);
             }
 
@@ -790,7 +790,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
             if (EnableAudioLimiter)
             {
                 _limiter = new Fader();
-                _limiter.SetChain(_monitorGraph);
+                _limiter.SetContainer(_monitorGraph);
                 _limiter.SetLevel(1f);
                 _limiter.SetRatio(AudioLimiterThreshold);
                 _limiter.SetTarget(_mixer);
@@ -822,16 +822,16 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
             // before Start, is bound to the main graph here.
             _buses.ForEach(x =>
             {
-                x.GetConnection().SetChain(_mainGraph);
-                x.GetControllerOutput().SetChain(_mainGraph);
+                x.GetConnection().SetContainer(_mainGraph);
+                x.GetControllerOutput().SetContainer(_mainGraph);
                 x.SetChain(_mainGraph);
             });
-            _midiGroups.ForEach(x => x.SetChain(_monitorGraph));
-            _midiRouter.SetChain(_mainGraph);
+            _midiGroups.ForEach(x => x.SetContainer(_monitorGraph));
+            _midiRouter.SetContainer(_mainGraph);
 
             // Metronome
             ApplyMetronomeSounds();
-            _metronome.SetChain(_monitorGraph);
+            _metronome.SetContainer(_monitorGraph);
 
             // The main output is found by a fixed name with ordinal, case-sensitive equality. Stop
             // and EnsureDefaultAudioOutput use the same lookup and must stay in step with it.
@@ -851,8 +851,8 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
                 }
             }
 
-            _mainRoot.SetChain(_monitorGraph);
-            _monitorRoot.SetChain(_mainGraph);
+            _mainRoot.SetContainer(_monitorGraph);
+            _monitorRoot.SetContainer(_mainGraph);
 
             // Both graphs must be attached before the engine opens, so processing never starts
             // without them.
@@ -900,20 +900,20 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         if (_mainGraph != null)
             _mainGraph.ScheduleDetach();
 
-        _metronome.SetChain(null);
-        _midiRouter.SetChain(null);
+        _metronome.SetContainer(null);
+        _midiRouter.SetContainer(null);
 
         _buses.ForEach(x =>
         {
-            x.GetControllerOutput().SetChain(null);
-            x.GetConnection().SetChain(null);
+            x.GetControllerOutput().SetContainer(null);
+            x.GetConnection().SetContainer(null);
             x.SetChain(null);
             x.Dispose();
         });
         _midiGroups.ForEach(x =>
         {
-            x.GetHost().SetChain(null);
-            x.SetChain(null);
+            x.GetHost().SetContainer(null);
+            x.SetContainer(null);
             x.Dispose();
         });
         // Buses and MIDI groups are disposed and dropped, so FindBus and FindMidiGroup return null
@@ -930,24 +930,24 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
 
         if (_mainRoot != null)
         {
-            _mainRoot.SetChain(null);
+            _mainRoot.SetContainer(null);
             _mainRoot.SetSourceNode(null);
         }
         if (_monitorRoot != null)
         {
-            _monitorRoot.SetChain(null);
+            _monitorRoot.SetContainer(null);
             _monitorRoot.SetSourceNode(null);
         }
 
         if (_mixer != null)
         {
-            _mixer.SetChain(null);
+            _mixer.SetContainer(null);
             _mixer.Dispose();
             _mixer = null;
         }
         if (_limiter != null)
         {
-            _limiter.SetChain(null);
+            _limiter.SetContainer(null);
             _limiter.Dispose();
             _limiter = null;
         }
@@ -982,7 +982,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
     }
 
     // Clock targets
-    public void ApplyRouteTarget(ClockSyncDevice target)
+    public void AddClockDevice(ClockSyncDevice target)
     {
         if (!AppInfo.HasEdition(FeatureFlag.MidiClock))
             return;
@@ -990,15 +990,15 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         EnumerableExtensions2.ForEach(_buses.Where(x => MidiInputClockDevices.Contains(x.GetKey())), x => x.SetClockTarget(target));
     }
 
-    public void ApplyRouteTargetIfEnabled(ClockSyncDevice target)
+    public void RemoveClockDevice(ClockSyncDevice target)
     {
         if (!AppInfo.HasEdition(FeatureFlag.MidiClock))
             return;
 
-        ApplyRouteTarget(null);
+        AddClockDevice(null);
     }
 
-    public void ApplyMidiGroupTarget(SlotNode group)
+    public void AddForwardingSlot(SlotNode group)
     {
         if (!AppInfo.HasEdition(FeatureFlag.MidiClock))
             return;
@@ -1007,9 +1007,9 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
     }
 
     /// <summary>
-    /// Clears every observer of the group, not only those added by ApplyMidiGroupTarget.
+    /// Clears every observer of the group, not only those added by AddForwardingSlot.
     /// </summary>
-    public void ClearMidiGroupTarget(SlotNode group)
+    public void RemoveForwardingSlot(SlotNode group)
     {
         if (!AppInfo.HasEdition(FeatureFlag.MidiClock))
             return;
@@ -1017,7 +1017,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         group.GetObservers().Clear();
     }
 
-    public MidiSender FindBus(string name)
+    public MidiSender FindMidiSender(string name)
     {
         return _buses.FirstOrDefault(x => x.GetKey() == name);
     }
@@ -1041,11 +1041,11 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
             _buses.Add(bus);
 
             bus.SetControllerOutput(new MidiControllerOutput());
-            bus.GetControllerOutput().SetName(name);
+            bus.GetControllerOutput().SetLabel(name);
             bus.GetControllerOutput().SetEnabled(true);
             bus.SetConnection(new ConnectionNode());
             bus.GetConnection().SetTarget(bus.GetControllerOutput());
-            bus.GetConnection().SetName(name);
+            bus.GetConnection().SetLabel(name);
         }
 
         return bus.GetConnection();
@@ -1063,8 +1063,8 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
             _midiGroups.Add(group);
 
             group.SetHost(new NativeHookHost(false));
-            group.GetHost().SetName(StringTable2.Get(-1952119323));
-            group.GetHost().SetChain(_monitorGraph);
+            group.GetHost().SetLabel(StringTable2.Get(-1952119323));
+            group.GetHost().SetContainer(_monitorGraph);
             group.SetParentHandle(group.GetHost());
         }
 
@@ -1557,7 +1557,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         _timingProbe = value;
     }
 
-    public BindingTemplate GetPerfMonitor()
+    public BindingTemplate GetBindingTemplate()
     {
         return _perfMonitor;
     }
@@ -1567,7 +1567,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         _perfMonitor = value;
     }
 
-    public TimeVariableProvider GetMetricRegistry()
+    public TimeVariableProvider GetVariables()
     {
         return _metricRegistry;
     }
@@ -1710,7 +1710,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         } while (current != initialValue);
     }
 
-    public void AddProfilerChangedHandler(Action a)
+    public void AddActiveTransportChangedHandler(Action a)
     {
         Action current = _profilerChanged;
         Action newValue;
@@ -1723,7 +1723,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         } while (current != initialValue);
     }
 
-    public void RemoveProfilerChangedHandler(Action a)
+    public void RemoveActiveTransportChangedHandler(Action a)
     {
         Action current = _profilerChanged;
         Action newValue;
@@ -1802,7 +1802,7 @@ public sealed class MetronomeSettings : IDisposable, SamplingProfiler.INamedTarg
         return Localizer.Localize(StringTable2.Get(-1952118024));
     }
 
-    int SamplingProfiler.INamedTarget.GetPriority()
+    int SamplingProfiler.INamedTarget.GetDepth()
     {
         return -100;
     }

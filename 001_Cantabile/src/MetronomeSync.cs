@@ -14,7 +14,7 @@ public sealed class MetronomeSync : IViewModel
 
         _myClockGenerator.SetLinkedDevice(_clockForwardingSettings);
         // Re-evaluates the forwarding target whenever the active transport changes.
-        _clock.GetSessionController().GetCombinedInputSources().AddActiveTransportChangedHandler(UpdateClockSource);
+        _clock.GetSessionController().GetTracker().AddSelectionChanged(UpdateClockSource);
 
         // Run once now so forwarding matches the transport present at construction.
         UpdateClockSource();
@@ -22,7 +22,7 @@ public sealed class MetronomeSync : IViewModel
 
     void UpdateClockSource()
     {
-        HostTransport src = _clock.GetSessionController().GetCombinedInputSources().GetActiveTransport();
+        HostTransport src = _clock.GetSessionController().GetTracker().GetSelectedItem();
         _clockForwardingSettings.SetTarget(src);
         // Forwarding is only active when the active transport's set is a ClockSyncDevice; a
         // missing transport turns it off.
@@ -34,10 +34,10 @@ public sealed class MetronomeSync : IViewModel
         MetronomeSettings controller = _clock.GetActivationContext();
         controller.AddClockDevice(_myClockGenerator);
         controller.AddForwardingSlot(_clockForwardingSettings);
-        _clockForwardingSettings.SetContainer(controller.GetForwardingContainer());
+        _clockForwardingSettings.SetContainer(controller.GetMonitorGraph());
         _myClockGenerator.SetClockSensitivity(controller.MidiClockSensitivity);
-        _myClockGenerator.SetContainer(controller.GetClockContainer());
-        _myClockGenerator.GetLink().SetContainer(controller.GetClockContainer());
+        _myClockGenerator.SetContainer(controller.GetMonitorGraph());
+        _myClockGenerator.GetLink().SetContainer(controller.GetMonitorGraph());
     }
 
     internal void SaveSettings()
@@ -53,26 +53,26 @@ public sealed class MetronomeSync : IViewModel
         controller.RemoveForwardingSlot(_clockForwardingSettings);
     }
 
-    HostTransport IViewModel.GetInputReceiver()
+    HostTransport IViewModel.__n7d23cc72b56fa06b242692ea()
     {
         return _myClockGenerator.GetLink();
     }
 
-    string IViewModel.GetCategory()
+    string IViewModel.__na155cd8c11df9e12ada0a125()
     {
         return Strings.Category_ClockSettings;
     }
 
-    string IViewModel.GetDescription()
+    string IViewModel.GetDisplayName()
     {
         return Localizer.Localize(Shared.MetronomeUI.Metronome);
     }
 
-    void IViewModel.OnAutoSelected()
+    void IViewModel.__n58c8b0c115d4e9efe78a8e02()
     {
     }
 
-    void IViewModel.ReleaseDevice()
+    void IViewModel.__n0026ab848d95e1f251fa32b2()
     {
     }
 
@@ -80,7 +80,7 @@ public sealed class MetronomeSync : IViewModel
     {
         // Keeps the generator's grid in step with the time signature, as beats per bar and beat
         // unit.
-        _myClockGenerator.SetGridSize(_clock.Metronome.TimeSignature.BeatsPerBar, _clock.Metronome.TimeSignature.BeatUnit);
+        _myClockGenerator.SetGridSize(_clock.Metronome.TimeSignature.Numerator, _clock.Metronome.TimeSignature.Denominator);
     }
 
 }

@@ -179,7 +179,7 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
                 new MenuItem(Localizer.Localize(Messages.EditMenuBeat), null)
                 {
                     Enabled = JamCore != null,
-                    Checked = HostController.GetInstance().GetAudioEngine().TrackFlag,
+                    Checked = HostController.GetInstance().GetAudioEngine().Customized,
                     Clicked = TrackBeat_Selected
                 },
                 new MenuSeparator(),
@@ -209,8 +209,8 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
     {
         // Playback is allowed only when the audio device named "none" has at least one channel
         // with items in the active rack.
-        var audioDevice = HostController.GetInstance().GetAudioEngine().AudioDevices.FirstOrDefault(x => x.Name == "none");
-        if (audioDevice != null && audioDevice.GetChannels().Any(x => x.GetItems(HostController.GetInstance().GetAudioEngine().GetActiveRack()).Any()))
+        var audioDevice = HostController.GetInstance().GetAudioEngine().AudioOutputPorts.FirstOrDefault(x => x.Name == "none");
+        if (audioDevice != null && audioDevice.GetChannels().Any(x => x.GetAssignments(HostController.GetInstance().GetAudioEngine().GetAudioDriverName()).Any()))
             return true;
 
         MessageBox.Information(Localizer.Localize(Messages.WarnMetronomeNeedsAudio));
@@ -299,7 +299,7 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
             return;
         }
         // While the session is frozen the tempo text is blanked and the slider is left untouched.
-        if (JamCore.GetSessionController().IsFrozen())
+        if (!JamCore.GetSessionController().IsRootItem())
         {
             m_btnTempo.Text = Messages.MenuEmpty;
         }
@@ -370,7 +370,7 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
     bool m_btnTempo_Track()
     {
         // Tempo presets cannot be used while the session is frozen, which matches InvalidateTempo.
-        if (JamCore == null || JamCore.GetSessionController().IsFrozen())
+        if (JamCore == null || !JamCore.GetSessionController().IsRootItem())
             return true;
 
         // Both lists are seeded and sorted even though only the tempo list is used here.
@@ -460,7 +460,7 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
             JamCore.Metronome.StateChanged -= InvalidateBeatIcon;
             // The same InvalidateTempo delegate serves both tempo changes and session-controller
             // changes.
-            JamCore.GetSessionController().Unsubscribe(InvalidateTempo);
+            JamCore.GetSessionController().RemoveChanged(InvalidateTempo);
         }
         JamCore = session;
         if (JamCore != null)
@@ -468,7 +468,7 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
             JamCore.Metronome.TimeSignatureChanged += InvalidateTS;
             JamCore.Metronome.TempoChanged += InvalidateTempo;
             JamCore.Metronome.StateChanged += InvalidateBeatIcon;
-            JamCore.GetSessionController().Subscribe(InvalidateTempo);
+            JamCore.GetSessionController().AddChanged(InvalidateTempo);
         }
         InvalidateTS();
         InvalidateTempo();
@@ -565,17 +565,17 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
 
     string ITitled.GetTitle() { return Messages.MetronomeTitle; }
 
-    bool IBindingHost.IsEditable() { return false; }
+    bool IBindingHost.__naf8fbde428d30b68a1b9acdf() { return false; }
 
     /// <summary>
     /// Throws when no session is set, because JamCore is dereferenced.
     /// </summary>
-    object IBindingHost.GetEditTarget() { return JamCore.Metronome; }
+    object IBindingHost.__n2199850ec9b582bccaaf36a4() { return JamCore.Metronome; }
 
     bool Num_Input(string str)
     {
         // Typed tempo text is passed to the slider's own input parsing.
-        return ((IDocumentPanel)m_numTempo).Input(str);
+        return ((IDocumentPanel)m_numTempo).__n746bf2608d35882bfeb7aded(str);
     }
 
     void DecrementTempo()
@@ -661,7 +661,7 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
             Multiline = false;
         }
 
-        bool IDocumentPanel.Input(string text)
+        bool IDocumentPanel.__n746bf2608d35882bfeb7aded(string text)
         {
             // A button without a validator rejects all input.
             return Validator != null && Validator(text);

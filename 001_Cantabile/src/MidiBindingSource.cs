@@ -32,13 +32,13 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
         enabled = true;
         // Wiring order builds the chain router -> filterChain -> midiFilter -> binding ->
         // rootPort, so each link is attached before the next one refers to it.
-        binding.eni(rootPort);
+        binding.SetTarget(rootPort);
         midiFilter.SetParent(binding);
         filterChain.SetAttached(midiFilter);
         router.SetTarget(filterChain);
     }
 
-    bool ChannelBase.IsSupported()
+    bool ChannelBase.IsDeviceRackType()
     {
         return IsInput;
     }
@@ -90,7 +90,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
         // from the root port.
         if (IsInput)
         {
-            rootPort.GetHooks().gbx(childPort);
+            rootPort.GetHooks().Add(childPort);
             childPort.SetContainer(chain);
             childPort.SetLabel(Name + ".Channel");
         }
@@ -162,22 +162,22 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
         }
     }
 
-    ushort ChannelBase.GetMidiBitBucket()
+    ushort ChannelBase.GetChannelMask()
     {
         return midiBitBucket;
     }
 
-    void ChannelBase.SetMidiBitBucket(ushort value)
+    void ChannelBase.SetChannelMask(ushort value)
     {
         midiBitBucket = value;
     }
 
-    List<string> ChannelBase.GetChainedParameters(object bp)
+    List<string> ChannelBase.ReadMidiDevices(object bp)
     {
         throw new NotSupportedException();
     }
 
-    void ChannelBase.SetChainedParameters(object bp, List<string> parameters)
+    void ChannelBase.WriteMidiDevices(object bp, List<string> parameters)
     {
         throw new NotSupportedException();
     }
@@ -203,7 +203,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
 
     #region IBindingSource Members
 
-    string IBindingSource.GetDisplayName()
+    string IBindingSource.__nd289ea480e73ac87b084f36e()
     {
         if (IsInput)
             return "Input: " + this.Name;
@@ -211,17 +211,17 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
             return "Output: " + this.Name;
     }
 
-    string IBindingSource.GetDescription()
+    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
     {
-        return ((BindingSource)this).GetDescription();
+        return ((BindingSource)this).__n85c92a235eb4ba2cc6043d49();
     }
 
-    IEnumerable<string> IBindingSource.GetNames()
+    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
     {
         return SplitAliases();
     }
 
-    bool IBindingSource.IsSupported()
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155()
     {
         return IsInput;
     }
@@ -230,27 +230,27 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
     /// Always false and zero points here, so callers see no indexed labels; the indexed members
     /// below throw for that reason.
     /// </summary>
-    bool IBindingSource.IsEnabled()
+    bool IBindingSource.__nc33d0a79aac608246642db13()
     {
         return false;
     }
 
-    int IBindingSource.GetCount()
+    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
     {
         return 0;
     }
 
-    string IBindingSource.GetLabel(int index)
+    string IBindingSource.__n76a298253528f84c9280ebb9(int index)
     {
         throw new NotSupportedException();
     }
 
-    IEnumerable<int> IBindingSource.GetChainableInstances(int index)
+    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
     {
         throw new NotSupportedException();
     }
 
-    string IBindingSource.FormatLabel(int index, int chained)
+    string IBindingSource.__nbd824af3c355cc4531522082(int index, int chained)
     {
         throw new NotSupportedException();
     }
@@ -258,7 +258,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
     /// <summary>
     /// The chained instances are ignored; this source is always its own reader.
     /// </summary>
-    BindingSource IBindingSource.CreateReader(int[] chained)
+    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] chained)
     {
         return this;
     }
@@ -267,7 +267,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
 
     #region BindingSource Members
 
-    IBindingSource BindingSource.GetParentSource()
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
     {
         return this;
     }
@@ -276,7 +276,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
 
     #region IChainHolder Members
 
-    ChildCollectionHost IChainHolder.GetChain()
+    ChildCollectionHost IChainHolder.GetChildHost()
     {
         return filterChain;
     }
@@ -285,12 +285,12 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
 
     #region BindingSource Members
 
-    string BindingSource.GetDescription()
+    string BindingSource.__n85c92a235eb4ba2cc6043d49()
     {
         return Localizer.Localize("Input: ") + Name;
     }
 
-    string BindingSource.GetSourceType(bool plural)
+    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool plural)
     {
         return Localizer.Localize("Input");
     }
@@ -299,7 +299,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
     /// Nothing is yielded unless includeNone is set; output is ignored. Index -1 is the enable
     /// point, indices 0 to 15 are notes shown as 1 to 16.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.GetBindingPoints(bool includeNone, bool output)
+    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool includeNone, bool output)
     {
         if (includeNone)
         {

@@ -16,27 +16,27 @@ internal sealed class MidiClockOptionsPage : OptionsPage, ChannelListPanel.IPane
 	{
 	}
 
-	public bool IsGrouped => false;
+	public bool IsGrouped() => false;
 
-	public bool AllowsSecondary => true;
+	public bool AllowsSecondary() => true;
 
-	public bool AllowsPrimary => true;
+	public bool AllowsPrimary() => true;
 
 	public bool SupportsDefault(bool value)
 	{
 		return value;
 	}
 
-	public bool ShowsAliases => true;
+	public bool ShowsAliases() => true;
 
-	public bool HasSubEntries => true;
+	public bool HasSubEntries() => true;
 
-	public bool SupportsEnabling => true;
+	public bool SupportsEnabling() => true;
 
 	public IEnumerable<ChannelBase> GetInitialItems()
 	{
-		return HostController.GetInstance().GetAudioEngine().InstantiatedInputDevices.Select<MidiInputTrack, ChannelBase>(a => Serializer.Clone(a))
-			.Concat(HostController.GetInstance().GetAudioEngine().InstantiatedOutputDevices.Select<MidiInputChannel, ChannelBase>(a => Serializer.Clone(a)));
+		return HostController.GetInstance().GetAudioEngine().MidiInputPorts.Select<MidiInputTrack, ChannelBase>(a => Serializer.Clone(a))
+			.Concat(HostController.GetInstance().GetAudioEngine().MidiOutputPorts.Select<MidiInputChannel, ChannelBase>(a => Serializer.Clone(a)));
 	}
 
 	public ChannelBase CreateItem(bool input)
@@ -58,9 +58,9 @@ internal sealed class MidiClockOptionsPage : OptionsPage, ChannelListPanel.IPane
 		return name;
 	}
 
-	public string GetClipboardFormat => Strings.Options_Core_ClipboardFormat;
+	public string GetClipboardFormat() => Strings.Options_Core_ClipboardFormat;
 
-	public Type ItemType => typeof(MidiDeviceBase);
+	public Type GetItemType() => typeof(MidiDeviceBase);
 
 	public override void OnDidLoad()
 	{
@@ -71,8 +71,8 @@ internal sealed class MidiClockOptionsPage : OptionsPage, ChannelListPanel.IPane
 		// ApplyChanges.
 		_channelList.LoadItems(null);
 
-		List<string> autoStartList = settings.AutoStart_InputDevices;
-		List<string> autoStopList = settings.AutoStop_InputDevices;
+		List<string> autoStartList = settings.MidiInputClockDevices;
+		List<string> autoStopList = settings.MidiOutputClockDevices;
 
 		var items = MidiSender.GetDeviceNames().Select(a => new ListEntry(true, a, autoStartList.Contains(a)))
 			.Concat(NativeWindowItem.GetSortedRegistered().Where(a => !IsInternalVirtualInputDeviceName(a)).Select(a => new ListEntry(false, a, autoStopList.Contains(a))))
@@ -176,7 +176,7 @@ internal sealed class MidiClockOptionsPage : OptionsPage, ChannelListPanel.IPane
 
 		// Recorded when the layout is built, before any edit, so ApplyChanges can tell whether
 		// virtual input devices were added in this session.
-		_hasVirtualInputs = HostController.GetInstance().GetAudioEngine().InstantiatedOutputDevices
+		_hasVirtualInputs = HostController.GetInstance().GetAudioEngine().MidiOutputPorts
 			.Any(a => a.GetMidiDevices().Any(b => IsInternalVirtualInputDeviceName(b)));
 
 		return retLayout;
@@ -241,17 +241,17 @@ internal sealed class MidiClockOptionsPage : OptionsPage, ChannelListPanel.IPane
 		var settings = HostController.GetInstance().GetAudioEngine();
 		// Replaces the engine lists wholesale; every item must come back from the panel or it is
 		// lost.
-		settings.InstantiatedInputDevices.Clear();
-		settings.InstantiatedInputDevices.AddRange(_channelList.GetItems().OfType<MidiInputTrack>());
-		settings.InstantiatedOutputDevices.Clear();
-		settings.InstantiatedOutputDevices.AddRange(_channelList.GetItems().OfType<MidiInputChannel>());
-		settings.AutoStart_InputDevices.Clear();
-		settings.AutoStop_InputDevices.Clear();
+		settings.MidiInputPorts.Clear();
+		settings.MidiInputPorts.AddRange(_channelList.GetItems().OfType<MidiInputTrack>());
+		settings.MidiOutputPorts.Clear();
+		settings.MidiOutputPorts.AddRange(_channelList.GetItems().OfType<MidiInputChannel>());
+		settings.MidiInputClockDevices.Clear();
+		settings.MidiOutputClockDevices.Clear();
 		// Unchecked entries are dropped, so clearing a box removes the name from the saved list.
 		foreach (var i in listViewInput.Items.Where(a => a.IsChecked))
 		{
-			if (i.IsEnabledGroup) settings.AutoStart_InputDevices.Add(i.Label);
-			else settings.AutoStop_InputDevices.Add(i.Label);
+			if (i.IsEnabledGroup) settings.MidiInputClockDevices.Add(i.Label);
+			else settings.MidiOutputClockDevices.Add(i.Label);
 		}
 		settings.MidiClockSensitivity = cboClockSensitivity.SelectedItem;
 	}

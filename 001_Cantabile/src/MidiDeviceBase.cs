@@ -42,7 +42,7 @@ public abstract class MidiDeviceBase : MonitorItemBase, ChannelBase, IJsonWritin
         return true;
     }
 
-    public override bool IsExternalPlugIn()
+    public override bool IsInput()
     {
         return this is MidiInputTrack;
     }

@@ -132,7 +132,7 @@ public sealed class MidiEndpoint : ChannelBase
         RouteChanged -= handler;
     }
 
-    public bool IsSupported()
+    public bool IsDeviceRackType()
     {
         return true;
     }
@@ -148,12 +148,12 @@ public sealed class MidiEndpoint : ChannelBase
         get { return false; }
     }
 
-    public ushort GetChannel()
+    public ushort GetChannelMask()
     {
         return _channel;
     }
 
-    public void SetChannel(ushort channel)
+    public void SetChannelMask(ushort channel)
     {
         _channel = channel;
     }

@@ -233,7 +233,7 @@ public sealed class MidiEventMappingEditor : MappingEditorBase
         CommitChange();
     }
 
-    public override void OnMidiInput(View v, MidiMessage value)
+    public override void ApplyMidiMessage(View v, MidiMessage value)
     {
         // While an input limit field is the target, a Note On sets that limit to the note's data2
         // byte, and OnChanged commits it as if typed.
@@ -247,7 +247,7 @@ public sealed class MidiEventMappingEditor : MappingEditorBase
             }
         }
 
-        base.OnMidiInput(v, value);
+        base.ApplyMidiMessage(v, value);
     }
 
     /// <summary>

@@ -327,7 +327,7 @@ public sealed class MidiFilterDialog : Dialog
 	/// </summary>
 	void AttachMonitor()
 	{
-		_monitor.SetContainer(HostController.GetInstance().GetAudioEngine().GetMidiContainer());
+		_monitor.SetContainer(HostController.GetInstance().GetAudioEngine().GetMainGraph());
 	}
 
 	protected override void OnWillAppear()
@@ -343,7 +343,7 @@ public sealed class MidiFilterDialog : Dialog
 
 		HostController.GetInstance().GetAudioEngine().AddStartedHandler(AttachMonitor);
 		HostController.GetInstance().GetAudioEngine().AddStoppedHandler(DetachMonitor);
-		HostController.GetInstance().GetAudioEngine().AddStateChangedHandler(OnLiveButttonPreviewChanged);
+		HostController.GetInstance().GetAudioEngine().AddRunningChangedHandler(OnLiveButttonPreviewChanged);
 
 		// If the engine is already running, the started event will not fire, so the monitor is
 		// attached here.
@@ -362,7 +362,7 @@ public sealed class MidiFilterDialog : Dialog
 
 		HostController.GetInstance().GetAudioEngine().RemoveStartedHandler(AttachMonitor);
 		HostController.GetInstance().GetAudioEngine().RemoveStoppedHandler(DetachMonitor);
-		HostController.GetInstance().GetAudioEngine().RemoveStateChangedHandler(OnLiveButttonPreviewChanged);
+		HostController.GetInstance().GetAudioEngine().RemoveRunningChangedHandler(OnLiveButttonPreviewChanged);
 
 		SetSlot(null);
 
@@ -402,7 +402,7 @@ public sealed class MidiFilterDialog : Dialog
 		{
 			if (_editors.TryGetValue(_selectedFilter, out filterUI))
 			{
-				filterUI.OnMidiMessage(focus, e);
+				filterUI.ApplyMidiMessage(focus, e);
 			}
 		}
 	}

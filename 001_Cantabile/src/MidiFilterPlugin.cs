@@ -45,7 +45,7 @@ public sealed class MidiFilterPlugin : ProjectItem, ILogSource, IDescribable, Fi
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public override bool IsMidiFilterHost()
+    public override bool __ne097eceea17289181e32b985()
     {
         return true;
     }
@@ -73,7 +73,7 @@ public sealed class MidiFilterPlugin : ProjectItem, ILogSource, IDescribable, Fi
     /// </summary>
     internal void UpdateBankProgramHook()
     {
-        if (GetOwner().IsProgramChangeEnabled())
+        if (GetOwner().GetSwitchPresetOnProgramChange())
         {
             // Setup hook
             if (m_suppressHook == null)
@@ -105,7 +105,7 @@ public sealed class MidiFilterPlugin : ProjectItem, ILogSource, IDescribable, Fi
         if (GetOwner() == null)
             return;
 
-        var patch = GetOwner().GetSession();
+        var patch = GetOwner().GetPluginInstance();
         if (patch == null)
             return;
 
@@ -126,7 +126,7 @@ public sealed class MidiFilterPlugin : ProjectItem, ILogSource, IDescribable, Fi
     {
         base.OnLoaded();
         // Routing is bound on load and cleared on save.
-        GetMidiFilter().SetRouting(GetOwner().GetRoutingSource());
+        GetMidiFilter().SetRouting(GetOwner().GetRoutingGraph());
     }
 
     internal override void OnSaved()
@@ -139,19 +139,19 @@ public sealed class MidiFilterPlugin : ProjectItem, ILogSource, IDescribable, Fi
     {
         // Runs before the early return, so a failed lookup leaves the index at a negative value
         // and OnReset skips its cleanup.
-        this.m_pluginRouterIndex = GetOwner().GetSession().FindChannelIndex(true, PluginPortName);
+        this.m_pluginRouterIndex = GetOwner().GetPluginInstance().FindChannelIndex(true, PluginPortName);
         if (this.m_pluginRouterIndex < 0)
             return;
 
-        GetOwner().GetSession().GetAuxChannel(this.m_pluginRouterIndex).SetEndpoint(m_routerOutput);
+        GetOwner().GetPluginInstance().GetAuxChannel(this.m_pluginRouterIndex).SetNativeResource(m_routerOutput);
 
-        m_routerOutput.SetContainer(GetOwner().GetContainer());
+        m_routerOutput.SetContainer(GetOwner().GetAutomationContext());
         m_routerOutput.SetLabel(this.Name);
 
-        m_midiFilter.SetContainer(GetOwner().GetContainer());
+        m_midiFilter.SetContainer(GetOwner().GetAutomationContext());
         m_midiFilter.SetLabel(this.Name);
 
-        m_docsMapper.SetContainer(GetOwner().GetContainer());
+        m_docsMapper.SetContainer(GetOwner().GetAutomationContext());
         m_docsMapper.SetLabel(this.Name);
     }
 
@@ -166,17 +166,17 @@ public sealed class MidiFilterPlugin : ProjectItem, ILogSource, IDescribable, Fi
         m_midiFilter.SetContainer(null);
         m_routerOutput.SetContainer(null);
 
-        GetOwner().GetSession().GetAuxChannel(this.m_pluginRouterIndex).SetEndpoint(null);
+        GetOwner().GetPluginInstance().GetAuxChannel(this.m_pluginRouterIndex).SetNativeResource(null);
     }
 
     internal override void OnValidating()
     {
         base.OnValidating();
         m_routerInput.SetLabel(this.Name);
-        m_routerInput.SetContainer(GetOwner().GetContainer());
+        m_routerInput.SetContainer(GetOwner().GetAutomationContext());
 
         m_hookRouter.SetLabel(this.Name);
-        m_hookRouter.SetContainer(GetOwner().GetContainer());
+        m_hookRouter.SetContainer(GetOwner().GetAutomationContext());
     }
 
     internal override void OnAttached()

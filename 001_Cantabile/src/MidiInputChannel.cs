@@ -78,7 +78,7 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
         {
             ChannelLink link = new ChannelLink();
             this.connectionNode.GetItems().AddItem(link);
-            settings.qyf(str).GetHooks().AddItem(link);
+            settings.GetOrCreateMidiPort(str).GetHooks().AddItem(link);
         }
         this.connectionNode.SetContainer(chain);
         this.mapper.SetContainer(chain);
@@ -203,7 +203,7 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
         return base.GetAliasList();
     }
 
-    bool IBindingSource.IsDeviceRackType()
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155()
     {
         return false;
     }
@@ -227,7 +227,7 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
     /// Points exist only when includeAll is set: one per MIDI channel, labelled 1 to 16 for indices
     /// 0 to 15.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.GetBindingPoints(bool flag, bool includeAll)
+    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool flag, bool includeAll)
     {
         if (includeAll)
         {
@@ -268,7 +268,7 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
         return this;
     }
 
-    IHandleProvider IHasInputPort.__nbdb0999c8648373d5debd58d()
+    IHandleProvider IHasInputPort.GetInputPort()
     {
         return this.node;
     }

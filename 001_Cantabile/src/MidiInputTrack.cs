@@ -67,11 +67,11 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 
 		foreach (string deviceName in GetMidiDevices())
 		{
-			ConnectionNode deviceRouter = settings.GetInputRouter(deviceName);
+			ConnectionNode deviceRouter = settings.GetOrCreateBusOutput(deviceName);
 			ChannelLink link = new ChannelLink();
 			// Without the channel filtering edition each device link passes all sixteen channels,
 			// whatever mask is configured.
-			link.SetChannelMask((uint)(AppInfo.HasEdition(FeatureFlag.MidiChannelFiltering) ? _channelMask : 0xFFFF));
+			link.SetSourceChannelMask((uint)(AppInfo.HasEdition(FeatureFlag.MidiChannelFiltering) ? _channelMask : 0xFFFF));
 			deviceRouter.GetItems().Add(link);
 			_deviceHooks.GetHooks().Add(link);
 		}
@@ -82,7 +82,7 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		_mainSet.SetMask(_channelMask);
 		// The filter, bindings, target and router are chained in this order so each receives the
 		// next stage before the router is pointed at the target.
-		GetMidiFilter().SetHooks(_deviceHooks);
+		GetMidiFilter().SetParent(_deviceHooks);
 		_inputBindings.SetAttached(GetMidiFilter());
 		_target.SetLinked(_inputBindings);
 		_router.SetTarget(_target);
@@ -116,14 +116,14 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		// added besides the main set.
 		foreach (ChannelLink link in _deviceHooks.GetHooks().Where(hook => !ReferenceEquals(hook, _mainSet)))
 		{
-			link.GetSourceRouter().GetItems().Remove(link);
+			link.GetOwner().GetItems().Remove(link);
 			link.Dispose();
 		}
 
 		_inputBindings.SetAttached(null);
 		_target.SetLinked(null);
 		_router.SetTarget(null);
-		GetMidiFilter().SetHooks(null);
+		GetMidiFilter().SetParent(null);
 
 		// The main set is reused across attach cycles and is not disposed here; only the
 		// per-attach hook host is.
@@ -131,22 +131,22 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		_deviceHooks = null;
 	}
 
-	IBindingSource BindingSource.GetBindingSource()
+	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
 	{
 		return this;
 	}
 
-	public string GetDisplayName()
+	public string __n85c92a235eb4ba2cc6043d49()
 	{
 		return Name;
 	}
 
-	public string GetDescription(bool verbose)
+	public string __n1e45798f8283c76fdcc6dc64(bool verbose)
 	{
 		return Localizer.Localize(StringTable2.GetString(-1952061259));
 	}
 
-	public IEnumerable<BindingPoint> EnumerateBindingPoints(bool includeSources, bool includeTargets)
+	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeSources, bool includeTargets)
 	{
 		// This port only exposes source points, so a request for targets alone yields nothing.
 		if (!includeSources)
@@ -163,42 +163,42 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		}
 	}
 
-	public ChildCollectionHost GetBindingSet()
+	public ChildCollectionHost GetChildHost()
 	{
 		return _inputBindings;
 	}
 
-	string IBindingSource.GetId()
+	string IBindingSource.__nd289ea480e73ac87b084f36e()
 	{
 		return StringTable2.GetString(-1952087892) + Name;
 	}
 
-	string IBindingSource.GetDisplayName()
+	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
 	{
-		return GetDisplayName();
+		return __n85c92a235eb4ba2cc6043d49();
 	}
 
-	IEnumerable<string> IBindingSource.GetAliases()
+	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
 	{
 		return GetAliasList();
 	}
 
-	bool IBindingSource.IsDeviceRackType()
+	bool IBindingSource.__n7b1c92a38126d36a3ff79155()
 	{
 		return true;
 	}
 
-	bool IBindingSource.IsEnabled()
+	bool IBindingSource.__nc33d0a79aac608246642db13()
 	{
 		return false;
 	}
 
-	int IBindingSource.GetLevelCount()
+	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
 	{
 		return 0;
 	}
 
-	BindingSource IBindingSource.Resolve(int[] path)
+	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] path)
 	{
 		return this;
 	}

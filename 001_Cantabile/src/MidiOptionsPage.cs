@@ -37,7 +37,7 @@ internal sealed class MidiOptionsPage : OptionsPage, RoutingPanel.IRoutingHost
     public IEnumerable<IChannelCollection> GetGroups()
     {
         // Working copies are cloned so edits leave the engine untouched until ApplyChanges.
-        return HostController.GetInstance().GetAudioEngine().RouterNodes.Select<MidiRouterNode, MixerChannelBase>(x => Serializer.Clone<MidiRouterNode>(x)).Concat(HostController.GetInstance().GetAudioEngine().RoutingPlugins.Select<MidiRoutingPlugin, MixerChannelBase>(x => Serializer.Clone<MidiRoutingPlugin>(x)));
+        return HostController.GetInstance().GetAudioEngine().AudioInputPorts.Select<MidiRouterNode, MixerChannelBase>(x => Serializer.Clone<MidiRouterNode>(x)).Concat(HostController.GetInstance().GetAudioEngine().AudioOutputPorts.Select<MidiRoutingPlugin, MixerChannelBase>(x => Serializer.Clone<MidiRoutingPlugin>(x)));
     }
 
     public IChannelCollection CreateGroup(bool existing)
@@ -58,9 +58,9 @@ internal sealed class MidiOptionsPage : OptionsPage, RoutingPanel.IRoutingHost
 
         AudioSession.PageSection[] sections;
         if (primary)
-            sections = session.GetPrimarySections();
+            sections = session.GetInputChannels();
         else
-            sections = session.GetSecondarySections();
+            sections = session.GetOutputChannels();
 
         for (int i = 0; i < sections.Length; i++)
         {
@@ -84,12 +84,12 @@ internal sealed class MidiOptionsPage : OptionsPage, RoutingPanel.IRoutingHost
         return ColourPresetFile.ColourPresetFile_Extension;
     }
 
-    public Type GetItemType()
+    public Type GetGroupType()
     {
         return typeof(MixerChannelBase);
     }
 
-    public Type GetEditorType()
+    public Type GetChannelType()
     {
         return typeof(AssignmentMap);
     }
@@ -172,10 +172,10 @@ internal sealed class MidiOptionsPage : OptionsPage, RoutingPanel.IRoutingHost
         // the panel is dropped.
         IEnumerable<IChannelCollection> items = _presetHost.EnumerateGroups();
 
-        HostController.GetInstance().GetAudioEngine().RouterNodes.Clear();
-        HostController.GetInstance().GetAudioEngine().RouterNodes.AddRange(items.OfType<MidiRouterNode>());
+        HostController.GetInstance().GetAudioEngine().AudioInputPorts.Clear();
+        HostController.GetInstance().GetAudioEngine().AudioInputPorts.AddRange(items.OfType<MidiRouterNode>());
 
-        HostController.GetInstance().GetAudioEngine().RoutingPlugins.Clear();
-        HostController.GetInstance().GetAudioEngine().RoutingPlugins.AddRange(items.OfType<MidiRoutingPlugin>());
+        HostController.GetInstance().GetAudioEngine().AudioOutputPorts.Clear();
+        HostController.GetInstance().GetAudioEngine().AudioOutputPorts.AddRange(items.OfType<MidiRoutingPlugin>());
     }
 }

@@ -186,13 +186,13 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
             midiFilter = _midiFilter,
             parameterBinding = null,
             endpoint = endpoint,
-            connector = target.GetHookHost(targetPort),
+            connector = target.FindHook(targetPort),
         };
         _currentRoute.Attach();
 
         if (_monitorHandler != null)
         {
-            _currentRoute.BindOutput(GetParent().GetHostInfo().GetAudioEngine(), _monitorHandler);
+            _currentRoute.BindOutput(GetParent().GetHostInfo().GetAudioCore(), _monitorHandler);
         }
 
         // From now on, property changes go to the new route's link, not to the one built by the
@@ -615,7 +615,7 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
         _monitorHandler = handler;
         foreach (var route in _activeRoutes)
         {
-            route.BindOutput(GetParent().GetHostInfo().GetAudioEngine(), _monitorHandler);
+            route.BindOutput(GetParent().GetHostInfo().GetAudioCore(), _monitorHandler);
         }
     }
 
@@ -844,12 +844,12 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
         }
     }
 
-    public string GetStateTitle()
+    public string __n4b52f7df25d4610ce5a07d19()
     {
-        return string.Format(StringTable2.Get(-1952161550), ((IStatefulObject)GetParent()).GetStateTitle(), Name);
+        return string.Format(StringTable2.Get(-1952161550), ((IStatefulObject)GetParent()).__n4b52f7df25d4610ce5a07d19(), Name);
     }
 
-    IEnumerable<IndexedText> IStatefulObject.GetStateFlags()
+    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
     {
         return new IndexedText[]
         {
@@ -868,12 +868,12 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
         };
     }
 
-    IStateManager IStatefulObject.GetStateManager()
+    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
     {
         return _stateManager;
     }
 
-    string IStatefulObject.GetStateKindName()
+    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
     {
         return Localizer.Localize(StringTable2.Get(-1952161773));
     }
@@ -1262,7 +1262,7 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
                 connector.GetHooks().Remove(previous);
             }
 
-            settings.Close(OnSettingsClosed);
+            settings.__n0e099b0d55e841bd63c54cf8(OnSettingsClosed);
         }
 
         void OnSettingsClosed()
@@ -1282,7 +1282,7 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
         /// </summary>
         public void Teardown()
         {
-            settings.Unlink();
+            settings.__n12ffcab87ee8cb704e57cd40();
             endpoint.GetItems().Remove(settings);
             if (connector != null)
             {

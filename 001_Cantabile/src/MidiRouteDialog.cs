@@ -145,9 +145,9 @@ public sealed partial class MidiRouteDialog : Dialog
     /// </summary>
     public override void OnClose()
     {
-        if ((((this.undoPending && (this.route != null)) && (this.savedState != null)) && (this.route.ohs() != null)) && (this.route.ohs().ked() != null))
+        if ((((this.undoPending && (this.route != null)) && (this.savedState != null)) && (this.route.ohs() != null)) && (this.route.ohs().GetHost() != null))
         {
-            this.route.ohs().ked().RunSuspended(new Action(this.RestoreSavedState));
+            this.route.ohs().GetHost().RunSuspended(new Action(this.RestoreSavedState));
         }
         base.Hide();
         // Detach comes after the restore so the route is still set while RestoreSavedState runs.
@@ -383,7 +383,7 @@ public sealed partial class MidiRouteDialog : Dialog
         }
         // The result is narrowed to float before being widened back, so the plot gets float
         // precision.
-        return (float) this.route.VelocityCurve.plb(input);
+        return (float) this.route.VelocityCurve.Map(input);
     }
     private void ApplyProgramEnabled()
     {

@@ -46,9 +46,9 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
         {
             ID = 6,
             Draggable = true,
-            DropDownClick = OnSourceButtonChoiceClick,
+            OnClick = OnSourceButtonChoiceClick,
         };
-        btnSource.SetShowDropArrow(true);
+        btnSource.ShowArrow(true);
         btnSource.MenuProvider = OnTogglePopup;
         btnSource.TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.Get(-1952163122)), Localizer.Localize(StringTable2.Get(-1952186363)));
 
@@ -329,7 +329,7 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
         MidiRoute midiBinding = _binding as MidiRoute;
         if (midiBinding != null)
         {
-            btnMidiFilter.StateChecked = midiBinding.GetMidiFilter().HasActiveFilters();
+            btnMidiFilter.StateChecked = midiBinding.GetMidiFilter().IsAnyEnabled();
         }
 
         // An empty or null note shows a fixed placeholder, so the button never collapses to zero
@@ -353,8 +353,8 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
             return;
         }
 
-        rbxAdvancedFilteringFlyout.SetKeyRangeMin(m.KeyRangeMin);
-        rbxAdvancedFilteringFlyout.SetKeyRangeMax(m.KeyRangeMax);
+        rbxAdvancedFilteringFlyout.SetLowNote(m.KeyRangeMin);
+        rbxAdvancedFilteringFlyout.SetHighNote(m.KeyRangeMax);
         rbxAdvancedFilteringFlyout.SetTranspose(m.Transpose);
         // The flyout's visibility follows the route's Enabled flag, so disabling the route hides
         // its key range and transpose controls.
@@ -444,7 +444,7 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
     static string FormatFilterSummary(MidiRoute m)
     {
         StringBuilder sb = new StringBuilder();
-        sb.AppendFormat(StringTable2.Get(-1952079893), BitmaskLabeler.FormatMask(m.SourceChannelMask));
+        sb.AppendFormat(StringTable2.Get(-1952079893), BitmaskLabeler.Format(m.SourceChannelMask));
 
         if (m.TargetChannel != -1)
         {
@@ -562,12 +562,12 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
         }
     }
 
-    bool IBindingHost.IsReadOnly()
+    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
     {
         return false;
     }
 
-    object IBindingHost.GetBindingObject()
+    object IBindingHost.__n2199850ec9b582bccaaf36a4()
     {
         return _binding;
     }
@@ -608,7 +608,7 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
         if (m != null)
         {
             m.SetShowKeyRange(true);
-            AppHost.Shell.GetFilterPanel().SetObject(m);
+            AppHost.Shell.GetFilterPanel().ShowKeyRange(m);
         }
     }
 
@@ -705,10 +705,10 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
         br.Transpose += adjustment;
     }
 
-    public string GetDisplayName()
+    public string GetTitle()
     {
         // The cast throws InvalidCastException if the route does not implement IBindingSource.
-        return ((IBindingSource)_binding).GetTitle();
+        return ((IBindingSource)_binding).__n85c92a235eb4ba2cc6043d49();
     }
 
     [Command("insert.createBinding")]
@@ -760,7 +760,7 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
     {
         if (_binding is AudioRouteObject)
         {
-            return source.GetInputPorts(true).Select(x => new RouteOption()
+            return source.GetAuxiliaryPorts(true).Select(x => new RouteOption()
             {
                 source = source,
                 port = x,

@@ -28,12 +28,12 @@ public sealed class MidiRouterNode : MixerChannelBase
                 outChannel = IndexParser.ParseIndex(binding.AssignedChannel);
                 // The first out-of-range channel ends the whole method, so later bindings and
                 // songs are left unmarked.
-                if (outChannel < 0 || outChannel >= session.GetSections().Length)
+                if (outChannel < 0 || outChannel >= session.GetInputChannels().Length)
                 {
                     return;
                 }
-                session.GetSections()[outChannel].SetDropped(true);
-                DebugLog.Error(string.Format(Strings.Log_MappingInputChannelForSong, Name, j, song.Name, outChannel, session.GetSections()[outChannel].GetName()));
+                session.GetInputChannels()[outChannel].SetEnabled(true);
+                DebugLog.Error(string.Format(Strings.Log_MappingInputChannelForSong, Name, j, song.Name, outChannel, session.GetInputChannels()[outChannel].GetName()));
             }
 
             j++;
@@ -65,14 +65,14 @@ public sealed class MidiRouterNode : MixerChannelBase
         properties.SetLabel3(Name);
         _properties = properties;
 
-        AudioSession.PageSection[] sections = settings.GetOwner().GetSession().GetSections();
+        AudioSession.PageSection[] sections = settings.GetAudioCore().GetHostPlugin().GetInputChannels();
         int busIndex = 0;
         int j = 0;
         foreach (AssignmentMap song in GetChannels())
         {
             var container = new ItemContainer();
             container.SetLabel(_inputGroup.GetLabel());
-            foreach (ChannelSettings binding in song.GetAssignments(settings.GetPortName()))
+            foreach (ChannelSettings binding in song.GetAssignments(settings.GetAudioDriverName()))
             {
                 int outChannel = IndexParser.ParseIndex(binding.AssignedChannel);
                 // An out-of-range channel stops the rebuild part way, leaving the groups holding
@@ -81,13 +81,13 @@ public sealed class MidiRouterNode : MixerChannelBase
                 {
                     return;
                 }
-                int outputIndex = settings.GetOwner().GetSession().GetSections()[outChannel].GetOutputIndex();
+                int outputIndex = settings.GetAudioCore().GetHostPlugin().GetInputChannels()[outChannel].GetOrder();
                 // A section with a negative output index gets no send, while the song's return
                 // send is still added.
                 if (outputIndex >= 0)
                 {
                     DebugLog.Error(string.Format("{0}: song {1} ({2}) routed to output {3}", Name, j, song.Name, outputIndex));
-                    var send = new PanFadeEffect(settings.GetOutputNode(), outputIndex, binding.MixLevel);
+                    var send = new PanFadeEffect(settings.GetMonitorRootInternal(), outputIndex, binding.MixLevel);
                     send.SetOutputGain(1f);
                     container.GetChildren().AddItem(send);
                 }

@@ -45,13 +45,13 @@ public sealed class MidiRoutingPanel : MappingEditorBase
         _t.TargetChannels = _target.ChannelMask;
     }
 
-    public override void OnControlChanged(GuiKit.Forms.View sender, MidiMessage args)
+    public override void ApplyMidiMessage(GuiKit.Forms.View sender, MidiMessage args)
     {
         // Changes to the target bar are not passed on to the base handling; only the source bar's
         // changes are.
         if (object.ReferenceEquals(sender, _target))
             return;
 
-        base.OnControlChanged(sender, args);
+        base.ApplyMidiMessage(sender, args);
     }
 }

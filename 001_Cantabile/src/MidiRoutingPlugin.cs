@@ -34,12 +34,12 @@ public sealed class MidiRoutingPlugin : MixerChannelBase
                 int channel = IndexParser.ParseIndex(c.AssignedChannel);
                 // The first out-of-range channel ends the whole scan, so later assignments and
                 // maps are skipped.
-                if (channel < 0 || channel >= session.hjr().Length)
+                if (channel < 0 || channel >= session.GetOutputChannels().Length)
                     return;
 
-                session.hjr()[channel].hko(true);
+                session.GetOutputChannels()[channel].SetEnabled(true);
                 DebugLog.Error(string.Format("Midi LFO '{0}' component {1} triggered level bus channel {2}",
-                    Name, index, map.Name, channel, session.hjr()[channel].hkm()));
+                    Name, index, map.Name, channel, session.GetOutputChannels()[channel].GetName()));
             }
 
             index++;
@@ -69,7 +69,7 @@ public sealed class MidiRoutingPlugin : MixerChannelBase
         properties.SetLabel(Name);
         _properties = properties;
 
-        PageSection[] sections = _settings.qwz().ulf().hjr();
+        AudioSession.PageSection[] sections = _settings.GetAudioCore().GetHostPlugin().GetOutputChannels();
         int index = 0;
         foreach (AssignmentMap map in GetChannels())
         {
@@ -77,16 +77,16 @@ public sealed class MidiRoutingPlugin : MixerChannelBase
             container.SetLabel(_group.GetLabel());
             // Each map gets its own container, so Count - 1 below is the index of the container
             // just added for this map.
-            _group.GetChannels().gbx(container);
+            _group.GetChannels().Add(container);
 
-            foreach (ChannelSettings assignment in map.GetAssignments(_settings.qxs()))
+            foreach (ChannelSettings assignment in map.GetAssignments(_settings.GetAudioDriverName()))
             {
                 int channel = IndexParser.ParseIndex(assignment.AssignedChannel);
-                // Channels outside the page section list are ignored; a negative target from hkp
+                // Channels outside the page section list are ignored; a negative target from GetOrder
                 // also skips the assignment.
                 if (channel >= 0 && channel < sections.Length)
                 {
-                    int target = _settings.qwz().ulf().hjr()[channel].hkp();
+                    int target = _settings.GetAudioCore().GetHostPlugin().GetOutputChannels()[channel].GetOrder();
                     if (target >= 0)
                     {
                         DebugLog.Error(string.Format("{0}: {1} {2} -> {3}", Name, index, map.Name, target));
@@ -94,7 +94,7 @@ public sealed class MidiRoutingPlugin : MixerChannelBase
                         // mix level, with output gain fixed at 1.
                         var effect = new PanFadeEffect(_group, _group.GetChannels().Count - 1, assignment.MixLevel);
                         effect.SetOutputGain(1f);
-                        _settings.qxq().GetChannels()[target].GetChildren().gbx(effect);
+                        _settings.GetMixerNode().GetChannels()[target].GetChildren().Add(effect);
                     }
                 }
             }
@@ -126,7 +126,7 @@ public sealed class MidiRoutingPlugin : MixerChannelBase
         if (_group.GetChannels().Any(c => c.GetChildren().Count != 0))
             throw new InvalidOperationException("Cannot reset while the group still has entries");
 
-        _settings.qxq().ApplyOwnerFilter(_group, false);
+        _settings.GetMixerNode().ApplyOwnerFilter(_group, false);
         _group.SetContainer(null);
         _group.Dispose();
         _group = null;

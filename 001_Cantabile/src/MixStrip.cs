@@ -64,7 +64,7 @@ public sealed class TrackPanel : NavigableListRow, GuiKit.IProvideCommandTarget,
                                                 Width = -1, 
                                                 ID = 5, 
                                                 Font = GuiTheme.BoldFont, 
-                                                MenuFactory = self.GetContextMenu
+                                                MenuProvider = self.GetContextMenu
                                             }, 
                            self.m_labelSubTitle = new MenuButton(string.Empty)
                                                {
@@ -94,12 +94,12 @@ public sealed class TrackPanel : NavigableListRow, GuiKit.IProvideCommandTarget,
     /// <summary>
     /// Rows of this kind can never be dragged.
     /// </summary>
-    public bool GetCanDrag()
+    public bool __naf8fbde428d30b68a1b9acdf()
     {
         return false;
     }
 
-    public object GetModel()
+    public object __n2199850ec9b582bccaaf36a4()
     {
         return this.m_Strip;
     }
@@ -403,7 +403,7 @@ public sealed class OnscreenKeyboardState : IStatefulObject, IStateful<OnscreenK
         m_settings.MarkModified(dirty, Cantabile.Racks.ModifySource.OnscreenKeyboardStateManager);
     }
 
-    public string GetKindName()
+    public string __n4b52f7df25d4610ce5a07d19()
     {
         return StringTable2.Get(-1952161440);
     }
@@ -412,7 +412,7 @@ public sealed class OnscreenKeyboardState : IStatefulObject, IStateful<OnscreenK
     /// The indices 1 and 2 here are the flag values tested in LoadState and MergeStates. They have
     /// to stay in step.
     /// </summary>
-    IEnumerable<IndexedText> IStatefulObject.GetChoices()
+    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
     {
         return new[]
                {
@@ -421,12 +421,12 @@ public sealed class OnscreenKeyboardState : IStatefulObject, IStateful<OnscreenK
                };
     }
 
-    IStateManager IStatefulObject.GetStateManager()
+    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
     {
         return this.m_stateManager;
     }
 
-    string IStatefulObject.GetTitle()
+    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
     {
         return Localizer.Localize(StringTable2.Get(-1952078528));
     }

@@ -11,7 +11,7 @@ public sealed class MixerChannelGroup : AttachableObject, ILifecycle, AudioNode
 
     private float _activeFactor;
 
-    private jh _mode;
+    private Cantabile.PanningLaw _mode;
 
     private float _offset;
 
@@ -27,7 +27,7 @@ public sealed class MixerChannelGroup : AttachableObject, ILifecycle, AudioNode
         this._gain = 1f;
         this._volume = 1f;
         this._activeFactor = 1f;
-        this._mode = jh.Left;
+        this._mode = Cantabile.PanningLaw.Linear2;
         this._balance = 1f;
         this._channels = new ObservableList2<ItemContainer>();
         this._channels.AfterInsert = new Action<int, ItemContainer>(this.OnChannelInserted);
@@ -48,7 +48,7 @@ public sealed class MixerChannelGroup : AttachableObject, ILifecycle, AudioNode
     {
         this._parent = parent;
         // The native side is given the parent's handle, or zero when detached.
-        this.omi(1, (parent == null) ? IntPtr.Zero : parent.__n19e47021c51335edb26b5c1f());
+        this.MakeArgument(1, (parent == null) ? IntPtr.Zero : parent.__n19e47021c51335edb26b5c1f());
     }
 
     public ObservableList2<ItemContainer> GetChannels()
@@ -61,7 +61,7 @@ public sealed class MixerChannelGroup : AttachableObject, ILifecycle, AudioNode
         return this.MakeArgument(0);
     }
 
-    int AudioNode.__n1d48ce02dc02b3197989e811()
+    int AudioNode.GetChannelCount()
     {
         return this._channels.Count;
     }
@@ -124,12 +124,12 @@ public sealed class MixerChannelGroup : AttachableObject, ILifecycle, AudioNode
         return this._volume * this._gain * this._activeFactor;
     }
 
-    public jh GetMode()
+    public Cantabile.PanningLaw GetMode()
     {
         return this._mode;
     }
 
-    public void SetMode(jh value)
+    public void SetMode(Cantabile.PanningLaw value)
     {
         this._mode = value;
         this.RefreshChannels();

@@ -34,7 +34,7 @@ public abstract class MonitorItemBase
 	public bool IncludeInMasterIndicator { get; set; }
 
 	public abstract bool IsRunning();
-	public abstract bool IsStateful();
+	public abstract bool IsInput();
 
 	/// <summary>
 	/// Splits the comma list, trims each entry and drops blanks, so null or " a, ,b " yields just

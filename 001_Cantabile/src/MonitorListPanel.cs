@@ -31,7 +31,7 @@ public sealed class MonitorListPanel : LinearLayout, IListProvider
         this.__list.Provider = this;
 
         HostController.GetInstance().AddSessionChangedHandler(OnProjectCollectionChanged);
-        HostController.GetInstance().GetAudioEngine().qxu(OnProjectCollectionChanged);
+        HostController.GetInstance().GetAudioEngine().AddPortsChangedHandler(OnProjectCollectionChanged);
         // Build once now, because the handlers only fire on later changes and the list would
         // otherwise start empty.
         OnProjectCollectionChanged();
@@ -44,17 +44,17 @@ public sealed class MonitorListPanel : LinearLayout, IListProvider
 
         // Each enabled, monitored channel gets its own entry, with exactly one of the two slots
         // filled.
-        foreach (var pw in from pw in HostController.GetInstance().GetAudioEngine().qyl() where pw.Enabled && pw.ShowInMonitor select pw)
+        foreach (var pw in from pw in HostController.GetInstance().GetAudioEngine().EnumerateAudioPorts() where pw.Enabled && pw.ShowInMonitor select pw)
         {
             var node = new ListEntry();
             node.DisplayName = pw.Name;
-            var others = from ipw in HostController.GetInstance().GetAudioEngine().qyl() where ipw.Enabled && ipw.Name == pw.Name select ipw;
+            var others = from ipw in HostController.GetInstance().GetAudioEngine().EnumerateAudioPorts() where ipw.Enabled && ipw.Name == pw.Name select ipw;
             // When several enabled channels share a name, a suffix tells them apart, chosen by the
             // same test that picks the slot below.
             if (others.Count() > 1)
-                node.DisplayName += pw.__ne097eceea17289181e32b985() ? Localizer.Localize(StringTable2.cca(-1952138059)) : Localizer.Localize(StringTable2.cca(-1952138106));
+                node.DisplayName += pw.IsInput() ? Localizer.Localize(StringTable2.cca(-1952138059)) : Localizer.Localize(StringTable2.cca(-1952138106));
 
-            if (pw.__ne097eceea17289181e32b985())
+            if (pw.IsInput())
                 node.PrimaryItem = pw;
             else
                 node.SecondaryItem = pw;
@@ -64,14 +64,14 @@ public sealed class MonitorListPanel : LinearLayout, IListProvider
 
         // Devices with the same name are merged into one header entry. If two in a group pass the
         // same test, the later one overwrites the slot.
-        foreach (var vp in from vp in HostController.GetInstance().GetAudioEngine().qym() where vp.Enabled && vp.ShowInMonitor group (vp) by (vp.Name) into g select g)
+        foreach (var vp in from vp in HostController.GetInstance().GetAudioEngine().EnumerateMidiPorts() where vp.Enabled && vp.ShowInMonitor group (vp) by (vp.Name) into g select g)
         {
             var node = new ListEntry();
             node.IsHeader = true;
             node.DisplayName = vp.Key;
             foreach (var pw in vp)
             {
-                if (pw.__ne097eceea17289181e32b985())
+                if (pw.IsInput())
                     node.PrimaryItem = pw;
                 else
                     node.SecondaryItem = pw;
@@ -194,7 +194,7 @@ public sealed class MonitorListPanel : LinearLayout, IListProvider
 
             __scrubber.SetTrackIndex(10000);
             __scrubber.ValueChanged = OnScrubberValueChanged;
-            __scrubber.GetProgressSlider().sgl(Localizer.Localize(StringTable2.cca(-1952138001)));
+            __scrubber.GetProgressSlider().SetLabel(Localizer.Localize(StringTable2.cca(-1952138001)));
         }
 
 

@@ -37,7 +37,7 @@ internal sealed class NameEntryDialog : Dialog
     private void OnGenerate()
     {
         // A generated suggestion replaces whatever text the user typed.
-        _valueField.Text = HostController.GetInstance().GetAudioEngine().GetNamingService().Suggest(StringTable2.Get(-1952090937), null);
+        _valueField.Text = HostController.GetInstance().GetAudioEngine().GetBindingTemplate().Resolve(StringTable2.Get(-1952090937), null);
     }
 
     public override void OnOK()

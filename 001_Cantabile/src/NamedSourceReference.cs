@@ -11,60 +11,60 @@ internal sealed partial class NamedSourceReference : IBindingSource, IHasInputPo
 		_portName = portName;
 	}
 
-	string IBindingSource.GetId()
+	string IBindingSource.__nd289ea480e73ac87b084f36e()
 	{
 		// The id combines owner kind, owner name and port name, so the same port name on different
 		// owners stays distinct.
 		return string.Format(StringTable2.GetString(-1952061274), _owner.GetKind().ToString(), _owner.ReadName(), _portName);
 	}
 
-	string IBindingSource.GetDisplayName()
+	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
 	{
-		return GetFullName();
+		return __n85c92a235eb4ba2cc6043d49();
 	}
 
-	IEnumerable<string> IBindingSource.GetAliases()
+	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
 	{
 		yield break;
 	}
 
-	bool IBindingSource.IsDeviceRackType()
+	bool IBindingSource.__n7b1c92a38126d36a3ff79155()
 	{
 		return false;
 	}
 
-	bool IBindingSource.IsEnabled()
+	bool IBindingSource.__nc33d0a79aac608246642db13()
 	{
 		// Availability depends on the routing bindings edition, not on the port's state.
 		return AppInfo.HasEdition(FeatureFlag.RoutingBindings);
 	}
 
-	int IBindingSource.GetLevelCount()
+	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
 	{
 		return 0;
 	}
 
-	BindingSource IBindingSource.Resolve(int[] path)
+	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] path)
 	{
 		return this;
 	}
 
-	IBindingSource BindingSource.GetBindingSource()
+	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
 	{
 		return this;
 	}
 
-	public string GetFullName()
+	public string __n85c92a235eb4ba2cc6043d49()
 	{
 		return _owner.FormatOutputTitle(_portName);
 	}
 
-	public string GetHelpText(bool verbose)
+	public string __n1e45798f8283c76fdcc6dc64(bool verbose)
 	{
 		return Localizer.Localize(StringTable2.GetString(-1952061259));
 	}
 
-	public IEnumerable<BindingPoint> EnumerateBindings(bool includeSources, bool includeTargets)
+	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeSources, bool includeTargets)
 	{
 		// This reference only offers target points, the opposite of the input port.
 		if (!includeTargets)
@@ -82,12 +82,12 @@ internal sealed partial class NamedSourceReference : IBindingSource, IHasInputPo
 		yield break;
 	}
 
-	public IHandleProvider GetHandleProvider()
+	public IHandleProvider GetInputPort()
 	{
 		string label = _owner.GetOutputLabel(_portName);
 		// A port with no output label has no handle provider, and null is returned.
 		if (label == null)
 			return null;
-		return _owner.GetHandleProvider(label);
+		return _owner.FindHook(label);
 	}
 }

@@ -22,12 +22,12 @@ public sealed class NativeBridge : NativeObject
                 this.ValueChanged(this.ReadPoint());
             }
         };
-        base.omi(0xf, this.callback);
+        base.MakeArgument(0xf, this.callback);
     }
 
     public void SetTarget(IntPtr target)
     {
-        base.omi(0, target);
+        base.MakeArgument(0, target);
     }
 
     public void Begin()
@@ -37,8 +37,8 @@ public sealed class NativeBridge : NativeObject
 
     private void WritePoint(FloatPoint point)
     {
-        base.omi(2, point.X);
-        base.omi(3, point.Y);
+        base.MakeArgument(2, point.X);
+        base.MakeArgument(3, point.Y);
     }
 
     private FloatPoint ReadPoint()
@@ -93,17 +93,17 @@ public sealed class NativeBridge : NativeObject
 
     public bool IsEnabledAt(int index)
     {
-        return (base.omi(12, index) != IntPtr.Zero);
+        return (base.MakeArgument(12, index) != IntPtr.Zero);
     }
 
     public bool IsVisibleAt(int index)
     {
-        return (base.omi(13, index) != IntPtr.Zero);
+        return (base.MakeArgument(13, index) != IntPtr.Zero);
     }
 
     public void SetScale(float scale)
     {
-        base.omi(14, scale);
+        base.MakeArgument(14, scale);
     }
 
     public void Refresh()

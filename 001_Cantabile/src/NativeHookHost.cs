@@ -114,7 +114,7 @@ public sealed class NativeHookHost : AttachableObject, IAttachable, IHandleProvi
     {
         m_mask = mask;
         // The mask is pushed to the native side every time it is set, even if it hasn't changed.
-        omi(3, (long)mask);
+        MakeArgument(3, (long)mask);
     }
 
     public void RecordEvent(MidiMessage message)

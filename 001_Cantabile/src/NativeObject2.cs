@@ -10,7 +10,7 @@ public sealed class NativeObject2 : NativeObject, IHandleProvider
         _ctx = ctx;
     }
 
-    IntPtr IHandleProvider.ToUnmanaged()
+    IntPtr IHandleProvider.__n19e47021c51335edb26b5c1f()
     {
         return MakeArgument(0);
     }
@@ -27,8 +27,8 @@ public sealed class NativeObject2 : NativeObject, IHandleProvider
     public void SetNativeResource(IAttachable value)
     {
         if (_disposableUiReference != null)
-            _disposableUiReference.Dispose();
+            _disposableUiReference.__n5e98ab16f030d9167e02323f();
         _disposableUiReference = value;
-        SetHandle(1, _disposableUiReference == null ? IntPtr.Zero : _disposableUiReference.ToUnmanaged(this));
+        MakeArgument(1, _disposableUiReference == null ? IntPtr.Zero : _disposableUiReference.__ncca4c36de2b291511b068807(this));
     }
 }

@@ -212,6 +212,7 @@ public sealed class NativeSession : AttachableObject, AudioNode, ILabelSource
 
     public string GetProgramName() => GetStringOption(51, 0);
     public string GetCreatorName() => GetStringOption(52, 0);
+    public string GetProductName() => GetStringOption(53, 0);
 
     public int GetChannelTotal(bool output)
     {
@@ -264,6 +265,23 @@ public sealed class NativeSession : AttachableObject, AudioNode, ILabelSource
     }
 
     public bool IsUpdating() => _isUpdating;
+
+    /// <summary>
+    /// The parameter values of a program: the plugin is switched to it for the read and then back
+    /// to the current program.
+    /// </summary>
+    public unsafe float[] xgq(int program)
+    {
+        int current = GetOffset();
+        if (program != current)
+            SeekTo(program);
+        var values = new float[GetLevelCount()];
+        fixed (float* p = values)
+            CoreInterop.Plugin_GetAllParameters(GetHandle(), values.Length, p);
+        if (program != current)
+            SeekTo(current);
+        return values;
+    }
 
     // Levels
     public int GetLevelCount() => (int)MakeArgument(13);
@@ -352,17 +370,17 @@ public sealed class NativeSession : AttachableObject, AudioNode, ILabelSource
     public string GetShortName(int index) => GetStringOption(47, index).Trim();
     public string GetLongName(int index) => GetStringOption(48, index).Trim();
 
-    IntPtr AudioNode.GetNativeHandle() => MakeArgument(0);
+    IntPtr AudioNode.__n19e47021c51335edb26b5c1f() => MakeArgument(0);
     int AudioNode.GetChannelCount() => GetBusCount();
 
     IntPtr ILabelSource.GetNativeHandle() => MakeArgument(1);
 
-    string ILabelSource.FormatLabel(int index)
+    string ILabelSource.GetText(int index)
     {
         return string.Format("{0}: {1}", index, GetLabelOrNull(index));
     }
 
-    IEnumerable<KeyValuePair<int, string>> ILabelSource.GetLabels()
+    IEnumerable<KeyValuePair<int, string>> ILabelSource.EnumerateEntries()
     {
         for (int i = 0; i < GetLevelCount(); i++)
             yield return new KeyValuePair<int, string>(i, GetLabelOrNull(i));

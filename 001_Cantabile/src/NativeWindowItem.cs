@@ -16,7 +16,7 @@ public sealed class NativeWindowItem : AttachableObject, IClockDevice, IAttachab
     public NativeWindowItem(string name) : base(CoreInterop.Interop_Construct(HandleKind.MidiOutPort, IntPtr.Zero))
     {
         _name = name;
-        omi(0, name);
+        MakeArgument(0, name);
         SetSelected(registry.Contains(name));
     }
 
@@ -38,7 +38,7 @@ public sealed class NativeWindowItem : AttachableObject, IClockDevice, IAttachab
         if (_parent != null)
             _parent.__n5e98ab16f030d9167e02323f();
         _parent = parent;
-        omi(2, _parent == null ? IntPtr.Zero : _parent.__ncca4c36de2b291511b068807(this));
+        MakeArgument(2, _parent == null ? IntPtr.Zero : _parent.__ncca4c36de2b291511b068807(this));
     }
 
     public NativeHookHost GetHost()
@@ -59,7 +59,7 @@ public sealed class NativeWindowItem : AttachableObject, IClockDevice, IAttachab
     public void SetSelected(bool selected)
     {
         _selected = selected;
-        omi(6, _selected);
+        MakeArgument(6, _selected);
     }
 
     public static void Register(string name)
@@ -86,17 +86,17 @@ public sealed class NativeWindowItem : AttachableObject, IClockDevice, IAttachab
         return results;
     }
 
-    IntPtr IClockDevice.__n2e360e7af3384eeba8aa76ab()
+    IntPtr IClockDevice.GetNativeHandle()
     {
         return MakeArgument(3);
     }
 
-    SlotNode IClockDevice.__n7e1a581190330f39acb44084()
+    SlotNode IClockDevice.GetOwner()
     {
         return _slot;
     }
 
-    void IClockDevice.__nffe4d2b854c97bd757ea06bc(SlotNode slot)
+    void IClockDevice.SetOwner(SlotNode slot)
     {
         _slot = slot;
     }

@@ -250,7 +250,7 @@ public class NavigableListRow : GuiKit.Composited.ListViewRow
         base.OnDraw(dc);
 
         // Draw grid highlights
-        if (_accentColor != Cantabile.BasicColor.Undefined && StateSelected == false)
+        if (_accentColor != Cantabile.BasicColor.Default && StateSelected == false)
         {
             var rc = Bounds;
             if (GetMode() == ViewKind.TrackGroup)
@@ -325,7 +325,7 @@ public class NavigableListRow : GuiKit.Composited.ListViewRow
         {
             // A tinted row blends half-opacity accent colour (alpha 128) into the overlay, or the
             // link colour when no accent is set.
-            if (_accentColor != Cantabile.BasicColor.Undefined)
+            if (_accentColor != Cantabile.BasicColor.Default)
                 backgroundColor = Color.Blend(backgroundColor, new Color(GuiTheme.ControlStateColors[(int)_accentColor], 128));
             else
                 backgroundColor = Color.Blend(backgroundColor, new Color(GuiTheme.LinkColor, 128));

@@ -138,7 +138,7 @@ public sealed class NoteModifierEditor : MappingEditorBase
     /// MIDI learn is skipped for the target controller and both value fields; every other child
     /// uses the base behaviour.
     /// </summary>
-    public override void OnMidiLearn(View child, MidiMessage message)
+    public override void ApplyMidiMessage(View child, MidiMessage message)
     {
         if (child == this.targetController)
         {
@@ -150,6 +150,6 @@ public sealed class NoteModifierEditor : MappingEditorBase
             return;
         }
 
-        base.OnMidiLearn(child, message);
+        base.ApplyMidiMessage(child, message);
     }
 }

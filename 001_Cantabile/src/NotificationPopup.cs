@@ -77,7 +77,7 @@ public sealed class NotificationPopup : Popup
         Monitor monitor = AppHost.Shell.ClosestMonitor;
         // Shrinks the screen bounds by a fifth of its height top and bottom, so anchoring to the
         // bottom edge places the popup a fifth up from the screen's bottom.
-        this.AnchorRectNative = monitor.NativeScreenBounds.Inflate(0, -monitor.NativeScreenBounds.Height / 5);
+        this.AnchorRectNative = monitor.NativeBounds.Inflate(0, -monitor.NativeBounds.Height / 5);
         this.AnchorEdge = Gravity.Bottom;
         // An existing timer is stopped and restarted, so repeated Show calls extend the display
         // time rather than creating a second timer.

@@ -38,7 +38,7 @@ public sealed class OnscreenKeyboardView : LinearLayout, IBindingHost
         var engine = HostController.GetInstance().GetAudioEngine();
         // The handler runs on every start and stop. Ports and endpoint are looked up again on each
         // start, because they do not outlive an engine run.
-        engine.AddStateChangedHandler(() => OnEngineStateChanged(engine));
+        engine.AddRunningChangedHandler(() => OnEngineStateChanged(engine));
 
         _keyboard.KeyDown = OnKeyDown;
         // Note-off uses velocity 0 on the current channel, read at send time, so a channel change
@@ -76,12 +76,12 @@ public sealed class OnscreenKeyboardView : LinearLayout, IBindingHost
         if (engine.IsRunning())
         {
             _midiSender = engine.FindMidiSender(Localizer.Localize(PortName));
-            _inputPort = engine.FindInputPort(Localizer.Localize(PortName));
+            _inputPort = engine.FindMidiGroup(Localizer.Localize(PortName));
             if (_inputPort != null)
             {
                 _endpoint = new EndpointNode();
                 _endpoint.SetTarget(_inputPort);
-                _endpoint.SetContainer(engine.GetRootContainer());
+                _endpoint.SetContainer(engine.GetMonitorGraph());
                 _endpoint.SetHandler(OnMidiInput);
             }
         }
@@ -183,7 +183,7 @@ public sealed class OnscreenKeyboardView : LinearLayout, IBindingHost
     /// </summary>
     int GetChannel()
     {
-        return AppHost.Shell.QuickController.GetChannel();
+        return AppHost.Shell.QuickController.GetMidiChannel();
     }
 
     void Send(MidiMessage message)
@@ -242,12 +242,12 @@ public sealed class OnscreenKeyboardView : LinearLayout, IBindingHost
         TrackPopupMenu(m, at == null ? new Vector(5, 5) : at.Value, clickKind);
     }
 
-    bool IBindingHost.IsReadOnly()
+    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
     {
         return false;
     }
 
-    object IBindingHost.GetBindingContext()
+    object IBindingHost.__n2199850ec9b582bccaaf36a4()
     {
         if (_octaveSource == null)
             return null;
@@ -449,7 +449,7 @@ public sealed class OnscreenKeyboardView : LinearLayout, IBindingHost
             UpdateChannelButton();
 
             // Hook up buttons
-            AppHost.Shell.QuickController.AddChannelChangedHandler(UpdateChannelButton);
+            AppHost.Shell.QuickController.AddMidiChannelChanged(UpdateChannelButton);
             AppHost.Shell.AddCaptureModeChangedHandler(UpdateHelpButton);
         }
 
@@ -481,8 +481,8 @@ public sealed class OnscreenKeyboardView : LinearLayout, IBindingHost
         {
             var popup = new PopupListSelector<int>();
             popup.SetItemText((channel) => String.Format(Localizer.Localize("Channel {0}"), channel + 1));
-            popup.SetItemAction((channel) => AppHost.Shell.QuickController.SetChannel(channel));
-            popup.SetSelectedIndex(AppHost.Shell.QuickController.GetChannel());
+            popup.SetItemAction((channel) => AppHost.Shell.QuickController.SetMidiChannel2(channel));
+            popup.SetSelectedIndex(AppHost.Shell.QuickController.GetMidiChannel());
             popup.AddItems(Enumerable.Range(0, 16));
             popup.SetFilterText(Localizer.Localize("MIDI Channel"));
             popup.ShowPopup(_btnChannel, Gravity.Top);
@@ -491,7 +491,7 @@ public sealed class OnscreenKeyboardView : LinearLayout, IBindingHost
 
         void UpdateChannelButton()
         {
-            _btnChannel.Text = String.Format(Localizer.Localize("SM {0}"), AppHost.Shell.QuickController.GetChannel() + 1);
+            _btnChannel.Text = String.Format(Localizer.Localize("SM {0}"), AppHost.Shell.QuickController.GetMidiChannel() + 1);
         }
 
         void UpdateHelpButton()

@@ -122,14 +122,14 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (GetPortNamesRack() != null && GetContainer().CanActivate())
             {
-                list = GetPortNamesRack().OutputChannels
+                list = GetPortNamesRack().MidiOutputPorts
                     .Where(x => x.Enabled)
                     .Select(w => w.Name);
 
                 if (HostController.GetInstance().ShowLoopBackPorts)
                 {
                     // Also show loop back ports
-                    list = list.Concat(GetPortNamesRack().LoopBackInputs.Where(x => x.Enabled).Select(x => "__CANTABILE_INTERNAL__" + x.Name));
+                    list = list.Concat(GetPortNamesRack().MidiInputPorts.Where(x => x.Enabled).Select(x => "__CANTABILE_INTERNAL__" + x.Name));
                 }
             }
         }
@@ -153,7 +153,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
     {
         // Named output channels are checked before the rack's own MIDI ports, so a channel wins
         // when both share a name.
-        var channel = FindByName(GetPortNamesRack().OutputChannels, portName);
+        var channel = FindByName(GetPortNamesRack().MidiOutputPorts, portName);
         if (channel != null)
         {
             return ((MidiInputChannel)channel).GetMapper();
@@ -186,13 +186,13 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (portName.StartsWith("__CANTABILE_INTERNAL__"))
             {
-                var track = (MidiInputTrack)FindByName(GetPortNamesRack().LoopBackInputs, portName.Substring(9));
+                var track = (MidiInputTrack)FindByName(GetPortNamesRack().MidiInputPorts, portName.Substring(9));
                 if (track != null)
                     return track.GetMainSet();
             }
             else
             {
-                var channel = (MidiInputChannel)FindByName(GetPortNamesRack().OutputChannels, portName);
+                var channel = (MidiInputChannel)FindByName(GetPortNamesRack().MidiOutputPorts, portName);
                 // Connections exist only for channels that were enabled when the block was
                 // activated, so a channel may be found by name and still have no entry.
                 if (channel != null && portConnections.ContainsKey(channel))
@@ -211,14 +211,14 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (GetPortNamesRack() != null && GetContainer().CanActivate())
             {
-                list = GetPortNamesRack().OutputBuses
+                list = GetPortNamesRack().AudioOutputPorts
                     .Where(x => x.Enabled)
                     .Select(x => x.Name);
 
                 if (HostController.GetInstance().ShowLoopBackPorts)
                 {
                     // Also show loop back ports
-                    list = list.Concat(GetPortNamesRack().LoopBackOutputs.Where(x => x.Enabled).Select(x => "__CANTABILE_INTERNAL__" + x.Name));
+                    list = list.Concat(GetPortNamesRack().AudioInputPorts.Where(x => x.Enabled).Select(x => "__CANTABILE_INTERNAL__" + x.Name));
                 }
             }
         }
@@ -256,13 +256,13 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (portName.StartsWith("__CANTABILE_INTERNAL__"))
             {
-                var node = (MidiRouterNode)FindByName(GetPortNamesRack().LoopBackOutputs, portName.Substring(9));
+                var node = (MidiRouterNode)FindByName(GetPortNamesRack().AudioInputPorts, portName.Substring(9));
                 if (node != null)
                     return node.GetOutputBus();
             }
             else
             {
-                var bus = (MidiRoutingPlugin)FindByName(GetPortNamesRack().OutputBuses, portName);
+                var bus = (MidiRoutingPlugin)FindByName(GetPortNamesRack().AudioOutputPorts, portName);
                 // Bus buffers exist only for buses that were enabled at activation, so a bus found
                 // by name may have no buffer.
                 if (bus != null && busPortSets.ContainsKey(bus))
@@ -291,13 +291,13 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (portName != null && portName.StartsWith("__CANTABILE_INTERNAL__"))
             {
-                var loopback = (MidiInputTrack)FindByName(GetPortNamesRack().LoopBackInputs, portName.Substring(9));
+                var loopback = (MidiInputTrack)FindByName(GetPortNamesRack().MidiInputPorts, portName.Substring(9));
                 if (loopback != null)
                     return "__CANTABILE_INTERNAL__" + loopback.Name;
             }
             else
             {
-                var channel = (MidiInputChannel)FindByName(GetPortNamesRack().OutputChannels, portName);
+                var channel = (MidiInputChannel)FindByName(GetPortNamesRack().MidiOutputPorts, portName);
                 if (channel != null)
                     return channel.Name;
             }
@@ -321,13 +321,13 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (portName.StartsWith("__CANTABILE_INTERNAL__"))
             {
-                var loopback = (MidiRouterNode)FindByName(GetPortNamesRack().LoopBackOutputs, portName.Substring(9));
+                var loopback = (MidiRouterNode)FindByName(GetPortNamesRack().AudioInputPorts, portName.Substring(9));
                 if (loopback != null)
                     return "__CANTABILE_INTERNAL__" + loopback.Name;
             }
             else
             {
-                var bus = (MidiRoutingPlugin)FindByName(GetPortNamesRack().OutputBuses, portName);
+                var bus = (MidiRoutingPlugin)FindByName(GetPortNamesRack().AudioOutputPorts, portName);
                 if (bus != null)
                     return bus.Name;
             }
@@ -412,7 +412,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         }
 
         if (GetPortNamesRack() != null)
-            GetPortNamesRack().ApplyOutputGain(gain);
+            GetPortNamesRack().SetOutputGainScale(gain);
         meterGroup.SetOutputGain(gain);
     }
 
@@ -430,10 +430,10 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
             this.loopBackPort.SetLabel(name + "_clb");
             this.wire = new AudioWire();
             this.wire.SetLabel(name + "_clb");
-            this.wire.SetDestination(loopBackPort);
+            this.wire.SetTarget(loopBackPort);
             source.GetHooks().Add(wire);
-            wire.SetContainer(rack.GetContainerNode());
-            loopBackPort.SetContainer(rack.GetContainerNode());
+            wire.SetContainer(rack.GetMainGraph());
+            loopBackPort.SetContainer(rack.GetMainGraph());
         }
 
         /// <summary>
@@ -444,7 +444,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             wire.SetContainer(null);
             loopBackPort.SetContainer(null);
-            wire.SetDestination(null);
+            wire.SetTarget(null);
             source.GetHooks().Remove(wire);
         }
 
@@ -453,7 +453,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         /// </summary>
         public void Release()
         {
-            wire.SetDestination(null);
+            wire.SetTarget(null);
             wire.Dispose();
             wire = null;
             loopBackPort.Dispose();
@@ -510,8 +510,8 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
                 sinks.Add(sink);
                 bus.GetMidiTrack().GetChannels()[i].GetChildren().Add(sink);
             }
-            busBuffer.SetContainer(rack.GetContainerNode());
-            busConnection.SetContainer(rack.GetContainerNode());
+            busBuffer.SetContainer(rack.GetMainGraph());
+            busConnection.SetContainer(rack.GetMainGraph());
         }
 
         public void Detach()
@@ -562,7 +562,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         // Create bus buffers
         if (GetContainer().CanActivate())
         {
-            foreach (var bus in GetPortNamesRack().OutputBuses.Where(x => x.Enabled))
+            foreach (var bus in GetPortNamesRack().AudioOutputPorts.Where(x => x.Enabled))
             {
                 var set = new BusPortSet(GetPortNamesRack(), bus);
                 // The indexer overwrites any existing entry for the same bus, and the earlier set
@@ -584,7 +584,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         // Create loop back connections
         if (GetContainer().CanActivate())
         {
-            foreach (var channel in GetPortNamesRack().OutputChannels.Where(x => x.Enabled))
+            foreach (var channel in GetPortNamesRack().MidiOutputPorts.Where(x => x.Enabled))
             {
                 // The connection is labelled with the document's display name. The cast assumes
                 // the container is a RackDocument.
@@ -687,26 +687,26 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         GetContainer().MarkModified(value, ModifySource.OutputPortsStateManager);
     }
 
-    public string GetDisplayTitle()
+    public string __n4b52f7df25d4610ce5a07d19()
     {
         return string.Format("Behaviour: {0}", StateSummary);
     }
 
     #region Saved State Handling
 
-    IEnumerable<IndexedText> IStatefulObject.GetStateFlags()
+    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
     {
         yield return new IndexedText(1, Localizer.Localize("Output Gain"));
         yield return new IndexedText(2, Localizer.Localize("User Notes"));
         yield return new IndexedText(4, Localizer.Localize("Color"));
     }
 
-    IStateManager IStatefulObject.GetStateManager()
+    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
     {
         return stateManager;
     }
 
-    string IStatefulObject.GetCategoryName() { return Localizer.Localize("Patch Loads"); }
+    string IStatefulObject.__nb15e9a41abb2ee7edd20556b() { return Localizer.Localize("Patch Loads"); }
     RackDocument IStatefulObject.GetDocument() { return GetContainer() as RackDocument; }
 
     /// <summary>
@@ -734,17 +734,17 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
 
     #endregion
 
-    void ILifecycle.Start(Action callback)
+    void ILifecycle.__n0e099b0d55e841bd63c54cf8(Action callback)
     {
         EnumerableExtensions3.WhenAllComplete(EnumerateLifecycleObjects(), callback);
     }
 
-    void ILifecycle.Release()
+    void ILifecycle.__n12ffcab87ee8cb704e57cd40()
     {
         EnumerableExtensions3.ReleaseAll(EnumerateLifecycleObjects());
     }
 
-    void ILifecycle.Pause()
+    void ILifecycle.__n59c1b104470c58c201b87c9b()
     {
         EnumerableExtensions3.StartAll(EnumerateLifecycleObjects());
     }
@@ -758,7 +758,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
     {
         var rack = GetContainer() as Rack;
         // A stream counts as active only when the container is a Rack whose host rack is running.
-        if (rack != null && rack.GetHostRack() != null && rack.GetHostRack().GetActionKind() == ActionKind.Running)
+        if (rack != null && rack.GetHostRack() != null && rack.GetHostRack().GetRunMode() == RunMode.Running)
         {
             return true;
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GuiKit;
 using GuiKit.Composited;
-using GuiKit.Composited.ListView;
+using static GuiKit.Composited.ListView;
 using Cantabile.Resources;
 
 /// <summary>
@@ -372,7 +372,7 @@ internal sealed class PageTreeView : ListProviderBase
                                 // Collapsing a top-level row's parent has no effect because that
                                 // parent is the root, but the selection still moves.
                                 SetExpanded(parent, false);
-                                list.MoveCurrentItem(_activeViews.IndexOf(parent), SelectMode.Single, true);
+                                list.MoveCurrentItem(_activeViews.IndexOf(parent), SelectMode.Select, true);
                             }
                         }
                         else

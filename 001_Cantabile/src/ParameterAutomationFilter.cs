@@ -87,7 +87,7 @@ sealed class ParameterAutomationFilter : MidiFilterItem
         // unknown parameter does the same.
         if (ChannelMask_ == 0 || SourceController_ == 255)
             return Localizer.Localize(StringTable2.Get(-1952072479));
-        var paramName = GetOwner().GetRouting().GetParameterName(Param_);
+        var paramName = GetOwner().GetRouting().GetText(Param_);
         if (paramName == null)
             return Localizer.Localize(StringTable2.Get(-1952072479));
         return string.Format(Localizer.Localize(StringTable2.Get(-1952072520)), Param_, paramName, SourceController_, MidiFilterItem.FormatByteValue(ChannelMask_));

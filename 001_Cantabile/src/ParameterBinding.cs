@@ -206,7 +206,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			{
 				this.processor = new NativeProcessor();
 				this.processor.SetHandle((this.boundTarget as IHasInputPort).GetInputPort());
-				this.processor.SetPointer(new NativeProcessorSettings
+				this.processor.SetPointer(new ProcessorSettings
 				{
 					TargetId = this.targetPoint.Id,
 					TargetEventKind = this.targetMidiEventKind,
@@ -254,10 +254,10 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			// listeners, and they get no initial trigger.
 			if (this.sourcePoint.ParameterKind == BindingPointParameterKind.Keystoke || this.sourcePoint.ParameterKind == BindingPointParameterKind.TransportPosition || this.sourcePoint.ParameterKind == BindingPointParameterKind.TransportRange || this.sourcePoint.ParameterKind == BindingPointParameterKind.StringExpression)
 			{
-				(this.boundSource as IKeystrokeBinding).RegisterKeystroke(this.sourcePoint.Id, this.sourceParameter, this);
+				(this.boundSource as IKeystrokeBinding).AddListener(this.sourcePoint.Id, this.sourceParameter, this);
 				return;
 			}
-			(this.boundSource as IBindingRangeProvider).GetBindingListeners().AddListener(this.sourcePoint.Id, this);
+			(this.boundSource as IBindingRangeProvider).Notifier().Subscribe(this.sourcePoint.Id, this);
 			((ITriggerable)this).Trigger();
 		}
 	}
@@ -341,12 +341,12 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			IBindingRangeProvider rangeProvider = this.boundSource as IBindingRangeProvider;
 			if (rangeProvider != null)
 			{
-				rangeProvider.GetBindingListeners().RemoveListener(this.sourcePoint.Id, this);
+				rangeProvider.Notifier().Unsubscribe(this.sourcePoint.Id, this);
 			}
 			IKeystrokeBinding keystrokeBinding = this.boundSource as IKeystrokeBinding;
 			if (keystrokeBinding != null)
 			{
-				keystrokeBinding.UnregisterKeystroke(this);
+				keystrokeBinding.RemoveListener(this);
 			}
 			this.boundSource = null;
 			this.boundTarget = null;
@@ -390,7 +390,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return null;
 		}
-		BindingSource bindingSource = route.ResolveSource(this.sourceIndices);
+		BindingSource bindingSource = route.__n934dbc3c738c3946ac501a42(this.sourceIndices);
 		if (bindingSource == null)
 		{
 			return null;
@@ -404,16 +404,16 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 
 	public BindingSource FindTargetByName(string name)
 	{
-		IBindingSource route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.CanBeTarget() && x.GetUniqueId() == name);
+		IBindingSource route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.__nc33d0a79aac608246642db13() && x.__nd289ea480e73ac87b084f36e() == name);
 		if (route == null)
 		{
-			route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.CanBeTarget() && x.GetAlternateIds().Contains(name, StringComparer.CurrentCultureIgnoreCase));
+			route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.__nc33d0a79aac608246642db13() && x.__n9b169f024526e1b0b79ed45e().Contains(name, StringComparer.CurrentCultureIgnoreCase));
 		}
 		if (route == null)
 		{
 			return null;
 		}
-		return route.ResolveSource(this.targetIndices);
+		return route.__n934dbc3c738c3946ac501a42(this.targetIndices);
 	}
 
 	public BindingSource FindTargetBindingPoint()
@@ -422,7 +422,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return null;
 		}
-		IBindingSource route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.CanBeTarget() && x.GetUniqueId() == this.GetTargetObject());
+		IBindingSource route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.__nc33d0a79aac608246642db13() && x.__nd289ea480e73ac87b084f36e() == this.GetTargetObject());
 		if (route == null)
 		{
 			route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault(new Func<IBindingSource, bool>(this.IsTargetAlternateMatch));
@@ -431,7 +431,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return null;
 		}
-		BindingSource bindingSource = route.ResolveSource(this.targetIndices);
+		BindingSource bindingSource = route.__n934dbc3c738c3946ac501a42(this.targetIndices);
 		if (bindingSource == null)
 		{
 			return null;
@@ -646,7 +646,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			BindingSource source = this.FindSourceTarget();
 			if (source != null)
 			{
-				BindingPoint bindingPoint = source.GetBindingPoints(true, false).FirstOrDefault();
+				BindingPoint bindingPoint = source.__nc6135a8a190dc6da04dde951(true, false).FirstOrDefault();
 				if (!bindingPoint.IsNone())
 				{
 					this.sourceBindingPointName = bindingPoint.Name;
@@ -754,7 +754,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			BindingSource target = this.FindTargetBindingPoint();
 			if (target != null)
 			{
-				BindingPoint bindingPoint = target.GetBindingPoints(false, true).FirstOrDefault();
+				BindingPoint bindingPoint = target.__nc6135a8a190dc6da04dde951(false, true).FirstOrDefault();
 				if (!bindingPoint.IsNone())
 				{
 					this.targetBindingPointName = bindingPoint.Name;
@@ -1256,7 +1256,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 	public bool IsControllerBinding()
 	{
 		MidiControllerEventKind kind = this.sourceMidiEventKind;
-		if ((kind < MidiControllerEventKind.Note || kind > MidiControllerEventKind.ChannelPressure) && (kind < MidiControllerEventKind.Start || kind > MidiControllerEventKind.SystemReset) && kind != MidiControllerEventKind.SongSelect)
+		if ((kind < MidiControllerEventKind.Note || kind > MidiControllerEventKind.ChannelPressure) && (kind < MidiControllerEventKind.ClockStart || kind > MidiControllerEventKind.ClockStop) && kind != MidiControllerEventKind.SongSelect)
 		{
 			return false;
 		}
@@ -1326,7 +1326,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		case BindingPointKind.Float:
 		case BindingPointKind.Integer:
 		{
-			FloatRange range = (this.FindSourceTarget() as IBindingTarget).GetRange(this.GetSourceBindingInfo().Id);
+			FloatRange range = (this.FindSourceTarget() as IBindingTarget).__nebcecbef9298a68c78d6a31e(this.GetSourceBindingInfo().Id);
 			minValue = range.Min;
 			maxValue = range.Max;
 			return;
@@ -1399,7 +1399,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		case BindingPointKind.Float:
 		case BindingPointKind.Integer:
 		{
-			FloatRange range = (this.FindTargetBindingPoint() as IBindingTarget).GetRange(this.GetTargetBindingInfo().Id);
+			FloatRange range = (this.FindTargetBindingPoint() as IBindingTarget).__nebcecbef9298a68c78d6a31e(this.GetTargetBindingInfo().Id);
 			minValue = range.Min;
 			maxValue = range.Max;
 			return;
@@ -1421,7 +1421,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			return new FloatRange(0f, MidiControllerEventInfo.GetResolution(this.targetMidiEventKind, -1) - 1);
 		case BindingPointKind.Float:
 		case BindingPointKind.Integer:
-			return (this.FindTargetBindingPoint() as IBindingTarget).GetRange(this.GetTargetBindingInfo().Id);
+			return (this.FindTargetBindingPoint() as IBindingTarget).__nebcecbef9298a68c78d6a31e(this.GetTargetBindingInfo().Id);
 		default:
 			return FloatRange.Zero;
 		}
@@ -1435,7 +1435,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			return new FloatRange(0f, MidiControllerEventInfo.GetResolution(this.sourceMidiEventKind, this.sourceController) - 1);
 		case BindingPointKind.Float:
 		case BindingPointKind.Integer:
-			return (this.FindSourceTarget() as IBindingTarget).GetRange(this.GetSourceBindingInfo().Id);
+			return (this.FindSourceTarget() as IBindingTarget).__nebcecbef9298a68c78d6a31e(this.GetSourceBindingInfo().Id);
 		default:
 			return FloatRange.Zero;
 		}
@@ -1609,11 +1609,11 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 
 	public bool MatchesName(BindingSource bindingSource)
 	{
-		if (this.GetSourceObject() == bindingSource.GetRoute().GetUniqueId() || bindingSource.GetRoute().GetAlternateIds().Contains(this.GetSourceObject()))
+		if (this.GetSourceObject() == bindingSource.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e() || bindingSource.__nca16e56a6977fe8dc0ed0c96().__n9b169f024526e1b0b79ed45e().Contains(this.GetSourceObject()))
 		{
 			return true;
 		}
-		if (this.GetTargetObject() == bindingSource.GetRoute().GetUniqueId() || bindingSource.GetRoute().GetAlternateIds().Contains(this.GetTargetObject()))
+		if (this.GetTargetObject() == bindingSource.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e() || bindingSource.__nca16e56a6977fe8dc0ed0c96().__n9b169f024526e1b0b79ed45e().Contains(this.GetTargetObject()))
 		{
 			return true;
 		}
@@ -1929,12 +1929,12 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		}
 	}
 
-	public string GetIdentifierText()
+	public string __n4b52f7df25d4610ce5a07d19()
 	{
 		return string.Format(StringTable2.Get(-1952087640), this.uniqueId);
 	}
 
-	IEnumerable<IndexedText> IStatefulObject.GetStateSections()
+	IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
 	{
 		if (this.GetRackNode() == null)
 		{
@@ -1948,12 +1948,12 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		yield return new IndexedText(32, Localizer.Localize(StringTable2.Get(-1952087850)));
 	}
 
-	IStateManager IStatefulObject.GetStateManager()
+	IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
 	{
 		return this.stateStore;
 	}
 
-	string IStatefulObject.GetKindDisplayName()
+	string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
 	{
 		return Localizer.Localize(StringTable2.Get(-1952087622));
 	}
@@ -2141,7 +2141,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return false;
 		}
-		if (this.boundSource.GetRoute().GetUniqueId() != routeName)
+		if (this.boundSource.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e() != routeName)
 		{
 			return false;
 		}
@@ -2330,7 +2330,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 				}
 				else
 				{
-					value = ((this.boundTarget as IBindingTarget).GetValue(this.targetPoint.Id) == 0f) ? 1f : 0f;
+					value = ((this.boundTarget as IBindingTarget).__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id) == 0f) ? 1f : 0f;
 				}
 				break;
 			}
@@ -2494,7 +2494,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		// instead.
 		case BindingMode.EncodedMapping:
 		{
-			float current = ((IBindingTarget)this.boundTarget).GetValue(this.targetPoint.Id);
+			float current = ((IBindingTarget)this.boundTarget).__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id);
 			if (this.targetPoint.Kind == BindingPointKind.GainLevel)
 			{
 				TimelineRulerConfig gainCurve2 = HostController.GetInstance().GetMidiGainCurve();
@@ -2535,7 +2535,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		// treated as 0.
 		case BindingMode.EncodedIndex:
 		{
-			int index = (int)((IBindingTarget)this.boundTarget).GetValue(this.targetPoint.Id);
+			int index = (int)((IBindingTarget)this.boundTarget).__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id);
 			if (index < 0)
 			{
 				index = 0;
@@ -2555,7 +2555,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 				{
 					sequence = new uint?(0u);
 				}
-				MidiControllerOutput output = this.GetSourceContainer().GetActivationContext().GetMidiOutput();
+				MidiControllerOutput output = this.GetSourceContainer().GetActivationContext().GetMidiRouter();
 				IHandleProvider port = ((IHasInputPort)this.boundTarget).GetInputPort();
 				if (this.targetMidiEventKind == MidiControllerEventKind.SysEx)
 				{
@@ -2616,7 +2616,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			{
 				DebugLog.Error(string.Format(StringTable2.Get(-1952086073), routeId));
 			}
-			MidiControllerOutput scheduler = this.GetSourceContainer().GetActivationContext().GetMidiOutput();
+			MidiControllerOutput scheduler = this.GetSourceContainer().GetActivationContext().GetMidiRouter();
 			scheduler.Send(sequence.Value, this.GetBlockingDelay(), delegate
 			{
 				this.ApplyValue(routeId, value, objectValue);
@@ -2643,7 +2643,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		// means nothing runs.
 		if (this.targetPoint.ParameterKind == BindingPointParameterKind.Script)
 		{
-			BindingTemplate template = this.GetSourceContainer().GetActivationContext().GetTemplate();
+			BindingTemplate template = this.GetSourceContainer().GetActivationContext().GetBindingTemplate();
 			LayeredSettings values = new LayeredSettings();
 			if (this.sourcePoint.Kind == BindingPointKind.Object)
 			{
@@ -2676,7 +2676,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		bool jumpPrevention = this.controllerEncoding == ControllerEncoding.AbsoluteWithJumpPrevention && this.mode == BindingMode.EncodedMapping;
 		if (jumpPrevention)
 		{
-			float current = target.GetValue(this.targetPoint.Id);
+			float current = target.__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id);
 			if (current != this.jumpLastSetValue)
 			{
 				bool crossed = (this.jumpLastReceivedValue <= current && value >= current) || (this.jumpLastReceivedValue >= current && value <= current);
@@ -2701,7 +2701,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		}
 		try
 		{
-			target.SetValue(this.targetPoint.Id, value, routeId, this.targetParameter);
+			target.__n65a3c93ce8406ce44ad137a2(this.targetPoint.Id, value, routeId, this.targetParameter);
 		}
 		finally
 		{
@@ -2713,7 +2713,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		}
 		if (jumpPrevention)
 		{
-			this.jumpLastSetValue = target.GetValue(this.targetPoint.Id);
+			this.jumpLastSetValue = target.__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id);
 			this.jumpLastReceivedValue = this.jumpLastSetValue;
 		}
 	}
@@ -2780,14 +2780,14 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			{
 				return;
 			}
-			this.SendValue(0f, valueProvider.GetObjectValue(this.sourcePoint.Id), AudioEngine.SystemTimeMS(), default(uint?));
+			this.SendValue(0f, valueProvider.__nf15eec13b80012269ba64e0e(this.sourcePoint.Id), AudioEngine.SystemTimeMS(), default(uint?));
 			return;
 		}
 		float value = 1f;
 		IBindingTarget bindingTarget = this.boundSource as IBindingTarget;
 		if (bindingTarget != null)
 		{
-			value = bindingTarget.GetValue(this.sourcePoint.Id);
+			value = bindingTarget.__n21ff4eb60e60b9be9ee6a447(this.sourcePoint.Id);
 		}
 		this.SendValue(value, null, AudioEngine.SystemTimeMS(), default(uint?));
 	}
@@ -2831,14 +2831,14 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			{
 				return null;
 			}
-			return (this.FindSourceTarget() as IValueProvider).GetObjectValue(this.GetSourceBindingInfo().Id);
+			return (this.FindSourceTarget() as IValueProvider).__nf15eec13b80012269ba64e0e(this.GetSourceBindingInfo().Id);
 		default:
 			if (this.sourceParameter == null)
 			{
 				IBindingTarget bindingTarget = this.FindSourceTarget() as IBindingTarget;
 				if (bindingTarget != null)
 				{
-					return bindingTarget.GetValue(this.GetSourceBindingInfo().Id);
+					return bindingTarget.__n21ff4eb60e60b9be9ee6a447(this.GetSourceBindingInfo().Id);
 				}
 			}
 			break;
@@ -2858,7 +2858,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 	public string GetSourceDisplayName()
 	{
 		BindingSource source = this.FindSourceTarget();
-		string text = (source == null) ? this.GetSourceObject() : source.GetName();
+		string text = (source == null) ? this.GetSourceObject() : source.__n85c92a235eb4ba2cc6043d49();
 		if (!string.IsNullOrEmpty(this.GetSourceBindingName()))
 		{
 			text = text + StringTable2.Get(-1952086947) + this.GetSourceBindingName();
@@ -2892,7 +2892,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return StringTable2.Get(-1952086969);
 		}
-		string text = target.GetName();
+		string text = target.__n85c92a235eb4ba2cc6043d49();
 		if (!string.IsNullOrEmpty(this.GetTargetBindingName()))
 		{
 			text = text + StringTable2.Get(-1952086947) + this.GetTargetBindingName();
@@ -2938,17 +2938,17 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 
 	private bool IsSourceMatch(IBindingSource x)
 	{
-		return x.CanBeSource() && x.GetUniqueId() == this.GetSourceObject();
+		return x.__n7b1c92a38126d36a3ff79155() && x.__nd289ea480e73ac87b084f36e() == this.GetSourceObject();
 	}
 
 	private bool IsSourceAlternateMatch(IBindingSource x)
 	{
-		return x.CanBeSource() && x.GetAlternateIds().Contains(this.GetSourceObject(), StringComparer.CurrentCultureIgnoreCase);
+		return x.__n7b1c92a38126d36a3ff79155() && x.__n9b169f024526e1b0b79ed45e().Contains(this.GetSourceObject(), StringComparer.CurrentCultureIgnoreCase);
 	}
 
 	private bool IsTargetAlternateMatch(IBindingSource x)
 	{
-		return x.CanBeTarget() && x.GetAlternateIds().Contains(this.GetTargetObject(), StringComparer.CurrentCultureIgnoreCase);
+		return x.__nc33d0a79aac608246642db13() && x.__n9b169f024526e1b0b79ed45e().Contains(this.GetTargetObject(), StringComparer.CurrentCultureIgnoreCase);
 	}
 
 	internal int groupNumber;

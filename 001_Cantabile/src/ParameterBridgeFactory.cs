@@ -36,14 +36,14 @@ sealed class ParameterBridge : IDynamicObject
     ContextStack _context;
     int _level;
 
-    public bool TryInvoke(string name, object[] args, out object result)
+    public bool TryInvokeMember(string name, object[] args, out object result)
     {
         result = _context.Invoke(name, args, _level);
         // Always reports success; whatever Invoke returns or throws passes straight to the caller.
         return true;
     }
 
-    public bool TryGet(string name, out object value)
+    public bool TryGetMember(string name, out object value)
     {
         return _context.TryLookup(name, out value, _level);
     }

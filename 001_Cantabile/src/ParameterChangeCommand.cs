@@ -31,7 +31,7 @@ internal sealed class ParameterChangeCommand : ReversibleAction<RackDocument>
         __scene.Update(__newValue, __newIndex, __newHeld);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(RackDocument document)
+    public override void Revert(RackDocument document)
     {
         // Restores all three captured values together.
         __scene.Update(__oldValue, __oldIndex, __oldHeld);

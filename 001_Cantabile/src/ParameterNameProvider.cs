@@ -47,7 +47,7 @@ internal sealed class ParameterNameProvider : SliderBase {
 		// Ids -1 to -5 are switches that count 0.5 and above as on. Unknown ids are ignored.
 		switch (id) {
 		case -1:
-			plugin.SetRunMode((value >= 0.5) ? RunMode.TapeMachine : RunMode.Normal);
+			plugin.SetRunMode((value >= 0.5) ? RunMode.Running : RunMode.Suspended);
 			break;
 		case -2:
 			plugin.SetAudioBypass(value >= 0.5f);
@@ -56,14 +56,14 @@ internal sealed class ParameterNameProvider : SliderBase {
 			plugin.__nbb852997e54d0c8e3405192a(value >= 0.5f);
 			break;
 		case -4:
-			plugin.ked().ywb(plugin, value >= 0.5f);
+			plugin.GetHost().SetExclusiveEnabled(plugin, value >= 0.5f);
 			break;
 		case -5:
 			plugin.SetSoloControl(value >= 0.5f);
 			break;
 		case -6:
 			// -6 sends the value through the MIDI gain curve, while -7 applies it as raw gain.
-			plugin.SetGain((float)HostController.GetInstance().GetMidiGainCurve().fso(value));
+			plugin.SetGain((float)HostController.GetInstance().GetMidiGainCurve().CurveFromPosition(value));
 			break;
 		case -7:
 			plugin.SetGain(value);

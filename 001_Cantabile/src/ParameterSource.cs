@@ -16,43 +16,43 @@ sealed class ParameterSource : IBindingSource, IChainHolder, BindingSource {
         this.pinName = pinName;
         this.isInput = isInput;
     }
-    string IBindingSource.GetName() {
+    string IBindingSource.__nd289ea480e73ac87b084f36e() {
         return string.Format(StringTable2.Get(-1952061203), new object[] { target.GetKind().ToString(), target.ReadName(), isInput ? StringTable2.Get(-1952061302) : StringTable2.Get(-1952061285), pinName });
     }
-    string IBindingSource.GetTitle() {
+    string IBindingSource.__n85c92a235eb4ba2cc6043d49() {
         return ResolveTargetName();
     }
-    System.Collections.Generic.IEnumerable<string> IBindingSource.GetAliases() {
+    System.Collections.Generic.IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e() {
         yield break;
     }
-    bool IBindingSource.IsSupported() {
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155() {
         // Input port providers are always supported; any other kind needs the routing-bindings
         // edition feature.
         return target.GetKind() == Cantabile.Racks.RoutableObjectKind.InputPortProvider || AppInfo.HasEdition(FeatureFlag.RoutingBindings);
     }
-    bool IBindingSource.IsIndexed() {
+    bool IBindingSource.__nc33d0a79aac608246642db13() {
         return false;
     }
-    int IBindingSource.GetIndexCount() {
+    int IBindingSource.__n0dcb05221b0b32f18cd81cb6() {
         return 0;
     }
     /// <summary>
     /// Since IsIndexed is false, callers should never ask for index details; these throw to make
     /// such calls fail loudly.
     /// </summary>
-    string IBindingSource.GetIndexTitle(int index) {
+    string IBindingSource.__n76a298253528f84c9280ebb9(int index) {
         throw new System.NotSupportedException();
     }
-    System.Collections.Generic.IEnumerable<int> IBindingSource.GetIndexValues(int index) {
+    System.Collections.Generic.IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index) {
         throw new System.NotSupportedException();
     }
-    string IBindingSource.GetIndexValueTitle(int index, int value) {
+    string IBindingSource.__nbd824af3c355cc4531522082(int index, int value) {
         throw new System.NotSupportedException();
     }
-    BindingSource IBindingSource.Resolve(int[] indices) {
+    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices) {
         return this;
     }
-    IBindingSource BindingSource.GetSource() {
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() {
         return this;
     }
     public string ResolveTargetName() {
@@ -67,7 +67,7 @@ sealed class ParameterSource : IBindingSource, IChainHolder, BindingSource {
     public System.Collections.Generic.IEnumerable<string> EnumerateNames() {
         yield break;
     }
-    string BindingSource.GetTitle() {
+    string BindingSource.__n85c92a235eb4ba2cc6043d49() {
         return ResolveTargetName();
     }
     /// <summary>
@@ -89,13 +89,13 @@ sealed class ParameterSource : IBindingSource, IChainHolder, BindingSource {
         }
         return target.FindOutput(b);
     }
-    string BindingSource.GetEmptyText(bool shortForm) {
+    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool shortForm) {
         return Localizer.Localize(StringTable2.Get(-1952061259));
     }
     /// <summary>
     /// Only MIDI binding points exist; without MIDI the sequence is empty.
     /// </summary>
-    System.Collections.Generic.IEnumerable<BindingPoint> BindingSource.GetBindingPoints(bool includeMidi, bool withValues) {
+    System.Collections.Generic.IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool includeMidi, bool withValues) {
         if (!includeMidi) {
             yield break;
         }

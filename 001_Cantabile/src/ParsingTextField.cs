@@ -1,5 +1,8 @@
 internal sealed class ParsingTextField : GuiKit.Forms.TextField
 {
+	// Raised when the field receives the keyboard focus
+	public System.Action TookFocus;
+
 	public ParsingTextField()
 	{
 	}
@@ -26,6 +29,12 @@ internal sealed class ParsingTextField : GuiKit.Forms.TextField
 	/// Rewrites the text in its formatted form on losing focus; unparseable text becomes whatever
 	/// TryParse leaves in its out value.
 	/// </summary>
+	protected override void OnSetFocus()
+	{
+		base.OnSetFocus();
+		TookFocus?.Invoke();
+	}
+
 	protected override void OnKillFocus()
 	{
 		WriteValue(ReadValue());

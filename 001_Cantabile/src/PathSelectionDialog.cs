@@ -109,7 +109,7 @@ public sealed class PathSelectionDialog : Dialog
         };
         // Done after the layout is built because _bankSelect is only assigned inside the
         // initializer.
-        _bankSelect.vhw(_library.GetBankedProgramNumber());
+        _bankSelect.SetValue(_library.GetBankedProgramNumber());
     }
 
     /// <summary>
@@ -180,7 +180,7 @@ public sealed class PathSelectionDialog : Dialog
     /// </summary>
     void ApplyChanges()
     {
-        _library.SetBankedProgramNumber(_bankSelect.vhv());
+        _library.SetBankedProgramNumber(_bankSelect.GetValue());
         _library.SetSongFile(_comboPath.SelectedItem);
     }
 }

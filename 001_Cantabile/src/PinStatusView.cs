@@ -4,7 +4,7 @@ using System;
 /// Each query passes a fixed argument number to the native pin-status object; a non-zero result
 /// means the target exists.
 /// </summary>
-sealed class PinStatusView : NativeObject {
+sealed partial class PinStatusView : NativeObject {
     DeviceControl control;
     public PinStatusView(DeviceControl control) : base(CoreInterop.Interop_Construct(HandleKind.PinStatus, control.GetHandle())) {
         this.control = control;

@@ -270,17 +270,17 @@ public sealed class PlaylistItem : IStatefulObject, IStateful<PlaylistItem.Playl
         items.Move(from, to);
     }
 
-    public string GetDisplayName()
+    public string __n4b52f7df25d4610ce5a07d19()
     {
         return string.Format(StringTable2.Get(-1952087640), UniqueId);
     }
 
-    string IStatefulObject.GetKindDisplayName()
+    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
     {
         return Localizer.Localize(StringTable2.Get(-1952087029));
     }
 
-    IStateManager IStatefulObject.GetStateManager()
+    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
     {
         return stateManager;
     }
@@ -298,7 +298,7 @@ public sealed class PlaylistItem : IStatefulObject, IStateful<PlaylistItem.Playl
         set => SetSlotColor(value);
     }
 
-    IEnumerable<IndexedText> IStatefulObject.GetStateFlags()
+    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
     {
         // With no owner, the entry offers no state flags to switch.
         if (GetOwner() == null)

@@ -153,8 +153,8 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 			p.RemoveContentsChangedHandler(PlaylistContentsChanged);
 			p.RemoveCurrentSongChangedHandler(CurrentSongChanged);
 
-			p.GetHistory().RemoveChangingHandler(PlaylistChanging);
-			p.GetHistory().RemoveChangedHandler(PlaylistChanged_Post);
+			p.GetHistory().RemoveChanging(PlaylistChanging);
+			p.GetHistory().RemoveChanged(PlaylistChanged_Post);
 		}
 
 		// Update local
@@ -171,15 +171,15 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 			currentPlaylist.AddContentsChangedHandler(PlaylistContentsChanged);
 			currentPlaylist.AddCurrentSongChangedHandler(CurrentSongChanged);
 
-			currentPlaylist.GetHistory().AddChangingHandler(PlaylistChanging);
-			currentPlaylist.GetHistory().AddChangedHandler(PlaylistChanged_Post);
+			currentPlaylist.GetHistory().AddChanging(PlaylistChanging);
+			currentPlaylist.GetHistory().AddChanged(PlaylistChanged_Post);
 		}
 
 		// Reload before moving the selection, otherwise row 0 may not exist in the view yet.
 		playlistTable.ReloadData();
 		if (currentPlaylist != null && currentPlaylist.GetSongs().Count > 0)
 		{
-			playlistTable.MoveCurrentItem(0, SelectMode.SetSelection, true);
+			playlistTable.MoveCurrentItem(0, SelectMode.Select, true);
 		}
 
 		SourceFilesDialog.RefreshInstance();
@@ -249,7 +249,7 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 		if (filterResults != null)
 		{
 			if (filterResults.Count > 0)
-				playlistTable.MoveCurrentItem(0, SelectMode.SetSelection, true);
+				playlistTable.MoveCurrentItem(0, SelectMode.Select, true);
 		}
 		else
 		{
@@ -301,9 +301,9 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 				// Select all
 				if (currentPlaylist.GetSongs().Count > 0)
 				{
-					playlistTable.MoveCurrentItem(0, SelectMode.SetSelection, true);
+					playlistTable.MoveCurrentItem(0, SelectMode.Select, true);
 					// Stops at Count-1, so the trailing empty row is not selected.
-					playlistTable.MoveCurrentItem(currentPlaylist.GetSongs().Count - 1, SelectMode.ExtendSelection, true);
+					playlistTable.MoveCurrentItem(currentPlaylist.GetSongs().Count - 1, SelectMode.Extend, true);
 				}
 			}
 		}
@@ -409,13 +409,13 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 		if (song != null)
 		{
 			int index = currentPlaylist.GetSongs().IndexOf(song);
-			AutoScrollHelper.ScrollToBehaviour(GetAutoScrollMode(), playlistTable, index);
+			AutoScrollHelper.ScrollToBehaviour(GetAutoScrollBehaviour(), playlistTable, index);
 			var v = playlistTable.FindActiveItem<TrackRowView>(index);
 			if (v != null)
 			{
 				v.SetActive(true);
 			}
-			playlistTable.MoveCurrentItem(index, SelectMode.SetSelection, true);
+			playlistTable.MoveCurrentItem(index, SelectMode.Select, true);
 		}
 	}
 	/// <summary>
@@ -634,7 +634,7 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 	/// Returns false when no single song is selected. Text that parses to a negative number throws
 	/// FormatException.
 	/// </summary>
-	public bool SetSelectedProgramNumber(string programNumber)
+	public bool __n746bf2608d35882bfeb7aded(string programNumber)
 	{
 		var n = GetCommands().GetSingleSelectedIndex();
 		if (n < 0)
@@ -694,7 +694,7 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 		return false;
 	}
 
-	string ITitled.GetCaption()
+	string ITitled.GetTitle()
 	{
 		return "playlist";
 	}
@@ -704,7 +704,7 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 		return currentPlaylist;
 	}
 
-	IEnumerable<int> IListHost.GetSelectedIndices()
+	IEnumerable<int> IListHost.GetSelectedIndicies()
 	{
 		return playlistTable.SelectedItems;
 	}
@@ -712,7 +712,7 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 	/// <summary>
 	/// With nothing selected, inserts go at the end of the list, before the empty row.
 	/// </summary>
-	int IListHost.GetInsertIndex()
+	int IListHost.GetInsertLocation()
 	{
 		if (!playlistTable.SelectedItems.Any())
 			return currentPlaylist.GetSongs().Count;
@@ -720,12 +720,12 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 		return playlistTable.SelectedItems.First();
 	}
 
-	void IListHost.Reload()
+	void IListHost.ReloadSong()
 	{
 		PlaylistReloadData();
 	}
 
-	void IListHost.Duplicate()
+	void IListHost.CheckSetListLock()
 	{
 		AppHost.Shell.GetCommandRouter().ExecuteCommand("edit.copy", null);
 	}
@@ -812,7 +812,7 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 
 		// Several moves form one undo step.
 		if (items.Count > 1)
-			currentPlaylist.GetHistory().BeginGroup(StringTable2.cca(-1952181973));
+			currentPlaylist.GetHistory().BeginBatch(StringTable2.cca(-1952181973));
 
 		foreach (var item in items)
 		{
@@ -832,10 +832,10 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 		}
 
 		if (items.Count > 1)
-			currentPlaylist.GetHistory().EndGroup();
+			currentPlaylist.GetHistory().EndBatch();
 	}
 
-	public AutoScrollBehaviour GetAutoScrollMode()
+	public AutoScrollBehaviour GetAutoScrollBehaviour()
 	{
 		return AppHost.Shell.AutoScrollSetList;
 	}
@@ -843,12 +843,12 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 	/// <summary>
 	/// Applies the new mode immediately by scrolling to the current song.
 	/// </summary>
-	public void SetAutoScrollMode(AutoScrollBehaviour value)
+	public void SetAutoScrollBehaviour(AutoScrollBehaviour value)
 	{
 		AppHost.Shell.AutoScrollSetList = value;
 		if (currentPlaylist != null && playlistTable != null)
 		{
-			AutoScrollHelper.ScrollToBehaviour(GetAutoScrollMode(), playlistTable, currentPlaylist.GetSongs().IndexOf(currentPlaylist.GetCurrent()));
+			AutoScrollHelper.ScrollToBehaviour(GetAutoScrollBehaviour(), playlistTable, currentPlaylist.GetSongs().IndexOf(currentPlaylist.GetCurrent()));
 		}
 	}
 }

@@ -44,7 +44,7 @@ public sealed class PluginChain : NativeObject
         // Children are notified of the engine before the native side is given its handle.
         AttachChildren(engine);
         _engine = engine;
-        SetOption(0, engine.GetHandle());
+        MakeArgument(0, engine.GetHandle());
     }
 
     /// <summary>
@@ -58,7 +58,7 @@ public sealed class PluginChain : NativeObject
 
         // The delegate is held in a field so it stays alive until the native callback fires.
         _detachCallback = OnDetachComplete;
-        SetOption(1, _detachCallback);
+        MakeArgument(1, _detachCallback);
     }
 
     public bool IsAttached()
@@ -91,13 +91,13 @@ public sealed class PluginChain : NativeObject
         // were told through AttachChildren.
         if (_engine != null)
             child.Notify(_engine);
-        SetOption(2, child.GetHandle());
+        MakeArgument(2, child.GetHandle());
     }
 
     internal void RemoveChild(AttachableObject child)
     {
         _children.Remove(child);
-        SetOption(3, child.GetHandle());
+        MakeArgument(3, child.GetHandle());
     }
 
     private void OnDetachComplete()

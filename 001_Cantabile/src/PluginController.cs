@@ -21,10 +21,10 @@ internal sealed class PluginController : ProjectItem
     {
         // A negative index means no port was found. Nothing is attached then, and OnReset leaves
         // the model alone.
-        portIndex = GetOwner().ngm().xgb(false, PluginPortName);
+        portIndex = GetOwner().GetPluginInstance().FindChannelIndex(false, PluginPortName);
         if (portIndex >= 0)
         {
-            model.SetAttached(GetOwner().ngm().xge(portIndex));
+            model.SetAttached(GetOwner().GetPluginInstance().GetChannel(portIndex));
         }
     }
 
@@ -41,10 +41,10 @@ internal sealed class PluginController : ProjectItem
         base.OnValidating();
 
         view.SetLabel(this.Name);
-        view.SetContainer(GetOwner().nft());
+        view.SetContainer(GetOwner().GetAutomationContext());
 
         model.SetLabel(this.Name);
-        model.SetContainer(GetOwner().nft());
+        model.SetContainer(GetOwner().GetAutomationContext());
     }
 
     internal override void OnAttached()

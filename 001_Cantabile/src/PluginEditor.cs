@@ -888,7 +888,7 @@ public sealed class PluginEditor : Dialog, NativeSession.IPlaybackHandle, IListP
 
 	bool ClientBeforeViewMenu()
 	{
-		m_btnClientMenu.TrackPopupMenu(m_menu, GuiKit.Gravity.Bottom | GuiKit.Gravity.Left);
+		m_btnClientMenu.TrackPopupMenu(m_menu, GuiKit.Gravity.Bottom | GuiKit.Gravity.Left, PointerKind.Mouse);
 		return true;
 	}
 
@@ -1356,12 +1356,12 @@ public sealed class PluginEditor : Dialog, NativeSession.IPlaybackHandle, IListP
 		{
 			if (key.EventKind == GuiKit.KeyEventKind.KeyDown)
 			{
-				if (m_ui.IsEnabledAt(key.OSKeyCode))
+				if (m_ui.IsEnabledAt(key.KeyCode))
 					return true;
 			}
 			else if (key.EventKind == GuiKit.KeyEventKind.KeyUp)
 			{
-				if (m_ui.IsVisibleAt(key.OSKeyCode))
+				if (m_ui.IsVisibleAt(key.KeyCode))
 					return true;
 			}
 		}
@@ -1779,7 +1779,7 @@ public sealed class PluginEditor : Dialog, NativeSession.IPlaybackHandle, IListP
 				// At either end the range is drawn as a fixed marker; anywhere in between, it is
 				// drawn as a range.
 				bool isSingle = m_target.GetMorphPosition() == 0 || m_target.GetMorphPosition() == 1;
-				m_slider.SetRangeMode(isSingle ? ValueSlider.RangeDisplayMode.Fixed : ValueSlider.RangeDisplayMode.Range);
+				m_slider.SetRangeMode(isSingle ? ValueSlider.RangeDisplayMode.Selected : ValueSlider.RangeDisplayMode.Range);
 			}
 			m_btnMorph.StateChecked = morph != null;
 		}

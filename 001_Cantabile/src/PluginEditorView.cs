@@ -367,7 +367,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 		{
 			// The program number is shown shifted by ProgramNumberConverter.ProgramNumberOffset.
 			// When there is no instance, a fixed placeholder is shown instead.
-			this.programButton.Text = this.plugin.GetPluginInstance() != null ? string.Format(StringTable2.cca(-1952078601), this.plugin.GetPluginInstance().xgj()+ProgramNumberConverter.ProgramNumberOffset, this.plugin.GetPluginInstance().xhe()) : StringTable2.cca(-1952062836);
+			this.programButton.Text = this.plugin.GetPluginInstance() != null ? string.Format(StringTable2.cca(-1952078601), this.plugin.GetPluginInstance().GetOffset()+ProgramNumberConverter.ProgramNumberOffset, this.plugin.GetPluginInstance().GetMetadataText()) : StringTable2.cca(-1952062836);
 		}
 
 		// TrySetValue is used for gain, where the other sliders use SetValue.
@@ -378,7 +378,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 
 		this.notesButton.Text = string.IsNullOrEmpty(this.plugin.GetUserNotes()) ? StringTable2.cca(-1952062836) : this.plugin.GetUserNotes();
 
-		this.resetButton.StateChecked = this.plugin.nho().Any(x => x.IsAnyEnabled());
+		this.resetButton.StateChecked = this.plugin.GetFilterChannelGroups().Any(x => x.IsAnyEnabled());
 	}
 
 	/// <summary>
@@ -408,10 +408,10 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 
 		var popup = new ListPopup(Localizer.Localize(StringTable2.cca(-1952141806)), new TextListView<int>
 		{
-			TextSelector = (index) => string.Format(StringTable2.cca(-1952078601), index+ProgramNumberConverter.ProgramNumberOffset, this.plugin.GetPluginInstance().xhg(index)),
+			TextSelector = (index) => string.Format(StringTable2.cca(-1952078601), index+ProgramNumberConverter.ProgramNumberOffset, this.plugin.GetPluginInstance().GetLabel(index)),
 			ItemClickHandler = this.SelectProgram,
 
-			LoadItems = Enumerable.Range(0, this.plugin.GetPluginInstance().xgi()),
+			LoadItems = Enumerable.Range(0, this.plugin.GetPluginInstance().GetLatency()),
 
         });
 
@@ -434,8 +434,8 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 		if (this.plugin.GetPluginInstance() == null)
 			return false;
 
-		int newProgram = IntRangeParser.ParseIntInRange(text, ProgramNumberConverter.ProgramNumberOffset, this.plugin.GetPluginInstance().xgi()+ProgramNumberConverter.ProgramNumberOffset)-1;
-		this.plugin.GetPluginInstance().xgk(newProgram);
+		int newProgram = IntRangeParser.ParseIntInRange(text, ProgramNumberConverter.ProgramNumberOffset, this.plugin.GetPluginInstance().GetLatency()+ProgramNumberConverter.ProgramNumberOffset)-1;
+		this.plugin.GetPluginInstance().SeekTo(newProgram);
 		return true;
 	}
 
@@ -493,7 +493,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 		if (this.plugin.GetPluginInstance() == null)
 			return;
 
-		if (!this.plugin.GetPluginInstance().xhm())
+		if (!this.plugin.GetPluginInstance().IsSeekable())
 		{
 			this.commandDispatcher.ExecuteCommand(StringTable2.cca(-1952089057), null);
 			return;
@@ -502,17 +502,17 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 
 		if (this.plugin.GetPluginInstance() != null)
 		{
-			if (this.plugin.GetPluginInstance().xhr() != null)
+			if (this.plugin.GetPluginInstance().GetPrimaryHandle() != null)
 			{
-				this.plugin.GetPluginInstance().xhr().Close2();
+				this.plugin.GetPluginInstance().GetPrimaryHandle().Close2();
 				return;
 			}
 
 			// The editor is created inside the scope of the object returned by the audio engine,
 			// and that scope is disposed as soon as the call returns.
-			using (HostController.GetInstance().GetAudioEngine().qwu())
+			using (HostController.GetInstance().GetAudioEngine().Lock())
 			{
-				PluginEditor.pbp(this.plugin, false);
+				PluginEditor.Create(this.plugin, false);
 			}
 		}
 	}
@@ -526,13 +526,13 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 	{
 		if (this.plugin.GetPluginInstance() != null)
 		{
-			if (this.plugin.GetPluginInstance().xht() != null)
+			if (this.plugin.GetPluginInstance().GetSecondaryHandle() != null)
 			{
-				this.plugin.GetPluginInstance().xht().Close2();
+				this.plugin.GetPluginInstance().GetSecondaryHandle().Close2();
 			}
 			else
 			{
-				var dlg = PluginEditor.pbp(this.plugin, true);
+				var dlg = PluginEditor.Create(this.plugin, true);
 				dlg.Owner = AppHost.Shell;
 				dlg.Show();
 			}
@@ -626,7 +626,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 		}
 	}
 
-	public string GetDisplayName()
+	public string GetTitle()
 	{
 		return ((IBindingSource)this.plugin).__nd289ea480e73ac87b084f36e();
 	}
@@ -744,7 +744,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 
 	void SelectProgram(int selectedIndex)
 	{
-		this.plugin.GetPluginInstance().xgk(selectedIndex);
+		this.plugin.GetPluginInstance().SeekTo(selectedIndex);
 	}
 
 	/// <summary>

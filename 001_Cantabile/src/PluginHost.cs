@@ -123,7 +123,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return string.Format(Localizer.Localize(StringTable2.cca(-1952160164)), ReadName());
 	}
 
-	int SamplingProfiler.INamedTarget.__nbde3ec8e5de861537046c649()
+	int SamplingProfiler.INamedTarget.GetDepth()
 	{
 		return 0;
 	}
@@ -133,7 +133,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return labelMap;
 	}
 
-	protected override void __ne1689c54fbee58da09faecec()
+	protected override void OnColorChanged()
 	{
 		OnModified(stateManager.GetExternalBehaviourFlag(256), ModifySource.SlotColor);
 	}
@@ -152,9 +152,9 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			{
 				for (int ch=0; ch<16; ch++)
 				{
-					GetHost().GetActivationContext().qyh().why((IHandleProvider) session.GetAuxChannel(i), true, MidiMessage.CreateControlChange(ch, 64, 0, 0));
-					GetHost().GetActivationContext().qyh().why((IHandleProvider) session.GetAuxChannel(i), true, MidiMessage.CreateControlChange(ch, 120, 0, 0));
-					GetHost().GetActivationContext().qyh().why((IHandleProvider) session.GetAuxChannel(i), true, MidiMessage.CreateControlChange(ch, 123, 0, 0));
+					GetHost().GetActivationContext().GetMidiRouter().Send((IHandleProvider) session.GetAuxChannel(i), true, MidiMessage.CreateControlChange(ch, 64, 0, 0));
+					GetHost().GetActivationContext().GetMidiRouter().Send((IHandleProvider) session.GetAuxChannel(i), true, MidiMessage.CreateControlChange(ch, 120, 0, 0));
+					GetHost().GetActivationContext().GetMidiRouter().Send((IHandleProvider) session.GetAuxChannel(i), true, MidiMessage.CreateControlChange(ch, 123, 0, 0));
 				}
 			}
 		}
@@ -180,7 +180,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			{
 				// Close the gui window
 				if (session.GetPrimaryHandle()!=null)
-					session.GetPrimaryHandle().__nc0642d37e3e56853cbd7235e();
+					session.GetPrimaryHandle().Release();
 			}
 		}
 	}
@@ -206,7 +206,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			{
 				// Close the gui window
 				if (session.GetSecondaryHandle()!=null)
-					session.GetSecondaryHandle().__nc0642d37e3e56853cbd7235e();
+					session.GetSecondaryHandle().Release();
 			}
 		}
 	}
@@ -246,13 +246,13 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 	public void CloseParameterEditor()
 	{
 		if (session!=null && session.GetPrimaryHandle()!=null)
-			session.GetPrimaryHandle().__nc0642d37e3e56853cbd7235e();
+			session.GetPrimaryHandle().Release();
 	}
 
 	public void CloseGuiEditor()
 	{
 		if (session!=null && session.GetSecondaryHandle()!=null)
-			session.GetSecondaryHandle().__nc0642d37e3e56853cbd7235e();
+			session.GetSecondaryHandle().Release();
 	}
 
 	public override void OnPrepared()
@@ -295,12 +295,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return meter;
 	}
 
-	public override bool __nb5706c0b2baed9ea337efce8()
+	public override bool GetEditable()
 	{
 		return true;
 	}
 
-	public override bool __n664218dc7d3391d76fcab343()
+	public override bool GetCustomEditable()
 	{
 		return true;
 	}
@@ -363,9 +363,9 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			session.SetContainer(null);
 	}
 
-	public override void __nf9f7a61f775badd387c45a72()
+	public override void OnChanging()
 	{
-		base.__nf9f7a61f775badd387c45a72();
+		base.OnChanging();
 	}
 
 	public override void Enable()
@@ -556,7 +556,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			StartAudio(1f);
 		}
 
-		chain.Attach(GetHostInfo().qwz());
+		chain.Attach(GetHostInfo().GetAudioCore());
 	}
 
 	public override void OnStarting()
@@ -670,9 +670,9 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		base.OnSaving();
 	}
 
-	public override void __n8870de6ebaa3f3befe6a399e()
+	public override void OnConnectionsChanged()
 	{
-		base.__n8870de6ebaa3f3befe6a399e();
+		base.OnConnectionsChanged();
 
 		// Post-process
 		if (pendingStart || pendingStop)
@@ -1007,7 +1007,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		if (pluginInfo==null)
 		{
 			// Find the plugin info
-			pluginInfo = HostController.GetInstance().GetCommandRouter().fxx(PluginId, pluginPath);
+			pluginInfo = HostController.GetInstance().GetCommandRouter().FindPlugin(PluginId, pluginPath);
 
 			if (pluginInfo==null && session!=null)
 			{
@@ -1303,6 +1303,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		}
 	}
 
+	// A MIDI filter's enabled state changed: views showing filter state refresh.
+	public void RefreshMidiFilters()
+	{
+		OnChanged();
+	}
+
 	public bool HasActiveMidiBindings()
 	{
 		bool rc=false;
@@ -1361,7 +1367,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return GetAudioPorts().Where(b => !b.__ne097eceea17289181e32b985()).Select(b => b.Name);
 	}
 
-	public override IEnumerable<string> __n72d8f02772156beac6e05cee(bool includeUnprefixed)
+	public override IEnumerable<string> GetAuxiliaryPorts(bool includeUnprefixed)
 	{
 		if (GetAudioPorts()==null)
 			return Enumerable.Empty<string>();
@@ -1398,7 +1404,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return null;
 	}
 
-	public override ChildCollectionHost __nd2dedc0850300936d896a39e(string a)
+	public override ChildCollectionHost FindInput(string a)
 	{
 		if (GetMidiPorts()==null)
 			return null;
@@ -1418,7 +1424,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return (MidiFilterPlugin) GetMidiPorts().FirstOrDefault(b => b.__ne097eceea17289181e32b985() && b.Name==a);
 	}
 
-	public override NativeHookHost __nbdb0999c8648373d5debd58d(string a)
+	public override NativeHookHost FindHook(string a)
 	{
 		var pi=FindMidiBindingByName(a);
 		if (pi==null)
@@ -1433,7 +1439,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return GetAudioPorts().FirstOrDefault(b => !b.__ne097eceea17289181e32b985() && b.Name==a);
 	}
 
-	public override AudioNode __n09cacebb1f2661d8c35fb832(string a)
+	public override AudioNode FindAudioNode(string a)
 	{
 		var pi=FindAudioPortByName(a);
 		if (pi==null)
@@ -1489,7 +1495,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return null;
 	}
 
-	public override string __nfd56d64754206beda308b2f9(string a)
+	public override string GetAuxiliaryLabel(string a)
 	{
 		if (GetAudioPorts() != null && GetAudioPorts().Any(b => b.__ne097eceea17289181e32b985() && b.Name == a))
 			return a;
@@ -1608,7 +1614,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		blobs.RemoveUnreferenced();
 	}
 
-	IEnumerable<object> IChildrenSource.__nd7dd2b5390cfc5ed712bfb74()
+	IEnumerable<object> IChildrenSource.GetChildren()
 	{
 		return midiPorts;
 	}
@@ -1925,7 +1931,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return Localizer.Localize(StringTable2.cca(-1952089382));
 	}
 
-	RackDocument IStatefulObject.__nfef0f9ce1e315279181afeff()
+	RackDocument IStatefulObject.GetDocument()
 	{
 		return GetHost() as RackDocument;
 	}
@@ -1982,7 +1988,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return this.bindingSource;
 	}
 
-	int IPerformanceControl.__nd96fda70e6dd8927b5d3e2a4()
+	int IPerformanceControl.GetProgramCount()
 	{
 		if (session==null)
 			return 0;
@@ -1990,7 +1996,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			return session.GetLatency();
 	}
 
-	int IPerformanceControl.__n980f423a013b7c6522b2706f()
+	int IPerformanceControl.GetProgramIndex()
 	{
 		if (session==null)
 			return 0;
@@ -1998,7 +2004,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			return session.GetOffset();
 	}
 
-	void IPerformanceControl.__n5d65ce4e9d4106fe43842c30(int index)
+	void IPerformanceControl.LoadPreset(int index)
 	{
 		if (session!=null)
 		{
@@ -2006,24 +2012,24 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		}
 	}
 
-	string IPluginControlSurface.__n85c92a235eb4ba2cc6043d49()
+	string IPluginControlSurface.GetDisplayName()
 	{
 		return ReadName();
 	}
 
-	string IPluginControlSurface.__n8e3a1a6ecea1f138c492cb11()
+	string IPluginControlSurface.GetNotes()
 	{
 		return GetUserNotes();
 	}
 
-	string IPluginControlSurface.__na12d48b9afdd3d147d76ad1d()
+	string IPluginControlSurface.GetStatusText()
 	{
 		if (session!=null)
 			return session.GetMetadataText();
 		return string.Empty;
 	}
 
-	int IPluginControlSurface.__nd96fda70e6dd8927b5d3e2a4()
+	int IPluginControlSurface.GetProgramCount()
 	{
 		if (session==null)
 			return 0;
@@ -2031,12 +2037,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			return session.GetLatency();
 	}
 
-	int IPluginControlSurface.__n980f423a013b7c6522b2706f()
+	int IPluginControlSurface.GetProgramIndex()
 	{
 		return SelectedProgram;
 	}
 
-	void IPluginControlSurface.__n5d65ce4e9d4106fe43842c30(int index)
+	void IPluginControlSurface.SetProgramIndex(int index)
 	{
 		SelectedProgram=index;
 	}
@@ -2054,10 +2060,10 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 	}
 
 	// No longer use the Level property
-	float IPluginControlSurface.__n839cb302b6d7448fb644ed98() { return 1f; }
-	void IPluginControlSurface.__na6e05af40b8416e2d9441643(float p) {}
+	float IPluginControlSurface.GetLevel() { return 1f; }
+	void IPluginControlSurface.SetLevel(float p) {}
 
-	string IPerformanceControl.__n44eb68d3acd5a74b9a21712d(int a)
+	string IPerformanceControl.GetPreset(int a)
 	{
 		if (session==null)
 			return null;
@@ -2068,7 +2074,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 	{
 		foreach (var i in midiPorts.OfType<FilterDocument>())
 		{
-			yield return i.__n11ea04a83396dca5cb449482();
+			yield return i.GetMidiFilter();
 		}
 	}
 
@@ -2090,8 +2096,8 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 
 	public void LoadPluginFile(string name)
 	{
-		using (new wf())
-		using (HostController.GetInstance().GetAudioEngine().qwu())
+		using (new WorkScope())
+		using (HostController.GetInstance().GetAudioEngine().Lock())
 		{
 			// What type of plugin are we going to try to load?
 			string extension=Path.GetExtension(NativeSession.GetPathPart(name)).ToLower();
@@ -2106,7 +2112,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 				// it is unknown, the load throws before anything is changed.
 				uint rc=NativeSession.ReadHeaderVersion(data);
 
-				var plug=HostController.GetInstance().GetCommandRouter().fyg().FirstOrDefault(x => x.Id==string.Format(StringTable2.cca(-1952165711), rc));
+				var plug=HostController.GetInstance().GetCommandRouter().GetAllPlugins().FirstOrDefault(x => x.Id==string.Format(StringTable2.cca(-1952165711), rc));
 
 				if (plug==null)
 					throw new InvalidOperationException(string.Format(Localizer.Localize(StringTable2.cca(-1952164788)), rc));
@@ -2123,7 +2129,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			}
 			else if (extension==StringTable2.cca(-1952144870) || extension==StringTable2.cca(-1952144799) || extension==StringTable2.cca(-1952103309))
 			{
-				var st=HostController.GetInstance().GetCommandRouter().fyg().FirstOrDefault(p => p.Path==name);
+				var st=HostController.GetInstance().GetCommandRouter().GetAllPlugins().FirstOrDefault(p => p.Path==name);
 
 				string pluginName = st!=null ? st.Name : Path.GetFileNameWithoutExtension(name);
 				uniqueName=doc.MakeUniquePluginName(pluginName, st==null? string.Empty : st.Id);
@@ -2160,7 +2166,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 
 			doc.RenameItem(this, uniqueName);
 
-			doc.GetUndoManager().zcu();
+			doc.GetUndoManager().Reset();
 		}
 	}
 

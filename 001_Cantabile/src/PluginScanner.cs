@@ -319,7 +319,7 @@ public sealed class PluginScanner
             DebugLog.Write(LogLevel.Verbose, "  nothing found in cache, performing full scan", thePath);
 
             // Scan for plugin
-            ScanResult info = _host.QueryPlugin(thePath);
+            ScanResult info = _host.Run(thePath);
             // The name is set before the info check, so a file that loads but reports no effect
             // name is still saved with a name, as NotAPlugin.
             pi.Name = subItemName ?? System.IO.Path.GetFileNameWithoutExtension(file.FullName);

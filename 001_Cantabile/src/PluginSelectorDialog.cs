@@ -160,9 +160,9 @@ public sealed class PluginSelectorDialog : Dialog
                             ContainedItemClicked = v =>
                             {
                                 _provider.DefaultGroup = (PluginGroup)v.Tag;
-                                // An Unknown tag leaves the current category alone. Any other tag
+                                // A LastUsed tag leaves the current category alone. Any other tag
                                 // also jumps the list to that category at once.
-                                if (_provider.DefaultGroup != PluginGroup.Unknown)
+                                if (_provider.DefaultGroup != PluginGroup.LastUsed)
                                 {
                                     _categoryList.SelectedItem = _categoryList.Items.FirstOrDefault(x => x.GetGroup() == _provider.DefaultGroup);
                                     _categoryList.OnSelectionChanged();
@@ -381,9 +381,9 @@ public sealed class PluginSelectorDialog : Dialog
             new CategoryItem(Localizer.Localize("aN7vR.VQ0Eu6ZgiM7PCD_ssYOhGGQP6l4VvakCteAI98d9SAT0UpLGw__"), PluginGroup.Hidden, ()=>_provider.GetHiddenPlugins().OrderBy(x=>x.Name,StringComparer.CurrentCultureIgnoreCase) ),
         };
 
-        // Unknown as the default group means "open at whatever group was last used".
+        // LastUsed as the default group means "open at whatever group was last used".
         var group = _provider.DefaultGroup;
-        if (group == PluginGroup.Unknown)
+        if (group == PluginGroup.LastUsed)
             group = _provider.LastUsedGroup;
 
         _categoryList.SelectedItem = _categoryList.Items.FirstOrDefault(x => x.GetGroup() == group);

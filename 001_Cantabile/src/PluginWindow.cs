@@ -20,7 +20,7 @@ public sealed class PluginWindow : AttachableObject, AudioNode
     {
         _host = host;
         // The native side receives the host's handle, or IntPtr.Zero when no host is set.
-        OnPropertyChanged(1, GetHost() == null ? IntPtr.Zero : GetHost().GetHandle());
+        MakeArgument(1, GetHost() == null ? IntPtr.Zero : GetHost().GetHandle());
     }
 
     public string GetTitle()
@@ -31,7 +31,7 @@ public sealed class PluginWindow : AttachableObject, AudioNode
     public void SetTitle(string value)
     {
         // Title, subtitle and active notify on every set, even when the value is unchanged.
-        OnPropertyChanged(2, _title = value);
+        MakeArgument(2, _title = value);
     }
 
     public string GetSubtitle()
@@ -41,7 +41,7 @@ public sealed class PluginWindow : AttachableObject, AudioNode
 
     public void SetSubtitle(string value)
     {
-        OnPropertyChanged(3, _subtitle = value);
+        MakeArgument(3, _subtitle = value);
     }
 
     public bool GetActive()
@@ -51,7 +51,7 @@ public sealed class PluginWindow : AttachableObject, AudioNode
 
     public void SetActive(bool value)
     {
-        OnPropertyChanged(4, _active = value);
+        MakeArgument(4, _active = value);
     }
 
     public bool GetHighlighted()
@@ -67,7 +67,7 @@ public sealed class PluginWindow : AttachableObject, AudioNode
         if (_highlighted != value)
         {
             _highlighted = value;
-            OnPropertyChanged(5, _highlighted);
+            MakeArgument(5, _highlighted);
         }
     }
 
@@ -81,7 +81,7 @@ public sealed class PluginWindow : AttachableObject, AudioNode
         if (_enabled != value)
         {
             _enabled = value;
-            OnPropertyChanged(7, _enabled);
+            MakeArgument(7, _enabled);
         }
     }
 
@@ -95,11 +95,11 @@ public sealed class PluginWindow : AttachableObject, AudioNode
         if (_scale != value)
         {
             _scale = value;
-            OnPropertyChanged(6, _scale);
+            MakeArgument(6, _scale);
         }
     }
 
-    IntPtr AudioNode.GetNativeArgument()
+    IntPtr AudioNode.__n19e47021c51335edb26b5c1f()
     {
         return MakeArgument(0);
     }
@@ -107,7 +107,7 @@ public sealed class PluginWindow : AttachableObject, AudioNode
     /// <summary>
     /// One argument, matching the single MakeArgument(0) above.
     /// </summary>
-    int AudioNode.GetArgumentCount()
+    int AudioNode.GetChannelCount()
     {
         return 1;
     }

@@ -104,7 +104,7 @@ sealed class PreferencesPage : OptionsPage
             CreateProcRow(Localizer.Localize(StringTable2.cca(-1952148603)), Localizer.Localize(StringTable2.cca(-1952148556)), () =>
             {
                 // Zero means success. Any other value is shown in the error message.
-                int result = HostController.GetInstance().GetConsoleLog().mde(System.Reflection.Assembly.GetEntryAssembly().Location);
+                int result = HostController.GetInstance().GetConsoleLog().RegisterFileType(System.Reflection.Assembly.GetEntryAssembly().Location);
                 if (result == 0)
                     MessageBox.Information(Localizer.Localize(StringTable2.cca(-1952150231)));
                 else
@@ -112,7 +112,7 @@ sealed class PreferencesPage : OptionsPage
             }),
             CreateProcRow(Localizer.Localize(StringTable2.cca(-1952149380)), Localizer.Localize(StringTable2.cca(-1952149399)), () =>
             {
-                int result = HostController.GetInstance().GetConsoleLog().mdf(System.Reflection.Assembly.GetEntryAssembly().Location);
+                int result = HostController.GetInstance().GetConsoleLog().UnregisterFileType(System.Reflection.Assembly.GetEntryAssembly().Location);
                 if (result == 0)
                     MessageBox.Information(Localizer.Localize(StringTable2.cca(-1952150123)));
                 else
@@ -229,12 +229,12 @@ public sealed class TransposeDialog : Dialog
     {
         // Unhooks the old clip first, so handlers never pile up across switches.
         if (workingClip != null)
-            workingClip.GetFirstEntryPoint().dwx(OnClipChanged);
+            workingClip.GetFirstEntryPoint().RemoveTransposeChangedHandler(OnClipChanged);
 
         workingClip = clip;
 
         if (workingClip != null)
-            workingClip.GetFirstEntryPoint().dww(OnClipChanged);
+            workingClip.GetFirstEntryPoint().AddTransposeChangedHandler(OnClipChanged);
 
         // Always refreshes. A null clip disables the field and shows 0.
         OnClipChanged();

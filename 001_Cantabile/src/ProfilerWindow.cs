@@ -167,7 +167,7 @@ public sealed class ProfilerWindow : Dialog
         m_figuresList.GetHeader().Gone = true;
         // The window always opens on a live capture session. The title stays at the start-window
         // text because m_savePath is still null.
-        SetSession(new SnapshotProxy(HostController.GetInstance().GetAudioEngine().qwz().GetBufferManager()));
+        SetSession(new SnapshotProxy(HostController.GetInstance().GetAudioEngine().GetAudioCore().GetBufferManager()));
         MinimumSize = new Size(800, 460);
     }
 
@@ -356,7 +356,7 @@ public sealed class ProfilerWindow : Dialog
     protected override void OnWillAppear()
     {
         Placement = AppHost.Shell.ProfilerWindowPlacement;
-        m_figuresList.GetEditor().nsc(AppHost.Shell.ProfilerWindowColumnLayout);
+        m_figuresList.GetEditor().SetWidths(AppHost.Shell.ProfilerWindowColumnLayout);
         m_samplerTree.Width = AppHost.Shell.ProfilerSidePanelWidth;
         base.OnWillAppear();
     }
@@ -372,7 +372,7 @@ public sealed class ProfilerWindow : Dialog
         // Update settings
         AppHost.Shell.ProfilerWindowPlacement = Placement;
         // The settings are read here, before SetSession(null) below clears the views.
-        AppHost.Shell.ProfilerWindowColumnLayout = m_figuresList.GetEditor().nsb();
+        AppHost.Shell.ProfilerWindowColumnLayout = m_figuresList.GetEditor().GetWidths();
         AppHost.Shell.ProfilerSidePanelWidth = m_samplerTree.Width;
 
         // Clear
@@ -393,7 +393,7 @@ public sealed class ProfilerWindow : Dialog
 
     public void ResetSession()
     {
-        SetSession(new SnapshotProxy(HostController.GetInstance().GetAudioEngine().qwz().GetBufferManager()));
+        SetSession(new SnapshotProxy(HostController.GetInstance().GetAudioEngine().GetAudioCore().GetBufferManager()));
         m_savePath = null;
         UpdateTitle();
     }

@@ -48,15 +48,15 @@ public sealed class ProgramChangeEditor : MappingEditorBase
         // Every field is written back on each change through CommitChange, so load must fill all
         // four controls.
         this.channelBar.ChannelMask = this.item.ChannelMask;
-        this.sourceBank.vhw(this.item.SourceProgram);
-        this.targetBank.vhw(this.item.TargetProgram);
+        this.sourceBank.SetValue(this.item.SourceProgram);
+        this.targetBank.SetValue(this.item.TargetProgram);
         this.targetChannelCombo.SelectedItem = this.item.TargetChannel;
     }
     protected override void SaveToModel()
     {
         this.item.ChannelMask = this.channelBar.ChannelMask;
-        this.item.SourceProgram = this.sourceBank.vhv();
-        this.item.TargetProgram = this.targetBank.vhv();
+        this.item.SourceProgram = this.sourceBank.GetValue();
+        this.item.TargetProgram = this.targetBank.GetValue();
         this.item.TargetChannel = this.targetChannelCombo.SelectedItem;
     }
 }

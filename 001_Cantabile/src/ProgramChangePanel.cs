@@ -91,8 +91,8 @@ public sealed class ProgramChangePanel : MappingEditorBase
 		_proc.NewChannel = _newChannel.SelectedItem;
 	}
 
-	public override void CollectAutomationHints(View viewTree, MidiMessage context)
+	public override void ApplyMidiMessage(View viewTree, MidiMessage context)
 	{
-		base.CollectAutomationHints(viewTree, context);
+		base.ApplyMidiMessage(viewTree, context);
 	}
 }

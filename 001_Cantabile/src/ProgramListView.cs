@@ -869,13 +869,13 @@ public sealed class AutoScrollMenuItem : GuiKit.MenuItem
                 break;
         }
 
-        this.Checked = autoScrollSettings.__n8dee3a52e05f3dd6c3cf0b37() == autoScrollBehaviour;
+        this.Checked = autoScrollSettings.GetAutoScrollBehaviour() == autoScrollBehaviour;
         this.settings = autoScrollSettings;
         this.behaviour = autoScrollBehaviour;
     }
 
     protected override void OnClicked()
     {
-        this.settings.__n5f7ef34b6e499c7a42995364(this.behaviour);
+        this.settings.SetAutoScrollBehaviour(this.behaviour);
     }
 }

@@ -24,7 +24,7 @@ public sealed class ProgressDialog : Dialog
 
     public bool UpdateProgress(FrameEventArgs e)
     {
-        _detailLabel.Text = string.Format(StringTable2.Get(-1952178352), e.GetIndex(), e.GetCount(), e.GetItem() == null ? StringTable2.Get(-1952062836) : e.GetItem().GetName());
+        _detailLabel.Text = string.Format(StringTable2.Get(-1952178352), e.GetIndex(), e.GetCount(), e.GetItem() == null ? StringTable2.Get(-1952062836) : e.GetItem().ReadName());
         _progressBar.Value = (float)e.GetCompleted() / (float)e.GetCount();
         return !_cancelled;
     }

@@ -6,7 +6,7 @@ using GuiKit.Forms;
 /// Promo strip with icon, title, subtitle, call-to-action link and close button. It hides when
 /// there is no promo or when the promo has been acknowledged.
 /// </summary>
-public sealed class PromoBanner : LinearLayout
+public sealed class PromoBanner : GuiKit.Composited.LinearLayout
 {
     private GuiKit.Composited.Label iconLabel;
     private GuiKit.Composited.Label titleLabel;

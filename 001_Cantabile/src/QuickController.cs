@@ -46,9 +46,9 @@ public sealed partial class QuickController
         var midiService = HostController.GetInstance().GetAudioEngine();
         // The sender is looked up again whenever MIDI ports change and cleared when MIDI is
         // unavailable.
-        midiService.AddMidiPortsChanged(() =>
+        midiService.AddPortsChangedHandler(() =>
         {
-            if (midiService.IsMidiAvailable())
+            if (midiService.IsRunning())
             {
                 _connector = midiService.FindMidiSender(Localizer.Localize(StringTable2.Get(-1952078528)));
                 return;
@@ -283,12 +283,12 @@ public sealed partial class QuickController
 
     void ShowError(string message)
     {
-        HostController.GetInstance().GetAudioEngine().ShowMessage(message, LogLevel.Error);
+        HostController.GetInstance().GetAudioEngine().RaiseLog(message, LogLevel.Error);
     }
 
     void ShowNotice(string message)
     {
-        HostController.GetInstance().GetAudioEngine().ShowMessage(message, LogLevel.Notice);
+        HostController.GetInstance().GetAudioEngine().RaiseLog(message, LogLevel.Notice);
     }
 
     public string GetCommandDisplay(Command cmd)

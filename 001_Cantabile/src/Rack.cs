@@ -48,6 +48,22 @@ public sealed class Rack : RackDocument
         return _OutputSlots;
     }
 
+    // A rack is its own document
+    public Rack GetDocument()
+    {
+        return this;
+    }
+
+    /// <summary>
+    /// An embedded rack just read from JSON takes the controller values its host slot carries
+    /// (captured from the rack it was copied from), to be applied on its next state change.
+    /// </summary>
+    public void FetchVariablesFromExternalRack()
+    {
+        if (_ParentRack != null && _ParentRack.GetExportedState() != null)
+            RestoreStates(_ParentRack.GetExportedState());
+    }
+
     public bool HasParentRack()
     {
         return _ParentRack != null;
@@ -168,8 +184,8 @@ public sealed class Rack : RackDocument
         _OutputSlots.SetLabel(string.Format("{0} Output", GetDisplayName()));
         _PortsAudio.ForEach(port => port.Bind(this));
         _PortsMidi.ForEach(port => port.AttachTo(this));
-        _InputSlots.Attach(GetActivationContext().GetRoutingContext());
-        _OutputSlots.Attach(GetActivationContext().GetRoutingContext());
+        _InputSlots.Attach(GetActivationContext().GetAudioCore());
+        _OutputSlots.Attach(GetActivationContext().GetAudioCore());
     }
 
     /// <summary>
@@ -329,7 +345,7 @@ public sealed class Rack : RackDocument
         _Volume = value;
 
         if (GetFirstOutput() != null)
-            GetFirstOutput().SetGain(SongControlled ? value : 1f);
+            GetFirstOutput().SetTrimGain(SongControlled ? value : 1f);
     }
 
     /// <summary>
@@ -398,7 +414,7 @@ public sealed class Rack : RackDocument
 
             _SongControlled = value;
 
-            Modified(false, ModifySource.RackSongControlled);
+            MarkModified(false, ModifySource.RackSongControlled);
 
             // Re-apply the volume level
             SetVolume(_Volume);
@@ -482,7 +498,7 @@ public sealed class Rack : RackDocument
             return string.Format("{0}.{1}", _Rack.GetNameOrFileName(), _Name);
         }
 
-        int SamplingProfiler.INamedTarget.GetOrder()
+        int SamplingProfiler.INamedTarget.GetDepth()
         {
             return 0;
         }

@@ -27,7 +27,7 @@ public abstract class RackBase : IJsonLoading, IJsonLoaded
 	private Action _modified;
 	private int _modifiedSuppress;
 
-	public abstract string GetRackName();
+	public abstract string RoutableName { get; }
 
 	[Configurable("nextUniqueID")]
 	public int NextUniqueId = 1;
@@ -544,7 +544,7 @@ public abstract class RackBase : IJsonLoading, IJsonLoaded
 			{
 				if (target != null)
 				{
-					targetPort = target.GetChannelLabel(route.GetTargetPort());
+					targetPort = target.GetAuxiliaryLabel(route.GetTargetPort());
 				}
 				sourcePort = route.GetSource().GetPortLabel(route.GetSourcePort());
 			}
@@ -738,7 +738,7 @@ public abstract class RackBase : IJsonLoading, IJsonLoaded
 	{
 		if (_isModified)
 		{
-			DebugLog.Error(StringTable2.Get(-1952154866), new object[] { GetRackName() });
+			DebugLog.Error(StringTable2.Get(-1952154866), new object[] { RoutableName });
 			_isModified=false;
 			var d = _modified;
 			if (d!=null)
@@ -776,7 +776,7 @@ public abstract class RackBase : IJsonLoading, IJsonLoaded
 					break;
 			}
 
-			DebugLog.Error(StringTable2.Get(-1952154837), new object[] { GetRackName(), modifiedSource });
+			DebugLog.Error(StringTable2.Get(-1952154837), new object[] { RoutableName, modifiedSource });
 			_isModified = true;
 			var d = _modified;
 			if (d!=null)
@@ -804,12 +804,12 @@ public abstract class RackBase : IJsonLoading, IJsonLoaded
 
 	public virtual ActivityState GetStoragePath()
 	{
-		return HostController.GetInstance().GetAudioEngine().GetSettings().GetStorageState();
+		return HostController.GetInstance().GetAudioEngine().GetAudioCore().GetInputPeaks();
 	}
 
 	public virtual ActivityState GetTemplatePath()
 	{
-		return HostController.GetInstance().GetAudioEngine().GetSettings().GetTemplateState();
+		return HostController.GetInstance().GetAudioEngine().GetAudioCore().GetOutputPeaks();
 	}
 
 	public ModifiedBehaviour GetModifiedBehaviour()

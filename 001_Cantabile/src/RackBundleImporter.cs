@@ -275,7 +275,7 @@ internal sealed class RackBundleImporter
 	private void LoadGains()
 	{
 		this.document.GetFirstEntryPoint().SetInputGain(this.settings.GetOrAddChild(StringTable2.cca(-1952098179), true).GetValue<float>(StringTable2.cca(-1951936599), 0f) / 100f);
-		this.document.GetFirstOutput().ute(this.settings.GetOrAddChild(StringTable2.cca(-1952098179), true).GetValue<float>(StringTable2.cca(-1951937447), 0f) / 100f);
+		this.document.GetFirstOutput().SetOutputGain(this.settings.GetOrAddChild(StringTable2.cca(-1952098179), true).GetValue<float>(StringTable2.cca(-1951937447), 0f) / 100f);
 	}
 	
 	private System.Collections.Generic.IEnumerable<PortSourceStub> CreateChannelSources()
@@ -450,7 +450,7 @@ internal sealed class RackBundleImporter
 				plugin.PluginPath = pluginNode.GetValue<string>(StringTable2.cca(-1951937308), null);
 				plugin.PluginData = DeflateHelper.Compress(data);
 				plugin.PluginId = string.Format(StringTable2.cca(-1952165711), NativeSession.ReadHeaderVersion(data));
-				AudioDeviceInfo info = System.Linq.Enumerable.FirstOrDefault<AudioDeviceInfo>(HostController.GetInstance().GetCommandRouter().fxy(), delegate(AudioDeviceInfo c)
+				AudioDeviceInfo info = System.Linq.Enumerable.FirstOrDefault<AudioDeviceInfo>(HostController.GetInstance().GetCommandRouter().GetVisiblePlugins(), delegate(AudioDeviceInfo c)
 				{
 					return c.Id == plugin.PluginId;
 				}				);
@@ -518,7 +518,7 @@ internal sealed class RackBundleImporter
 						continue;
 					}
 					ChannelGroup filter;
-					filter = ((FilterDocument)midiInput).__n11ea04a83396dca5cb449482();
+					filter = ((FilterDocument)midiInput).GetMidiFilter();
 					ObservableList2<MidiFilterItem> items;
 					items = filter.GetItems();
 					int insertIndex;
@@ -880,9 +880,9 @@ internal sealed class RackBundleImporter
 						string portName;
 						portName = null;
 						MidiDeviceBase device;
-						device = System.Linq.Enumerable.FirstOrDefault<MidiDeviceBase>(HostController.GetInstance().GetAudioEngine().qym(), delegate(MidiDeviceBase c)
+						device = System.Linq.Enumerable.FirstOrDefault<MidiDeviceBase>(HostController.GetInstance().GetAudioEngine().EnumerateMidiPorts(), delegate(MidiDeviceBase c)
 						{
-							return !c.__ne097eceea17289181e32b985() && c.IsSingleDevice(outputName);
+							return !c.IsInput() && c.IsSingleDevice(outputName);
 						}						);
 						if (device != null)
 						{
@@ -1337,7 +1337,7 @@ internal sealed class RackBundleImporter
 				isMasterTransport = trackNode.GetValue<bool>(StringTable2.cca(-1951936148), false);
 				if (this.song != null && isMasterTransport)
 				{
-					this.song.GetSessionController().urv(player);
+					this.song.GetSessionController().SetCurrent(player);
 				}
 				{
 					IStateManager stateManager;
@@ -1393,12 +1393,12 @@ internal sealed class RackBundleImporter
 			return Localizer.Localize(StringTable2.cca(-1952083527));
 		}
 		MonitorItemBase port;
-		port = RackObjectBase.yka(HostController.GetInstance().GetAudioEngine().qve, name);
+		port = RackObjectBase.yka(HostController.GetInstance().GetAudioEngine().MidiInputPorts, name);
 		if (port != null)
 		{
 			return port.Name;
 		}
-		port = System.Linq.Enumerable.FirstOrDefault<MidiInputTrack>(HostController.GetInstance().GetAudioEngine().qve, delegate(MidiInputTrack c)
+		port = System.Linq.Enumerable.FirstOrDefault<MidiInputTrack>(HostController.GetInstance().GetAudioEngine().MidiInputPorts, delegate(MidiInputTrack c)
 		{
 			return c.IsSingleDevice(name);
 		}		);
@@ -2329,7 +2329,7 @@ internal sealed class RackBundleImporter
 								((System.IDisposable)enumerator2).Dispose();
 							}
 						}
-						target.GetMidiAssignments().ygc().yey(binding);
+						target.GetMidiAssignments().ygc().AddItem(binding);
 					}
 				}
 			}
@@ -2358,7 +2358,7 @@ internal sealed class RackBundleImporter
 		this.song.Metronome.Tempo = metronomeNode.GetValue<int>(StringTable2.cca(-1952064580), 0);
 		if (metronomeNode.GetValue<bool>(StringTable2.cca(-1951933653), false))
 		{
-			this.song.GetSessionController().urv(System.Linq.Enumerable.FirstOrDefault<IViewModel>(this.song.EnumerateTracks(), delegate(IViewModel c)
+			this.song.GetSessionController().SetCurrent(System.Linq.Enumerable.FirstOrDefault<IViewModel>(this.song.EnumerateTracks(), delegate(IViewModel c)
 			{
 				return c.__na155cd8c11df9e12ada0a125() == StringTable2.cca(-1952161671);
 			} ));

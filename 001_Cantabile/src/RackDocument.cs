@@ -694,7 +694,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
                 binding.GetStateController().SaveState(currentState.GetId());
             }
 
-            HostController.GetInstance().GetAudioEngine().Log(string.Format(StringTable2.Get(-1952158529), currentState.GetName()), LogLevel.Info);
+            HostController.GetInstance().GetAudioEngine().RaiseLog(string.Format(StringTable2.Get(-1952158529), currentState.GetName()), LogLevel.Info);
         }
     }
 
@@ -852,7 +852,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
 
     private void ApplyStateChange(Scene newState, bool saveCurrent, bool notifyHost, bool skipIfUnchanged, bool forceReset, ValueSource values)
     {
-        using (new PerformanceScope())
+        using (new WorkScope())
         {
             // A state owned by another rack cannot be applied here; its id would look up the wrong
             // stored values.
@@ -875,7 +875,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
 
             using (DebugLog.BeginScope())
             {
-                using (HostController.GetInstance().GetAudioEngine().BeginUpdate())
+                using (HostController.GetInstance().GetAudioEngine().BeginActivityScope())
                 {
                     // Save current state
                     if (!sameState && saveCurrent)
@@ -1477,7 +1477,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
             bool ignoreSharedTranspose;
             if (this is SongProject)
             {
-                var input = HostController.GetInstance().GetAudioEngine().MidiInputs.FirstOrDefault(i => i.Default);
+                var input = HostController.GetInstance().GetAudioEngine().MidiInputPorts.FirstOrDefault(i => i.Default);
                 if (input != null)
                     source = input.Name;
                 ignoreSharedTranspose = false;
@@ -1516,7 +1516,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
                 string target = null;
                 if (this is SongProject)
                 {
-                    var output = HostController.GetInstance().GetAudioEngine().AudioOutputs.FirstOrDefault(o => o.Default);
+                    var output = HostController.GetInstance().GetAudioEngine().AudioOutputPorts.FirstOrDefault(o => o.Default);
                     if (output != null)
                         target = output.Name;
                 }
@@ -1624,8 +1624,8 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
         {
             // Assignments are removed before the removal is put on the undo stack, while the
             // objects are still at these indices.
-            EnumerableExtensions2.ForEach(indices.Select(i => GetObjects()[i]).OfType<IBindingSource>(), source => GetMidiAssignments().RemoveAssignments(source.PrimaryText()));
-            EnumerableExtensions2.ForEach(indices.SelectMany(i => GetObjects()[i].GetRoutes()).Where(route => !string.IsNullOrEmpty(route.GetLabel())).OfType<IBindingSource>(), source => GetMidiAssignments().RemoveAssignments(source.PrimaryText()));
+            EnumerableExtensions2.ForEach(indices.Select(i => GetObjects()[i]).OfType<IBindingSource>(), source => GetMidiAssignments().RemoveAssignments(source.__nd289ea480e73ac87b084f36e()));
+            EnumerableExtensions2.ForEach(indices.SelectMany(i => GetObjects()[i].GetRoutes()).Where(route => !string.IsNullOrEmpty(route.GetLabel())).OfType<IBindingSource>(), source => GetMidiAssignments().RemoveAssignments(source.__nd289ea480e73ac87b084f36e()));
         }
 
         var removal = new RouteCollection(this, indices.Select(i => GetObjects()[i]), removeAssignments);
@@ -1660,7 +1660,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
         // Removing assignments and relabelling form one batch, so a single undo restores both.
         undoManager.BeginBatch(Localizer.Localize(StringTable2.Get(-1952158436)));
         if (string.IsNullOrEmpty(label))
-            GetMidiAssignments().RemoveAssignments(((BindingSource)route).AsSource().PrimaryText());
+            GetMidiAssignments().RemoveAssignments(((BindingSource)route).__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e());
         undoManager.ShowScreen(this, new RenameAction(route, label));
         undoManager.EndBatch();
     }
@@ -1672,7 +1672,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
 
     public void RemoveRoute(Connection route)
     {
-        GetMidiAssignments().RemoveAssignments(((BindingSource)route).AsSource().PrimaryText());
+        GetMidiAssignments().RemoveAssignments(((BindingSource)route).__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e());
         undoManager.ShowScreen(this, new ListRemovalCommand(route));
     }
 
@@ -1777,17 +1777,17 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
         return GetObjects().OfType<ILifecycle>();
     }
 
-    void ILifecycle.WhenComplete(Action action)
+    void ILifecycle.__n0e099b0d55e841bd63c54cf8(Action action)
     {
         EnumerableExtensions3.WhenAllComplete(GetLifecycleItems(), action);
     }
 
-    void ILifecycle.Release()
+    void ILifecycle.__n12ffcab87ee8cb704e57cd40()
     {
         EnumerableExtensions3.ReleaseAll(GetLifecycleItems());
     }
 
-    void ILifecycle.Start()
+    void ILifecycle.__n59c1b104470c58c201b87c9b()
     {
         EnumerableExtensions3.StartAll(GetLifecycleItems());
     }

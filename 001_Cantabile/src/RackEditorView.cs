@@ -157,12 +157,12 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 			{
 				if (Keyboard.IsKeyPressed(17))
 				{
-					m_RackHost.SetSoloEnabled(!m_RackHost.IsSoloEnabled());
+					m_RackHost.SetSoloEnabled(!m_RackHost.GetSoloEnabled());
 					return;
 				}
 				// The new exclusive flag is the inverse of the current solo flag, so repeated
 				// clicks alternate between on and off.
-				m_RackHost.GetHost().SetExclusiveEnabled(m_RackHost, !m_RackHost.IsSoloEnabled());
+				m_RackHost.GetHost().SetExclusiveEnabled(m_RackHost, !m_RackHost.GetSoloEnabled());
 			}
 		};
 		button.TooltipInfo = new TooltipInfo(Localizer.Localize(Strings.StateButtonTooltip), Localizer.Localize(Strings.StateButtonTooltipMore));
@@ -255,8 +255,8 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 		{
 			// Save panel settings
 			ViewState state = new ViewState();
-			state.RoutingState = RoutingPanel.CaptureViewState();
-			state.BindingsState = BindingsPanel.CaptureViewState();
+			state.RoutingState = RoutingPanel.GetViewState();
+			state.BindingsState = BindingsPanel.GetViewState();
 			// The selected tab index is stored as a ViewPage, which relies on the enum order
 			// matching the tabs.
 			state.PanelState = (ViewPage)GetChannels().IndexOfSelected();
@@ -294,8 +294,8 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 			// User data on a document is only ever set to a ViewState by this class, so the cast
 			// assumes nothing else writes it.
 			ViewState state = (ViewState)m_Document.GetUserData();
-			RoutingPanel.RestoreViewState(state.RoutingState);
-			BindingsPanel.RestoreViewState(state.BindingsState);
+			RoutingPanel.SetViewState(state.RoutingState);
+			BindingsPanel.SetViewState(state.BindingsState);
 			SetPanelIndex((int)state.PanelState);
 		}
 
@@ -445,7 +445,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 			if (ext == ".vst" || ext == ".component" || ext == ".dll")
 			{
 				// Find the plugin path in the plugin list
-				AudioDeviceInfo pluginInfo = HostController.GetInstance().GetCommandRouter().GetPlugins().FirstOrDefault(x => x.Path == pluginPath);
+				AudioDeviceInfo pluginInfo = HostController.GetInstance().GetCommandRouter().GetVisiblePlugins().FirstOrDefault(x => x.Path == pluginPath);
 				// A plugin missing from the scanned list is still loaded, named after its file
 				// without the extension.
 				String name = pluginInfo != null ? pluginInfo.Name : Path.GetFileNameWithoutExtension(pluginPath);
@@ -475,7 +475,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 				uint pluginUid = NativeSession.ReadHeaderVersion(pluginBits);
 
 				// Find the matching plugin
-				AudioDeviceInfo pluginInfo = HostController.GetInstance().GetCommandRouter().GetPlugins().FirstOrDefault(x => x.Id == String.Format("{0}", pluginUid));
+				AudioDeviceInfo pluginInfo = HostController.GetInstance().GetCommandRouter().GetVisiblePlugins().FirstOrDefault(x => x.Id == String.Format("{0}", pluginUid));
 				if (pluginInfo == null)
 					throw new InvalidOperationException(String.Format(Localizer.Localize("Can't find plugin for '{0}'"), pluginUid));
 
@@ -498,7 +498,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 	[CommandState("edit.undo")]
 	private CommandState GetUndoState()
 	{
-		if (!m_Document.GetUndoManager().CanUndo())
+		if (!m_Document.GetUndoManager().HasTop())
 			return CommandState.Disabled;
 		else
 			return CommandState.Default;
@@ -507,7 +507,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 	[CommandState("edit.redo")]
 	private CommandState GetRedoState()
 	{
-		if (!m_Document.GetUndoManager().CanRedo())
+		if (!m_Document.GetUndoManager().HasForward())
 			return CommandState.Disabled;
 		else
 			return CommandState.Default;
@@ -520,28 +520,28 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 	[Command("edit.undo")]
 	private void Undo()
 	{
-		ReversibleAction<RackDocument> action = m_Document.GetUndoManager().GetCurrentAction();
+		ReversibleAction<RackDocument> action = m_Document.GetUndoManager().GetTop();
 		if (action != null && !TrackTreeView.CanDeleteSelection(RackDocument.EnumerateItemsOf(action)))
 			return;
 
-		m_Document.GetUndoManager().Undo(m_Document);
+		m_Document.GetUndoManager().PopScreen(m_Document);
 	}
 
 	[Command("edit.redo")]
 	private void Redo()
 	{
-		ReversibleAction<RackDocument> action = m_Document.GetUndoManager().GetCurrentAction();
+		ReversibleAction<RackDocument> action = m_Document.GetUndoManager().GetForward();
 		if (action != null && !TrackTreeView.CanDeleteSelection(RackDocument.EnumerateItemsWith(action)))
 			return;
 
-		m_Document.GetUndoManager().Redo(m_Document);
+		m_Document.GetUndoManager().GoForward(m_Document);
 	}
 
 	[CommandText("edit.undo")]
 	private String GetUndoText()
 	{
-		if (m_Document.GetUndoManager().CanUndo())
-			return String.Format(Localizer.Localize(Strings.Menu_Undo), m_Document.GetUndoManager().GetUndoDescription());
+		if (m_Document.GetUndoManager().HasTop())
+			return String.Format(Localizer.Localize(Strings.Menu_Undo), m_Document.GetUndoManager().GetTopName());
 		else
 			return null;
 	}
@@ -549,8 +549,8 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 	[CommandText("edit.redo")]
 	private String GetRedoText()
 	{
-		if (m_Document.GetUndoManager().CanRedo())
-			return String.Format(Localizer.Localize(Strings.Menu_Redo), m_Document.GetUndoManager().GetRedoDescription());
+		if (m_Document.GetUndoManager().HasForward())
+			return String.Format(Localizer.Localize(Strings.Menu_Redo), m_Document.GetUndoManager().GetForwardName());
 		else
 			return null;
 	}
@@ -704,7 +704,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 		if (file != null)
 		{
 			OutputPortsBlock dest = m_Document.GetObjects().OfType<OutputPortsBlock>().SingleOrDefault();
-			MidiRoutingPlugin defaultPlugin = HostController.GetInstance().GetAudioEngine().RoutingPlugins.FirstOrDefault(x => x.Default);
+			MidiRoutingPlugin defaultPlugin = HostController.GetInstance().GetAudioEngine().AudioOutputPorts.FirstOrDefault(x => x.Default);
 			if (defaultPlugin != null && dest != null)
 			{
 				AudioRouteObject route = new AudioRouteObject();

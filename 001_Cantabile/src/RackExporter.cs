@@ -213,7 +213,7 @@ internal sealed class RackExporter
                 _report.EndSection(false);
             }
 
-            if (document.suy())
+            if (document.HasTriggerChanges())
             {
                 _report.BeginSection(StringTable2.cca(-1952087123), StringTable2.cca(-1951927805));
                 Report(StringTable2.cca(-1951927759), new object[] { TriggerSlot.DefaultCaption });
@@ -332,7 +332,7 @@ internal sealed class RackExporter
 
             if (connection is AudioRouteObject)
             {
-                if (target.__nfd56d64754206beda308b2f9(connection.oit()) == null)
+                if (target.GetAuxiliaryLabel(connection.oit()) == null)
                 {
                     Report(StringTable2.cca(-1951927456), new object[] { connection.oit(), target.ReadName() });
                 }
@@ -402,7 +402,7 @@ internal sealed class RackExporter
                     Report(StringTable2.cca(-1951929126), new object[] { state.targetKind.ToString(), state.targetName });
                     return;
                 }
-                if (target.__nfd56d64754206beda308b2f9(state.targetPort) == null)
+                if (target.GetAuxiliaryLabel(state.targetPort) == null)
                 {
                     Report(StringTable2.cca(-1951928970), new object[] { state.targetPort, target.ReadName() });
                 }

@@ -21,7 +21,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         _displayOrder = int.MaxValue - 1;
     }
 
-    protected override void OnDetach()
+    protected override void OnColorChanged()
     {
         OnModified(false, ModifySource.SlotColor);        // Special case, colour is changed when removed from song and shouldn't set the modified flag 
     }
@@ -70,13 +70,13 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         }
     }
 
-    protected override void OnRename()
+    protected override void OnRenamed()
     {
         if (EmbeddedRack != null)
         {
             EmbeddedRack.SetName(ReadName());
         }
-        base.OnRename();
+        base.OnRenamed();
     }
 
     private Rack _embeddedRackValue;
@@ -454,7 +454,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         {
             // An embedded rack is registered with the document store and then used directly,
             // without reading any file.
-            HostController.GetInstance().GetDocumentStore().rqw(_embeddedRackValue, null);
+            HostController.GetInstance().GetDocumentStore().AcquireDocument(_embeddedRackValue, null);
             _embeddedRack = _embeddedRackValue;
             HookRack();
             return;
@@ -482,7 +482,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         // error; OnChanged is not raised in that case.
         try
         {
-            _embeddedRack = HostController.GetInstance().GetDocumentStore().rqv<Rack>(_requestedRackFilePath, null);
+            _embeddedRack = HostController.GetInstance().GetDocumentStore().AcquireItem<Rack>(_requestedRackFilePath, null);
 
             HookRack();
 
@@ -503,7 +503,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         if (IsEmbedded())
         {
             UnhookRack();
-            HostController.GetInstance().GetDocumentStore().rra(_embeddedRack, null);
+            HostController.GetInstance().GetDocumentStore().ReleaseItem(_embeddedRack, null);
             _embeddedRack = null;
             return;
         }
@@ -513,7 +513,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         if (!IsEmpty)
         {
             UnhookRack();
-            HostController.GetInstance().GetDocumentStore().rra(_embeddedRack, null);
+            HostController.GetInstance().GetDocumentStore().ReleaseItem(_embeddedRack, null);
             _embeddedRack = null;
         }
         _errorMessage = null;
@@ -528,14 +528,14 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
 
         if (GetHost().GetChangeBatch() != null)
         {
-            GetHost().GetChangeBatch().kho(StringTable2.cca(-1952157021));
+            GetHost().GetChangeBatch().BeginBatch(StringTable2.cca(-1952157021));
         }
         // The reloading flag is set inside its own change batch entry, so IsRoutable reports false
         // for this slot while the rack is swapped.
         _reloading = true;
         if (GetHost().GetChangeBatch() != null)
         {
-            GetHost().GetChangeBatch().khp();
+            GetHost().GetChangeBatch().EndBatch();
         }
 
         // Unhooking first captures the current preset name and exported state from the old rack,
@@ -558,12 +558,12 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
 
         if (GetHost().GetChangeBatch() != null)
         {
-            GetHost().GetChangeBatch().kho(StringTable2.cca(-1952156860));
+            GetHost().GetChangeBatch().BeginBatch(StringTable2.cca(-1952156860));
         }
         _reloading = false;
         if (GetHost().GetChangeBatch() != null)
         {
-            GetHost().GetChangeBatch().khp();
+            GetHost().GetChangeBatch().EndBatch();
         }
 
         // Rename the slot after the rack file if the name is free
@@ -613,9 +613,9 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
                     _embeddedRack.RestoreStates(_exportedRackStateValue);
                     _embeddedRack.ChangeState(
                         _embeddedRack.FindStateByName(_serializedRackState),
-                        ApplyStateFlags.Defaults |
-                        (_resetRackState ? ApplyStateFlags.ResetUnspecifiedControllers : ApplyStateFlags.None) |
-                        ApplyStateFlags.WaitForAudioThread
+                        MakeCurrentFlags.Defaults |
+                        (_resetRackState ? MakeCurrentFlags.ResetUnspecifiedControllers : MakeCurrentFlags.None) |
+                        MakeCurrentFlags.WaitForAudioThread
                     );
                 }
 
@@ -652,7 +652,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         {
             if (!IsEmpty)
             {
-                HostController.GetInstance().GetDocumentStore().rrb(_embeddedRack);
+                HostController.GetInstance().GetDocumentStore().ActivateItem(_embeddedRack);
             }
             _loaded = true;
 
@@ -730,7 +730,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             {
                 // Only a non-empty slot released the rack from the document store in ConnectRack,
                 // so only it reverses that step here.
-                HostController.GetInstance().GetDocumentStore().rrc(_embeddedRack, true);
+                HostController.GetInstance().GetDocumentStore().DeactivateItem(_embeddedRack, true);
             }
 
             _loaded = false;
@@ -881,9 +881,9 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         UnloadRack();
     }
 
-    public override void OnRunModeChanged()
+    public override void OnChanging()
     {
-        base.OnRunModeChanged();
+        base.OnChanging();
         _needsConnect = false;
         _needsDisconnect = false;
 
@@ -921,7 +921,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
     public override void OnRecording()
     {
         // Pending connections and disconnections are applied here, then the flags set by
-        // ConnectRack and DisconnectRack are left for OnRunModeChanged to clear.
+        // ConnectRack and DisconnectRack are left for OnChanging to clear.
         if (_needsConnect)
         {
             EnumerableExtensions2.ForEach(_inputPins.Values, x => x.Connect());
@@ -936,7 +936,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         base.OnRecording();
     }
 
-    public override AudioNode FindAudioOutput(string name)
+    public override AudioNode FindAudioNode(string name)
     {
         if (IsEmpty)
             return null;
@@ -950,7 +950,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             }
         }
 
-        return base.FindAudioOutput(name);
+        return base.FindAudioNode(name);
     }
 
     public override MixerChannelGroup FindDevice(string name)
@@ -984,7 +984,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         return base.FindChild(name);
     }
 
-    public override ChildCollectionHost FindMidiOutput(string name)
+    public override ChildCollectionHost FindInput(string name)
     {
         if (IsEmpty)
             return null;
@@ -998,10 +998,10 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             }
         }
 
-        return base.FindMidiOutput(name);
+        return base.FindInput(name);
     }
 
-    public override NativeHookHost FindMidiInput(string name)
+    public override NativeHookHost FindHook(string name)
     {
         if (_embeddedRack != null)
         {
@@ -1012,7 +1012,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             }
         }
 
-        return base.FindMidiInput(name);
+        return base.FindHook(name);
     }
 
     public override IEnumerable<string> GetBackupPorts(bool accurate)
@@ -1024,13 +1024,13 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         return base.GetBackupPorts(accurate);
     }
 
-    public override IEnumerable<string> GetInputPorts(bool accurate)
+    public override IEnumerable<string> GetAuxiliaryPorts(bool accurate)
     {
         if (_embeddedRack != null)
         {
             return _embeddedRack.GetAudioPorts().Where(b => b.IsInput).Select(x => x.Name);
         }
-        return base.GetInputPorts(accurate);
+        return base.GetAuxiliaryPorts(accurate);
     }
 
     public override IEnumerable<string> GetPrimaryPorts(bool accurate)
@@ -1065,7 +1065,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         return base.GetPortLabel(name);
     }
 
-    public override string GetAudioInputLabel(string name)
+    public override string GetAuxiliaryLabel(string name)
     {
         if (_embeddedRack != null)
         {
@@ -1076,7 +1076,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             }
         }
 
-        return base.GetAudioInputLabel(name);
+        return base.GetAuxiliaryLabel(name);
     }
 
     public override string GetInputLabel(string name)
@@ -1213,7 +1213,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
                 _embeddedRack.RestoreStates(exportedState);
                 _embeddedRack.ChangeState(
                     selectedState,
-                    ApplyStateFlags.Defaults | (_resetRackState ? ApplyStateFlags.ResetUnspecifiedControllers : ApplyStateFlags.None) | ApplyStateFlags.WaitForAudioThread);
+                    MakeCurrentFlags.Defaults | (_resetRackState ? MakeCurrentFlags.ResetUnspecifiedControllers : MakeCurrentFlags.None) | MakeCurrentFlags.WaitForAudioThread);
             }
         }
 
@@ -1294,7 +1294,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         GetHost().MarkModified(flag, ModifySource.RackHostStateManager);
     }
     
-    public string GetTitle()
+    public string __n4b52f7df25d4610ce5a07d19()
     {
         return string.Format("<RackHost {0}>", UniqueId);
     }
@@ -1302,7 +1302,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
     [Configurable("stateManager", IsRequired = true)]
     private ObjectStateStore<RackHostState> _stateManager;
 
-    IEnumerable<IndexedText> IStatefulObject.GetStateEntries()
+    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
     {
         if (IsEmpty)
             yield break;
@@ -1323,12 +1323,12 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         yield return new IndexedText(32, Localizer.Localize("Color"));
     }
 
-    IStateManager IStatefulObject.GetStateManager()
+    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
     {
         return _stateManager;
     }
 
-    string IStatefulObject.GetStateTitle()
+    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
     {
         return Localizer.Localize(StringTable2.cca(-1952059743));
     }
@@ -1348,17 +1348,17 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         }
     }
 
-    void ILifecycle.PreSongRendering(Action fn)
+    void ILifecycle.__n0e099b0d55e841bd63c54cf8(Action fn)
     {
         EnumerableExtensions3.WhenAllComplete(_AllPEs, fn);
     }
 
-    void ILifecycle.PostSongRendering()
+    void ILifecycle.__n12ffcab87ee8cb704e57cd40()
     {
         EnumerableExtensions3.ReleaseAll(_AllPEs);
     }
 
-    void ILifecycle.PreAudioRecord()
+    void ILifecycle.__n59c1b104470c58c201b87c9b()
     {
         EnumerableExtensions3.StartAll(_AllPEs);
     }
@@ -1413,31 +1413,31 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
     public AudioOutput2 GetSongSource()
     {
         if (_embeddedRack != null)
-            return _embeddedRack.GetFirstOutput().usy();
+            return _embeddedRack.GetFirstOutput().GetGainRouter();
         return null;
     }
 
-    string IBindingSource.GetRepresentedType()
+    string IBindingSource.__nd289ea480e73ac87b084f36e()
     {
         return string.Format("<RackHost {0}>", ReadName());
     }
 
-    string IBindingSource.GetDisplayName()
+    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
     {
         return ReadName();
     }
 
-    IEnumerable<string> IBindingSource.GetEditableChildPlugins()
+    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
     {
         yield break;
     }
 
-    bool IBindingSource.HasChildPlugins()
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155()
     {
         return AppInfo.HasEdition(FeatureFlag.PluginParameterReadback);
     }
 
-    bool IBindingSource.CanEditChildPluginsIfSongControlled()
+    bool IBindingSource.__nc33d0a79aac608246642db13()
     {
         return true;
     }
@@ -1465,7 +1465,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         {
             _embeddedRack.ChangeState(
                 _embeddedRack.GetStates()[value],
-                ApplyStateFlags.Defaults | (_resetRackState ? ApplyStateFlags.ResetUnspecifiedControllers : ApplyStateFlags.None) | ApplyStateFlags.WaitForAudioThread);
+                MakeCurrentFlags.Defaults | (_resetRackState ? MakeCurrentFlags.ResetUnspecifiedControllers : MakeCurrentFlags.None) | MakeCurrentFlags.WaitForAudioThread);
         }
     }
 
@@ -1520,14 +1520,14 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
     {
     }
 
-    int IBindingSource.GetChildInstanceCount()
+    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
     {
         return 0;
     }
 
     private ItemEditorAdapter _pluginHandler;
 
-    BindingSource IBindingSource.GetPluginHandler(int[] indexes)
+    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indexes)
     {
         if (_pluginHandler == null)
         {
@@ -1607,7 +1607,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             // matches the port.
             foreach (PortSourceStub channel in port.Channels)
             {
-                _group.GetChannels().gbx(new ItemContainer());
+                _group.GetChannels().Add(new ItemContainer());
             }
             _group.SetContainer(rack.GetInputSlots());
         }
@@ -1621,7 +1621,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
                 send.SetOutputGain(1f);
                 send.SetTarget(_group);
                 send.SetSlot(i);
-                _port.GetPrimaryBus().GetChannels()[i].GetChildren().gbx(send);
+                _port.GetPrimaryBus().GetChannels()[i].GetChildren().Add(send);
                 _sends.Add(send);
             }
         }
@@ -1663,7 +1663,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             _wire.SetLabel(StringTable2.cca(-1952158322));
             // The hook host is attached to the wire at construction, so the pair stays linked
             // across bind and unbind.
-            _wire.eni(_hookHost);
+            _wire.SetTarget(_hookHost);
         }
 
         public void Bind(Rack rack, MidiBindingSource port)
@@ -1677,7 +1677,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         {
             if (_port != null)
             {
-                _port.GetRootPort().GetHooks().gbx(_wire);
+                _port.GetRootPort().GetHooks().Add(_wire);
             }
         }
 
@@ -1776,25 +1776,25 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             _wire.SetLabel(StringTable2.cca(-1952157105) + rack.GetDisplayName());
             _host.SetLabel(StringTable2.cca(-1952157074) + rack.GetDisplayName());
             _port = port;
-            port.GetRouter().GetItems().gbx(_link);
+            port.GetRouter().GetItems().Add(_link);
             _node.SetContainer(rack.GetOutputSlots());
             _host.SetContainer(rack.GetOutputSlots());
             _wire.SetContainer(rack.GetOutputSlots());
             // The link is attached last, after the port router and containers are set up.
-            _wire.eni(_link);
+            _wire.SetTarget(_link);
         }
 
         public void Unbind()
         {
             // The link is detached from the wire first, and removed from its owner only if it
             // still has one.
-            _wire.eni(null);
+            _wire.SetTarget(null);
             _node.SetContainer(null);
             _host.SetContainer(null);
             _wire.SetContainer(null);
-            if (_link.loi() != null)
+            if (_link.GetOwner() != null)
             {
-                _link.loi().GetItems().Remove(_link);
+                _link.GetOwner().GetItems().Remove(_link);
             }
             _port = null;
         }

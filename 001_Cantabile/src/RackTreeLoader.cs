@@ -25,7 +25,7 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 		_progress = host.GetActiveLayout();
 	}
 
-	void IChainListener.OnChainLoaded(RackDocument doc)
+	void IChainListener.__n38e1d4ea8f13dafaa1d28cae(RackDocument doc)
 	{
 		_chains.Add(doc);
 		_totalObjectCount += doc.GetObjects().Count;
@@ -36,13 +36,13 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 	/// Only chains that were already activated are deactivated, because activation happens in list
 	/// order.
 	/// </summary>
-	void IChainListener.OnChainUnloaded(RackDocument doc)
+	void IChainListener.__nb57c2ea81e9a23a378614ce1(RackDocument doc)
 	{
 		if (_chains.IndexOf(doc) < _activatedChainCount)
 			doc.Deactivate();
 	}
 
-	void IActivationListener.OnActivating(RoutableObject obj)
+	void IActivationListener.OnObjectActivating(RoutableObject obj)
 	{
 		if (obj is PluginHost)
 		{
@@ -56,7 +56,7 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 			throw new OperationCanceledException();
 	}
 
-	void IActivationListener.OnActivated(RoutableObject obj)
+	void IActivationListener.OnObjectActivated(RoutableObject obj)
 	{
 		_activatedObjectCount++;
 		if (obj is PluginHost)
@@ -88,7 +88,7 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 					// of the load.
 					try
 					{
-						var rack = _host.GetDocumentStore().Open<Rack>(file, this);
+						var rack = _host.GetDocumentStore().AcquireItem<Rack>(file, this);
 						racks.Add(rack);
 					}
 					catch
@@ -101,7 +101,7 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 				{
 					try
 					{
-						_host.GetDocumentStore().Attach(host.EmbeddedRack, this);
+						_host.GetDocumentStore().AcquireDocument(host.EmbeddedRack, this);
 						racks.Add(host.EmbeddedRack);
 					}
 					catch
@@ -121,7 +121,7 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 			{
 				for (int i = 0; i < originalCount; i++)
 				{
-					_host.GetDocumentStore().Release(_chains[i], this);
+					_host.GetDocumentStore().ReleaseItem(_chains[i], this);
 				}
 				throw;
 			}
@@ -180,6 +180,6 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 
 	void ReleaseRack(Rack rack)
 	{
-		_host.GetDocumentStore().Release(rack, null);
+		_host.GetDocumentStore().ReleaseItem(rack, null);
 	}
 }

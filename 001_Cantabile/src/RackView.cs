@@ -101,10 +101,10 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 				(rackNameButton = new MenuButton(Localizer.Localize("Jallaren_Setlist.png"))
 				{
 					ID = 6,
-					MenuFactory = BuildRackMenu,
+					MenuProvider = BuildRackMenu,
 					Draggable = true,
 					KeyClick = OnRackNameKeyClick,
-					ClickAt = delegate
+					OnPointerPressed = delegate
 					{
 						// A pointer click on the name takes the same path as a keyboard click, so
 						// focus and the Alt check behave the same either way.
@@ -116,7 +116,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 				{
 					ID = 7,
 					TrackPopup = ShowSongPopup,
-					TypedInput = SelectSongByNumber,
+					FilterPredicate = SelectSongByNumber,
 					TooltipInfo = new TooltipInfo(Localizer.Localize("Current Rack"), Localizer.Localize("Right-Click for menu")),
 					Tag = new IndexSelection(6, 5, 4, 7, 8)
 				}),
@@ -282,7 +282,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 		if (rackHost.GetResetRackState() && rackHost.GetLoadedRack() != null && rackHost.GetLoadedRack().SongControlled)
 		{
 			songButton.Image = new SelectDrawable(new ImageDrawable("Jallaren_RackImport.png", Gravity.Right | Gravity.CenterVertical), null, new ImageDrawable("Jallaren_Lightning.png", Gravity.Right | Gravity.CenterVertical), null, null, new ImageDrawable("Jallaren_Lightning.png", Gravity.Right | Gravity.CenterVertical), null, null, null);
-			EdgeInsets padding = MenuButton.DefaultDrawPadding;
+			EdgeInsets padding = MenuButton.DefaultPadding;
 			// Adds 20 to the right padding so the right-aligned icon does not cover the text.
 			padding.Right += 20.0;
 			songButton.DrawPadding = padding;
@@ -290,7 +290,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 		else
 		{
 			songButton.Image = null;
-			songButton.DrawPadding = MenuButton.DefaultDrawPadding;
+			songButton.DrawPadding = MenuButton.DefaultPadding;
 		}
 		// Any mode that is not Running is shown as Suspended, so the button only ever displays two
 		// states.
@@ -489,7 +489,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 		{
 			return false;
 		}
-		rackHost.GetLoadedRack().ChangeState(scene, ItemChangedReason.UserInterface);
+		rackHost.GetLoadedRack().ChangeState(scene, MakeCurrentFlags.UserInterface);
 		return true;
 	}
 
@@ -597,7 +597,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 			rackHost.RackFile = null;
 			rackHost.EmbeddedRack = rack;
 		});
-		((RackDocument)rackHost.GetHost()).GetUndoManager().Clear();
+		((RackDocument)rackHost.GetHost()).GetUndoManager().Reset();
 	}
 
 	[CommandState("edit.replace")]
@@ -641,17 +641,17 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 		}
 	}
 
-	public string GetDisplayName()
+	public string GetTitle()
 	{
-		return ((IBindingSource)rackHost).GetTitle();
+		return ((IBindingSource)rackHost).__n85c92a235eb4ba2cc6043d49();
 	}
 
-	bool IBindingHost.IsBindingOwner()
+	bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
 	{
 		return false;
 	}
 
-	object IBindingHost.GetBindingSource()
+	object IBindingHost.__n2199850ec9b582bccaaf36a4()
 	{
 		return rackHost;
 	}
@@ -679,11 +679,11 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 		bool controlPressed = Keyboard.IsKeyPressed(VK_CONTROL);
 		if (controlPressed)
 		{
-			rackHost.SetSoloEnabled(!rackHost.IsSoloEnabled());
+			rackHost.SetSoloEnabled(!rackHost.GetSoloEnabled());
 		}
 		else
 		{
-			rackHost.GetHost().SetExclusiveEnabled(rackHost, !rackHost.IsSoloEnabled());
+			rackHost.GetHost().SetExclusiveEnabled(rackHost, !rackHost.GetSoloEnabled());
 		}
 	}
 
@@ -718,6 +718,6 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 
 	private void SelectSongItem(int index)
 	{
-		rackHost.GetLoadedRack().ChangeState(rackHost.GetLoadedRack().GetStates()[index], ItemChangedReason.UserInterface);
+		rackHost.GetLoadedRack().ChangeState(rackHost.GetLoadedRack().GetStates()[index], MakeCurrentFlags.UserInterface);
 	}
 }

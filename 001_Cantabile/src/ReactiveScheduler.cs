@@ -32,8 +32,8 @@ public sealed class ReactiveScheduler
     public ReactiveScheduler(HostController a)
     {
         this.host = a;
-        this.engine = a.GetAudioEngine().GetEngine();
-        this.host.GetAudioEngine().GetCounters().Register(StringTable2.Get(-1952155529), new Func<string>(this.GetNodeCountText));
+        this.engine = a.GetAudioEngine().GetAudioCore();
+        this.host.GetAudioEngine().GetVariables().SetVariable(StringTable2.Get(-1952155529), new Func<string>(this.GetNodeCountText));
     }
 
     public bool HasPendingBatch()
@@ -66,7 +66,7 @@ public sealed class ReactiveScheduler
         this.BeginBatch(StringTable2.Get(-1952155610));
         this.nodes.Add(a);
         this.EndBatch();
-        this.host.GetAudioEngine().GetCounters().Invalidate(StringTable2.Get(-1952155529));
+        this.host.GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952155529));
     }
 
     public void RemoveNode(RackBase a)
@@ -74,7 +74,7 @@ public sealed class ReactiveScheduler
         this.BeginBatch(StringTable2.Get(-1952155441));
         this.nodes.Remove(a);
         this.EndBatch();
-        this.host.GetAudioEngine().GetCounters().Invalidate(StringTable2.Get(-1952157404));
+        this.host.GetAudioEngine().GetVariables().Notify(StringTable2.Get(-1952157404));
     }
 
     public void RefreshTimedNodes()
@@ -161,8 +161,8 @@ public sealed class ReactiveScheduler
             uint startMs = AudioEngine.SystemTimeMS();
             this.isEnding = true;
             this.failures = (List<AsyncOutcome>) null;
-            HostController.GetInstance().GetAudioEngine().GetMessageQueue().Flush();
-            HostController.GetInstance().GetAudioEngine().GetMessageQueue().Drain();
+            HostController.GetInstance().GetAudioEngine().GetDispatcher().Flush();
+            HostController.GetInstance().GetAudioEngine().GetAudioCore().Release();
             // RunUpdatePass returns false when a nested batch began during its first phase; the
             // loop then repeats the whole pass.
             do
@@ -230,9 +230,9 @@ public sealed class ReactiveScheduler
         // list2 instead.
         List<RackBase> list1 = this.nodes.Where<RackBase>((Func<RackBase, bool>) (a => this.isActive && !this.snapshotNodes.Contains(a))).ToList<RackBase>();
         List<RackBase> list2 = this.snapshotNodes.Where<RackBase>((Func<RackBase, bool>) (a => !this.isActive || !this.nodes.Contains(a))).ToList<RackBase>();
-        HostController.GetInstance().GetAudioEngine().GetMessageQueue().Flush();
+        HostController.GetInstance().GetAudioEngine().GetDispatcher().Flush();
         this.InvokeEach<RackBase>(list2.Where<RackBase>((Func<RackBase, bool>) (a => !this.retiredNodes.Contains(a))), (Action<RackBase>) (a => a.OnReset()));
-        HostController.GetInstance().GetAudioEngine().GetMessageQueue().Flush();
+        HostController.GetInstance().GetAudioEngine().GetDispatcher().Flush();
         this.InvokeEach<RackBase>(list1.Where<RackBase>((Func<RackBase, bool>) (a => !this.resolvedNodes.Contains(a))), (Action<RackBase>) (a =>
         {
           a.OnRoutesResolving();
@@ -436,6 +436,22 @@ public sealed class ReactiveScheduler
     public int NodeCount()
     {
         return this.nodes.Count;
+    }
+
+    // Log lines held back until Flush hands them to the host's log
+    private List<string> pendingMessages = new List<string>();
+
+    public void Append(string message)
+    {
+        this.pendingMessages.Add(message);
+    }
+
+    public void Flush()
+    {
+        List<string> messages = this.pendingMessages;
+        this.pendingMessages = new List<string>();
+        foreach (string message in messages)
+            this.host.LogMessage(message);
     }
 
     private string GetNodeCountText()

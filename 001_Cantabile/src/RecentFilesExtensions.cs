@@ -81,7 +81,7 @@ public static class RecentFilesExtensions
 
 			// j counts the items in list order; the label uses (n + 1) % 10, so the tenth entry
 			// shows 0.
-			ListHelper.lrn<MenuBase>(menu.Items, i, list.Select(c => new RecentFileMenuItem(j++, c, onSelect, dupes.Contains(Path.GetFileNameWithoutExtension(c), StringComparer.CurrentCultureIgnoreCase))));
+			ListHelper.InsertRange<MenuBase>(menu.Items, i, list.Select(c => new RecentFileMenuItem(j++, c, onSelect, dupes.Contains(Path.GetFileNameWithoutExtension(c), StringComparer.CurrentCultureIgnoreCase))));
 		}
 	}
 }

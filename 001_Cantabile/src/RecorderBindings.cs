@@ -27,7 +27,7 @@ internal sealed class RecorderBindings : IBindingSource, IBindingTarget, Binding
 
 	public static string DisplayName = StringTable2.cca(-1952059485);
 
-	public void OnControlChanged(int pointId, float value, uint flags, int channel)
+	public void __n65a3c93ce8406ce44ad137a2(int pointId, float value, uint flags, int channel)
 	{
 		// With no current song every control change is ignored.
 		if (_host.GetCurrentSong() == null)
@@ -82,7 +82,7 @@ internal sealed class RecorderBindings : IBindingSource, IBindingTarget, Binding
 		}
 	}
 
-	public float GetControlValue(int pointId)
+	public float __n21ff4eb60e60b9be9ee6a447(int pointId)
 	{
 		AutoRecorder recorder = _host.GetAutosaveService();
 		switch ((PointId)pointId)
@@ -97,82 +97,82 @@ internal sealed class RecorderBindings : IBindingSource, IBindingTarget, Binding
 		throw new NotSupportedException(StringTable2.cca(-1952060343));
 	}
 
-	public FloatRange GetBindingDescriptor(int pointId)
+	public FloatRange __nebcecbef9298a68c78d6a31e(int pointId)
 	{
 		throw new NotSupportedException(StringTable2.cca(-1952060307));
 	}
 
-	string IBindingSource.GetTitle()
+	string IBindingSource.__nd289ea480e73ac87b084f36e()
 	{
 		return DisplayName;
 	}
 
-	string IBindingSource.GetLabel()
+	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
 	{
-		return GetLabel();
+		return __n85c92a235eb4ba2cc6043d49();
 	}
 
-	IEnumerable<string> IBindingSource.GetItems()
+	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
 	{
 		yield break;
 	}
 
-	bool IBindingSource.IsEnabled()
+	bool IBindingSource.__n7b1c92a38126d36a3ff79155()
 	{
 		return AppInfo.HasEdition(FeatureFlag.AutoRecord);
 	}
 
-	bool IBindingSource.IsVisible()
+	bool IBindingSource.__nc33d0a79aac608246642db13()
 	{
 		return true;
 	}
 
-	int IBindingSource.GetPriority()
+	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
 	{
 		return 0;
 	}
 
-	string IBindingSource.GetItemName(int index)
+	string IBindingSource.__n76a298253528f84c9280ebb9(int index)
 	{
 		throw new NotSupportedException();
 	}
 
-	IEnumerable<int> IBindingSource.GetItemIndexes(int index)
+	IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
 	{
 		throw new NotSupportedException();
 	}
 
-	string IBindingSource.GetItemValue(int index, int subIndex)
+	string IBindingSource.__nbd824af3c355cc4531522082(int index, int subIndex)
 	{
 		throw new NotSupportedException();
 	}
 
-	BindingSource IBindingSource.CreateBinding(int[] indices)
+	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
 	{
 		return this;
 	}
 
-	IBindingSource BindingSource.Target()
+	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
 	{
 		return this;
 	}
 
-	public string GetLabel()
+	public string __n85c92a235eb4ba2cc6043d49()
 	{
 		return Localizer.Localize(StringTable2.cca(-1952060399));
 	}
 
-	public SubscriptionTable PointState()
+	public SubscriptionTable Notifier()
 	{
 		return _subscriptions;
 	}
 
-	public string GetStateLabel(bool active)
+	public string __n1e45798f8283c76fdcc6dc64(bool active)
 	{
 		return StringTable2.cca(-1952061395);
 	}
 
-	public IEnumerable<BindingPoint> GetBindingPoints(bool forEditing, bool includeOptional)
+	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool forEditing, bool includeOptional)
 	{
 		yield return new BindingPoint(0, StringTable2.cca(-1952059604), Localizer.Localize(StringTable2.cca(-1952059430)), BindingPointKind.Switch, BindingPointParameterKind.None);
 		yield return new BindingPoint(1, StringTable2.cca(-1952059454), Localizer.Localize(StringTable2.cca(-1952059413)), BindingPointKind.Switch, BindingPointParameterKind.None);

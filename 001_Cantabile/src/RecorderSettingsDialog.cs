@@ -370,10 +370,10 @@ public sealed class RecorderSettingsDialog : Dialog
                 return row.PortName;
 
             case 2:
-                if (row.GetMidiFilter().GetEntries().Count == 0)
+                if (row.GetMidiFilter().GetItems().Count == 0)
                     return "(unused)";
                 else
-                    return string.Format(Localizer.Localize("{0} song{1}"), row.GetMidiFilter().GetEntries().Count, row.GetMidiFilter().GetEntries().Count == 1 ? string.Empty : "s");
+                    return string.Format(Localizer.Localize("{0} song{1}"), row.GetMidiFilter().GetItems().Count, row.GetMidiFilter().GetItems().Count == 1 ? string.Empty : "s");
         }
         // Columns outside 0 to 2 have no text.
         return null;
@@ -487,7 +487,7 @@ public sealed class RecorderSettingsDialog : Dialog
     {
         // Callers only reach this when _port is not an audio host; the cast expects it to be a
         // FileDevice.
-        var dlg = new MidiRouteSettingsDialog(am_app, (FileDevice)_port, cp);
+        var dlg = new SoundFontSelectDialog(am_app, (FileDevice)_port, cp);
         return dlg.DoModal();
     }
 
@@ -569,7 +569,7 @@ public sealed class RecorderSettingsDialog : Dialog
         UpdateUI();
 
         // Moves the opened source's link to its end position, using the duration it reports.
-        var dur = _port.GetLink().GetDuration();
-        _port.GetLink().SetPosition(dur);
+        var dur = _port.GetLink().GetLength();
+        _port.GetLink().SeekTo(dur);
     }
 }

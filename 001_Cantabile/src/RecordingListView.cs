@@ -65,7 +65,7 @@ public sealed class RecordingListView : LinearLayout, IListProvider, IProvideCom
             // After a move the moved row becomes the only selected, current row, so repeating move
             // up or down keeps acting on the same recording.
             _list.MoveItem(from, to);
-            _list.MoveCurrentItem(to, SelectMode.Deselect, true);
+            _list.MoveCurrentItem(to, SelectMode.Select, true);
         });
 
         _recordingList.AddItemChangedHandler((index, item) =>
@@ -107,10 +107,10 @@ public sealed class RecordingListView : LinearLayout, IListProvider, IProvideCom
             if (kk.CharCode=='A' && Keyboard.IsKeyPressed(KeyCodes.Ctrl) && _recordingList.GetRecordings().Count > 0)
             {
                 // Select all items
-                _list.MoveCurrentItem(0, SelectMode.Deselect, true);
+                _list.MoveCurrentItem(0, SelectMode.Select, true);
                 // Selects every row by setting the current row to 0 with the rest deselected, then
                 // extending the selection to the last row.
-                _list.MoveCurrentItem(_recordingList.GetRecordings().Count - 1, SelectMode.Select, true);
+                _list.MoveCurrentItem(_recordingList.GetRecordings().Count - 1, SelectMode.Extend, true);
                 return;
             }
         }
@@ -381,7 +381,7 @@ public sealed class RecordingListView : LinearLayout, IListProvider, IProvideCom
 
         // Racks are read from the current song each time the menu opens, so the entries follow the
         // song that is open now.
-        var providers = HostController.GetInstance().GetCurrentSong().GetRacks().OfType<MediaPlayerRack>().ToList();
+        var providers = HostController.GetInstance().GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().ToList();
         if (providers.Count > 0)
         {
             // Both file lookups are added for each recording, so one recording can add two

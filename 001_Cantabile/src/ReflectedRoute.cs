@@ -116,7 +116,7 @@ sealed class ReflectedRoute : HandlerBase, IAsyncHandler
         if (!_runOnUIThread)
             return null;
 
-        return context.Site().GetTaskScheduler();
+        return context.Site().GetScheduler();
     }
 
     private object ConvertArg(ParameterInfo p, string value)

@@ -22,7 +22,7 @@ sealed class ReflectionMemberBinder : DynamicBinderBase
 		_type=t;
 	}
 
-	public bool TryInvokeMethod(string name, object[] args, out object result)
+	public bool TryCallChild(string name, object[] args, out object result)
 	{
 		result = null;
 		// First tries an exact overload match on the runtime types of the arguments. A null
@@ -67,7 +67,7 @@ sealed class ReflectionMemberBinder : DynamicBinderBase
 		return true;
 	}
 
-	public bool TryGetMember(string name, out object result)
+	public bool TryGetChildValue(string name, out object result)
 	{
 		result = null;
 		// Properties are tried before fields. A binder built from a Type only sees static members,

@@ -26,7 +26,7 @@ internal sealed class ReplaceItemsCommand : ReversibleAction<SetListModel>
         route.GetSongs().ReplaceAll(_newRoute);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(SetListModel route)
+    public override void Revert(SetListModel route)
     {
         route.GetSongs().ReplaceAll(_oldState);
     }

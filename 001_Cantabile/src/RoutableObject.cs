@@ -280,7 +280,7 @@ public abstract class RoutableObject : IJsonWriting, ColorTarget
 			string oldName = m_name;
 			m_name = newName;
 			// oldName is passed so the host can re-key its lookup from the previous name.
-			GetHost().FireNameChanged(this, oldName);
+			GetHost().OnObjectRenamed(this, oldName);
 		}
 
 		OnChanged();
@@ -455,6 +455,20 @@ public abstract class RoutableObject : IJsonWriting, ColorTarget
 	public virtual void OnEnabling()
 	{
 	}
+
+	// Start of an engine batch (before Enable/OnUpdated), and after its connections are rewired (before commit)
+	public virtual void OnChanging()
+	{
+	}
+
+	public virtual void OnConnectionsChanged()
+	{
+	}
+
+	// Whether the object has MIDI / audio ports of its own for routing
+	public virtual bool HasMidiPorts => false;
+
+	public virtual bool HasAudioPorts => false;
 
 	public virtual void Enable()
 	{
@@ -765,4 +779,20 @@ public abstract class RoutableObject : IJsonWriting, ColorTarget
 	{
 		return false;
 	}
+
+	// The rack's fixed input/output port objects (rows 0 and 1) keep their place and name
+	public bool CanBeMoved()
+	{
+		return GetKind() != RoutableObjectKind.InputPortProvider && GetKind() != RoutableObjectKind.OutputPortProvider;
+	}
+
+	public bool CanBeRenamed()
+	{
+		return CanBeMoved();
+	}
+
+	// Overridden by objects that always persist / take part in routing
+	public virtual bool NeedsToBeSaved => false;
+
+	public virtual bool RoutingEnabled => false;
 }

@@ -55,11 +55,11 @@ public class RouteHandler
         for (int i = 0; i < parameters.Length; i++)
         {
             var p = parameters[i];
-            if (host.Options.ContainsKey(p.Name))
+            if (host.Options.Contains(p.Name))
             {
                 arguments[i] = BuildParameter(p, host.Options.Get<string>(p.Name));
             }
-            else if (_host.Options.ContainsKey(p.Name))
+            else if (_host.Options.Contains(p.Name))
             {
                 arguments[i] = BuildParameter(p, _host.Options.Get<string>(p.Name));
             }

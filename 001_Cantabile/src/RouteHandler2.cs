@@ -52,7 +52,7 @@ sealed class RouteHandler2 : HandlerBase, IAsyncHandler
             {
                 // Running on the site's scheduler lets the action execute where that scheduler
                 // runs it rather than on the request thread.
-                await Task.Factory.StartNew(() => immediateAction(request), CancellationToken.None, TaskCreationOptions.None, request.Site().GetTaskScheduler());
+                await Task.Factory.StartNew(() => immediateAction(request), CancellationToken.None, TaskCreationOptions.None, request.Site().GetScheduler());
             }
             else
             {
@@ -65,7 +65,7 @@ sealed class RouteHandler2 : HandlerBase, IAsyncHandler
             {
                 // StartNew with an async lambda returns a Task of Task; Unwrap makes the await
                 // wait for the inner work, not just its start.
-                await Task.Factory.StartNew(async () => await task(request), CancellationToken.None, TaskCreationOptions.None, request.Site().GetTaskScheduler()).Unwrap();
+                await Task.Factory.StartNew(async () => await task(request), CancellationToken.None, TaskCreationOptions.None, request.Site().GetScheduler()).Unwrap();
             }
             else
             {

@@ -145,7 +145,7 @@ static class RoutePatterns
 		// Numbered groups are skipped; only named aliases become options.
 		foreach (var groupName in re.GetGroupNames().Where(x => !char.IsDigit(x[0])))
 		{
-			rtn.Options.vbg<string>(groupName, groups[groupName].ToString());
+			rtn.Options.Set<string>(groupName, groups[groupName].ToString());
 		}
 
 		// Remember matched and unmatched parts

@@ -208,7 +208,7 @@ public sealed class RoutingPanel
                                 {
                                     InitItems = new MenuBase[]
                                     {
-                                        new MenuItem(Localizer.Localize(StringTable2.Get(-1952100964))) { id = "add_soundset", Clicked = (m) => HandleAddChannel() },
+                                        new MenuItem(Localizer.Localize(StringTable2.Get(-1952100964))) { CommandId = "add_soundset", Clicked = (m) => HandleAddChannel() },
                                         new MenuSeparator(),
                                         new MenuItem(Localizer.Localize(StringTable2.Get(-1952100935))) { Clicked = delegate {HandleAddMidiMapping(true); }, Hidden = !_view.IsPrimaryAllowed()},
                                         new MenuItem(Localizer.Localize(StringTable2.Get(-1952099747))) { Clicked = delegate {HandleAddNoteMapping(true); }, Hidden = !_view.IsSecondaryAllowed()},

@@ -159,8 +159,8 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
             _trackers.Clear();
             AudioEngine.GetCpuTimes(out _lastCpuTimes);
             AudioEngine.GetMemoryUsage(out _lastUsage);
-            _processId = _audioEngine.GetHostPlugin().hkb();
-            _threadId = _audioEngine.GetHostPlugin().hjy();
+            _processId = _audioEngine.GetHostPlugin().QuerySampleRate();
+            _threadId = _audioEngine.GetHostPlugin().QueryBufferSize();
             _sessionId = _audioEngine.GetOutputIndex();
             // Captured here on the calling thread, so completed samples come back to that thread.
             _synchronizationContext = SynchronizationContext.Current;

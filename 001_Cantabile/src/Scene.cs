@@ -171,7 +171,7 @@ public sealed class Scene
         });
         GetOwner().SetCurrentState(this);
         GetOwner().MarkModified(false, ModifySource.StateSaved);
-        HostController.GetInstance().GetAudioEngine().ShowMessage(string.Format(ExeResources.StateSaved, GetName()), LogLevel.Notice);
+        HostController.GetInstance().GetAudioEngine().RaiseLog(string.Format(ExeResources.StateSaved, GetName()), LogLevel.Notice);
     }
 
     /// <summary>

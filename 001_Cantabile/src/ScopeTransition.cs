@@ -18,11 +18,11 @@ internal sealed class ScopeTransition : ReversibleAction<RackDocument> {
     private string GetBindingName() {
         IBindingSource bindingSource = target as IBindingSource;
         if (bindingSource != null) {
-            return bindingSource.GetBindingName();
+            return bindingSource.__nd289ea480e73ac87b084f36e();
         }
         BindingSource source = (object)target as BindingSource;
         if (source != null) {
-            return source.GetInnerSource().GetBindingName();
+            return source.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e();
         }
         return null;
     }
@@ -53,7 +53,7 @@ internal sealed class ScopeTransition : ReversibleAction<RackDocument> {
         if (viewModel != null) {
             SongProject project = (object)document as SongProject;
             if (project != null) {
-                project.Metronome.RenameSource(oldQualifiedName, viewModel.GetQualifiedName());
+                project.Metronome.ReplaceMasterTransportId(oldQualifiedName, viewModel.GetQualifiedName());
             }
         }
     }
@@ -76,7 +76,7 @@ internal sealed class ScopeTransition : ReversibleAction<RackDocument> {
         if (viewModel != null) {
             SongProject project = (object)document as SongProject;
             if (project != null) {
-                project.Metronome.RenameSource(currentQualifiedName, viewModel.GetQualifiedName());
+                project.Metronome.ReplaceMasterTransportId(currentQualifiedName, viewModel.GetQualifiedName());
             }
         }
     }

@@ -45,15 +45,19 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
         _source = source;
     }
 
-    public string DescribeEnabled(bool enabled)
+    public string __n1e45798f8283c76fdcc6dc64(bool enabled)
     {
         return Localizer.Localize(StringTable2.cca(-1951926752));
     }
+
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() => Host;
 
     public IBindingSource Host
     {
         get { return _source; }
     }
+
+    string BindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
 
     public string Caption
     {
@@ -64,7 +68,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
     /// Yields nothing unless includeAdvanced is set. A point guarded by AppInfo.HasEdition appears
     /// only in editions with that feature.
     /// </summary>
-    public IEnumerable<BindingPoint> EnumerateBindingPoints(bool includeDynamic, bool includeAdvanced)
+    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeDynamic, bool includeAdvanced)
     {
         if (!includeAdvanced)
             yield break;
@@ -121,7 +125,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
     /// <summary>
     /// Only SongPosition has a range. Any other id throws, so call this only for Float points.
     /// </summary>
-    public FloatRange GetRange(int id)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
     {
         var command = (BindingCommand)id;
         if (command == BindingCommand.SongPosition)
@@ -132,7 +136,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
     /// <summary>
     /// Switches read back as 1 or 0. Ids without a case, such as the pure commands, throw.
     /// </summary>
-    public float GetValue(int id)
+    public float __n21ff4eb60e60b9be9ee6a447(int id)
     {
         switch ((BindingCommand)id)
         {
@@ -174,11 +178,11 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
             // Reports the position as a fraction of MaxPosition. For example, Position 250 with
             // MaxPosition 1000 gives 0.25.
             case BindingCommand.SongPosition:
-                double maxPosition = AppHost.Shell.iiw().kvi().MaxPosition;
+                double maxPosition = AppHost.Shell.iiw().GetVerticalScrollbar().MaxPosition;
                 // When MaxPosition is 0, return 0 instead of dividing by zero.
                 if (maxPosition == 0)
                     return 0f;
-                return (float)(AppHost.Shell.iiw().kvi().Position / maxPosition);
+                return (float)(AppHost.Shell.iiw().GetVerticalScrollbar().Position / maxPosition);
 
             default:
                 throw new NotImplementedException();
@@ -189,7 +193,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
     /// Switches go on when the value is above half and off otherwise. Commands act on every call,
     /// whatever the value.
     /// </summary>
-    public void ApplyValue(int id, float value, uint timestamp, int origin)
+    public void __n65a3c93ce8406ce44ad137a2(int id, float value, uint timestamp, int origin)
     {
         switch ((BindingCommand)id)
         {
@@ -206,25 +210,25 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
                 return;
 
             case BindingCommand.PageUp:
-                AppHost.Shell.iiw().kvi().OnScrollButton((Scrollbar.Button)3);
+                AppHost.Shell.iiw().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)3);
                 return;
 
             case BindingCommand.PageDown:
-                AppHost.Shell.iiw().kvi().OnScrollButton((Scrollbar.Button)5);
+                AppHost.Shell.iiw().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)5);
                 return;
 
             case BindingCommand.LineUp:
-                AppHost.Shell.iiw().kvi().OnScrollButton((Scrollbar.Button)2);
+                AppHost.Shell.iiw().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)2);
                 return;
 
             case BindingCommand.LineDown:
-                AppHost.Shell.iiw().kvi().OnScrollButton((Scrollbar.Button)4);
+                AppHost.Shell.iiw().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)4);
                 return;
 
             // Scales the 0 to 1 value back up to the scroll range. For example, 0.25 with
             // MaxPosition 1000 scrolls to 250.
             case BindingCommand.SongPosition:
-                AppHost.Shell.iiw().kvi().SetScrollPosition(AppHost.Shell.iiw().kvi().MaxPosition * value, true);
+                AppHost.Shell.iiw().GetVerticalScrollbar().SetScrollPosition(AppHost.Shell.iiw().GetVerticalScrollbar().MaxPosition * value, true);
                 return;
 
             // Above half runs the same command as ShowOverlay; otherwise it runs the same command

@@ -247,16 +247,16 @@ public sealed class SelectionManager
 
 	internal void Attach()
 	{
-		tracker.SetContainer(project.GetActivationContext().qxa());
-		project.GetActivationContext().qzx(tracker);
+		tracker.SetContainer(project.GetActivationContext().GetMainGraph());
+		project.GetActivationContext().SetClockSource(tracker);
 	}
 
 	internal void Detach()
 	{
 		// The context's tracker is cleared only if it is still this one, so another manager's
 		// tracker attached since is kept.
-		if (project.GetActivationContext().qzw() == tracker)
-			project.GetActivationContext().qzx(null);
+		if (project.GetActivationContext().GetClockSource() == tracker)
+			project.GetActivationContext().SetClockSource(null);
 		tracker.SetContainer(null);
 	}
 

@@ -20,7 +20,7 @@ public sealed class BoundLabel : Label
     public Action<Key> KeyPressed;
     public BoundLabel(string text = null)
     {
-        binding = HostController.GetInstance().GetAudioEngine().CreateBindingTemplate();
+        binding = HostController.GetInstance().GetAudioEngine().GetBindingTemplate();
         SetText(text);
     }
     public string GetText()
@@ -327,9 +327,8 @@ internal sealed class MidiSplitFilterItem : MidiFilterItem
             SetValueAndNotify(39, notesOnly = value);
         }
     }
-    public override string GetTitle
+    public override string GetTitle()
     {
-        get
         {
             // A zero mask matches no channel, so a separate title is shown.
             if (channelMask == 0u)

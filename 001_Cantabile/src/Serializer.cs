@@ -11,7 +11,7 @@ using System.Threading;
 /// Static front end over the JSON writer and reader. The defaults and the registered readers and
 /// writers are process-wide.
 /// </summary>
-internal static class Serializer
+internal static partial class Serializer
 {
     /// <summary>
     /// Sets the defaults (compact output, no nulls) and installs the resolvers before any

@@ -98,7 +98,7 @@ public sealed class SetListEditor : ColorTarget
             return true;
 
         // Check for any modified songs
-        return SaveSongs(HostController.GetInstance().GetDocumentStore().GetOpenSongs().OfType<SongProject>().Where(x => x.IsModifiedFlag()));
+        return SaveSongs(HostController.GetInstance().GetDocumentStore().GetItems().OfType<SongProject>().Where(x => x.IsModifiedFlag()));
     }
 
     public bool ConfirmSetListSave()
@@ -212,7 +212,7 @@ public sealed class SetListEditor : ColorTarget
                 // leaves no empty undo entry.
                 if (!undoStarted)
                 {
-                    SetList.GetHistory().StartTransaction(tracksList.Count == 1 ? Localizer.Localize(Strings.EditorInstance_Undo_AddSongToSetList) : Localizer.Localize(Strings.EditorInstance_Undo_AddMultipleSongsToSetList));
+                    SetList.GetHistory().BeginBatch(tracksList.Count == 1 ? Localizer.Localize(Strings.EditorInstance_Undo_AddSongToSetList) : Localizer.Localize(Strings.EditorInstance_Undo_AddMultipleSongsToSetList));
                     undoStarted = true;
                 }
 
@@ -228,7 +228,7 @@ public sealed class SetListEditor : ColorTarget
 
         if (undoStarted)
         {
-            SetList.GetHistory().CompleteTransaction();
+            SetList.GetHistory().EndBatch();
         }
 
         // Refresh set list
@@ -245,7 +245,7 @@ public sealed class SetListEditor : ColorTarget
         if (SetList == null)
             return CommandState.Hide;
 
-        if (!SetList.GetHistory().CanUndo())
+        if (!SetList.GetHistory().HasTop())
             return CommandState.Hide;
 
         return CommandState.Enabled;
@@ -257,7 +257,7 @@ public sealed class SetListEditor : ColorTarget
         if (SetList == null)
             return CommandState.Hide;
 
-        if (!SetList.GetHistory().CanRedo())
+        if (!SetList.GetHistory().HasForward())
             return CommandState.Hide;
 
         return CommandState.Enabled;
@@ -267,20 +267,20 @@ public sealed class SetListEditor : ColorTarget
     [Command("edit.undo")]
     void Editor_UndoEditor()
     {
-        SetList.GetHistory().Undo(SetList);
+        SetList.GetHistory().PopScreen(SetList);
     }
 
     [Command("edit.redo")]
     void Editor_RedoEditor()
     {
-        SetList.GetHistory().Redo(SetList);
+        SetList.GetHistory().GoForward(SetList);
     }
 
     [CommandText("edit.undo")]
     string Editor_UndoEditorText()
     {
-        if (SetList.GetHistory().CanUndo())
-            return string.Format(Localizer.Localize(Strings.EditorInstance_UndoEditor_Template), SetList.GetHistory().GetUndoLabel());
+        if (SetList.GetHistory().HasTop())
+            return string.Format(Localizer.Localize(Strings.EditorInstance_UndoEditor_Template), SetList.GetHistory().GetTopName());
         else
             return null;
     }
@@ -288,8 +288,8 @@ public sealed class SetListEditor : ColorTarget
     [CommandText("edit.redo")]
     string Editor_RedoEditorText()
     {
-        if (SetList.GetHistory().CanRedo())
-            return string.Format(Localizer.Localize(Strings.EditorInstance_RedoEditor_Template), SetList.GetHistory().GetRedoLabel());
+        if (SetList.GetHistory().HasForward())
+            return string.Format(Localizer.Localize(Strings.EditorInstance_RedoEditor_Template), SetList.GetHistory().GetForwardName());
         else
             return null;
     }
@@ -329,12 +329,12 @@ public sealed class SetListEditor : ColorTarget
         }
 
         // All removals share one transaction, so a single undo restores the whole selection.
-        SetList.GetHistory().StartTransaction(selectedEntities.Count == 1 ? Localizer.Localize(Strings.EditorInstance_Undo_DeleteSetListEntity) : Localizer.Localize(Strings.EditorInstance_Undo_DeleteMultipleSetListEntities));
+        SetList.GetHistory().BeginBatch(selectedEntities.Count == 1 ? Localizer.Localize(Strings.EditorInstance_Undo_DeleteSetListEntity) : Localizer.Localize(Strings.EditorInstance_Undo_DeleteMultipleSetListEntities));
         foreach (var e in selectedEntities)
         {
             SetList.RemoveSong(e);
         }
-        SetList.GetHistory().CompleteTransaction();
+        SetList.GetHistory().EndBatch();
     }
 
     [Command("edit.copy")]
@@ -387,7 +387,7 @@ public sealed class SetListEditor : ColorTarget
         // 13 and 14. The value is clamped, so at the top of the range it stops growing.
         int neatestProgramNumber = ProgramNumberConverter.GetNextProgramNumber(SetList.GetPlaylistItems().Select(x => x.GetBankedProgramNumber()));
 
-        SetList.GetHistory().StartTransaction(Strings.EditorInstance_Undo_Paste);
+        SetList.GetHistory().BeginBatch(Strings.EditorInstance_Undo_Paste);
 
         foreach (var entity in entitiesToPaste)
         {
@@ -403,7 +403,7 @@ public sealed class SetListEditor : ColorTarget
             SetList.InsertSong(insertLocation++, entity);
         }
 
-        SetList.GetHistory().CompleteTransaction();
+        SetList.GetHistory().EndBatch();
     }
 
     IEnumerable<int> GetSelectedIndicies()
@@ -435,9 +435,9 @@ public sealed class SetListEditor : ColorTarget
         set
         {
             // The colour change is recorded as one undo step covering every selected entry.
-            SetList.GetHistory().StartTransaction(Localizer.Localize(Strings.EditorInstance_Undo_PickSetListColor));
+            SetList.GetHistory().BeginBatch(Localizer.Localize(Strings.EditorInstance_Undo_PickSetListColor));
             EnumerableExtensions2.ForEach(GetSelectedEntities(), x => SetList.SetSongColor(x, value));
-            SetList.GetHistory().CompleteTransaction();
+            SetList.GetHistory().EndBatch();
         }
     }
 
@@ -579,13 +579,13 @@ public sealed class SetListEditor : ColorTarget
 
                 // The document store is told the new path so an open song keeps its document under
                 // the renamed file.
-                HostController.GetInstance().GetDocumentStore().RenameSong(song.GetSongFile(), newSongFile);
+                HostController.GetInstance().GetDocumentStore().RenameItem(song.GetSongFile(), newSongFile);
 
                 // Rename in set list
                 SetList.InsertSongWithCallback(song, () => song.SetSongFile(newSongFile));
                 // Undo history is dropped after a rename. The file move on disk is not part of it,
                 // and earlier steps would refer to the old path.
-                SetList.GetHistory().Clear();
+                SetList.GetHistory().Reset();
 
                 if (!string.IsNullOrEmpty(SetList.GetFilePath()))
                 {
@@ -676,12 +676,12 @@ public sealed class SetListEditor : ColorTarget
 
         // Only song entries take part. Breaks in the selection are ignored, and a selection
         // holding only breaks does nothing.
-        SetList.GetHistory().StartTransaction(songs.Count == 1 ? Localizer.Localize(Strings.EditorInstance_Undo_IncrementSingleSetListEntityProgramNumber) : Localizer.Localize(Strings.EditorInstance_Undo_IncrementMultipleSetListEntityProgramNumber));
+        SetList.GetHistory().BeginBatch(songs.Count == 1 ? Localizer.Localize(Strings.EditorInstance_Undo_IncrementSingleSetListEntityProgramNumber) : Localizer.Localize(Strings.EditorInstance_Undo_IncrementMultipleSetListEntityProgramNumber));
         foreach (SongEntry song in songs)
         {
             SetList.InsertItem(song, ProgramNumberConverter.AddClamped(song.GetBankedProgramNumber(), adjustment));
         }
-        SetList.GetHistory().CompleteTransaction();
+        SetList.GetHistory().EndBatch();
     }
 
     [Command("edit.sortByName")]
@@ -723,7 +723,7 @@ public sealed class SetListEditor : ColorTarget
 
         int programNumber = dlg.GetSelectedValue();
 
-        SetList.GetHistory().StartTransaction(Localizer.Localize(Strings.EditorInstance_Undo_ReassignProgramNumbers));
+        SetList.GetHistory().BeginBatch(Localizer.Localize(Strings.EditorInstance_Undo_ReassignProgramNumbers));
         foreach (var song in selectedSongs)
         {
             SetList.InsertItem(song, programNumber);
@@ -732,7 +732,7 @@ public sealed class SetListEditor : ColorTarget
             // value.
             programNumber = ProgramNumberConverter.AddClamped(song.GetBankedProgramNumber(), 1);
         }
-        SetList.GetHistory().CompleteTransaction();
+        SetList.GetHistory().EndBatch();
     }
 
 
@@ -890,7 +890,7 @@ public sealed class SetListEditor : ColorTarget
             string file = Path.ChangeExtension(SetList.GetFilePath(), Constants.VERIFY_SETLIST_EXPORT_EXTENSION);
             using (var wr = new StreamWriter(file))
             {
-                helper.GetLog().Save(wr);
+                helper.GetLog().WriteTo(wr);
             }
 
             Platform.OpenFile(file);
@@ -957,7 +957,7 @@ public sealed class SetListEditor : ColorTarget
                 {
                     // The transaction starts on the first selected item only, so an empty
                     // selection records nothing.
-                    SetList.GetHistory().StartTransaction(Localizer.Localize(Strings.EditorInstance_Undo_PasteSettings));
+                    SetList.GetHistory().BeginBatch(Localizer.Localize(Strings.EditorInstance_Undo_PasteSettings));
                     undoStarted = true;
                 }
 
@@ -980,7 +980,7 @@ public sealed class SetListEditor : ColorTarget
             }
 
             if(undoStarted)
-                SetList.GetHistory().CompleteTransaction();
+                SetList.GetHistory().EndBatch();
 
             // Re-marks the current song by path after the append.
             SetList.SetCurrentByName(HostController.GetInstance().GetCurrentSong().GetFilePath());

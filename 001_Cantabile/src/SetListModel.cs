@@ -88,7 +88,7 @@ public sealed class SetListModel : IJsonLoading, IJsonLoaded
         if (!AppInfo.HasEdition(FeatureFlag.Preload))
             return;
 
-        using (HostController.GetInstance().GetAudioEngine().AcquireLock())
+        using (HostController.GetInstance().GetAudioEngine().Lock())
         {
             try
             {
@@ -126,7 +126,7 @@ public sealed class SetListModel : IJsonLoading, IJsonLoaded
         if (!AppInfo.HasEdition(FeatureFlag.Preload))
             return;
 
-        using (HostController.GetInstance().GetAudioEngine().AcquireLock())
+        using (HostController.GetInstance().GetAudioEngine().Lock())
         {
             EnumerableExtensions2.ForEach(_songs, x => x.OnLoaded());
         }
@@ -163,7 +163,7 @@ public sealed class SetListModel : IJsonLoading, IJsonLoaded
         _loadingPath = filename;
         // KeepExisting merges into this instance, so the hooks wired in the constructor stay
         // attached.
-        Serializer.Load(filename, this, SerializeOptions.KeepExisting, null);
+        Serializer.Load(filename, this, SerializeOptions.KeepExisting);
         if (clearBusy)
             SetBusy(false);
         _loadingPath = null;
@@ -336,7 +336,7 @@ public sealed class SetListModel : IJsonLoading, IJsonLoaded
             item.ApplyConfig(null);
 
         if (HostController.GetInstance().GetCurrentSetList() == this)
-            HostController.GetInstance().GetAudioEngine().GetStatusNotifier().Notify(StringTable2.GetString(-1952064884));
+            HostController.GetInstance().GetAudioEngine().GetVariables().Notify(StringTable2.GetString(-1952064884));
     }
 
 
@@ -360,7 +360,7 @@ public sealed class SetListModel : IJsonLoading, IJsonLoaded
         item.SetOwner(null);
 
         if (HostController.GetInstance().GetCurrentSetList() == this)
-            HostController.GetInstance().GetAudioEngine().GetStatusNotifier().Notify(StringTable2.GetString(-1952064884));
+            HostController.GetInstance().GetAudioEngine().GetVariables().Notify(StringTable2.GetString(-1952064884));
     }
 
 
@@ -371,7 +371,7 @@ public sealed class SetListModel : IJsonLoading, IJsonLoaded
         SongMoved?.Invoke(fromIndex, toIndex);
 
         if (HostController.GetInstance().GetCurrentSetList() == this)
-            HostController.GetInstance().GetAudioEngine().GetStatusNotifier().Notify(StringTable2.GetString(-1952064867));
+            HostController.GetInstance().GetAudioEngine().GetVariables().Notify(StringTable2.GetString(-1952064867));
     }
 
 

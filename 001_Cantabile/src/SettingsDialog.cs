@@ -62,7 +62,7 @@ internal sealed class SettingsDialog : Dialog
         // target.
         if (focusedField != null)
         {
-            focusedField.Text = HostController.GetInstance().GetAudioEngine().qzn().qep(StringTable2.cca(-1952090937), null);
+            focusedField.Text = HostController.GetInstance().GetAudioEngine().GetBindingTemplate().Resolve(StringTable2.cca(-1952090937), null);
         }
     }
 

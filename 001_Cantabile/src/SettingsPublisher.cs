@@ -10,13 +10,13 @@ internal sealed class SettingsPublisher : RouteHandler
     {
         // A new delegate to the same instance method compares equal, so the one built in
         // OnFinished removes this handler.
-        HostController.GetInstance().GetAudioEngine().AddStateChangedHandler(new Action<bool>(OnEngineStateChanged));
+        HostController.GetInstance().GetAudioEngine().AddActiveListener(new Action<bool>(OnEngineStateChanged));
         base.OnBeforeInvoke();
     }
 
     public override void OnFinished()
     {
-        HostController.GetInstance().GetAudioEngine().RemoveStateChangedHandler(new Action<bool>(OnEngineStateChanged));
+        HostController.GetInstance().GetAudioEngine().RemoveActiveListener(new Action<bool>(OnEngineStateChanged));
         base.OnFinished();
     }
 

@@ -244,7 +244,7 @@ internal sealed class ShortcutOptionsPage : global::GuiKit.OptionsPage
 		public QuickController.Command GetSelectedCommand()
 		{
 			if (SelectedItem != null)
-				return SelectedItem.pin;
+				return SelectedItem.command;
 			// With nothing selected, this falls back to RepeatLastCommand rather than returning
 			// null.
 			return QuickController.Command.RepeatLastCommand;
@@ -252,7 +252,7 @@ internal sealed class ShortcutOptionsPage : global::GuiKit.OptionsPage
 
 		public void SelectCommand(QuickController.Command command)
 		{
-			SelectedItem = Items.FirstOrDefault(x => x.pin == command);
+			SelectedItem = Items.FirstOrDefault(x => x.command == command);
 		}
 	}
 

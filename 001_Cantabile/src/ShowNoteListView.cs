@@ -136,8 +136,8 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
         // Unregister document
         if (_document != null)
         {
-            _document.GetUndoManager().RemoveGroupStartedHandler(OnStartChanges);
-            _document.GetUndoManager().RemoveGroupEndedHandler(OnEndChanges);
+            _document.GetUndoManager().RemoveChanging(OnStartChanges);
+            _document.GetUndoManager().RemoveChanged(OnEndChanges);
             _document = null;
         }
 
@@ -164,8 +164,8 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
         // Register document
         if (_document != null)
         {
-            _document.GetUndoManager().AddGroupStartedHandler(OnStartChanges);
-            _document.GetUndoManager().AddGroupEndedHandler(OnEndChanges);
+            _document.GetUndoManager().AddChanging(OnStartChanges);
+            _document.GetUndoManager().AddChanged(OnEndChanges);
         }
 
         // Hookup new list
@@ -441,7 +441,7 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
         if (string.IsNullOrWhiteSpace(item.Text))
             return Size.Empty;
 
-        string text = HostController.GetInstance().GetAudioEngine().GetTokenProcessor().Process(item.Text, null);
+        string text = HostController.GetInstance().GetAudioEngine().GetBindingTemplate().Resolve(item.Text, null);
 
         Font font = new Font(item.FixedPitch ? GuiTheme.FontResourceName : GuiTheme.GetDefaultFontName(), item.FontSize, item.Bold);
 
@@ -680,12 +680,12 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
 
             // The whole paste is one undo step. Item i goes at nIndex + i, so the pasted notes
             // keep their clipboard order.
-            _collection.GetCommandQueue().BeginGroup(StringTable2.Get(-1952083519));
+            _collection.GetCommandQueue().BeginBatch(StringTable2.Get(-1952083519));
             for (int i = 0; i < set.Count; i++)
             {
                 _collection.Insert2(nIndex + i, set[i]);
             }
-            _collection.GetCommandQueue().EndGroup();
+            _collection.GetCommandQueue().EndBatch();
 
             // Restore focus
             AppHost.Shell.Activate();
@@ -696,14 +696,14 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
     [Command("edit.delete")]
     void OnDelete()
     {
-        _collection.GetCommandQueue().BeginGroup(Localizer.Localize(StringTable2.Get(-1952083467)));
+        _collection.GetCommandQueue().BeginBatch(Localizer.Localize(StringTable2.Get(-1952083467)));
         // The selection is snapshotted first, because each removal changes the indexes that
         // GetSelectedItems reads through.
         foreach (var v in GetSelectedItems().ToList())
         {
             _collection.Remove2(v);
         }
-        _collection.GetCommandQueue().EndGroup();
+        _collection.GetCommandQueue().EndBatch();
     }
 
     /// <summary>
@@ -811,7 +811,7 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
             title = Localizer.Localize(StringTable2.Get(-1952179625));
         }
 
-        _collection.GetCommandQueue().BeginGroup(title);
+        _collection.GetCommandQueue().BeginBatch(title);
         foreach (var item in items.ToList())
         {
             if (item.Hidden != hidden)
@@ -819,7 +819,7 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
                 _collection.Modify(item, () => item.Hidden = hidden);
             }
         }
-        _collection.GetCommandQueue().EndGroup();
+        _collection.GetCommandQueue().EndBatch();
     }
 
     public override void OnContextMenu(PointerKind kind, View source, Vector? loc)
@@ -928,7 +928,7 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
         // Several items become a single undo step. A single move is already one step on its own.
         if (items.Count > 1)
         {
-            _document.GetUndoManager().BeginGroup(StringTable2.Get(-1952179479));
+            _document.GetUndoManager().BeginBatch(StringTable2.Get(-1952179479));
         }
 
         // The view's drop index counts only visible notes, while Move2 needs an index into the
@@ -971,16 +971,16 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
 
         if (items.Count > 1)
         {
-            _document.GetUndoManager().EndGroup();
+            _document.GetUndoManager().EndBatch();
         }
     }
 
-    bool IBindingHost.IsBindingSuspended()
+    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
     {
         return false;
     }
 
-    object IBindingHost.GetBoundObject()
+    object IBindingHost.__n2199850ec9b582bccaaf36a4()
     {
         return GetSingleSelectedItem();
     }
@@ -1020,12 +1020,12 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
             }
             set
             {
-                _collection.GetCommandQueue().BeginGroup(Localizer.Localize(StringTable2.Get(-1952181200)));
+                _collection.GetCommandQueue().BeginBatch(Localizer.Localize(StringTable2.Get(-1952181200)));
                 foreach (var item in _items.ToList())
                 {
                     _collection.Modify(item, () => item.TextColor = value);
                 }
-                _collection.GetCommandQueue().EndGroup();
+                _collection.GetCommandQueue().EndBatch();
             }
         }
     }
@@ -1065,12 +1065,12 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
             }
             set
             {
-                _collection.GetCommandQueue().BeginGroup(Localizer.Localize(StringTable2.Get(-1952181233)));
+                _collection.GetCommandQueue().BeginBatch(Localizer.Localize(StringTable2.Get(-1952181233)));
                 foreach (var item in _items.ToList())
                 {
                     _collection.Modify(item, () => item.BackgroundColor = value);
                 }
-                _collection.GetCommandQueue().EndGroup();
+                _collection.GetCommandQueue().EndBatch();
             }
         }
     }

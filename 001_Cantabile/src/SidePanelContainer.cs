@@ -170,7 +170,15 @@ public sealed class SidePanelView : ChannelPanel, IBindingHost
     {
         return (monitorListPanel);
     }
-    bool IBindingHost.IsBindingEnabled()
+    /// <summary>
+    /// No tab here lists racks; racks are objects of the song, so this is the object list of the
+    /// song shown in the workspace's main rack pane.
+    /// </summary>
+    public TrackTreeView GetRackList()
+    {
+        return SuperviewOfType<WorkspaceLayout>().GetSidebarPanel().GetMainPane().RoutingPanel;
+    }
+    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
     {
         return true;
     }
@@ -282,14 +290,12 @@ public abstract class MixerChannelBase : MonitorItemBase, IChannelCollection, Pe
                 break;
         }
     }
-    public override bool IsRunning
+    public override bool IsRunning()
     {
-        get
-        {
-            return (false);
-        }
+        return (false);
     }
-    public override bool IsMidiModule
+    public override bool IsInput() => IsMidiModule;
+    public bool IsMidiModule
     {
         get
         {
@@ -303,7 +309,7 @@ public abstract class MixerChannelBase : MonitorItemBase, IChannelCollection, Pe
             return (this is MidiRoutingPlugin);
         }
     }
-    public ConfigurationBase CreateChannelItem()
+    public ConfigurationBase CreateItem()
     {
         return (new AssignmentMap());
     }
@@ -312,7 +318,7 @@ public abstract class MixerChannelBase : MonitorItemBase, IChannelCollection, Pe
         writer.WriteKey("providerType");
         writer.WriteStringLiteral(this is MidiRouterNode ? "AudioDeviceProvider" : "AutomationGroupProvider");
     }
-    IEnumerable<ConfigurationBase> IChannelCollection.GetExportChildren()
+    IEnumerable<ConfigurationBase> IChannelCollection.GetItems()
     {
         return (channels);
     }
@@ -320,7 +326,7 @@ public abstract class MixerChannelBase : MonitorItemBase, IChannelCollection, Pe
     /// Replaces, not merges, the list; Cast throws on a child that is not an AssignmentMap, after
     /// the list has already been cleared.
     /// </summary>
-    void IChannelCollection.ImportChildren(IEnumerable<ConfigurationBase> children)
+    void IChannelCollection.SetItems(IEnumerable<ConfigurationBase> children)
     {
         channels.Clear();
         channels.AddRange(children.Cast<AssignmentMap>());

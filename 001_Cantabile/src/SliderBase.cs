@@ -13,7 +13,7 @@ abstract class SliderBase : AttachableObject, ILabelSource
         MakeArgument(1, _setValueHandler);
     }
 
-    IntPtr ILabelSource.GetLabelHandle()
+    IntPtr ILabelSource.GetNativeHandle()
     {
         return MakeArgument(0);
     }

@@ -28,7 +28,7 @@ public sealed class SlotNode : AttachableObject, IClockDevice
     public void SetActive(bool value)
     {
         _active = value;
-        SetOption(1, value);
+        MakeArgument(1, value);
     }
 
     public HostTransport GetTarget()
@@ -40,7 +40,7 @@ public sealed class SlotNode : AttachableObject, IClockDevice
     {
         _target = value;
         // A null target clears the native option with a zero handle.
-        SetOption(0, value == null ? IntPtr.Zero : value.GetHandle());
+        MakeArgument(0, value == null ? IntPtr.Zero : value.GetHandle());
     }
 
     public ObservableList2<IClockDevice> GetObservers()

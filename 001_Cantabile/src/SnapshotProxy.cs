@@ -53,7 +53,7 @@ internal sealed class SnapshotProxy : azc, IItemSource, IDisposable
 
     public bool IsFrozen() => _frozen;
 
-    public IReadOnlyList<SamplingProfiler.SampleRecord> GetItems()
+    public IReadOnlyList<SamplingProfiler.SampleRecord> GetHistory()
     {
         if (!_frozen)
             return _source.GetItems();
@@ -64,18 +64,18 @@ internal sealed class SnapshotProxy : azc, IItemSource, IDisposable
     /// Timestamp, revision and priority always come from the live source, even while frozen, so
     /// they may disagree with the snapshot.
     /// </summary>
-    public long GetTimestamp() => _source.GetTimestamp();
+    public long GetStartTimestamp() => _source.GetTimestamp();
 
-    public long GetRevision() => _source.GetRevision();
+    public long GetFrequency() => _source.GetRevision();
 
-    public int GetPriority() => _source.GetPriority();
+    public int GetProcessorCount() => _source.GetPriority();
 
-    public void AddItemListener(Action<SamplingProfiler.SampleRecord> handler)
+    public void AddSampleHandler(Action<SamplingProfiler.SampleRecord> handler)
     {
         ItemAdded += handler;
     }
 
-    public void RemoveItemListener(Action<SamplingProfiler.SampleRecord> handler)
+    public void RemoveSampleHandler(Action<SamplingProfiler.SampleRecord> handler)
     {
         ItemAdded -= handler;
     }

@@ -47,7 +47,7 @@ public sealed class SongEntry : ColoredItemBase
     /// </summary>
     internal override void ApplyConfig(IChainListener listener)
     {
-        this.document = HostController.GetInstance().GetDocumentStore().rqv<SongProject>(this.GetSongFile(), listener);
+        this.document = HostController.GetInstance().GetDocumentStore().AcquireItem<SongProject>(this.GetSongFile(), listener);
         this.document.AddModifiedHandler(this.OnModifiedChanged);
         this.SetReady(this.document.IsModifiedFlag());
     }
@@ -93,7 +93,7 @@ public sealed class SongEntry : ColoredItemBase
         {
             this.document.RemoveModifiedHandler(this.OnModifiedChanged);
 
-            HostController.GetInstance().GetDocumentStore().rra(this.document, null);
+            HostController.GetInstance().GetDocumentStore().ReleaseItem(this.document, null);
 
             this.document = null;
             this.SetReady(false);
@@ -111,7 +111,7 @@ public sealed class SongEntry : ColoredItemBase
         this.ApplyConfig(null);
         if (previous != null)
         {
-            HostController.GetInstance().GetDocumentStore().rra(previous, null);
+            HostController.GetInstance().GetDocumentStore().ReleaseItem(previous, null);
         }
 
         this.SetReady(this.document != null && this.document.IsModifiedFlag());

@@ -150,9 +150,9 @@ public sealed class SongProject : RackDocument
     internal override void OnStateSaving()
     {
         base.OnStateSaving();
-        if (this.GetActivationContext() != null && this.GetActivationContext().GetPendingState() != null)
+        if (this.GetActivationContext() != null && this.GetActivationContext().GetAudioCore() != null)
         {
-            this.GetActivationContext().GetPendingState().Commit();
+            this.GetActivationContext().GetAudioCore().Commit();
         }
     }
 
@@ -210,9 +210,9 @@ public sealed class SongProject : RackDocument
         // against the old or half-reset state.
         if (this.GetChangeBatch() != null)
         {
-            HostController.GetInstance().GetAudioEngine().GetScheduler().Flush();
+            HostController.GetInstance().GetAudioEngine().GetDispatcher().Flush();
             this.OnReset();
-            HostController.GetInstance().GetAudioEngine().GetScheduler().Flush();
+            HostController.GetInstance().GetAudioEngine().GetDispatcher().Flush();
         }
         foreach (var host in this.GetObjects().OfType<RackHost2>())
         {
@@ -260,7 +260,7 @@ public sealed class SongProject : RackDocument
         }
         // Compacting and committing afterwards keeps the automatic loads out of the undo history
         // and off the modified flag.
-        this.GetUndoManager().Compact();
+        this.GetUndoManager().Reset();
         this.CommitModified();
     }
 
@@ -281,7 +281,7 @@ public sealed class SongProject : RackDocument
         var toSave = this.GetObjects().OfType<RackHost2>().Where(o => o.GetLoadedRack() != null);
         foreach (var o in toSave)
         {
-            o.GetLoadedRack().Save();
+            o.GetLoadedRack().SaveIfModified();
         }
     }
 
@@ -303,11 +303,11 @@ public sealed class SongProject : RackDocument
     }
 
     /// <summary>
-    /// The metronome's pending state is committed first so the base refresh sees it.
+    /// The metronome's transport is rewound first, as the base rewinds the media players.
     /// </summary>
     public override void RefreshStates()
     {
-        ((IViewModel)this.Metronome).GetPendingState().Commit();
+        ((IViewModel)this.Metronome).__n7d23cc72b56fa06b242692ea().Rewind();
         base.RefreshStates();
     }
 

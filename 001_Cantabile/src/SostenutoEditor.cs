@@ -38,8 +38,8 @@ public sealed class SostenutoEditor : MappingEditorBase
 		_content.ChannelMask = _channelMask.ChannelMask;
 	}
 
-	public override void OnChildChanged(View control, MidiMessage message)
+	public override void ApplyMidiMessage(View control, MidiMessage message)
 	{
-		base.OnChildChanged(control, message);
+		base.ApplyMidiMessage(control, message);
 	}
 }

@@ -129,7 +129,7 @@ public sealed class SourceEditorPanel : MappingEditorBase
     /// Messages aimed at the controller box are dropped so the destination controller is not
     /// overwritten; other views use the base handling.
     /// </summary>
-    public override void __nc712693937cd2fcea523c153(View v, MidiMessage message)
+    public override void ApplyMidiMessage(View v, MidiMessage message)
     {
         if (v == _controller)
         {
@@ -137,7 +137,7 @@ public sealed class SourceEditorPanel : MappingEditorBase
         }
         else
         {
-            base.__nc712693937cd2fcea523c153(v, message);
+            base.ApplyMidiMessage(v, message);
         }
     }
 

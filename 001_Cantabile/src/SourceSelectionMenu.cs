@@ -34,12 +34,12 @@ public sealed class SourceSelectionMenu : Menu
 
         // Insert and binding assignment share one undo transaction, so a single undo removes both;
         // the label differs for one or several bindings.
-        _list.GetUndoManager().BeginTransaction(_bindings.Count() > 1 ? Localizer.Localize(StringTable2.Get(-1952085291)) : Localizer.Localize(StringTable2.Get(-1952129688)));
+        _list.GetUndoManager().BeginBatch(_bindings.Count() > 1 ? Localizer.Localize(StringTable2.Get(-1952085291)) : Localizer.Localize(StringTable2.Get(-1952129688)));
         // The index -1 is passed both for insertion and for assignment; a cancelled add dialog
         // returns before any transaction opens.
         _list.Insert(-1, item);
         _list.AssignBindings(_bindings, item, -1);
-        _list.GetUndoManager().EndTransaction();
+        _list.GetUndoManager().EndBatch();
     }
 
     public override void OnContainedItemClicked(MenuItem menuItem)

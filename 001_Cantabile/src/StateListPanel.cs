@@ -129,8 +129,8 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
             _theRack.UnsubscribeStateLocked(rack_UpdateActiveState);
             _theRack.UnsubscribeContentsChanged(rack_ReloadAll);
             _theRack.UnsubscribeCurrentStateChanged(rack_UpdateState);
-            _theRack.GetUndoManager().UnsubscribeStartUpdates(rack_StartUpdates);
-            _theRack.GetUndoManager().UnsubscribeEndUpdates(rack_EndUpdates);
+            _theRack.GetUndoManager().RemoveChanging(rack_StartUpdates);
+            _theRack.GetUndoManager().RemoveChanged(rack_EndUpdates);
 
             // Save state
             _theRack.SetCustomData(GetViewStateKey() + ".ViewState", _listView.ViewState);
@@ -148,8 +148,8 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
             _theRack.SubscribeStateLocked(rack_UpdateActiveState);
             _theRack.SubscribeContentsChanged(rack_ReloadAll);
             _theRack.SubscribeCurrentStateChanged(rack_UpdateState);
-            _theRack.GetUndoManager().SubscribeStartUpdates(rack_StartUpdates);
-            _theRack.GetUndoManager().SubscribeEndUpdates(rack_EndUpdates);
+            _theRack.GetUndoManager().AddChanging(rack_StartUpdates);
+            _theRack.GetUndoManager().AddChanged(rack_EndUpdates);
         }
 
         // The list is rebuilt before selecting or restoring view state so indices refer to the new
@@ -159,7 +159,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
         if (_theRack != null)
         {
             // Select the first item
-            _listView.MoveCurrentItem(0, SelectMode.Focus, true);
+            _listView.MoveCurrentItem(0, SelectMode.Move, true);
 
             // Restored view state is applied after the default selection so a saved position
             // overrides selecting the first row.
@@ -224,7 +224,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
             // of the range.
             if (key.CharCode == 'A' && Keyboard.IsKeyPressed(17) && _theRack != null && _theRack.GetStates().Count > 0)
             {
-                _listView.MoveCurrentItem(0, SelectMode.Replace, true);
+                _listView.MoveCurrentItem(0, SelectMode.Select, true);
                 // The range stops at Count - 1, not the list's item count, to exclude the
                 // new-state row.
                 _listView.MoveCurrentItem(_theRack.GetStates().Count - 1, SelectMode.Extend, true);
@@ -323,7 +323,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
             }
 
             // Replace makes the active state the sole selection, discarding any multi-selection.
-            _listView.MoveCurrentItem(index, SelectMode.Replace, true);
+            _listView.MoveCurrentItem(index, SelectMode.Select, true);
 
         }
 
@@ -423,32 +423,32 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
     [CommandState("edit.undo")]
     CommandState CanUndoCommand()
     {
-        return !_theRack.GetUndoManager().CanUndo() ? CommandState.Disabled : CommandState.Enabled;
+        return !_theRack.GetUndoManager().HasTop() ? CommandState.Disabled : CommandState.Enabled;
     }
 
     [CommandState("edit.redo")]
     CommandState CanRedoCommand()
     {
-        return !_theRack.GetUndoManager().CanRedo() ? CommandState.Disabled : CommandState.Enabled;
+        return !_theRack.GetUndoManager().HasForward() ? CommandState.Disabled : CommandState.Enabled;
     }
     [Command("edit.undo")]
     void UndoCommand()
     {
-        _theRack.GetUndoManager().Undo(_theRack);
+        _theRack.GetUndoManager().PopScreen(_theRack);
     }
 
     [Command("edit.redo")]
     void RedoCommand()
     {
-        _theRack.GetUndoManager().Redo(_theRack);
+        _theRack.GetUndoManager().GoForward(_theRack);
     }
 
     [CommandText("edit.undo")]
     string UndoTextCommand()
     {
-        if (_theRack.GetUndoManager().CanUndo())
+        if (_theRack.GetUndoManager().HasTop())
         {
-            return string.Format(Localizer.Localize(Strings.StateListView.CommandUndo), _theRack.GetUndoManager().GetUndoDescription());
+            return string.Format(Localizer.Localize(Strings.StateListView.CommandUndo), _theRack.GetUndoManager().GetTopName());
         }
         return null;
     }
@@ -456,9 +456,9 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
     [CommandText("edit.redo")]
     string RedoTextCommand()
     {
-        if (_theRack.GetUndoManager().CanRedo())
+        if (_theRack.GetUndoManager().HasForward())
         {
-            return string.Format(Localizer.Localize(Strings.StateListView.CommandRedo), _theRack.GetUndoManager().GetRedoDescription());
+            return string.Format(Localizer.Localize(Strings.StateListView.CommandRedo), _theRack.GetUndoManager().GetForwardName());
         }
         return null;
     }
@@ -502,14 +502,14 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
     void DeleteStates(List<Scene> states)
     {
         // All removals are bracketed in one undo change so the whole deletion undoes in one step.
-        _theRack.GetUndoManager().StartChange(states.Count == 1 ? Localizer.Localize(Strings.StateListView.CommandUndoDeleteState) : Localizer.Localize(Strings.StateListView.CommandUndoDeleteStates));
+        _theRack.GetUndoManager().BeginBatch(states.Count == 1 ? Localizer.Localize(Strings.StateListView.CommandUndoDeleteState) : Localizer.Localize(Strings.StateListView.CommandUndoDeleteStates));
 
         foreach (var state in states)
         {
             _theRack.RemoveState(state);
         }
 
-        _theRack.GetUndoManager().CompleteChange();
+        _theRack.GetUndoManager().EndBatch();
     }
 
     /// <summary>
@@ -586,10 +586,10 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
 
         set
         {
-            _theRack.GetUndoManager().StartChange(Localizer.Localize(Strings.StateListView.CommandUndoSetStateColor));
+            _theRack.GetUndoManager().BeginBatch(Localizer.Localize(Strings.StateListView.CommandUndoSetStateColor));
             // All colour changes go into one undo step.
             EnumerableExtensions2.ForEach(CurrentSelection, x => _theRack.SetStateColor(x, value));
-            _theRack.GetUndoManager().CompleteChange();
+            _theRack.GetUndoManager().EndBatch();
         }
     }
 
@@ -666,11 +666,11 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
         if (!dlg.DoModal())
             return;
 
-        _theRack.GetUndoManager().StartChange(Strings.StateListView.UndoPropertiesTitle);
+        _theRack.GetUndoManager().BeginBatch(Strings.StateListView.UndoPropertiesTitle);
         // Name, number and reset flag, then the lock flag, are grouped in one undo step.
         _theRack.UpdateStateProperties(state, dlg.GetName(), dlg.GetCount(), dlg.IsFirstChecked());
         _theRack.SetStateBypassed(state, dlg.IsSecondChecked());
-        _theRack.GetUndoManager().CompleteChange();
+        _theRack.GetUndoManager().EndBatch();
     }
 
     [CommandText("edit.rename")]
@@ -727,7 +727,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
         if (occurrences.Count == 0)
             return;
 
-        _theRack.GetUndoManager().StartChange(occurrences.Count == 1 ? Localizer.Localize(Strings.StateListView.UndoStateProgramNumberSingle) : Localizer.Localize(Strings.StateListView.UndoStateProgramNumberMultiple));
+        _theRack.GetUndoManager().BeginBatch(occurrences.Count == 1 ? Localizer.Localize(Strings.StateListView.UndoStateProgramNumberSingle) : Localizer.Localize(Strings.StateListView.UndoStateProgramNumberMultiple));
 
         foreach (var o in occurrences)
         {
@@ -736,7 +736,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
             _theRack.SetStateNumber(o, ProgramNumberConverter.AddClamped(o.GetBankedProgramNumber(), delta));
         }
 
-        _theRack.GetUndoManager().CompleteChange();
+        _theRack.GetUndoManager().EndBatch();
     }
 
     [Command("edit.sortByName")]
@@ -779,7 +779,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
 
         int num = dlg.GetSelectedValue();
 
-        _theRack.GetUndoManager().StartChange(Localizer.Localize(Strings.StateListView.UndoReassignProgramNumbers));
+        _theRack.GetUndoManager().BeginBatch(Localizer.Localize(Strings.StateListView.UndoReassignProgramNumbers));
 
         foreach (var state in selected)
         {
@@ -789,7 +789,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
             num = ProgramNumberConverter.AddClamped(state.GetBankedProgramNumber(), 1);
         }
 
-        _theRack.GetUndoManager().CompleteChange();
+        _theRack.GetUndoManager().EndBatch();
     }
 
     public override void OnContextMenu(PointerKind pointer, View sender, Vector? pos)
@@ -853,7 +853,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
         }
     }
 
-    public bool ChangeProgramNumber(string text)
+    public bool __n746bf2608d35882bfeb7aded(string text)
     {
         int index = GetCurrentSelectedItem();
         if (index < 0)
@@ -940,13 +940,13 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
             return;
 
         string txt = string.Format(Strings.StateListView.StatesLockUndo, newState ? Localizer.Localize(Strings.StateListView.VerbLock) : Localizer.Localize(Strings.StateListView.VerbUnlock), states.Count == 1 ? Localizer.Localize(Strings.StateListView.NounState) : Localizer.Localize(Strings.StateListView.NounStates));
-        _theRack.GetUndoManager().StartChange(txt);
+        _theRack.GetUndoManager().BeginBatch(txt);
 
         foreach (var state in states)
         {
             _theRack.SetStateBypassed(state, newState);
         }
-        _theRack.GetUndoManager().CompleteChange();
+        _theRack.GetUndoManager().EndBatch();
     }
 
     [Command("edit.locked")]
@@ -971,7 +971,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
         return _theRack;
     }
 
-    string ITitled.GetTabKey()
+    string ITitled.GetTitle()
     {
         if (_theRack == null)
             return null;
@@ -1160,7 +1160,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
         // as one step.
         if (moving.Count > 1)
         {
-            _theRack.GetUndoManager().StartChange(Strings.StateListView.CommandUndoMove);
+            _theRack.GetUndoManager().BeginBatch(Strings.StateListView.CommandUndoMove);
         }
         // Each state's index is looked up again on every pass because the previous ReorderState
         // has already shifted positions; the captured indices in items would be stale after the
@@ -1181,7 +1181,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
         }
         if (moving.Count > 1)
         {
-            _theRack.GetUndoManager().CompleteChange();
+            _theRack.GetUndoManager().EndBatch();
         }
     }
 

@@ -20,19 +20,19 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 	public SurfaceBinding(HostController hostController)
 	{
 		_hostController = hostController;
-		_hostController.GetAudioEngine().AddChannelsLoadedHandler(OnChannelsLoaded);
-		_hostController.GetAudioEngine().AddChannelsUnloadingHandler(OnChannelsUnloading);
-		_hostController.GetAudioEngine().AddMasterInputGainChangedHandler(OnMasterInputGainChanged);
-		_hostController.GetAudioEngine().AddMasterOutputGainChangedHandler(OnMasterOutputGainChanged);
+		_hostController.GetAudioEngine().AddStartedHandler(OnChannelsLoaded);
+		_hostController.GetAudioEngine().AddStoppingHandler(OnChannelsUnloading);
+		_hostController.GetAudioEngine().AddMasterInputGainHandler(OnMasterInputGainChanged);
+		_hostController.GetAudioEngine().AddMasterOutputGainHandler(OnMasterOutputGainChanged);
 		// Channels may already be loaded before construction; without this call they would get no
 		// change handler until the next load.
-		if (_hostController.GetAudioEngine().AreChannelsLoaded())
+		if (_hostController.GetAudioEngine().IsRunning())
 			OnChannelsLoaded();
 	}
 
 	private void OnChannelsLoaded()
 	{
-		foreach (MixerChannelBase channel in _hostController.GetAudioEngine().GetAllChannels())
+		foreach (MixerChannelBase channel in _hostController.GetAudioEngine().EnumerateAudioPorts())
 		{
 			channel.AddChangeHandler(OnChannelChanged);
 		}
@@ -44,7 +44,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 	/// </summary>
 	private void OnChannelsUnloading()
 	{
-		foreach (MixerChannelBase channel in _hostController.GetAudioEngine().GetAllChannels())
+		foreach (MixerChannelBase channel in _hostController.GetAudioEngine().EnumerateAudioPorts())
 		{
 			channel.RemoveChangeHandler(OnChannelChanged);
 		}
@@ -63,46 +63,48 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 			_feedbackQueue.Notify(id);
 	}
 
-	string IBindingSource.GetDisplayName()
+	string IBindingSource.__nd289ea480e73ac87b084f36e()
 	{
 		return StringTable2.Get(-1952061641);
 	}
 
-	string IBindingSource.Caption => Caption;
+	string IBindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
 
-	IEnumerable<string> IBindingSource.EnumeratePaths()
+	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
 	{
 		yield break;
 	}
 
-	bool IBindingSource.HasMasterFlag()
+	bool IBindingSource.__n7b1c92a38126d36a3ff79155()
 	{
 		return AppInfo.HasEdition(FeatureFlag.GainBindings);
 	}
 
-	bool IBindingSource.IsAlwaysEnabled()
+	bool IBindingSource.__nc33d0a79aac608246642db13()
 	{
 		return true;
 	}
 
-	int IBindingSource.GetZero()
+	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
 	{
 		return 0;
 	}
 
-	BindingSource IBindingSource.BindIndices(int[] indices)
+	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
 	{
 		return this;
 	}
 
-	IBindingSource BindingSource.GetSurface()
+	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
 	{
 		return this;
 	}
+
+	string BindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
 
 	public string Caption => Localizer.Localize(StringTable2.Get(-1952061479));
 
-	public string FormatCaption(bool compact)
+	public string __n1e45798f8283c76fdcc6dc64(bool compact)
 	{
 		return Localizer.Localize(StringTable2.Get(-1952061499));
 	}
@@ -111,19 +113,19 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 	/// Ids 0 and 1 are fixed for master output and master input; channel ids start at 1000 so the
 	/// two ranges never overlap.
 	/// </summary>
-	public IEnumerable<BindingPoint> EnumerateBindingPoints(bool add_listener, bool add_notifier)
+	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool add_listener, bool add_notifier)
 	{
 		yield return new BindingPoint(0, InterfaceText.BindingList_GainLevel_MasterOutputGain, Localizer.Localize(InterfaceText.BindingList_GainLevel_MasterOutputGain), BindingPointKind.GainLevel, BindingPointParameterKind.None);
 		yield return new BindingPoint(1, InterfaceText.BindingList_GainLevel_MasterInputGain, Localizer.Localize(InterfaceText.BindingList_GainLevel_MasterInputGain), BindingPointKind.GainLevel, BindingPointParameterKind.None);
 
 		// Only enabled channels are listed, but each call still gives an id to every channel it
 		// meets.
-		foreach (var ii in _hostController.GetAudioEngine().RouterNodes.Where(x => x.Enabled))
+		foreach (var ii in _hostController.GetAudioEngine().AudioInputPorts.Where(x => x.Enabled))
 		{
 			yield return new BindingPoint(GetItemId(ii), string.Format(InterfaceText.BindingList_GainLevel_AudioEngine, ii.Name), string.Format(InterfaceText.BindingList_GainLevel_AudioEngine, ii.Name), BindingPointKind.GainLevel, BindingPointParameterKind.None);
 		}
 
-		foreach (var i in _hostController.GetAudioEngine().RoutingPlugins.Where(x => x.Enabled))
+		foreach (var i in _hostController.GetAudioEngine().AudioOutputPorts.Where(x => x.Enabled))
 		{
 			yield return new BindingPoint(GetItemId(i), string.Format(InterfaceText.BindingList_GainLevel_EffectPlugin, i.Name), string.Format(InterfaceText.BindingList_GainLevel_EffectPlugin, i.Name), BindingPointKind.GainLevel, BindingPointParameterKind.None);
 		}
@@ -134,13 +136,15 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		yield break;
 	}
 
+	SubscriptionTable IBindingRangeProvider.Notifier() => FeedbackQueue;
+
 	public SubscriptionTable FeedbackQueue => _feedbackQueue;
 
 	/// <summary>
 	/// Ids 0 and 1 are cast onto GainItem; any other id is looked up as a channel, and unknown or
 	/// missing channels are ignored.
 	/// </summary>
-	public void SetValue(int itemId, float value, uint flags, int source)
+	public void __n65a3c93ce8406ce44ad137a2(int itemId, float value, uint flags, int source)
 	{
 		switch ((GainItem)itemId)
 		{
@@ -167,7 +171,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 	/// </summary>
 	private int GetItemId(MixerChannelBase channel)
 	{
-		string path = string.Format(StringTable2.Get(-1952068437), channel.IsRouterNode() ? StringTable2.Get(-1952061468) : StringTable2.Get(-1952061454), channel.Name);
+		string path = string.Format(StringTable2.Get(-1952068437), channel.IsInput() ? StringTable2.Get(-1952061468) : StringTable2.Get(-1952061454), channel.Name);
 		int id;
 		if (IdsByPath.TryGetValue(path, out id))
 			return id;
@@ -198,12 +202,12 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		string name;
 		if (path.StartsWith(StringTable2.Get(-1952061468)))
 		{
-			channels = _hostController.GetAudioEngine().RouterNodes;
+			channels = _hostController.GetAudioEngine().AudioInputPorts;
 			name = path.Substring(3);
 		}
 		else
 		{
-			channels = _hostController.GetAudioEngine().RoutingPlugins;
+			channels = _hostController.GetAudioEngine().AudioOutputPorts;
 			name = path.Substring(4);
 		}
 
@@ -215,7 +219,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		return channel;
 	}
 
-	public float GetValue(int itemId)
+	public float __n21ff4eb60e60b9be9ee6a447(int itemId)
 	{
 		switch ((GainItem)itemId)
 		{
@@ -239,7 +243,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 	/// Returns -1 when the prefix does not match or no enabled channel fits; the 10-character skip
 	/// must match the prefix length.
 	/// </summary>
-	int IPathResolver.ResolveItemId(bool option, string path)
+	int IPathResolver.__nec3b12e7a3f1fdc3d299e36c(bool option, string path)
 	{
 		if (!path.StartsWith(StringTable2.Get(-1952061508)))
 			return -1;
@@ -251,7 +255,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		return GetItemId(channel);
 	}
 
-	string IPathResolver.ResolveItemPath(bool option, int itemId)
+	string IPathResolver.__n835efde98bad407fc46a9b76(bool option, int itemId)
 	{
 		// Master ids (below 1000) have no path of their own and return null.
 		if (itemId < 1000)
@@ -268,7 +272,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 			return string.Format(StringTable2.Get(-1952061521), path);
 		}
 
-		return string.Format(StringTable2.Get(-1952062373), channel.IsRouterNode() ? StringTable2.Get(-1952061468) : StringTable2.Get(-1952061454), channel.Name);
+		return string.Format(StringTable2.Get(-1952062373), channel.IsInput() ? StringTable2.Get(-1952061468) : StringTable2.Get(-1952061454), channel.Name);
 	}
 
 	private void OnMasterInputGainChanged()

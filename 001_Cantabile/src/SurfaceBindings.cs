@@ -36,72 +36,72 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
 
     public static string ContextKey = StringTable2.GetString(-1952063081);
 
-    string IBindingSource.GetKey()
+    string IBindingSource.__nd289ea480e73ac87b084f36e()
     {
         return ContextKey;
     }
 
-    string IBindingSource.GetDisplayName()
+    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
     {
-        return GetDisplayName();
+        return __n85c92a235eb4ba2cc6043d49();
     }
 
-    IEnumerable<string> IBindingSource.GetAliases()
+    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
     {
         yield break;
     }
 
-    bool IBindingSource.IsAvailable()
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155()
     {
         return AppInfo.HasEdition(FeatureFlag.Bindings);
     }
 
-    bool IBindingSource.IsBindable()
+    bool IBindingSource.__nc33d0a79aac608246642db13()
     {
         return true;
     }
 
-    int IBindingSource.GetIndexCount()
+    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
     {
         return 0;
     }
 
-    string IBindingSource.GetIndexName(int level)
+    string IBindingSource.__n76a298253528f84c9280ebb9(int level)
     {
         throw new NotSupportedException();
     }
 
-    IEnumerable<int> IBindingSource.GetIndexValues(int level)
+    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int level)
     {
         throw new NotSupportedException();
     }
 
-    string IBindingSource.GetIndexValueName(int level, int value)
+    string IBindingSource.__nbd824af3c355cc4531522082(int level, int value)
     {
         throw new NotSupportedException();
     }
 
-    BindingSource IBindingSource.GetSourceForIndices(int[] indices)
+    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
     {
         return this;
     }
 
-    IBindingSource BindingSource.GetSource()
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
     {
         return this;
     }
 
-    public string GetDisplayName()
+    public string __n85c92a235eb4ba2cc6043d49()
     {
         return Localizer.Localize(StringTable2.GetString(-1952063101));
     }
 
-    public string GetNameForState(bool state)
+    public string __n1e45798f8283c76fdcc6dc64(bool state)
     {
         return Localizer.Localize(StringTable2.GetString(-1952063050));
     }
 
-    public IEnumerable<BindingPoint> EnumerateBindings(bool asSource, bool includeOptional)
+    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool asSource, bool includeOptional)
     {
         if (includeOptional)
         {
@@ -126,7 +126,7 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
         yield break;
     }
 
-    public void HandleCommand(int id, float value, uint flags, int extra)
+    public void __n65a3c93ce8406ce44ad137a2(int id, float value, uint flags, int extra)
     {
         switch ((BindingId)id)
         {
@@ -149,22 +149,22 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
     /// <summary>
     /// Only object values are exposed, so float reads are always refused.
     /// </summary>
-    public float GetFloatValue(int id)
+    public float __n21ff4eb60e60b9be9ee6a447(int id)
     {
         throw new NotSupportedException(StringTable2.GetString(-1952063067));
     }
 
-    public FloatRange GetBindingValue(int id)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
     {
         throw new NotSupportedException(StringTable2.GetString(-1952061870));
     }
 
-    public SubscriptionTable GetStateFlags()
+    public SubscriptionTable Notifier()
     {
         return _subscriptions;
     }
 
-    public object GetValue(int id)
+    public object __nf15eec13b80012269ba64e0e(int id)
     {
         switch ((BindingId)id)
         {
@@ -192,7 +192,7 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
             // be found.
             if (route.GetKeyRangeColor() == BasicColor.Auto)
             {
-                var target = route.GetOwner().GetHost().FindTarget(route.GetTargetKind(), route.GetTargetName());
+                var target = route.GetOwner().GetHost().FindObject(route.GetTargetKind(), route.GetTargetName());
                 if (target != null)
                 {
                     data.Add((byte)target.Color);

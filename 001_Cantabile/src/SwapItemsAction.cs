@@ -1,5 +1,5 @@
 /// <summary>
-/// Swaps two songs in the set list; undo calls the same swap with the indices reversed.
+/// Moves a song within the set list; undo calls the same move with the indices reversed.
 /// </summary>
 internal sealed class SwapItemsAction : ReversibleAction<SetListModel>
 {
@@ -16,11 +16,11 @@ internal sealed class SwapItemsAction : ReversibleAction<SetListModel>
     public override void Apply(SetListModel model)
     {
         // Indices are stored as given; they must still be valid when undo or redo runs.
-        model.GetSongs().gcb(_firstIndex, _secondIndex);
+        model.GetSongs().Move(_firstIndex, _secondIndex);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(SetListModel model)
+    public override void Revert(SetListModel model)
     {
-        model.GetSongs().gcb(_secondIndex, _firstIndex);
+        model.GetSongs().Move(_secondIndex, _firstIndex);
     }
 }

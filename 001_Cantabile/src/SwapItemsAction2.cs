@@ -12,13 +12,13 @@ internal sealed class SwapItemsAction2 : ReversibleAction<RackDocument> {
 	}
 
 	public override void Apply(RackDocument document) {
-		document.GetStates().gcb(firstIndex, secondIndex);
+		document.GetStates().Move(firstIndex, secondIndex);
 	}
 
 	/// <summary>
-	/// Undo calls gcb with the same two indices in reverse order.
+	/// Undo calls Move with the same two indices in reverse order.
 	/// </summary>
-	public override void __nc440d94e6112b5aadfe3ae2b(RackDocument document) {
-		document.GetStates().gcb(secondIndex, firstIndex);
+	public override void Revert(RackDocument document) {
+		document.GetStates().Move(secondIndex, firstIndex);
 	}
 }

@@ -17,13 +17,13 @@ internal sealed class SwapItemsCommand : ReversibleAction<RackDocument>
 
     public override void Apply(RackDocument document)
     {
-        m_list.GetItems().Swap(m_indexA, m_indexB);
+        m_list.GetItems().Move(m_indexA, m_indexB);
     }
 
     public override void Revert(RackDocument document)
     {
         // Swapping the same pair again restores the order; the reversed arguments give the same
         // result.
-        m_list.GetItems().Swap(m_indexB, m_indexA);
+        m_list.GetItems().Move(m_indexB, m_indexA);
     }
 }

@@ -4,6 +4,8 @@
 /// </summary>
 internal sealed class TemplateLexer {
     public static System.Collections.Generic.Dictionary<string, TokenKind> Keywords;
+    // Word after a foreach expression that makes the loop visit the items in reverse order.
+    public const string SoftJoinFlag = "reverse";
     private TextCursor cursor;
     private bool inText;
     private TokenKind currentKind;

@@ -38,7 +38,7 @@ internal sealed class ThreadSafeCache<TKey, TValue> {
             _lock.ExitReadLock();
         }
     }
-    public void Put(TKey key, TValue value) {
+    public void lsj(TKey key, TValue value) {
         _lock.EnterWriteLock();
         try {
             _items[key] = value;

@@ -10,4 +10,8 @@ public struct TickStep
     public long qrc;
     public int qrf;
     public int qrd;
+
+    // Beats in one bar of this entry (qrf) and ticks in one beat (qrd)
+    public int BeatsPerBar => qrf;
+    public int TicksPerBeat => qrd;
 }

@@ -252,7 +252,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
             this.Getter = callback;
         }
 
-        object IBindingNotifier.Evaluate() => 
+        object IBindingNotifier.__ne73818991b8df327a4caffd1() => 
             this.Getter();
 
         public void NotifyChanged()
@@ -264,7 +264,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
             }
         }
 
-        void IBindingNotifier.RegisterChangeCallback(IChangeListener callback)
+        void IBindingNotifier.__n57ab0fb1529d74259422bbb2(IChangeListener callback)
         {
             if (this.m_Callbacks == null)
             {
@@ -273,7 +273,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
             this.m_Callbacks.Add(callback);
         }
 
-        void IBindingNotifier.UnregisterChangeCallback(IChangeListener callback)
+        void IBindingNotifier.__n3e835acfcc040f178a48edf0(IChangeListener callback)
         {
             if (this.m_Callbacks != null)
             {
@@ -283,7 +283,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
 
         private void RunCallback(IChangeListener callback)
         {
-            callback.HandleCallback(this);
+            callback.__n21818a748be5da238a0db9d7(this);
         }
     }
 }

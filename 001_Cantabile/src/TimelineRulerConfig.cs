@@ -87,8 +87,8 @@ public sealed class TimelineRulerConfig : PetaJson.IJsonLoaded
         }
 
         // Resolve dependencies
-        ArcIn = RootScope.Find("arcIn", 1).Expression;
-        ArcOut = RootScope.Find("arcOut", 1).Expression;
+        ArcIn = RootScope.Find("arcIn", 1).expression;
+        ArcOut = RootScope.Find("arcOut", 1).expression;
 
         // Process ui kinds
         foreach (var k in UiKinds)

@@ -579,9 +579,9 @@ internal sealed partial class TimelineView : LinearLayout
                     if (musical.Beat == 0 && direction < 0)
                     {
                         // Step back to the last beat of the previous bar
-                        musical.Bar--;
+                        musical.Measure--;
                         musical.Beat = 0;
-                        if (musical.Bar > 0)
+                        if (musical.Measure > 0)
                         {
                             int index = sequence.GetTimeSignatureIndex(sequence.FromMusicalPosition(musical));
                             musical.Beat = sequence.GetTickSteps()[index].BeatsPerBar - 1;
@@ -604,21 +604,21 @@ internal sealed partial class TimelineView : LinearLayout
                     }
                     else
                     {
-                        musical.Bar += direction;
+                        musical.Measure += direction;
                         musical.Beat = 0;
                     }
                     break;
 
                 case SeekStep.Large:
-                    musical.Bar += direction * 8;
+                    musical.Measure += direction * 8;
                     musical.Beat = 0;
-                    if (musical.Bar < 0)
-                        musical.Bar = 0;
+                    if (musical.Measure < 0)
+                        musical.Measure = 0;
                     break;
             }
 
-            if (musical.Bar < 0)
-                musical.Bar = 0;
+            if (musical.Measure < 0)
+                musical.Measure = 0;
 
             position = sequence.FromMusicalPosition(musical);
         }
@@ -1547,12 +1547,12 @@ internal sealed partial class TimelineView : LinearLayout
             last.Beat = 0;
             // last is moved to the start of the bar after the visible end, so the loops draw
             // through the right edge.
-            last.Bar++;
+            last.Measure++;
 
             double origin = viewport.TimeToPixel(0);
             long ticksPerBar = sequence.GetTicksPerBar();
             // The label width is measured on the last bar number, the widest one shown.
-            double labelWidth = font.MeasureString(last.Bar.ToString(), ResolvedScale).Width;
+            double labelWidth = font.MeasureString(last.Measure.ToString(), ResolvedScale).Width;
 
             // Work out how many bars between labels (1, 2, 5, 10, 20, 50...)
             int barStep = 1;
@@ -1591,7 +1591,7 @@ internal sealed partial class TimelineView : LinearLayout
                     minorStep = 0;
             }
 
-            int firstBar = first.Bar;
+            int firstBar = first.Measure;
             if (barStep != 0)
                 firstBar -= firstBar % barStep;
             if (firstBar < 0)
@@ -1600,7 +1600,7 @@ internal sealed partial class TimelineView : LinearLayout
             // Minor bar ticks
             if (minorStep != 0)
             {
-                for (int bar = firstBar; bar < last.Bar; bar += minorStep)
+                for (int bar = firstBar; bar < last.Measure; bar += minorStep)
                 {
                     long time = sequence.FromMusicalPosition(new MusicalPosition(bar, 0));
                     double x = viewport.TimeToPixel(time);
@@ -1609,7 +1609,7 @@ internal sealed partial class TimelineView : LinearLayout
             }
 
             // Labelled bars
-            for (int bar = firstBar; bar < last.Bar; bar += barStep)
+            for (int bar = firstBar; bar < last.Measure; bar += barStep)
             {
                 long barTime = sequence.FromMusicalPosition(new MusicalPosition(bar, 0));
                 bool showBeats = false;
@@ -1958,15 +1958,15 @@ internal sealed partial class TimelineView : LinearLayout
             if (owner.GetTimeFormat() == TimeFormat.Musical)
             {
                 var position = sequence.ToMusicalPosition(time);
-                long barTime = sequence.FromMusicalPosition(new MusicalPosition(position.Bar, 0));
+                long barTime = sequence.FromMusicalPosition(new MusicalPosition(position.Measure, 0));
                 double barX = TimeToPixel(barTime);
-                double beatWidth = TimeToPixel(sequence.FromMusicalPosition(new MusicalPosition(position.Bar, 1))) - barX;
+                double beatWidth = TimeToPixel(sequence.FromMusicalPosition(new MusicalPosition(position.Measure, 1))) - barX;
                 // When beats are under 15 pixels apart, snapping goes to the nearer bar start;
                 // otherwise it goes to the nearer whole beat.
                 if (beatWidth < 15)
                 {
                     // Beats too close together, snap to bars
-                    long nextBarTime = sequence.FromMusicalPosition(new MusicalPosition(position.Bar + 1, 0));
+                    long nextBarTime = sequence.FromMusicalPosition(new MusicalPosition(position.Measure + 1, 0));
                     if (Math.Abs(time - nextBarTime) < Math.Abs(time - barTime))
                         return nextBarTime;
                     return barTime;
@@ -1975,8 +1975,8 @@ internal sealed partial class TimelineView : LinearLayout
                 // A division of 1 truncates to the whole beat; a higher value would snap to
                 // fractions of a beat.
                 int division = 1;
-                var before = new MusicalPosition(position.Bar, (double)(int)(position.Beat * division) / division);
-                var after = new MusicalPosition(position.Bar, before.Beat + 1.0 / division);
+                var before = new MusicalPosition(position.Measure, (double)(int)(position.Beat * division) / division);
+                var after = new MusicalPosition(position.Measure, before.Beat + 1.0 / division);
                 long beforeTime = sequence.FromMusicalPosition(before);
                 long afterTime = sequence.FromMusicalPosition(after);
                 if (Math.Abs(time - afterTime) < Math.Abs(time - beforeTime))

@@ -165,9 +165,9 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
         {
             if (_source.GetLink().GetTransportState() == TransportState.Playing)
             {
-                _source.GetLink().Pause();
+                _source.GetLink().Stop();
             }
-            _source.GetLink().SetPosition(position);
+            _source.GetLink().SeekTo(position);
         }
     }
 
@@ -180,7 +180,7 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
         if (_source != null)
         {
             _wasPlaying = _source.GetLink().GetTransportState() == TransportState.Playing;
-            _source.GetLink().Pause();
+            _source.GetLink().Stop();
         }
     }
 
@@ -397,8 +397,8 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
     {
         if (_source != null)
         {
-            _source.GetLink().RemoveTransportStateChanged(OnTransportStateChanged);
-            _source.GetLink().RemoveTimingChanged(OnTimingChanged);
+            _source.GetLink().RemoveTransportChangedHandler(OnTransportStateChanged);
+            _source.GetLink().RemoveTransportChangedHandler(OnTimingChanged);
         }
 
         _source = newSource;
@@ -416,8 +416,8 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
 
         if (_source != null)
         {
-            _source.GetLink().AddTransportStateChanged(OnTransportStateChanged);
-            _source.GetLink().AddTimingChanged(OnTimingChanged);
+            _source.GetLink().AddTransportChangedHandler(OnTransportStateChanged);
+            _source.GetLink().AddTransportChangedHandler(OnTimingChanged);
         }
 
         OnTransportStateChanged();
@@ -459,7 +459,7 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
     {
         if (_source != null)
         {
-            _lblPlayPosition.Text = _source.GetLink().FormatPosition(_timelineView.GetFocusedPosition(), _timelineView.GetTimeFormat() == TimeFormat.Musical);
+            _lblPlayPosition.Text = _source.GetLink().FormatTime(_timelineView.GetFocusedPosition(), _timelineView.GetTimeFormat() == TimeFormat.Musical);
             return;
         }
 
@@ -613,7 +613,7 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
         {
             _timelineView.SetSelectionEnd(_timelineView.GetPlayheadPosition());
             _source.GetLink().Stop();
-            _source.GetLink().SetPosition(_timelineView.GetSelectionStart());
+            _source.GetLink().SeekTo(_timelineView.GetSelectionStart());
         }
     }
 
@@ -815,7 +815,7 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
         if (_mediaPlayer == null)
             return null;
 
-        return ((IBindingSource)_mediaPlayer).GetName();
+        return ((IBindingSource)_mediaPlayer).__nd289ea480e73ac87b084f36e();
     }
 
     RackDocument IDocumentHost.GetDocument()
@@ -826,12 +826,12 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
         return _mediaPlayer.GetHost() as RackDocument;
     }
 
-    bool IBindingHost.HasBindings()
+    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
     {
         return false;
     }
 
-    object IBindingHost.GetBindingTarget()
+    object IBindingHost.__n2199850ec9b582bccaaf36a4()
     {
         return _mediaPlayer;
     }

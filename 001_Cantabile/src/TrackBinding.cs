@@ -60,7 +60,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
     /// The slot is looked up again by rack and slot index on every state change, because a song
     /// switch or rack load can put a different object at the same position.
     /// </summary>
-    void IEngineStateListener.OnStateChanged()
+    void IEngineStateListener.OnEngineStateChanged()
     {
         AttachSlot(GetSlot());
     }
@@ -176,9 +176,8 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    string BindingSource.Category
+    string BindingSource.__n85c92a235eb4ba2cc6043d49()
     {
-        get
         {
             // Rack index 0 means the song itself. Higher rack indexes are 1-based into the song's
             // racks, while slot numbers shown to the user are 1-based.
@@ -189,12 +188,12 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    string BindingSource.GetDisplayName(bool full)
+    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool full)
     {
         return Localizer.Localize(StringTable2.Get(-1952079013));
     }
 
-    IBindingSource BindingSource.GetParent()
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
     {
         return _descriptor;
     }
@@ -224,7 +223,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
     /// The order here is the order shown to the user. Transport commands appear only when asked
     /// for, and name, category and description appear only with selection.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.GetBindingPoints(bool withSelection, bool withTransport)
+    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool withSelection, bool withTransport)
     {
         yield return new BindingPoint(4, StringTable2.Get(-1952163311), Localizer.Localize(StringTable2.Get(-1952132733)), BindingPointKind.GainLevel, BindingPointParameterKind.None);
         yield return new BindingPoint(8, StringTable2.Get(-1952163729), Localizer.Localize(StringTable2.Get(-1952163742)), BindingPointKind.Float, BindingPointParameterKind.None);
@@ -260,7 +259,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         yield return new BindingPoint(19, StringTable2.Get(-1952163479), StringTable2.Get(-1952088030), BindingPointKind.Integer, BindingPointParameterKind.None);
     }
 
-    void IBindingTarget.ApplyValue(int id, float value, uint flags, int context)
+    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(int id, float value, uint flags, int context)
     {
         var slot = GetSlot();
         if (slot == null)
@@ -384,7 +383,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    public float ReadValue(int id)
+    public float __n21ff4eb60e60b9be9ee6a447(int id)
     {
         var slot = GetSlot();
         if (slot == null)
@@ -421,7 +420,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    object IValueProvider.GetObjectValue(int id)
+    object IValueProvider.__nf15eec13b80012269ba64e0e(int id)
     {
         var slot = GetSlot();
         if (slot == null)
@@ -443,7 +442,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    public FloatRange GetRange(int id)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
     {
         switch ((BindingId)id)
         {
@@ -470,6 +469,8 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
                 throw new NotImplementedException(StringTable2.Get(-1952163432));
         }
     }
+
+    SubscriptionTable IBindingRangeProvider.Notifier() => GetBindings;
 
     public SubscriptionTable GetBindings
     {

@@ -19,10 +19,10 @@ internal sealed class TrackListSwapper : ReversibleAction<RackDocument> {
         if (previousScenes == null)
             previousScenes = Enumerable.ToList<Scene>(document.GetStates());
 
-        document.GetStates().gce(scenes);
+        document.GetStates().ReplaceAll(scenes);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(RackDocument document) {
-        document.GetStates().gce(previousScenes);
+    public override void Revert(RackDocument document) {
+        document.GetStates().ReplaceAll(previousScenes);
     }
 }

@@ -97,9 +97,9 @@ public sealed class TrackStripView : NavigableListRow, IBindingHost, IProvideCom
 				{
 					// The dialog starts from the current caption, and the caption is only replaced
 					// when the dialog is confirmed.
-					var dlg = new TextInputDialog(_inputPorts.GetCaption());
+					var dlg = new TextInputDialog(_inputPorts.GetUserNotes());
 					if (dlg.DoModal())
-						_inputPorts.SetCaption(dlg.GetText());
+						_inputPorts.SetUserNotes(dlg.GetText());
 				},
 				TooltipInfo = new TooltipInfo(Localizer.Localize("Name"), Localizer.Localize("Click to rename")),
 			},
@@ -132,7 +132,7 @@ public sealed class TrackStripView : NavigableListRow, IBindingHost, IProvideCom
 			"Right-click for alternate options");
 
 		// An empty or null caption shows "-" so the rename button never renders without text.
-		_nameButton.Text = string.IsNullOrEmpty(_inputPorts.GetCaption()) ? "-" : _inputPorts.GetCaption();
+		_nameButton.Text = string.IsNullOrEmpty(_inputPorts.GetUserNotes()) ? "-" : _inputPorts.GetUserNotes();
 
 		_transposeButton.Text = string.Format(Localizer.Localize("Transpose: {0}"), PitchFormatter.FormatOctaveSemitone(_inputPorts.Transpose, "0"));
 	}
@@ -184,12 +184,12 @@ public sealed class TrackStripView : NavigableListRow, IBindingHost, IProvideCom
 		AppHost.Shell.GetCurrent().ExecuteCommand("EditTranspose", null);
 	}
 
-	bool IBindingHost.IsBindingSuspended()
+	bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
 	{
 		return false;
 	}
 
-	object IBindingHost.GetBindingObject()
+	object IBindingHost.__n2199850ec9b582bccaaf36a4()
 	{
 		return _inputPorts;
 	}

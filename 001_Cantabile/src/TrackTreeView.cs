@@ -13,10 +13,10 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
     public TrackTreeView() : base(CreateColumns())
     {
         _commandTarget = new CommandDispatcher(this);
-        GetPresenter().SetEmptyText(Localizer.Localize("actionSetView"));
-        GetPresenter().SetItemSpacing(1);
-        GetPresenter().SetSelectionStyleKey("actionSetSelection");
-        ListView.InsertMarkerView = GuiTheme.CreateDivider();
+        GetHeader().SetMessage(Localizer.Localize("actionSetView"));
+        GetHeader().SetVisibilityFlags(1);
+        GetHeader().SetUrl("actionSetSelection");
+        list.InsertMarkerView = GuiTheme.CreateDivider();
     }
 
     ICommandTarget IProvideCommandTarget.GetCommandTarget(string defaultTarget)
@@ -44,8 +44,8 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
             _target.UnsubscribeChildRemoved(OnChildRemoved);
             _target.UnsubscribeChildMoved(OnChildMoved);
 
-            _target.GetUndoManager().UnsubscribeBatchBegin(OnBatchBegin);
-            _target.GetUndoManager().UnsubscribeBatchEnd(OnBatchEnd);
+            _target.GetUndoManager().RemoveChanging(OnBatchBegin);
+            _target.GetUndoManager().RemoveChanged(OnBatchEnd);
 
             _target.UnsubscribeActiveChanged(OnActiveChanged);
         }
@@ -62,8 +62,8 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
             _target.SubscribeChildRemoved(OnChildRemoved);
             _target.SubscribeChildMoved(OnChildMoved);
 
-            _target.GetUndoManager().SubscribeBatchBegin(OnBatchBegin);
-            _target.GetUndoManager().SubscribeBatchEnd(OnBatchEnd);
+            _target.GetUndoManager().AddChanging(OnBatchBegin);
+            _target.GetUndoManager().AddChanged(OnBatchEnd);
 
             _target.SubscribeActiveChanged(OnActiveChanged);
         }
@@ -75,21 +75,32 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         if (_target != null)
         {
             // Selects row 0, the first object, or the trailing row if the document is empty.
-            ListView.MoveCurrentItem(0, SelectMode.Replace, true);
+            list.MoveCurrentItem(0, SelectMode.Move, true);
         }
+    }
+
+    // Select the row of the rack host that holds the rack (directly or nested); no row, no change
+    public void SelectItem(Rack rack)
+    {
+        if (_target == null)
+            return;
+
+        int index = _target.GetObjects().FindFirstIndex(o => o is RackHost2 host && host.IsSameRack(rack));
+        if (index >= 0)
+            SelectGroup(index);
     }
 
 
     void OnBatchBegin()
     {
-        ListView.StartUpdates();
+        list.StartUpdates();
     }
 
     void OnBatchEnd()
     {
         // Restore the selection after the batched changes are applied.
-        ListView.EndUpdates();
-        ListView.UpdateSelectionToLastUpdate();
+        list.EndUpdates();
+        list.UpdateSelectionToLastUpdate();
     }
 
     void OnActiveChanged(int index, bool active)
@@ -103,8 +114,8 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
     [Configurable("columnLayout")]
     public Dictionary<string, double> ColumnLayout
     {
-        get { return GetHeaderBar().GetWidths(); }
-        set { GetHeaderBar().SetWidths(value); }
+        get { return GetEditor().GetWidths(); }
+        set { GetEditor().SetWidths(value); }
     }
 
     // Propagate item changes from the document into the underlying list view
@@ -157,47 +168,47 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         };
     }
 
-    public override NavigableListRow GetReusableView(int index)
+    public override NavigableListRow GetItemView(int index)
     {
         // The row one past the last object is the extra row counted by SourceCount. It shows a
         // LearnMenuView.
         if (index >= _target.GetObjects().Count)
         {
-            return ListView.GetReusableView<LearnMenuView>() ?? new LearnMenuView();
+            return list.GetReusableView<LearnMenuView>() ?? new LearnMenuView();
         }
 
         RoutableObject item = _target.GetObjects()[index];
         if (item is PluginHost)
         {
-            var r = ListView.GetReusableView<PluginEditorView>() ?? new PluginEditorView();
+            var r = list.GetReusableView<PluginEditorView>() ?? new PluginEditorView();
             r.SetPlugin((PluginHost)item);
             return r;
         }
 
         if (item is MediaPlayerRack)
         {
-            var r = ListView.GetReusableView<TransportPanel>() ?? new TransportPanel();
+            var r = list.GetReusableView<TransportPanel>() ?? new TransportPanel();
             r.Bind((MediaPlayerRack)item);
             return r;
         }
 
         if (item is RackHost2)
         {
-            var r = ListView.GetReusableView<RackView>() ?? new RackView();
+            var r = list.GetReusableView<RackView>() ?? new RackView();
             r.AttachRack((RackHost2)item);
             return r;
         }
 
         if (item is InputPorts)
         {
-            var r = ListView.GetReusableView<TrackStripView>() ?? new TrackStripView();
+            var r = list.GetReusableView<TrackStripView>() ?? new TrackStripView();
             r.BindTrack((InputPorts)item);
             return r;
         }
 
         if (item is OutputPortsBlock)
         {
-            var r = ListView.GetReusableView<BindingView>() ?? new BindingView();
+            var r = list.GetReusableView<BindingView>() ?? new BindingView();
             r.Bind((OutputPortsBlock)item);
             return r;
         }
@@ -206,7 +217,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         throw new InvalidOperationException();
     }
 
-    public override NavigableListRow GetReusableChildView(int index, int childIndex)
+    public override NavigableListRow GetChildView(int index, int childIndex)
     {
         var item = _target.GetObjects()[index];
         // The child index just past the last route is the trailing menu row added by
@@ -214,7 +225,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         if (childIndex == item.GetRoutes().Count)
         {
             // Trailing menu row
-            var r = ListView.GetReusableView<PopupMenuView>() ?? new PopupMenuView();
+            var r = list.GetReusableView<PopupMenuView>() ?? new PopupMenuView();
             r.SetOwner(item);
             return r;
         }
@@ -222,7 +233,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         {
             // Otherwise create a row for the route
             var route = item.GetRoutes()[childIndex];
-            var r = ListView.GetReusableView<MidiRouteView>() ?? new MidiRouteView();
+            var r = list.GetReusableView<MidiRouteView>() ?? new MidiRouteView();
             r.SetRoute(route);
             return r;
         }
@@ -265,12 +276,12 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
             SetItemExpanded(_target.GetObjects()[index], expanded);
     }
 
-    public override int GetStoredValue(Type type)
+    public override int RestoreFocusId(Type type)
     {
         return ViewTypeID;
     }
 
-    public override void SetStoredValue(Type type, int id)
+    public override void SaveFocusId(Type type, int id)
     {
         ViewTypeID = id;
     }
@@ -521,7 +532,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
             var clipboardData = _target.CopyItems(items, false);
 
             var data = new DataBundle();
-            data.Add("Action", Serializer.Save(clipboardData, SerializeOptions.None));
+            data.Add("Action", Serializer.Serialize(clipboardData, SerializeOptions.None));
             data.SetClipboard();
             return;
         }
@@ -530,7 +541,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         if (routes.Count > 0)
         {
             var data = new DataBundle();
-            data.Add("ChildAction", Serializer.Save(routes, SerializeOptions.None));
+            data.Add("ChildAction", Serializer.Serialize(routes, SerializeOptions.None));
             data.SetClipboard();
         }
     }
@@ -541,7 +552,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         IDataBundle data = DataBundle.FromClipboard();
         if (data.QueryFormat("Action"))
         {
-            RackRouting set = Serializer.Load<RackRouting>(data.GetData<string>("Action"), SerializeOptions.None);
+            RackRouting set = Serializer.Deserialize<RackRouting>(data.GetData<string>("Action"), SerializeOptions.None);
             if (set == null)
                 return;
 
@@ -576,7 +587,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
             if (!TryGetPasteTarget(out parent, out index))
                 return;
 
-            var routes = Serializer.Load<Connection[]>(data.GetData<string>("ChildAction"), SerializeOptions.None);
+            var routes = Serializer.Deserialize<Connection[]>(data.GetData<string>("ChildAction"), SerializeOptions.None);
             if (routes == null)
                 return;
 
@@ -761,7 +772,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
     void ExpandAll()
     {
         EnumerableExtensions2.ForEach(_target.GetObjects(), ExpandItem);
-        ListView.EnsureItemVisible(ListView.CurrentItem, 0);
+        list.EnsureItemVisible(list.CurrentItem, 0);
     }
 
     [Command("view.collapseAll")]
@@ -770,7 +781,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         // Reselect before collapsing so the current row isn't left inside a hidden child row.
         ReselectCurrent();
         EnumerableExtensions2.ForEach(_target.GetObjects(), x => SetItemExpanded(x, false));
-        ListView.EnsureItemVisible(ListView.CurrentItem, 0);
+        list.EnsureItemVisible(list.CurrentItem, 0);
     }
 
     [Command("state.allRacksSetReset")]
@@ -815,7 +826,7 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         {
             // Items are filtered by kind, so objects ordered before Plugin stay fixed. If items
             // and routes are mixed, only the items are moved.
-            return list.OfType<RoutableObject>().Where(x => x.GetKind() >= RoutableObjectKind.Plugin);
+            return list.OfType<RoutableObject>().Where(x => x.GetKind() >= Cantabile.Racks.RoutableObjectKind.Plugin);
         }
 
         if (list.Any(x => x is Connection))
@@ -1007,13 +1018,13 @@ public sealed class TrackTreeView : GroupedListBase, IProvideCommandTarget, ILis
         }
 
         // If no position, get it from the selected row
-        if (position == null && ListView.CurrentItem != -1)
+        if (position == null && list.CurrentItem != -1)
         {
             // Get selected item bounds
-            var wr = ListView.ListLayout.GetItemRect(ListView.CurrentItem);
+            var wr = list.ListLayout.GetItemRect(list.CurrentItem);
 
             // Move to center of selected item
-            position = new Vector(120, ((ScrollView)ListView).ContentView.ConvertCoordsTo(this, wr.Center).Y);
+            position = new Vector(120, ((ScrollView)list).ContentView.ConvertCoordsTo(this, wr.Center).Y);
         }
 
         TrackPopupMenu(m, position ?? new Vector(5, 5), kind);

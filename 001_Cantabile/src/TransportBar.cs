@@ -119,10 +119,10 @@ class TransportBar : View, IRowSource
 
         // Status strip
         _statusStrip = new StatusStrip();
-        _statusStrip.oqi(this);
+        _statusStrip.SetValueSource(this);
         SubViews.Add(_statusStrip);
 
-        HostController.GetInstance().GetAudioEngine().qwz();
+        HostController.GetInstance().GetAudioEngine().GetAudioCore();
 
         UpdateService.Instance.AddChanged(OnToolbarVisibilityChanged);
         UpdateService.Instance.AddPromoChanged(OnPromoInfoChanged);
@@ -138,7 +138,7 @@ class TransportBar : View, IRowSource
         _quickController.AddStateChanged(OnStateChanged);
 
         // Engine status messages and batched log messages both end up in ShowStatus.
-        HostController.GetInstance().GetAudioEngine().qzs(ShowStatus);
+        HostController.GetInstance().GetAudioEngine().AddLogHandler(ShowStatus);
         HostController.GetInstance().AddLogMessageHandler(batcher.Queue);
     }
 
@@ -222,7 +222,7 @@ class TransportBar : View, IRowSource
         if (AppInfo.HasEdition(FeatureFlag.QuickController) && pointerEvent == PointerEvent.DoubleClick && View.GetPointerKind(pointerId) == PointerKind.Mouse)
         {
             _quickController.SetEnabled(true);
-            _quickController.SetMode(QuickController.QuickControllerAction.Expanded);
+            _quickController.SetMode(QuickControllerAction.Expanded);
             return true;
         }
 
@@ -232,7 +232,7 @@ class TransportBar : View, IRowSource
     void UpdateButtonVisibility()
     {
         bool hasSystemStatusText = !string.IsNullOrEmpty(_systemStatusLabel.Text);
-        bool inControllerMode = _quickController.GetMode() != QuickController.QuickControllerAction.Normal;
+        bool inControllerMode = _quickController.GetMode() != QuickControllerAction.Normal;
         _timecodeText.Visible = !inControllerMode && !hasSystemStatusText;
         _tempoLabel.Visible = !inControllerMode && !hasSystemStatusText;
         _statusStrip.Visible = !inControllerMode && !hasSystemStatusText;
@@ -287,7 +287,7 @@ class TransportBar : View, IRowSource
             xPos -= 25;
 
         // Status strip along the bottom
-        _statusStrip.Frame = new Rectangle(0, Bounds.Height - _statusStrip.oqk().Height, Bounds.Width, _statusStrip.oqk().Height);
+        _statusStrip.Frame = new Rectangle(0, Bounds.Height - _statusStrip.GetDotSize().Height, Bounds.Width, _statusStrip.GetDotSize().Height);
         // Both action list labels and the status label fill the whole bar and overlap;
         // UpdateButtonVisibility ensures only the ones for the current mode are shown.
         _actionListLabel.Frame = Bounds;
@@ -314,7 +314,7 @@ class TransportBar : View, IRowSource
 
     int IRowSource.GetRowCount()
     {
-        var transport = HostController.GetInstance().GetAudioEngine().rag();
+        var transport = HostController.GetInstance().GetAudioEngine().GetTransport();
         if (transport == null)
             return 0;
         else
@@ -323,7 +323,7 @@ class TransportBar : View, IRowSource
 
     int IRowSource.__n84f20029bbefefd81131b9ae()
     {
-        var transport = HostController.GetInstance().GetAudioEngine().rag();
+        var transport = HostController.GetInstance().GetAudioEngine().GetTransport();
         if (transport == null)
             return -1;
 
@@ -404,7 +404,7 @@ class TransportBar : View, IRowSource
     {
         switch (_quickController.GetMode())
         {
-            case QuickController.QuickControllerAction.Expanded:
+            case QuickControllerAction.Expanded:
                 if (AppHost.Shell.QuickController.ShowMenu)
                 {
                     ShowCommandPopup();
@@ -415,11 +415,11 @@ class TransportBar : View, IRowSource
                 }
                 break;
 
-            case QuickController.QuickControllerAction.Normal:
+            case QuickControllerAction.Normal:
                 EndActionList();
                 break;
 
-            case QuickController.QuickControllerAction.History:
+            case QuickControllerAction.History:
                 UpdateButtonVisibility();
                 break;
         }
@@ -485,7 +485,7 @@ class TransportBar : View, IRowSource
         {
             _owner.SetSearchText(_owner._quickController.GetInput());
             _owner._actionListPopupWindow = null;
-            _owner._quickController.SetMode(QuickController.QuickControllerAction.Normal);
+            _owner._quickController.SetMode(QuickControllerAction.Normal);
             base.OnTrackingFinished();
         }
 
@@ -612,7 +612,7 @@ class TransportBar : View, IRowSource
             }
 
             pendingFiles = new List<string>() { file };
-            PostedCallback.Invoke(Flush);
+            GuiKit.PostedCallback.Invoke(Flush);
         }
 
         internal void Flush()

@@ -179,28 +179,28 @@ sealed class TransportBar2 : LinearLayout {
             AutomationId = "inputLevels",
             AccessibilityText = Localizer.Localize("Input Levels"),
         };
-        inputMeter.SetLevelProvider(HostController.GetInstance().GetAudioEngine().GetInputLevels());
+        inputMeter.SetLevelProvider(HostController.GetInstance().GetAudioEngine().GetAudioInputMeters());
 
         outputMeter = new LevelMeter
         {
             AutomationId = "outputLevels",
             AccessibilityText = Localizer.Localize("Output Levels"),
         };
-        outputMeter.SetLevelProvider(HostController.GetInstance().GetAudioEngine().GetOutputLevels());
+        outputMeter.SetLevelProvider(HostController.GetInstance().GetAudioEngine().GetAudioOutputMeters());
 
         inputActivity = new AnimatedIconView
         {
             AutomationId = "inputActivity",
             AccessibilityText = Localizer.Localize("Input Activity"),
         };
-        inputActivity.SetIsActive(HostController.GetInstance().GetAudioEngine().IsInputActive);
+        inputActivity.SetIsActive(HostController.GetInstance().GetAudioEngine().HasActiveInputs);
 
         outputActivity = new AnimatedIconView
         {
             AutomationId = "outputActivity",
             AccessibilityText = Localizer.Localize("Output Activity"),
         };
-        outputActivity.SetIsActive(HostController.GetInstance().GetAudioEngine().IsOutputActive);
+        outputActivity.SetIsActive(HostController.GetInstance().GetAudioEngine().HasActiveOutputs);
 
         toggleStageMode = new CommandButton("View.ToggleStageMode")
         {
@@ -339,14 +339,14 @@ sealed class TransportBar2 : LinearLayout {
         mRightToolbar.BoundsChanged += OnBoundsChanged;
 
         // Listen for changes to settings that affect us
-        HostController.GetInstance().GetAudioEngine().AddMasterOutputGainChanged(OnMasterOutputGainChanged);
+        HostController.GetInstance().GetAudioEngine().AddMasterOutputGainHandler(OnMasterOutputGainChanged);
         // Unlike output gain, which uses the named OnMasterOutputGainChanged, input gain uses an
         // inline lambda. Both read the engine value back, so the slider always shows the stored
         // gain.
-        HostController.GetInstance().GetAudioEngine().AddMasterInputGainChanged(() => inputGainSlider.TrySetValue(HostController.GetInstance().GetAudioEngine().MasterInputGain));
-        HostController.GetInstance().GetAudioEngine().AddMetronomeEnabledChanged(MetronomeStateChanged);
-        HostController.GetInstance().GetAudioEngine().AddTransportStateChanged(() => OnTransportStateChanged());
-        HostController.GetInstance().GetAudioEngine().AddTransportAvailabilityChanged(OnTransportAvailabilityChanged);
+        HostController.GetInstance().GetAudioEngine().AddMasterInputGainHandler(() => inputGainSlider.TrySetValue(HostController.GetInstance().GetAudioEngine().MasterInputGain));
+        HostController.GetInstance().GetAudioEngine().AddMetronomeChangedHandler(MetronomeStateChanged);
+        HostController.GetInstance().GetAudioEngine().AddTransportChangedHandler(() => OnTransportStateChanged());
+        HostController.GetInstance().GetAudioEngine().AddActiveTransportChangedHandler(OnTransportAvailabilityChanged);
         // The running image replaces the normal selectable image only while the metronome runs,
         // and the normal image is restored when it stops.
         HostController.GetInstance().GetAudioEngine().AddMetronomeRunningChanged(running => {
@@ -360,7 +360,7 @@ sealed class TransportBar2 : LinearLayout {
         });
 
         HostController.GetInstance().AddDocumentSwitchedHandler(OnDocumentSwitched);
-        HostController.GetInstance().GetAutosaveService().AddRecordingChanged(OnRecordingChanged);
+        HostController.GetInstance().GetAutosaveService().AddCurrentRecordingChangedHandler(OnRecordingChanged);
 
         // The engine handlers fire only on later changes, so the buttons and sliders are synced
         // once here to match the current engine state.
@@ -412,10 +412,10 @@ sealed class TransportBar2 : LinearLayout {
         var song = HostController.GetInstance().GetCurrentSong();
         // The label falls back to "No Song" both when there is no song and when the song has no
         // current item.
-        if (song == null || song.GetSessionController().GetCurrentItem() == null)
+        if (song == null || song.GetSessionController().GetCurrent() == null)
             songName.Text = "No Song";
         else
-            songName.Text = song.GetSessionController().GetCurrentItem().GetDisplayName();
+            songName.Text = song.GetSessionController().GetCurrent().GetDisplayName();
     }
 
     void OnTransportStateChanged()
@@ -450,11 +450,11 @@ sealed class TransportBar2 : LinearLayout {
         picker.SetItemText(item => item.GetDisplayName());
         // Picking an item only changes the session's current item. The label then follows through
         // the CurrentItemChanged handler registered in OnDocumentSwitched.
-        picker.SetItemAction(item => song.GetSessionController().SetCurrentItem(item));
+        picker.SetItemAction(item => song.GetSessionController().SetCurrent(item));
         picker.AddItems(song.EnumerateTracks());
         // The current item is preselected so the list opens on it. It may be null when the song
         // has no current item.
-        picker.SelectItem(song.GetSessionController().GetCurrentItem());
+        picker.SelectItem(song.GetSessionController().GetCurrent());
         picker.SetFilterText(Localizer.Localize("Search"));
         picker.ShowPopup(songName, Gravity.Bottom);
 
@@ -498,11 +498,11 @@ sealed class TransportBar2 : LinearLayout {
     void OnDocumentSwitched(SongProject previous)
     {
         if (previous != null)
-            previous.GetSessionController().RemoveCurrentItemChanged(UpdateSongAndBeatLabels);
+            previous.GetSessionController().RemoveChanged(UpdateSongAndBeatLabels);
 
         // Listen
         if (HostController.GetInstance().GetCurrentSong() != null)
-            HostController.GetInstance().GetCurrentSong().GetSessionController().AddCurrentItemChanged(UpdateSongAndBeatLabels);
+            HostController.GetInstance().GetCurrentSong().GetSessionController().AddChanged(UpdateSongAndBeatLabels);
 
         // Update
         UpdateSongAndBeatLabels();
@@ -627,7 +627,7 @@ sealed class TransportBar2 : LinearLayout {
             // right edge and 22 from the bottom. It uses Width and Height as they are at
             // construction, so it does not move if the button is resized later.
             mAutoRecordIndicator.Frame = new Rectangle(Width - 13, Height - 22, 14, 14);
-            HostController.GetInstance().GetAutosaveService().AddAutoRecordChanged(UpdateAutoRecordIndicator);
+            HostController.GetInstance().GetAutosaveService().AddAutoRecordChangedHandler(UpdateAutoRecordIndicator);
             TooltipInfo = new TooltipInfo(Localizer.Localize("Record"), Localizer.Localize("Start or stop recording"));
         }
 

@@ -7,7 +7,7 @@ using Cantabile.Core;
 /// Exposes transport commands, read-only state values, and position or range triggers as one
 /// binding source. It listens to engine events and passes changes to subscribers through _notifier.
 /// </summary>
-internal sealed class TransportBindings : IBindingSource, IBindingTarget, BindingSource, IBindingCompatibility, IBindingRangeProvider, IKeystrokeBinding
+internal sealed class TransportBindings : IBindingSource, IBindingTarget, BindingSource, IMidiValueDecoder, IBindingRangeProvider, IKeystrokeBinding
 {
     enum BindingId
     {
@@ -56,9 +56,9 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         _host = host;
 
         HostController.GetInstance().GetAudioEngine().AddActiveTransportChangedHandler(ActiveTransportChanged);
-        HostController.GetInstance().GetAudioEngine().AddTransportStateChangedHandler(TransportStateChanged);
-        HostController.GetInstance().GetAudioEngine().GetTempoSettings().AddTimeSignatureChangedHandler(TransportTimeSignatureChanged);
-        HostController.GetInstance().GetAudioEngine().GetTempoSettings().AddTempoChangedHandler(TransportTempoChanged);
+        HostController.GetInstance().GetAudioEngine().AddTransportChangedHandler(TransportStateChanged);
+        HostController.GetInstance().GetAudioEngine().GetTimeline().AddTimeSignatureChanged(TransportTimeSignatureChanged);
+        HostController.GetInstance().GetAudioEngine().GetTimeline().AddTempoChanged(TransportTempoChanged);
 
         // Update initial transport state
         TransportStateChanged();
@@ -67,7 +67,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
     // Handle transport events
     private void TransportStateChanged()
     {
-        var transport = HostController.GetInstance().GetAudioEngine().GetActiveTransport();
+        var transport = HostController.GetInstance().GetAudioEngine().GetTransport();
         // With no active transport the state is treated as Stopped.
         var newState = transport == null ? TransportState.Stopped : transport.GetTransportState();
 
@@ -101,7 +101,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         if (_transport != null)
             _transport.RemovePositionChangedHandler(TransportPositionChanged);
 
-        _transport = HostController.GetInstance().GetAudioEngine().GetActiveTransport();
+        _transport = HostController.GetInstance().GetAudioEngine().GetTransport();
 
         foreach (var subscription in _subscriptions)
         {
@@ -136,49 +136,49 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         _notifier.Notify((int)BindingId.Tempo);
     }
 
-    string IBindingSource.GetId()
+    string IBindingSource.__nd289ea480e73ac87b084f36e()
     {
         return groupName;
     }
 
-    string IBindingSource.Name
+    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
     {
-        get { return Name; }
+        { return Name; }
     }
 
-    IEnumerable<string> IBindingSource.GetAliases()
+    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
     {
         yield break;
     }
 
-    bool IBindingSource.IsAvailable()
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155()
     {
         // The source is only offered when the licensed edition has the transport bindings feature.
         return AppInfo.HasEdition(FeatureFlag.TransportBindings);
     }
 
-    bool IBindingSource.IsVisible()
+    bool IBindingSource.__nc33d0a79aac608246642db13()
     {
         return true;
     }
 
-    int IBindingSource.GetParameterCount()
+    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
     {
         return 0;
     }
 
-    BindingSource IBindingSource.Resolve(int[] parameters)
+    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] parameters)
     {
         return this;
     }
 
-    public void Execute(int cmd, float value, uint channelMask, int commandPointIndex)
+    public void __n65a3c93ce8406ce44ad137a2(int cmd, float value, uint channelMask, int commandPointIndex)
     {
         // Commands are ignored when there is no song or no active transport.
         if (_host.GetCurrentSong() == null)
             return;
 
-        var activeTransport = _host.GetAudioEngine().GetActiveTransport();
+        var activeTransport = _host.GetAudioEngine().GetTransport();
 
         if (activeTransport == null)
             return;
@@ -215,12 +215,12 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         }
     }
 
-    public float GetValue(int propertyId)
+    public float __n21ff4eb60e60b9be9ee6a447(int propertyId)
     {
         if (_host.GetCurrentSong() == null)
             return 0;
 
-        var transport = _host.GetAudioEngine().GetActiveTransport();
+        var transport = _host.GetAudioEngine().GetTransport();
         if (transport == null)
             return 0;
 
@@ -270,7 +270,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         }
     }
 
-    public FloatRange GetRange(int propertyId)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int propertyId)
     {
         switch ((BindingId)propertyId)
         {
@@ -295,29 +295,33 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         }
     }
 
-    IBindingSource BindingSource.GetSource()
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
     {
         return this;
     }
+
+    string BindingSource.__n85c92a235eb4ba2cc6043d49() => Name;
 
     public string Name
     {
         get { return Localizer.Localize(StringTable2.cca(-1952087304)); }
     }
 
+    SubscriptionTable IBindingRangeProvider.Notifier() => Notifier;
+
     public SubscriptionTable Notifier
     {
         get { return _notifier; }
     }
 
-    public string FormatState(bool brief)
+    public string __n1e45798f8283c76fdcc6dc64(bool brief)
     {
         if (brief)
             return StringTable2.cca(-1952061395);
         return Localizer.Localize(StringTable2.cca(-1952087320));
     }
 
-    public IEnumerable<BindingPoint> EnumerateBindingPoints(bool includeOptions, bool includeRange)
+    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeOptions, bool includeRange)
     {
         // Ids 0-4 are the direct transport commands. Ids 5-10 are options handled only through
         // IsCompatible; Execute ignores them.
@@ -377,7 +381,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         yield return new BindingPoint(24, StringTable2.cca(-1952062287), Localizer.Localize(StringTable2.cca(-1952062132)), BindingPointKind.Integer, BindingPointParameterKind.None);
     }
 
-    bool IBindingCompatibility.IsCompatible(int sourceId, int sourceParameter, int targetId, int targetParameter, ref float value)
+    bool IMidiValueDecoder.TryDecode(int sourceId, int sourceParameter, int targetId, int targetParameter, ref float value)
     {
         // Options pair up: 10 with 8 or 6, and 9 with 5 or 7. Any id also matches itself.
         if (targetId == sourceId)
@@ -389,7 +393,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         return sourceId == 9 && (targetId == 5 || targetId == 7);
     }
 
-    void IKeystrokeBinding.Bind(int bindingId, string parameter, ITriggerable target)
+    void IKeystrokeBinding.AddListener(int bindingId, string parameter, ITriggerable target)
     {
         LoopRange range = default(LoopRange);
         // InRange takes a start and end range. Every other trigger reads a single position into
@@ -406,10 +410,10 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
 
         var subscription = new BindingSubscription(this) { range = range, view = target, kind = bindingId };
         _subscriptions.Add(subscription);
-        subscription.Attach(HostController.GetInstance().GetAudioEngine().GetActiveTransport());
+        subscription.Attach(HostController.GetInstance().GetAudioEngine().GetTransport());
     }
 
-    void IKeystrokeBinding.Unbind(ITriggerable target)
+    void IKeystrokeBinding.RemoveListener(ITriggerable target)
     {
         // Goes backwards so RemoveAt doesn't skip entries. Every subscription bound to this target
         // is removed, even duplicates.

@@ -15,14 +15,14 @@ sealed class TransportBridge : RouteHandler {
     public TransportBridge() {
     }
     public override void OnBeforeInvoke() {
-        HostController.GetInstance().GetAudioEngine().AddTransportStateChanged(new Action(OnTransportStateChanged));
+        HostController.GetInstance().GetAudioEngine().AddTransportChangedHandler(new Action(OnTransportStateChanged));
         HostController.GetInstance().GetAudioEngine().GetTimeline().AddTimeSignatureChanged(new Action(OnTimeSignatureChanged));
         HostController.GetInstance().GetAudioEngine().GetTimeline().AddTempoChanged(new Action(OnTempoChanged));
     }
     public override void OnFinished() {
         // Removal passes new delegates; this depends on delegate equality by target and method to
         // unhook the ones added earlier.
-        HostController.GetInstance().GetAudioEngine().RemoveTransportStateChanged(new Action(OnTransportStateChanged));
+        HostController.GetInstance().GetAudioEngine().RemoveTransportChangedHandler(new Action(OnTransportStateChanged));
         HostController.GetInstance().GetAudioEngine().GetTimeline().RemoveTimeSignatureChanged(new Action(OnTimeSignatureChanged));
         HostController.GetInstance().GetAudioEngine().GetTimeline().RemoveTempoChanged(new Action(OnTempoChanged));
     }

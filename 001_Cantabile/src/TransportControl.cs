@@ -110,7 +110,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         }
     }
 
-    void IEngineStateListener.SyncSource()
+    void IEngineStateListener.OnEngineStateChanged()
     {
         SetSource(GetSource());
     }
@@ -230,7 +230,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         }
 
         // File selection
-        int fileIndex = player?.nya() ?? 0;
+        int fileIndex = player?.GetSelectedIndex() ?? 0;
         int fileCount = player?.GetFiles().Count ?? 0;
 
         // Both flags are computed before the cache is updated; the normalized selection depends on
@@ -261,7 +261,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
             _statusUpdateHelper.Notify((int)Bind.PlayRangeSelection);
 
         // File name/Name/Notes
-        string fileName = player != null ? player.nxz() : string.Empty;
+        string fileName = player != null ? player.SelectedFileName : string.Empty;
         if (fileName != _lastFileName)
         {
             _lastFileName = fileName;
@@ -291,15 +291,17 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         }
     }
 
-    IBindingSource BindingSource.GetRouteTargets()
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
     {
         return GetRouteTarget();
     }
 
-    string BindingSource.GetTitle()
+    string BindingSource.__n85c92a235eb4ba2cc6043d49()
     {
         return GetLabel();
     }
+
+    SubscriptionTable IBindingRangeProvider.Notifier() => Bindings;
 
     public SubscriptionTable Bindings
     {
@@ -429,7 +431,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
                 return;
 
             case Bind.HostSolo:
-                player.GetHost().ywb(player, ParameterBinding.IsAboveHalf(value));
+                player.GetHost().SetExclusiveEnabled(player, ParameterBinding.IsAboveHalf(value));
                 return;
 
             case Bind.SoloControl:
@@ -543,7 +545,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         }
     }
 
-    public float GetParameterValue(int binding)
+    public float __n21ff4eb60e60b9be9ee6a447(int binding)
     {
         var player = GetSource();
 
@@ -577,7 +579,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
                 return player.Speed;
 
             case Bind.FileIndex:
-                return player.nya();
+                return player.GetSelectedIndex();
 
             case Bind.FileSelection:
                 // FileSelection and PlayRangeSelection return the 0..1 form that the matching set
@@ -636,7 +638,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
                 return player.GetUserNotes();
 
             case Bind.FileName:
-                return player.nxz();
+                return player.SelectedFileName;
 
             default:
                 throw new NotImplementedException(StringTable2.cca(-1952160878));
@@ -647,7 +649,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
     /// Only bindings listed here have a range; any other, Gain and the index bindings included,
     /// throws.
     /// </summary>
-    public FloatRange GetParameterRange(int binding)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int binding)
     {
         switch ((Bind)binding)
         {

@@ -40,7 +40,7 @@ public sealed class TransportController : AttachableObject
 
     protected override void OnNotify(AudioEngine engine)
     {
-        _blockSize = engine.GetHostPlugin().GetBlockSize();
+        _blockSize = engine.GetHostPlugin().GetBufferSize();
         _sampleRate = engine.GetHostPlugin().GetSampleRate();
         base.OnNotify(engine);
     }

@@ -318,7 +318,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 							{
 								Checked = (syncMode == Cantabile.Racks.SyncMode.Master),
 								Clicked = handlers.SetSyncMaster,
-								Hidden = !this.player.GetHost().yus()
+								Hidden = !this.player.GetHost().IsOrderedRack()
 							}, 
 							new GuiKit.MenuItem(Localizer.Localize(StringTable2.cca(-1952131842)), ((string)(null)))
 							{
@@ -363,10 +363,10 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 	
 	private void OnContentChanged ()
 	{
-		string str = (this.player.SelectedFileName != null) ? string.Format(StringTable2.cca(-1952078601), (object)(this.player.nya() + 1), (object)this.player.SelectedFileName) : StringTable2.cca(-1952062836);
+		string str = (this.player.SelectedFileName != null) ? string.Format(StringTable2.cca(-1952078601), (object)(this.player.GetSelectedIndex() + 1), (object)this.player.SelectedFileName) : StringTable2.cca(-1952062836);
 		if (this.player.CurrentFile() != null && this.player.CurrentFile().GetCurrentPlayRange() != null)
 		{
-			str = ((string)(str + StringTable2.cca(-1952131776) + this.player.CurrentFile().GetCurrentPlayRange().uoy() + StringTable2.cca(-1952131717)));
+			str = ((string)(str + StringTable2.cca(-1952131776) + this.player.CurrentFile().GetCurrentPlayRange().GetName() + StringTable2.cca(-1952131717)));
 		}
 		
 		if (this.player.GetLoadError() != null)
@@ -383,11 +383,11 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		this.SetAccentColor(this.player.Color);
 		this.expandButton.StateChecked = this.player.IsExpanded();
 		((GuiKit.Composited.Label)this.nameButton).Text = this.player.ReadName();
-		((GuiKit.Composited.Label)this.fileButton).Text = this.player.nxz();
+		((GuiKit.Composited.Label)this.fileButton).Text = this.player.SelectedFileName;
 		this.gainSlider.TrySetValue(this.player.Gain);
-		this.speedSlider.SetValue(this.player.Speed());
-		this.balanceSlider.SetValue(this.player.PanPosition());
-		this.fadeSlider.SetValue(this.player.FadePosition());
+		this.speedSlider.SetValue(this.player.Speed);
+		this.balanceSlider.SetValue(this.player.PanPosition);
+		this.fadeSlider.SetValue(this.player.FadePosition);
 		((GuiKit.Composited.Label)this.notesButton).Text = (string.IsNullOrEmpty(this.player.GetUserNotes())) ? StringTable2.cca(-1952062836) : this.player.GetUserNotes();
 		this.UpdatePosition();
 		// Only the two slave modes count as slaved. Master and None leave the transport buttons
@@ -518,7 +518,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		};
 		ListPopup b = new ListPopup(Localizer.Localize(StringTable2.cca(-1952131643)), a);
 		// The popup index is offset by one against the file index, so file index -1 selects row 0.
-		b.SetSelectedIndex(this.player.nya() + 1);
+		b.SetSelectedIndex(this.player.GetSelectedIndex() + 1);
 		b.Anchor(((GuiKit.Composited.View)this.fileButton), GuiKit.Gravity.Bottom);
 		((GuiKit.PopupWindow)b).Track();
 		return true;
@@ -548,7 +548,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 	[CommandAttribute("edit.midiPorts")]
 	private void EditMidiPorts ()
 	{
-		aqt dialog = new aqt(this.player);
+		ControllerSettingsDialog dialog = new ControllerSettingsDialog(this.player);
 		dialog.DoModal();
 	}
 	
@@ -652,7 +652,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		int i = 0;
 		// Adding 0.5 before the int cast rounds to the nearest whole number for non-negative
 		// values. For example, 0.256 gives 25.6, then 26.1, then 26.
-		i = (((int)((this.player.CurrentSource().GetLink().vtl() * 100) + 0.5)));
+		i = (((int)((this.player.CurrentSource().GetLink().GetProgress() * 100) + 0.5)));
 		// The label is rewritten only when the rounded value changes, which limits redraws from
 		// the animation timer.
 		if (i == this.lastPosition)
@@ -669,15 +669,15 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		this.UpdatePosition();
 	}
 	
-	string ITitled.__ne5d60c634afb32e3f74cd668 ()
+	string ITitled.GetTitle()
 	{
-		return ((IBindingSource)this.player).GetName();
+		return ((IBindingSource)this.player).__nd289ea480e73ac87b084f36e();
 	}
 	
 	[GuiKit.CommandStateAttribute("edit.SoloControl")]
 	public CommandState GetSoloState ()
 	{
-		if (!this.player.SoloControl())
+		if (!this.player.SoloControl)
 		{
 			return CommandState.Supported;
 		}
@@ -688,7 +688,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 	[GuiKit.CommandAttribute("edit.SoloControl")]
 	public void ToggleSolo ()
 	{
-		this.player.SetSoloControl(!this.player.SoloControl());
+		this.player.SetSoloControl(!this.player.SoloControl);
 	}
 	
 	private void OnSoloClick ()
@@ -698,11 +698,11 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		bool isControl = Keyboard.IsKeyPressed(GuiKit.KeyCode.Control);
 		if (isControl)
 		{
-			this.player.Solo(!this.player.__n093b196472beccbe064f86f3());
+			this.player.Solo = !this.player.Solo;
 			return;
 		}
 		
-		this.player.GetHost().ywb(this.player, !this.player.__n093b196472beccbe064f86f3());
+		this.player.GetHost().SetExclusiveEnabled(this.player, !this.player.Solo);
 	}
 	
 	private void OnExpandClick ()
@@ -770,17 +770,17 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 	
 	private void OnSpeedChanged (double a)
 	{
-		this.player.Speed((float)a);
+		this.player.Speed = (float)a;
 	}
 	
 	private void OnBalanceChanged (double a)
 	{
-		this.player.__na28d512e76b8b6dfedb77796((float)a);
+		this.player.PanPosition = (float)a;
 	}
 	
 	private void OnFadeChanged (double a)
 	{
-		this.player.FadePosition((float)a);
+		this.player.FadePosition = (float)a;
 	}
 	
 	private void EditNotes ()

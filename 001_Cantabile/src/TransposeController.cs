@@ -122,21 +122,21 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         }
     }
 
-    string IBindingSource.Name => displayName;
+    string IBindingSource.__nd289ea480e73ac87b084f36e() => displayName;
 
-    string IBindingSource.Caption => Caption;
+    string IBindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
 
-    IEnumerable<string> IBindingSource.GetTitles()
+    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
     {
         yield break;
     }
 
-    bool IBindingSource.IsAvailable()
+    bool IBindingSource.__n7b1c92a38126d36a3ff79155()
     {
         return AppInfo.HasEdition(FeatureFlag.Bindings);
     }
 
-    bool IBindingSource.IsEnabled()
+    bool IBindingSource.__nc33d0a79aac608246642db13()
     {
         return true;
     }
@@ -144,46 +144,48 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
     /// <summary>
     /// Zero instances means the instance lookups below are never expected to be called.
     /// </summary>
-    int IBindingSource.GetInstanceCount()
+    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
     {
         return 0;
     }
 
-    string IBindingSource.GetInstanceName(int index)
+    string IBindingSource.__n76a298253528f84c9280ebb9(int index)
     {
         throw new NotSupportedException();
     }
 
-    IEnumerable<int> IBindingSource.GetInstanceIds(int index)
+    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
     {
         throw new NotSupportedException();
     }
 
-    string IBindingSource.GetInstanceTitle(int index, int subIndex)
+    string IBindingSource.__nbd824af3c355cc4531522082(int index, int subIndex)
     {
         throw new NotSupportedException();
     }
 
-    BindingSource IBindingSource.Resolve(int[] path)
+    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] path)
     {
         return this;
     }
 
-    IBindingSource BindingSource.GetSource()
+    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
     {
         return this;
     }
+
+    string BindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
 
     public string Caption => Localizer.Localize(StringTable2.Get(-1952064818));
 
-    public string GetStateLabel(bool state)
+    public string __n1e45798f8283c76fdcc6dc64(bool state)
     {
         if (state)
             return Localizer.Localize(StringTable2.Get(-1952061499));
         return Localizer.Localize(StringTable2.Get(-1952059558));
     }
 
-    public IEnumerable<BindingPoint> GetBindingPoints(bool showHidden, bool showAdvanced)
+    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool showHidden, bool showAdvanced)
     {
         yield return new BindingPoint((int)BindingIds.OutputGain, StringTable2.Get(-1952061715), Localizer.Localize(StringTable2.Get(-1952059857)), BindingPointKind.GainLevel, BindingPointParameterKind.None);
         yield return new BindingPoint((int)BindingIds.InputGain, StringTable2.Get(-1952061817), Localizer.Localize(StringTable2.Get(-1952059687)), BindingPointKind.GainLevel, BindingPointParameterKind.None);
@@ -217,12 +219,14 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         yield break;
     }
 
+    SubscriptionTable IBindingRangeProvider.Notifier() => Updater;
+
     public SubscriptionTable Updater => _updater;
 
     /// <summary>
     /// Does nothing when no song is loaded. Hidden and song-file ids are accepted and ignored.
     /// </summary>
-    public void ApplyCommand(int bindingId, float value, uint flags, int instance)
+    public void __n65a3c93ce8406ce44ad137a2(int bindingId, float value, uint flags, int instance)
     {
         var song = _hostController.GetCurrentSong();
         if (song == null)
@@ -299,7 +303,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
     /// Only the two gains and transpose have a value; any other id throws, though with no song
     /// every id returns 0.
     /// </summary>
-    public float GetValue(int bindingId)
+    public float __n21ff4eb60e60b9be9ee6a447(int bindingId)
     {
         var song = _hostController.GetCurrentSong();
         if (song == null)
@@ -321,7 +325,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         }
     }
 
-    public FloatRange GetRange(int bindingId)
+    public FloatRange __nebcecbef9298a68c78d6a31e(int bindingId)
     {
         // Only transpose has a range, -64 to 63 semitones; other ids throw.
         if ((BindingIds)bindingId == BindingIds.Transpose)
@@ -330,7 +334,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         throw new NotImplementedException(StringTable2.Get(-1952057993));
     }
 
-    public object GetDescription(int bindingId)
+    public object __nf15eec13b80012269ba64e0e(int bindingId)
     {
         var song = _hostController.GetCurrentSong();
         if (song == null)

@@ -16,18 +16,18 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 		: base(CreateColumns())
 	{
 		// Set VerticalListLayout item height
-		(InnerList.ListLayout as VerticalListLayout).FixedItemHeight = 30;
+		(list.ListLayout as VerticalListLayout).FixedItemHeight = 30;
 
 		// Create command dispatcher for this class
 		_commandDispatcher = new CommandDispatcher(this);
 
-		GetTitleBar().SetTitle(Localizer.Localize(StringTable2.Get(-1952082954)));
-		GetTitleBar().SetOptions(2);
-		GetTitleBar().SetSettingsKey(StringTable2.Get(-1952083759));
+		GetHeader().SetMessage(Localizer.Localize(StringTable2.Get(-1952082954)));
+		GetHeader().SetVisibilityFlags(2);
+		GetHeader().SetUrl(StringTable2.Get(-1952083759));
 
 		// Changing the selection closes any open learn dialog.
-		InnerList.SelectionChanged += () => LearnBindingDialog.CloseInstance();
-		InnerList.InsertMarkerView = GuiTheme.CreateDivider();
+		list.SelectionChanged += () => LearnBindingDialog.CloseInstance();
+		list.InsertMarkerView = GuiTheme.CreateDivider();
 	}
 
 	ICommandTarget IProvideCommandTarget.GetCommandTarget(string name)
@@ -45,8 +45,8 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 		// Unsubscribe from current document
 		if (_boundTo != null)
 		{
-			_boundTo.GetUndoManager().RemoveBeginChangesHandler(OnBeginChanges);
-			_boundTo.GetUndoManager().RemoveEndChangesHandler(OnEndChanges);
+			_boundTo.GetUndoManager().RemoveChanging(OnBeginChanges);
+			_boundTo.GetUndoManager().RemoveChanged(OnEndChanges);
 			_boundTo = null;
 		}
 
@@ -72,8 +72,8 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 			// The item list is taken from the document, so it is non-null only while a document is
 			// bound.
 			_group = _boundTo.GetMidiAssignments();
-			_boundTo.GetUndoManager().AddBeginChangesHandler(OnBeginChanges);
-			_boundTo.GetUndoManager().AddEndChangesHandler(OnEndChanges);
+			_boundTo.GetUndoManager().AddChanging(OnBeginChanges);
+			_boundTo.GetUndoManager().AddChanged(OnEndChanges);
 		}
 
 		if (_group != null)
@@ -93,7 +93,7 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 		// Reset
 		if (_boundTo != null)
 		{
-			InnerList.MoveCurrentItem(0, SelectMode.First, true);
+			list.MoveCurrentItem(0, SelectMode.Move, true);
 		}
 	}
 
@@ -101,13 +101,13 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 	{
 		// Updates are batched for the duration of an undo-manager change, then the selection is
 		// restored from the last update.
-		InnerList.StartUpdates();
+		list.StartUpdates();
 	}
 
 	void OnEndChanges()
 	{
-		InnerList.EndUpdates();
-		InnerList.UpdateSelectionToLastUpdate();
+		list.EndUpdates();
+		list.UpdateSelectionToLastUpdate();
 	}
 
 	void OnSignalGroupChanged(int index, bool select)
@@ -154,8 +154,8 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 	[Configurable("columnLayout")]
 	public Dictionary<string, double> ColumnLayout
 	{
-		get { return GetColumnHeader().GetWidths(); }
-		set { GetColumnHeader().SetWidths(value); }
+		get { return GetEditor().GetWidths(); }
+		set { GetEditor().SetWidths(value); }
 	}
 
 	static SegmentedBar.Segment[] CreateColumns()
@@ -203,46 +203,46 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 			return 0;
 
 		var sg = _group.GetGroups()[section];
-		// The extra row at the end of each group is the action menu row built by GetRowView.
+		// The extra row at the end of each group is the action menu row built by GetChildView.
 		return sg.GetItemCount() + 1;
 	}
 
-	public override NavigableListRow GetSectionView(int section)
+	public override NavigableListRow GetItemView(int section)
 	{
 		if (section >= _group.GetGroups().Count)
 		{
-			var oldView = InnerList.GetReusableView<ActionsPanel>();
+			var oldView = list.GetReusableView<ActionsPanel>();
 			return oldView ?? new ActionsPanel();
 		}
 		else
 		{
-			var oldView = InnerList.GetReusableView<TrackPanel>();
+			var oldView = list.GetReusableView<TrackPanel>();
 			var view = oldView ?? new TrackPanel();
 			view.BindModel(_group.GetGroups()[section]);
 			return view;
 		}
 	}
 
-	public override NavigableListRow GetRowView(int section, int row)
+	public override NavigableListRow GetChildView(int section, int row)
 	{
 		var sg = _group.GetGroups()[section];
 		if (row >= sg.GetItemCount())
 		{
-			var oldView = InnerList.GetReusableView<ActionMenuView>();
+			var oldView = list.GetReusableView<ActionMenuView>();
 			var view = oldView ?? new ActionMenuView();
 			view.SetTarget(sg);
 			return view;
 		}
 		else
 		{
-			var oldView = InnerList.GetReusableView<BindingEditorView>();
+			var oldView = list.GetReusableView<BindingEditorView>();
 			var view = oldView ?? new BindingEditorView();
 			view.Bind(sg[row]);
 			return view;
 		}
 	}
 
-	public override bool GetSectionExpanded(int section)
+	public override bool IsExpanded(int section)
 	{
 		if (_group == null || section >= _group.GetGroups().Count)
 			return false;
@@ -254,12 +254,12 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 		_group.GetGroups()[section].SetExpanded(value);
 	}
 
-	public override int GetPreferredSize(System.Type type)
+	public override int RestoreFocusId(System.Type type)
 	{
 		return _indentSize;
 	}
 
-	public override void SetPreferredSize(System.Type type, int level)
+	public override void SaveFocusId(System.Type type, int level)
 	{
 		_indentSize = level;
 	}
@@ -476,7 +476,7 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 
 			// Inserting groups and bindings inside one undo group lets a single undo remove the
 			// whole paste.
-			_group.GetUndoManager().BeginGroup("Paste");
+			_group.GetUndoManager().BeginBatch("Paste");
 
 			if (groups != null)
 			{
@@ -525,7 +525,7 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 				}
 			}
 
-			_group.GetUndoManager().EndGroup();
+			_group.GetUndoManager().EndBatch();
 			AppHost.Shell.Activate();
 		}
 	}
@@ -540,7 +540,7 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 	void DeleteSelection(bool bKeepConnections)
 	{
 		// All removals are one undo step, so a mixed delete can be undone at once.
-		_boundTo.GetUndoManager().BeginGroup(Localizer.Localize("Delete"));
+		_boundTo.GetUndoManager().BeginBatch(Localizer.Localize("Delete"));
 
 		List<object> sel;
 		// Each mode chooses a different selection: groups only (or bindings when no group is
@@ -563,7 +563,7 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 			}
 		}
 
-		_boundTo.GetUndoManager().EndGroup();
+		_boundTo.GetUndoManager().EndBatch();
 	}
 
 	bool MoveSelectionUpDown(int dir, bool bTestOnly)
@@ -665,10 +665,10 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 
 		// For a keyboard-opened menu with no pointer location, the menu is placed beside the
 		// current row.
-		if (!location.HasValue && InnerList.CurrentItem != -1)
+		if (!location.HasValue && list.CurrentItem != -1)
 		{
-			var itemRect = InnerList.ListLayout.GetItemRect(InnerList.CurrentItem);
-			location = new Vector(120, InnerList.ContentView.ConvertCoordsTo(this, itemRect.Center).Y);
+			var itemRect = list.ListLayout.GetItemRect(list.CurrentItem);
+			location = new Vector(120, list.ContentView.ConvertCoordsTo(this, itemRect.Center).Y);
 		}
 
 		// When there is neither a pointer location nor a current row, the menu falls back to a
@@ -819,7 +819,7 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 			// A multi-group move is wrapped in one undo group. A single move is one undo step
 			// already.
 			if (groups.Count > 1)
-				_group.GetUndoManager().BeginGroup("Move");
+				_group.GetUndoManager().BeginBatch("Move");
 
 			foreach (var i in groups)
 			{
@@ -835,7 +835,7 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 			}
 
 			if (groups.Count() > 1)
-				_group.GetUndoManager().EndGroup();
+				_group.GetUndoManager().EndBatch();
 		}
 
 		var bindings = GetItemsOrSignalsForIndices(indices).OfType<ParameterBinding>().ToList();

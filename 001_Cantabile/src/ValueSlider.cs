@@ -970,7 +970,7 @@ internal sealed partial class ValueSlider : GuiKit.Composited.View, IDocumentPan
         return base.OnPreviewPointerEvent(targetView, evt, pointerID, posTranslated);
     }
 
-    bool IDocumentPanel.ApplyScript(string val)
+    bool IDocumentPanel.__n746bf2608d35882bfeb7aded(string val)
     {
         double parsed;
         try
@@ -1053,7 +1053,7 @@ internal sealed partial class ValueSlider : GuiKit.Composited.View, IDocumentPan
         private GuiKit.Composited.Label m_valueLabel;
         public ValuePopup(ValueSlider owner, GuiKit.PointerKind kind, GuiKit.Vector ptContext)
         {
-            base.CancelPointerTracking = false;
+            base.CancelParentMode = false;
             this.BackgroundView.BorderColor = GuiTheme.ProgressColor;
             this.BackgroundView.FillColor = GuiTheme.HoverColor;
             m_owner = owner;
@@ -1196,6 +1196,14 @@ internal sealed partial class ValueSlider : GuiKit.Composited.View, IDocumentPan
 
     List<TickMark> m_ticks = new List<TickMark>();
     List<TickMark> m_secondaryTicks = new List<TickMark>();
+
+    // How the range between RangeStart and RangeEnd is drawn under the track
+    public enum RangeDisplayMode
+    {
+        None,
+        Range,
+        Selected,
+    }
 
     SliderMode m_kind;
     RangeDisplayMode m_rangeMode;

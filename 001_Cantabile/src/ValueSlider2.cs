@@ -489,7 +489,7 @@ internal sealed class ValueSlider2 : View, IDocumentPanel
         return base.OnPreviewPointerEvent(sender, pe, pointerId, ptDevice);
     }
 
-    bool IDocumentPanel.OnEdit(string text)
+    bool IDocumentPanel.__n746bf2608d35882bfeb7aded(string text)
     {
         double newRawValue;
         try
@@ -541,7 +541,7 @@ internal sealed class ValueSlider2 : View, IDocumentPanel
         {
             // Pointer tracking is kept alive so the drag that opened the popup continues to reach
             // the slider.
-            CancelPointerTracking = false;
+            CancelParentMode = false;
 
             BackgroundView.BorderColor = GuiTheme.ProgressColor;
             BackgroundView.FillColor = GuiTheme.HoverColor;

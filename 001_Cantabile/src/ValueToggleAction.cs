@@ -16,7 +16,7 @@ class ValueToggleAction : ReversibleAction<RackDocument>
         item.SetName(newName);
     }
 
-    public override void __nc440d94e6112b5aadfe3ae2b(RackDocument document)
+    public override void Revert(RackDocument document)
     {
         item.SetName(oldName);
     }

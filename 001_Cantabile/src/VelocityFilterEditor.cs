@@ -94,7 +94,7 @@ public sealed class VelocityFilterEditor : MappingEditorBase
     /// The min and max fields learn the velocity of an incoming note-on; other messages leave them
     /// unchanged.
     /// </summary>
-    public override void OnMidiLearn(View view, MidiMessage message)
+    public override void ApplyMidiMessage(View view, MidiMessage message)
     {
         if (view == m_velocityMin || view == m_velocityMax)
         {
@@ -112,6 +112,6 @@ public sealed class VelocityFilterEditor : MappingEditorBase
 
         // Min and max also fall through here after the note-on handling, so the base class sees
         // those messages too.
-        base.OnMidiLearn(view, message);
+        base.ApplyMidiMessage(view, message);
     }
 }

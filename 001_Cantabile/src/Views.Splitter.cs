@@ -361,7 +361,7 @@ public sealed class RackSplitView : GuiKit.Composited.Splitter, IProvideCommandT
         if (AppInfo.HasEdition(FeatureFlag.InspectorPanel))
         {
             // Assumes a WorkspaceLayout above this view when the inspector panel feature is on.
-            SuperviewOfType<WorkspaceLayout>().GetInspectorPanel().GetStatusBar().SetPageTitle(_actualTarget.GetCurrentDocument());
+            SuperviewOfType<WorkspaceLayout>().GetInspectorPanel().GetProgramPanel().SetDocument(_actualTarget.GetCurrentDocument());
         }
     }
 

@@ -34,7 +34,7 @@ public sealed class WaveRecorder : ControlBase
         mi_filePath = value;
         // Each property has its own fixed index in the native notification (file path 2, sample
         // type 0, volume 1, format 3); they must stay in step with the engine.
-        NotifyPropertyChanged(2, mi_filePath);
+        MakeArgument(2, mi_filePath);
     }
 
     // WaveSampleType
@@ -51,7 +51,7 @@ public sealed class WaveRecorder : ControlBase
         if (value >= SampleType.Int16LSB && value <= SampleType.Float64LSB)
         {
             mi_waveSampleType = value;
-            NotifyPropertyChanged(0, (int)value);
+            MakeArgument(0, (int)value);
         }
         else
         {
@@ -71,7 +71,7 @@ public sealed class WaveRecorder : ControlBase
     public void SetVolume(float value)
     {
         mi_volume = value;
-        NotifyPropertyChanged(1, value);
+        MakeArgument(1, value);
     }
 
     // WaveFileType
@@ -84,7 +84,7 @@ public sealed class WaveRecorder : ControlBase
     public void SetFormat(WaveWriterFormat value)
     {
         mi_waveFileFormat = value;
-        NotifyPropertyChanged(3, (int)value);
+        MakeArgument(3, (int)value);
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public sealed class WaveformDisplay : DisplayBase, IDisposable
         Refresh();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _device = null;
         _source.Dispose();
@@ -48,9 +48,9 @@ public sealed class WaveformDisplay : DisplayBase, IDisposable
         }
     }
 
-    public event Action Refreshed;
+    public override event Action Refreshed;
 
-    public void Draw(DrawingContext dc, Rectangle rect, long rangeFrom, long rangeTo, bool onColor)
+    public override void Draw(DrawingContext dc, Rectangle rect, long rangeFrom, long rangeTo, bool onColor)
     {
         // Select draw mode
         if (_source.HasReturnTarget())

@@ -9,7 +9,7 @@ using System.IO;
 internal sealed class ZipArchiveFileSource : FileSourceBase
 {
     private string _archiveName;
-    private ZipArchive _archive;
+    private System.IO.Compression.ZipArchive _archive;
     /// <summary>
     /// Directory keys always start and end with the separator, as DirectoryExists expects.
     /// </summary>
@@ -55,7 +55,7 @@ internal sealed class ZipArchiveFileSource : FileSourceBase
     }
 
 
-    public DateTime GetLastWriteTime(string path)
+    public DateTime GetFileLastWriteTime(string path)
     {
         // ZipArchive is not thread-safe, so every access locks on it.
         lock (_archive)
@@ -89,7 +89,7 @@ internal sealed class ZipArchiveFileSource : FileSourceBase
         }
     }
 
-    public Stream OpenEntryStream(string path)
+    public Stream OpenFileStream(string path)
     {
         lock (_archive)
         {

@@ -25,7 +25,7 @@ public sealed class AudioChannelControl : global::NativeObject {
     private global::IntCallback indexCallback;
     private long start;
     private long end;
-    private global::ChannelMode mode;
+    private global::TransportWatchMode mode;
     private bool isActive = true;
     /// <summary>
     /// Native side receives the index callback as argument 0; the delegate is kept in a field so it
@@ -79,11 +79,11 @@ public sealed class AudioChannelControl : global::NativeObject {
         MakeArgument(4, isActive = value);
     }
 
-    public global::ChannelMode GetMode() {
+    public global::TransportWatchMode GetMode() {
         return mode;
     }
 
-    public void SetMode(global::ChannelMode value) {
+    public void SetMode(global::TransportWatchMode value) {
         MakeArgument(3, (int)(mode = value));
     }
 }
@@ -183,7 +183,7 @@ public sealed class AudioPort2 : global::ChannelDescriptor, global::IChannelColl
         primaryRoute.SetContainer(null);
     }
 
-    bool global::IChannelCollection.GetIsInput() {
+    bool global::IChannelCollection.IsPrimary() {
         return IsInput;
     }
 
@@ -217,23 +217,23 @@ public sealed class AudioPort2 : global::ChannelDescriptor, global::IChannelColl
         }
     }
 
-    bool global::IChannelCollection.IsMidi() {
+    bool global::IChannelCollection.IsMonoChannel() {
         return false;
     }
 
-    bool global::IChannelCollection.IsSystem() {
+    bool global::IChannelCollection.IsRack() {
         return false;
     }
 
-    bool global::IChannelCollection.IsAudio() {
+    bool global::IChannelCollection.IsVisibleInUi() {
         return true;
     }
 
-    bool global::IChannelCollection.IsHidden() {
+    bool global::IChannelCollection.RequiresSave() {
         return false;
     }
 
-    global::System.Collections.Generic.IEnumerable<global::ConfigurationBase> global::IChannelCollection.GetChannels() {
+    global::System.Collections.Generic.IEnumerable<global::ConfigurationBase> global::IChannelCollection.GetItems() {
         return Channels;
     }
 
@@ -241,12 +241,12 @@ public sealed class AudioPort2 : global::ChannelDescriptor, global::IChannelColl
     /// The Channels setter already rebuilds, so this rebuilds twice; every item must be a
     /// PortSourceStub or Cast throws.
     /// </summary>
-    void global::IChannelCollection.SetChannels(global::System.Collections.Generic.IEnumerable<global::ConfigurationBase> items) {
+    void global::IChannelCollection.SetItems(global::System.Collections.Generic.IEnumerable<global::ConfigurationBase> items) {
         Channels = global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.Cast<global::PortSourceStub>(items));
         RebuildChannels();
     }
 
-    global::ConfigurationBase global::IChannelCollection.CreateChannel() {
+    global::ConfigurationBase global::IChannelCollection.CreateItem() {
         return new global::PortSourceStub();
     }
 
@@ -369,7 +369,7 @@ internal sealed class ResourcePack {
             global::System.IO.StreamReader streamReader = new global::System.IO.StreamReader(stream);
 
             try {
-                values = global::Serializer.Deserialize<global::System.Collections.Generic.Dictionary<string, object>>(streamReader, global::SerializeOptions.None);
+                values = global::Serializer.ReadFromReader<global::System.Collections.Generic.Dictionary<string, object>>(streamReader, global::SerializeOptions.None);
             } catch (global::System.Exception ex) {
                 throw new global::System.InvalidOperationException(string.Format(global::StringTable2.Get(-1952171658), ex.Message));
             } finally {
@@ -519,6 +519,12 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         this.host = host;
     }
 
+    string global::IBindingSource.__nd289ea480e73ac87b084f36e() => Name;
+    string global::IBindingSource.__n85c92a235eb4ba2cc6043d49() => Category;
+    global::System.Collections.Generic.IEnumerable<string> global::IBindingSource.__n9b169f024526e1b0b79ed45e() => Tags;
+    bool global::IBindingSource.__n7b1c92a38126d36a3ff79155() => HasEditor;
+    bool global::IBindingSource.__nc33d0a79aac608246642db13() => IsAvailable;
+
     public string Name {
         get { return global::StringTable2.Get(-1952163394); }
     }
@@ -539,11 +545,11 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         get { return true; }
     }
 
-    public global::System.Int32 GetPinCount() {
+    public global::System.Int32 __n0dcb05221b0b32f18cd81cb6() {
         return 2;
     }
 
-    public global::System.String GetPinName(global::System.Int32 pin) {
+    public global::System.String __n76a298253528f84c9280ebb9(global::System.Int32 pin) {
         switch (pin) {
         case 0:
             return global::StringTable2.Get(-1952162234);
@@ -554,7 +560,7 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         }
     }
 
-    public global::System.Collections.Generic.IEnumerable<global::System.Int32> GetPinValues(global::System.Int32 pin) {
+    public global::System.Collections.Generic.IEnumerable<global::System.Int32> __n5858dddef8a5a5ed474e5e2b(global::System.Int32 pin) {
         if (pin == 0) {
             // Pin 0 takes values 0 to 31 and pin 1 takes 0 to 32; pin 1 labels show value plus
             // one, so 0 shows as 1.
@@ -564,7 +570,7 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         return global::System.Linq.Enumerable.Range(0, 33);
     }
 
-    public global::System.String FormatPinLabel(global::System.Int32 pin, global::System.Int32 value) {
+    public global::System.String __nbd824af3c355cc4531522082(global::System.Int32 pin, global::System.Int32 value) {
         switch (pin) {
         case 0:
             // A value of 0 on pin 0 gets its own label instead of the numbered form.
@@ -580,7 +586,7 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         }
     }
 
-    public global::BindingSource CreateInstance(global::System.Int32[] pinValues) {
+    public global::BindingSource __n934dbc3c738c3946ac501a42(global::System.Int32[] pinValues) {
         int secondValue = 0;
         int firstValue = 0;
 
@@ -640,12 +646,12 @@ public sealed class ProcessorSlot : global::AttachableObject, global::IAttachabl
         MakeArgument(2, value);
     }
 
-    global::System.IntPtr global::IAttachable.Attach(object owner) {
+    global::System.IntPtr global::IAttachable.__ncca4c36de2b291511b068807(object owner) {
         attachedOwner = owner;
         return MakeArgument(3);
     }
 
-    void global::IAttachable.Detach() {
+    void global::IAttachable.__n5e98ab16f030d9167e02323f() {
         attachedOwner = null;
     }
 }

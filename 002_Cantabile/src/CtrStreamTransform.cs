@@ -50,7 +50,7 @@ internal sealed partial class CtrStreamTransform : System.Security.Cryptography.
             // changes all of them.
             byte[] bytes = rfc2898DeriveBytes.GetBytes(this.m_KeyLengthBytes);
             byte[] bytes2 = rfc2898DeriveBytes.GetBytes(this.m_KeyLengthBytes);
-            this.m_encryptor = aes.CreateEncryptor(bytes, bytes2);
+            this.m_encryptor = aes.CreateEncryptor(bytes, null);
             this.m_XorSalt = rfc2898DeriveBytes.GetBytes(2);
             this.m_hmacFinalEncrypted = CtrStreamTransform.HmacSha1Digest.Derive(CtrStreamTransform.HmacKeyHolder.Key, bytes2);
             this.m_SignFirst = signFirst;

@@ -9,6 +9,9 @@ namespace GuiKit
     [System.Runtime.InteropServices.ComVisible(false)]
     public class GridMetrics
     {
+        public const double Auto = -2;
+        public const double Stretch = -1;
+
         /// <summary>
         /// The actual size of a grid cell.
         /// </summary>

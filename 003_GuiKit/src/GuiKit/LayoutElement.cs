@@ -152,7 +152,11 @@ namespace GuiKit
 			set { Visibility = value ? Visibility.Gone : Visibility.Visible; }
 		}
 
-		EdgeInsets Margins => new EdgeInsets(marginLeft, marginTop, marginRight, marginBottom);
+		public EdgeInsets Margins
+		{
+			get { return new EdgeInsets(marginLeft, marginTop, marginRight, marginBottom); }
+			set { marginLeft = value.Left; marginTop = value.Top; marginRight = value.Right; marginBottom = value.Bottom; OnMeasureChanged(); }
+		}
 
 		/// <summary>
 		/// The outer size (margins included) this element wants in the space offered. A size of

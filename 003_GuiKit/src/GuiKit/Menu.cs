@@ -94,6 +94,10 @@ namespace GuiKit
 		IntPtr popupHandle;
 		IntPtr barHandle;
 
+		public Menu() : this(null)
+		{
+		}
+
 		public Menu(string title)
 		{
 			Title = title;
@@ -108,20 +112,32 @@ namespace GuiKit
 		~Menu()
 		{
 			var handles = new[] { popupHandle, barHandle };
-			UIThread.Post(() =>
+			UIThread.Post(() => DestroyHandles(handles));
+		}
+
+		/// <summary>
+		/// Frees the native handles now (on the UI thread) instead of at finalization.
+		/// </summary>
+		public void Dispose()
+		{
+			GC.SuppressFinalize(this);
+			DestroyHandles(new[] { popupHandle, barHandle });
+			popupHandle = barHandle = IntPtr.Zero;
+		}
+
+		static void DestroyHandles(IntPtr[] handles)
+		{
+			foreach (var h in handles)
 			{
-				foreach (var h in handles)
-				{
-					if (h == IntPtr.Zero)
-						continue;
-					s_menus.Remove(h);
-					// Submenus belong to their own Menu objects, so they are detached before the
-					// handle is destroyed.
-					while (WindowNative.GetMenuItemCount(h) > 0)
-						WindowNative.RemoveMenu(h, 0, MF_BYPOSITION);
-					WindowNative.DestroyMenu(h);
-				}
-			});
+				if (h == IntPtr.Zero)
+					continue;
+				s_menus.Remove(h);
+				// Submenus belong to their own Menu objects, so they are detached before the
+				// handle is destroyed.
+				while (WindowNative.GetMenuItemCount(h) > 0)
+					WindowNative.RemoveMenu(h, 0, MF_BYPOSITION);
+				WindowNative.DestroyMenu(h);
+			}
 		}
 
 		public string Title { get; set; }
@@ -143,6 +159,34 @@ namespace GuiKit
 				if (value != null)
 					items.AddRange(value);
 			}
+		}
+
+		/// <summary>
+		/// Drops separators that lead, trail or follow another separator, here and in every submenu.
+		/// </summary>
+		public void RemoveUnnecessarySeparators()
+		{
+			for (int i = items.Count - 1; i >= 0; i--)
+			{
+				if (items[i] is Menu sub)
+					sub.RemoveUnnecessarySeparators();
+				else if (items[i] is MenuSeparator && (i == 0 || i == items.Count - 1 || items[i - 1] is MenuSeparator))
+					items.RemoveAt(i);
+			}
+		}
+
+		/// <summary>
+		/// The first item of this menu or its submenus whose CommandId is id, or null.
+		/// </summary>
+		public MenuItem ItemById(string id)
+		{
+			foreach (var item in items)
+			{
+				var found = item is Menu sub ? sub.ItemById(id) : item as MenuItem;
+				if (found != null && found.CommandId == id)
+					return found;
+			}
+			return null;
 		}
 
 		/// <summary>

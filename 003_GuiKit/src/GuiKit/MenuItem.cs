@@ -39,10 +39,14 @@ namespace GuiKit
 		}
 
 		/// <summary>
-		/// Called when the containing menu opens, before it is shown.
+		/// Called when the containing menu opens, before it is shown (handlers can update the item).
 		/// </summary>
+		public Action<MenuItem> MenuOpening;
+
 		protected virtual void OnMenuOpening()
 		{
+			if (MenuOpening != null)
+				MenuOpening(this);
 		}
 
 		protected virtual void OnMenuClosing()

@@ -69,6 +69,23 @@ namespace GuiKit
 		}
 
 		/// <summary>
+		/// Removes every item that matches, from the end, reporting each removal; returns how many.
+		/// </summary>
+		public int RemoveAll(Predicate<T> match)
+		{
+			int removed = 0;
+			for (int i = _list.Count - 1; i >= 0; i--)
+			{
+				if (match(_list[i]))
+				{
+					RemoveAt(i);
+					removed++;
+				}
+			}
+			return removed;
+		}
+
+		/// <summary>
 		/// Removes from the end, one item at a time, so each removal is reported.
 		/// </summary>
 		public void Clear()

@@ -825,6 +825,11 @@ namespace GuiKit
 		public static Func<Window, Key, bool> ShortcutHandler;
 
 		/// <summary>
+		/// This window's own keyboard shortcuts (null: none), for ShortcutHandler to run.
+		/// </summary>
+		public ShortcutKeys ShortcutKeys { get; set; }
+
+		/// <summary>
 		/// Sees keyboard input for any window of the application before the target window does.
 		/// </summary>
 		public virtual bool PreTranslateGlobalMessage(ref Win32.MSG msg, Key key)

@@ -1,8 +1,8 @@
 namespace Cantabile.Core
 {
     /// <summary>
-    /// The values are explicit so that stored numbers keep their meaning. 31 to 33 are unassigned
-    /// between MmcChase 30 and MmcReset 34, so do not reuse them without care.
+    /// The values are explicit so that stored numbers keep their meaning. 33 is unassigned
+    /// between ExecuteShellScript 32 and MmcReset 34, so do not reuse it without care.
     /// </summary>
     public enum MidiControllerEventKind
     {
@@ -37,6 +37,8 @@ namespace Cantabile.Core
         MmcPause = 28,
         MmcEject = 29,
         MmcChase = 30,
+        ExecuteProgram = 31,
+        ExecuteShellScript = 32,
         MmcReset = 34,
         ExecuteExternal = 35,
         SysEx = 36,

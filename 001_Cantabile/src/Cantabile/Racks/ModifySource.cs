@@ -83,5 +83,7 @@ namespace Cantabile.Racks
         PluginSoloControl,
         StateLocked,
         StateResetOnLoad,
+        PluginGuiShown,
+        PluginGuiMaximized,
     }
 }

@@ -15,5 +15,13 @@ namespace GuiKit.Composited
 		Rasterized,
 		Cached = Rasterized,
 		MustRasterize,
+		// Other names the program uses for the same modes.
+		Compositer = Composited,
+		RealTime = Direct,
+		Overlay = Direct,
+		Buffered = Rasterized,
+		Memory = Rasterized,
+		TransparentSurface = Rasterized,
+		Layer = MustRasterize,
 	}
 }

@@ -76,6 +76,11 @@ namespace GuiKit.Composited {
 		/// <summary>
 		/// Layout runs here synchronously and clears any pending layout flag.
 		/// </summary>
+		/// <summary>
+		/// Raised after the bounds changed and the subviews were laid out.
+		/// </summary>
+		public event System.Action BoundsChanged;
+
 		protected virtual void OnBoundsChanged() {
 			LayoutSubviews();
 			layoutPending = false;
@@ -85,6 +90,7 @@ namespace GuiKit.Composited {
 			if (wantsOnClippedBoundsChanged) {
 				OnClippedBoundsChanged();
 			}
+			BoundsChanged?.Invoke();
 		}
 
 		internal void RaiseClippedBoundsChanged() {

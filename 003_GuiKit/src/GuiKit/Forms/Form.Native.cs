@@ -28,6 +28,11 @@ namespace GuiKit.Forms
 		bool whiteBackground;
 		IntPtr lastFocus;
 
+		/// <summary>
+		/// The view of this form that most recently took the keyboard focus.
+		/// </summary>
+		public View LastFocusedView { get; internal set; }
+
 		public Form()
 		{
 			CreateNative(GenericWindow.ClassName, WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN | WS_CLIPSIBLINGS, WS_EX_CONTROLPARENT);

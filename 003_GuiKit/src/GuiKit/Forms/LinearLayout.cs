@@ -11,6 +11,11 @@ namespace GuiKit.Forms
 		Orientation orientation;
 		double spacing;
 
+		// A column unless told otherwise
+		public LinearLayout() : this(Orientation.Vertical)
+		{
+		}
+
 		public LinearLayout(Orientation orientation)
 		{
 			this.orientation = orientation;

@@ -49,7 +49,13 @@ namespace GuiKit.Forms {
             }
         }
 
-        public IEnumerable<T> SelectedItems => SelectedIndices.Where(i => i >= 0 && i < _items.Count).Select(i => _items[i]).ToList();
+        /// <summary>
+        /// Setting selects exactly the given items that are in the list.
+        /// </summary>
+        public IEnumerable<T> SelectedItems {
+            get => SelectedIndices.Where(i => i >= 0 && i < _items.Count).Select(i => _items[i]).ToList();
+            set => SelectedIndices = (value ?? Enumerable.Empty<T>()).Select(x => _items.IndexOf(x)).Where(i => i >= 0).Distinct().OrderBy(i => i).ToArray();
+        }
 
         public virtual void OnSelectionChanged() {
             SelectionChanged?.Invoke();

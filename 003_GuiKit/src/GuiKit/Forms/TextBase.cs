@@ -21,7 +21,7 @@ namespace GuiKit.Forms
 		/// </summary>
 		public Action Changed;
 
-		protected virtual void OnChanged()
+		public virtual void OnChanged()
 		{
 			if (Changed != null)
 				Changed();
@@ -88,6 +88,39 @@ namespace GuiKit.Forms
 			SendMessage(EM_SETSEL, IntPtr.Zero, (IntPtr)(-1));
 		}
 
+		bool preventNextSetSel;
+
+		/// <summary>
+		/// The selected characters (an empty range at the caret when nothing is selected).
+		/// </summary>
+		public Range Selection
+		{
+			get
+			{
+				if (handle == null)
+					return new Range(0, 0);
+				int start, end;
+				unsafe
+				{
+					SendMessage(EM_GETSEL, (IntPtr)(&start), (IntPtr)(&end));
+				}
+				return new Range(start, end);
+			}
+			set
+			{
+				SendMessage(EM_SETSEL, (IntPtr)value.Start, (IntPtr)value.End);
+			}
+		}
+
+		/// <summary>
+		/// Ignores the next selection change the control is asked to make (e.g. the select-all the
+		/// dialog manager sends on focus), so a selection set from code survives it.
+		/// </summary>
+		public void PreventNextSetSel()
+		{
+			preventNextSetSel = true;
+		}
+
 		public override Size SizeToFit(Size size)
 		{
 			return new Size(120, StandardHeight);
@@ -95,6 +128,11 @@ namespace GuiKit.Forms
 
 		protected override IntPtr WndProc(uint message, IntPtr wParam, IntPtr lParam)
 		{
+			if (message == EM_SETSEL && preventNextSetSel)
+			{
+				preventNextSetSel = false;
+				return IntPtr.Zero;
+			}
 			if (message == WM_COMMAND_REFLECTED && ((int)wParam.ToInt64() >> 16) == EN_CHANGE && !settingText)
 			{
 				text = handle.Text;

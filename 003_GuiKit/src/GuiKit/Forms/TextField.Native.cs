@@ -148,8 +148,20 @@ namespace GuiKit.Forms
 			return new Size(120 + (hasSpinner ? SpinnerWidth : 0), StandardHeight);
 		}
 
+		/// <summary>
+		/// The view that takes the keyboard when Up or Down is pressed in the field (a list under a
+		/// search box); the key is passed on to it.
+		/// </summary>
+		public View NavigationSibling { get; set; }
+
 		protected override IntPtr WndProc(uint message, IntPtr wParam, IntPtr lParam)
 		{
+			if (message == 0x0100 /* WM_KEYDOWN */ && NavigationSibling != null && !hasSpinner && ((int)wParam == 0x26 || (int)wParam == 0x28) /* VK_UP, VK_DOWN */)
+			{
+				if (NavigationSibling.TakeFocus() && NavigationSibling.Handle != IntPtr.Zero)
+					Win32.SendMessage(NavigationSibling.Handle, message, wParam, lParam);
+				return IntPtr.Zero;
+			}
 			if (message == WM_NOTIFY && spinner != IntPtr.Zero)
 			{
 				var hdr = Marshal.PtrToStructure<Win32.NMHDR>(lParam);

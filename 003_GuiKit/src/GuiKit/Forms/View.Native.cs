@@ -456,7 +456,12 @@ namespace GuiKit.Forms
 				if (owner.TryGetTarget(out v))
 				{
 					if (message == 0x0007 /* WM_SETFOCUS */)
+					{
+						var f = v.Form;
+						if (f != null)
+							f.LastFocusedView = v;
 						v.OnSetFocus();
+					}
 					else if (message == 0x0008 /* WM_KILLFOCUS */)
 						v.OnKillFocus();
 					return v.WndProc(message, wParam, lParam);

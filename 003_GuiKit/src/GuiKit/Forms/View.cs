@@ -9,7 +9,7 @@ namespace GuiKit.Forms
 		/// Depth-first, with each parent before its children. With includeForms false, a nested
 		/// Form is yielded but its subtree is skipped.
 		/// </summary>
-		IEnumerable<View> AllSubViews(bool includeSelf, bool includeForms)
+		public IEnumerable<View> AllSubViews(bool includeSelf, bool includeForms)
 		{
 			if (includeSelf)
 				yield return this;
@@ -24,6 +24,18 @@ namespace GuiKit.Forms
 				foreach (var x in v.AllSubViews(false, includeForms))
 					yield return x;
 			}
+		}
+
+		/// <summary>
+		/// Takes this view out of its container (a no-op when it has none).
+		/// </summary>
+		public void RemoveFromSuperview()
+		{
+			var p = Parent;
+			if (p is ViewGroup g)
+				g.SubViews.Remove(this);
+			else if (p != null)
+				p.DetachChild(this);
 		}
 
 		IEnumerable<IntPtr> AllEventHandles()

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace GuiKit.Forms
 {
@@ -72,6 +73,32 @@ namespace GuiKit.Forms
 		protected override IEnumerable<View> GetSubViews()
 		{
 			return subviews;
+		}
+
+		/// <summary>
+		/// Makes the radio buttons among the children one exclusive choice.
+		/// </summary>
+		public bool RadioGroup { get; set; }
+
+		/// <summary>
+		/// Index of the checked radio button, counting only the radio buttons among the children;
+		/// -1 when none is checked.
+		/// </summary>
+		public int SelectedRadioIndex
+		{
+			get { return subviews.OfType<RadioButton>().ToList().FindIndex(r => r.Checked); }
+			set
+			{
+				int i = 0;
+				foreach (var r in subviews.OfType<RadioButton>())
+					r.Checked = i++ == value;
+			}
+		}
+
+		internal void SelectRadio(RadioButton radio)
+		{
+			foreach (var r in subviews.OfType<RadioButton>())
+				r.Checked = r == radio;
 		}
 	}
 }

@@ -1,0 +1,947 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Cantabile.Core;
+using GuiKit;
+using GuiKit.Composited;
+
+/// <summary>
+/// The main window (the shell): shows the workspace and the main menu, routes commands and
+/// keyboard shortcuts to the focused views, tracks the active object and recent files, and
+/// keeps the user interface settings, which persist in the host's settings file under "shell".
+/// </summary>
+public sealed class AppHost : Window, Application.ICloseListener
+{
+    public const string DefaultUpdateUrl = "http://localhost/";
+    const string SettingsKey = "shell";
+
+    public static AppHost Shell { get; private set; }
+
+    static ProgressDialog s_busyDialog;
+
+    readonly CommandDispatcher _dispatcher;
+    readonly CommandRouter _router;
+    readonly List<Action> _beforeSave = new List<Action>();
+    readonly TempoFlashController _tempoFlash = new TempoFlashController();
+    readonly SongFollower _songFollower = new SongFollower();
+    bool _settingsApplied;
+    bool _restartRequired;
+    bool _shuttingDown;
+    bool _captureMode;
+    bool _traceVisible;
+    object _activeObject;
+    Action _activeObjectChanged;
+    Action _selectionChanged;
+    Action _captureModeChanged;
+    // Song view switches offered as binding points (ScrollBindings).
+    bool _auto, _transposeShown, _layoutShown, _internalShown, _dawShown, _presetShown, _detailsShown, _scrollLock, _notesShown;
+    int _overlay;
+
+    [Configurable("layout", IsRequired = true)]
+    readonly WindowLayoutSettings _layout = new WindowLayoutSettings(!AppInfo.HasEdition(FeatureFlag.LiveElite));
+
+    [Configurable("midiOutput", IsRequired = true)]
+    readonly MidiOutputSettings _midiOutput = new MidiOutputSettings();
+
+    [Configurable("quickController", IsRequired = true)]
+    readonly QuickController _quickController;
+
+    [Configurable("recentSongs")]
+    List<string> _recentSongs = new List<string>();
+
+    [Configurable("recentSetLists")]
+    List<string> _recentSetLists = new List<string>();
+
+    static AppHost()
+    {
+        ApplyDisplaySettings();
+    }
+
+    public AppHost()
+    {
+        Shell = this;
+        var host = HostController.GetInstance();
+
+        _dispatcher = new CommandDispatcher(this);
+        _router = new CommandRouter(this);
+        _quickController = new QuickController(host.GetAudioEngine().GetTimingProbe().GetContext());
+        ShortcutKeys = new DefaultShortcutKeys();
+        ExternalTools = new List<ExternalCommand>();
+        AutoScrollSetList = AutoScrollBehaviour.NearMiddle;
+        AutoScrollSongParts = AutoScrollBehaviour.NearMiddle;
+        AutoScrollRackStates = AutoScrollBehaviour.NearMiddle;
+        EnableTooltips = true;
+        EnableOpenGLRendering = true;
+        MainWindowScale = 1.0;
+        FormsScale = 1.0;
+        DpiMode = SystemMetrics.DpiMode;
+        UpdateUrl = DefaultUpdateUrl;
+
+        host.RegisterPersistedObject(SettingsKey, this);
+        host.AddSessionChangedHandler(OnSessionChanged);
+        host.AddDocumentSwitchedHandler(song =>
+        {
+            if (song != null)
+                _recentSongs.AddRecent(song.GetFilePath());
+        });
+        host.AddSetListSwitchedHandler(setList =>
+        {
+            if (setList != null)
+                _recentSetLists.AddRecent(setList.GetFilePath());
+        });
+
+        Application.RegisterCloseListener(this);
+        Window.ShortcutHandler = HandleShortcut;
+
+        var menu = MenuFactory.CreateMainMenu();
+        CommandAuth.FilterMenu(menu);
+        Menu = menu;
+        Content = new WorkspaceLayout();
+        ShortcutKeys.UpdateMenu(Menu, false);
+
+        // Settings loaded before the shell existed are applied now; otherwise LoadSettings
+        // fills them in and OnSessionChanged applies them.
+        object data;
+        if (host.GetSettingsData() != null && host.GetSettingsData().TryGetValue(SettingsKey, out data))
+        {
+            Serializer.Prepare(data, SerializeOptions.None);
+            Serializer.Populate(this, data);
+            OnSessionChanged();
+        }
+    }
+
+    #region Settings
+
+    /// <summary>
+    /// Display settings take effect at start only: they are read from the settings file before
+    /// the first window exists.
+    /// </summary>
+    static void ApplyDisplaySettings()
+    {
+        var host = HostController.GetInstance();
+        var data = host == null ? null : host.GetSettingsData();
+        object section;
+        var shell = data != null && data.TryGetValue(SettingsKey, out section) ? section as IDictionary<string, object> : null;
+        if (shell == null)
+            return;
+
+        object value;
+        try
+        {
+            if (shell.TryGetValue("dpiMode", out value) && value != null)
+                SystemMetrics.DpiMode = (DpiMode)Enum.Parse(typeof(DpiMode), value.ToString(), true);
+            if (shell.TryGetValue("formsScale", out value) && value != null)
+                SystemMetrics.FormsScale = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
+            if (shell.TryGetValue("mainWindowScale", out value) && value != null)
+                SystemMetrics.CompositedScale = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+        catch (Exception x) when (x is FormatException || x is ArgumentException || x is InvalidCastException || x is OverflowException)
+        {
+            DebugLog.Error(x.Message);
+        }
+    }
+
+    void OnSessionChanged()
+    {
+        if (_settingsApplied)
+            return;
+        _settingsApplied = true;
+
+        // Loaded settings go to the views, the formatters and the power settings, and the tools
+        // marked to run at start are run.
+        _layout.SaveTo(this);
+        _midiOutput.iqv();
+        ShortcutKeys.UpdateMenu(Menu, false);
+        UpdateExecutionState();
+        foreach (var tool in ExternalTools.Where(x => x.RunOnStartup).ToList())
+            tool.Execute();
+    }
+
+    /// <summary>
+    /// Registers an action run just before the settings are saved, to store state held elsewhere
+    /// (such as a tool window's placement).
+    /// </summary>
+    public void ijx(Action beforeSave)
+    {
+        _beforeSave.Add(beforeSave);
+    }
+
+    /// <summary>
+    /// Gathers the window layout and the registered state, then saves the host settings.
+    /// </summary>
+    public void SaveSettings()
+    {
+        foreach (var action in _beforeSave.ToList())
+            action();
+        if (GetWorkspace() != null)
+            _layout.LoadFrom(this);
+        HostController.GetInstance().SaveSettings();
+    }
+
+    [Configurable("externalTools")]
+    public List<ExternalCommand> ExternalTools { get; private set; }
+
+    [Configurable("shortcutKeys")]
+    List<ShortcutKey> SavedShortcutKeys
+    {
+        get { return ShortcutKeys.ToList(); }
+        set { ShortcutKeys = new ShortcutKeys(value); }
+    }
+
+    [Configurable("dpiMode")]
+    public DpiMode DpiMode { get; set; }
+
+    [Configurable("mainWindowScale")]
+    public double MainWindowScale { get; set; }
+
+    [Configurable("formsScale")]
+    public double FormsScale { get; set; }
+
+    [Configurable("theme")]
+    public string Theme { get; set; }
+
+    [Configurable("enableOpenGLRendering")]
+    public bool EnableOpenGLRendering { get; set; }
+
+    [Configurable("enableTooltips")]
+    public bool EnableTooltips { get; set; }
+
+    [Configurable("autoSaveSongs")]
+    public bool? AutoSaveSongs { get; set; }
+
+    [Configurable("autoSaveSongsFromMidi")]
+    public bool? AutoSaveSongsFromMidi { get; set; }
+
+    [Configurable("autoSaveSongsFromSetList")]
+    public bool? AutoSaveSongsFromSetList { get; set; }
+
+    [Configurable("autoSaveSetLists")]
+    public bool? AutoSaveSetLists { get; set; }
+
+    [Configurable("processRelatedSongFiles")]
+    public bool ProcessRelatedSongFiles { get; set; }
+
+    [Configurable("lockNewStates")]
+    public bool LockNewStates { get; set; }
+
+    [Configurable("autoScrollSetList")]
+    public AutoScrollBehaviour AutoScrollSetList { get; set; }
+
+    [Configurable("autoScrollSongParts")]
+    public AutoScrollBehaviour AutoScrollSongParts { get; set; }
+
+    [Configurable("autoScrollRackStates")]
+    public AutoScrollBehaviour AutoScrollRackStates { get; set; }
+
+    [Configurable("keyboardCaptureMode")]
+    public Cantabile.KeyboardCaptureMode KeyboardCaptureMode { get; set; }
+
+    [Configurable("lastSelectedOptionsPage")]
+    public string LastSelectedOptionsPage { get; set; }
+
+    [Configurable("startupSong")]
+    public StartupSongKind StartupSong { get; set; }
+
+    [Configurable("startupSongFile")]
+    public string StartupSongFile { get; set; }
+
+    [Configurable("dontReloadSetList")]
+    public bool DontReloadSetList { get; set; }
+
+    [Configurable("promptReloadSetList")]
+    public bool PromptReloadSetList { get; set; }
+
+    [Configurable("promptBeforeExit")]
+    public bool PromptBeforeExit { get; set; }
+
+    [Configurable("escapeKeyExits")]
+    public bool EscapeKeyExits { get; set; }
+
+    /// <summary>
+    /// Address of the purchase and update pages (Knowledge.UpdateUrl).
+    /// </summary>
+    [Configurable("updateUrl")]
+    public string UpdateUrl { get; set; }
+
+    [Configurable("showNotesEditorWindowPlacement")]
+    public string ShowNotesEditorWindowPlacement { get; set; }
+
+    [Configurable("transposeDialogPlacement")]
+    public string TransposeDialogPlacement { get; set; }
+
+    [Configurable("profilerWindowPlacement")]
+    public string ProfilerWindowPlacement { get; set; }
+
+    [Configurable("profilerWindowColumnLayout")]
+    public Dictionary<string, double> ProfilerWindowColumnLayout { get; set; }
+
+    [Configurable("profilerSidePanelWidth")]
+    public double ProfilerSidePanelWidth { get; set; }
+
+    [Configurable("pluginSelectorDialogPlacement")]
+    public string PluginSelectorDialogPlacement { get; set; }
+
+    [Configurable("pluginSelectorColumnLayout")]
+    public double[] PluginSelectorColumnLayout { get; set; }
+
+    [Configurable("midiRouteSettingsDialogPlacement")]
+    public string MidiRouteSettingsDialogPlacement { get; set; }
+
+    [Configurable("mediaPlayerDialogPlacement")]
+    public string MediaPlayerDialogPlacement { get; set; }
+
+    [Configurable("mediaPlayerColumnLayout")]
+    public double[] MediaPlayerColumnLayout { get; set; }
+
+    [Configurable("learnBindingDialogPlacement")]
+    public string LearnBindingDialogPlacement { get; set; }
+
+    bool _preventMonitorSuspend, _preventPowerSuspend;
+
+    [Configurable("preventMonitorSuspend")]
+    public bool PreventMonitorSuspend
+    {
+        get { return _preventMonitorSuspend; }
+        set { _preventMonitorSuspend = value; UpdateExecutionState(); }
+    }
+
+    [Configurable("preventPowerSuspend")]
+    public bool PreventPowerSuspend
+    {
+        get { return _preventPowerSuspend; }
+        set { _preventPowerSuspend = value; UpdateExecutionState(); }
+    }
+
+    const uint ES_CONTINUOUS = 0x80000000, ES_SYSTEM_REQUIRED = 0x1, ES_DISPLAY_REQUIRED = 0x2;
+
+    [DllImport("kernel32.dll")]
+    static extern uint SetThreadExecutionState(uint flags);
+
+    /// <summary>
+    /// Keeps the system and/or the display awake while the program runs, as the settings ask.
+    /// </summary>
+    void UpdateExecutionState()
+    {
+        uint flags = ES_CONTINUOUS;
+        if (_preventPowerSuspend)
+            flags |= ES_SYSTEM_REQUIRED;
+        if (_preventMonitorSuspend)
+            flags |= ES_DISPLAY_REQUIRED | ES_SYSTEM_REQUIRED;
+        SetThreadExecutionState(flags);
+    }
+
+    public MidiOutputSettings igg => _midiOutput;
+
+    /// <summary>
+    /// True when the display settings differ from those the program started with, which only a
+    /// restart applies.
+    /// </summary>
+    public bool igz()
+    {
+        return DpiMode != SystemMetrics.DpiMode || MainWindowScale != SystemMetrics.CompositedScale || FormsScale != SystemMetrics.FormsScale;
+    }
+
+    /// <summary>
+    /// Records that a changed setting needs a restart (false leaves the state as it is).
+    /// </summary>
+    public void iha(bool restartRequired)
+    {
+        NotifyRestartRequired(restartRequired);
+    }
+
+    public void NotifyRestartRequired(bool restartRequired)
+    {
+        if (restartRequired)
+            _restartRequired = true;
+    }
+
+    public bool NeedsRestart()
+    {
+        return _restartRequired;
+    }
+
+    /// <summary>
+    /// Starts a new instance of the program with the same arguments, then closes this one.
+    /// </summary>
+    public void Restart()
+    {
+        var args = Environment.GetCommandLineArgs().Skip(1).Select(a => a.Contains(' ') ? "\"" + a + "\"" : a);
+        var psi = new ProcessStartInfo(Environment.ProcessPath, string.Join(" ", args)) { UseShellExecute = false };
+        if (!Application.Close())
+            return;
+        using (Process.Start(psi))
+        {
+        }
+    }
+
+    #endregion
+
+    #region Closing
+
+    public bool IsShuttingDown()
+    {
+        return _shuttingDown;
+    }
+
+    bool Application.ICloseListener.CanClose()
+    {
+        return !PromptBeforeExit || MessageBox.PromptYesNo(Localizer.Localize("#ConfirmExit"));
+    }
+
+    void Application.ICloseListener.OnClose()
+    {
+        _shuttingDown = true;
+        SaveSettings();
+        HostController.GetInstance().Shutdown();
+        SetThreadExecutionState(ES_CONTINUOUS);
+    }
+
+    [Command("File.Exit")]
+    void OnFileExit()
+    {
+        Close();
+    }
+
+    #endregion
+
+    #region Commands and shortcuts
+
+    public override ICommandTarget GetCommandTarget()
+    {
+        return _router;
+    }
+
+    /// <summary>
+    /// Runs commands on the focused view or the nearest view around it that handles them, then
+    /// on the workspace, then on the shell itself.
+    /// </summary>
+    public ICommandTarget igy()
+    {
+        return _router;
+    }
+
+    public ICommandTarget GetCommandDispatcher() => _router;
+
+    public ICommandTarget GetCommandRouter() => _router;
+
+    public ICommandTarget GetCommands() => _router;
+
+    public ICommandTarget GetCurrent() => _router;
+
+    public ICommandTarget GetMainWindow() => _router;
+
+    /// <summary>
+    /// While true (for example while a hot key is being recorded) shortcuts do not run.
+    /// </summary>
+    public bool HotKeysSuspended { get; set; }
+
+    /// <summary>
+    /// Runs the shortcut for a key pressed in any window: the window's own shortcuts first,
+    /// then, unless the capture mode limits them to the main window, the shell's.
+    /// </summary>
+    static bool HandleShortcut(Window window, Key key)
+    {
+        var shell = Shell;
+        if (shell == null || shell.HotKeysSuspended || key.EventKind != KeyEventKind.KeyDown)
+            return false;
+
+        var sk = window.ShortcutKeys == null ? null : window.ShortcutKeys.Find(key);
+        var target = window.GetCommandTarget();
+        if (sk == null && window != shell && shell.KeyboardCaptureMode != Cantabile.KeyboardCaptureMode.MainWindow && !window.IsModal)
+        {
+            sk = shell.ShortcutKeys.Find(key);
+            target = shell._router;
+        }
+        if (sk == null || target == null)
+            return false;
+        if (!CommandAuth.IsCommandAuthorized(sk.id))
+            return false;
+
+        var state = target.GetCommandState(sk.id);
+        if (state == 0 || (state & CommandState.Disabled) != 0 || (state & CommandState.Hidden) != 0)
+            return false;
+        return target.ExecuteCommand(sk.id, null);
+    }
+
+    sealed class CommandRouter : ICommandTarget
+    {
+        readonly AppHost _shell;
+
+        public CommandRouter(AppHost shell)
+        {
+            _shell = shell;
+        }
+
+        ICommandTarget Find(string command)
+        {
+            var root = _shell.Content as View;
+            var view = root == null ? null : root.FocusedView ?? root;
+            for (; view != null; view = view.Superview)
+            {
+                var provider = view as IProvideCommandTarget;
+                var target = provider == null ? null : provider.GetCommandTarget(command);
+                if (target != null && target.GetCommandState(command) != 0)
+                    return target;
+            }
+            if (root is IProvideCommandTarget rootProvider)
+            {
+                var target = rootProvider.GetCommandTarget(command);
+                if (target != null && target.GetCommandState(command) != 0)
+                    return target;
+            }
+            return _shell._dispatcher.GetCommandState(command) != 0 ? _shell._dispatcher : null;
+        }
+
+        public CommandState GetCommandState(string command)
+        {
+            var target = Find(command);
+            return target == null ? 0 : target.GetCommandState(command);
+        }
+
+        public string GetCommandText(string command)
+        {
+            var target = Find(command);
+            return target == null ? null : target.GetCommandText(command);
+        }
+
+        public bool ExecuteCommand(string command, object param)
+        {
+            var target = Find(command);
+            return target != null && target.ExecuteCommand(command, param);
+        }
+    }
+
+    #endregion
+
+    #region Views
+
+    WorkspaceLayout GetWorkspace()
+    {
+        return Content as WorkspaceLayout;
+    }
+
+    /// <summary>
+    /// Builds the workspace again (after an edition change), keeping the layout when asked.
+    /// </summary>
+    public void RebuildView(bool keepLayout)
+    {
+        if (keepLayout && GetWorkspace() != null)
+            _layout.LoadFrom(this);
+        Content = new WorkspaceLayout();
+        if (keepLayout)
+            _layout.SaveTo(this);
+    }
+
+    public AppHost GetInstance()
+    {
+        return this;
+    }
+
+    static readonly View s_noFocus = new View();
+
+    /// <summary>
+    /// The native control (such as a text field) holding the keyboard focus, or an unattached
+    /// view without focus when none does.
+    /// </summary>
+    public View GetFocusedControl()
+    {
+        var root = Content as View;
+        var focused = root == null ? null : root.FocusedView;
+        return focused is NativeView ? focused : s_noFocus;
+    }
+
+    /// <summary>
+    /// The window is compact when too narrow for the side panel and the rack editor together.
+    /// </summary>
+    public bool IsCompactLayout()
+    {
+        return ClientSize.Width < 800;
+    }
+
+    public SidePanelView iic()
+    {
+        return GetWorkspace().GetInspectorPanel();
+    }
+
+    /// <summary>
+    /// The show notes of the song in the main rack pane.
+    /// </summary>
+    public ShowNoteListView iiw()
+    {
+        return GetWorkspace().GetSidebarPanel().GetMainPaneContent();
+    }
+
+    public OnscreenKeyboardView GetFilterPanel()
+    {
+        return GetWorkspace().GetBrowserPanel();
+    }
+
+    public QuickController QuickController => _quickController;
+
+    public TempoFlashController TempoFlash => _tempoFlash;
+
+    public TempoFlashController igh => _tempoFlash;
+
+    /// <summary>
+    /// With hide false the trace console is shown or hidden in turn; with hide true it is
+    /// closed if open.
+    /// </summary>
+    public void ToggleTracePanel(bool hide)
+    {
+        if (_traceVisible)
+        {
+            FreeConsole();
+            _traceVisible = false;
+        }
+        else if (!hide)
+        {
+            _traceVisible = AllocConsole();
+        }
+    }
+
+    [DllImport("kernel32.dll")]
+    static extern bool AllocConsole();
+
+    [DllImport("kernel32.dll")]
+    static extern bool FreeConsole();
+
+    /// <summary>
+    /// Offers the available update, or reports that there is none.
+    /// </summary>
+    public void ShowUpdateStatus()
+    {
+        if (UpdateService.Instance.IsUpdateAvailable())
+            ikc();
+        else
+            MessageBox.Information(Localizer.Localize("#NoUpdateAvailable"));
+    }
+
+    /// <summary>
+    /// The transport bar's update button: shows the update dialog.
+    /// </summary>
+    public void ikc()
+    {
+        new UpdateDialog(UpdateService.Instance) { Owner = this }.DoModal();
+    }
+
+    /// <summary>
+    /// The transport bar's news button: opens the latest blog post and marks it read.
+    /// </summary>
+    public void ikb()
+    {
+        Platform.OpenURL(UpdateService.Instance.GetMostRecentBlogUrl());
+        UpdateService.Instance.AcknowledgeBlogUrl();
+    }
+
+    /// <summary>
+    /// Leaves the quick controller's input and the keyboard help mode (false), or brings the
+    /// window forward (true).
+    /// </summary>
+    public void SetActive(bool active)
+    {
+        if (active)
+        {
+            Activate();
+            return;
+        }
+        _quickController.SetMode(QuickControllerAction.None);
+        ExitCaptureMode();
+    }
+
+    /// <summary>
+    /// Brings the window forward, or the busy dialog while a load runs.
+    /// </summary>
+    public new void Activate()
+    {
+        if (s_busyDialog != null)
+            s_busyDialog.Activate();
+        else
+            base.Activate();
+    }
+
+    /// <summary>
+    /// The progress dialog of a running load, or null.
+    /// </summary>
+    public static void iom(ProgressDialog dialog)
+    {
+        s_busyDialog = dialog;
+    }
+
+    #endregion
+
+    #region Active object
+
+    /// <summary>
+    /// The object the focused panel works on (plug-in, route, rack...): the property panels
+    /// follow it. Handlers run only when it changes.
+    /// </summary>
+    public void imp(object activeObject)
+    {
+        if (_activeObject == activeObject)
+            return;
+        _activeObject = activeObject;
+        _activeObjectChanged?.Invoke();
+        _selectionChanged?.Invoke();
+    }
+
+    public void PropertyWindowInvalidate(object activeObject)
+    {
+        imp(activeObject);
+    }
+
+    public object GetActiveObject()
+    {
+        return _activeObject;
+    }
+
+    public object GetSelectedObject()
+    {
+        return _activeObject;
+    }
+
+    public void AddActiveObjectChanged(Action handler)
+    {
+        _activeObjectChanged += handler;
+    }
+
+    public void AddSelectionListener(Action handler)
+    {
+        _selectionChanged += handler;
+    }
+
+    #endregion
+
+    #region Keyboard help mode
+
+    public bool GetCaptureMode()
+    {
+        return _captureMode;
+    }
+
+    public void SetCaptureMode(bool value)
+    {
+        if (_captureMode == value)
+            return;
+        _captureMode = value;
+        _captureModeChanged?.Invoke();
+    }
+
+    public void ExitCaptureMode()
+    {
+        SetCaptureMode(false);
+    }
+
+    public void AddCaptureModeChangedHandler(Action handler)
+    {
+        _captureModeChanged += handler;
+    }
+
+    #endregion
+
+    #region Recent files
+
+    public List<string> GetRecentSongs() => _recentSongs;
+
+    public List<string> GetRecentSetLists() => _recentSetLists;
+
+    public List<string> GetRecentFiles() => _recentSetLists;
+
+    public IEnumerable<string> ihv() => _recentSongs;
+
+    /// <summary>
+    /// A path in the form used to compare known files: full and without a trailing separator.
+    /// </summary>
+    public static string ihk(string path)
+    {
+        return string.IsNullOrEmpty(path) ? path : Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
+    }
+
+    /// <summary>
+    /// Opens a set list (a file known as one) or a song, at the given state when not null.
+    /// </summary>
+    public bool OpenFile(string path, string stateName)
+    {
+        if (string.IsNullOrEmpty(path))
+            return false;
+        if (!File.Exists(path))
+        {
+            MessageBox.Error(string.Format(Localizer.Localize("#FileNotFound"), path));
+            _recentSongs.Remove(path);
+            _recentSetLists.Remove(path);
+            return false;
+        }
+        if (_recentSetLists.Contains(path))
+            return HostController.GetInstance().TryOpenSetList(path);
+        return HostController.GetInstance().OpenSong(path, stateName);
+    }
+
+    public bool OpenDocument(string path, string stateName)
+    {
+        return OpenFile(path, stateName);
+    }
+
+    #endregion
+
+    #region Song view switches (binding points)
+
+    public bool ihp() => _auto;
+    public void ihq(bool value) => _auto = value;
+    public bool ilt() => _transposeShown;
+    public void ilu(bool value) => _transposeShown = value;
+    public int iij() => _overlay;
+    public bool ijj() => _layoutShown;
+    public void ijk(bool value) => _layoutShown = value;
+    public bool ijl() => _internalShown;
+    public void ijm(bool value) => _internalShown = value;
+    public bool ijf() => _dawShown;
+    public void ijg(bool value) => _dawShown = value;
+    public bool iix() => _presetShown;
+    public void iiy(bool value) => _presetShown = value;
+    public bool ijd() => _detailsShown;
+    public void ije(bool value) => _detailsShown = value;
+    public bool ihy() => _scrollLock;
+    public void ihz(bool value) => _scrollLock = value;
+    public bool ijr() => _notesShown;
+    public void ijs(bool value) => _notesShown = value;
+
+    public SongFollower ihx() => _songFollower;
+
+    /// <summary>
+    /// Whether the main rack pane follows the current song, and showing a song there.
+    /// </summary>
+    public sealed class SongFollower
+    {
+        bool _follow = true;
+
+        public bool psi() => _follow;
+
+        public void psj(bool follow) => _follow = follow;
+
+        public void psk(SongProject song)
+        {
+            var workspace = Shell == null ? null : Shell.GetWorkspace();
+            if (workspace != null)
+                workspace.GetSidebarPanel().SetContent(song);
+        }
+    }
+
+    #endregion
+
+    #region Window layout (WindowLayoutSettings)
+
+    SidePanelView SidePanel => GetWorkspace().GetInspectorPanel();
+    RackSplitView RackArea => GetWorkspace().GetSidebarPanel();
+    OnscreenKeyboardView Keyboard => GetWorkspace().GetBrowserPanel();
+
+    public string GetWindowPlacement() => Placement;
+    public void SetWindowPlacement(string value)
+    {
+        if (value != null)
+            Placement = value;
+    }
+
+    public bool GetSidePanelVisible() => !SidePanel.Gone;
+    public void SetSidePanelVisible(bool value) => SidePanel.Gone = !value;
+    public double GetSidePanelSize() => SidePanel.Width;
+    public void SetSidePanelSize(double value) => SidePanel.Width = value;
+    public int GetSongPanelActiveTab() => RackArea.GetMainPane().GetPanelIndex();
+    public void SetSongPanelActiveTab(int value) => RackArea.GetMainPane().SetPanelIndex(value);
+    public int GetRacksPanelActiveTab() => RackArea.GetZoomPane().GetPanelIndex();
+    public void SetRacksPanelActiveTab(int value) => RackArea.GetZoomPane().SetPanelIndex(value);
+    public bool GetRacksPanelZoomed() => RackArea.IsZoomed();
+    public void SetRacksPanelZoomed(bool value) => RackArea.SetZoomed(value);
+    public double GetRacksPanelSize() => RackArea.GetPaneHeight();
+    public void SetRacksPanelSize(double value) => RackArea.SetPaneHeight(value);
+    public SidePanelTab GetSidePanelActiveTab() => SidePanel.GetSelectedTab();
+    public void SetSidePanelActiveTab(SidePanelTab value) => SidePanel.SelectTab(value);
+    public double GetStateBehaviorPanelSize() => SidePanel.GetNotePanel().Height;
+    public void SetStateBehaviorPanelSize(double value) => SidePanel.GetNotePanel().Height = value;
+    public bool GetStateBehaviorPanelVisible() => !SidePanel.GetNotePanel().Gone;
+    public void SetStateBehaviorPanelVisible(bool value) => SidePanel.GetNotePanel().Gone = !value;
+    public double GetSongStatesPanelSize() => SidePanel.GetInfoPanel().Height;
+    public void SetSongStatesPanelSize(double value) => SidePanel.GetInfoPanel().Height = value;
+    public bool GetSongStatesPanelVisible() => !SidePanel.GetInfoPanel().Gone;
+    public void SetSongStatesPanelVisible(bool value) => SidePanel.GetInfoPanel().Gone = !value;
+    public bool GetKeyboardVisible() => !Keyboard.Gone;
+    public void SetKeyboardVisible(bool value) => Keyboard.Gone = !value;
+    public double GetKeyboardNormalSize() => Keyboard.GetExpandedHeight();
+    public void SetKeyboardNormalSize(double value) => Keyboard.SetExpandedHeight(value);
+    public double GetKeyboardCompactSize() => Keyboard.GetCollapsedHeight();
+    public void SetKeyboardCompactSize(double value) => Keyboard.SetCollapsedHeight(value);
+    public bool GetKeyboardCompactMode() => Keyboard.IsCompact();
+    public void SetKeyboardCompactMode(bool value) => Keyboard.SetCompact(value);
+    public bool GetTimelineVisible() => !GetWorkspace().GetLevelsPanel().Gone;
+    public void SetTimelineVisible(bool value) => GetWorkspace().GetLevelsPanel().Gone = !value;
+    public double GetTimelineSize() => GetWorkspace().GetLevelsPanel().Height;
+    public void SetTimelineSize(double value) => GetWorkspace().GetLevelsPanel().Height = value;
+    public bool GetToolbarVisible() => !GetWorkspace().GetTrackList().Gone;
+    public void SetToolbarVisible(bool value) => GetWorkspace().GetTrackList().Gone = !value;
+    public bool GetControllerBarVisible() => !GetWorkspace().GetMeterPanel().Gone;
+    public void SetControllerBarVisible(bool value) => GetWorkspace().GetMeterPanel().Gone = !value;
+    public double GetControllerBarSize() => GetWorkspace().GetMeterPanel().Height;
+    public void SetControllerBarSize(double value) => GetWorkspace().GetMeterPanel().Height = value;
+    public bool GetTickerBarVisible() => !GetWorkspace().GetEffectsPanel().Gone;
+    public void SetTickerBarVisible(bool value) => GetWorkspace().GetEffectsPanel().Gone = !value;
+    public bool GetTickerBarSongStates() => GetWorkspace().GetEffectsPanel().IsStateListShown();
+    public void SetTickerBarSongStates(bool value) => GetWorkspace().GetEffectsPanel().SetStateListShown(value);
+    public bool GetMetronomeVisible() => !GetWorkspace().GetRoutingPanel().Gone;
+    public void SetMetronomeVisible(bool value) => GetWorkspace().GetRoutingPanel().Gone = !value;
+    public bool GetShowHiddenShowNotes() => iiw().IsShowHiddenItems();
+    public void SetShowHiddenShowNotes(bool value) => iiw().SetShowHiddenItems(value);
+    public bool GetSetListGridVisible() => GetWorkspace().IsSidebarOpen();
+    public void SetSetListGridVisible(bool value) => GetWorkspace().SetSidebarOpen(value);
+    public ItemBrowserPanel GetSetListGrid() => GetWorkspace().GetSidebarToggleView();
+
+    #endregion
+
+    /// <summary>
+    /// What to load when the program starts; the values follow the order of the choices on the
+    /// startup options page.
+    /// </summary>
+    public enum StartupSongKind
+    {
+        LastSetList,
+        SetListFile,
+        SongsFolder,
+        EmptySetList,
+        EmptySong,
+        SongFile,
+    }
+
+    /// <summary>
+    /// How program numbers, RPNs and note names are shown, applied to the shared formatters.
+    /// </summary>
+    public sealed class MidiOutputSettings
+    {
+        [Configurable("baseProgramNumber")]
+        public int BaseProgramNumber = 1;
+
+        [Configurable("programNumberFormat")]
+        public ProgramNumberFormat ProgramNumberFormat = ProgramNumberFormat.SeparateBanks;
+
+        [Configurable("rpnFormat")]
+        public RpnFormat RpnFormat;
+
+        [Configurable("octaveOffset")]
+        public int OctaveOffset = 1;
+
+        /// <summary>
+        /// Applies the settings to the formatters; true when that changed how values are shown.
+        /// </summary>
+        public bool iqv()
+        {
+            bool changed = ProgramNumberConverter.ProgramNumberOffset != BaseProgramNumber
+                || ProgramNumberConverter.NumberFormat != ProgramNumberFormat
+                || MidiPosition.CurrentFormat != RpnFormat
+                || NoteConverter.OctaveOffset != OctaveOffset;
+            ProgramNumberConverter.ProgramNumberOffset = BaseProgramNumber;
+            ProgramNumberConverter.NumberFormat = ProgramNumberFormat;
+            MidiPosition.CurrentFormat = RpnFormat;
+            NoteConverter.OctaveOffset = OctaveOffset;
+            return changed;
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+
+/// <summary>
+/// Edition flags. Each licensed edition holds one, two or all three tier bits and every feature
+/// names the tier that brings it, so AppInfo.HasEdition(feature) holds when the edition includes
+/// that tier. NilHost, the state without a licence (or with an unknown one), holds no bit: no
+/// feature passes without a licence.
+/// </summary>
+[Flags]
+public enum FeatureFlag
+{
+    NilHost = 0,
+
+    // Tier bits
+    Basic = 1,
+    Advanced = 2,
+    Professional = 4,
+
+    // Editions (AppInfo.DetectEdition)
+    Live = Basic,
+    All = Basic | Advanced,
+    Max = Basic | Advanced | Professional,
+    StandardEdition = All,
+    FullEdition = Max,
+    Highest = Max,
+
+    // Features of every licensed edition
+    Edit = Basic,
+    Settings = Basic,
+    Windows = Basic,
+    Performance = Basic,
+    Layouts = Basic,
+    Triggers = Basic,
+    Reload = Basic,
+    Media = Basic,
+    MediaPlayers = Basic,
+    Monitoring = Basic,
+    Bindings = Basic,
+    GainBindings = Basic,
+    EngineBindings = Basic,
+    TransportBindings = Basic,
+    StateBindings = Basic,
+    States = Basic,
+    SongStates = Basic,
+    RackStates = Basic,
+    RouteStates = Basic,
+    StateManagement = Basic,
+    ShowNotes = Basic,
+    Metronome = Basic,
+    MidiClock = Basic,
+    Transpose = Basic,
+    MidiRoutes = Basic,
+    MidiFilters = Basic,
+    MidiRouteFilters = Basic,
+    MidiChannelFiltering = Basic,
+    InputProcessing = Basic,
+    Ports = Basic,
+    Racks = Basic,
+    AllowRackFiles = Basic,
+    SaveRackAs = Basic,
+    Workspace = Basic,
+    Timeline = Basic,
+    Shortcuts = Basic,
+    QuickController = Basic,
+    Automation = Basic,
+    ConsoleWindow = Basic,
+    SelfUpdate = Basic,
+    EmbeddedMode = Basic,
+    WebServer = Basic,
+    RemoteControl = Basic,
+    Patches = Basic,
+
+    // Features from the standard edition up
+    LivePlus = Advanced,
+    LiveElite = Advanced,
+    Performer = Advanced,
+    SetLists = Advanced,
+    Preload = Advanced,
+    Recording = Advanced,
+    Recorder = Advanced,
+    AutoRecord = Advanced,
+    GlobalRack = Advanced,
+    RackLibrary = Advanced,
+    RackImport = Advanced,
+    RackConfiguration = Advanced,
+    RackPrimaryView = Advanced,
+    AllowEmbeddedRacks = Advanced,
+    SongControlledRacks = Advanced,
+    ExtendedBindings = Advanced,
+    CustomBindings = Advanced,
+    RoutingBindings = Advanced,
+    Bindings_AdvancedMidi = Advanced,
+    Bindings_ListTargetCommands = Advanced,
+    SharedTranspose = Advanced,
+    MetronomeSync = Advanced,
+    MidiClockControl = Advanced,
+    CustomButtons = Advanced,
+    CustomTriggers = Advanced,
+    EnvironmentPorts = Advanced,
+    ProgramBrowser = Advanced,
+    Overlays = Advanced,
+    InspectorPanel = Advanced,
+    PluginParameterReadback = Advanced,
+
+    // Features of the full edition only
+    Scripting = Professional,
+    LuaScripting = Professional,
+    ExternalTools = Professional,
+    NetworkMidi = Professional,
+    CasBridge = Professional,
+    Daw = Professional,
+    DoublePrecision = Professional,
+    SetMemoryPriority = Professional,
+    AllowUntrusted = Professional,
+}

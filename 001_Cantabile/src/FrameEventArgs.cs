@@ -1,0 +1,21 @@
+/// <summary>
+/// Counters of a song or rack load in progress (RackTreeLoader), read by the progress display.
+/// </summary>
+public interface FrameEventArgs
+{
+    int GetChainCount();
+    int GetTotalObjectCount();
+    int GetPluginCount();
+    int GetActivatedChainCount();
+    int GetActivatedObjectCount();
+    int GetActivatedPluginCount();
+    PluginHost GetLastPlugin();
+    int GetLoadingPluginCount();
+
+    // Progress display terms: plug-in n of count, the plug-in being loaded, plug-ins done
+    int __n851d4e2e229b9e2fffaa2d44() => GetPluginCount();
+    int GetIndex() => GetLoadingPluginCount();
+    int GetCount() => GetPluginCount();
+    PluginHost GetItem() => GetLastPlugin();
+    int GetCompleted() => GetActivatedPluginCount();
+}

@@ -1,0 +1,12 @@
+/// <summary>
+/// Choices of an enumerated binding parameter that can also be shown in short form and typed in.
+/// ParseIndex throws on text that is not a valid choice.
+/// </summary>
+public interface IIndexProvider : IndexProviderBase
+{
+    string FormatIndexLabel(int index);
+    int ParseIndex(string text);
+
+    string __nc97c4e78c1a926d77e68c23a(int index) => FormatIndexLabel(index);
+    string GetText(int index) => FormatIndexLabel(index);
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// What a drag over the timeline ruler does.
+/// </summary>
+internal enum RangeDragKind
+{
+    None,
+    Zoom,
+    Select,
+    Touch,
+}

@@ -1,0 +1,14 @@
+/// <summary>
+/// Named help links.
+/// The program's own text is not part of this source tree, so each member answers with text
+/// made from its name alone: the same name always gives the same text.
+/// </summary>
+public static class Urls
+{
+    static string Text(string name)
+    {
+        return "#" + name;
+    }
+
+    public static string HelpMetronome => Text("HelpMetronome");
+}

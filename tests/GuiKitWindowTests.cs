@@ -1,0 +1,217 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using GuiKit;
+using GuiKit.Forms;
+using GuiKit.WinInterop;
+using Xunit;
+
+namespace Tests;
+
+// B1 application loop, B2 dialogs, B3 file picker, B4 HWND layer, B5 DPI, B6 native forms controls.
+public class GuiKitWindowTests
+{
+	const uint WM_COMMAND = 0x0111, WM_SETTEXT = 0x000C;
+
+	sealed class CloseListener : Application.ICloseListener
+	{
+		public bool Allow;
+		public int Asked, Closed;
+		public bool CanClose() { Asked++; return Allow; }
+		public void OnClose() { Closed++; }
+	}
+
+	[Fact]
+	public void RunPumpsUntilTheMainWindowClosesAndListenersMayVeto() => Ui.Run(() =>
+	{
+		Assert.Equal(3, Application.Run(() => 3));
+
+		var listener = new CloseListener();
+		Application.RegisterCloseListener(listener);
+		var window = new Window { Title = "main", ClientSize = new Size(200, 120) };
+		bool visibleAfterVeto = false;
+		int step = 0;
+		var timer = new GuiKit.Timer(0.05, t =>
+		{
+			if (++step == 1)
+			{
+				window.Close();
+				visibleAfterVeto = window.Visible;
+				listener.Allow = true;
+			}
+			else if (step == 2)
+				window.Close();
+			else
+				Application.Quit();
+		});
+		int rc = Application.Run(() => { timer.Start(); return window; });
+		timer.Dispose();
+		Application.RevokeCloseListener(listener);
+		window.Hide();
+
+		Assert.Equal(0, rc);
+		Assert.Equal(2, step);
+		Assert.True(visibleAfterVeto);
+		Assert.Equal(2, listener.Asked);
+		Assert.Equal(1, listener.Closed);
+	});
+
+	sealed class ApplyDialog : Dialog
+	{
+		public bool Cancel = true;
+		public int Applied;
+		public override void ApplyChanges()
+		{
+			if (Cancel)
+				throw new OperationCanceledException();
+			Applied++;
+		}
+	}
+
+	[Fact]
+	public void DialogRunsModallyUntilEnded() => Ui.Run(() =>
+	{
+		var dialog = new ApplyDialog();
+		bool modalAfterCanceledOK = false;
+		PostedCallback.Invoke(() =>
+		{
+			dialog.OnOK();
+			modalAfterCanceledOK = dialog.IsModal;
+			dialog.Cancel = false;
+			dialog.OnOK();
+		});
+		Assert.True(dialog.DoModal());
+		Assert.True(modalAfterCanceledOK);
+		Assert.Equal(1, dialog.Applied);
+		Assert.False(dialog.IsModal);
+
+		var closed = new ApplyDialog();
+		PostedCallback.Invoke(() => closed.Close());
+		Assert.False(closed.DoModal());
+		Assert.Throws<InvalidOperationException>(() => closed.EndModal(true));
+	});
+
+	[Fact]
+	public void ExceptionDialogExitRethrows() => Ui.Run(() =>
+	{
+		var saved = Application.ExceptionHandler;
+		Application.ExceptionHandler = null;
+		try
+		{
+			ExceptionDialog.Install();
+			var error = new InvalidDataException("boom");
+			// Enter in the dialog (IDOK) presses its default button, Exit.
+			PostedCallback.Invoke(() => Win32.SendMessage(Window.AllWindows.OfType<ExceptionDialog>().Last().Handle, WM_COMMAND, (IntPtr)1, IntPtr.Zero));
+			Assert.Same(error, Assert.Throws<InvalidDataException>(() => Application.HandleException(error, true)));
+		}
+		finally
+		{
+			Application.ExceptionHandler = saved;
+		}
+	});
+
+	[Fact]
+	public void FileDialogReturnsThePathConfirmedInTheNativePicker() => Ui.Run(() =>
+	{
+		string path = Path.Combine(Path.GetTempPath(), "picked-" + Guid.NewGuid().ToString("N") + ".txt");
+		File.WriteAllText(path, "x");
+		try
+		{
+			var dialog = new FileDialog { FileName = path };
+			dialog.AddFileType("Text", "*.txt");
+			bool posted = false;
+			var timer = new GuiKit.Timer(0.2, t =>
+			{
+				var active = Win32.GetActiveWindow();
+				if (!posted && active != IntPtr.Zero && Win32.GetClassName(active) == "#32770")
+				{
+					posted = true;
+					Win32.PostMessage(active, WM_COMMAND, (IntPtr)1, IntPtr.Zero);
+				}
+			});
+			timer.Start();
+			bool ok = dialog.PromptOpen();
+			timer.Dispose();
+			Assert.True(posted);
+			Assert.True(ok);
+			Assert.Equal(Path.GetFullPath(path), Path.GetFullPath(dialog.FileName), ignoreCase: true);
+			Assert.Equal(Path.GetFileName(path), Path.GetFileName(dialog.FileNames.Single()), ignoreCase: true);
+		}
+		finally
+		{
+			File.Delete(path);
+		}
+	});
+
+	[Fact]
+	public void FormLaysOutNativeControlsAndReflectsTheirNotifications() => Ui.Run(() =>
+	{
+		int clicks = 0, changes = 0;
+		TextField field;
+		GuiKit.Forms.Button button;
+		var window = new Window
+		{
+			ClientSize = new Size(300, 80),
+			Content = new GuiKit.Forms.LinearLayout(Orientation.Horizontal)
+			{
+				Padding = new EdgeInsets(10),
+				Spacing = 10,
+				InitSubViews =
+				{
+					(field = new TextField { Width = -1, Changed = () => changes++ }),
+					(button = new GuiKit.Forms.Button("go") { Click = () => clicks++ }),
+				},
+			},
+		};
+		try
+		{
+			window.Show();
+			Ui.PumpFor(0.1);
+			Win32.GetWindowRect(field.Handle, out var f);
+			Win32.GetWindowRect(button.Handle, out var b);
+			Win32.GetWindowRect(window.Client.Handle, out var c);
+			Assert.Equal(c.Left + 10, f.Left);
+			Assert.Equal(f.Right + 10, b.Left);
+			Assert.Equal(c.Right - 10, b.Right);
+
+			// The child notifications reach the controls through the form's message reflection.
+			// (BN_CLICKED as the button sends it to its parent.)
+			Win32.SendMessage(Win32.GetParent(button.Handle), WM_COMMAND, IntPtr.Zero, button.Handle);
+			Assert.Equal(1, clicks);
+			Win32.SendMessageW(field.Handle, WM_SETTEXT, IntPtr.Zero, "typed");
+			Assert.Equal("typed", field.Text);
+			Assert.True(changes > 0);
+		}
+		finally
+		{
+			window.Dispose();
+		}
+	});
+
+	[Fact]
+	public void DpiContextSwitchesThreadModeForAScope() => Ui.Run(() =>
+	{
+		var window = new Window { ClientSize = new Size(100, 100) };
+		try
+		{
+			Assert.Equal(SystemMetrics.DpiMode == DpiMode.Window ? 1.0 : SystemMetrics.SystemScale, DpiContext.ScaleForWindow(window.Handle));
+			var before = DpiContext.Current;
+			// Only a per-window DPI process switches the thread's mode (Wine gives a system-aware one).
+			using (DpiContext.EnterMode(DpiMode.Standard))
+				Assert.Equal(SystemMetrics.DpiMode == DpiMode.Window ? DpiMode.Standard : SystemMetrics.DpiMode, DpiContext.Current);
+			// The client rectangle of a frame, framed again, gives the frame back.
+			const uint overlapped = 0x00CF0000;
+			var rect = new Win32.RECT(0, 0, 400, 300);
+			DpiContext.AdjustClientRect(window.Handle, ref rect, overlapped, false);
+			Assert.True(rect.Left > 0 && rect.Top > 0 && rect.Right < 400 && rect.Bottom < 300);
+			DpiContext.AdjustWindowRect(window.Handle, ref rect, overlapped, false);
+			Assert.Equal((0, 0, 400, 300), (rect.Left, rect.Top, rect.Right, rect.Bottom));
+			Assert.Equal(before, DpiContext.Current);
+		}
+		finally
+		{
+			window.Dispose();
+		}
+	});
+}
