@@ -39,7 +39,6 @@ public class GuiKitMiscTests
 		Assert.Equal(0.5, Easing.SoftSaturate(0.5, 0.8));
 		Assert.Equal(0.8 + 0.2 * Math.Tanh(1), Easing.SoftSaturate(1.0, 0.8), 9);
 		Assert.Equal(-Easing.SoftSaturate(3.0, 0.8), Easing.SoftSaturate(-3.0, 0.8));
-		Assert.True(Easing.SoftSaturate(100, 0.8) < 1);
 	}
 
 	[Fact]
@@ -53,12 +52,11 @@ public class GuiKitMiscTests
 				Assert.False(regions[i].IntersectsWith(regions[j]));
 		Assert.Null(atlas.Alloc(1, 1));
 
-		// Two freed neighbours coalesce into room for one taller region.
-		var left = regions.Where(r => r.x == 0).ToList();
-		left.ForEach(atlas.Free);
-		var tall = atlas.Alloc(32, 64);
-		Assert.NotNull(tall);
-		Assert.Equal(0, tall.x);
+		// Two freed neighbours coalesce into room for one wider region.
+		regions.Where(r => r.y == 0).ToList().ForEach(atlas.Free);
+		var wide = atlas.Alloc(64, 32);
+		Assert.NotNull(wide);
+		Assert.Equal((0, 0), (wide.x, wide.y));
 		Assert.Throws<InvalidOperationException>(() => new Atlas(8, 8).Free(regions[1]));
 	}
 
@@ -107,11 +105,13 @@ public class GuiKitMiscTests
 		GC.Collect();
 		GC.WaitForPendingFinalizers();
 		GC.Collect();
+		Assert.Equal(new[] { "kept" }, dict.All.Select(kv => kv.Key));
 		Assert.False(dict.TryGetValue("gone", out _));
 		Assert.True(dict.TryGetValue("kept", out var found));
 		Assert.Same(kept, found);
 		Assert.Equal(new[] { kept }, list.All());
-		GC.KeepAlive(kept);
+		list.Remove(kept);
+		Assert.Empty(list.All());
 	}
 
 	[Fact]

@@ -9,10 +9,10 @@ using Xunit;
 
 namespace Tests;
 
-// B1 application loop, B2 dialogs, B3 file picker, B4 HWND layer, B5 DPI, B6 native forms controls.
+// B1 application loop, B2 dialogs, B3 file and folder pickers, B4 HWND layer, B5 DPI, B6 native forms controls.
 public class GuiKitWindowTests
 {
-	const uint WM_COMMAND = 0x0111, WM_SETTEXT = 0x000C;
+	const uint WM_COMMAND = 0x0111, WM_SETTEXT = 0x000C, CB_GETCOUNT = 0x0146, CB_GETCURSEL = 0x0147, CB_SETCURSEL = 0x014E, CBN_SELCHANGE = 1;
 
 	sealed class CloseListener : Application.ICloseListener
 	{
@@ -120,21 +120,7 @@ public class GuiKitWindowTests
 		{
 			var dialog = new FileDialog { FileName = path };
 			dialog.AddFileType("Text", "*.txt");
-			bool posted = false;
-			var timer = new GuiKit.Timer(0.2, t =>
-			{
-				var active = Win32.GetActiveWindow();
-				if (!posted && active != IntPtr.Zero && Win32.GetClassName(active) == "#32770")
-				{
-					posted = true;
-					Win32.PostMessage(active, WM_COMMAND, (IntPtr)1, IntPtr.Zero);
-				}
-			});
-			timer.Start();
-			bool ok = dialog.PromptOpen();
-			timer.Dispose();
-			Assert.True(posted);
-			Assert.True(ok);
+			Assert.True(PromptAndConfirm(dialog.PromptOpen));
 			Assert.Equal(Path.GetFullPath(path), Path.GetFullPath(dialog.FileName), ignoreCase: true);
 			Assert.Equal(Path.GetFileName(path), Path.GetFileName(dialog.FileNames.Single()), ignoreCase: true);
 		}
@@ -145,11 +131,52 @@ public class GuiKitWindowTests
 	});
 
 	[Fact]
+	public void FolderDialogReturnsTheFolderConfirmedInTheNativePicker() => Ui.Run(() =>
+	{
+		string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "folder-" + Guid.NewGuid().ToString("N"))).FullName;
+		try
+		{
+			// The preset folder is selected when the picker opens, so IDOK confirms it.
+			var dialog = new FolderDialog { Folder = dir };
+			Assert.True(PromptAndConfirm(dialog.Prompt));
+			Assert.Equal(dir.TrimEnd('\\'), dialog.Folder.TrimEnd('\\'), ignoreCase: true);
+		}
+		finally
+		{
+			Directory.Delete(dir);
+		}
+	});
+
+	/// <summary>
+	/// Runs a native modal picker, posting IDOK to it once it is active; IDCANCEL 2 s later only keeps a failure from hanging.
+	/// </summary>
+	static bool PromptAndConfirm(Func<bool> prompt)
+	{
+		bool posted = false;
+		int ticks = 0;
+		var timer = new GuiKit.Timer(0.2, t =>
+		{
+			var active = Win32.GetActiveWindow();
+			if (active == IntPtr.Zero || Win32.GetClassName(active) != "#32770")
+				return;
+			if (!posted || ++ticks == 10)
+				Win32.PostMessage(active, WM_COMMAND, (IntPtr)(posted ? 2 : 1), IntPtr.Zero);
+			posted = true;
+		});
+		timer.Start();
+		bool ok = prompt();
+		timer.Dispose();
+		Assert.True(posted);
+		return ok;
+	}
+
+	[Fact]
 	public void FormLaysOutNativeControlsAndReflectsTheirNotifications() => Ui.Run(() =>
 	{
-		int clicks = 0, changes = 0;
+		int clicks = 0, changes = 0, picks = 0;
 		TextField field;
 		GuiKit.Forms.Button button;
+		var combo = new ComboBox<int> { LoadItems = new[] { 2, 4, 8 }, SelectedItem = 4, SelectionChanged = () => picks++ };
 		var window = new Window
 		{
 			ClientSize = new Size(300, 80),
@@ -161,6 +188,7 @@ public class GuiKitWindowTests
 				{
 					(field = new TextField { Width = -1, Changed = () => changes++ }),
 					(button = new GuiKit.Forms.Button("go") { Click = () => clicks++ }),
+					combo,
 				},
 			},
 		};
@@ -172,8 +200,10 @@ public class GuiKitWindowTests
 			Win32.GetWindowRect(button.Handle, out var b);
 			Win32.GetWindowRect(window.Client.Handle, out var c);
 			Assert.Equal(c.Left + 10, f.Left);
+			Win32.GetWindowRect(combo.Handle, out var cb);
 			Assert.Equal(f.Right + 10, b.Left);
-			Assert.Equal(c.Right - 10, b.Right);
+			Assert.Equal(b.Right + 10, cb.Left);
+			Assert.Equal(c.Right - 10, cb.Right);
 
 			// The child notifications reach the controls through the form's message reflection.
 			// (BN_CLICKED as the button sends it to its parent.)
@@ -182,6 +212,14 @@ public class GuiKitWindowTests
 			Win32.SendMessageW(field.Handle, WM_SETTEXT, IntPtr.Zero, "typed");
 			Assert.Equal("typed", field.Text);
 			Assert.True(changes > 0);
+
+			// The combo mirrors its items into the native list; a user pick comes back as CBN_SELCHANGE.
+			Assert.Equal(1, (int)Win32.SendMessage(combo.Handle, CB_GETCURSEL, IntPtr.Zero, IntPtr.Zero));
+			combo.Items.RemoveAt(0);
+			Assert.Equal(2, (int)Win32.SendMessage(combo.Handle, CB_GETCOUNT, IntPtr.Zero, IntPtr.Zero));
+			Win32.SendMessage(combo.Handle, CB_SETCURSEL, (IntPtr)1, IntPtr.Zero);
+			Win32.SendMessage(Win32.GetParent(combo.Handle), WM_COMMAND, (IntPtr)(CBN_SELCHANGE << 16), combo.Handle);
+			Assert.Equal((1, 8), (picks, combo.SelectedItem));
 		}
 		finally
 		{

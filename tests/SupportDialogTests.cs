@@ -17,9 +17,11 @@ public class SupportDialogTests
 		try
 		{
 			string report = Path.Combine(dir, "report.zip");
-			var probe = new FeedbackDialog(report, true, "ctx", "plugin.dll");
-			File.WriteAllText(probe.GetReportFilePath(), "{\"emailAddress\":\"me@example.org\"}");
-			probe.Dispose();
+			// With no saved details the dialog keeps its default address.
+			var first = new FeedbackDialog(report, true, "ctx", "plugin.dll");
+			Assert.NotEqual("me@example.org", first.EmailAddress);
+			File.WriteAllText(first.GetReportFilePath(), "{\"emailAddress\":\"me@example.org\"}");
+			first.Dispose();
 
 			var dialog = new FeedbackDialog(report, true, "ctx", "plugin.dll");
 			Assert.Equal("me@example.org", dialog.EmailAddress);

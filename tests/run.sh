@@ -4,10 +4,11 @@
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 out="$here/bin/publish"
-dotnet publish "$here/Tests.csproj" -c Release -o "$out" -nologo -v quiet || exit 1
-export WINEDEBUG=-all WINEPREFIX="${WINEPREFIX:-$here/bin/wineprefix}"
+dotnet publish "$here/Tests.csproj" -c Release -o "$out" -nologo -v quiet -clp:ErrorsOnly || exit 1
+# Write-xor-execute makes the runtime crash under Wine when dynamic methods are finalized.
+export DOTNET_EnableWriteXorExecute=0 WINEDEBUG=-all WINEPREFIX="${WINEPREFIX:-$here/bin/wineprefix}"
 log="$here/bin/test.log"
-xvfb-run -a wine "$out/Tests.exe" "$@" 2>&1 | grep -v '^X connection' | tee "$log"
+xvfb-run -a wine "$out/Tests.exe" "$@" 2>&1 | grep --line-buffered -v '^X connection' | tee "$log"
 rc=${PIPESTATUS[0]}
 summary=$(grep -E 'Total: [0-9]+' "$log" | tail -n 1)
 num() { echo "$summary" | sed -nE "s/.*$1: ([0-9]+).*/\1/p"; }

@@ -83,7 +83,7 @@ public sealed class BindingTemplate
 
                         // The expression must be followed immediately by the closing character;
                         // otherwise the throw sends this tag down the literal fallback path.
-                        if (pointer[0] != ')')
+                        if (pointer[0] != ']')
                             throw new InvalidOperationException("Expected ']'");
                         pointer++;      // Skip ')'
 
