@@ -269,6 +269,15 @@ namespace GuiKit
 		{
 		}
 
+		/// <summary>
+		/// Both of the above, for a setting that changes the size and the placement of the children.
+		/// </summary>
+		protected void OnMeasureAndLayoutChanged()
+		{
+			OnMeasureChanged();
+			OnLayoutChanged();
+		}
+
 		protected virtual void OnVisibilityChanging()
 		{
 		}

@@ -260,13 +260,13 @@ namespace GuiKit
 			s_prebuilt = this;
 
 			var screen = window != null ? window.ClientToScreenNative(pt) : Cursor.NativePosition;
-			var tpm = new WindowNative.TPMPARAMS();
-			tpm.cbSize = Marshal.SizeOf(typeof(WindowNative.TPMPARAMS));
+			var tpm = new WinInterop.Win32.TPMPARAMS();
+			tpm.size = (uint)Marshal.SizeOf(typeof(WinInterop.Win32.TPMPARAMS));
 			if (exclude.HasValue && window != null)
 			{
 				var tl = window.ClientToScreenNative(exclude.Value.TopLeft);
 				var br = window.ClientToScreenNative(exclude.Value.BottomRight);
-				tpm.rcExclude = new WindowNative.NativeRect((int)tl.X, (int)tl.Y, (int)br.X, (int)br.Y);
+				tpm.rcExclude = new WinInterop.Win32.RECT((int)tl.X, (int)tl.Y, (int)br.X, (int)br.Y);
 			}
 			var owner = window != null ? window.Handle : IntPtr.Zero;
 			int id = WindowNative.TrackPopupMenuEx(h, TPM_RIGHTBUTTON | TPM_RETURNCMD, (int)Math.Round(screen.X), (int)Math.Round(screen.Y), owner, ref tpm);

@@ -11,17 +11,11 @@ namespace GuiKit
 		const uint MONITOR_DEFAULTTONEAREST = 2;
 
 		[StructLayout(LayoutKind.Sequential)]
-		struct NativeRect
-		{
-			public int Left, Top, Right, Bottom;
-		}
-
-		[StructLayout(LayoutKind.Sequential)]
 		struct MONITORINFO
 		{
 			public int cbSize;
-			public NativeRect rcMonitor;
-			public NativeRect rcWork;
+			public WinInterop.Win32.RECT rcMonitor;
+			public WinInterop.Win32.RECT rcWork;
 			public uint dwFlags;
 		}
 
@@ -74,7 +68,7 @@ namespace GuiKit
 			}
 		}
 
-		static Rectangle ToRectangle(NativeRect r)
+		static Rectangle ToRectangle(WinInterop.Win32.RECT r)
 		{
 			return new Rectangle(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
 		}

@@ -41,14 +41,7 @@ namespace GuiKit.Audio {
 		public static void CopySamples(float[] dst, int dstIndex, int dstStride,
 				float[] src, int srcIndex, int srcStride, float gainStart, float gainEnd,
 				int frames) {
-			float step = frames > 0 ? (gainEnd - gainStart) / frames : 0f;
-			float gain = gainStart;
-			for (int i = 0; i < frames; i++) {
-				dst[dstIndex] = src[srcIndex] * gain;
-				dstIndex += dstStride;
-				srcIndex += srcStride;
-				gain += step;
-			}
+			RampSamples(dst, dstIndex, dstStride, src, srcIndex, srcStride, gainStart, gainEnd, frames, false);
 		}
 
 		/// <summary>
@@ -57,10 +50,17 @@ namespace GuiKit.Audio {
 		public static void MixSamples(float[] dst, int dstIndex, int dstStride,
 				float[] src, int srcIndex, int srcStride, float gainStart, float gainEnd,
 				int frames) {
+			RampSamples(dst, dstIndex, dstStride, src, srcIndex, srcStride, gainStart, gainEnd, frames, true);
+		}
+
+		static void RampSamples(float[] dst, int dstIndex, int dstStride,
+				float[] src, int srcIndex, int srcStride, float gainStart, float gainEnd,
+				int frames, bool add) {
 			float step = frames > 0 ? (gainEnd - gainStart) / frames : 0f;
 			float gain = gainStart;
 			for (int i = 0; i < frames; i++) {
-				dst[dstIndex] += src[srcIndex] * gain;
+				float s = src[srcIndex] * gain;
+				dst[dstIndex] = add ? dst[dstIndex] + s : s;
 				dstIndex += dstStride;
 				srcIndex += srcStride;
 				gain += step;

@@ -12,12 +12,7 @@ namespace GuiKit.Composited
 		public EdgeInsets Padding
 		{
 			get { return padding; }
-			set
-			{
-				padding = value;
-				OnMeasureChanged();
-				OnLayoutChanged();
-			}
+			set { padding = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		/// <summary>
@@ -26,18 +21,13 @@ namespace GuiKit.Composited
 		public Gravity Gravity
 		{
 			get { return gravity; }
-			set
-			{
-				gravity = value;
-				OnLayoutChanged();
-			}
+			set { gravity = value; OnLayoutChanged(); }
 		}
 
 		protected override void OnLayoutContentChanged()
 		{
 			base.OnLayoutContentChanged();
-			OnMeasureChanged();
-			OnLayoutChanged();
+			OnMeasureAndLayoutChanged();
 		}
 	}
 }

@@ -16,23 +16,13 @@ namespace GuiKit.Composited
 		public Orientation Orientation
 		{
 			get { return orientation; }
-			set
-			{
-				orientation = value;
-				OnMeasureChanged();
-				OnLayoutChanged();
-			}
+			set { orientation = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		public double Spacing
 		{
 			get { return spacing; }
-			set
-			{
-				spacing = value;
-				OnMeasureChanged();
-				OnLayoutChanged();
-			}
+			set { spacing = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		protected override Size OnMeasure(double parentWidth, double parentHeight)

@@ -20,37 +20,31 @@ namespace GuiKit.Forms
 		public IEnumerable<GridMetrics> Columns
 		{
 			get { return columns; }
-			set { columns = value; Changed(); }
+			set { columns = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		public IEnumerable<GridMetrics> Rows
 		{
 			get { return rows; }
-			set { rows = value; Changed(); }
+			set { rows = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		public GridLayoutDirection LayoutDirection
 		{
 			get { return layoutDirection; }
-			set { layoutDirection = value; Changed(); }
+			set { layoutDirection = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		public double ColumnSpacing
 		{
 			get { return columnSpacing; }
-			set { columnSpacing = value; Changed(); }
+			set { columnSpacing = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		public double RowSpacing
 		{
 			get { return rowSpacing; }
-			set { rowSpacing = value; Changed(); }
-		}
-
-		void Changed()
-		{
-			OnMeasureChanged();
-			OnLayoutChanged();
+			set { rowSpacing = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		IEnumerable<ILayoutElement> IGridLayout.SubViews => SubViews;

@@ -18,14 +18,12 @@ namespace GuiKit.Forms
 			subviews.onItemAdded = (i, child) =>
 			{
 				AttachChild(child);
-				OnMeasureChanged();
-				OnLayoutChanged();
+				OnMeasureAndLayoutChanged();
 			};
 			subviews.onItemRemoved = (i, child) =>
 			{
 				DetachChild(child);
-				OnMeasureChanged();
-				OnLayoutChanged();
+				OnMeasureAndLayoutChanged();
 			};
 			subviews.onItemMoved = (from, to) => OnLayoutChanged();
 		}
@@ -49,12 +47,7 @@ namespace GuiKit.Forms
 		public EdgeInsets Padding
 		{
 			get { return padding; }
-			set
-			{
-				padding = value;
-				OnMeasureChanged();
-				OnLayoutChanged();
-			}
+			set { padding = value; OnMeasureAndLayoutChanged(); }
 		}
 
 		/// <summary>
@@ -63,11 +56,7 @@ namespace GuiKit.Forms
 		public Gravity Gravity
 		{
 			get { return gravity; }
-			set
-			{
-				gravity = value;
-				OnLayoutChanged();
-			}
+			set { gravity = value; OnLayoutChanged(); }
 		}
 
 		protected override IEnumerable<View> GetSubViews()

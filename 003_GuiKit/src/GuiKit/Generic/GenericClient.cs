@@ -146,7 +146,7 @@ namespace GuiKit.Generic
 			if (Handle == IntPtr.Zero)
 				return;
 			double s = WindowScale;
-			var r = new WindowNative.NativeRect((int)Math.Floor(rect.Left * s), (int)Math.Floor(rect.Top * s), (int)Math.Ceiling(rect.Right * s), (int)Math.Ceiling(rect.Bottom * s));
+			var r = new Win32.RECT((int)Math.Floor(rect.Left * s), (int)Math.Floor(rect.Top * s), (int)Math.Ceiling(rect.Right * s), (int)Math.Ceiling(rect.Bottom * s));
 			WindowNative.InvalidateRect(Handle, ref r, false);
 		}
 
@@ -428,24 +428,16 @@ namespace GuiKit.Generic
 					OnPointerEvent(m_buttons != 0 ? PointerEvent.Drag : PointerEvent.Over, PointerId.Mouse, PointFromLParam(lParam));
 					return IntPtr.Zero;
 
+				// PrimaryDown..AltDouble follow the order of WM_LBUTTONDOWN..WM_RBUTTONDBLCLK.
 				case WM_LBUTTONDOWN:
-					ButtonDown(ButtonPrimary, PointerEvent.PrimaryDown, lParam);
-					return IntPtr.Zero;
-
 				case WM_LBUTTONDBLCLK:
-					ButtonDown(ButtonPrimary, PointerEvent.PrimaryDouble, lParam);
+				case WM_RBUTTONDOWN:
+				case WM_RBUTTONDBLCLK:
+					ButtonDown(message < WM_RBUTTONDOWN ? ButtonPrimary : ButtonAlt, (PointerEvent)(message - WM_MOUSEMOVE), lParam);
 					return IntPtr.Zero;
 
 				case WM_LBUTTONUP:
 					ButtonUp(ButtonPrimary, PointerEvent.PrimaryUp, lParam);
-					return IntPtr.Zero;
-
-				case WM_RBUTTONDOWN:
-					ButtonDown(ButtonAlt, PointerEvent.AltDown, lParam);
-					return IntPtr.Zero;
-
-				case WM_RBUTTONDBLCLK:
-					ButtonDown(ButtonAlt, PointerEvent.AltDouble, lParam);
 					return IntPtr.Zero;
 
 				case WM_RBUTTONUP:

@@ -92,20 +92,6 @@ namespace GuiKit.Internal
 			public byte[] rgbReserved;
 		}
 
-		[StructLayout(LayoutKind.Sequential)]
-		public struct NativeRect
-		{
-			public int left, top, right, bottom;
-
-			public NativeRect(int l, int t, int r, int b)
-			{
-				left = l;
-				top = t;
-				right = r;
-				bottom = b;
-			}
-		}
-
 		[DllImport("user32.dll")]
 		public static extern IntPtr BeginPaint(IntPtr hwnd, out PAINTSTRUCT lpPaint);
 
@@ -113,7 +99,7 @@ namespace GuiKit.Internal
 		public static extern bool EndPaint(IntPtr hWnd, ref PAINTSTRUCT lpPaint);
 
 		[DllImport("user32.dll", EntryPoint = "InvalidateRect")]
-		public static extern bool InvalidateRect(IntPtr hWnd, ref NativeRect lpRect, bool bErase);
+		public static extern bool InvalidateRect(IntPtr hWnd, ref WinInterop.Win32.RECT lpRect, bool bErase);
 
 		[DllImport("user32.dll")]
 		public static extern uint GetSysColor(int nIndex);
@@ -190,15 +176,8 @@ namespace GuiKit.Internal
 		[DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "InsertMenuItemW")]
 		public static extern bool InsertMenuItem(IntPtr hMenu, uint item, bool fByPosition, ref MENUITEMINFO lpmii);
 
-		[StructLayout(LayoutKind.Sequential)]
-		public struct TPMPARAMS
-		{
-			public int cbSize;
-			public NativeRect rcExclude;
-		}
-
 		[DllImport("user32.dll", EntryPoint = "TrackPopupMenuEx")]
-		public static extern int TrackPopupMenuEx(IntPtr hMenu, uint uFlags, int x, int y, IntPtr hwnd, ref TPMPARAMS lptpm);
+		public static extern int TrackPopupMenuEx(IntPtr hMenu, uint uFlags, int x, int y, IntPtr hwnd, ref WinInterop.Win32.TPMPARAMS lptpm);
 
 		[DllImport("user32.dll")]
 		public static extern bool SetLayeredWindowAttributes(IntPtr hwnd, uint crKey, byte bAlpha, uint dwFlags);
