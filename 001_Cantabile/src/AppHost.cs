@@ -81,6 +81,7 @@ public sealed class AppHost : Window, Application.ICloseListener
         UpdateUrl = DefaultUpdateUrl;
 
         host.RegisterPersistedObject(SettingsKey, this);
+        host.RegisterPersistedObject("updates", UpdateService.Instance = new UpdateService());
         host.AddSessionChangedHandler(OnSessionChanged);
         host.AddDocumentSwitchedHandler(song =>
         {
@@ -99,6 +100,7 @@ public sealed class AppHost : Window, Application.ICloseListener
         var menu = MenuFactory.CreateMainMenu();
         CommandAuth.FilterMenu(menu);
         Menu = menu;
+        LevelMeter.BroadcastSource(host.GetLevelMeterCurve());
         Content = new WorkspaceLayout();
         ShortcutKeys.UpdateMenu(Menu, false);
 
@@ -857,14 +859,14 @@ public sealed class AppHost : Window, Application.ICloseListener
     public void SetRacksPanelSize(double value) => RackArea.SetPaneHeight(value);
     public SidePanelTab GetSidePanelActiveTab() => SidePanel.GetSelectedTab();
     public void SetSidePanelActiveTab(SidePanelTab value) => SidePanel.SelectTab(value);
-    public double GetStateBehaviorPanelSize() => SidePanel.GetNotePanel().Height;
-    public void SetStateBehaviorPanelSize(double value) => SidePanel.GetNotePanel().Height = value;
-    public bool GetStateBehaviorPanelVisible() => !SidePanel.GetNotePanel().Gone;
-    public void SetStateBehaviorPanelVisible(bool value) => SidePanel.GetNotePanel().Gone = !value;
-    public double GetSongStatesPanelSize() => SidePanel.GetInfoPanel().Height;
-    public void SetSongStatesPanelSize(double value) => SidePanel.GetInfoPanel().Height = value;
-    public bool GetSongStatesPanelVisible() => !SidePanel.GetInfoPanel().Gone;
-    public void SetSongStatesPanelVisible(bool value) => SidePanel.GetInfoPanel().Gone = !value;
+    public double GetStateBehaviorPanelSize() => SidePanel.GetNotePanel()?.Height ?? _layout.StateBehaviorPanelSize;
+    public void SetStateBehaviorPanelSize(double value) { if (SidePanel.GetNotePanel() != null) SidePanel.GetNotePanel().Height = value; }
+    public bool GetStateBehaviorPanelVisible() => SidePanel.GetNotePanel() == null ? _layout.StateBehaviorPanelVisible : !SidePanel.GetNotePanel().Gone;
+    public void SetStateBehaviorPanelVisible(bool value) { if (SidePanel.GetNotePanel() != null) SidePanel.GetNotePanel().Gone = !value; }
+    public double GetSongStatesPanelSize() => SidePanel.GetInfoPanel()?.Height ?? _layout.SongStatesPanelSize;
+    public void SetSongStatesPanelSize(double value) { if (SidePanel.GetInfoPanel() != null) SidePanel.GetInfoPanel().Height = value; }
+    public bool GetSongStatesPanelVisible() => SidePanel.GetInfoPanel() == null ? _layout.SongStatesPanelVisible : !SidePanel.GetInfoPanel().Gone;
+    public void SetSongStatesPanelVisible(bool value) { if (SidePanel.GetInfoPanel() != null) SidePanel.GetInfoPanel().Gone = !value; }
     public bool GetKeyboardVisible() => !Keyboard.Gone;
     public void SetKeyboardVisible(bool value) => Keyboard.Gone = !value;
     public double GetKeyboardNormalSize() => Keyboard.GetExpandedHeight();

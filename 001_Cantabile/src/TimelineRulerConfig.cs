@@ -45,10 +45,10 @@ public sealed class TimelineRulerConfig : PetaJson.IJsonLoaded
     static TimelineRulerConfig()
     {
         s_Default = new TimelineRulerConfig();
-        s_Default.ArcIn = new Expression2("arc:in(2)");
-        s_Default.ArcOut = new Expression2("arc:in(2)");
-        s_Default.ArcIn.DefineSignature("@arcIn");
-        s_Default.ArcOut.DefineSignature("@arcOut");
+        s_Default.ArcIn = new Expression2("x");
+        s_Default.ArcOut = new Expression2("x");
+        s_Default.ArcIn.DefineSignature("arcIn(x)");
+        s_Default.ArcOut.DefineSignature("arcOut(x)");
     }
 
     public static TimelineRulerConfig GetInstance()
