@@ -3,11 +3,11 @@
 # Prints the runner's summary and the plain line "P passed, F failed"; exits with the runner's code.
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
-out="$here/bin/publish"
-dotnet publish "$here/Tests.csproj" -c Release -o "$out" -nologo -v quiet -clp:ErrorsOnly || exit 1
+out="${TESTS_OUT:-$here/bin/publish}"
+dotnet publish "$here/Tests.csproj" -c Release -o "$out" ${TESTS_ARTIFACTS:+--artifacts-path "$TESTS_ARTIFACTS"} -nologo -v quiet -clp:ErrorsOnly || exit 1
 # Write-xor-execute makes the runtime crash under Wine when dynamic methods are finalized.
 export DOTNET_EnableWriteXorExecute=0 WINEDEBUG=-all WINEPREFIX="${WINEPREFIX:-$here/bin/wineprefix}"
-log="$here/bin/test.log"
+log="$out.log"
 xvfb-run -a wine "$out/Tests.exe" "$@" 2>&1 | grep --line-buffered -v '^X connection' | tee "$log"
 rc=${PIPESTATUS[0]}
 summary=$(grep -E 'Total: [0-9]+' "$log" | tail -n 1)
