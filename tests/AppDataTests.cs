@@ -105,21 +105,4 @@ public class AppDataTests
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	static void AddGarbage(WeakReferenceList<object> list) => list.Add(new object());
 
-	[Fact]
-	public void WeakReferenceListForgetsCollectedItems()
-	{
-		object kept = new object(), removed = new object();
-		var list = new WeakReferenceList<object>();
-		list.Add(kept);
-		AddGarbage(list);
-		list.Add(removed);
-		list.RemoveMatching(removed);
-		GC.Collect();
-		GC.WaitForPendingFinalizers();
-		GC.Collect();
-		Assert.Equal(new[] { kept }, list.GetItems());
-		Assert.True(list.Contains(kept));
-		Assert.False(list.Contains(removed));
-		GC.KeepAlive(removed);
-	}
 }

@@ -32,6 +32,9 @@ static class AppStart
 			var host = Host;
 			shell = new AppHost();
 			host.LoadSettings();
+			// The GuiKit window tests run and quit Application themselves; the shell must not shut
+			// the shared host down when they do.
+			GuiKit.Application.RevokeCloseListener(shell);
 		}
 		return shell;
 	}

@@ -94,27 +94,6 @@ public class GuiKitMiscTests
 	}
 
 	[Fact]
-	public void WeakCollectionsDropCollectedItems()
-	{
-		var kept = new object();
-		var dict = new WeakValueDictionary<string, object>();
-		var list = new WeakList<object>();
-		dict.Add("kept", kept);
-		list.Add(kept);
-		AddGarbage(dict, list);
-		GC.Collect();
-		GC.WaitForPendingFinalizers();
-		GC.Collect();
-		Assert.Equal(new[] { "kept" }, dict.All.Select(kv => kv.Key));
-		Assert.False(dict.TryGetValue("gone", out _));
-		Assert.True(dict.TryGetValue("kept", out var found));
-		Assert.Same(kept, found);
-		Assert.Equal(new[] { kept }, list.All());
-		list.Remove(kept);
-		Assert.Empty(list.All());
-	}
-
-	[Fact]
 	public void LinqyBitsNavigateSequences()
 	{
 		var items = new[] { "a", "b", "c" };

@@ -58,6 +58,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     static AppHost()
     {
         ApplyDisplaySettings();
+        InitializeTheme();
     }
 
     public AppHost()
@@ -80,6 +81,8 @@ public sealed class AppHost : Window, Application.ICloseListener
         DpiMode = SystemMetrics.DpiMode;
         UpdateUrl = DefaultUpdateUrl;
 
+        // Actions the host queues (from any thread) run later on the UI thread.
+        host.ProcessRequested = () => UiDispatcher.BeginInvoke(host.ProcessPendingActions);
         host.RegisterPersistedObject(SettingsKey, this);
         host.RegisterPersistedObject("updates", UpdateService.Instance = new UpdateService());
         host.AddSessionChangedHandler(OnSessionChanged);
@@ -144,6 +147,32 @@ public sealed class AppHost : Window, Application.ICloseListener
         {
             DebugLog.Error(x.Message);
         }
+    }
+
+    /// <summary>
+    /// Loads the theme pack before any view reads the theme: the "theme" setting, else the first
+    /// pack found (packs are the resources GeneralOptionsPage lists; a parent pack is named the same
+    /// way). Without any pack the built-in look stays and no error is shown.
+    /// </summary>
+    internal static bool InitializeTheme()
+    {
+        var host = HostController.GetInstance();
+        if (host == null)
+            return false;
+        string pattern = StringTable2.Get(-1952125369);
+        ResourcePack.PathResolver = name =>
+        {
+            string path;
+            return name != null && host.GetAllResources(pattern).TryGetValue(name, out path) ? path : null;
+        };
+
+        var packs = host.GetAllResources(pattern).Keys.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
+        object section, value;
+        var shell = host.GetSettingsData() != null && host.GetSettingsData().TryGetValue(SettingsKey, out section) ? section as IDictionary<string, object> : null;
+        string theme = shell != null && shell.TryGetValue("theme", out value) ? value as string : null;
+        if (theme == null || !packs.Contains(theme))
+            theme = packs.FirstOrDefault();
+        return theme != null && GuiTheme.Initialize(theme);
     }
 
     void OnSessionChanged()

@@ -169,7 +169,7 @@ static class HttpHelper
 
     public static void GetText(string URL, Action<int, string, Exception> callback)
     {
-        var req = (HttpWebRequest)WebRequest.Create(URL);
+        var req = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(Knowledge.UpdateUrl), URL));
         req.Method = "GET";
         req.Accept = "application/json";
 
@@ -183,7 +183,7 @@ static class HttpHelper
 
     public static void PostForm(string URL, Dictionary<string, string> postData, Action<int, string, Exception> callback)
     {
-        var req = (HttpWebRequest)WebRequest.Create(URL);
+        var req = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(Knowledge.UpdateUrl), URL));
         req.Method = "POST";
         req.Accept = "application/json";
 
@@ -195,7 +195,7 @@ static class HttpHelper
 
     public static void GetAlternate(string URL, Action<int, string, Exception> callback)
     {
-        var req = (HttpWebRequest)WebRequest.Create(URL);
+        var req = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(Knowledge.UpdateUrl), URL));
         req.Method = "GET";
         req.Accept = "application/json";
 

@@ -79,13 +79,18 @@ public sealed class ItemList
     public IEnumerable<PlaylistItem> GetBindingGroups() => _groups;
 
     // Replaces all groups (loading); a list without groups keeps an empty default group
+    // (bindings are saved flat before their groups, each naming its group by "groupId": they move into that group)
     public void SetBindingGroups(IEnumerable<PlaylistItem> groups)
     {
+        var loaded = GetBindings().ToList();
+        var list = groups?.ToList() ?? new List<PlaylistItem>();
+        var byId = list.GroupBy(g => g.UniqueId).ToDictionary(g => g.Key, g => g.First());
         _groups.Clear();
-        if (groups != null)
-            _groups.AddRange(groups);
+        _groups.AddRange(list);
         if (_groups.Count == 0)
             _groups.AddItem(new PlaylistItem(string.Empty));
+        foreach (var binding in loaded)
+            (byId.TryGetValue(binding.groupNumber, out var group) ? group : _groups[0]).AddItem(binding);
     }
 
     public PlaylistItem GetDefaultGroup()

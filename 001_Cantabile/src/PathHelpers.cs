@@ -27,6 +27,9 @@ static class PathHelpers
 
 	public static string CombineWithFile(string file, string path)
 	{
+		// As MakeRelativePath, no path gives no path.
+		if (path == null)
+			return null;
 		string combined = Path.Combine(Path.GetDirectoryName(file), path);
 		return Uri.UnescapeDataString(new Uri(combined).LocalPath);
 	}

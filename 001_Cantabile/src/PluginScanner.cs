@@ -131,10 +131,10 @@ public sealed class PluginScanner
         // Write terminator entry
         _cacheWriter.Write(
 @"{
-  ""Path"": """",
-  ""Category"": -4,
-  ""Name"": null,
-  ""Id"": null
+  ""path"": """",
+  ""category"": -4,
+  ""name"": null,
+  ""id"": null
 }
 ]");
         _cacheWriter.Flush();

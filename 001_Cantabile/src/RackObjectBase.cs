@@ -140,7 +140,6 @@ public abstract class RackObjectBase : RoutableObject
     public override string FormatInputTitle(string name) => FormatLabel(name);
     public override string FormatOutputTitle(string name) => FormatPortDisplayName(name);
     public override string FormatPortTitle(string name) => FormatPortCaption(name);
-    protected override bool IsInputNameValid(string name) => HasChannel(name);
 
     // MIDI and audio sources
     public virtual IEnumerable<string> GetInputNames(bool excludeLockedTargets) => Enumerable.Empty<string>();

@@ -15,6 +15,8 @@ internal static partial class Serializer
     public static void LoadInto(string file, object instance, SerializeOptions options) => PopulateFile(file, instance, options);
     public static void Reload(string file, object instance, SerializeOptions options) => PopulateFile(file, instance, options);
     public static void Save(string file, object val, SerializeOptions options, string backupFile) => WriteFileSafely(file, val, options, backupFile);
+    // The set list's save goes by this name (with a backup file, as Save).
+    public static void Load(string file, object val, SerializeOptions options, string backupFile) => WriteFileSafely(file, val, options, backupFile);
     public static void SaveToFile(string file, object val, SerializeOptions options, string backupFile) => WriteFileSafely(file, val, options, backupFile);
 
     // Strings

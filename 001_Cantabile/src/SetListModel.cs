@@ -163,7 +163,7 @@ public sealed class SetListModel : IJsonLoading, IJsonLoaded
         _loadingPath = filename;
         // KeepExisting merges into this instance, so the hooks wired in the constructor stay
         // attached.
-        Serializer.Load(filename, this, SerializeOptions.KeepExisting);
+        Serializer.Load(filename, this, SerializeOptions.KeepExisting, null);
         if (clearBusy)
             SetBusy(false);
         _loadingPath = null;

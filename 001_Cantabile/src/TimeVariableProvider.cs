@@ -196,18 +196,18 @@ public sealed class TimeVariableProvider : DynamicBinderBase
         });
         this.SetVariable("ApplicationFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
         this.SetVariable("ApplicationCommonAppDataFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-        this.SetVariable("ApplicationLocalAppDataFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory));
+        this.SetVariable("ApplicationLocalAppDataFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
         this.SetVariable("WindowsDesktopFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
-        this.SetVariable("WindowsDrivesFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.Favorites));
+        this.SetVariable("WindowsDrivesFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.MyComputer));
         this.SetVariable("WindowsMyDocumentsFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.Personal));
         this.SetVariable("WindowsMyMusicFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.MyMusic));
         this.SetVariable("WindowsMyPicturesFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.MyPictures));
         this.SetVariable("WindowsProgramsFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
-        this.SetVariable("WindowsStartMenuFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
-        this.SetVariable("WindowsStartupFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.System));
-        this.SetVariable("WindowsUserProfileFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.SystemX86));
+        this.SetVariable("WindowsStartMenuFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.StartMenu));
+        this.SetVariable("WindowsStartupFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.Startup));
+        this.SetVariable("WindowsUserProfileFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         this.SetVariable("SystemTemporaryFolder", () => Path.GetTempPath());
-        this.SetVariable("WindowsRecentFilesFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+        this.SetVariable("WindowsRecentFilesFolder", () => Environment.GetFolderPath(Environment.SpecialFolder.Recent));
     }
 
     bool DynamicBinderBase.TryCallChild(string name, object[] parms, out object result)

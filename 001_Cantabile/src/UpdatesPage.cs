@@ -12,6 +12,8 @@ internal sealed class UpdatesPage : GuiKit.OptionsPage
 	void RefreshProViewInfo()
 	{
 		var viewInfo = AppInfo.GetCurrentHost();
+		if (viewInfo == null)
+			return;
 
 		// Get license string
 		int dot = viewInfo.LicenseType.IndexOf('.');

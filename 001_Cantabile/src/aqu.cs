@@ -182,6 +182,9 @@ internal sealed class aqu : IJsonReader
         }
 
         type = ReflectionHelpers.MapToConcreteType(type);
+        // Members typed as a sequence (IEnumerable<T>) are read as a list
+        if (type.IsInterface && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+            type = typeof(List<>).MakeGenericType(type.GetGenericArguments());
 
         // Untyped values
         if (_tokenizer.CurrentToken == Token.OpenBrace && type.IsAssignableFrom(typeof(Dictionary<string, object>)))

@@ -4,12 +4,13 @@
  * It exports the entry points that 001 declares with DllImport("CantabileCore") (CoreInterop.cs,
  * CantabileApp.dll.cs, AudioDriverSettings.cs, ShellRegistration.cs), with the same signatures
  * (x64 Windows: one calling convention; strings are UTF-16; a C# bool is a 4-byte BOOL unless the
- * C# says MarshalAs(I1), which is a one-byte return here). It processes no audio, hosts no plug-ins,
+ * C# says MarshalAs(I1), which is a one-byte return here). It processes no audio, runs no plug-in,
  * opens no device and touches no registry. Unknown or null handles are tolerated everywhere: reads
  * give 0 / "" / nothing, writes are dropped.
  *
- * Handles: Interop_Construct and AudioDriver_construct return a new object. A handle is an id that
- * is never reused (not a pointer), so a handle freed by Dispose and freed again by the finalizer, or
+ * Handles: Interop_Construct, AudioDriver_construct and Vst2Plugin_construct return a new object.
+ * A handle is an id that is never reused (not a pointer), so a handle freed by Dispose and freed
+ * again by the finalizer, or
  * any stale value, is simply ignored. Interop_dispose and Interop_destroy both free the object.
  *
  * The set/get rule (one table of values per handle, keyed by method number):
@@ -30,10 +31,18 @@
  *    The index argument is ignored.
  *  - Interop_ConvertDouble returns its value unchanged; ticks <-> musical time assume 4/4 at
  *    960 ticks per beat.
- *  - Plugin_SetParameterValue(h, i, v) stores v as parameter i; Plugin_GetAllParameters reads them.
+ *  - Plug-in files: GetModulePlatform answers 2 (64-bit) for any existing file. The scan helper
+ *    session (HandleKind.DriverSession) answers a query for an existing file with a plain entry
+ *    named after it ({"effectName", "id": the file name, "architecture": "x64"}). Vst2Plugin_construct
+ *    gives an existing file a plain plug-in handle: 8 programs (9) of 8 parameters (13), its path
+ *    (23) and id (24); nothing is loaded or run. Its parameter values are kept per program:
+ *    Plugin_SetParameterValue / GetAllParameters / GetFloat 14 (index) use the current program,
+ *    InvokeInt 11 selects it (read back by 10), InvokeInt 15 (i) is 1 for each parameter,
+ *    GetByteArray 19 / 18 give the current / all programs' values as floats and SetByteArray 22
+ *    loads either size back.
  *  - Interop_InsertItem/UpdateItem/RemoveItem/MoveItem keep a list of items per handle; the
  *    AudioDriver_Enum* callbacks get that handle's items (none unless inserted). No audio drivers,
- *    MIDI devices, plug-ins or plug-in classes are ever enumerated.
+ *    MIDI devices, shell sub-plug-ins or plug-in classes are ever enumerated.
  * Callbacks are called outside the lock: string callbacks get the stored string or "",
  * Interop_Stop and InjectCallback call theirs at once, the UI-block completion callback runs when
  * the block count returns to zero. Callbacks stored with a method number are kept, never called.
@@ -49,6 +58,7 @@
 #define API __declspec(dllexport)
 #define HBASE 0x10000
 enum { T_INT = 1, T_REAL, T_STR, T_BYTES };
+enum { K_SESSION = 13, K_PLUGIN = -1, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.DriverSession; a plug-in */
 
 typedef void (*StrCb)(const wchar_t *);
 typedef void (*IntCb)(int);
@@ -158,7 +168,7 @@ static intptr_t put(intptr_t h, int space, int m, int type, int64_t i, double d,
 	Slot *s = find(o, space, m, 0);
 	if (o && !s) {
 		o->slots = grow(o->slots, &o->cslots, o->nslots + 1, sizeof(Slot));
-		if (o->nslots < o->cslots) s = &o->slots[o->nslots++];
+		if (o->nslots < o->cslots) { s = &o->slots[o->nslots++]; s->p = NULL; } /* new slot: nothing to free */
 	}
 	if (s) {
 		if (s->p != p) free(s->p);
@@ -169,6 +179,14 @@ static intptr_t put(intptr_t h, int space, int m, int type, int64_t i, double d,
 	free(p);
 	return 0;
 }
+
+static int plugOp(intptr_t h, int m, int64_t v);
+static int plugBytes(intptr_t h, int m, BytesCb cb);
+static int plugLoad(intptr_t h, int m, int len, const void *data);
+static intptr_t sessionOp(intptr_t h, int m, const wchar_t *v);
+static int objKind(intptr_t h);
+static float plugParam(intptr_t h, int prog, int i);
+static int plugInt(intptr_t h, int m);
 
 static void callStr(StrCb cb, wchar_t *copy)
 {
@@ -183,7 +201,7 @@ API void Interop_destroy(intptr_t h) { release(h); }
 API void Interop_dispose(intptr_t h) { release(h); }
 
 API intptr_t Interop_InvokeBool(intptr_t h, int m, BOOL v) { return put(h, 0, m, T_INT, v != 0, 0, NULL, 0); }
-API intptr_t Interop_InvokeInt(intptr_t h, int m, int v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
+API intptr_t Interop_InvokeInt(intptr_t h, int m, int v) { int r = plugOp(h, m, v); return r >= 0 ? r : put(h, 0, m, T_INT, v, 0, NULL, 0); }
 API intptr_t Interop_InvokeInt64(intptr_t h, int m, int64_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
 API intptr_t Interop_InvokeFloat(intptr_t h, int m, float v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
 API intptr_t Interop_InvokeDouble(intptr_t h, int m, double v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
@@ -191,6 +209,7 @@ API intptr_t Interop_InvokeObject(intptr_t h, int m, intptr_t v) { return put(h,
 API intptr_t Interop_InvokePtr(intptr_t h, int m, intptr_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
 API intptr_t Interop_InvokeString(intptr_t h, int m, const wchar_t *v)
 {
+	if (objKind(h) == K_SESSION && (m == 0 || m == 2)) return sessionOp(h, m, v);
 	wchar_t *c = wdup(v);
 	return put(h, 0, m, T_STR, 0, 0, c, c ? (int)wcslen(c) : 0);
 }
@@ -198,6 +217,7 @@ API intptr_t Interop_InvokeString(intptr_t h, int m, const wchar_t *v)
 API unsigned char Interop_SetByteArray(intptr_t h, int m, int len, const void *data)
 {
 	if (len < 0 || (len && !data)) len = 0;
+	if (plugLoad(h, m, len, data)) return 1;
 	void *c = malloc(len ? len : 1);
 	if (!c) return 0;
 	if (len) memcpy(c, data, len);
@@ -232,7 +252,10 @@ static double getReal(intptr_t h, int m)
 	UNLOCK();
 	return r;
 }
-API float Interop_GetFloat(intptr_t h, int m, int index) { (void)index; return (float)getReal(h, m); }
+API float Interop_GetFloat(intptr_t h, int m, int index)
+{
+	return m == 14 && objKind(h) == K_PLUGIN ? plugParam(h, plugInt(h, 10), index) : (float)getReal(h, m);
+}
 API double Interop_GetDouble(intptr_t h, int m, int index) { (void)index; return getReal(h, m); }
 API double Interop_ConvertDouble(intptr_t h, int m, double v) { (void)h; (void)m; return v; }
 
@@ -248,6 +271,7 @@ API int64_t Interop_GetInt64(intptr_t h, int m, int64_t v)
 API unsigned char Interop_GetByteArray(intptr_t h, int m, BytesCb cb)
 {
 	static const char empty[1];
+	if (plugBytes(h, m, cb)) return 1;
 	LOCK();
 	Slot *s = lookup(get(h), m, T_BYTES);
 	int len = s ? s->len : 0;
@@ -384,30 +408,124 @@ API void EnumerateAudioDrivers(void *cb) { (void)cb; }
 API void EnumerateMidiInDevices(StrCb cb) { (void)cb; }
 API void EnumerateMidiOutDevices(StrCb cb) { (void)cb; }
 
-/* ---- plug-ins (none are hosted) ---- */
+/* ---- plug-ins (files are answered as plain plug-ins; none is loaded or run) ---- */
 
-API intptr_t Vst2Plugin_construct(const wchar_t *path, int *error) { (void)path; if (error) *error = (int)E_NOTIMPL; return 0; }
+static int fileExists(const wchar_t *path)
+{
+	DWORD a = path && *path ? GetFileAttributesW(path) : INVALID_FILE_ATTRIBUTES;
+	return a != INVALID_FILE_ATTRIBUTES && !(a & FILE_ATTRIBUTE_DIRECTORY);
+}
+
+/* path part (before '>') copied; the file name without folder and extension into *name */
+static wchar_t *pathPart(const wchar_t *path, wchar_t **name)
+{
+	wchar_t *p = wdup(path), *q;
+	if (!p) return NULL;
+	if ((q = wcschr(p, '>'))) *q = 0;
+	const wchar_t *b = p;
+	for (q = p; *q; q++) if (*q == '\\' || *q == '/') b = q + 1;
+	*name = wdup(b);
+	if (*name && (q = wcsrchr(*name, '.'))) *q = 0;
+	return p;
+}
+
+static int objKind(intptr_t h) { LOCK(); Obj *o = get(h); int k = o ? o->kind : 0; UNLOCK(); return k; }
+static int plugInt(intptr_t h, int m) { LOCK(); Slot *s = find(get(h), 0, m, T_INT); int r = s ? (int)s->i : 0; UNLOCK(); return r; }
+static float plugParam(intptr_t h, int prog, int i) { LOCK(); Slot *s = find(get(h), 2 + prog, i, T_REAL); float r = s ? (float)s->d : 0; UNLOCK(); return r; }
+
+API intptr_t Vst2Plugin_construct(const wchar_t *path, int *error)
+{
+	wchar_t *name = NULL, *file = pathPart(path, &name);
+	intptr_t h = file && name && fileExists(file) ? make(K_PLUGIN, name) : 0;
+	if (h) {
+		put(h, 0, 9, T_INT, PLUG_PROGRAMS, 0, NULL, 0);
+		put(h, 0, 13, T_INT, PLUG_PARAMS, 0, NULL, 0);
+		put(h, 0, 23, T_STR, 0, 0, wdup(path), 0);
+		put(h, 0, 24, T_STR, 0, 0, name, 0);
+		name = NULL;
+	}
+	if (error) *error = h ? 0 : (int)HRESULT_FROM_WIN32(ERROR_MOD_NOT_FOUND);
+	free(name); free(file);
+	return h;
+}
 API intptr_t Vst3Plugin_construct(const wchar_t *path, GUID classId, int *error) { (void)path; (void)classId; if (error) *error = (int)E_NOTIMPL; return 0; }
 API int Vst3Plugin_enumerateClasses(const wchar_t *path, void *collector) { (void)path; (void)collector; return 0; }
 API unsigned char Vst2Plugin_GetPluginInfo(intptr_t h, void *cb) { (void)h; (void)cb; return 0; }
 API unsigned char Vst2Plugin_EnumShellPlugins(intptr_t h, void *cb) { (void)h; (void)cb; return 0; }
 API unsigned char Plugin_GetAudioPortInfo(intptr_t h, BOOL input, int index, void *cb) { (void)h; (void)input; (void)index; (void)cb; return 0; }
 API unsigned char Plugin_GetMidiPortInfo(intptr_t h, BOOL input, int index, void *cb) { (void)h; (void)input; (void)index; (void)cb; return 0; }
-API void Plugin_SetParameterValue(intptr_t h, int index, float v, BOOL notify) { (void)notify; put(h, 1, index, T_REAL, 0, v, NULL, 0); }
+API void Plugin_SetParameterValue(intptr_t h, int index, float v, BOOL notify)
+{
+	(void)notify;
+	if (objKind(h) == K_PLUGIN && index >= 0 && index < PLUG_PARAMS) put(h, 2 + plugInt(h, 10), index, T_REAL, 0, v, NULL, 0);
+}
 
 API void Plugin_GetAllParameters(intptr_t h, int count, float *values)
 {
-	LOCK();
-	Obj *o = get(h);
-	for (int i = 0; values && i < count; i++) {
-		Slot *s = find(o, 1, i, T_REAL);
-		values[i] = s ? (float)s->d : 0;
+	int prog = plugInt(h, 10);
+	for (int i = 0; values && i < count; i++) values[i] = plugParam(h, prog, i);
+}
+
+/* plug-in ops: 11 selects a program (read back by 10), 15 tells whether parameter v exists
+   (can be automated), 14 reads parameter <index>,
+   19 / 18 give the current program's / all programs' values as floats, 22 loads either back */
+static int plugOp(intptr_t h, int m, int64_t v)
+{
+	if (objKind(h) != K_PLUGIN || (m != 11 && m != 15)) return -1;
+	if (m == 15) return v >= 0 && v < PLUG_PARAMS;
+	if (v >= 0 && v < PLUG_PROGRAMS) put(h, 0, 10, T_INT, v, 0, NULL, 0);
+	return 0;
+}
+
+static int plugBytes(intptr_t h, int m, BytesCb cb)
+{
+	if (objKind(h) != K_PLUGIN || (m != 18 && m != 19)) return 0;
+	int first = m == 19 ? plugInt(h, 10) : 0, n = (m == 19 ? 1 : PLUG_PROGRAMS) * PLUG_PARAMS;
+	float v[PLUG_PROGRAMS * PLUG_PARAMS];
+	for (int i = 0; i < n; i++) v[i] = plugParam(h, first + i / PLUG_PARAMS, i % PLUG_PARAMS);
+	if (cb) cb(n * (int)sizeof(float), v);
+	return 1;
+}
+
+static int plugLoad(intptr_t h, int m, int len, const void *data)
+{
+	if (objKind(h) != K_PLUGIN || m != 22) return 0;
+	int n = len / (int)sizeof(float), first = n == PLUG_PARAMS ? plugInt(h, 10) : 0;
+	if (data && (n == PLUG_PARAMS || n == PLUG_PROGRAMS * PLUG_PARAMS) && len % sizeof(float) == 0)
+		for (int i = 0; i < n; i++) {
+			float f;
+			memcpy(&f, (const char *)data + i * sizeof(float), sizeof f);
+			put(h, 2 + first + i / PLUG_PARAMS, i % PLUG_PARAMS, T_REAL, 0, f, NULL, 0);
+		}
+	return 1;
+}
+
+/* the scan helper session: 0 opens (script path), 2 queries a file ("<path>_TEST"), 3 says a
+   reply is ready, 4 holds the reply: a plain entry named after the file, or "" */
+static intptr_t sessionOp(intptr_t h, int m, const wchar_t *v)
+{
+	if (m == 0) { put(h, 0, 3, T_INT, 1, 0, NULL, 0); put(h, 0, 4, T_STR, 0, 0, wdup(L""), 0); return 1; }
+	wchar_t *name = NULL, *file = pathPart(v, &name), *q;
+	size_t n = file ? wcslen(file) : 0;
+	if (n >= 5 && !wcscmp(file + n - 5, L"_TEST")) file[n - 5] = 0;
+	int ok = file && name && fileExists(file);
+	wchar_t *reply = ok ? malloc((wcslen(name) * 4 + 96) * sizeof(wchar_t)) : NULL;
+	if (reply) {
+		if ((q = wcsstr(name, L"_TEST")) && !q[5]) *q = 0;
+		wchar_t *e = malloc((wcslen(name) * 2 + 1) * sizeof(wchar_t)), *w = e;
+		for (const wchar_t *c = name; e && *c; c++) { if (*c == '"' || *c == '\\') *w++ = '\\'; *w++ = *c; }
+		if (w) *w = 0;
+		swprintf(reply, wcslen(name) * 4 + 96, L"{\"effectName\":\"%ls\",\"id\":\"%ls\",\"architecture\":\"x64\"}", e ? e : L"", e ? e : L"");
+		free(e);
+		put(h, 0, 4, T_STR, 0, 0, reply, 0);
 	}
-	UNLOCK();
+	free(name); free(file);
+	return reply != NULL;
 }
 
 API void GetDefaultVstPluginPath(StrCb cb) { callStr(cb, NULL); }
-API int GetModulePlatform(const wchar_t *path) { (void)path; return 0; }
+/* any existing file counts as a 64-bit module (2), so a scan queries it */
+API int GetModulePlatform(const wchar_t *path) { return fileExists(path) ? 2 : 0; }
 
 /* ---- MIDI, blobs, transport ---- */
 

@@ -101,9 +101,9 @@ namespace GuiKit
 
 		sealed class Table
 		{
-			public readonly Dictionary<string, Handler> Execute = new Dictionary<string, Handler>();
-			public readonly Dictionary<string, Handler> State = new Dictionary<string, Handler>();
-			public readonly Dictionary<string, Handler> Text = new Dictionary<string, Handler>();
+			public readonly Dictionary<string, Handler> Execute = new Dictionary<string, Handler>(StringComparer.OrdinalIgnoreCase);
+			public readonly Dictionary<string, Handler> State = new Dictionary<string, Handler>(StringComparer.OrdinalIgnoreCase);
+			public readonly Dictionary<string, Handler> Text = new Dictionary<string, Handler>(StringComparer.OrdinalIgnoreCase);
 		}
 
 		static readonly Dictionary<Type, Table> s_tables = new Dictionary<Type, Table>();

@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Cantabile.Racks;
+using Xunit;
+
+namespace Tests;
+
+// Issue 8: MIDI routes, MIDI filters and their files, SysEx patterns.
+public class AppMidiTests
+{
+	const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+
+	static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "midi-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+
+	static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Private).Invoke(target, args);
+
+	static object Field(object target, string name) => target.GetType().GetField(name, Private).GetValue(target);
+
+	[Fact]
+	public void RouteOptionsAndFilterChainAreSavedInTheSongAndReopened()
+	{
+		var dir = TempDir();
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			var file = Path.Combine(dir, "routes.cantabileSong");
+			host.NewSong();
+			try
+			{
+				var route = new MidiRoute();
+				route.oio("Main Keyboard"); route.oiq(RoutableObjectKind.OutputPortProvider); route.ois("Output Ports"); route.oiu("Main Output");
+				(route.SourceChannelMask, route.TargetChannel, route.KeyRangeMin, route.KeyRangeMax, route.Transpose) = (0x0005, 3, 36, 59, -12);
+				route.SetIgnoreSharedTranspose(true); route.SetSourceProgramEnabled(true); route.SetSourceProgramNumber(7); route.SetShowKeyRange(true);
+				var chain = route.GetMidiFilter().GetItems();
+				chain.Add(new TransposeFilterItem { Transpose = 5, KeyRangeMin = 48, NewChannel = 2 });
+				chain.Add(new VelocityCurveFilter { InputMin = 10, OutputMax = 100, Curve = 0.5f, EventKind = VelocityCurveFilter.EventKinds.Controller, EventController = 11 });
+				chain.Add(new ChannelMapFilterItem { SourceChannels = 0x3, TargetChannels = 0x10 });
+				chain.Add(new SysexEncoderFilter { SysexPattern = "F0 43 1$(ch[3..0]) $(value) F7", Suppress = false });
+				chain[2].Enabled = false;
+				host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().AddItem(route);
+
+				Assert.True(host.RenameCurrentSong(file, false));
+				host.CloseCurrentSong();
+				Assert.True(host.OpenSong(file, null));
+
+				var loaded = host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().OfType<MidiRoute>().Single();
+				Assert.Equal(("Main Keyboard", RoutableObjectKind.OutputPortProvider, "Main Output"), (loaded.oin(), loaded.oip(), loaded.oit()));
+				Assert.Equal((0x0005u, 3, 36, 59, -12), (loaded.SourceChannelMask, loaded.TargetChannel, loaded.KeyRangeMin, loaded.KeyRangeMax, loaded.Transpose));
+				Assert.Equal((true, true, 7, true), (loaded.GetIgnoreSharedTranspose(), loaded.GetSourceProgramEnabled(), loaded.GetSourceProgramNumber(), loaded.GetShowKeyRange()));
+
+				var items = loaded.GetMidiFilter().GetItems();
+				Assert.Equal(4, items.Count);
+				var t = Assert.IsType<TransposeFilterItem>(items[0]);
+				Assert.Equal((5, 48, 127, 2), (t.Transpose, t.KeyRangeMin, t.KeyRangeMax, t.NewChannel));
+				var v = Assert.IsType<VelocityCurveFilter>(items[1]);
+				Assert.Equal((10, 127, 0, 100, 0.5f, VelocityCurveFilter.EventKinds.Controller, 11), (v.InputMin, v.InputMax, v.OutputMin, v.OutputMax, v.Curve, v.EventKind, v.EventController));
+				var c = Assert.IsType<ChannelMapFilterItem>(items[2]);
+				Assert.Equal((0x3u, 0x10u, false), (c.SourceChannels, c.TargetChannels, c.Enabled));
+				var s = Assert.IsType<SysexEncoderFilter>(items[3]);
+				Assert.Equal(("F0 43 1$(ch[3..0]) $(value) F7", false), (s.SysexPattern, s.Suppress));
+				// The chain is the loaded route's own: each item knows its group.
+				Assert.All(items, i => Assert.Same(loaded.GetMidiFilter(), i.GetOwner()));
+			}
+			finally
+			{
+				host.CloseCurrentSong();
+			}
+		});
+		Directory.Delete(dir, true);
+	}
+
+	[Fact]
+	public void FilterDialogAddsFiltersEditsThemInTheirEditorsAndUndoes()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var route = new MidiRoute();
+			var chain = route.GetMidiFilter().GetItems();
+			var dlg = new MidiFilterDialog(route.GetMidiFilter());
+			try
+			{
+				// As the add-filter menu's items do when clicked.
+				var itemType = typeof(MidiFilterDialog).GetNestedType("FilterTypeMenuItem", BindingFlags.NonPublic);
+				foreach (var kind in new[] { Cantabile.Core.MidiFilterItemType.KeyRange, Cantabile.Core.MidiFilterItemType.Transpose, Cantabile.Core.MidiFilterItemType.Sostenuto })
+					Call(dlg, "Menu_ItemClicked", Activator.CreateInstance(itemType, kind));
+				Assert.Equal(new[] { typeof(KeyRangeFilterItem), typeof(TransposeFilterItem), typeof(SostenutoFilter) }, chain.Select(i => i.GetType()));
+
+				// Selecting a filter shows its editor; a learnt event's channel goes into the channel bar and on to the filter.
+				var sostenuto = (SostenutoFilter)chain[2];
+				Call(dlg, "SelectItem", sostenuto);
+				var editors = (System.Collections.IDictionary)Field(dlg, "_editors");
+				var editor = Assert.IsType<SostenutoEditor>(editors[sostenuto]);
+				var bar = (GuiKit.Forms.View)Field(editor, "_channelMask");
+				editor.ApplyMidiMessage(bar, MidiMessage.CreateControlChange(5, 66, 127, 0));
+				Assert.Equal((0x20u, 0x20L), (sostenuto.ChannelMask, sostenuto.GetLongOption(3, -1)));
+
+				// Undo takes back the last insert, redo puts it back.
+				Call(dlg, "CtxMenu_Undo_Click", new object[] { null });
+				Assert.Equal(2, chain.Count);
+				Call(dlg, "CtxMenu_Redo_Click", new object[] { null });
+				Assert.Same(sostenuto, chain[2]);
+				Assert.Same(route.GetMidiFilter(), sostenuto.GetOwner());
+			}
+			finally
+			{
+				dlg.Close();
+			}
+		});
+	}
+
+	[Fact]
+	public void KeyboardShowsRouteZonesAndDraggingAZoneEditsTheRoute()
+	{
+		Ui.Run(() =>
+		{
+			var shell = AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			try
+			{
+				var route = new MidiRoute { Enabled = true, KeyRangeMin = 48, KeyRangeMax = 59 };
+				route.SetShowKeyRange(true);
+				var hidden = new MidiRoute { Enabled = true, KeyRangeMin = 60, KeyRangeMax = 72 };
+				host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().AddItem(route);
+				host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().AddItem(hidden);
+
+				// The keyboard rebuilds its zones from the song's shown routes (an unlicensed edition collects
+				// none, so the routes are handed over the way HostController collects them).
+				var view = shell.GetFilterPanel();
+				var shown = ((IEnumerable<MidiRoute>)Call(host, "GetEnabledRoutes", host.GetCurrentSong())).ToList();
+				Assert.Equal(new[] { route }, shown);
+				Call(view, "OnEnabledItemsChanged", shown);
+				Assert.Equal((true, false), (view.HasKeyRange(route), view.HasKeyRange(hidden)));
+
+				var keyboard = (PianoKeyboard)Field(view, "_keyboard");
+				keyboard.SetCompact(false);
+				keyboard.SetKeyRangesVisible(true);
+				keyboard.Frame = new GuiKit.Rectangle(0, 0, 1280, 100);   // 10 px a note along the zone strip
+				var zone = keyboard.GetItemBounds(keyboard.FindItem(route));
+
+				// Dragging the right edge five notes on widens the route; dragging the body transposes it.
+				var y = zone.Top + zone.Height / 2;
+				keyboard.DoPointerEvent(GuiKit.PointerEvent.PrimaryDown, 1, new GuiKit.Vector(zone.Right - 1, y));
+				keyboard.DoPointerEvent(GuiKit.PointerEvent.Drag, 1, new GuiKit.Vector(zone.Right + 49, y));
+				keyboard.DoPointerEvent(GuiKit.PointerEvent.PrimaryUp, 1, new GuiKit.Vector(zone.Right + 49, y));
+				Assert.Equal((48, 64), (route.KeyRangeMin, route.KeyRangeMax));
+
+				zone = keyboard.GetItemBounds(keyboard.FindItem(route));
+				var x = zone.Left + zone.Width / 2;
+				keyboard.DoPointerEvent(GuiKit.PointerEvent.PrimaryDown, 1, new GuiKit.Vector(x, y));
+				keyboard.DoPointerEvent(GuiKit.PointerEvent.Drag, 1, new GuiKit.Vector(x - 120, y));
+				keyboard.DoPointerEvent(GuiKit.PointerEvent.PrimaryUp, 1, new GuiKit.Vector(x - 120, y));
+				Assert.Equal((48, 64, -12), (route.KeyRangeMin, route.KeyRangeMax, route.Transpose));
+			}
+			finally
+			{
+				host.CloseCurrentSong();
+			}
+		});
+	}
+
+	[Fact]
+	public void EveryFilterKindBuildsItsOwnItemAndDescribesItself()
+	{
+		var _ = AppStart.Host;
+		foreach (Cantabile.Core.MidiFilterItemType kind in Enum.GetValues(typeof(Cantabile.Core.MidiFilterItemType)))
+		{
+			// As the add-filter menu and the JSON reader create them.
+			var item = (MidiFilterItem)Activator.CreateInstance(MidiFilterItem.ResolveImplementationType(kind));
+			Assert.Equal(kind, item.GetItemType());
+			Assert.True(item.Enabled);
+			Assert.False(string.IsNullOrEmpty(item.GetTitle()), kind.ToString());
+			Assert.False(string.IsNullOrEmpty(MidiFilterItem.GetDisplayName(kind)));
+			item.Dispose();
+		}
+		Assert.Throws<ArgumentException>(() => MidiFilterItem.ResolveImplementationType((Cantabile.Core.MidiFilterItemType)99));
+
+		// Value ranges and controller numbers follow the event kind (14-bit kinds span 16384 values).
+		Assert.Equal((16384, 128), (VelocityCurveFilter.GetValueRange(VelocityCurveFilter.EventKinds.PitchBend), VelocityCurveFilter.GetValueRange(VelocityCurveFilter.EventKinds.Notes)));
+		Assert.Equal((32, 0), (VelocityCurveFilter.GetFineBase(VelocityCurveFilter.EventKinds.FineController), VelocityCurveFilter.GetFineBase(VelocityCurveFilter.EventKinds.ChannelPressure)));
+		Assert.Equal((true, false), (ButtonBankFilterItem.UsesEventController(ButtonBankFilterItem.MidiEventType.NRPNFine), ButtonBankFilterItem.UsesEventController(ButtonBankFilterItem.MidiEventType.BankSelect)));
+	}
+
+	[Fact]
+	public void FilterChainFileIsSavedAndLoadedWithEachItemsSettingsOnItsHandle()
+	{
+		// As MidiFilterDialog exports and imports a *.Cantabile.MidiFilters file.
+		var _ = AppStart.Host;
+		var dir = TempDir();
+		var file = Path.Combine(dir, "chain.Cantabile.MidiFilters");
+		var chain = new List<MidiFilterItem>
+		{
+			new KeyRangeFilterItem { KeyRangeLow = 21, KeyRangeHigh = 47, Transpose = 12, NewChannel = 1, NotesOnly = true, SuppressOutOfRangeNotes = false },
+			new ProgramMapFilterItem { ChannelMask = 0x8, SourceProgram = 4, TargetProgram = 40, TargetChannel = 9 },
+			new CCLatchItem { SourceController = 64, TargetController = 66, TargetValues = "0,127", EdgeTriggered = false },
+			new ButtonBankFilterItem { BankAControllers = "20-27", BankABase = 8, BankBMultiplier = 3, EventType = ButtonBankFilterItem.MidiEventType.Controller, EventController = 70 },
+			new HuiSwitchDecoderItem { ChannelMask = 0x2, TargetChannel = 5 },
+			new StickyNoteFilterItem { Monophonic = true, ReleaseNote = 60 },
+			new SostenutoFilter { ChannelMask = 0x4 },
+			new NoteToControllerItem { NoteMin = 24, NoteMax = 35, TargetController = 80, MaxValue = 90 },
+			new VelocityGateFilter { VelocityMin = 30, VelocityMax = 90, VelocityDelta = -10, PassthroughOriginalEvent = true },
+		};
+		Serializer.SaveToFile(file, chain, SerializeOptions.Normal, null);
+		var loaded = Serializer.LoadFromFile<List<MidiFilterItem>>(file, SerializeOptions.Normal);
+
+		Assert.Equal(chain.Select(i => i.GetType()), loaded.Select(i => i.GetType()));
+		// The settings reached the new items' native filters (the engine reads them from the handle).
+		var k = (KeyRangeFilterItem)loaded[0];
+		Assert.Equal(new long[] { 21, 47, 12, 0 }, new[] { 40, 41, 33, 42 }.Select(op => k.GetLongOption(op, -1)));
+		var p = (ProgramMapFilterItem)loaded[1];
+		Assert.Equal((8u, 4, 40, 9, 40L), (p.ChannelMask, p.SourceProgram, p.TargetProgram, p.TargetChannel, p.GetLongOption(79, -1)));
+		var l = (CCLatchItem)loaded[2];
+		Assert.Equal((64, 66, "0,127", false), (l.SourceController, l.TargetController, l.TargetValues, l.EdgeTriggered));
+		// The button bank keeps its controller lists only on the native side.
+		var b = (ButtonBankFilterItem)loaded[3];
+		Assert.Equal(("20-27", 8, 3, ButtonBankFilterItem.MidiEventType.Controller, 70), (b.BankAControllers, b.BankABase, b.BankBMultiplier, b.EventType, b.EventController));
+		var st = (StickyNoteFilterItem)loaded[5];
+		Assert.Equal((5, true, 60, 4u), (((HuiSwitchDecoderItem)loaded[4]).TargetChannel, st.Monophonic, st.ReleaseNote, ((SostenutoFilter)loaded[6]).ChannelMask));
+		var n = (NoteToControllerItem)loaded[7];
+		Assert.Equal((24, 35, 80, 90), (n.NoteMin, n.NoteMax, n.TargetController, n.MaxValue));
+		var g = (VelocityGateFilter)loaded[8];
+		Assert.Equal((30, 90, -10, true), (g.VelocityMin, g.VelocityMax, g.VelocityDelta, g.PassthroughOriginalEvent));
+
+		// An unknown filter kind is refused rather than loaded as another filter.
+		File.WriteAllText(file, File.ReadAllText(file).Replace("\"Sostenuto\"", "\"NoSuchFilter\""));
+		var x = Assert.Throws<RouteException>(() => Serializer.LoadFromFile<List<MidiFilterItem>>(file, SerializeOptions.Normal));
+		Assert.IsType<InvalidDataException>(x.InnerException);
+		Directory.Delete(dir, true);
+	}
+
+	[Fact]
+	public void SysexPatternsCompileMatchCaptureAndGenerate()
+	{
+		var table = new PatternTable();
+		table.AddVariable("ch", 1);
+		table.AddVariable("value", 2);
+		table.SetPattern("F0 43 1$(ch[3..0]) [0?1?]? $(value) F7");
+		Assert.True(table.IsCompiled(), table.GetError());
+
+		Assert.True(table.Match(new byte[] { 0xF0, 0x43, 0x1A, 0x6C, 0x64, 0xF7 }));
+		Assert.Equal((0xAu, 0x64u), (table.Captured[1], table.Captured[2]));
+		Assert.False(table.Match(new byte[] { 0xF0, 0x43, 0x1A, 0x1C, 0x64, 0xF7 }));   // fixed bit differs
+		Assert.False(table.Match(new byte[] { 0xF0, 0x43, 0x1A, 0x6C, 0x64 }));         // wrong length
+		Assert.False(table.Match(new byte[] { 0xF0, 0x42, 0x1A, 0x6C, 0x64, 0xF7 }));
+
+		// Wildcards come out as zero; captured values go back to their bit slots.
+		table.Captured = new uint[256];
+		(table.Captured[1], table.Captured[2]) = (3, 0x7F);
+		Assert.Equal(new byte[] { 0xF0, 0x43, 0x13, 0x20, 0x7F, 0xF7 }, table.Generate());
+
+		// A field split over two bytes is OR-ed into one value.
+		var wide = new PatternTable();
+		wide.AddVariable("v", 1);
+		wide.SetPattern("B0 [0]$(v[13..7]) [0]$(v[6..0])");
+		Assert.True(wide.Match(new byte[] { 0xB0, 0x12, 0x34 }));
+		Assert.Equal((0x12u << 7) | 0x34u, wide.Captured[1]);
+
+		// Errors are kept for the editor instead of thrown; the table has no code then.
+		foreach (var bad in new[] { "F0 4", "F0 $(nope) F7", "F 0", "$(ch[0..3])", "[1111]$(ch)", "F0 G7" })
+		{
+			var t = new PatternTable();
+			t.AddVariable("ch", 1);
+			t.SetPattern(bad);
+			Assert.False(t.IsCompiled() || t.GetError() == null, bad);
+		}
+
+		// The encoder filter builds its own table with its variables, and reports a bad pattern.
+		var _ = AppStart.Host;
+		var enc = new SysexEncoderFilter { SysexPattern = "F0 7F $(nope) F7" };
+		Assert.NotNull(enc.GetSysexPattern());
+		enc.SysexPattern = "F0 7F 00 F7";
+		Assert.Null(enc.GetSysexPattern());
+	}
+}

@@ -1,0 +1,197 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GuiKit;
+using GuiKit.Forms;
+using Xunit;
+
+namespace Tests;
+
+// Issue 10: plug-in scan, library, selector, hosting in a rack and the plug-in editor. The engine
+// stand-in answers plug-in files as plain plug-ins (8 programs of 8 parameters); none is run.
+public class AppPluginTests : IDisposable
+{
+	readonly string dir = Path.Combine(Path.GetTempPath(), "plugs-" + Guid.NewGuid().ToString("N"));
+	string oldPath;
+
+	public AppPluginTests()
+	{
+		Directory.CreateDirectory(Path.Combine(dir, "Sub"));
+		foreach (var f in new[] { "Beta.vst", "Alpha.vst", "Sub/Gamma.vst3", "readme.txt" })
+			File.WriteAllText(Path.Combine(dir, f), "not a module");
+		Ui.Run(() => { AppStart.Shell(); oldPath = AppStart.Host.GetCommandRouter().VstPluginPath; });
+	}
+
+	public void Dispose()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Host.CloseCurrentSong();
+			var lib = AppStart.Host.GetCommandRouter();
+			lib.VstPluginPath = oldPath;
+			lib.ScanPlugins(false);
+		});
+		try { Directory.Delete(dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+	}
+
+	// The plug-in page of the options dialog, applied and rescanned as ApplicationOptionsDialog.Show
+	// does on OK when the path changed. (OK itself fails in GeneralOptionsPage, which has no layout.)
+	static void ScanFromOptionsPage(string folder)
+	{
+		var lib = AppStart.Host.GetCommandRouter();
+		using (var dlg = new ApplicationOptionsDialog(typeof(PluginOptionsPage), false))
+		{
+			var page = dlg.Pages.OfType<PluginOptionsPage>().Single();
+			page.View.AllSubViews().OfType<TextField>().First().Text = folder;
+			page.ApplyChanges();
+		}
+		Assert.Equal(folder, lib.VstPluginPath);
+		var errors = new System.Collections.Generic.List<string>();
+		AppStart.Host.ErrorReported = errors.Add;
+		bool scanned;
+		try { scanned = lib.ScanPlugins(true); }
+		finally { AppStart.Host.ErrorReported = null; }
+		Assert.Empty(errors);
+		Assert.True(scanned);
+	}
+
+	// The "insert.plugin" command on the song's rack area, choosing `name` in the selector.
+	static PluginHost InsertThroughSelector(string name)
+	{
+		bool chosen = false;
+		int tries = 0;
+		Action choose = null;
+		choose = () =>
+		{
+			var dlg = Window.Active as PluginSelectorDialog;
+			var item = AppStart.Host.GetCommandRouter().GetVisiblePlugins().FirstOrDefault(p => p.Name == name);
+			if (dlg == null || !dlg.IsModal)
+			{
+				// Wait for the selector to be the active modal window; give up by closing it.
+				if (++tries < 100) PostedCallback.Invoke(choose);
+				else (Window.Active as Dialog)?.Close();
+				return;
+			}
+			var grid = typeof(PluginSelectorDialog).GetField("_pluginGrid", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
+			if (item == null)
+			{
+				dlg.Close();
+				return;
+			}
+			grid.GetType().GetProperty("SelectedItem").SetValue(grid, item);
+			chosen = true;
+			dlg.OnOK();
+		};
+		PostedCallback.Invoke(choose);
+		// The song shown in the rack area (the shell does not yet do this on NewSong by itself), and
+		// the command as the shell's routing reaches that area.
+		AppStart.Shell().ihx().psk(AppStart.Host.GetCurrentSong());
+		var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
+		var target = workspace.GetSidebarPanel().GetCommandTarget("insert.plugin");
+		Assert.True(target.ExecuteCommand("insert.plugin", null));
+		Assert.True(chosen);
+		return AppStart.Host.GetCurrentSong().GetObjects().OfType<PluginHost>().Single(p => p.PluginPath.EndsWith(name + ".vst"));
+	}
+
+	[Fact]
+	public void ScanOfAFolderFillsTheLibraryWithItsPluginFiles() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		var lib = AppStart.Host.GetCommandRouter();
+		Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, lib.GetVisiblePlugins().Select(p => p.Name));
+		Assert.Equal(Path.Combine(dir, "Beta.vst"), lib.FindPlugin("beta", null).Path);
+		Assert.Equal(new[] { "Gamma" }, lib.Search("gam").Select(p => p.Name));
+
+		// A removed file leaves the library on the next scan; the cache keeps the others.
+		File.Delete(Path.Combine(dir, "Alpha.vst"));
+		Assert.True(lib.ScanPlugins(true));
+		Assert.Equal(new[] { "Beta", "Gamma" }, lib.GetVisiblePlugins().Select(p => p.Name));
+	});
+
+	[Fact]
+	public void SelectorInsertsTheChosenPluginIntoTheSongRack() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		AppStart.Host.NewSong();
+		var plugin = InsertThroughSelector("Beta");
+		Assert.Equal(Path.Combine(dir, "Beta.vst"), plugin.PluginPath);
+		Assert.NotNull(plugin.GetPluginInstance());
+		Assert.Equal("Beta", plugin.GetPluginInfo().Name);
+		Assert.Equal(Cantabile.PluginGroup.AllPlugins, AppStart.Host.GetCommandRouter().LastUsedGroup);
+		Assert.Contains(AppStart.Host.GetCommandRouter().GetRecentItems(), p => p.Name == "Beta");
+	});
+
+	[Fact]
+	public void EditorChangesParametersAndProgramsAndPresetFilesRoundTrip() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		AppStart.Host.NewSong();
+		var plugin = InsertThroughSelector("Alpha");
+		var session = plugin.GetPluginInstance();
+		var editor = PluginEditor.Create(plugin, true);
+		try
+		{
+			Ui.PumpFor(0.2);
+			// A parameter row of the editor's list, moved as its slider reports a drag.
+			Assert.Equal(8, editor.GetItemCount());
+			var row = (GuiKit.Composited.View)editor.GetItemView(2);
+			var slider = row.AllSubViews(false).OfType<ValueSlider>().Single();
+			slider.ValueChanged(0.75);
+			Assert.Equal(0.75f, session.GetLevel(2));
+			// Another program (as the editor's program list does) keeps its own values.
+			session.SeekTo(3);
+			Assert.Equal(0f, session.GetLevel(2));
+			row = (GuiKit.Composited.View)editor.GetItemView(2);
+			row.AllSubViews(false).OfType<ValueSlider>().Single().ValueChanged(0.25);
+			Assert.Equal(3, session.GetOffset());
+			Assert.Equal(0.25f, session.GetLevel(2));
+			Assert.Equal(0.75f, session.xgq(0)[2]);
+			Ui.PumpFor(0.2);
+
+			// Program file: export, change, import.
+			string programFile = Path.Combine(dir, "Alpha.prog");
+			Serializer.Save(programFile, plugin.CreateProgramSnapshot(), SerializeOptions.None, null);
+			session.SetLevel(2, 0.5f, true);
+			plugin.ApplyProgramSnapshot(Serializer.Load<PluginHost.ProgramMorphSnapshot>(programFile, SerializeOptions.None));
+			Assert.Equal(0.25f, session.GetLevel(2));
+
+			// Bank file: every program comes back.
+			string bankFile = Path.Combine(dir, "Alpha.prg");
+			Serializer.Save(bankFile, plugin.CreateMorphSnapshot(), SerializeOptions.None, null);
+			session.SeekTo(0);
+			session.SetLevel(2, 0.1f, true);
+			plugin.ApplyMorphSnapshot(Serializer.Load<PluginHost.BankSnapshot>(bankFile, SerializeOptions.None));
+			Assert.Equal(0.75f, session.GetLevel(2));
+			Assert.Equal(0.25f, session.xgq(3)[2]);
+		}
+		finally
+		{
+			editor.Close();
+			Ui.PumpFor(0.2);
+		}
+	});
+
+	[Fact]
+	public void PresetOfAnotherPluginIsRefusedAndChangesNothing() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		AppStart.Host.NewSong();
+		var beta = InsertThroughSelector("Beta");
+		var session = beta.GetPluginInstance();
+		session.SetLevel(1, 0.5f, true);
+		var program = beta.CreateProgramSnapshot();
+		program.PluginId = "Alpha";
+		program.ProgramData = new byte[32];
+		var bank = beta.CreateMorphSnapshot();
+		bank.PluginId = "Alpha";
+		bank.BankData = new byte[256];
+		Assert.Throws<InvalidOperationException>(() => beta.ApplyProgramSnapshot(program));
+		Assert.Throws<InvalidOperationException>(() => beta.ApplyMorphSnapshot(bank));
+		Assert.Equal(0.5f, session.GetLevel(1));
+	});
+}
