@@ -2,12 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using Cantabile.Core;
+using GuiKit;
 using Xunit;
 
 namespace Tests;
 
 // Issue 6: engine start/stop, tempo, media playlist and play ranges, recordings, gain curves, profiler
-// sessions and port settings, through the program's own classes on the engine stand-in.
+// sessions, port settings, driver and clock pages, the live control bar and the logs, through the
+// program's own classes on the engine stand-in.
 public class AppAudioTests
 {
 	[Fact]
@@ -17,8 +21,9 @@ public class AppAudioTests
 		var engine = host.GetAudioEngine();
 		var saved = engine.AudioDriverSpec;
 		var errors = new List<string>();
-		Action<string> onError = errors.Add;
-		host.ErrorReported += onError;
+		// The shell reports errors in a message box: the test takes the reports instead.
+		var shown = host.ErrorReported;
+		host.ErrorReported = errors.Add;
 		MidiRoutingPlugin first = new() { Name = "Out", Enabled = true }, dup = new() { Name = "OUT", Enabled = true };
 		engine.AudioOutputPorts.AddRange(new[] { first, dup });
 		try
@@ -43,7 +48,7 @@ public class AppAudioTests
 		}
 		finally
 		{
-			host.ErrorReported -= onError;
+			host.ErrorReported = shown;
 			engine.AudioOutputPorts.RemoveAll(x => x == first || x == dup);
 			engine.AudioDriverSpec = saved;
 		}
@@ -258,5 +263,193 @@ public class AppAudioTests
 		{
 			Serializer.Deserialize(before, engine, SerializeOptions.None);
 		}
+	}
+
+	// The engine's default MIDI input port: named after its one device (a hidden string).
+	static bool IsDefaultMidiInput(MidiInputTrack p) => p.GetMidiDevices().SequenceEqual(new[] { p.Name });
+
+	// Ticks the check box of a row of a native list view, as a click on it does.
+	static void Tick(GuiKit.Forms.View list, int row)
+	{
+		var item = new int[24];
+		item[3] = 2 << 12;      // state: the "checked" state image
+		item[4] = 0xF000;       // stateMask: LVIS_STATEIMAGEMASK
+		var p = Marshal.AllocHGlobal(item.Length * 4);
+		Marshal.Copy(item, 0, p, item.Length);
+		list.SendMessage(0x102B /* LVM_SETITEMSTATE */, (IntPtr)row, p);
+		Marshal.FreeHGlobal(p);
+	}
+
+	[Fact]
+	public void FirstStartGetsTheDefaultDriverAndPorts() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var host = AppStart.Host;
+		var engine = host.GetAudioEngine();
+		string before = Serializer.Serialize(engine, SerializeOptions.None);
+		var spec = engine.AudioDriverSpec;
+		try
+		{
+			// A first run has no driver and no ports: loading the settings fills them in.
+			engine.AudioDriverSpec = null;
+			engine.AudioInputPorts.Clear(); engine.AudioOutputPorts.Clear();
+			engine.MidiInputPorts.Clear(); engine.MidiOutputPorts.Clear();
+			host.LoadSettings();
+			Assert.Equal("standin", engine.AudioDriverSpec.GetId());
+			Assert.Single(engine.AudioInputPorts);
+			Assert.Contains(engine.AudioOutputPorts, p => p.Default);
+			var keys = engine.MidiInputPorts.Single(IsDefaultMidiInput);
+			Assert.Contains(engine.MidiOutputPorts, p => p.Name == keys.Name);
+		}
+		finally
+		{
+			Serializer.Deserialize(before, engine, SerializeOptions.None);
+			engine.AudioDriverSpec = spec;
+		}
+	});
+
+	[Fact]
+	public void AudioPageSavesTheChosenDriverWithItsRateAndBufferSize() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var engine = AppStart.Host.GetAudioEngine();
+		string before = Serializer.Serialize(engine, SerializeOptions.None);
+		var spec = engine.AudioDriverSpec;
+		engine.AudioDriverSpec = engine.ListDriverSpecs().First(x => x.GetDeviceType() == AudioDriverHost.Null);
+		try
+		{
+			using (var dlg = new ApplicationOptionsDialog(typeof(AudioSettingsPage), false))
+			{
+				var page = dlg.Pages.OfType<AudioSettingsPage>().Single();
+				var menu = page.View.AllSubViews().OfType<GuiKit.Forms.Button>().Single(b => b.PopupMenu != null).PopupMenu;
+				var device = menu.Items.OfType<MenuItem>().Single(m => ((AudioDevice)m.Tag).GetId() == "standin");
+				device.Clicked(device);
+				Assert.True(device.Checked);
+				page.ApplyChanges();
+			}
+			Assert.Equal("standin", engine.AudioDriverSpec.GetId());
+			// The stand-in's driver offers 44100/48000 and 128/256/512: the page settles on 44100 and 256.
+			var config = engine.GetDriverSettings(engine.AudioDriverSpec);
+			Assert.Equal((44100, 256), (config.SampleRate, config.BufferSize));
+		}
+		finally
+		{
+			Serializer.Deserialize(before, engine, SerializeOptions.None);
+			engine.AudioDriverSpec = spec;
+		}
+	});
+
+	[Fact]
+	public void MultiDriverOpensTheDevicesTickedInItsDialog() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var engine = AppStart.Host.GetAudioEngine();
+		var both = new AudioDriverSetup { Name = "Both" };
+		engine.MultiDriverConfigs.Add(both);
+		try
+		{
+			// The audio page's control-panel button opens this dialog for a multi driver.
+			using (var dlg = new DeviceSettingsDialog(both))
+			{
+				Tick(((GuiKit.Forms.View)dlg.Content).AllSubViews().OfType<GuiKit.Forms.ListView<AudioDriverSetup.SubDriverEntry>>().Single(), 0);
+				dlg.ApplyChanges();
+			}
+			Assert.Equal("standin", both.SubDrivers.Single(d => d.Enabled).Driver.GetId());
+			var session = engine.CreateDriverInstance(engine.ListDriverSpecs().Single(x => x.GetDeviceType() == AudioDriverHost.Multi));
+			Assert.Single(((MultiControllerBinding)session).GetItems());
+			session.Dispose();
+		}
+		finally
+		{
+			engine.MultiDriverConfigs.Remove(both);
+		}
+	});
+
+	[Fact]
+	public void ClockPageSavesTheClockInputAndSensitivity() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var engine = AppStart.Host.GetAudioEngine();
+		string before = Serializer.Serialize(engine, SerializeOptions.None);
+		try
+		{
+			engine.MidiInputClockDevices.Clear();
+			using (var dlg = new ApplicationOptionsDialog(typeof(MidiClockOptionsPage), false))
+			{
+				var page = dlg.Pages.OfType<MidiClockOptionsPage>().Single();
+				var views = page.View.AllSubViews().ToList();
+				// The first row is the first MIDI input device (the on-screen keyboard's).
+				Tick(views.Single(v => v.GetType().IsGenericType && v.GetType().GetGenericArguments()[0].DeclaringType == typeof(MidiClockOptionsPage)), 0);
+				views.OfType<GuiKit.Forms.ComboBox<MidiClockSensitivity>>().Single().SelectedItem = MidiClockSensitivity.Stable;
+				page.ApplyChanges();
+			}
+			Assert.Equal(new[] { MidiSender.GetDeviceNames()[0] }, engine.MidiInputClockDevices);
+			Assert.Equal(MidiClockSensitivity.Stable, engine.MidiClockSensitivity);
+		}
+		finally
+		{
+			Serializer.Deserialize(before, engine, SerializeOptions.None);
+		}
+	});
+
+	[Fact]
+	public void LiveControlBarButtonSendsItsControllerThroughTheDefaultMidiInput() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var engine = AppStart.Host.GetAudioEngine();
+		engine.EnsureDefaultMidiInput();
+		var port = engine.MidiInputPorts.First(IsDefaultMidiInput);
+		var heard = new List<MidiMessage>();
+		var monitor = new EndpointNode();
+		monitor.SetHandler(heard.Add);
+		// The engine's start attaches its MIDI inputs, a sender per device; the stand-in opens no
+		// device, so the default input is attached the way Start does it.
+		port.Attach(engine, null);
+		try
+		{
+			var bar = ((WorkspaceLayout)shell.Content).GetMeterPanel();
+			var button = bar.AllSubViews(false).OfType<CustomButtonsPanel.CustomButton>().First(b => b.MidiController == 16);
+			var key = button.AllSubViews(false).OfType<GuiKit.Composited.Button>().First();
+			// A momentary button sends its maximum on press and its minimum on release.
+			key.StatePressed = true;
+			key.StatePressed = false;
+			Assert.Equal(new[] { (0xB0, 16, 127), (0xB0, 16, 0) }, heard.Select(m => ((int)m.status, (int)m.data1, (int)m.data2)));
+		}
+		finally
+		{
+			port.Detach();
+			monitor.Dispose();
+		}
+	});
+
+	[Fact]
+	public void MidiLogWindowListsTheEventsOfItsSourceUntilClosed() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		// A plug-in's MIDI input port, as the track tree's "view.midiMonitor" hands it to the log.
+		var source = new MidiFilterPlugin();
+		LogDialog.OpenOrFocus(source);
+		var dlg = Window.AllWindows.OfType<LogDialog>().Single();
+		var log = ((GuiKit.Forms.View)dlg.Content).AllSubViews().OfType<GuiKit.Forms.LogView<MidiMessage>>().Single();
+		Func<int> lines = () => log.SendMessage(0x018B /* LB_GETCOUNT */, IntPtr.Zero, IntPtr.Zero).ToInt32();
+		var router = AppStart.Host.GetAudioEngine().GetMidiRouter();
+		router.Send(MidiMessage.CreateNoteOn(0, 60, 100, 0));
+		router.Send(MidiMessage.CreateNoteOff(0, 60, 0));
+		bool listed = Ui.Pump(() => lines() == 2);
+		dlg.Close();
+		Assert.True(listed);
+	});
+
+	[Fact]
+	public void DebugLogGoesToTheLogFileOfTheDataFolder()
+	{
+		var host = AppStart.Host;
+		DebugLog.Info("audio test line");
+		string text;
+		using (var file = new FileStream(Path.Combine(host.GetDataFolder(), "FileManagerErrorLog.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			text = new StreamReader(file).ReadToEnd();
+		// The start writes its application info first.
+		Assert.Contains("Application Info:", text);
+		Assert.EndsWith("audio test line\r\n", text);
 	}
 }

@@ -1,12 +1,17 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Cantabile;
 using Cantabile.Core;
+using GuiKit;
 using Xunit;
 
 namespace Tests;
 
-// Issue 9: bindings (ParameterBinding in a song's binding list), binding sources and targets, template variables.
+// Issue 9: bindings (ParameterBinding in a song's binding list), MIDI learn, the mode dialogs, the value path, binding
+// sources and targets, template variables.
 public class AppBindingTests
 {
 	// Adds a MIDI input port to the engine's port list (as the MIDI options page applies it), runs the body in a new
@@ -32,14 +37,17 @@ public class AppBindingTests
 		});
 	}
 
+	// The song's binding source for the port (the engine may hold more MIDI input ports).
+	static IBindingSource InputOf(SongProject song, MidiInputTrack port) =>
+		song.EnumerateRoutes(false).Single(r => r.__n7b1c92a38126d36a3ff79155() && ((IChainHolder)r.__n934dbc3c738c3946ac501a42(null)).GetChildHost() == port.GetInputBindings());
+
 	[Fact]
 	public void MidiControllerBindingIsEditedSavedAndReopened()
 	{
 		InSongWithPort((host, song, port) =>
 		{
 			// The song's MIDI input port is offered as a binding source (input ports need no edition).
-			IBindingSource input = song.EnumerateRoutes(false).Single(r => r.__n7b1c92a38126d36a3ff79155());
-			Assert.Same(port.GetInputBindings(), ((IChainHolder)input.__n934dbc3c738c3946ac501a42(null)).GetChildHost());
+			IBindingSource input = InputOf(song, port);
 
 			var metronome = new MetronomeController(host);
 			BindingPoint beat = ((IBindingSource)metronome).__n934dbc3c738c3946ac501a42(new int[0]).__nc6135a8a190dc6da04dde951(false, true).First();
@@ -122,7 +130,8 @@ public class AppBindingTests
 			// the stored name, so no two share one; key bindings are the only input among them.
 			var sources = new IBindingSource[] { new SurfaceBindings(host), new ScriptDescriptor(), new SurfaceBinding(host), new TransposeController(host),
 				new MetronomeController(host), new TransportBindings(host), host.GetExtensionManager(), new BindingSourceProvider(host), new MidiChannelOption(host),
-				new MidiChannelDescriptor(host), new PluginDescriptor2(host), new SelectionBindingProvider(host), new BindingProvider(host), new RecorderBindings(host) };
+				new MidiChannelDescriptor(host), new PluginDescriptor2(host), new ItemSource(), new DefaultBindingSource(), new SelectionBindingProvider(host),
+				new BindingProvider(host), new RecorderBindings(host) };
 			Assert.Equal(sources.Length, sources.Select(s => s.__nd289ea480e73ac87b084f36e()).Distinct().Count());
 			Assert.Same(host.GetExtensionManager(), Assert.Single(sources, s => s.__n7b1c92a38126d36a3ff79155()));
 			foreach (var s in sources)
@@ -150,6 +159,215 @@ public class AppBindingTests
 				engine.GetVariables().RemoveVariable("W3Songs");
 			}
 			Assert.StartsWith("<!", engine.GetBindingTemplate().Resolve("[W3Songs]", null));
+		});
+	}
+
+	// A command as the rack area (the song's RackEditorView) runs it from its menus, showing the current song.
+	static void RackCommand(string command)
+	{
+		AppStart.Shell().ihx().psk(AppStart.Host.GetCurrentSong());
+		var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
+		Assert.True(workspace.GetSidebarPanel().GetCommandTarget(command).ExecuteCommand(command, null));
+	}
+
+	static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+	// A new binding in the song's default group from the MIDI input port (omni, controller 7) to the media
+	// player's binding point `id`.
+	static ParameterBinding PortToPlayer(SongProject song, MidiInputTrack port, MediaPlayerRack player, int id)
+	{
+		var binding = new ParameterBinding();
+		song.GetMidiAssignments().InsertBinding(null, -1, binding);
+		binding.SetSourceObject(InputOf(song, port).__nd289ea480e73ac87b084f36e());
+		binding.SetSourceController(7);
+		var target = (IBindingSource)player;
+		binding.SetTargetObject(target.__nd289ea480e73ac87b084f36e());
+		binding.SetTargetBindingPointName(target.__n934dbc3c738c3946ac501a42(null).__nc6135a8a190dc6da04dde951(false, true).Single(p => p.Id == id).Name);
+		return binding;
+	}
+
+	const int PanPosition = 12, FileIndex = 14;
+
+	[Fact]
+	public void IncomingControllerValueReachesTheTargetThroughRangeAndCurve()
+	{
+		InSongWithPort((host, song, port) =>
+		{
+			RackCommand("insert.mediaPlayer");
+			var player = song.GetObjects().OfType<MediaPlayerRack>().Single();
+			var binding = PortToPlayer(song, port, player, PanPosition);
+			binding.SourceRangeMin = 10;
+			binding.SourceRangeMax = 110;
+			binding.TargetRangeMin = -0.5f;
+			binding.TargetRangeMax = 0.5f;
+			binding.OutOfRangeMode = OutOfRangeMode.Clamp;
+			// Unlicensed, Bind stops at the Bindings edition check and nothing is bound.
+			binding.BindAndNotify();
+			Assert.Null(Field(binding, "boundTarget"));
+
+			// Behind the check: what Bind resolves next, through the binding's own lookups; then controller values
+			// as the MIDI hook hands them on (value in LowLimit, 7-bit resolution in HighLimit).
+			void Set(string name, object value) => typeof(ParameterBinding).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(binding, value);
+			Set("isBound", true);
+			Set("mode", binding.GetMode());
+			Set("boundSource", binding.FindSourceTarget());
+			Set("boundTarget", binding.FindTargetBindingPoint());
+			Set("sourcePoint", binding.GetSourceBindingInfo());
+			Set("targetPoint", binding.GetTargetBindingInfo());
+			Set("activeSourceMin", binding.SourceRangeMin);
+			Set("activeSourceMax", binding.SourceRangeMax);
+			Set("activeTargetMin", binding.TargetRangeMin);
+			Set("activeTargetMax", binding.TargetRangeMax);
+			var hookValue = typeof(ParameterBinding).GetMethod("OnMidiHookValue", BindingFlags.NonPublic | BindingFlags.Instance);
+			void Incoming(int value) => hookValue.Invoke(binding, new object[] { new MidiControllerEventInfo { Kind = MidiControllerEventKind.Controller, LowLimit = value, HighLimit = 127 } });
+			try
+			{
+				// A controller on a float point maps (absolute encoding): 35 is a quarter along 10..110, so a
+				// quarter along -0.5..0.5 after the curve (None: the engine's mapping of 0..1 onto itself).
+				Incoming(35);
+				Assert.Equal(-0.25f, player.PanPosition, 5);
+				// Past the source range, Clamp holds the target at its end.
+				Incoming(127);
+				Assert.Equal(0.5f, player.PanPosition, 5);
+			}
+			finally
+			{
+				binding.Unbind();
+			}
+		});
+	}
+
+	// Clicks the binding row's mode column as the bindings list shows it, and edits the dialog it opens.
+	static void EditMode(ParameterBinding binding, Action<Dialog> edit)
+	{
+		var row = new BindingEditorView();
+		row.Bind(binding);
+		Dialog opened = null;
+		Exception error = null;
+		PostedCallback.Invoke(() =>
+		{
+			opened = Window.AllWindows.OfType<Dialog>().Single(d => d.IsModal);
+			try { edit(opened); }
+			catch (Exception x) { error = x; opened.EndModal(false); return; }
+			opened.OnOK();
+		});
+		((GuiKit.Composited.Button)Field(row, "modeButton")).Click();
+		if (error != null)
+			throw error;
+		Assert.NotNull(opened);
+	}
+
+	[Fact]
+	public void ModeColumnOpensTheDialogOfTheBindingsModeAndItWritesBack()
+	{
+		InSongWithPort((host, song, port) =>
+		{
+			RackCommand("insert.mediaPlayer");
+			var player = song.GetObjects().OfType<MediaPlayerRack>().Single();
+			var binding = PortToPlayer(song, port, player, PanPosition);
+
+			// Controller to a float point: the curve editor (encoding, ranges, curve, out-of-range mode).
+			Assert.Equal(BindingMode.EncodedMapping, binding.GetMode());
+			EditMode(binding, d =>
+			{
+				var curve = Assert.IsType<CurveEditorDialog>(d);
+				((GuiKit.Forms.ComboBox<CurveKind>)Field(curve, "_cmbCurveKind")).SelectedItem = CurveKind.ExpandCompress;
+				((GuiKit.Forms.Slider)Field(curve, "_sliderCurveAmount")).Value = 0.75;
+				((BindingPointTextField)Field(curve, "_txtOutputRangeMin")).SetValue(-0.5);
+				((OutOfRangeModeComboBox)Field(curve, "_cmbOutOfRangMode")).SelectedItem = OutOfRangeMode.Discard;
+			});
+			Assert.Equal((CurveKind.ExpandCompress, 0.5, -0.5f, OutOfRangeMode.Discard), (binding.CurveKind, binding.CurveAmount, binding.TargetRangeMin, binding.OutOfRangeMode));
+
+			// A controller button (a command source) to a float point: the target value sequence.
+			binding.SetSourceMidiEventKind(MidiControllerEventKind.ControllerButton);
+			Assert.Equal(BindingMode.SingleValue, binding.GetMode());
+			EditMode(binding, d => ((BindingPointTextField)Field(Assert.IsType<TargetSequenceDialog>(d), "valueField")).SetValues(new[] { -1.0, 0, 1 }));
+			Assert.Equal(new[] { -1f, 0, 1 }, binding.TargetSequence);
+
+			// A controller switch to a float point: the on/off target range.
+			binding.SetSourceMidiEventKind(MidiControllerEventKind.ControllerSwitch);
+			Assert.Equal(BindingMode.OnOffValue, binding.GetMode());
+			EditMode(binding, d =>
+			{
+				var range = Assert.IsType<TargetRangeDialog>(d);
+				((BindingPointTextField)Field(range, "minField")).SetValue(-0.25);
+				((BindingPointTextField)Field(range, "maxField")).SetValue(0.75);
+			});
+			Assert.Equal((-0.25f, 0.75f), (binding.TargetRangeMin, binding.TargetRangeMax));
+
+			// A controller to an index point: the encoding and its speed, shown in percent.
+			binding.SetSourceMidiEventKind(MidiControllerEventKind.Controller);
+			binding.SetTargetBindingPointName(((IBindingSource)player).__n934dbc3c738c3946ac501a42(null).__nc6135a8a190dc6da04dde951(false, true).Single(p => p.Id == FileIndex).Name);
+			Assert.Equal(BindingMode.EncodedIndex, binding.GetMode());
+			EditMode(binding, d =>
+			{
+				var encoding = Assert.IsType<ControllerEncodingDialog>(d);
+				((GuiKit.Forms.ComboBox<ControllerEncoding>)Field(encoding, "m_cbMidiEncoding")).SelectedItem = ControllerEncoding.RelativeMode2;
+				((GuiKit.Forms.DoubleField)Field(encoding, "m_speedValue")).Value = 150;
+			});
+			Assert.Equal((ControllerEncoding.RelativeMode2, 1.5f), (binding.GetControllerEncoding(), binding.GetRelativeScaling()));
+		});
+	}
+
+	[Fact]
+	public void MidiLearnTakesTheSourceOfAnIncomingEvent()
+	{
+		InSongWithPort((host, song, port) =>
+		{
+			RackCommand("insert.LearnBinding");
+			var dialog = Window.AllWindows.OfType<LearnBindingDialog>().Single();
+			try
+			{
+				// The engine calls the handler that the port's controller host was given (its method 1):
+				// controller 7 on channel 3.
+				var hosted = port.GetInputBindings().GetHandle();
+				var handler = Marshal.GetDelegateForFunctionPointer<ControllerHandlerDelegate>(CoreInterop.Interop_invoke(hosted, 1));
+				handler(new MidiControllerEventInfo { Kind = MidiControllerEventKind.Controller, Channel = 1, Number = 2, Value = 7 });
+				dialog.OnOK();
+				var b = Assert.Single(song.GetMidiAssignments().GetBindings());
+				var input = InputOf(song, port);
+				Assert.Equal(input.__nd289ea480e73ac87b084f36e(), b.GetSourceObject());
+				Assert.Equal(input.__n934dbc3c738c3946ac501a42(null).GetNameByCode(false, 2), b.GetSourceBindingPointName());
+				Assert.Equal((MidiControllerEventKind.Controller, 7), (b.GetSourceMidiEventKind(), b.GetSourceController()));
+				// The dialog has closed and let go of the port.
+				Assert.True(Ui.Pump(() => CoreInterop.Interop_invoke(hosted, 1) == IntPtr.Zero));
+			}
+			finally
+			{
+				LearnBindingDialog.CloseInstance();
+			}
+		});
+	}
+
+	[Fact]
+	public void ExpressionDialogShowsTheLiveResultOfItsText()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var variables = AppStart.Host.GetAudioEngine().GetVariables();
+			string count = "4";
+			variables.SetVariable("W3Count", () => count);
+			// As the binding row opens it for an expression source parameter.
+			var dialog = new ExpressionDialog("[W3Count] songs");
+			try
+			{
+				dialog.Show();
+				var result = (GuiKit.Forms.TextField)Field(dialog, "resultField");
+				Assert.Equal("4 songs", result.Text);
+				count = "5";
+				variables.Notify("W3Count");
+				Assert.Equal("5 songs", result.Text);
+				dialog.Close();
+				// Closed, it no longer listens.
+				count = "6";
+				variables.Notify("W3Count");
+				Assert.Equal("5 songs", result.Text);
+			}
+			finally
+			{
+				variables.RemoveVariable("W3Count");
+			}
 		});
 	}
 }

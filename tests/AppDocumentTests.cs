@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using Xunit;
 
@@ -14,18 +16,21 @@ public class AppDocumentTests : IDisposable
 	readonly string dir = Path.Combine(Path.GetTempPath(), "docs-" + Guid.NewGuid().ToString("N"));
 
 	readonly List<string> errors = new List<string>();
+	readonly Action<string> shown;
 
 	// The shell shows the host's error reports; here they are collected.
 	public AppDocumentTests()
 	{
 		Directory.CreateDirectory(dir);
+		Ui.Run(() => AppStart.Shell());
+		shown = AppStart.Host.ErrorReported;
 		AppStart.Host.ErrorReported = errors.Add;
 	}
 
 	public void Dispose()
 	{
-		Ui.Run(() => AppStart.Host.CloseCurrentSong());
-		AppStart.Host.ErrorReported = null;
+		Ui.Run(() => { AppStart.Host.CloseCurrentSong(); AppStart.Host.CloseSetList(); });
+		AppStart.Host.ErrorReported = shown;
 		try { Directory.Delete(dir, true); } catch (IOException) { }
 	}
 
@@ -212,5 +217,368 @@ public class AppDocumentTests : IDisposable
 	static string RepoFile(string path, [CallerFilePath] string source = "")
 	{
 		return "Z:" + Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "..", path)).Substring(2);
+	}
+
+	const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+	const int IDOK = 1, IDCANCEL = 2, IDYES = 6;
+
+	static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Private | BindingFlags.Public).Invoke(target, args);
+
+	static object Field(object target, string name) => target.GetType().GetField(name, Private).GetValue(target);
+
+	static bool Execute(object panel, string command) => ((GuiKit.IProvideCommandTarget)panel).GetCommandTarget(command).ExecuteCommand(command, null);
+
+	[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+	static extern bool SetDlgItemTextW(IntPtr dialog, int id, string text);
+
+	/// <summary>
+	/// Runs act while a timer answers the modal windows it opens: a native box (message box or file
+	/// picker, class #32770) gets `button`, after `file` is typed into a picker's name field; one of
+	/// our dialogs goes to `dialog`. After 10 s what is still open is cancelled, so a failure cannot hang.
+	/// </summary>
+	static void Answering(Action act, int button, string file = null, Action<GuiKit.Dialog> dialog = null)
+	{
+		int ticks = 0;
+		var timer = new GuiKit.Timer(0.1, t =>
+		{
+			var active = GuiKit.WinInterop.Win32.GetActiveWindow();
+			bool late = ++ticks > 100;
+			if (active != IntPtr.Zero && GuiKit.WinInterop.Win32.GetClassName(active) == "#32770")
+			{
+				if (file != null)
+				{
+					SetDlgItemTextW(active, 0x480, file);
+					SetDlgItemTextW(active, 0x47C, file);
+				}
+				GuiKit.WinInterop.Win32.PostMessage(active, 0x111, (IntPtr)(late ? IDCANCEL : button), IntPtr.Zero);
+			}
+			else if (GuiKit.Window.Active is GuiKit.Dialog d && d.IsModal)
+			{
+				if (late || dialog == null)
+					d.Close();
+				else
+					dialog(d);
+			}
+		});
+		timer.Start();
+		try { act(); }
+		finally { timer.Dispose(); }
+	}
+
+	// A saved set list of the named songs (program numbers 1, 2, ...), switched in as HostController does once its
+	// set-list edition check passes, and the set-list side panel of that edition showing it.
+	PlaylistView ShowSetList(string file, params string[] names)
+	{
+		var view = new PlaylistView();
+		var setList = new SetListModel();
+		for (int i = 0; i < names.Length; i++)
+		{
+			var entry = new SongEntry();
+			entry.SetSongFile(Path.Combine(dir, names[i] + ".cantabileSong"));
+			entry.SetBankedProgramNumber(i + 1);
+			setList.InsertSong(-1, entry);
+		}
+		setList.OpenFile(file, true);
+		setList.SetFilePath(file);
+		Call(AppStart.Host, "SwitchSetList", setList);
+		return view;
+	}
+
+	static void SelectRows(PlaylistView view, int first, int last)
+	{
+		var table = (GuiKit.Composited.ListView)Field(view, "playlistTable");
+		table.MoveCurrentItem(first, GuiKit.Composited.SelectMode.Select, false);
+		table.MoveCurrentItem(last, GuiKit.Composited.SelectMode.Extend, false);
+	}
+
+	[Fact]
+	public void StateCommandsCreateUpdateLockResetAndRenumberStates()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			var song = host.GetCurrentSong();
+			var route = new MidiRoute();
+			song.GetFirstEntryPoint().GetRoutes().AddItem(route);
+			// The states panel of the editing edition, on the song.
+			var panel = new StateListPanel();
+			panel.SetDocument(song);
+
+			// state.new: the new-state dialog, named and numbered.
+			Answering(() => Assert.True(Execute(panel, "state.new")), IDCANCEL, dialog: d =>
+			{
+				var dlg = (SettingsDialog2)d;
+				dlg.SetName("Verse");
+				dlg.SetCount(5);
+				dlg.OnOK();
+			});
+			var verse = Assert.Single(song.GetStates());
+			Assert.Equal(("Verse", 5), (verse.GetName(), verse.GetBankedProgramNumber()));
+			Assert.Same(verse, song.GetCurrentState());
+
+			// state.update stores the route's settings in the current state; state.reset (the part of ChangeState
+			// after its states-edition check) brings them back over later edits.
+			route.Transpose = 7;
+			Assert.True(Execute(panel, "state.update"));
+			route.Transpose = 2;
+			Assert.True(Execute(panel, "state.reset"));
+			typeof(RackDocument).GetMethod("ApplyStateChange", Private).Invoke(song, new object[] { verse, false, false, false, true, null });
+			Assert.Equal(7, route.Transpose);
+
+			// state.locked, undone with edit.undo.
+			Assert.True(Execute(panel, "state.locked"));
+			Assert.True(verse.IsLocked());
+			Assert.True(Execute(panel, "edit.undo"));
+			Assert.False(verse.IsLocked());
+
+			// A bank up on the selected state.
+			((GuiKit.Composited.ListView)Field(panel, "_listView")).MoveCurrentItem(0, GuiKit.Composited.SelectMode.Select, false);
+			Assert.True(Execute(panel, "edit.incrementCoarse"));
+			Assert.Equal(133, verse.GetBankedProgramNumber());
+			panel.SetDocument(null);
+		});
+	}
+
+	[Fact]
+	public void SetListSearchKeepsTheMatchingSongsBestFirst()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var view = ShowSetList(Path.Combine(dir, "Gig.cantabileSetList"), "Autumn Leaves", "Moonlight", "Blue Moon");
+			// The text of the find box (edit.find, typed into the transport bar's quick controller) filters the list.
+			Call(view, "SetFilter", "moon");
+			var found = (List<SongEntry>)Field(view, "filterResults");
+			Assert.Equal(new[] { "Moonlight", "Blue Moon" }, found.Select(x => x.GetSongName()));
+			Assert.Equal(2, view.GetItemCount());
+			// The filtered rows are not the list's rows: editing commands are off while it is filtered.
+			Assert.Null(((GuiKit.IProvideCommandTarget)view).GetCommandTarget("edit.delete"));
+			Call(view, "SetFilter", "");
+			Assert.Equal(4, view.GetItemCount());
+		});
+	}
+
+	[Fact]
+	public void SetListColourIsSetOnTheSelectedSongsAndUndone()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var view = ShowSetList(Path.Combine(dir, "Gig.cantabileSetList"), "One", "Two", "Three");
+			var songs = AppStart.Host.GetCurrentSetList().GetSongs();
+			SelectRows(view, 0, 1);
+			// The colour submenu of the panel's context menu.
+			var menu = ((GuiKit.Menu)Call(view, "GetContextMenu")).Items.OfType<CommandMenuItem>().Single();
+			menu.OnContainedItemClicked(menu.Items.OfType<CommandMenuItem.ColorMenuItem>().First(x => x.GetColor() == Cantabile.BasicColor.Blue));
+			Assert.Equal(new[] { Cantabile.BasicColor.Blue, Cantabile.BasicColor.Blue, Cantabile.BasicColor.Default }, songs.Select(x => x.GetColor()));
+			Assert.True(Execute(view, "edit.undo"));
+			Assert.All(songs, x => Assert.Equal(Cantabile.BasicColor.Default, x.GetColor()));
+		});
+	}
+
+	[Fact]
+	public void SetListProgramNumbersMoveByProgramOrBank()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var view = ShowSetList(Path.Combine(dir, "Gig.cantabileSetList"), "One", "Two", "Three");
+			var songs = AppStart.Host.GetCurrentSetList().GetPlaylistItems();
+			SelectRows(view, 1, 2);
+			Assert.True(Execute(view, "edit.incrementCoarse"));
+			// (The edit reloads the rows; the focused list would select them again.)
+			SelectRows(view, 1, 2);
+			Assert.True(Execute(view, "edit.decrementFine"));
+			Assert.Equal(new[] { 1, 129, 130 }, songs.Select(x => x.GetBankedProgramNumber()));
+			// Both steps undo one at a time.
+			Assert.True(Execute(view, "edit.undo"));
+			Assert.Equal(new[] { 1, 130, 131 }, songs.Select(x => x.GetBankedProgramNumber()));
+		});
+	}
+
+	[Fact]
+	public void SongsAreImportedFromAnotherSetListWithTheNextProgramNumbers()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			AppStart.Host.NewSong();
+			string other = Path.Combine(dir, "Other.cantabileSetList");
+			ShowSetList(other, "Two", "Three");
+			var view = ShowSetList(Path.Combine(dir, "Gig.cantabileSetList"), "One");
+			// file.importSongsFromSetList: the file picker, then the picker of its songs (all selected), here
+			// without their own program numbers.
+			Answering(() => Assert.True(Execute(view, "file.importSongsFromSetList")), IDOK, other, d =>
+			{
+				((GuiKit.Forms.CheckBox)Field(d, "_showNotConnectedEndPoints")).Checked = false;
+				d.OnOK();
+			});
+			var songs = AppStart.Host.GetCurrentSetList().GetPlaylistItems();
+			Assert.Equal(new[] { "One", "Two", "Three" }, songs.Select(x => x.GetSongName()));
+			Assert.Equal(new[] { 1, 2, 3 }, songs.Select(x => x.GetBankedProgramNumber()));
+			Assert.Empty(errors);
+		});
+	}
+
+	[Fact]
+	public void ChangedSetListIsSavedOnlyWhenThePromptSaysYes()
+	{
+		Ui.Run(() =>
+		{
+			var shell = AppStart.Shell();
+			var saved = shell.AutoSaveSetLists;
+			shell.AutoSaveSetLists = null;
+			string file = Path.Combine(dir, "Gig.cantabileSetList");
+			var view = ShowSetList(file, "One");
+			var setList = AppStart.Host.GetCurrentSetList();
+			setList.InsertSong(-1, new TitledSetting { Title = "Encore" });
+			Assert.True(setList.IsBusy());
+			int Saved()
+			{
+				var copy = new SetListModel();
+				copy.ResetFromFile(file);
+				return copy.GetSongs().Count;
+			}
+
+			// file.newSetList asks first: Cancel leaves the file as it was, Yes saves the list.
+			try
+			{
+				Answering(() => Execute(view, "file.newSetList"), IDCANCEL);
+				Assert.Equal((true, 1), (setList.IsBusy(), Saved()));
+				Answering(() => Execute(view, "file.newSetList"), IDYES);
+				Assert.Equal((false, 2), (setList.IsBusy(), Saved()));
+			}
+			finally
+			{
+				shell.AutoSaveSetLists = saved;
+			}
+		});
+	}
+
+	[Fact]
+	public void ProgramStripShowsTheSetListAndATouchLoadsThatSong()
+	{
+		Ui.Run(() =>
+		{
+			var shell = AppStart.Shell();
+			var host = AppStart.Host;
+			foreach (var name in new[] { "One", "Two" })
+			{
+				host.NewSong();
+				host.GetCurrentSong().AddState(name + " intro", 1, null, false, false);
+				host.GetCurrentSong().AddState(name + " end", 2, null, false, false);
+				Assert.True(host.RenameCurrentSong(Path.Combine(dir, name + ".cantabileSong"), false));
+			}
+			host.CloseCurrentSong();
+			ShowSetList(Path.Combine(dir, "Gig.cantabileSetList"), "One", "Two");
+
+			var strip = ((WorkspaceLayout)shell.Content).GetEffectsPanel();
+			var songList = Field(strip, "songList");
+			Assert.Equal(2, (int)Call(songList, "GetCount"));
+			Assert.Equal("Two", Call(songList, "GetItemText", Call(songList, "GetItem", 1)));
+			// Touching the second song's button loads that song; the state strip then shows its states.
+			((GuiKit.Composited.Button)Call(songList, "CreateView", 1)).OnClick();
+			Assert.True(Ui.Pump(() => host.GetCurrentSong()?.GetFilePath() == Path.Combine(dir, "Two.cantabileSong")), string.Join("\n", errors));
+			var stateList = Field(strip, "stateList");
+			Assert.Equal(2, (int)Call(stateList, "GetCount"));
+			Assert.Equal("Two end", Call(stateList, "GetItemText", Call(stateList, "GetItem", 1)));
+		});
+	}
+
+	[Fact]
+	public void RevertReloadsTheSavedSongAndASetListRenameMovesItsFile()
+	{
+		Ui.Run(() =>
+		{
+			var shell = AppStart.Shell();
+			var host = AppStart.Host;
+			string file = Path.Combine(dir, "One.cantabileSong");
+			host.NewSong();
+			host.GetCurrentSong().AddState("Verse", 1, null, false, false);
+			Assert.True(host.RenameCurrentSong(file, false));
+			host.GetCurrentSong().AddState("Extra", 2, null, false, false);
+			Assert.True(host.GetCurrentSong().IsModifiedFlag());
+
+			// file.revert in the song's rack area: the discard prompt, then the saved song again.
+			shell.ihx().psk(host.GetCurrentSong());
+			var editor = ((WorkspaceLayout)shell.Content).GetSidebarPanel().GetMainPane();
+			Answering(() => Assert.True(Execute(editor, "file.revert")), IDYES);
+			Assert.Equal(new[] { "Verse" }, host.GetCurrentSong().GetStates().Select(x => x.GetName()));
+			Assert.False(host.GetCurrentSong().IsModifiedFlag());
+
+			// edit.rename on a set-list song renames its file.
+			host.CloseCurrentSong();
+			var view = ShowSetList(Path.Combine(dir, "Gig.cantabileSetList"), "One");
+			SelectRows(view, 0, 0);
+			Answering(() => Assert.True(Execute(view, "edit.rename")), IDCANCEL, dialog: d =>
+			{
+				((GuiKit.Forms.TextField)Field(d, "_textField")).Text = "First";
+				d.OnOK();
+			});
+			string renamed = Path.Combine(dir, "First" + Constants.CANTABILE_SONG_EXTENSION);
+			Assert.Equal(renamed, ((SongEntry)host.GetCurrentSetList().GetSongs()[0]).GetSongFile());
+			Assert.True(File.Exists(renamed) && !File.Exists(file));
+		});
+	}
+
+	[Fact]
+	public void LinkedRackFollowsTheSongsFolderAndAnEmbeddedRackTravelsInsideTheSong()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			string a = Path.Combine(dir, "a"), b = Path.Combine(dir, "b");
+			Directory.CreateDirectory(a);
+			new Rack().SaveAs(Path.Combine(a, "Keys.cantabileRack"), true);
+			host.NewSong();
+			// insert.existingRack links the rack file; insert.embeddedRack keeps a rack inside the song.
+			host.GetCurrentSong().LoadRackFile(Path.Combine(a, "Keys.cantabileRack"));
+			var inner = new Rack();
+			inner.AddState("Soft", 1, null, false, false);
+			host.GetCurrentSong().AddEmbeddedRack(inner);
+			Assert.True(host.RenameCurrentSong(Path.Combine(a, "Song.cantabileSong"), false));
+			host.CloseCurrentSong();
+
+			// The song's folder moves with its rack: the link is kept relative to the song.
+			Directory.Move(a, b);
+			Assert.True(host.OpenSong(Path.Combine(b, "Song.cantabileSong"), null), string.Join("\n", errors));
+			var racks = host.GetCurrentSong().GetObjects().OfType<RackHost2>().ToList();
+			Assert.Equal(Path.Combine(b, "Keys.cantabileRack"), racks.Single(x => !x.IsEmbedded()).RackFile);
+			Assert.Equal("Soft", racks.Single(x => x.IsEmbedded()).EmbeddedRack.GetStates().Single().GetName());
+		});
+	}
+
+	[Fact]
+	public void BackgroundRackFileIsCreatedWhenChosen()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			string file = Path.Combine(dir, "Background.cantabileRack"), old = host.GetGlobalRackFilePath();
+			int changed = 0;
+			Action counter = () => changed++;
+			host.AddBackgroundRackHandler(counter);
+			try
+			{
+				// As the folders page of the options applies its background-rack field.
+				host.SetGlobalRackFile(file);
+				Assert.Equal((file, 1), (host.GetGlobalRackFilePath(), changed));
+				Assert.True(File.Exists(file));
+				// It holds an empty rack (loaded as the background rack in that edition).
+				var background = host.GetDocumentStore().AcquireItem<Rack>(file, null);
+				Assert.Equal(file, background.GetFilePath());
+				Assert.Empty(background.GetStates());
+				host.GetDocumentStore().ReleaseItem(background, null);
+			}
+			finally
+			{
+				host.RemoveBackgroundRackHandler(counter);
+				host.SetGlobalRackFile(old);
+			}
+		});
 	}
 }

@@ -15,7 +15,7 @@ public class AppMidiTests
 
 	static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "midi-tests-" + Guid.NewGuid().ToString("N"))).FullName;
 
-	static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Private).Invoke(target, args);
+	static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Private | BindingFlags.Public).Invoke(target, args);
 
 	static object Field(object target, string name) => target.GetType().GetField(name, Private).GetValue(target);
 
@@ -236,34 +236,34 @@ public class AppMidiTests
 	[Fact]
 	public void SysexPatternsCompileMatchCaptureAndGenerate()
 	{
-		var table = new PatternTable();
+		var table = new BitPatternMatcher();
 		table.AddVariable("ch", 1);
 		table.AddVariable("value", 2);
 		table.SetPattern("F0 43 1$(ch[3..0]) [0?1?]? $(value) F7");
 		Assert.True(table.IsCompiled(), table.GetError());
 
-		Assert.True(table.Match(new byte[] { 0xF0, 0x43, 0x1A, 0x6C, 0x64, 0xF7 }));
-		Assert.Equal((0xAu, 0x64u), (table.Captured[1], table.Captured[2]));
-		Assert.False(table.Match(new byte[] { 0xF0, 0x43, 0x1A, 0x1C, 0x64, 0xF7 }));   // fixed bit differs
-		Assert.False(table.Match(new byte[] { 0xF0, 0x43, 0x1A, 0x6C, 0x64 }));         // wrong length
-		Assert.False(table.Match(new byte[] { 0xF0, 0x42, 0x1A, 0x6C, 0x64, 0xF7 }));
+		Assert.True(table.Matches(new byte[] { 0xF0, 0x43, 0x1A, 0x6C, 0x64, 0xF7 }));
+		Assert.Equal((0xAu, 0x64u), (table.outputBits[1], table.outputBits[2]));
+		Assert.False(table.Matches(new byte[] { 0xF0, 0x43, 0x1A, 0x1C, 0x64, 0xF7 }));   // fixed bit differs
+		Assert.False(table.Matches(new byte[] { 0xF0, 0x43, 0x1A, 0x6C, 0x64 }));         // wrong length
+		Assert.False(table.Matches(new byte[] { 0xF0, 0x42, 0x1A, 0x6C, 0x64, 0xF7 }));
 
 		// Wildcards come out as zero; captured values go back to their bit slots.
-		table.Captured = new uint[256];
-		(table.Captured[1], table.Captured[2]) = (3, 0x7F);
-		Assert.Equal(new byte[] { 0xF0, 0x43, 0x13, 0x20, 0x7F, 0xF7 }, table.Generate());
+		table.outputBits = new uint[256];
+		(table.outputBits[1], table.outputBits[2]) = (3, 0x7F);
+		Assert.Equal(new byte[] { 0xF0, 0x43, 0x13, 0x20, 0x7F, 0xF7 }, table.ExtractValues());
 
 		// A field split over two bytes is OR-ed into one value.
-		var wide = new PatternTable();
+		var wide = new BitPatternMatcher();
 		wide.AddVariable("v", 1);
 		wide.SetPattern("B0 [0]$(v[13..7]) [0]$(v[6..0])");
-		Assert.True(wide.Match(new byte[] { 0xB0, 0x12, 0x34 }));
-		Assert.Equal((0x12u << 7) | 0x34u, wide.Captured[1]);
+		Assert.True(wide.Matches(new byte[] { 0xB0, 0x12, 0x34 }));
+		Assert.Equal((0x12u << 7) | 0x34u, wide.outputBits[1]);
 
 		// Errors are kept for the editor instead of thrown; the table has no code then.
 		foreach (var bad in new[] { "F0 4", "F0 $(nope) F7", "F 0", "$(ch[0..3])", "[1111]$(ch)", "F0 G7" })
 		{
-			var t = new PatternTable();
+			var t = new BitPatternMatcher();
 			t.AddVariable("ch", 1);
 			t.SetPattern(bad);
 			Assert.False(t.IsCompiled() || t.GetError() == null, bad);
@@ -275,5 +275,197 @@ public class AppMidiTests
 		Assert.NotNull(enc.GetSysexPattern());
 		enc.SysexPattern = "F0 7F 00 F7";
 		Assert.Null(enc.GetSysexPattern());
+	}
+
+	// RackDocument's own method, looked up on the base class (the song is a subclass).
+	static object CallDocument(RackDocument doc, string method, params object[] args) => typeof(RackDocument).GetMethod(method, Private).Invoke(doc, args);
+
+	// The editor the dialog shows for a filter once it is selected in the list.
+	static MappingEditorBase EditorOf(MidiFilterDialog dlg, MidiFilterItem item)
+	{
+		Call(dlg, "SelectItem", item);
+		return (MappingEditorBase)((System.Collections.IDictionary)Field(dlg, "_editors"))[item];
+	}
+
+	// Text typed into a field of an editor, committed as the field reports a change.
+	static void Type(object editor, string field, string text)
+	{
+		var box = (GuiKit.Forms.TextField)Field(editor, field);
+		box.Text = text;
+		box.OnChanged();
+	}
+
+	[Fact]
+	public void RouteSettingsAreKeptPerStateAndFollowTheStateChange()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			try
+			{
+				var song = host.GetCurrentSong();
+				var route = new MidiRoute { Enabled = true };
+				song.GetFirstEntryPoint().GetRoutes().AddItem(route);
+				song.CommitModified();
+				// Under the default "significant changes" setting a route edit marks the song modified.
+				route.Transpose = 3;
+				Assert.True(song.IsModifiedFlag());
+
+				// A new state captures the route's settings as they are.
+				var verse = song.AddState("Verse", 1, null, false, false);
+				(route.Transpose, route.KeyRangeMin, route.TargetChannel) = (12, 48, 5);
+				var chorus = song.AddState("Chorus", 2, null, false, false);
+
+				// Changing state (the part of ChangeState after its states-edition check) loads each route's settings of that state.
+				CallDocument(song, "ApplyStateChange", verse, true, false, false, false, null);
+				Assert.Equal((3, 0, -1), (route.Transpose, route.KeyRangeMin, route.TargetChannel));
+				CallDocument(song, "ApplyStateChange", chorus, true, false, false, false, null);
+				Assert.Equal((12, 48, 5), (route.Transpose, route.KeyRangeMin, route.TargetChannel));
+			}
+			finally
+			{
+				host.CloseCurrentSong();
+			}
+		});
+	}
+
+	[Fact]
+	public void PortFilterButtonOpensTheFilterDialogOnThePortsChain()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var port = new MidiInputTrack { Name = "Keys" };
+			// The port's dialog of the MIDI options page; its filter button (shown in the MIDI filters edition) opens the chain.
+			var editType = typeof(ChannelListPanel).GetNestedType("ItemEditDialog", BindingFlags.NonPublic);
+			var edit = Activator.CreateInstance(editType, new MidiClockOptionsPage(), port, null);
+			bool added = false;
+			int tries = 0;
+			Action addFilter = null;
+			addFilter = () =>
+			{
+				var dlg = GuiKit.Window.AllWindows.OfType<MidiFilterDialog>().LastOrDefault();
+				if (dlg == null || !dlg.IsModal)
+				{
+					if (++tries < 100) GuiKit.PostedCallback.Invoke(addFilter);
+					return;
+				}
+				var itemType = typeof(MidiFilterDialog).GetNestedType("FilterTypeMenuItem", BindingFlags.NonPublic);
+				Call(dlg, "Menu_ItemClicked", Activator.CreateInstance(itemType, Cantabile.Core.MidiFilterItemType.Transpose));
+				added = true;
+				dlg.Close();
+			};
+			GuiKit.PostedCallback.Invoke(addFilter);
+			Call(edit, "OpenDetails");
+			Assert.True(added);
+			Assert.IsType<TransposeFilterItem>(Assert.Single(port.GetMidiFilter().GetItems()));
+			// The options page edits copies of the engine's ports: the chain goes with the copy.
+			Assert.IsType<TransposeFilterItem>(Assert.Single(Serializer.Clone(port).GetMidiFilter().GetItems()));
+		});
+	}
+
+	[Fact]
+	public void PlugInPortFilterChainMarksTheSongModifiedAndIsKeptWithThePlugIn()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			try
+			{
+				var song = host.GetCurrentSong();
+				// A plug-in with one MIDI input port, as PluginHost makes one per MIDI input of the loaded plug-in.
+				var plugin = new PluginHost();
+				var port = new MidiFilterPlugin();
+				port.SetName("MIDI In");
+				plugin.SetMidiPorts(new List<ProjectItem> { port });
+				var routing = new RackRouting();
+				routing.Objects.Add(plugin);
+				song.PasteItems(routing, -1);
+				song.CommitModified();
+
+				// edit.midiFilters offers the port as a FilterDocument and opens the dialog on it.
+				var dlg = new MidiFilterDialog((FilterDocument)port);
+				try
+				{
+					var itemType = typeof(MidiFilterDialog).GetNestedType("FilterTypeMenuItem", BindingFlags.NonPublic);
+					Call(dlg, "Menu_ItemClicked", Activator.CreateInstance(itemType, Cantabile.Core.MidiFilterItemType.KeyRange));
+				}
+				finally
+				{
+					dlg.Close();
+				}
+				Assert.IsType<KeyRangeFilterItem>(Assert.Single(port.GetMidiFilter().GetItems()));
+				Assert.Same(port.GetMidiFilter(), Assert.Single(plugin.GetFilterChannelGroups()));
+				Assert.True(song.IsModifiedFlag());
+				var copy = Serializer.Clone(plugin).GetMidiPorts().OfType<MidiFilterPlugin>().Single();
+				Assert.IsType<KeyRangeFilterItem>(Assert.Single(copy.GetMidiFilter().GetItems()));
+			}
+			finally
+			{
+				host.CloseCurrentSong();
+			}
+		});
+	}
+
+	[Fact]
+	public void FilterEditorsTurnNoteNamesCurvesRangesAndPatternsIntoTheFiltersValues()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var route = new MidiRoute();
+			var keys = new KeyRangeFilterItem();
+			var curve = new VelocityCurveFilter();
+			var ramp = new PitchedVelocityRampItem();
+			var decoder = new SysexDecoderItem();
+			foreach (var item in new MidiFilterItem[] { keys, curve, ramp, decoder })
+				route.GetMidiFilter().GetItems().Add(item);
+			var dlg = new MidiFilterDialog(route.GetMidiFilter());
+			dlg.Show();
+			try
+			{
+				// Note fields take note names; text that is no note falls back to middle C.
+				var k = EditorOf(dlg, keys);
+				Type(k, "_keyRangeLowHost", "C2");
+				Assert.Equal(36, keys.KeyRangeLow);
+				Type(k, "_keyRangeLowHost", "H2");
+				Assert.Equal(60, keys.KeyRangeLow);
+
+				// The curve slider's 0..1 is the filter's -1..1.
+				var c = EditorOf(dlg, curve);
+				var slider = (GuiKit.Forms.Slider)Field(c, "m_curve");
+				slider.Value = 0.25;
+				slider.OnValueChanged();
+				Assert.Equal(-0.5f, curve.Curve);
+				// Limits are clamped to the event kind's range (14 bits for pitch bend) and learnt from a note's velocity.
+				var kind = (GuiKit.Forms.ComboBox<VelocityCurveFilter.EventKinds>)Field(c, "m_eventKind");
+				kind.SelectedItem = VelocityCurveFilter.EventKinds.PitchBend;
+				kind.SelectionChanged();
+				Type(c, "m_inputMax", "20000");
+				Assert.Equal((VelocityCurveFilter.EventKinds.PitchBend, 16383), (curve.EventKind, curve.InputMax));
+				c.ApplyMidiMessage((GuiKit.Forms.View)Field(c, "m_inputMin"), MidiMessage.CreateNoteOn(0, 60, 30, 0));
+				Assert.Equal(30, curve.InputMin);
+
+				// The velocity ramp shows its scales in percent.
+				Type(EditorOf(dlg, ramp), "_velocityRangeMin", "50");
+				Assert.Equal(0.5, ramp.VelocityScaleMin, 3);
+
+				// The SysEx decoder compiles its pattern with its own variables; an error is kept for the editor's hint.
+				var d = EditorOf(dlg, decoder);
+				Type(d, "patternField", "F0 43 $(nope) F7");
+				Assert.NotNull(decoder.GetPatternText());
+				Type(d, "patternField", "F0 43 1$(channel[3..0]) $(value) F7");
+				Assert.Null(decoder.GetPatternText());
+				Assert.Equal("F0 43 1$(channel[3..0]) $(value) F7", decoder.SysexPattern);
+			}
+			finally
+			{
+				dlg.Close();
+			}
+		});
 	}
 }

@@ -48,10 +48,11 @@ public class AppPluginTests : IDisposable
 		}
 		Assert.Equal(folder, lib.VstPluginPath);
 		var errors = new System.Collections.Generic.List<string>();
+		var shown = AppStart.Host.ErrorReported;
 		AppStart.Host.ErrorReported = errors.Add;
 		bool scanned;
 		try { scanned = lib.ScanPlugins(true); }
-		finally { AppStart.Host.ErrorReported = null; }
+		finally { AppStart.Host.ErrorReported = shown; }
 		Assert.Empty(errors);
 		Assert.True(scanned);
 	}
@@ -193,5 +194,42 @@ public class AppPluginTests : IDisposable
 		Assert.Throws<InvalidOperationException>(() => beta.ApplyProgramSnapshot(program));
 		Assert.Throws<InvalidOperationException>(() => beta.ApplyMorphSnapshot(bank));
 		Assert.Equal(0.5f, session.GetLevel(1));
+	});
+
+	[Fact]
+	public void RackRowSwitchesRunModeAndBypassAndOpensTheParameterWindow() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		AppStart.Host.NewSong();
+		var plugin = InsertThroughSelector("Beta");
+		var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
+		var tree = workspace.GetSidebarPanel().GetMainPane().RoutingPanel;
+		var row = (PluginEditorView)tree.GetItemView(AppStart.Host.GetCurrentSong().GetObjects().IndexOf(plugin));
+		Func<string, bool> run = id => ((IProvideCommandTarget)row).GetCommandTarget(id).ExecuteCommand(id, null);
+
+		// Unloading keeps the program and values the plug-in had; running loads them back.
+		plugin.GetPluginInstance().SeekTo(3);
+		plugin.GetPluginInstance().SetLevel(1, 0.5f, true);
+		Assert.True(run("edit.runModeSuspended"));
+		Assert.Equal(Cantabile.RunMode.Suspended, plugin.GetRunMode());
+		Assert.True(run("edit.runModeUnloaded"));
+		Assert.Null(plugin.GetPluginInstance());
+		Assert.True(run("edit.runModeRunning"));
+		Assert.Equal(3, plugin.GetPluginInstance().GetOffset());
+		Assert.Equal(0.5f, plugin.GetPluginInstance().GetLevel(1));
+
+		// The row's bypass button.
+		var bypass = row.AllSubViews(false).OfType<ImageToggleButton>().Single(b => b.ID == 2);
+		bypass.Click();
+		Assert.True(plugin.GetAudioBypass());
+		Assert.True(bypass.StateChecked);
+
+		// The parameter window opens as the session's window and lets go of it at its close button.
+		Assert.True(run("edit.parameters"));
+		var window = Assert.IsType<PluginEditor>(plugin.GetPluginInstance().GetSecondaryHandle());
+		window.OnClose();
+		Ui.PumpFor(0.2);
+		Assert.Null(plugin.GetPluginInstance().GetSecondaryHandle());
 	});
 }

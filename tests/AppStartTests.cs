@@ -185,6 +185,156 @@ public class AppStartTests
 		Assert.True(Ui.Pump(() => closed == 101, 10), "closed: " + closed);
 	});
 
+	[Fact]
+	public void FileNewFromTheMainMenuGivesANewSong() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var before = AppStart.Host.GetCurrentSong();
+		// Opening the File menu makes the shell the menu's command window; the click goes through
+		// its command target to the shell's handler.
+		var file = shell.Menu.Items.OfType<Menu>().First();
+		Win32.SendMessage(shell.Handle, WM_INITMENUPOPUP, file.Handle, IntPtr.Zero);
+		shell.Menu.ItemById("File.New").PerformClick();
+		Assert.NotNull(AppStart.Host.GetCurrentSong());
+		Assert.NotSame(before, AppStart.Host.GetCurrentSong());
+	});
+
+	[Fact]
+	public void CurrentSongIsShownInTheRackSplitView() => Ui.Run(() =>
+	{
+		var workspace = (WorkspaceLayout)AppStart.Shell().Content;
+		AppStart.Host.NewSong();
+		Assert.Same(AppStart.Host.GetCurrentSong(), workspace.GetSidebarPanel().GetMainPane().GetCurrentDocument());
+	});
+
+	[Fact]
+	public void GeneralPageAppliesTheSettingsItShows() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var saved = shell.AutoSaveSongsFromMidi;
+		shell.AutoSaveSongsFromMidi = false;
+		var dialog = new ApplicationOptionsDialog(typeof(GeneralOptionsPage), false);
+		try
+		{
+			dialog.EnsurePageLoaded(dialog.Pages.OfType<GeneralOptionsPage>().Single());
+			dialog.ApplyChanges();
+			Assert.False(shell.AutoSaveSongsFromMidi);
+		}
+		finally
+		{
+			shell.AutoSaveSongsFromMidi = saved;
+			dialog.Dispose();
+		}
+	});
+
+	[Fact]
+	public void HostErrorsAreShownInAMessageBox() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		string path = Path.Combine(AppStart.Host.GetDataFolder(), "broken.song");
+		File.WriteAllText(path, "not a song");
+		string shown = null;
+		// Confirms the message box once it is up, keeping its text.
+		var timer = new GuiKit.Timer(0.2, t =>
+		{
+			var active = Win32.GetActiveWindow();
+			if (active == IntPtr.Zero || Win32.GetClassName(active) != "#32770")
+				return;
+			var text = new System.Text.StringBuilder(256);
+			Win32.GetWindowText(Win32.GetDlgItem(active, 0xFFFF), text, text.Capacity);
+			shown = text.ToString();
+			Win32.PostMessage(active, 0x0111, (IntPtr)1, IntPtr.Zero);
+		});
+		timer.Start();
+		try { Assert.False(AppStart.Host.OpenSong(path, null)); }
+		finally { timer.Dispose(); File.Delete(path); }
+		Assert.Equal(StringTable2.Get(-1952064403), shown);
+	});
+
+	[Fact]
+	public void PreferencesRegisterButtonRegistersTheFileType() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var dialog = new ApplicationOptionsDialog(typeof(PreferencesPage), false);
+		string shown = null;
+		var timer = new GuiKit.Timer(0.2, t =>
+		{
+			var active = Win32.GetActiveWindow();
+			if (active == IntPtr.Zero || Win32.GetClassName(active) != "#32770")
+				return;
+			var text = new System.Text.StringBuilder(256);
+			Win32.GetWindowText(Win32.GetDlgItem(active, 0xFFFF), text, text.Capacity);
+			shown = text.ToString();
+			Win32.PostMessage(active, 0x0111, (IntPtr)1, IntPtr.Zero);
+		});
+		timer.Start();
+		try
+		{
+			var page = dialog.Pages.OfType<PreferencesPage>().Single();
+			dialog.EnsurePageLoaded(page);
+			// The register button, as a click runs it: the shell registration of the host.
+			page.View.AllSubViews(false, false).OfType<GuiKit.Forms.Button>()
+				.Single(b => b.Text == Localize(StringTable2.cca(-1952148603))).OnClick();
+		}
+		finally { timer.Dispose(); dialog.Dispose(); }
+		Assert.Equal(Localize(StringTable2.cca(-1952150231)), shown);
+		string registered = null;
+		CoreInterop.Interop_GetString(AppStart.Host.GetConsoleLog().GetHandle(), 7, 0, s => registered = s);
+		Assert.Equal(System.Reflection.Assembly.GetEntryAssembly().Location, registered);
+	});
+
+	[Fact]
+	public void ExternalToolAddedOnItsPageIsSavedAndRuns() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var host = AppStart.Host;
+		var savedTools = shell.ExternalTools.ToList();
+		string dir = Path.Combine(Path.GetTempPath(), "tool-" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		// The dialog adds this page only for the Professional edition: the test starts behind that check.
+		var dialog = new ApplicationOptionsDialog(null, false);
+		var page = new ExternalToolsOptionsPage();
+		dialog.Pages = dialog.Pages.Append(page).ToArray();
+		try
+		{
+			dialog.EnsurePageLoaded(page);
+			page.View.AllSubViews(false, false).OfType<GuiKit.Forms.Button>()
+				.Single(b => b.Text == Localize(StringTable2.Decode(-1952100580))).OnClick();
+			var fields = page.View.AllSubViews(false, false).OfType<GuiKit.Forms.TextField>().ToList();
+			fields[1].Text = "cmd.exe /c echo tool> ran.txt";
+			fields[2].Text = dir;
+			dialog.ApplyChanges();
+			host.SaveSettings();
+
+			// Read back as the next start does (HostController.Start, then LoadSettings).
+			shell.ExternalTools.Clear();
+			var data = Serializer.Load<Dictionary<string, object>>(host.GetSettingsFilePath(), SerializeOptions.None);
+			var live = host.GetSettingsData();
+			live.Clear();
+			foreach (var pair in data)
+				live.Add(pair.Key, pair.Value);
+			host.LoadSettings();
+			var tool = shell.ExternalTools.Last();
+			Assert.Equal(dir, tool.InitialDirectory);
+
+			// ExternalCommand.Execute stops without the ExternalTools edition; this is its run after that check.
+			var macros = host.GetAudioEngine().GetBindingTemplate();
+			GuiKit.Platform.Exec(macros.Resolve(tool.Command, null), macros.Resolve(tool.InitialDirectory, null));
+			Assert.True(Ui.Pump(() => File.Exists(Path.Combine(dir, "ran.txt")), 30));
+		}
+		finally
+		{
+			shell.ExternalTools.Clear();
+			shell.ExternalTools.AddRange(savedTools);
+			host.SaveSettings();
+			dialog.Dispose();
+		}
+	});
+
+	// The program's Localizer (002 holds one of the same name).
+	static string Localize(string text) =>
+		(string)typeof(AppHost).Assembly.GetType("Localizer").GetMethod("Localize").Invoke(null, new object[] { text });
+
 	[System.Runtime.InteropServices.DllImport("user32.dll")]
 	static extern int GetMenuItemCount(IntPtr menu);
 }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests;
 
-// B12 animation timing, B15 atlas and sprite collisions, B16 utilities.
+// B12 animation timing, B15 OpenGL, atlas and sprite collisions, B16 utilities.
 public class GuiKitMiscTests
 {
 	[Fact]
@@ -85,12 +85,56 @@ public class GuiKitMiscTests
 		Assert.Empty(moving);
 	}
 
+	sealed class CountingView : GameView
+	{
+		public int Draws;
+		protected override void OnDraw(DrawingContext ctx)
+		{
+			base.OnDraw(ctx);
+			ctx.FillRectangle(new Rectangle(0, 0, 20, 20), Color.Red);
+			Draws++;
+		}
+	}
+
+	// B15: a game view drawn through OpenGL (GL library stand-in beside the exe, Wine's opengl32, Mesa).
+	[Fact]
+	public void GameClientRendersFramesThroughOpenGL() => Ui.Run(() =>
+	{
+		var view = new CountingView { Background = Color.Blue };
+		var client = new GameClient { CurrentView = view };
+		var window = new Window { ClientSize = new Size(64, 64), Client = client };
+		window.Show();
+		Assert.True(Ui.Pump(() => view.Draws > 2, 10));
+		client.CurrentView = null;
+		window.Dispose();
+	});
+
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	static void AddGarbage(WeakValueDictionary<string, object> dict, WeakList<object> list)
 	{
 		var o = new object();
 		dict.Add("gone", o);
 		list.Add(o);
+	}
+
+	[Fact]
+	public void WeakCollectionsDropCollectedItems()
+	{
+		var kept = new object();
+		var dict = new WeakValueDictionary<string, object>();
+		var list = new WeakList<object>();
+		dict.Add("kept", kept);
+		list.Add(kept);
+		AddGarbage(dict, list);
+		// One blocking collection clears the weak references; no finalizer has to run.
+		GC.Collect();
+		Assert.Equal(new[] { "kept" }, dict.All.Select(kv => kv.Key));
+		Assert.False(dict.TryGetValue("gone", out _));
+		Assert.True(dict.TryGetValue("kept", out var found));
+		Assert.Same(kept, found);
+		Assert.Equal(new[] { kept }, list.All());
+		list.Remove(kept);
+		Assert.Empty(list.All());
 	}
 
 	[Fact]

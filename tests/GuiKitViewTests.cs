@@ -56,6 +56,37 @@ public class GuiKitViewTests
 		}
 	});
 
+	/// <summary>
+	/// Needs a font for the default family in the Wine prefix (tests/run.sh adds one).
+	/// </summary>
+	[Fact]
+	public void LabelDrawsItsTextInTheDefaultFont() => Ui.Run(() =>
+	{
+		var label = new Label("Hello") { Background = Color.White };
+		var window = new Window { ClientSize = new Size(120, 40), Content = label };
+		try
+		{
+			window.Show();
+			Ui.PumpFor(0.1);
+			Assert.Same(View.DefaultFont, label.Font);
+			Assert.True(label.Frame.Width > 10);
+			using var surface = SKSurface.Create(new SKImageInfo(120, 40));
+			((CompositedHost)window.Client).OnPaint(new SkiaDrawingContext(surface));
+			using var image = surface.Snapshot();
+			using var bitmap = SKBitmap.FromImage(image);
+			int ink = 0;
+			for (int x = 0; x < 120; x++)
+				for (int y = 0; y < 40; y++)
+					if (bitmap.GetPixel(x, y).Red < 128)
+						ink++;
+			Assert.True(ink > 20);
+		}
+		finally
+		{
+			window.Dispose();
+		}
+	});
+
 	[Fact]
 	public void SplitterPlacesPanesAndButtonClicksThroughHost() => Ui.Run(() =>
 	{

@@ -130,6 +130,24 @@ public class GuiKitWindowTests
 		}
 	});
 
+	[Fact]
+	public void FolderDialogReturnsTheFolderConfirmedInTheNativePicker() => Ui.Run(() =>
+	{
+		string dir = Directory.CreateDirectory(Path.Combine(Path.GetPathRoot(Path.GetTempPath()), "folder-" + Guid.NewGuid().ToString("N"))).FullName;
+		try
+		{
+			// The preset folder is selected when the picker opens, so IDOK confirms it. (On the drive root: in a
+			// new prefix Wine's picker does not always walk down to a folder under the user profile.)
+			var dialog = new FolderDialog { Folder = dir };
+			Assert.True(PromptAndConfirm(dialog.Prompt));
+			Assert.Equal(dir.TrimEnd('\\'), dialog.Folder.TrimEnd('\\'), ignoreCase: true);
+		}
+		finally
+		{
+			Directory.Delete(dir);
+		}
+	});
+
 	/// <summary>
 	/// Runs a native modal picker, posting IDOK to it once it is active; IDCANCEL 2 s later only keeps a failure from hanging.
 	/// </summary>

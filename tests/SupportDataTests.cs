@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Cantabile.Utils;
 using Xunit;
 
 namespace Tests;
 
-// A3 (ReflectiveAccessor over FunctionLibrary), A4 (SysEx patterns), A5 (note/RPN text), A7 (chunks), A11 (list helpers).
+// A3 (ReflectiveAccessor over FunctionLibrary), A4 (001's SysEx text builder; the patterns are in AppMidiTests), A5 (note/RPN text), A7 (chunks), A11 (list helpers, 001's weak list).
 public class SupportDataTests
 {
 	[Fact]
@@ -52,45 +53,24 @@ public class SupportDataTests
 	}
 
 	[Fact]
-	public void BitPatternMatchesExtractsAndRebuildsSysex()
-	{
-		var matcher = new BitPatternMatcher();
-		matcher.AddVariable("ch", 0);
-		matcher.AddVariable("val", 1);
-		matcher.SetPattern("F0 B$(ch[3..0]) [0?1]$(val[4..0]) ?? F7");
-		Assert.Null(matcher.GetError());
-
-		Assert.True(matcher.Matches(new byte[] { 0xF0, 0xB5, 0x3A, 0x42, 0xF7 }));
-		Assert.Equal(5u, matcher.outputBits[0]);
-		Assert.Equal(0x1Au, matcher.outputBits[1]);
-
-		matcher.outputBits[0] = 9;
-		matcher.outputBits[1] = 3;
-		Assert.Equal(new byte[] { 0xF0, 0xB9, 0x23, 0x00, 0xF7 }, matcher.ExtractValues());
-	}
-
-	[Fact]
-	public void BitPatternRejectsMismatchesAndBadPatterns()
-	{
-		var matcher = new BitPatternMatcher();
-		matcher.AddVariable("v", 0);
-		matcher.SetPattern("F0 $(v) F7");
-		Assert.False(matcher.Matches(new byte[] { 0xF0, 0x01, 0xF6 }));
-		Assert.False(matcher.Matches(new byte[] { 0xF0, 0x01, 0xF7, 0x00 }));
-
-		matcher.SetPattern("F0 [1]F F7");
-		Assert.NotNull(matcher.GetError());
-		Assert.False(matcher.IsCompiled());
-		matcher.SetPattern("F0 $(unknown) F7");
-		Assert.NotNull(matcher.GetError());
-	}
-
-	[Fact]
 	public void BytecodeEncoderBuildsBytesCallingScriptFunctions()
 	{
 		var encoder = new BytecodeEncoder("0xF0, hi7(8192) lo7(8193); var x = 4; x * 2, \"AB\", [1, 2], 0xF7");
 		byte[] bytes = encoder.Encode(new ReflectiveAccessor(typeof(FunctionLibrary)));
 		Assert.Equal(new byte[] { 0xF0, 64, 1, 8, (byte)'A', (byte)'B', 1, 2, 0xF7 }, bytes);
+	}
+
+	[Fact]
+	public void SysexTextBuildsBytesAsTheBindingEditorDoes()
+	{
+		// 001's copy (ByteSequenceBuilder), called as the SysEx dialog and ParameterBinding call it:
+		// the binding's value in a LayeredSettings scope; a declaration feeds the later expressions.
+		var values = new LayeredSettings();
+		values.SetValue("v", 300);
+		var builder = new ByteSequenceBuilder("0xF0, var x = 4; x * 2, v >> 7, v & 0x7F, \"AB\", 0xF7");
+		Assert.Equal(new byte[] { 0xF0, 8, 2, 44, (byte)'A', (byte)'B', 0xF7 }, builder.Build(values));
+		// A number past one byte is an error, not a wrapped byte.
+		Assert.Throws<OverflowException>(() => new ByteSequenceBuilder("0xF0 v").Build(values));
 	}
 
 	[Fact]
@@ -137,5 +117,25 @@ public class SupportDataTests
 		Assert.Equal(new[] { "b", "c", "a" }, list);
 		ListExtensions.InsertRange(list, 1, new[] { "x", "y" });
 		Assert.Equal(new[] { "b", "x", "y", "c", "a" }, list);
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	static void AddGarbage(WeakReferenceList<object> list) => list.Add(new object());
+
+	[Fact]
+	public void WeakReferenceListDropsCollectedAndRemovedItems()
+	{
+		object kept = new object(), removed = new object();
+		var list = new WeakReferenceList<object>();
+		list.Add(kept);
+		AddGarbage(list);
+		list.Add(removed);
+		list.RemoveMatching(removed);
+		// One collection, no wait for finalizers: weak references are cleared by the collection itself.
+		GC.Collect();
+		Assert.Equal(new[] { kept }, list.GetItems());
+		Assert.True(list.Contains(kept));
+		Assert.False(list.Contains(removed));
+		GC.KeepAlive(removed);
 	}
 }

@@ -7,6 +7,8 @@ out="${TESTS_OUT:-$here/bin/publish}"
 dotnet publish "$here/Tests.csproj" -c Release -o "$out" ${TESTS_ARTIFACTS:+--artifacts-path "$TESTS_ARTIFACTS"} -nologo -v quiet -clp:ErrorsOnly || exit 1
 # Write-xor-execute makes the runtime crash under Wine when dynamic methods are finalized.
 export DOTNET_EnableWriteXorExecute=0 WINEDEBUG=-all WINEPREFIX="${WINEPREFIX:-$here/bin/wineprefix}"
+# The prefix has no fonts of its own that DirectWrite lists; Tahoma (its fallback) is drawn with DejaVu Sans.
+wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v Tahoma /t REG_SZ /d 'DejaVu Sans' /f >/dev/null 2>&1; wineserver -w
 log="$out.log"
 xvfb-run -a wine "$out/Tests.exe" "$@" 2>&1 | grep --line-buffered -v '^X connection' | tee "$log"
 rc=${PIPESTATUS[0]}

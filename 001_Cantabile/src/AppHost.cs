@@ -83,16 +83,24 @@ public sealed class AppHost : Window, Application.ICloseListener
 
         // Actions the host queues (from any thread) run later on the UI thread.
         host.ProcessRequested = () => UiDispatcher.BeginInvoke(host.ProcessPendingActions);
+        // Errors the host meets (failed loads and saves) are shown to the user.
+        host.ErrorReported = MessageBox.Error;
         host.RegisterPersistedObject(SettingsKey, this);
         host.RegisterPersistedObject("updates", UpdateService.Instance = new UpdateService());
         host.AddSessionChangedHandler(OnSessionChanged);
-        host.AddDocumentSwitchedHandler(song =>
+        // The handler is given the song switched away from; the new one is the current song.
+        host.AddDocumentSwitchedHandler(previous =>
         {
+            var song = host.GetCurrentSong();
             if (song != null)
                 _recentSongs.AddRecent(song.GetFilePath());
+            // The main rack pane shows the new current song unless following is switched off.
+            if (_songFollower.psi())
+                _songFollower.psk(song);
         });
-        host.AddSetListSwitchedHandler(setList =>
+        host.AddSetListSwitchedHandler(previous =>
         {
+            var setList = host.GetCurrentSetList();
             if (setList != null)
                 _recentSetLists.AddRecent(setList.GetFilePath());
         });
@@ -434,6 +442,53 @@ public sealed class AppHost : Window, Application.ICloseListener
     void OnFileExit()
     {
         Close();
+    }
+
+    [Command("File.New")]
+    void OnFileNew()
+    {
+        HostController.GetInstance().NewSong();
+    }
+
+    /// <summary>
+    /// A new song holding a chosen rack file (HostController.TryInsertSong, rack-import edition).
+    /// </summary>
+    [Command("File.NewPreUnit")]
+    void OnFileNewFromRack()
+    {
+        var dlg = new FileDialog { LoadFileTypes = new[] { Localizer.Localize(Strings.RackFilePattern), Constants.RackFileExtension }, Directory = HostController.GetInstance().GetRacksFolder() };
+        if (dlg.PromptOpen())
+            HostController.GetInstance().TryInsertSong(dlg.FileName);
+    }
+
+    /// <summary>
+    /// Prompts for a song file (the file types SongSaver saves) and opens it.
+    /// </summary>
+    [Command("File.Open")]
+    void OnFileOpen()
+    {
+        var dlg = new FileDialog { LoadFileTypes = new[] { Localizer.Localize(StringTable2.cca(-1952092000)), StringTable2.cca(-1952089633) }, Directory = DirectoryHelper.EnsureDirectory(HostController.GetInstance().GetSongsFolder()) };
+        if (dlg.PromptOpen())
+            OpenFile(dlg.FileName, null);
+    }
+
+    [Command("File.OpenLast")]
+    void OnFileOpenLast()
+    {
+        OpenFile(_recentSongs.FirstOrDefault(), null);
+    }
+
+    /// <summary>
+    /// Moves to the next or previous song of the current set list, as the remote and MIDI
+    /// song selection do.
+    /// </summary>
+    [Command("File.OpenNext")]
+    [Command("File.OpenPrevious")]
+    void OnFileOpenNext(string command)
+    {
+        var setList = HostController.GetInstance().GetCurrentSetList();
+        if (setList != null)
+            setList.SelectOffset(ItemActionKind.User, string.Equals(command, "File.OpenNext", StringComparison.OrdinalIgnoreCase) ? 1 : -1, true, HostController.GetInstance().WrapAtEndOfSetList, StringTable2.cca(-1952057536));
     }
 
     #endregion

@@ -105,14 +105,14 @@ sealed class ByteSequenceBuilder
             // Slot 0 is never used. Each variable found in the context takes the next captured
             // slot, from 1 upward.
             byte slot = 1;
-            var encoder = new PatternTable();
-            encoder.Captured = new uint[256];
-            encoder.OnUnknownVariable = name =>
+            var encoder = new BitPatternMatcher();
+            encoder.outputBits = new uint[256];
+            encoder.MissingVariableCallback = name =>
             {
                 object variableValue;
                 if (context != null && context.TryGetChildValue(name, out variableValue))
                 {
-                    encoder.Captured[slot] = (uint)Convert.ChangeType(variableValue, typeof(uint));
+                    encoder.outputBits[slot] = (uint)Convert.ChangeType(variableValue, typeof(uint));
                     encoder.AddVariable(name, slot);
                     slot++;
                 }
@@ -121,7 +121,7 @@ sealed class ByteSequenceBuilder
             if (encoder.GetError() != null)
                 throw new InvalidOperationException(string.Format(StringTable2.Lookup(-1951931187), encoder.GetError()));
 
-            bytes.AddRange(encoder.Generate());
+            bytes.AddRange(encoder.ExtractValues());
         }
 
         // A string or byte array is also an IEnumerable, so after being added above it is added

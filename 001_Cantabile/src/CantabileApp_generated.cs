@@ -560,7 +560,7 @@ class WebSocketSession
 }
 sealed class SysexDecoderItem : MidiFilterItem
 {
-	private PatternTable m_pattern;
+	private BitPatternMatcher m_pattern;
 	private ChannelInfoControl m_patternControl;
 	private ControllerKind m_controllerKind;
 	private int m_channel=-1;
@@ -584,7 +584,7 @@ sealed class SysexDecoderItem : MidiFilterItem
 		{
 			// Each pattern assignment builds a new table with the variables value, controller and
 			// channel, and registers a new control with native code.
-			m_pattern = new PatternTable();
+			m_pattern = new BitPatternMatcher();
 			m_pattern.AddVariable("value", 1);
 			m_pattern.AddVariable("controller", 2);
 			m_pattern.AddVariable("channel", 3);

@@ -10,6 +10,39 @@ internal sealed class DynamicOperators
     private static Func<object, object, object>[] _BinaryOperators;
     private static Func<object, object>[] _UnaryOperators;
 
+    // The tables are filled once, in OperandType order.
+    static DynamicOperators()
+    {
+        _PromotionTable = new TypeCode[19, 19];
+        for (var l = TypeCode.Empty; l <= TypeCode.String; l++)
+            for (var r = TypeCode.Empty; r <= TypeCode.String; r++)
+                _PromotionTable[(int)l, (int)r] = Promote(l, r);
+        _BinaryOperators = new Func<object, object, object>[] { Add, Subtract, Multiply, Divide, Modulo, Compare, IsLess, IsLessOrEqual, IsGreater, IsGreaterOrEqual, IsEqual, IsNotEqual, And, Or, Xor, LogicalAnd, LogicalOr, LeftShift, RightShift };
+        _UnaryOperators = new Func<object, object>[] { Negate, OnesComplement, LogicalNot };
+    }
+
+    /// <summary>
+    /// As C# promotes: anything with a String is a String, two Booleans stay Boolean, numbers go to
+    /// Decimal, Double or Single when either side is one, small integers to Int32, and a signed
+    /// integer with UInt32 or UInt64 to Int64. Any other pair is Empty, which the operators reject.
+    /// </summary>
+    private static TypeCode Promote(TypeCode l, TypeCode r)
+    {
+        if (l == TypeCode.String || r == TypeCode.String)
+            return TypeCode.String;
+        if (l == TypeCode.Boolean && r == TypeCode.Boolean)
+            return TypeCode.Boolean;
+        if (l < TypeCode.Char || l > TypeCode.Decimal || r < TypeCode.Char || r > TypeCode.Decimal)
+            return TypeCode.Empty;
+        foreach (var wide in new[] { TypeCode.Decimal, TypeCode.Double, TypeCode.Single })
+            if (l == wide || r == wide)
+                return wide;
+        var max = (TypeCode)Math.Max(Math.Max((int)l, (int)r), (int)TypeCode.Int32);
+        bool signed = l == TypeCode.SByte || l == TypeCode.Int16 || l == TypeCode.Int32 || l == TypeCode.Int64
+            || r == TypeCode.SByte || r == TypeCode.Int16 || r == TypeCode.Int32 || r == TypeCode.Int64;
+        return signed && (max == TypeCode.UInt32 || max == TypeCode.UInt64) ? TypeCode.Int64 : max;
+    }
+
     public static bool IsSpecialOperand(OperandType type)
     {
         return type == OperandType.LogicalAnd || type == OperandType.LogicalOr || type == OperandType.LogicalNot;

@@ -199,6 +199,53 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 		return HostController.GetInstance().GetAllResources(StringTable2.cca(-1952125369)).Keys;
 	}
 
+	/// <summary>
+	/// Builds the page filled with the current settings. The labels are not in the string table, so
+	/// they are named after the settings they stand for.
+	/// </summary>
+	public override View CreateLayout() {
+		AppHost shell = AppHost.Shell;
+		AppHost.MidiOutputSettings midi = shell.igg;
+		MetronomeSettings metronome = HostController.GetInstance().GetAudioEngine();
+		Func<string, View, View> row = (name, control) => new LinearLayout(Orientation.Horizontal) {
+			Height = -2, MarginTop = 5, Spacing = 5,
+			InitSubViews = new View[] { new Label(Localizer.Localize("#GeneralOptions_" + name)) { Width = 200 }, control }
+		};
+		Func<string, bool, CheckBox> check = (name, value) => new CheckBox(Localizer.Localize("#GeneralOptions_" + name)) { Checked = value };
+		var layout = new LinearLayout(Orientation.Vertical) {
+			Padding = new EdgeInsets(20, -5, 10, 10),
+			InitSubViews = new View[] {
+				row("Theme", themeComboBox = new ComboBox<string> { LoadItems = GetThemeNames().OrderBy(x => x, StringComparer.OrdinalIgnoreCase), FormatItem = FormatterCache.FormatText, Width = 150 }),
+				row("MainWindowScale", mainWindowScaleComboBox = new ScaleComboBox(shell.MainWindowScale)),
+				row("FormsScale", formsScaleComboBox = new ScaleComboBox(shell.FormsScale)),
+				enableDpiScalingCheckBox = check("EnableDpiScaling", shell.DpiMode != DpiMode.Disabled),
+				perScreenDpiCheckBox = check("PerScreenDpi", shell.DpiMode == DpiMode.PerScreen),
+				openGLRenderingCheckBox = check("EnableOpenGLRendering", shell.EnableOpenGLRendering),
+				row("AutoSaveSongs", autoSaveSongsComboBox = new TriStateComboBox { SelectedItem = shell.AutoSaveSongs }),
+				row("AutoSaveSongsFromMidi", autoSaveSongsFromMidiComboBox = new TriStateComboBox { SelectedItem = shell.AutoSaveSongsFromMidi }),
+				row("AutoSaveSongsFromSetList", autoSaveSongsFromSetListComboBox = new TriStateComboBox { SelectedItem = shell.AutoSaveSongsFromSetList }),
+				row("AutoSaveSetLists", autoSaveSetListsComboBox = new TriStateComboBox { SelectedItem = shell.AutoSaveSetLists }),
+				savePreviousVersionsCheckBox = check("SavePreviousVersions", HostController.GetInstance().SavePreviousVersions),
+				row("MetronomeSounds", metronomeSoundsComboBox = new ComboBox<MetronomeSoundsKind> { LoadItems = (MetronomeSoundsKind[])Enum.GetValues(typeof(MetronomeSoundsKind)), FormatItem = FormatterCache.FormatMetronomeSounds, SelectedItem = metronome.MetronomeSoundsKind, SelectionChanged = OnMetronomeSoundsKindChanged, Width = 150 }),
+				row("BeatSound", beatSoundTextField = new TextField { Text = metronome.MetronomeBeatSound, Width = -1 }),
+				browseBeatSoundButton = new Button(Localizer.Localize("#GeneralOptions_Browse")) { Click = BrowseBeatSound, GravityOverride = Gravity.Right },
+				row("MeasureSound", measureSoundTextField = new TextField { Text = metronome.MetronomeMeasureSound, Width = -1 }),
+				browseMeasureSoundButton = new Button(Localizer.Localize("#GeneralOptions_Browse")) { Click = BrowseMeasureSound, GravityOverride = Gravity.Right },
+				row("BaseProgramNumber", baseProgramNumberComboBox = new ComboBox<int> { LoadItems = new[] { 0, 1 }, FormatItem = FormatterCache.FormatBaseProgram, SelectedItem = midi.BaseProgramNumber, Width = 150 }),
+				row("ProgramNumberFormat", programNumberFormatComboBox = new ComboBox<ProgramNumberFormat> { LoadItems = (ProgramNumberFormat[])Enum.GetValues(typeof(ProgramNumberFormat)), FormatItem = FormatterCache.FormatProgramNumber, SelectedItem = midi.ProgramNumberFormat, Width = 150 }),
+				row("RpnFormat", rpnFormatComboBox = new ComboBox<RpnFormat> { LoadItems = (RpnFormat[])Enum.GetValues(typeof(RpnFormat)), FormatItem = FormatterCache.FormatRpn, SelectedItem = midi.RpnFormat, Width = 150 }),
+				row("OctaveOffset", octaveOffsetComboBox = new ComboBox<int> { LoadItems = Enumerable.Range(-1, 4), FormatItem = FormatterCache.FormatOctaveOffset, SelectedItem = midi.OctaveOffset, Width = 150 }),
+			}
+		};
+		themeComboBox.SelectedItem = shell.Theme;
+		mainWindowScaleComboBox.SetScale(shell.MainWindowScale);
+		formsScaleComboBox.SetScale(shell.FormsScale);
+		enableDpiScalingCheckBox.Click = UpdatePerScreenDpiEnabled;
+		UpdatePerScreenDpiEnabled();
+		UpdateCustomSoundControls();
+		return layout;
+	}
+
 	public override void ApplyChanges() {
 		// The old mode is captured first so that iha(true) runs only when the mode actually
 		// changes.

@@ -1090,6 +1090,9 @@ public sealed class HostController
                 }
             }
 
+            // A first run (or an emptied list) gets the default driver and ports
+            GetAudioEngine().EnsureDefaultPorts();
+
             // Upgrade settings written by older builds
             if (GetLastRunBuild() >= 3000 && GetLastRunBuild() <= 3015)
             {
@@ -1533,6 +1536,8 @@ public sealed class HostController
                 s_builtInPlugins.Add(new MidiChannelOption(this));
                 s_builtInPlugins.Add(new MidiChannelDescriptor(this));
                 s_builtInPlugins.Add(new PluginDescriptor2(this));
+                s_builtInPlugins.Add(new ItemSource());
+                s_builtInPlugins.Add(new DefaultBindingSource());
 
                 if (AppInfo.HasEdition(FeatureFlag.SetLists))
                 {
@@ -2212,7 +2217,12 @@ public sealed class HostController
                 m_setListModified();
 
             if (m_currentSetList != null)
+            {
                 m_currentSetList.AddCurrentSongChangedHandler(OnSetListItemChanged);
+                // The set list asks before it switches song: the song is opened, and a failed open
+                // keeps the old song current.
+                m_currentSetList.CanSetCurrent = (kind, song, undoName) => OpenSong(song.GetSongFile(), null);
+            }
 
             using (m_registry.BeginScope())
             {

@@ -15,7 +15,7 @@ internal sealed class JsonObjectMapper
     public List<PropertyAccessor> Members;
     int lastIndex;
 
-    static ThreadSafeCache<Type, JsonObjectMapper> _cache = new ThreadSafeCache<Type, JsonObjectMapper>();
+    static LockedCache<Type, JsonObjectMapper> _cache = new LockedCache<Type, JsonObjectMapper>();
 
     /// <summary>
     /// Members are usually read in their stored order, so starting at the last match usually finds

@@ -1127,7 +1127,9 @@ public sealed partial class MetronomeSettings : IDisposable, SamplingProfiler.IN
     /// </summary>
     public AudioSession CreateDriverInstance(AudioDevice spec)
     {
-        AudioSession session = new AudioSession(_engine, spec);
+        // A multi driver is built from its stored config's enabled devices
+        AudioDriverSetup multi = FindMultiDriverConfig(spec) as AudioDriverSetup;
+        AudioSession session = multi != null ? multi.BuildSession(_engine) : new AudioSession(_engine, spec);
         AudioConfig settings = GetDriverSettings(spec);
         if (settings != null)
         {

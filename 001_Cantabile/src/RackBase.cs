@@ -761,9 +761,9 @@ public abstract class RackBase : IJsonLoading, IJsonLoaded
 					return;
 
 				case ModifiedBehaviour.SignificantChanges:
-					// Sources ranked below ModifiedBehaviour, and any change while a binding is
+					// Sources ranked below SignificantBase, and any change while a binding is
 					// dispatching, are ignored under this setting.
-					if (modifiedSource < ModifySource.ModifiedBehaviour || ParameterBinding.IsDispatching())
+					if (modifiedSource < ModifySource.SignificantBase || ParameterBinding.IsDispatching())
 						return;
 					break;
 

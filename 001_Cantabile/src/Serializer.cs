@@ -359,7 +359,7 @@ internal static partial class Serializer
 
     public static void RegisterReader(Type type, Func<IJsonReader, Type, object> fn)
     {
-        aqu.osh.lsj(type, fn);
+        aqu.osh.Set(type, fn);
     }
 
     public static void RegisterReader<T>(Func<IJsonReader, Type, T> fn)
@@ -379,7 +379,7 @@ internal static partial class Serializer
 
     public static void RegisterFallbackReader(Type type, Action<IJsonReader, object> fn)
     {
-        aqu.osi.lsj(type, fn);
+        aqu.osi.Set(type, fn);
     }
 
     public static void RegisterFallbackReader<T>(Action<IJsonReader, object> fn)
@@ -389,7 +389,7 @@ internal static partial class Serializer
 
     public static void RegisterKeyedReader(Type type, Func<IJsonReader, string, object> fn)
     {
-        aqu.osj.lsj(type, fn);
+        aqu.osj.Set(type, fn);
     }
 
     public static void SetWriterResolver(Func<Type, Action<IJsonWriter, object>> configureWriter)

@@ -8,7 +8,7 @@ internal sealed class SysexEncoderFilter : MidiFilterItem
 	{
 	}
 
-	PatternTable patternTable;
+	BitPatternMatcher patternTable;
 	ChannelInfoControl channelInfo;
 
 	[Configurable("sysexPattern")]
@@ -27,7 +27,7 @@ internal sealed class SysexEncoderFilter : MidiFilterItem
 		{
 			// Every assignment builds a fresh pattern table with the three variables registered
 			// before the pattern is parsed. The table is then handed on through the notify call.
-			patternTable = new PatternTable();
+			patternTable = new BitPatternMatcher();
 			patternTable.AddVariable(StringTable2.cca(-1952103545), 1);
 			patternTable.AddVariable(StringTable2.cca(-1952103490), 2);
 			patternTable.AddVariable(StringTable2.cca(-1952103504), 3);

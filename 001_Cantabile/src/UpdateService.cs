@@ -268,7 +268,7 @@ public sealed class UpdateService : IJsonLoaded
 
         var parameters = new Dictionary<string, string>()
             {
-                {StringTable2.Get(-1951939508), AppInfo.GetCurrentHost()?.LicenseHolder},
+                {StringTable2.Get(-1951939508), AppInfo.GetCurrentHost()?.LicenseHolder ?? string.Empty},
                 {"Platform", GuiKit.Platform.Name},
                 {"Version", AppInfo.GetBuildNumber()},
                 {"ExeType", AppInfo.GetEditionName()}

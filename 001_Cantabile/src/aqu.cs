@@ -19,22 +19,22 @@ internal sealed class aqu : IJsonReader
     public static Func<Type, Func<IJsonReader, Type, object>> osg;
 
     // Registered readers
-    public static ThreadSafeCache<Type, Func<IJsonReader, Type, object>> osh = new ThreadSafeCache<Type, Func<IJsonReader, Type, object>>();
+    public static LockedCache<Type, Func<IJsonReader, Type, object>> osh = new LockedCache<Type, Func<IJsonReader, Type, object>>();
 
     // Registered and resolved into-readers
-    public static ThreadSafeCache<Type, Action<IJsonReader, object>> osi = new ThreadSafeCache<Type, Action<IJsonReader, object>>();
+    public static LockedCache<Type, Action<IJsonReader, object>> osi = new LockedCache<Type, Action<IJsonReader, object>>();
 
     // Keyed readers: given a key of the dictionary (null on the first try) they create the
     // instance to read into, or return null while they need another key
-    public static ThreadSafeCache<Type, Func<IJsonReader, string, object>> osj = new ThreadSafeCache<Type, Func<IJsonReader, string, object>>();
+    public static LockedCache<Type, Func<IJsonReader, string, object>> osj = new LockedCache<Type, Func<IJsonReader, string, object>>();
 
     static aqu()
     {
         Func<IJsonReader, Type, object> literal = (r, t) => r.ReadLiteral(o => Convert.ChangeType(o, t, CultureInfo.InvariantCulture));
         foreach (var t in new[] { typeof(string), typeof(char), typeof(bool), typeof(byte), typeof(sbyte), typeof(short), typeof(ushort), typeof(int), typeof(uint), typeof(long), typeof(ulong), typeof(decimal), typeof(float), typeof(double) })
-            osh.lsj(t, literal);
-        osh.lsj(typeof(DateTime), (r, t) => r.ReadLiteral(o => ReflectionHelpers.FromUnixMilliseconds(Convert.ToInt64(o, CultureInfo.InvariantCulture))));
-        osh.lsj(typeof(byte[]), (r, t) => r.ReadLiteral(o => Convert.FromBase64String((string)o)));
+            osh.Set(t, literal);
+        osh.Set(typeof(DateTime), (r, t) => r.ReadLiteral(o => ReflectionHelpers.FromUnixMilliseconds(Convert.ToInt64(o, CultureInfo.InvariantCulture))));
+        osh.Set(typeof(byte[]), (r, t) => r.ReadLiteral(o => Convert.FromBase64String((string)o)));
     }
 
     JsonReader _tokenizer;

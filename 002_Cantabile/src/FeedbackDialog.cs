@@ -13,6 +13,9 @@ using System.Diagnostics;
 /// </summary>
 public sealed class FeedbackDialog : Dialog
 {
+    // Address the report is uploaded to (a setting, so a run or test can point it elsewhere)
+    public static string UploadUrl { get; set; } = ResourceStrings.byg(-1339223969);
+
     // Path to the crash report file
     string _message;
     bool isException;
@@ -242,7 +245,7 @@ public sealed class FeedbackDialog : Dialog
         {
             WebClient client = new WebClient();
 
-            byte[] b = client.UploadFile(ResourceStrings.byg(-1339223969), ResourceStrings.byg(-1339224202), this._message);
+            byte[] b = client.UploadFile(UploadUrl, ResourceStrings.byg(-1339224202), this._message);
             // Only an exact reply body, after trimming, counts as success. Any other reply is
             // turned into an exception so it is reported like a network error.
             if (Encoding.UTF8.GetString(b).Trim() != ResourceStrings.byg(-1339223661))

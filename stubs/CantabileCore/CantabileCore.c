@@ -41,8 +41,13 @@
  *    GetByteArray 19 / 18 give the current / all programs' values as floats and SetByteArray 22
  *    loads either size back.
  *  - Interop_InsertItem/UpdateItem/RemoveItem/MoveItem keep a list of items per handle; the
- *    AudioDriver_Enum* callbacks get that handle's items (none unless inserted). No audio drivers,
- *    MIDI devices, shell sub-plug-ins or plug-in classes are ever enumerated.
+ *    AudioDriver_Enum*Channels callbacks get that handle's items (none unless inserted).
+ *  - Devices held as plain values: EnumerateAudioDrivers reports one driver (WASAPI, id "standin",
+ *    "Stand-in Output"); every driver handle offers the sample rates 44100, 48000 and the buffer
+ *    sizes 128, 256, 512 (opening any still fails). No MIDI devices, shell sub-plug-ins or plug-in
+ *    classes are enumerated.
+ *  - InjectMidi hands the event at once to the MIDI callback (under 0) of every Endpoint handle:
+ *    there is no graph, so every MIDI monitor hears every injected event.
  * Callbacks are called outside the lock: string callbacks get the stored string or "",
  * Interop_Stop and InjectCallback call theirs at once, the UI-block completion callback runs when
  * the block count returns to zero. Callbacks stored with a method number are kept, never called.
@@ -58,7 +63,7 @@
 #define API __declspec(dllexport)
 #define HBASE 0x10000
 enum { T_INT = 1, T_REAL, T_STR, T_BYTES };
-enum { K_SESSION = 13, K_PLUGIN = -1, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.DriverSession; a plug-in */
+enum { K_SESSION = 13, K_ENDPOINT = 14, K_PLUGIN = -1, K_DRIVER = 0x100, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.DriverSession, .Endpoint; a plug-in; a driver (+ host) */
 
 typedef void (*StrCb)(const wchar_t *);
 typedef void (*IntCb)(int);
@@ -67,12 +72,15 @@ typedef void (*BytesCb)(int, const void *);
 typedef void (*DataCb)(int, const void *, const wchar_t *);
 typedef void (*MacroCb)(const wchar_t *, const wchar_t *);
 typedef void (*VoidCb)(void);
+typedef void (*DriverCb)(int, const wchar_t *, const wchar_t *);
 
 typedef struct { int space, key, type, len; int64_t i; double d; void *p; } Slot; /* p: string or bytes */
 typedef struct { int kind; wchar_t *name; int flag; Slot *slots; int nslots, cslots;
 	intptr_t *items; int nitems, citems; } Obj;
 typedef struct { int32_t Measure; double Beat; } MusicalPosition;
 typedef struct { int32_t MinimumSize, MaximumSize, GranularitySize, PreferredSize; } BufferSizeRange;
+typedef struct { uint32_t Timestamp; uint8_t Status, Data1, Data2, Data3; uint32_t SysExLength; void *SysExData; } MidiEvent;
+typedef void (*MidiCb)(MidiEvent);
 
 static SRWLOCK lk = SRWLOCK_INIT;
 static Obj **objs;
@@ -378,16 +386,14 @@ API void Interop_Stop(intptr_t h, VoidCb cb) { (void)h; if (cb) cb(); }
 API intptr_t AudioDriver_construct(intptr_t owner, int host, const wchar_t *type, const wchar_t *name)
 {
 	(void)owner; (void)type;
-	return make(host, name);
+	return make(K_DRIVER + host, name);
 }
 
-static void enumInts(intptr_t h, IntCb cb)
+static void enumInts(intptr_t h, IntCb cb, const int *v, int n)
 {
-	intptr_t *it;
-	int n = items(h, &it);
-	for (int i = 0; cb && i < n; i++) cb((int)it[i]);
-	free(it);
+	for (int i = 0; cb && objKind(h) >= K_DRIVER && i < n; i++) cb(v[i]);
 }
+static const int rates[] = { 44100, 48000 }, sizes[] = { 128, 256, 512 };
 
 static void enumChannels(intptr_t h, ChanCb cb)
 {
@@ -399,12 +405,12 @@ static void enumChannels(intptr_t h, ChanCb cb)
 
 API void AudioDriver_EnumInputChannels(intptr_t h, ChanCb cb) { enumChannels(h, cb); }
 API void AudioDriver_EnumOutputChannels(intptr_t h, ChanCb cb) { enumChannels(h, cb); }
-API void AudioDriver_EnumSampleRates(intptr_t h, IntCb cb) { enumInts(h, cb); }
-API void AudioDriver_EnumBufferSizes(intptr_t h, IntCb cb) { enumInts(h, cb); }
+API void AudioDriver_EnumSampleRates(intptr_t h, IntCb cb) { enumInts(h, cb, rates, 2); }
+API void AudioDriver_EnumBufferSizes(intptr_t h, IntCb cb) { enumInts(h, cb, sizes, 3); }
 API void AudioDriver_EnableChannel(intptr_t h, BOOL input, int channel, BOOL enable) { (void)h; (void)input; (void)channel; (void)enable; }
 API void AudioDriver_GetBufferSizeRange(intptr_t h, int rate, BufferSizeRange *r) { (void)h; (void)rate; if (r) memset(r, 0, sizeof *r); }
 API void BufferSyncTestDriver_Drive(intptr_t h, BOOL synced, int64_t samples) { (void)h; (void)synced; (void)samples; }
-API void EnumerateAudioDrivers(void *cb) { (void)cb; }
+API void EnumerateAudioDrivers(DriverCb cb) { if (cb) cb(3 /* AudioDriverHost.WASAPIOut */, L"standin", L"Stand-in Output"); }
 API void EnumerateMidiInDevices(StrCb cb) { (void)cb; }
 API void EnumerateMidiOutDevices(StrCb cb) { (void)cb; }
 
@@ -550,7 +556,20 @@ API void BlobRelease(void *p)
 	if (b && b->magic == BLOB_MAGIC && InterlockedDecrement(&b->refs) == 0) { b->magic = 0; free(b); }
 }
 
-API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, void *ev) { (void)h; (void)target; (void)flag; (void)ev; }
+API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, const MidiEvent *ev)
+{
+	(void)h; (void)target; (void)flag;
+	MidiCb *cbs = NULL;
+	int n = 0, cap = 0;
+	LOCK();
+	for (size_t i = 0; ev && i < nobjs; i++) {
+		Slot *s = objs[i] && objs[i]->kind == K_ENDPOINT ? find(objs[i], 0, 0, T_INT) : NULL;
+		if (s && s->i && (cbs = grow(cbs, &cap, n + 1, sizeof(MidiCb))) && n < cap) cbs[n++] = (MidiCb)(intptr_t)s->i;
+	}
+	UNLOCK();
+	for (int i = 0; i < n; i++) cbs[i](*ev);
+	free(cbs);
+}
 API void InjectCallback(intptr_t h, uint32_t time, BOOL flag, VoidCb cb) { (void)h; (void)time; (void)flag; if (cb) cb(); }
 
 #define TICKS_PER_BEAT 960
