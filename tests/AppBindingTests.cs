@@ -370,4 +370,63 @@ public class AppBindingTests
 			}
 		});
 	}
+
+	[Fact]
+	public void CustomButtonsAddItemOpensTheMidiControlDialogAndAddsTheEditedButton()
+	{
+		Ui.Run(() =>
+		{
+			var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
+			var panel = workspace.GetMeterPanel();
+			var buttons = typeof(CustomButtonsPanel).GetProperty("Buttons", BindingFlags.NonPublic | BindingFlags.Instance);
+			var old = (System.Collections.Generic.List<CustomButtonsPanel.CustomButton>)buttons.GetValue(panel);
+			int before = old.Count;
+			// The controller bar's context menu outside any button: its first item adds a button through the dialog.
+			var menu = (Menu)typeof(CustomButtonsPanel).GetMethod("BuildContextMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(panel, new object[] { null });
+			Exception error = null;
+			PostedCallback.Invoke(() =>
+			{
+				var d = Window.AllWindows.OfType<MidiControlEditDialog>().SingleOrDefault(w => w.IsModal);
+				if (d == null)
+					return;
+				try
+				{
+					((GuiKit.Forms.TextField)Field(d, "m_editTip")).Text = "W3 tip";
+					((GuiKit.Forms.TextField)Field(d, "m_editCaption")).Text = "W3 cap";
+					// Picking "Midi Controller" in the command list, as the user's selection raises it.
+					var mapping = Field(d, "m_comboMapping");
+					var items = (System.Collections.IEnumerable)mapping.GetType().GetProperty("Items").GetValue(mapping);
+					var controller = items.Cast<object>().Single(x => x != null && x.GetType().Name == "MidiEventItem"
+						&& (MidiControllerEventKind)x.GetType().GetMethod("GetEventKind").Invoke(x, null) == MidiControllerEventKind.Controller);
+					mapping.GetType().GetProperty("SelectedItem").SetValue(mapping, controller);
+					mapping.GetType().GetMethod("OnSelectionChanged").Invoke(mapping, null);
+					((GuiKit.Forms.ComboBox<CustomButtonsPanel.CustomButtonStyle>)Field(d, "m_comboControlType")).SelectedItem = CustomButtonsPanel.CustomButtonStyle.ToggleButton;
+					((GuiKit.Forms.IntegerField)Field(d, "m_editChannel")).Value = 5;
+					((GuiKit.Forms.IntegerField)Field(d, "m_editController")).Value = 20;
+					((GuiKit.Forms.IntegerField)Field(d, "m_editValueMin")).Value = 10;
+					((GuiKit.Forms.IntegerField)Field(d, "m_editValueMax")).Value = 100;
+				}
+				catch (Exception x) { error = x; d.EndModal(false); return; }
+				d.OnOK();
+			});
+			((MenuItem)menu.Items[0]).PerformClick();
+			menu.Dispose();
+			if (error != null)
+				throw error;
+			var list = (System.Collections.Generic.List<CustomButtonsPanel.CustomButton>)buttons.GetValue(panel);
+			var b = list.Except(old).Single();
+			try
+			{
+				Assert.Equal(before + 1, list.Count);
+				Assert.Equal(("W3 tip", "W3 cap", (string)null), (b.TipText, b.CaptionText, b.Command));
+				// The channel is shown 1..16 and stored zero-based.
+				Assert.Equal((MidiControllerEventKind.Controller, 4, 20, 10, 100, CustomButtonsPanel.CustomButtonStyle.ToggleButton),
+					(b.MidiEventKind, b.MidiChannel, b.MidiController, b.MidiValueMin, b.MidiValueMax, b.InteractionStyle));
+			}
+			finally
+			{
+				b.RemoveFromSuperview();
+			}
+		});
+	}
 }

@@ -51,8 +51,8 @@ public sealed class MidiControlEditDialog : Dialog
 						m_comboMapping = new ComboBox<ActionItem>()
 						{
 							Width = 260,
-							LoadItems = itemlist,
 							FormatItem = (x) => x == null ? Localizer.Localize("<No Midi Mapping>") : x.DisplayText(),
+							LoadItems = itemlist,
 							SelectionChanged = OnChangeMapping,
 						},
 
