@@ -215,7 +215,7 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 		var layout = new LinearLayout(Orientation.Vertical) {
 			Padding = new EdgeInsets(20, -5, 10, 10),
 			InitSubViews = new View[] {
-				row("Theme", themeComboBox = new ComboBox<string> { LoadItems = GetThemeNames().OrderBy(x => x, StringComparer.OrdinalIgnoreCase), FormatItem = FormatterCache.FormatText, Width = 150 }),
+				row("Theme", themeComboBox = new ComboBox<string> { FormatItem = FormatterCache.FormatText, LoadItems = GetThemeNames().OrderBy(x => x, StringComparer.OrdinalIgnoreCase), Width = 150 }),
 				row("MainWindowScale", mainWindowScaleComboBox = new ScaleComboBox(shell.MainWindowScale)),
 				row("FormsScale", formsScaleComboBox = new ScaleComboBox(shell.FormsScale)),
 				enableDpiScalingCheckBox = check("EnableDpiScaling", shell.DpiMode != DpiMode.Disabled),
@@ -226,15 +226,15 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 				row("AutoSaveSongsFromSetList", autoSaveSongsFromSetListComboBox = new TriStateComboBox { SelectedItem = shell.AutoSaveSongsFromSetList }),
 				row("AutoSaveSetLists", autoSaveSetListsComboBox = new TriStateComboBox { SelectedItem = shell.AutoSaveSetLists }),
 				savePreviousVersionsCheckBox = check("SavePreviousVersions", HostController.GetInstance().SavePreviousVersions),
-				row("MetronomeSounds", metronomeSoundsComboBox = new ComboBox<MetronomeSoundsKind> { LoadItems = (MetronomeSoundsKind[])Enum.GetValues(typeof(MetronomeSoundsKind)), FormatItem = FormatterCache.FormatMetronomeSounds, SelectedItem = metronome.MetronomeSoundsKind, SelectionChanged = OnMetronomeSoundsKindChanged, Width = 150 }),
+				row("MetronomeSounds", metronomeSoundsComboBox = new ComboBox<MetronomeSoundsKind> { FormatItem = FormatterCache.FormatMetronomeSounds, LoadItems = (MetronomeSoundsKind[])Enum.GetValues(typeof(MetronomeSoundsKind)), SelectedItem = metronome.MetronomeSoundsKind, SelectionChanged = OnMetronomeSoundsKindChanged, Width = 150 }),
 				row("BeatSound", beatSoundTextField = new TextField { Text = metronome.MetronomeBeatSound, Width = -1 }),
 				browseBeatSoundButton = new Button(Localizer.Localize("#GeneralOptions_Browse")) { Click = BrowseBeatSound, GravityOverride = Gravity.Right },
 				row("MeasureSound", measureSoundTextField = new TextField { Text = metronome.MetronomeMeasureSound, Width = -1 }),
 				browseMeasureSoundButton = new Button(Localizer.Localize("#GeneralOptions_Browse")) { Click = BrowseMeasureSound, GravityOverride = Gravity.Right },
-				row("BaseProgramNumber", baseProgramNumberComboBox = new ComboBox<int> { LoadItems = new[] { 0, 1 }, FormatItem = FormatterCache.FormatBaseProgram, SelectedItem = midi.BaseProgramNumber, Width = 150 }),
-				row("ProgramNumberFormat", programNumberFormatComboBox = new ComboBox<ProgramNumberFormat> { LoadItems = (ProgramNumberFormat[])Enum.GetValues(typeof(ProgramNumberFormat)), FormatItem = FormatterCache.FormatProgramNumber, SelectedItem = midi.ProgramNumberFormat, Width = 150 }),
-				row("RpnFormat", rpnFormatComboBox = new ComboBox<RpnFormat> { LoadItems = (RpnFormat[])Enum.GetValues(typeof(RpnFormat)), FormatItem = FormatterCache.FormatRpn, SelectedItem = midi.RpnFormat, Width = 150 }),
-				row("OctaveOffset", octaveOffsetComboBox = new ComboBox<int> { LoadItems = Enumerable.Range(-1, 4), FormatItem = FormatterCache.FormatOctaveOffset, SelectedItem = midi.OctaveOffset, Width = 150 }),
+				row("BaseProgramNumber", baseProgramNumberComboBox = new ComboBox<int> { FormatItem = FormatterCache.FormatBaseProgram, LoadItems = new[] { 0, 1 }, SelectedItem = midi.BaseProgramNumber, Width = 150 }),
+				row("ProgramNumberFormat", programNumberFormatComboBox = new ComboBox<ProgramNumberFormat> { FormatItem = FormatterCache.FormatProgramNumber, LoadItems = (ProgramNumberFormat[])Enum.GetValues(typeof(ProgramNumberFormat)), SelectedItem = midi.ProgramNumberFormat, Width = 150 }),
+				row("RpnFormat", rpnFormatComboBox = new ComboBox<RpnFormat> { FormatItem = FormatterCache.FormatRpn, LoadItems = (RpnFormat[])Enum.GetValues(typeof(RpnFormat)), SelectedItem = midi.RpnFormat, Width = 150 }),
+				row("OctaveOffset", octaveOffsetComboBox = new ComboBox<int> { FormatItem = FormatterCache.FormatOctaveOffset, LoadItems = Enumerable.Range(-1, 4), SelectedItem = midi.OctaveOffset, Width = 150 }),
 			}
 		};
 		themeComboBox.SelectedItem = shell.Theme;
