@@ -34,7 +34,7 @@ public class AppAudioTests
 			host.StartAudio();
 			Assert.Single(errors);
 			Assert.True(first.Enabled && !dup.Enabled);
-			// The stand-in holds no null driver: the engine's open fails, and Start undoes what it built.
+			// The stand-in opens no device: the engine's open fails, and Start undoes what it built.
 			engine.AudioDriverSpec = engine.ListDriverSpecs().First(x => x.GetDeviceType() == AudioDriverHost.Null);
 			host.StartAudio();
 			Assert.Equal(2, errors.Count);
@@ -50,42 +50,6 @@ public class AppAudioTests
 		{
 			host.ErrorReported = shown;
 			engine.AudioOutputPorts.RemoveAll(x => x == first || x == dup);
-			engine.AudioDriverSpec = saved;
-		}
-	}
-
-	[Fact]
-	public void StartAudioOnTheStandInDriverRunsTheEngineUntilDeactivated()
-	{
-		var host = AppStart.Host;
-		var engine = host.GetAudioEngine();
-		var saved = engine.AudioDriverSpec;
-		var errors = new List<string>();
-		var shown = host.ErrorReported;
-		host.ErrorReported = errors.Add;
-		try
-		{
-			host.Deactivate();
-			// The stand-in's own driver opens as a session with no device.
-			engine.AudioDriverSpec = engine.ListDriverSpecs().First(x => x.GetId() == "standin");
-			host.StartAudio();
-			Assert.Empty(errors);
-			Assert.True(engine.IsRunning());
-			Assert.NotNull(engine.GetMainGraph());
-			var session = engine.GetAudioCore().GetHostPlugin();
-			Assert.Equal((double)session.GetBufferSize() / session.GetSampleRate(), engine.GetAudioCore().GetTotalCapacity(), 9);
-			host.RestartAudio();
-			Assert.True(engine.IsRunning());
-			Assert.Empty(errors);
-			host.Deactivate();
-			Assert.False(engine.IsRunning());
-			Assert.Null(engine.GetMainGraph());
-			Assert.Equal(0, engine.GetAudioCore().GetTotalCapacity());
-		}
-		finally
-		{
-			host.Deactivate();
-			host.ErrorReported = shown;
 			engine.AudioDriverSpec = saved;
 		}
 	}

@@ -44,9 +44,7 @@
  *    AudioDriver_Enum*Channels callbacks get that handle's items (none unless inserted).
  *  - Devices held as plain values: EnumerateAudioDrivers reports one driver (WASAPI, id "standin",
  *    "Stand-in Output"); every driver handle offers the sample rates 44100, 48000 and the buffer
- *    sizes 128, 256, 512. An engine (HandleKind.AudioHost) whose driver (5) is that one opens (0, 2) as a
- *    session with no device, which answers its sample rate (5) and buffer size (7) with the ones set
- *    (3, 6), else 44100 / 256; any other driver fails to open. No MIDI devices, shell sub-plug-ins or plug-in
+ *    sizes 128, 256, 512 (opening any still fails). No MIDI devices, shell sub-plug-ins or plug-in
  *    classes are enumerated.
  *  - InjectMidi hands the event at once to the MIDI callback (under 0) of every Endpoint handle:
  *    there is no graph, so every MIDI monitor hears every injected event.
@@ -65,7 +63,7 @@
 #define API __declspec(dllexport)
 #define HBASE 0x10000
 enum { T_INT = 1, T_REAL, T_STR, T_BYTES };
-enum { K_HOST = 4, K_SESSION = 13, K_ENDPOINT = 14, K_PLUGIN = -1, K_DRIVER = 0x100, K_STANDIN = 0x200, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.AudioHost, .DriverSession, .Endpoint; a plug-in; a driver (+ host); the stand-in's own driver */
+enum { K_SESSION = 13, K_ENDPOINT = 14, K_PLUGIN = -1, K_DRIVER = 0x100, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.DriverSession, .Endpoint; a plug-in; a driver (+ host) */
 
 typedef void (*StrCb)(const wchar_t *);
 typedef void (*IntCb)(int);
@@ -237,9 +235,6 @@ API unsigned char Interop_SetByteArray(intptr_t h, int m, int len, const void *d
 
 API intptr_t Interop_invoke(intptr_t h, int m)
 {
-	int k = objKind(h);
-	if (k == K_HOST && (m == 0 || m == 2)) return objKind(Interop_invoke(h, 5)) == K_STANDIN;
-	if (k == K_STANDIN && (m == 5 || m == 7)) { intptr_t v = Interop_invoke(h, m == 5 ? 3 : 6); return v ? v : m == 5 ? 44100 : 256; }
 	LOCK();
 	Slot *s = find(get(h), 0, m, T_INT);
 	intptr_t r = s ? (intptr_t)s->i : 0;
@@ -390,8 +385,8 @@ API void Interop_Stop(intptr_t h, VoidCb cb) { (void)h; if (cb) cb(); }
 
 API intptr_t AudioDriver_construct(intptr_t owner, int host, const wchar_t *type, const wchar_t *name)
 {
-	(void)owner;
-	return make(host == 3 && type && !wcscmp(type, L"standin") ? K_STANDIN : K_DRIVER + host, name);
+	(void)owner; (void)type;
+	return make(K_DRIVER + host, name);
 }
 
 static void enumInts(intptr_t h, IntCb cb, const int *v, int n)
