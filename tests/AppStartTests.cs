@@ -227,14 +227,11 @@ public class AppStartTests
 		}
 	});
 
-	[Fact]
-	public void HostErrorsAreShownInAMessageBox() => Ui.Run(() =>
+	/// <summary>
+	/// A started timer that confirms each native message box once it is up, handing on its text.
+	/// </summary>
+	static GuiKit.Timer ConfirmMessageBoxes(Action<string> shown)
 	{
-		AppStart.Shell();
-		string path = Path.Combine(AppStart.Host.GetDataFolder(), "broken.song");
-		File.WriteAllText(path, "not a song");
-		string shown = null;
-		// Confirms the message box once it is up, keeping its text.
 		var timer = new GuiKit.Timer(0.2, t =>
 		{
 			var active = Win32.GetActiveWindow();
@@ -242,10 +239,21 @@ public class AppStartTests
 				return;
 			var text = new System.Text.StringBuilder(256);
 			Win32.GetWindowText(Win32.GetDlgItem(active, 0xFFFF), text, text.Capacity);
-			shown = text.ToString();
+			shown(text.ToString());
 			Win32.PostMessage(active, 0x0111, (IntPtr)1, IntPtr.Zero);
 		});
 		timer.Start();
+		return timer;
+	}
+
+	[Fact]
+	public void HostErrorsAreShownInAMessageBox() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		string path = Path.Combine(AppStart.Host.GetDataFolder(), "broken.song");
+		File.WriteAllText(path, "not a song");
+		string shown = null;
+		var timer = ConfirmMessageBoxes(text => shown = text);
 		try { Assert.False(AppStart.Host.OpenSong(path, null)); }
 		finally { timer.Dispose(); File.Delete(path); }
 		Assert.Equal(StringTable2.Get(-1952064403), shown);
@@ -257,17 +265,7 @@ public class AppStartTests
 		AppStart.Shell();
 		var dialog = new ApplicationOptionsDialog(typeof(PreferencesPage), false);
 		string shown = null;
-		var timer = new GuiKit.Timer(0.2, t =>
-		{
-			var active = Win32.GetActiveWindow();
-			if (active == IntPtr.Zero || Win32.GetClassName(active) != "#32770")
-				return;
-			var text = new System.Text.StringBuilder(256);
-			Win32.GetWindowText(Win32.GetDlgItem(active, 0xFFFF), text, text.Capacity);
-			shown = text.ToString();
-			Win32.PostMessage(active, 0x0111, (IntPtr)1, IntPtr.Zero);
-		});
-		timer.Start();
+		var timer = ConfirmMessageBoxes(text => shown = text);
 		try
 		{
 			var page = dialog.Pages.OfType<PreferencesPage>().Single();

@@ -456,9 +456,9 @@ public sealed class AppHost : Window, Application.ICloseListener
     [Command("File.NewPreUnit")]
     void OnFileNewFromRack()
     {
-        var dlg = new FileDialog { LoadFileTypes = new[] { Localizer.Localize(Strings.RackFilePattern), Constants.RackFileExtension }, Directory = HostController.GetInstance().GetRacksFolder() };
-        if (dlg.PromptOpen())
-            HostController.GetInstance().TryInsertSong(dlg.FileName);
+        var file = RackEditorView.PromptOpenRackFile();
+        if (file != null)
+            HostController.GetInstance().TryInsertSong(file);
     }
 
     /// <summary>

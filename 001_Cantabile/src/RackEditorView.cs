@@ -662,7 +662,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 		InsertRack(dlg.BuildFilePath());
 	}
 
-	private String PromptOpenRackFile()
+	internal static String PromptOpenRackFile()
 	{
 		// Prompt for file
 		FileDialog rackPrompt = new FileDialog()
