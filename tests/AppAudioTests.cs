@@ -402,6 +402,7 @@ public class AppAudioTests
 		var heard = new List<MidiMessage>();
 		var monitor = new EndpointNode();
 		monitor.SetHandler(heard.Add);
+		monitor.SetTarget(port.GetInputBindings());
 		// The engine's start attaches its MIDI inputs, a sender per device; the stand-in opens no
 		// device, so the default input is attached the way Start does it.
 		port.Attach(engine, null);

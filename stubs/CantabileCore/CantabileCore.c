@@ -46,8 +46,10 @@
  *    "Stand-in Output"); every driver handle offers the sample rates 44100, 48000 and the buffer
  *    sizes 128, 256, 512 (opening any still fails). No MIDI devices, shell sub-plug-ins or plug-in
  *    classes are enumerated.
- *  - InjectMidi hands the event at once to the MIDI callback (under 0) of every Endpoint handle:
- *    there is no graph, so every MIDI monitor hears every injected event.
+ *  - InjectMidi hands the event at once to the MIDI callback (under 0) of every Endpoint handle
+ *    that was given a target (under 1): there is no graph, so every monitor that listens to
+ *    something hears every injected event. Attachment handles read back as 0, so a cleared
+ *    target is not told from a set one.
  * Callbacks are called outside the lock: string callbacks get the stored string or "",
  * Interop_Stop and InjectCallback call theirs at once, the UI-block completion callback runs when
  * the block count returns to zero. Callbacks stored with a method number are kept, never called.
@@ -564,7 +566,8 @@ API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, const MidiEvent *ev)
 	LOCK();
 	for (size_t i = 0; ev && i < nobjs; i++) {
 		Slot *s = objs[i] && objs[i]->kind == K_ENDPOINT ? find(objs[i], 0, 0, T_INT) : NULL;
-		if (s && s->i && (cbs = grow(cbs, &cap, n + 1, sizeof(MidiCb))) && n < cap) cbs[n++] = (MidiCb)(intptr_t)s->i;
+		Slot *t = s ? find(objs[i], 0, 1, T_INT) : NULL;
+		if (s && s->i && t && (cbs = grow(cbs, &cap, n + 1, sizeof(MidiCb))) && n < cap) cbs[n++] = (MidiCb)(intptr_t)s->i;
 	}
 	UNLOCK();
 	for (int i = 0; i < n; i++) cbs[i](*ev);
