@@ -105,7 +105,7 @@ public sealed class ControllerSettingsDialog : Dialog, ChannelListPanel.IPanelOp
 
     public Type GetItemType()
     {
-        return typeof(MidiBindingSource);
+        return typeof(MidiEndpoint);
     }
 
     private ChannelListPanel m_panel;

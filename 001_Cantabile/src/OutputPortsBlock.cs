@@ -63,7 +63,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         var rack = GetContainer() as Rack;
         if (rack != null)
         {
-            return rack.GetMidiPorts().FirstOrDefault(x => x.IsInput && x.Describe() == matchToken.Substring(9));
+            return rack.GetMidiPorts().FirstOrDefault(x => x.IsInput && x.Describe() == matchToken.Substring(22));
         }
 
         return null;
@@ -104,7 +104,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         var rack = GetContainer() as Rack;
         if (rack != null)
         {
-            return rack.GetAudioPorts().FirstOrDefault(x => x.IsInput && x.Describe() == matchToken.Substring(9));
+            return rack.GetAudioPorts().FirstOrDefault(x => x.IsInput && x.Describe() == matchToken.Substring(22));
         }
 
         return null;
@@ -186,7 +186,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (portName.StartsWith("__CANTABILE_INTERNAL__"))
             {
-                var track = (MidiInputTrack)FindByName(GetPortNamesRack().MidiInputPorts, portName.Substring(9));
+                var track = (MidiInputTrack)FindByName(GetPortNamesRack().MidiInputPorts, portName.Substring(22));
                 if (track != null)
                     return track.GetMainSet();
             }
@@ -256,7 +256,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (portName.StartsWith("__CANTABILE_INTERNAL__"))
             {
-                var node = (MidiRouterNode)FindByName(GetPortNamesRack().AudioInputPorts, portName.Substring(9));
+                var node = (MidiRouterNode)FindByName(GetPortNamesRack().AudioInputPorts, portName.Substring(22));
                 if (node != null)
                     return node.GetOutputBus();
             }
@@ -291,7 +291,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (portName != null && portName.StartsWith("__CANTABILE_INTERNAL__"))
             {
-                var loopback = (MidiInputTrack)FindByName(GetPortNamesRack().MidiInputPorts, portName.Substring(9));
+                var loopback = (MidiInputTrack)FindByName(GetPortNamesRack().MidiInputPorts, portName.Substring(22));
                 if (loopback != null)
                     return "__CANTABILE_INTERNAL__" + loopback.Name;
             }
@@ -321,7 +321,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         {
             if (portName.StartsWith("__CANTABILE_INTERNAL__"))
             {
-                var loopback = (MidiRouterNode)FindByName(GetPortNamesRack().AudioInputPorts, portName.Substring(9));
+                var loopback = (MidiRouterNode)FindByName(GetPortNamesRack().AudioInputPorts, portName.Substring(22));
                 if (loopback != null)
                     return "__CANTABILE_INTERNAL__" + loopback.Name;
             }
@@ -339,7 +339,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
     public override string FormatPortDisplayName(string portName)
     {
         if (portName != null && portName.StartsWith("__CANTABILE_INTERNAL__"))
-            return string.Format(Localizer.Localize("- {0}"), portName.Substring(9));
+            return string.Format(Localizer.Localize("- {0}"), portName.Substring(22));
 
         return string.Format(Localizer.Localize("Output {0}"), portName);
     }
@@ -347,7 +347,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
     public override string FormatPortCaption(string portName)
     {
         if (portName != null && portName.StartsWith("__CANTABILE_INTERNAL__"))
-            return string.Format(Localizer.Localize("- {0}"), portName.Substring(9));
+            return string.Format(Localizer.Localize("- {0}"), portName.Substring(22));
 
         return string.Format(Localizer.Localize("Output {0}"), portName);
     }

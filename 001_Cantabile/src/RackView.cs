@@ -49,7 +49,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 	private MenuButton notesButton;
 
 	/// <summary>
-	/// The two run-mode commands are routed here, not through the dispatcher, by
+	/// The two port commands are routed here, not through the dispatcher, by
 	/// IProvideCommandTarget.GetCommandTarget.
 	/// </summary>
 	private PortsCommandHandler portsHandler = new PortsCommandHandler();
@@ -190,7 +190,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 	{
 		// Only these two names leave this view; every other command name goes to the
 		// attribute-driven dispatcher.
-		if (name == "edit.runModeRunning" || name == "edit.runModeSuspended")
+		if (name == "edit.audioPorts" || name == "edit.midiPorts")
 		{
 			return portsHandler.GetCommandTarget();
 		}
