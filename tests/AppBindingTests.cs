@@ -131,7 +131,7 @@ public class AppBindingTests
 			var sources = new IBindingSource[] { new SurfaceBindings(host), new ScriptDescriptor(), new SurfaceBinding(host), new TransposeController(host),
 				new MetronomeController(host), new TransportBindings(host), host.GetExtensionManager(), new BindingSourceProvider(host), new MidiChannelOption(host),
 				new MidiChannelDescriptor(host), new PluginDescriptor2(host), new ItemSource(), new DefaultBindingSource(), new SelectionBindingProvider(host),
-				new BindingProvider(host), new RecorderBindings(host) };
+				new BindingProvider(host), new RecorderBindings(host), new ProjectPanel(host) };
 			Assert.Equal(sources.Length, sources.Select(s => s.__nd289ea480e73ac87b084f36e()).Distinct().Count());
 			Assert.Same(host.GetExtensionManager(), Assert.Single(sources, s => s.__n7b1c92a38126d36a3ff79155()));
 			foreach (var s in sources)
@@ -418,6 +418,8 @@ public class AppBindingTests
 			try
 			{
 				Assert.Equal(before + 1, list.Count);
+				// It lands after the existing buttons, before the bar's trailing spacer.
+				Assert.Same(b, list.Last());
 				Assert.Equal(("W3 tip", "W3 cap", (string)null), (b.TipText, b.CaptionText, b.Command));
 				// The channel is shown 1..16 and stored zero-based.
 				Assert.Equal((MidiControllerEventKind.Controller, 4, 20, 10, 100, CustomButtonsPanel.CustomButtonStyle.ToggleButton),
@@ -426,6 +428,146 @@ public class AppBindingTests
 			finally
 			{
 				b.RemoveFromSuperview();
+			}
+		});
+	}
+
+	[Fact]
+	public void ControllerBarButtonsAreSavedWithTheSettingsAndLoadedBack()
+	{
+		Ui.Run(() =>
+		{
+			var host = AppStart.Host;
+			var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
+			var panel = workspace.GetMeterPanel();
+			var property = typeof(CustomButtonsPanel).GetProperty("Buttons", BindingFlags.NonPublic | BindingFlags.Instance);
+			System.Collections.Generic.List<CustomButtonsPanel.CustomButton> Buttons() => (System.Collections.Generic.List<CustomButtonsPanel.CustomButton>)property.GetValue(panel);
+			var first = Buttons()[0];
+			string caption = first.CaptionText;
+			int count = Buttons().Count;
+			var data = host.GetSettingsData();
+			var kept = new System.Collections.Generic.Dictionary<string, object>(data);
+			// The settings file is put back as it was, so later starts load what they loaded before.
+			string file = host.GetSettingsFilePath();
+			byte[] before = File.Exists(file) ? File.ReadAllBytes(file) : null;
+			try
+			{
+				first.CaptionText = "W3 saved";
+				host.SaveSettings();
+				var saved = Serializer.Load<System.Collections.Generic.Dictionary<string, object>>(file, SerializeOptions.None);
+				first.CaptionText = "W3 changed";
+				// As the next start loads the settings file: the bar's buttons are replaced by the saved ones.
+				data.Clear();
+				data[Messages.CustomButtonsPersistKey] = saved[Messages.CustomButtonsPersistKey];
+				host.LoadSettings();
+				var loaded = Buttons();
+				Assert.Equal(count, loaded.Count);
+				Assert.NotSame(first, loaded[0]);
+				Assert.Equal("W3 saved", loaded[0].CaptionText);
+				// The trailing spacer is still the last view of the bar.
+				Assert.IsNotType<CustomButtonsPanel.CustomButton>(((GuiKit.Composited.View)Field(panel, "buttonsSplitter")).SubViews.Last());
+			}
+			finally
+			{
+				Buttons()[0].CaptionText = caption;
+				if (before != null)
+					File.WriteAllBytes(file, before);
+				else
+					File.Delete(file);
+				data.Clear();
+				foreach (var entry in kept)
+					data[entry.Key] = entry.Value;
+			}
+		});
+	}
+
+	[Fact]
+	public void KeyBindingIsHeardUnderTheKeyItsHotKeyNames()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			// A binding from the keystroke source, its key as the binding row's hot-key dialog writes it.
+			var keys = host.GetExtensionManager();
+			BindingPoint press = ((BindingSource)keys).__nc6135a8a190dc6da04dde951(true, false).First();
+			var binding = new ParameterBinding();
+			host.GetCurrentSong().GetMidiAssignments().InsertBinding(null, -1, binding);
+			binding.SetSourceObject(((IBindingSource)keys).__nd289ea480e73ac87b084f36e());
+			binding.SetSourceBindingPointName(press.Name);
+			binding.SetSourceParameter("Ctrl+F5");
+			int triggered = 0;
+			binding.AddStateChangedListener(on => triggered++);
+			// Behind the Bindings edition check, Bind hands the keystroke source the binding under its key text.
+			((IKeystrokeBinding)keys).AddListener(press.Id, binding.GetSourceParameter(), binding);
+			try
+			{
+				// The key the shell sees, numbered as its shortcuts are: only Ctrl+F5 reaches the binding.
+				Assert.False(keys.TriggerBinding(press.Id, ShortcutKey.TokenOf(new Key { KeyCode = 0x74 })));
+				Assert.True(keys.TriggerBinding(press.Id, ShortcutKey.TokenOf(new Key { KeyCode = 0x74, Modifiers = KeyModifiers.Control })));
+				Assert.Equal(1, triggered);
+			}
+			finally
+			{
+				((IKeystrokeBinding)keys).RemoveListener(binding);
+				host.NewSong();
+			}
+		});
+	}
+
+	[Fact]
+	public void StatesSourceRequestsTheSongsStateAndTheShellTakesItUp()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			try
+			{
+				var song = host.GetCurrentSong();
+				var first = song.AddState("W3 first", -1, null, false, false);
+				var second = song.AddState("W3 second", -1, null, false, false);
+				Assert.Same(second, song.GetCurrentState());
+				// The song-states source as EnumeratePlugins builds it behind the States edition; a binding sets its
+				// "select by index" point (16, the even one of its pair: asked at once) to 0.
+				var states = (IBindingTarget)new ProjectPanel(host);
+				states.__n65a3c93ce8406ce44ad137a2(16, 0, 0, 0);
+				// While the request is outstanding the source reports the requested state.
+				Assert.Equal(0f, states.__n21ff4eb60e60b9be9ee6a447(16));
+				// The shell takes the request up when the UI is next idle; unlicensed, the change itself then stops at
+				// the RackStates edition check.
+				Assert.True(Ui.Pump(() => states.__n21ff4eb60e60b9be9ee6a447(16) == 1f));
+				Assert.Same(second, song.GetCurrentState());
+			}
+			finally
+			{
+				host.NewSong();
+			}
+		});
+	}
+
+	[Fact]
+	public void MetronomeFlashSwitchReachesTheShellsTempoFlash()
+	{
+		Ui.Run(() =>
+		{
+			var flash = AppStart.Shell().igh;
+			var host = AppStart.Host;
+			host.NewSong();
+			bool was = flash.GetFlashingEnabled();
+			var metronome = (IBindingTarget)new MetronomeController(host);
+			try
+			{
+				// The metronome source's "flash the tempo" switch (17), as a binding sets it and reads it back.
+				metronome.__n65a3c93ce8406ce44ad137a2(17, was ? 0f : 1f, 0, 0);
+				Assert.Equal(!was, flash.GetFlashingEnabled());
+				Assert.Equal(was ? 0f : 1f, metronome.__n21ff4eb60e60b9be9ee6a447(17));
+			}
+			finally
+			{
+				flash.SetFlashingEnabled(was);
 			}
 		});
 	}

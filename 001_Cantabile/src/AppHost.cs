@@ -85,6 +85,12 @@ public sealed class AppHost : Window, Application.ICloseListener
         host.ProcessRequested = () => UiDispatcher.BeginInvoke(host.ProcessPendingActions);
         // Errors the host meets (failed loads and saves) are shown to the user.
         host.ErrorReported = MessageBox.Error;
+        // Key bindings name their key as the hot-key field writes it; the shortcut token numbers it.
+        host.NameToIndexResolver = ShortcutKey.ParseKeyToToken;
+        // A song or state asked for at once runs when the UI is next idle; a later request replaces it.
+        host.FileRequested = (title, name) => UiDispatcher.BeginInvoke(host.InvokeDeferredAction);
+        // The metronome's flash switches (MetronomeController) reach the shell's tempo flash.
+        host.ControllerLink = _tempoFlash;
         host.RegisterPersistedObject(SettingsKey, this);
         host.RegisterPersistedObject("updates", UpdateService.Instance = new UpdateService());
         host.AddSessionChangedHandler(OnSessionChanged);
@@ -489,6 +495,60 @@ public sealed class AppHost : Window, Application.ICloseListener
         var setList = HostController.GetInstance().GetCurrentSetList();
         if (setList != null)
             setList.SelectOffset(ItemActionKind.User, string.Equals(command, "File.OpenNext", StringComparison.OrdinalIgnoreCase) ? 1 : -1, true, HostController.GetInstance().WrapAtEndOfSetList, StringTable2.cca(-1952057536));
+    }
+
+    /// <summary>
+    /// The transpose button of the song's input-ports row (TrackStripView) opens the shared
+    /// transpose window of the current song.
+    /// </summary>
+    [Command("EditTranspose")]
+    void OnEditTranspose()
+    {
+        TransposeDialog.ShowShared();
+    }
+
+    /// <summary>
+    /// The record button of the transport strip (TransportBar2) starts or stops a recording, as
+    /// the recorder's binding point does; its context menu turns auto-record on or off.
+    /// </summary>
+    [Command("Recorder.Record")]
+    void OnRecord()
+    {
+        var recorder = HostController.GetInstance().GetAutosaveService();
+        if (recorder.IsRecording())
+            recorder.StopAutoRecord();
+        else
+            recorder.TryStartAutoRecord();
+    }
+
+    [Command("Recorder.ToggleAutoRecord")]
+    void OnToggleAutoRecord()
+    {
+        var recorder = HostController.GetInstance().GetAutosaveService();
+        recorder.EnableAutoRecord = !recorder.EnableAutoRecord;
+    }
+
+    /// <summary>
+    /// The play, pause and stop buttons of the transport strip drive the engine's transport as the
+    /// transport binding points their tags name do: Play, Stop (a pause) and Rewind.
+    /// </summary>
+    [Command("Transport.Play")]
+    void OnTransportPlay() => HostController.GetInstance().GetAudioEngine().GetTransport()?.Play();
+
+    [Command("Transport.Pause")]
+    void OnTransportPause() => HostController.GetInstance().GetAudioEngine().GetTransport()?.Stop();
+
+    [Command("Transport.Stop")]
+    void OnTransportStop() => HostController.GetInstance().GetAudioEngine().GetTransport()?.Rewind();
+
+    // The strip's metronome button turns the current song's metronome sounds on or off, as the
+    // metronome binding's Toggle point does.
+    [Command("Metronome.Toggle")]
+    void OnToggleMetronome()
+    {
+        var song = HostController.GetInstance().GetCurrentSong();
+        if (song != null)
+            song.Metronome.SetSoundsEnabled(!song.Metronome.GetSoundsEnabled());
     }
 
     #endregion

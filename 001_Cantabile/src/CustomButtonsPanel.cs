@@ -252,6 +252,10 @@ public sealed class CustomButtonsPanel : Splitter
                 MidiValueMax = 127,
             });
         }
+        // The trailing spacer the Buttons setter keeps after loaded buttons is kept after the
+        // defaults too; the buttons and areas are saved and restored under the persist key.
+        buttonsSplitter.SubViews.Add(new View() { Width = -1 });
+        HostController.GetInstance().RegisterPersistedObject(Messages.CustomButtonsPersistKey, this);
 
         tickManager = AppHost.Shell.igh;
         // The flash controller calls back on every state change so the tap button background

@@ -394,8 +394,8 @@ public sealed class HostController
         m_audioEngine = new MetronomeSettings();
         // Restart and transport handlers are attached before anything else can start the engine,
         // so no early event is missed.
-        m_audioEngine.GetAudioCore().AddReadyHandler(OnRestartRequested);
-        m_audioEngine.GetAudioCore().AddUpdateHandler(OnRestartNeeded);
+        m_audioEngine.AddRestartRequestedHandler(OnRestartRequested);
+        m_audioEngine.AddRestartNeededHandler(OnRestartNeeded);
         m_audioEngine.AddTransportChangedHandler(OnTransportChanged);
         m_audioEngine.AddTransportResetHandler(OnTransportChanged);
         m_audioEngine.GetAudioCore().GetBufferManager().SampleCompleted = OnProfilerSample;

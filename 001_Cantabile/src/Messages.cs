@@ -1,5 +1,6 @@
 /// <summary>
-/// Named messages, tooltips and image names of the metronome and transport toolbars.
+/// Named messages, tooltips and image names of the metronome and transport toolbars (and the
+/// controller bar's persist key).
 /// The program's own text is not part of this source tree, so each member answers with text
 /// made from its name alone: the same name always gives the same text.
 /// </summary>
@@ -13,6 +14,7 @@ public static class Messages
     public static string Apply => Text("Apply");
     public static string AudioInput => Text("AudioInput");
     public static string AudioOutput => Text("AudioOutput");
+    public static string CustomButtonsPersistKey => Text("CustomButtonsPersistKey");
     public static string EditMenuBeat => Text("EditMenuBeat");
     public static string ErrorInvalidTimeSignature => Text("ErrorInvalidTimeSignature");
     public static string ErrorTimeSignatureNotValid => Text("ErrorTimeSignatureNotValid");

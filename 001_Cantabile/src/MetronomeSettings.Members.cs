@@ -35,6 +35,28 @@ public sealed partial class MetronomeSettings
         RemoveClockSourceChangedHandler(a);
     }
 
+    // The driver's restart notices. The engine's ready and update lists cannot carry them: AudioEngine.SetRouteNode
+    // fires both on every clock-source change, that is on every song activation. Start hands the running session's
+    // change notice (the driver's own report) on as a restart request; nothing in the engine reports a needed restart.
+    Action _restartRequested;
+    Action _restartNeeded;
+
+    public void AddRestartRequestedHandler(Action a)
+    {
+        _restartRequested += a;
+    }
+
+    public void AddRestartNeededHandler(Action a)
+    {
+        _restartNeeded += a;
+    }
+
+    void OnDriverChanged()
+    {
+        if (_restartRequested != null)
+            _restartRequested();
+    }
+
     // Dropouts counted by the profiler figures
     public uint GetDropoutCount()
     {

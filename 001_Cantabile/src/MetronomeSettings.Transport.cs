@@ -9,10 +9,10 @@ public sealed partial class MetronomeSettings
     bool _metronomeRunningHooked;
     EngineTimeline _timeline;
 
-    // The metronome sounds are switched on
+    // The metronome sounds are switched on (the song's metronome sets the player's highlight from its sounds flag)
     public bool IsMetronomeEnabled()
     {
-        return _metronome.GetActive();
+        return _metronome.GetHighlighted();
     }
 
     // Called with true when the metronome starts ticking (enabled and the transport playing) and

@@ -711,6 +711,7 @@ public sealed partial class MetronomeSettings : IDisposable, SamplingProfiler.IN
 
             // Get the driver
             AudioSession session = GetAudioCore().GetHostPlugin();
+            session.Changed += OnDriverChanged;
 
             // Disable all input/output channels
             int i;

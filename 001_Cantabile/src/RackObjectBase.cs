@@ -97,10 +97,11 @@ public abstract class RackObjectBase : RoutableObject
         base.Disable();
     }
 
-    public override void OnAfterLoad()
+    // The scheduler's unwire step after Disable, on every deactivation: the next Enable builds afresh
+    public override void OnSaving()
     {
         ClearBindings();
-        base.OnAfterLoad();
+        base.OnSaving();
     }
 
     // Build the bindings to the engine ports (subclasses build theirs, then call the base)

@@ -19,7 +19,7 @@
  *    (0 = success where the C# reads a status, "not done" where it tests for non-zero).
  *    Both Interop_InvokePtr forms land here: the IntPtr form stores the value; the
  *    "out NativeResult" form stores the address and writes nothing, so the caller's struct keeps
- *    its default value.
+ *    its default value (except a metronome's transport, below).
  *  - Interop_invoke(h, m) returns the integer value (bool 0/1, int, int64, pointer, handle,
  *    callback) stored under m, else 0. Only m: in the C# a no-argument call next to a setter is
  *    an action or another query (ChannelLink sets 12 = buffer size, reads 13 = pending sync).
@@ -44,15 +44,23 @@
  *    AudioDriver_Enum*Channels callbacks get that handle's items (none unless inserted).
  *  - Devices held as plain values: EnumerateAudioDrivers reports one driver (WASAPI, id "standin",
  *    "Stand-in Output"); every driver handle offers the sample rates 44100, 48000 and the buffer
- *    sizes 128, 256, 512 (opening any still fails). No MIDI devices, shell sub-plug-ins or plug-in
+ *    sizes 128, 256, 512. An engine (HandleKind.AudioHost) whose driver (5) is that one opens (0, 2) as a
+ *    session with no device, which answers its sample rate (5) and buffer size (7) with the ones set
+ *    (3, 6), else 44100 / 256; any other driver fails to open. No MIDI devices, shell sub-plug-ins or plug-in
  *    classes are enumerated.
+ *  - A transport (HandleKind.HostTransport) that belongs to an owner (14) is attached to a bridge (12).
+ *    Play (0), Pause (1) and Rewind (3) set its state (4) to playing, paused or stopped and call its
+ *    transport callback (11). Its position is not kept. One owned by a grid size (the song's metronome)
+ *    answers its time info (10, the "out NativeResult" form) with the owner's tempo (1) and time
+ *    signature (0: numerator << 16 | denominator), at position 0.
  *  - InjectMidi hands the event at once to the MIDI callback (under 0) of every Endpoint handle
  *    that was given a target (under 1): there is no graph, so every monitor that listens to
  *    something hears every injected event. Attachment handles read back as 0, so a cleared
  *    target is not told from a set one.
  * Callbacks are called outside the lock: string callbacks get the stored string or "",
  * Interop_Stop and InjectCallback call theirs at once, the UI-block completion callback runs when
- * the block count returns to zero. Callbacks stored with a method number are kept, never called.
+ * the block count returns to zero. Callbacks stored with a method number are kept, never called,
+ * except a transport's (above).
  * The log (SetLogFileName) is written to that file as UTF-8.
  */
 #define _WIN32_WINNT 0x0601
@@ -65,7 +73,7 @@
 #define API __declspec(dllexport)
 #define HBASE 0x10000
 enum { T_INT = 1, T_REAL, T_STR, T_BYTES };
-enum { K_SESSION = 13, K_ENDPOINT = 14, K_PLUGIN = -1, K_DRIVER = 0x100, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.DriverSession, .Endpoint; a plug-in; a driver (+ host) */
+enum { K_HOST = 4, K_SESSION = 13, K_ENDPOINT = 14, K_GRIDSIZE = 16, K_TRANSPORT = 18, K_PLUGIN = -1, K_DRIVER = 0x100, K_STANDIN = 0x200, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.AudioHost, .DriverSession, .Endpoint, .GridSize, .HostTransport; a plug-in; a driver (+ host); the stand-in's own driver */
 
 typedef void (*StrCb)(const wchar_t *);
 typedef void (*IntCb)(int);
@@ -195,6 +203,7 @@ static int plugBytes(intptr_t h, int m, BytesCb cb);
 static int plugLoad(intptr_t h, int m, int len, const void *data);
 static intptr_t sessionOp(intptr_t h, int m, const wchar_t *v);
 static int objKind(intptr_t h);
+API intptr_t Interop_invoke(intptr_t h, int m);
 static float plugParam(intptr_t h, int prog, int i);
 static int plugInt(intptr_t h, int m);
 
@@ -216,7 +225,16 @@ API intptr_t Interop_InvokeInt64(intptr_t h, int m, int64_t v) { return put(h, 0
 API intptr_t Interop_InvokeFloat(intptr_t h, int m, float v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
 API intptr_t Interop_InvokeDouble(intptr_t h, int m, double v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
 API intptr_t Interop_InvokeObject(intptr_t h, int m, intptr_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
-API intptr_t Interop_InvokePtr(intptr_t h, int m, intptr_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
+API intptr_t Interop_InvokePtr(intptr_t h, int m, intptr_t v)
+{
+	intptr_t owner = objKind(h) == K_TRANSPORT && m == 10 && v ? Interop_invoke(h, 14) : 0;
+	if (objKind(owner) == K_GRIDSIZE) { /* the "out NativeResult" form: time info from the owning grid size */
+		struct { double ppq, barStart, tempo; int64_t sample; int num, den, bar; } t = { 0, 0, (double)Interop_invoke(owner, 1), 0, (int)(Interop_invoke(owner, 0) >> 16), (int)(Interop_invoke(owner, 0) & 0xFFFF), 0 };
+		memcpy((void *)v, &t, sizeof t);
+		return 0;
+	}
+	return put(h, 0, m, T_INT, v, 0, NULL, 0);
+}
 API intptr_t Interop_InvokeString(intptr_t h, int m, const wchar_t *v)
 {
 	if (objKind(h) == K_SESSION && (m == 0 || m == 2)) return sessionOp(h, m, v);
@@ -237,6 +255,16 @@ API unsigned char Interop_SetByteArray(intptr_t h, int m, int len, const void *d
 
 API intptr_t Interop_invoke(intptr_t h, int m)
 {
+	int k = objKind(h);
+	if (k == K_HOST && (m == 0 || m == 2)) return objKind(Interop_invoke(h, 5)) == K_STANDIN;
+	if (k == K_STANDIN && (m == 5 || m == 7)) { intptr_t v = Interop_invoke(h, m == 5 ? 3 : 6); return v ? v : m == 5 ? 44100 : 256; }
+	if (k == K_TRANSPORT && m == 12) return Interop_invoke(h, 14) != 0;
+	if (k == K_TRANSPORT && (m == 0 || m == 1 || m == 3)) {
+		put(h, 0, 4, T_INT, m == 0 ? 1 : m == 1 ? 2 : 0, 0, NULL, 0);
+		VoidCb cb = (VoidCb)Interop_invoke(h, 11);
+		if (cb) cb();
+		return 0;
+	}
 	LOCK();
 	Slot *s = find(get(h), 0, m, T_INT);
 	intptr_t r = s ? (intptr_t)s->i : 0;
@@ -387,8 +415,8 @@ API void Interop_Stop(intptr_t h, VoidCb cb) { (void)h; if (cb) cb(); }
 
 API intptr_t AudioDriver_construct(intptr_t owner, int host, const wchar_t *type, const wchar_t *name)
 {
-	(void)owner; (void)type;
-	return make(K_DRIVER + host, name);
+	(void)owner;
+	return make(host == 3 && type && !wcscmp(type, L"standin") ? K_STANDIN : K_DRIVER + host, name);
 }
 
 static void enumInts(intptr_t h, IntCb cb, const int *v, int n)

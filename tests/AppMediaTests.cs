@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GuiKit;
+using Xunit;
+
+namespace Tests;
+
+// Issue 6: the media player's playlist editor, the recordings panel, the profiler window, the quick controller
+// and the current song's transpose window, through the program's own classes with no running engine.
+public class AppMediaTests
+{
+	// A command as the rack area (the song's RackEditorView) runs it from its menus, showing the current song.
+	static void RackCommand(string command)
+	{
+		AppStart.Shell().ihx().psk(AppStart.Host.GetCurrentSong());
+		var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
+		Assert.True(workspace.GetSidebarPanel().GetCommandTarget(command).ExecuteCommand(command, null));
+	}
+
+	static SongSettings MediaFile(string name) { var f = new SongSettings(); f.SetTrackName(name); return f; }
+
+	[Fact]
+	public void PlaylistEditorCommitsItsCopyOnlyWithUniqueNames() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		try
+		{
+			RackCommand("insert.mediaPlayer");
+			var player = host.GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().Single();
+			player.AddFiles(new[] { MediaFile("a"), MediaFile("b") });
+			// Unlicensed, the player row's edit.showEditor stops at the edition check: the test starts behind it
+			// with the dialog that command opens.
+			using var dlg = new MediaPlaylistDialog(player);
+			var list = ((GuiKit.Forms.View)dlg.Content).AllSubViews().OfType<GuiKit.Forms.ListView<SongSettings>>().Single();
+			list.Items.Add(MediaFile("a"));
+			Assert.ThrowsAny<Exception>(() => dlg.ApplyChanges());
+			Assert.Equal(2, player.FileCount);
+			list.Items[2].SetTrackName("c");
+			list.Items.RemoveAt(0);
+			dlg.ApplyChanges();
+			Assert.Equal(new[] { "b", "c" }, player.GetFiles().Select(f => f.GetTrackName()));
+		}
+		finally
+		{
+			host.NewSong();
+		}
+	});
+
+	[Fact]
+	public void RecordingsPanelDeletesUnpinnedTakesAndClearsTheList() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var recorder = AppStart.Host.GetAutosaveService();
+		string saved = recorder.Location, dir = Directory.CreateTempSubdirectory("takes").FullName;
+		SampleEntry kept = new() { Name = "kept", Pinned = true }, loose = new() { Name = "loose" };
+		try
+		{
+			recorder.Location = dir;
+			File.WriteAllText(Path.Combine(dir, "kept.ant"), "x");
+			File.WriteAllText(Path.Combine(dir, "loose.ant"), "x");
+			recorder.GetRecordings().AddRange(new[] { kept, loose });
+			// The recordings tab needs the LivePlus edition: the test starts behind the check with its panel.
+			IProvideCommandTarget panel = new RecordingListView();
+			Func<string, bool> run = id => panel.GetCommandTarget(id).ExecuteCommand(id, null);
+			Assert.True(run("recordings|edit.deleteUnpinned"));
+			Assert.Equal(new[] { kept }, recorder.GetRecordings());
+			Assert.Equal(new[] { "kept.ant" }, Directory.GetFiles(dir).Select(Path.GetFileName));
+			Assert.Equal(CommandState.Disabled, panel.GetCommandTarget("x").GetCommandState("recordings|edit.deleteUnpinned"));
+			Assert.True(run("recordings|edit.clearList"));
+			Assert.Empty(recorder.GetRecordings());
+			// Clearing the list leaves the takes on disk.
+			Assert.Single(Directory.GetFiles(dir));
+		}
+		finally
+		{
+			recorder.GetRecordings().RemoveAll(x => x == kept || x == loose);
+			recorder.Location = saved;
+			Directory.Delete(dir, true);
+		}
+	});
+
+	[Fact]
+	public void RecordButtonTogglesAutoRecordFromItsMenuAndStartsNothingUnlicensed() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var recorder = AppStart.Host.GetAutosaveService();
+		var record = ((WorkspaceLayout)shell.Content).GetTrackList().AllSubViews(false).OfType<CommandButton>().Single(b => b.label == RecorderBindings.DisplayName);
+		bool auto = recorder.EnableAutoRecord;
+		int changes = 0;
+		Action changed = () => changes++;
+		recorder.AddAutoRecordChangedHandler(changed);
+		try
+		{
+			// The button's context menu item runs its command through the shell.
+			Assert.True(shell.igy().ExecuteCommand("Recorder.ToggleAutoRecord", null));
+			Assert.Equal((!auto, 1), (recorder.EnableAutoRecord, changes));
+			// A click asks the recorder (the command is handled); without the Recording edition it starts nothing.
+			record.OnClick();
+			Assert.NotEqual((CommandState)0, shell.igy().GetCommandState("Recorder.Record"));
+			Assert.False(recorder.IsRecording());
+		}
+		finally
+		{
+			recorder.RemoveAutoRecordChangedHandler(changed);
+			recorder.EnableAutoRecord = auto;
+		}
+	});
+
+	[Fact]
+	public void ProfilerWindowIsSinglePausesItsLiveSessionAndClosesForGood() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ProfilerWindow.ShowWindow();
+		ProfilerWindow.ShowWindow();
+		var window = Window.AllWindows.OfType<ProfilerWindow>().Single();
+		try
+		{
+			var live = Assert.IsType<SnapshotProxy>(window.GetSession());
+			var target = window.GetCommandTarget();
+			Assert.True(target.ExecuteCommand("profilerWindow.paused", null));
+			Assert.True(live.IsFrozen());
+			Assert.Equal(CommandState.Checked, target.GetCommandState("profilerWindow.paused"));
+			// Closing lets go of the session; a later opening builds a new window on a new live session.
+			target.ExecuteCommand("profilerWindow.close", null);
+			Assert.False(window.Visible);
+			Assert.Null(window.GetSession());
+			ProfilerWindow.ShowWindow();
+			var again = Window.AllWindows.OfType<ProfilerWindow>().Single(w => w.Visible);
+			Assert.NotSame(window, again);
+			Assert.False(((SnapshotProxy)again.GetSession()).IsFrozen());
+		}
+		finally
+		{
+			ProfilerWindow.CloseWindow();
+			foreach (var w in Window.AllWindows.OfType<ProfilerWindow>())
+				w.Dispose();
+		}
+	});
+
+	[Fact]
+	public void QuickControllerSetsItsChannelAndReportsThatNoPortTakesTestMidi() => Ui.Run(() =>
+	{
+		var qc = AppStart.Shell().QuickController;
+		var engine = AppStart.Host.GetAudioEngine();
+		var log = new List<(string, LogLevel)>();
+		Action<string, LogLevel> heard = (m, l) => log.Add((m, l));
+		engine.AddLogHandler(heard);
+		// Unlicensed, typing stops at the quick controller's edition check: the test starts behind it with the
+		// typed text in place.
+		var typed = typeof(QuickController).GetField("_currentValue", BindingFlags.NonPublic | BindingFlags.Instance);
+		int channel = qc.GetMidiChannel();
+		try
+		{
+			typed.SetValue(qc, "5");
+			qc.RunCommand(QuickController.Command.SetMidiChannel);
+			Assert.Equal(4, qc.GetMidiChannel());
+			Assert.Equal(LogLevel.Notice, log.Single().Item2);
+			// The engine is not running, so no MIDI sender is found: a note is refused with an error.
+			typed.SetValue(qc, "60");
+			qc.RunCommand(QuickController.Command.SendNoteOn);
+			Assert.Equal((ExeResources.NoActualMidiPort, LogLevel.Error), log.Last());
+		}
+		finally
+		{
+			engine.RemoveLogHandler(heard);
+			typed.SetValue(qc, string.Empty);
+			qc.SetMidiChannel2(channel);
+		}
+	});
+
+	[Fact]
+	public void SongTransposeButtonOpensTheTransposeWindowOfTheCurrentSong() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		var song = host.GetCurrentSong();
+		try
+		{
+			// The song's input-ports row, as the track tree makes it; its transpose button runs this.
+			var row = new TrackStripView();
+			row.BindTrack(song.GetFirstEntryPoint());
+			row.ExecuteTrackCommand();
+			var dlg = Window.AllWindows.OfType<TransposeDialog>().Single();
+			var field = ((GuiKit.Forms.View)dlg.Content).AllSubViews().OfType<IntegerSpinnerField>().Single();
+			field.OnSpinnerClick(1);
+			Assert.Equal(1, song.GetFirstEntryPoint().Transpose);
+			song.GetFirstEntryPoint().Transpose = -3;
+			Assert.Equal(-3, field.GetIntValue());
+		}
+		finally
+		{
+			TransposeDialog.CloseShared();
+			host.NewSong();
+		}
+	});
+
+	[Fact]
+	public void SongGainAndTransposePointsWriteTheCurrentSongAndNotifyItsChanges() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		try
+		{
+			// The song's gain and transpose binding source, as HostController lists it among its built-in sources.
+			var points = new TransposeController(host);
+			var notified = new List<int>();
+			points.Updater.KeyNotified += notified.Add;
+			const int OutputGain = 0, InputGain = 1, NextOctave = 6, Transpose = 8;
+			points.__n65a3c93ce8406ce44ad137a2(InputGain, 0.5f, 0, 0);
+			points.__n65a3c93ce8406ce44ad137a2(OutputGain, 0.25f, 0, 0);
+			points.__n65a3c93ce8406ce44ad137a2(Transpose, 4.6f, 0, 0);
+			points.__n65a3c93ce8406ce44ad137a2(NextOctave, 1, 0, 0);
+			var song = host.GetCurrentSong();
+			Assert.Equal((0.5f, 0.25f, 12), (song.GetFirstEntryPoint().GetInputGain(), song.GetFirstOutput().GetOutputGain(), song.GetFirstEntryPoint().Transpose));
+			Assert.Equal(12f, points.__n21ff4eb60e60b9be9ee6a447(Transpose));
+			Assert.Equal(new[] { InputGain, OutputGain, Transpose, Transpose }, notified);
+		}
+		finally
+		{
+			host.NewSong();
+		}
+	});
+}
