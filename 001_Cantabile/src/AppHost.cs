@@ -551,6 +551,26 @@ public sealed class AppHost : Window, Application.ICloseListener
             song.Metronome.SetSoundsEnabled(!song.Metronome.GetSoundsEnabled());
     }
 
+    // The strip's input levels button opens the side panel on its monitor tab, whose rows meter
+    // the monitored ports; its console button shows or hides the trace console.
+    [Command("View.ShowInputLevels")]
+    void OnShowInputLevels()
+    {
+        SetSidePanelVisible(true);
+        SetSidePanelActiveTab(SidePanelTab.Monitor);
+    }
+
+    [Command("View.ToggleConsole")]
+    void OnToggleConsole() => ToggleTracePanel(false);
+
+    // The tap tempo button's menu: a tap (as a click on the button) and the tempo settings, the
+    // metronome toolbar with its tempo and time-signature presets.
+    [Command("Tempo.Tap")]
+    void OnTapTempo() => _tempoFlash.ApplyTapTempo();
+
+    [Command("Tempo.Settings")]
+    void OnTempoSettings() => SetMetronomeVisible(true);
+
     #endregion
 
     #region Commands and shortcuts
@@ -746,6 +766,7 @@ public sealed class AppHost : Window, Application.ICloseListener
         {
             _traceVisible = AllocConsole();
         }
+        GetWorkspace().GetTrackList().SetMonitorChecked(_traceVisible);
     }
 
     [DllImport("kernel32.dll")]
