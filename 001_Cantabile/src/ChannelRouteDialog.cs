@@ -34,6 +34,7 @@ internal sealed partial class ChannelRouteDialog : GuiKit.Dialog
 		route.MixLevel = 1.0f;
 		_routeList.Items.Add(route);
 		_routeList.SelectedIndex = _routeList.Items.Count - 1;
+		_routeList.SelectionChanged();
 	}
 
 	void RemoveRoute()
@@ -45,6 +46,7 @@ internal sealed partial class ChannelRouteDialog : GuiKit.Dialog
 			// Reselecting the old index moves the selection to the next row; after the last row is
 			// removed the index is past the end.
 			_routeList.SelectedIndex = index;
+			_routeList.SelectionChanged();
 		}
 	}
 

@@ -41,11 +41,14 @@
  *    GetByteArray 19 / 18 give the current / all programs' values as floats and SetByteArray 22
  *    loads either size back.
  *  - Interop_InsertItem/UpdateItem/RemoveItem/MoveItem keep a list of items per handle; the
- *    AudioDriver_Enum*Channels callbacks get that handle's items (none unless inserted).
+ *    AudioDriver_Enum*Channels callbacks of any other driver than the stand-in's own get that
+ *    handle's items (none unless inserted), unnamed, indexed from 0.
  *  - Devices held as plain values: EnumerateAudioDrivers reports one driver (WASAPI, id "standin",
  *    "Stand-in Output"); every driver handle offers the sample rates 44100, 48000 and the buffer
- *    sizes 128, 256, 512. An engine (HandleKind.AudioHost) whose driver (5) is that one opens (0, 2) as a
- *    session with no device, which answers its sample rate (5) and buffer size (7) with the ones set
+ *    sizes 128, 256, 512. The stand-in's own driver has two input channels (0 "In 1", 1 "In 2") and
+ *    two output channels (0 "Out 1", 1 "Out 2"); AudioDriver_EnableChannel keeps nothing. An engine
+ *    (HandleKind.AudioHost) whose driver (5) is the stand-in's opens (0, 2) as a session with no
+ *    device, which answers its sample rate (5) and buffer size (7) with the ones set
  *    (3, 6), else 44100 / 256; any other driver fails to open. No MIDI devices, shell sub-plug-ins or plug-in
  *    classes are enumerated.
  *  - A transport (HandleKind.HostTransport) that belongs to an owner (14) is attached to a bridge (12).
@@ -425,16 +428,19 @@ static void enumInts(intptr_t h, IntCb cb, const int *v, int n)
 }
 static const int rates[] = { 44100, 48000 }, sizes[] = { 128, 256, 512 };
 
-static void enumChannels(intptr_t h, ChanCb cb)
+static const wchar_t *const standinChannels[2][2] = { { L"In 1", L"In 2" }, { L"Out 1", L"Out 2" } };
+
+static void enumChannels(intptr_t h, ChanCb cb, int output)
 {
-	intptr_t *it;
-	int n = items(h, &it);
+	intptr_t *it = NULL;
+	int n = objKind(h) == K_STANDIN ? 0 : items(h, &it);
 	for (int i = 0; cb && i < n; i++) cb(i, L"");
 	free(it);
+	for (int i = 0; cb && objKind(h) == K_STANDIN && i < 2; i++) cb(i, standinChannels[output][i]);
 }
 
-API void AudioDriver_EnumInputChannels(intptr_t h, ChanCb cb) { enumChannels(h, cb); }
-API void AudioDriver_EnumOutputChannels(intptr_t h, ChanCb cb) { enumChannels(h, cb); }
+API void AudioDriver_EnumInputChannels(intptr_t h, ChanCb cb) { enumChannels(h, cb, 0); }
+API void AudioDriver_EnumOutputChannels(intptr_t h, ChanCb cb) { enumChannels(h, cb, 1); }
 API void AudioDriver_EnumSampleRates(intptr_t h, IntCb cb) { enumInts(h, cb, rates, 2); }
 API void AudioDriver_EnumBufferSizes(intptr_t h, IntCb cb) { enumInts(h, cb, sizes, 3); }
 API void AudioDriver_EnableChannel(intptr_t h, BOOL input, int channel, BOOL enable) { (void)h; (void)input; (void)channel; (void)enable; }
