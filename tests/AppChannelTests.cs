@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using GuiKit;
 using Xunit;
+using static Tests.AppRoutingTests;
 
 namespace Tests;
 
@@ -13,37 +14,12 @@ namespace Tests;
 // the stand-in's driver (inputs "In 1", "In 2"; outputs "Out 1", "Out 2").
 public class AppChannelTests
 {
-	const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
-	static object Field(object target, string name) => target.GetType().GetField(name, Private).GetValue(target);
-
-	static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Private).Invoke(target, args);
-
-	static List<object> Rows(object list) => ((IEnumerable)list.GetType().GetProperty("Items").GetValue(list)).Cast<object>().ToList();
-
 	// Selects the row of a port's channel in the page's list.
 	static object SelectChannel(object list, string port, string channel)
 	{
 		var row = Rows(list).Single(x => x.GetType().Name == "ChannelRow" && ((ConfigurationBase)Field(x, "<Channel>k__BackingField")).Name == channel && ((IChannelCollection)Field(Field(x, "<Group>k__BackingField"), "<Data>k__BackingField")).Name == port);
-		list.GetType().GetProperty("SelectedIndex").SetValue(list, Rows(list).IndexOf(row));
+		Select(list, Rows(list).IndexOf(row));
 		return row;
-	}
-
-	static System.Runtime.CompilerServices.StrongBox<Exception> WhenModal<T>(Action<T> act) where T : Dialog
-	{
-		var error = new System.Runtime.CompilerServices.StrongBox<Exception>();
-		Timer timer = null;
-		timer = new Timer(0.05, t =>
-		{
-			var dlg = Window.AllWindows.OfType<T>().LastOrDefault();
-			if (dlg == null || !dlg.IsModal)
-				return;
-			timer.Stop();
-			try { act(dlg); dlg.ApplyChanges(); dlg.EndModal(true); }
-			catch (Exception x) { error.Value = x; dlg.EndModal(false); }
-		});
-		timer.Start();
-		return error;
 	}
 
 	// Runs act on the audio ports page with the stand-in's driver chosen, the engine's ports holding

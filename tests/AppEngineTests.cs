@@ -13,7 +13,7 @@ public class AppEngineTests
 {
 	// Runs the body on the UI thread with a new song and the engine started on the stand-in's driver; then stops the
 	// engine and puts the driver, the error sink and (when there was none) the absence of a song back as found.
-	static void Running(Action<HostController, MetronomeSettings> body) => Ui.Run(() =>
+	static void Running(Action<HostController, MetronomeSettings> body, int errorsReported = 0) => Ui.Run(() =>
 	{
 		AppStart.Shell();
 		var host = AppStart.Host;
@@ -31,7 +31,7 @@ public class AppEngineTests
 			host.StartAudio();
 			Assert.True(engine.IsRunning());
 			body(host, engine);
-			Assert.Empty(errors);
+			Assert.Equal(errorsReported, errors.Count);
 		}
 		finally
 		{
@@ -136,4 +136,20 @@ public class AppEngineTests
 			timeline.RemoveTimeSignatureChanged(signature);
 		}
 	});
+
+	[Fact]
+	public void DriverChangeStopsTheEngineOnlyWhenTheLastSuspensionEnds() => Running((host, engine) =>
+	{
+		// The callback that the session hands the driver; the stand-in's driver never calls it.
+		var changed = (Action)typeof(AudioSession).GetField("nativeCallback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(engine.GetAudioCore().GetHostPlugin());
+		host.SetSuspended(true);
+		host.SetSuspended(true);
+		changed();
+		changed();
+		host.SetSuspended(false);
+		Assert.True(engine.IsRunning());
+		// The held-back restart runs once, when nothing holds a suspension: the engine stops and the user is told.
+		host.SetSuspended(false);
+		Assert.False(engine.IsRunning());
+	}, errorsReported: 1);
 }

@@ -12,20 +12,42 @@ namespace Tests;
 // panel, the routing graph's routes and faders, through the program's own pages, dialogs and commands.
 public class AppRoutingTests
 {
-	const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+	internal const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
-	static object Field(object target, string name) => target.GetType().GetField(name, Private).GetValue(target);
+	internal static object Field(object target, string name) => target.GetType().GetField(name, Private).GetValue(target);
 
-	static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Private).Invoke(target, args);
+	internal static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method, Private).Invoke(target, args);
 
 	// The rows of a panel's list view.
-	static List<object> Rows(object list) => ((IEnumerable)list.GetType().GetProperty("Items").GetValue(list)).Cast<object>().ToList();
+	internal static List<object> Rows(object list) => ((IEnumerable)list.GetType().GetProperty("Items").GetValue(list)).Cast<object>().ToList();
 
-	static void Select(object list, int index) => list.GetType().GetProperty("SelectedIndex").SetValue(list, index);
+	internal static void Select(object list, int index) => list.GetType().GetProperty("SelectedIndex").SetValue(list, index);
+
+	// Saves the current song to file, closes it and opens it again.
+	static void Reopen(HostController host, string file)
+	{
+		Assert.True(host.RenameCurrentSong(file, false));
+		host.CloseCurrentSong();
+		Assert.True(host.OpenSong(file, null));
+	}
+
+	// As the routing tree's "add route" footer makes it: from an audio port of the song's inputs to a port of its outputs.
+	static AudioRouteObject RouteToOutputs(SongProject song, string port)
+	{
+		var inputs = song.GetFirstEntryPoint();
+		var outputs = song.GetObjects().OfType<OutputPortsBlock>().Single();
+		var route = new AudioRouteObject();
+		route.SetPortName(inputs.GetBackupPorts(true).First());
+		song.MoveRoute(inputs, route, -1);
+		route.SetTargetKind(outputs.GetKind());
+		route.SetTargetName(outputs.ReadName());
+		route.SetPluginName(port);
+		return route;
+	}
 
 	// Runs act on the dialog of type T once its DoModal is running, then confirms it as OK does
 	// (an error is handed back instead of shown in a message box).
-	static System.Runtime.CompilerServices.StrongBox<Exception> WhenModal<T>(Action<T> act) where T : Dialog
+	internal static System.Runtime.CompilerServices.StrongBox<Exception> WhenModal<T>(Action<T> act) where T : Dialog
 	{
 		var error = new System.Runtime.CompilerServices.StrongBox<Exception>();
 		Timer timer = null;
@@ -226,15 +248,8 @@ public class AppRoutingTests
 			try
 			{
 				var song = host.GetCurrentSong();
-				var inputs = song.GetFirstEntryPoint();
 				var outputs = song.GetObjects().OfType<OutputPortsBlock>().Single();
-				// As the routing tree's "add route" footer makes it: from an audio port of the environment's inputs.
-				var route = new AudioRouteObject();
-				route.SetPortName(inputs.GetBackupPorts(true).First());
-				song.MoveRoute(inputs, route, -1);
-				route.SetTargetKind(outputs.GetKind());
-				route.SetTargetName(outputs.ReadName());
-				route.SetPluginName(outputs.GetAuxiliaryPorts(true).First());
+				var route = RouteToOutputs(song, outputs.GetAuxiliaryPorts(true).First());
 				route.SetGainLevel(0.5f);
 				var verse = song.AddState("Verse", 1, null, false, false);
 				route.SetGainLevel(0.25f);
@@ -242,9 +257,7 @@ public class AppRoutingTests
 				typeof(RackDocument).GetMethod("ApplyStateChange", Private).Invoke(song, new object[] { verse, true, false, false, false, null });
 				Assert.Equal(0.5f, route.GetGainLevel());
 
-				Assert.True(host.RenameCurrentSong(file, false));
-				host.CloseCurrentSong();
-				Assert.True(host.OpenSong(file, null));
+				Reopen(host, file);
 				song = host.GetCurrentSong();
 				var loaded = song.GetFirstEntryPoint().GetRoutes().OfType<AudioRouteObject>().Single();
 				Assert.Equal((0.5f, route.GetTargetName(), route.GetTargetPort()), (loaded.GetGainLevel(), loaded.GetTargetName(), loaded.GetTargetPort()));
@@ -282,9 +295,7 @@ public class AppRoutingTests
 				Assert.Equal(0.5f, song.GetFirstEntryPoint().GetInputGain());
 				Assert.True(song.IsModifiedFlag());
 
-				Assert.True(host.RenameCurrentSong(file, false));
-				host.CloseCurrentSong();
-				Assert.True(host.OpenSong(file, null));
+				Reopen(host, file);
 				Assert.Equal(0.5f, host.GetCurrentSong().GetFirstEntryPoint().GetInputGain());
 			}
 			finally
@@ -310,23 +321,15 @@ public class AppRoutingTests
 			try
 			{
 				var song = host.GetCurrentSong();
-				var inputs = song.GetFirstEntryPoint();
 				var outputs = song.GetObjects().OfType<OutputPortsBlock>().Single();
 				// With loop-back ports shown, the song's outputs offer each environment audio input as a target.
 				var port = host.GetAudioEngine().AudioInputPorts.First(p => p.Enabled).Name;
 				var loop = outputs.GetAuxiliaryPorts(true).Single(p => p != port && p.EndsWith(port));
 				Assert.Equal(loop, outputs.GetAuxiliaryLabel(loop));
 				Assert.Equal("- " + port, outputs.FormatOutputTitle(loop));
-				var route = new AudioRouteObject();
-				route.SetPortName(inputs.GetBackupPorts(true).First());
-				song.MoveRoute(inputs, route, -1);
-				route.SetTargetKind(outputs.GetKind());
-				route.SetTargetName(outputs.ReadName());
-				route.SetPluginName(loop);
+				RouteToOutputs(song, loop);
 
-				Assert.True(host.RenameCurrentSong(file, false));
-				host.CloseCurrentSong();
-				Assert.True(host.OpenSong(file, null));
+				Reopen(host, file);
 				var loaded = host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().OfType<AudioRouteObject>().Single();
 				Assert.Equal((loop, RouteStatus.Active), (loaded.GetTargetPort(), loaded.GetStatus()));
 			}
