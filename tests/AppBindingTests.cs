@@ -536,8 +536,8 @@ public class AppBindingTests
 				states.__n65a3c93ce8406ce44ad137a2(16, 0, 0, 0);
 				// While the request is outstanding the source reports the requested state.
 				Assert.Equal(0f, states.__n21ff4eb60e60b9be9ee6a447(16));
-				// The shell takes the request up when the UI is next idle; unlicensed, the change itself then stops at
-				// the RackStates edition check.
+				// The shell names the request in its notification popup and takes it up when the popup closes;
+				// unlicensed, the change itself then stops at the RackStates edition check.
 				Assert.True(Ui.Pump(() => states.__n21ff4eb60e60b9be9ee6a447(16) == 1f));
 				Assert.Same(second, song.GetCurrentState());
 			}

@@ -87,8 +87,9 @@ public sealed class AppHost : Window, Application.ICloseListener
         host.ErrorReported = MessageBox.Error;
         // Key bindings name their key as the hot-key field writes it; the shortcut token numbers it.
         host.NameToIndexResolver = ShortcutKey.ParseKeyToToken;
-        // A song or state asked for at once runs when the UI is next idle; a later request replaces it.
-        host.FileRequested = (title, name) => UiDispatcher.BeginInvoke(host.InvokeDeferredAction);
+        // A song or state the user asks for is named in the notification popup and loaded when it
+        // closes; a later request replaces it and keeps the popup open.
+        host.FileRequested = (title, name) => NotificationPopup.Show(title, name, host.InvokeDeferredAction);
         // The metronome's flash switches (MetronomeController) reach the shell's tempo flash.
         host.ControllerLink = _tempoFlash;
         host.RegisterPersistedObject(SettingsKey, this);

@@ -52,7 +52,7 @@
  *    (3, 6), else 44100 / 256; any other driver fails to open. No MIDI devices, shell sub-plug-ins or plug-in
  *    classes are enumerated.
  *  - A transport (HandleKind.HostTransport) that belongs to an owner (14) is attached to a bridge (12).
- *    Play (0), Pause (1) and Rewind (3) set its state (4) to playing, paused or stopped and call its
+ *    Play (0), Stop (1: left paused) and Rewind (3) set its state (4) to playing, paused or stopped and call its
  *    transport callback (11). Its position is not kept. One owned by a grid size (the song's metronome)
  *    answers its time info (10, the "out NativeResult" form) with the owner's tempo (1) and time
  *    signature (0: numerator << 16 | denominator), at position 0.
