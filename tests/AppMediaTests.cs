@@ -227,4 +227,152 @@ public class AppMediaTests
 			host.NewSong();
 		}
 	});
+
+	static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+	[Fact]
+	public void TimelineFollowsTheSelectedPlayerAndItsLoopCountDialogSetsTheFilesCount() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		var timeline = ((WorkspaceLayout)shell.Content).GetLevelsPanel();
+		try
+		{
+			RackCommand("insert.mediaPlayer");
+			var player = host.GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().Single();
+			var file = MediaFile("a");
+			player.AddFiles(new[] { file });
+			// Selecting the player (as the rack's rows do) makes it the timeline's player and its drop target.
+			shell.imp(player);
+			Assert.Same(player, ((FileDropHandler)Field(timeline, "_dragHandler")).GetDropTarget());
+			// The loop label's last entry opens the loop-count dialog seeded with the file's count.
+			int seeded = -1;
+			var error = AppRoutingTests.WhenModal<IntegerDialog>(d =>
+			{
+				var field = (GuiKit.Forms.IntegerField)Field(d, "valueField");
+				seeded = field.Value;
+				field.Value = 4;
+			});
+			typeof(TimelineView2).GetMethod("OnLoopModeSelected", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timeline, new object[] { 17 });
+			Assert.Null(error.Value);
+			Assert.Equal((1, 4), (seeded, file.GetLoopCount()));
+		}
+		finally
+		{
+			shell.imp(null);
+			host.NewSong();
+		}
+	});
+
+	[Fact]
+	public void ChannelRouteDialogGivesANewRouteThePlayersFirstPortAndChannelAndItsMixLevel() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var player = new MediaPlayerRack();
+		player.AddDefaultPorts();
+		var port = player.GetAudioPorts()[0];
+		var route = new ChannelRoute();
+		// The per-file settings dialog opens this for an audio file (a file it could not recognise: see GetFileKind);
+		// the test starts with the stream it opens.
+		using var stream = new AudioStreamHost("take.wav");
+		using var dlg = new ChannelSettingsDialog2(player, stream, route);
+		((GuiKit.Forms.TextField)Field(dlg, "mixLevel")).Text = "50";
+		((GuiKit.Forms.ComboBox<Cantabile.PanPlacement>)Field(dlg, "panPlacement")).SelectedItem = Cantabile.PanPlacement.LeftPan;
+		dlg.ApplyChanges();
+		Assert.Equal((port.Name, port.GetChannels()[0].Name, 0.5f, Cantabile.PanPlacement.LeftPan), (route.PortName, route.PortChannel, route.MixLevel, route.PanPlacement));
+	});
+
+	[Fact]
+	public void PerFileSettingsGainFieldStepsInDecibelsAndAnUnrecognisedFileIsRefused() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var player = new MediaPlayerRack();
+		var file = MediaFile("a");
+		file.SetFilePath("a.wav");
+		player.AddFiles(new[] { file });
+		var strip = new TransportPanel();
+		strip.Bind(player);
+		string stepped = null, fromSilence = null;
+		var error = AppRoutingTests.WhenModal<RecorderSettingsDialog>(d =>
+		{
+			var gain = (GainSpinnerField)Field(d, "_gainSpinner");
+			gain.OnSpinnerClick(1);
+			stepped = gain.Text;
+			gain.SetValue(0);
+			gain.OnSpinnerClick(1);
+			fromSilence = gain.Text;
+		});
+		// The strip's "edit.preset" (its state needs the top edition; the command itself runs).
+		Assert.True(((IProvideCommandTarget)strip).GetCommandTarget("edit.preset").ExecuteCommand("edit.preset", null));
+		Assert.Equal(DecibelConverter.FormatDecibels(0.1, null), stepped);
+		Assert.Equal(DecibelConverter.FormatDecibels(-50, null), fromSilence);
+		// No file's extension matches the hidden extension lists, so OK is refused and the file is kept.
+		Assert.IsType<ValidationError>(error.Value);
+		Assert.Same(file, player.CurrentFile());
+	});
+
+	[Fact]
+	public void TransportRangeOfABindingIsWrittenAsItsListenerReadsIt() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		// The transport's binding source is listed only with the Bindings edition: the test starts behind that
+		// check with the range dialog that the binding row's source parameter opens, and the source's listener.
+		IKeystrokeBinding transport = new TransportBindings(AppStart.Host);
+		var listener = new ParameterBinding();
+		var error = AppRoutingTests.WhenModal<SettingsDialog>(d =>
+		{
+			((ParsingTextField)Field(d, "startField")).Text = "0:00:02.00";
+			((ParsingTextField)Field(d, "endField")).Text = "0:00:04.00";
+		});
+		using var dlg = new SettingsDialog(LoopRange.Parse(null));
+		Assert.True(dlg.DoModal());
+		Assert.Null(error.Value);
+		try
+		{
+			// "In range" (15) reads the parameter back; an unreadable one adds no subscription.
+			transport.AddListener(15, dlg.GetSettings().Format(), listener);
+			var subscription = ((System.Collections.IList)Field(transport, "_subscriptions")).Cast<object>().Single();
+			var range = (LoopRange)subscription.GetType().GetField("range").GetValue(subscription);
+			Assert.Equal((2.0, 4.0), (range.Start.number, range.End.number));
+		}
+		finally
+		{
+			transport.RemoveListener(listener);
+		}
+	});
+
+	[Fact]
+	public void MediaPlayerByIndexSourceReachesTheCurrentSongsPlayerOfThatIndex() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		try
+		{
+			// One player only: a second one would get the same name (its number format is a hidden string) and the
+			// insert would never return.
+			RackCommand("insert.mediaPlayer");
+			var player = host.GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().Single();
+			player.AddFiles(new[] { MediaFile("a"), MediaFile("b") });
+			// "Media players by index" is listed among the built-in sources only with the Bindings edition: the
+			// test starts behind that check with the source's points for (song, first player) and (song, second).
+			IBindingSource byIndex = new MidiChannelDescriptor(host);
+			var first = (IBindingTarget)byIndex.__n934dbc3c738c3946ac501a42(new[] { 0, 0 });
+			var second = (IBindingTarget)byIndex.__n934dbc3c738c3946ac501a42(new[] { 0, 1 });
+			const int FileIndex = 14;
+			second.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
+			Assert.Equal(0, player.SelectedFileIndex);
+			first.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
+			Assert.Equal(1, player.SelectedFileIndex);
+			// It looks the player up on each use: in a new song with no player the value is dropped.
+			host.NewSong();
+			first.__n65a3c93ce8406ce44ad137a2(FileIndex, 0, 0, 0);
+			Assert.Equal(1, player.SelectedFileIndex);
+		}
+		finally
+		{
+			host.NewSong();
+		}
+	});
 }

@@ -12,7 +12,7 @@ struct LoopRange
 
     public string Format()
     {
-        return string.Format("{0}.{1}", Start.ToString(), End.ToString());
+        return string.Format("{0}-{1}", Start.ToString(), End.ToString());
     }
 
     /// <summary>
