@@ -167,6 +167,9 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
         // so later edits here are visible to the host.
         HostController.GetInstance().IndexListProvider = Pres_PresetTempo;
         HostController.GetInstance().ListProvider = Pres_PresetTimeSig;
+        // The toolbar shows the current song's metronome.
+        HostController.GetInstance().AddDocumentSwitchedHandler(previous => SetSession(HostController.GetInstance().GetCurrentSong()));
+        SetSession(HostController.GetInstance().GetCurrentSong());
     }
 
     public override void OnContextMenu(PointerKind pointerKind, View fromView, Vector? pos)

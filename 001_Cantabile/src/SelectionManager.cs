@@ -262,6 +262,6 @@ public sealed class SelectionManager
 
 	public bool IsRootItem()
 	{
-		return GetCurrent() is MetronomeSync;
+		return GetCurrent() is MetronomeSync || GetCurrent() is MetronomeModule;
 	}
 }
