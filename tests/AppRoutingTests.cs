@@ -23,6 +23,28 @@ public class AppRoutingTests
 
 	internal static void Select(object list, int index) => list.GetType().GetProperty("SelectedIndex").SetValue(list, index);
 
+	// Runs body on a new song in the shell with a file of that name in a new folder; the song is closed and the
+	// folder removed afterwards.
+	static void OnNewSong(string name, Action<HostController, string> body)
+	{
+		var dir = System.IO.Directory.CreateTempSubdirectory("routing").FullName;
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			try
+			{
+				body(host, System.IO.Path.Combine(dir, name));
+			}
+			finally
+			{
+				host.CloseCurrentSong();
+			}
+		});
+		System.IO.Directory.Delete(dir, true);
+	}
+
 	// Saves the current song to file, closes it and opens it again.
 	static void Reopen(HostController host, string file)
 	{
@@ -236,111 +258,69 @@ public class AppRoutingTests
 	});
 
 	[Fact]
-	public void AudioRouteGainIsKeptPerStateAndSavedWithTheSong()
+	public void AudioRouteGainIsKeptPerStateAndSavedWithTheSong() => OnNewSong("wires.cantabileSong", (host, file) =>
 	{
-		var dir = System.IO.Directory.CreateTempSubdirectory("routing").FullName;
-		Ui.Run(() =>
-		{
-			AppStart.Shell();
-			var host = AppStart.Host;
-			var file = System.IO.Path.Combine(dir, "wires.cantabileSong");
-			host.NewSong();
-			try
-			{
-				var song = host.GetCurrentSong();
-				var outputs = song.GetObjects().OfType<OutputPortsBlock>().Single();
-				var route = RouteToOutputs(song, outputs.GetAuxiliaryPorts(true).First());
-				route.SetGainLevel(0.5f);
-				var verse = song.AddState("Verse", 1, null, false, false);
-				route.SetGainLevel(0.25f);
-				var chorus = song.AddState("Chorus", 2, null, false, false);
-				typeof(RackDocument).GetMethod("ApplyStateChange", Private).Invoke(song, new object[] { verse, true, false, false, false, null });
-				Assert.Equal(0.5f, route.GetGainLevel());
+		var song = host.GetCurrentSong();
+		var outputs = song.GetObjects().OfType<OutputPortsBlock>().Single();
+		var route = RouteToOutputs(song, outputs.GetAuxiliaryPorts(true).First());
+		route.SetGainLevel(0.5f);
+		var verse = song.AddState("Verse", 1, null, false, false);
+		route.SetGainLevel(0.25f);
+		var chorus = song.AddState("Chorus", 2, null, false, false);
+		typeof(RackDocument).GetMethod("ApplyStateChange", Private).Invoke(song, new object[] { verse, true, false, false, false, null });
+		Assert.Equal(0.5f, route.GetGainLevel());
 
-				Reopen(host, file);
-				song = host.GetCurrentSong();
-				var loaded = song.GetFirstEntryPoint().GetRoutes().OfType<AudioRouteObject>().Single();
-				Assert.Equal((0.5f, route.GetTargetName(), route.GetTargetPort()), (loaded.GetGainLevel(), loaded.GetTargetName(), loaded.GetTargetPort()));
-				Assert.Equal(RouteStatus.Active, loaded.GetStatus());
-				typeof(RackDocument).GetMethod("ApplyStateChange", Private).Invoke(song, new object[] { song.GetStates().Single(s => s.GetName() == "Chorus"), true, false, false, false, null });
-				Assert.Equal(0.25f, loaded.GetGainLevel());
-			}
-			finally
-			{
-				host.CloseCurrentSong();
-			}
-		});
-		System.IO.Directory.Delete(dir, true);
-	}
+		Reopen(host, file);
+		song = host.GetCurrentSong();
+		var loaded = song.GetFirstEntryPoint().GetRoutes().OfType<AudioRouteObject>().Single();
+		Assert.Equal((0.5f, route.GetTargetName(), route.GetTargetPort()), (loaded.GetGainLevel(), loaded.GetTargetName(), loaded.GetTargetPort()));
+		Assert.Equal(RouteStatus.Active, loaded.GetStatus());
+		typeof(RackDocument).GetMethod("ApplyStateChange", Private).Invoke(song, new object[] { song.GetStates().Single(s => s.GetName() == "Chorus"), true, false, false, false, null });
+		Assert.Equal(0.25f, loaded.GetGainLevel());
+	});
 
 	[Fact]
-	public void InputGainFaderSetsThePortsGainAndIsSavedWithTheSong()
+	public void InputGainFaderSetsThePortsGainAndIsSavedWithTheSong() => OnNewSong("fader.cantabileSong", (host, file) =>
 	{
-		var dir = System.IO.Directory.CreateTempSubdirectory("routing").FullName;
-		Ui.Run(() =>
-		{
-			AppStart.Shell();
-			var host = AppStart.Host;
-			var file = System.IO.Path.Combine(dir, "fader.cantabileSong");
-			host.NewSong();
-			try
-			{
-				var song = host.GetCurrentSong();
-				song.CommitModified();
-				// The strip of the song's input ports in its routing tree, with its gain fader.
-				var strip = new TrackStripView();
-				strip.BindTrack(song.GetFirstEntryPoint());
-				var fader = (ValueSlider)Field(strip, "_gainSlider");
-				fader.ValueChanged(0.5);
-				Assert.Equal(0.5f, song.GetFirstEntryPoint().GetInputGain());
-				Assert.True(song.IsModifiedFlag());
+		var song = host.GetCurrentSong();
+		song.CommitModified();
+		// The strip of the song's input ports in its routing tree, with its gain fader.
+		var strip = new TrackStripView();
+		strip.BindTrack(song.GetFirstEntryPoint());
+		var fader = (ValueSlider)Field(strip, "_gainSlider");
+		fader.ValueChanged(0.5);
+		Assert.Equal(0.5f, song.GetFirstEntryPoint().GetInputGain());
+		Assert.True(song.IsModifiedFlag());
 
-				Reopen(host, file);
-				Assert.Equal(0.5f, host.GetCurrentSong().GetFirstEntryPoint().GetInputGain());
-			}
-			finally
-			{
-				host.CloseCurrentSong();
-			}
-		});
-		System.IO.Directory.Delete(dir, true);
-	}
+		Reopen(host, file);
+		Assert.Equal(0.5f, host.GetCurrentSong().GetFirstEntryPoint().GetInputGain());
+	});
 
 	[Fact]
-	public void AudioRouteToALoopBackPortOfTheSongsOutputsFindsTheEnvironmentsInputPort()
+	public void AudioRouteToALoopBackPortOfTheSongsOutputsFindsTheEnvironmentsInputPort() => OnNewSong("loop.cantabileSong", (host, file) =>
 	{
-		var dir = System.IO.Directory.CreateTempSubdirectory("routing").FullName;
-		Ui.Run(() =>
+		bool shown = host.ShowLoopBackPorts;
+		host.ShowLoopBackPorts = true;
+		try
 		{
-			AppStart.Shell();
-			var host = AppStart.Host;
-			var file = System.IO.Path.Combine(dir, "loop.cantabileSong");
-			bool shown = host.ShowLoopBackPorts;
-			host.ShowLoopBackPorts = true;
-			host.NewSong();
-			try
-			{
-				var song = host.GetCurrentSong();
-				var outputs = song.GetObjects().OfType<OutputPortsBlock>().Single();
-				// With loop-back ports shown, the song's outputs offer each environment audio input as a target.
-				var port = host.GetAudioEngine().AudioInputPorts.First(p => p.Enabled).Name;
-				var loop = outputs.GetAuxiliaryPorts(true).Single(p => p != port && p.EndsWith(port));
-				Assert.Equal(loop, outputs.GetAuxiliaryLabel(loop));
-				Assert.Equal("- " + port, outputs.FormatOutputTitle(loop));
-				RouteToOutputs(song, loop);
+			var song = host.GetCurrentSong();
+			var outputs = song.GetObjects().OfType<OutputPortsBlock>().Single();
+			// With loop-back ports shown, the song's outputs offer each environment audio input as a target.
+			var port = host.GetAudioEngine().AudioInputPorts.First(p => p.Enabled).Name;
+			var loop = outputs.GetAuxiliaryPorts(true).Single(p => p != port && p.EndsWith(port));
+			Assert.Equal(loop, outputs.GetAuxiliaryLabel(loop));
+			Assert.Equal("- " + port, outputs.FormatOutputTitle(loop));
+			RouteToOutputs(song, loop);
 
-				Reopen(host, file);
-				var loaded = host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().OfType<AudioRouteObject>().Single();
-				Assert.Equal((loop, RouteStatus.Active), (loaded.GetTargetPort(), loaded.GetStatus()));
-			}
-			finally
-			{
-				host.CloseCurrentSong();
-				host.ShowLoopBackPorts = shown;
-			}
-		});
-		System.IO.Directory.Delete(dir, true);
-	}
+			Reopen(host, file);
+			var loaded = host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().OfType<AudioRouteObject>().Single();
+			Assert.Equal((loop, RouteStatus.Active), (loaded.GetTargetPort(), loaded.GetStatus()));
+		}
+		finally
+		{
+			host.ShowLoopBackPorts = shown;
+		}
+	});
 
 	[Fact]
 	public void MediaPlayerMidiPortsCommandPastesACopyOfAPort() => Ui.Run(() =>
