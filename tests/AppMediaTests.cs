@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using GuiKit;
 using Xunit;
+using static Tests.AppRoutingTests;
 
 namespace Tests;
 
@@ -22,33 +23,39 @@ public class AppMediaTests
 
 	static SongSettings MediaFile(string name) { var f = new SongSettings(); f.SetTrackName(name); return f; }
 
-	[Fact]
-	public void PlaylistEditorCommitsItsCopyOnlyWithUniqueNames() => Ui.Run(() =>
+	// Runs body on the UI thread with a new song in the shell; a new song replaces it afterwards.
+	static void OnNewSong(Action<HostController> body) => Ui.Run(() =>
 	{
 		AppStart.Shell();
 		var host = AppStart.Host;
 		host.NewSong();
 		try
 		{
-			RackCommand("insert.mediaPlayer");
-			var player = host.GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().Single();
-			player.AddFiles(new[] { MediaFile("a"), MediaFile("b") });
-			// Unlicensed, the player row's edit.showEditor stops at the edition check: the test starts behind it
-			// with the dialog that command opens.
-			using var dlg = new MediaPlaylistDialog(player);
-			var list = ((GuiKit.Forms.View)dlg.Content).AllSubViews().OfType<GuiKit.Forms.ListView<SongSettings>>().Single();
-			list.Items.Add(MediaFile("a"));
-			Assert.ThrowsAny<Exception>(() => dlg.ApplyChanges());
-			Assert.Equal(2, player.FileCount);
-			list.Items[2].SetTrackName("c");
-			list.Items.RemoveAt(0);
-			dlg.ApplyChanges();
-			Assert.Equal(new[] { "b", "c" }, player.GetFiles().Select(f => f.GetTrackName()));
+			body(host);
 		}
 		finally
 		{
 			host.NewSong();
 		}
+	});
+
+	[Fact]
+	public void PlaylistEditorCommitsItsCopyOnlyWithUniqueNames() => OnNewSong(host =>
+	{
+		RackCommand("insert.mediaPlayer");
+		var player = host.GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().Single();
+		player.AddFiles(new[] { MediaFile("a"), MediaFile("b") });
+		// Unlicensed, the player row's edit.showEditor stops at the edition check: the test starts behind it
+		// with the dialog that command opens.
+		using var dlg = new MediaPlaylistDialog(player);
+		var list = ((GuiKit.Forms.View)dlg.Content).AllSubViews().OfType<GuiKit.Forms.ListView<SongSettings>>().Single();
+		list.Items.Add(MediaFile("a"));
+		Assert.ThrowsAny<Exception>(() => dlg.ApplyChanges());
+		Assert.Equal(2, player.FileCount);
+		list.Items[2].SetTrackName("c");
+		list.Items.RemoveAt(0);
+		dlg.ApplyChanges();
+		Assert.Equal(new[] { "b", "c" }, player.GetFiles().Select(f => f.GetTrackName()));
 	});
 
 	[Fact]
@@ -174,11 +181,8 @@ public class AppMediaTests
 	});
 
 	[Fact]
-	public void SongTransposeButtonOpensTheTransposeWindowOfTheCurrentSong() => Ui.Run(() =>
+	public void SongTransposeButtonOpensTheTransposeWindowOfTheCurrentSong() => OnNewSong(host =>
 	{
-		AppStart.Shell();
-		var host = AppStart.Host;
-		host.NewSong();
 		var song = host.GetCurrentSong();
 		try
 		{
@@ -196,46 +200,31 @@ public class AppMediaTests
 		finally
 		{
 			TransposeDialog.CloseShared();
-			host.NewSong();
 		}
 	});
 
 	[Fact]
-	public void SongGainAndTransposePointsWriteTheCurrentSongAndNotifyItsChanges() => Ui.Run(() =>
+	public void SongGainAndTransposePointsWriteTheCurrentSongAndNotifyItsChanges() => OnNewSong(host =>
 	{
-		AppStart.Shell();
-		var host = AppStart.Host;
-		host.NewSong();
-		try
-		{
-			// The song's gain and transpose binding source, as HostController lists it among its built-in sources.
-			var points = new TransposeController(host);
-			var notified = new List<int>();
-			points.Updater.KeyNotified += notified.Add;
-			const int OutputGain = 0, InputGain = 1, NextOctave = 6, Transpose = 8;
-			points.__n65a3c93ce8406ce44ad137a2(InputGain, 0.5f, 0, 0);
-			points.__n65a3c93ce8406ce44ad137a2(OutputGain, 0.25f, 0, 0);
-			points.__n65a3c93ce8406ce44ad137a2(Transpose, 4.6f, 0, 0);
-			points.__n65a3c93ce8406ce44ad137a2(NextOctave, 1, 0, 0);
-			var song = host.GetCurrentSong();
-			Assert.Equal((0.5f, 0.25f, 12), (song.GetFirstEntryPoint().GetInputGain(), song.GetFirstOutput().GetOutputGain(), song.GetFirstEntryPoint().Transpose));
-			Assert.Equal(12f, points.__n21ff4eb60e60b9be9ee6a447(Transpose));
-			Assert.Equal(new[] { InputGain, OutputGain, Transpose, Transpose }, notified);
-		}
-		finally
-		{
-			host.NewSong();
-		}
+		// The song's gain and transpose binding source, as HostController lists it among its built-in sources.
+		var points = new TransposeController(host);
+		var notified = new List<int>();
+		points.Updater.KeyNotified += notified.Add;
+		const int OutputGain = 0, InputGain = 1, NextOctave = 6, Transpose = 8;
+		points.__n65a3c93ce8406ce44ad137a2(InputGain, 0.5f, 0, 0);
+		points.__n65a3c93ce8406ce44ad137a2(OutputGain, 0.25f, 0, 0);
+		points.__n65a3c93ce8406ce44ad137a2(Transpose, 4.6f, 0, 0);
+		points.__n65a3c93ce8406ce44ad137a2(NextOctave, 1, 0, 0);
+		var song = host.GetCurrentSong();
+		Assert.Equal((0.5f, 0.25f, 12), (song.GetFirstEntryPoint().GetInputGain(), song.GetFirstOutput().GetOutputGain(), song.GetFirstEntryPoint().Transpose));
+		Assert.Equal(12f, points.__n21ff4eb60e60b9be9ee6a447(Transpose));
+		Assert.Equal(new[] { InputGain, OutputGain, Transpose, Transpose }, notified);
 	});
 
-	static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
 	[Fact]
-	public void TimelineFollowsTheSelectedPlayerAndItsLoopCountDialogSetsTheFilesCount() => Ui.Run(() =>
+	public void TimelineFollowsTheSelectedPlayerAndItsLoopCountDialogSetsTheFilesCount() => OnNewSong(host =>
 	{
 		var shell = AppStart.Shell();
-		var host = AppStart.Host;
-		host.NewSong();
 		var timeline = ((WorkspaceLayout)shell.Content).GetLevelsPanel();
 		try
 		{
@@ -248,7 +237,7 @@ public class AppMediaTests
 			Assert.Same(player, ((FileDropHandler)Field(timeline, "_dragHandler")).GetDropTarget());
 			// The loop label's last entry opens the loop-count dialog seeded with the file's count.
 			int seeded = -1;
-			var error = AppRoutingTests.WhenModal<IntegerDialog>(d =>
+			var error = WhenModal<IntegerDialog>(d =>
 			{
 				var field = (GuiKit.Forms.IntegerField)Field(d, "valueField");
 				seeded = field.Value;
@@ -261,7 +250,6 @@ public class AppMediaTests
 		finally
 		{
 			shell.imp(null);
-			host.NewSong();
 		}
 	});
 
@@ -294,7 +282,7 @@ public class AppMediaTests
 		var strip = new TransportPanel();
 		strip.Bind(player);
 		string stepped = null, fromSilence = null;
-		var error = AppRoutingTests.WhenModal<RecorderSettingsDialog>(d =>
+		var error = WhenModal<RecorderSettingsDialog>(d =>
 		{
 			var gain = (GainSpinnerField)Field(d, "_gainSpinner");
 			gain.OnSpinnerClick(1);
@@ -320,7 +308,7 @@ public class AppMediaTests
 		// check with the range dialog that the binding row's source parameter opens, and the source's listener.
 		IKeystrokeBinding transport = new TransportBindings(AppStart.Host);
 		var listener = new ParameterBinding();
-		var error = AppRoutingTests.WhenModal<SettingsDialog>(d =>
+		var error = WhenModal<SettingsDialog>(d =>
 		{
 			((ParsingTextField)Field(d, "startField")).Text = "0:00:02.00";
 			((ParsingTextField)Field(d, "endField")).Text = "0:00:04.00";
@@ -343,36 +331,26 @@ public class AppMediaTests
 	});
 
 	[Fact]
-	public void MediaPlayerByIndexSourceReachesTheCurrentSongsPlayerOfThatIndex() => Ui.Run(() =>
+	public void MediaPlayerByIndexSourceReachesTheCurrentSongsPlayerOfThatIndex() => OnNewSong(host =>
 	{
-		AppStart.Shell();
-		var host = AppStart.Host;
+		// One player only: a second one would get the same name (its number format is a hidden string) and the
+		// insert would never return.
+		RackCommand("insert.mediaPlayer");
+		var player = host.GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().Single();
+		player.AddFiles(new[] { MediaFile("a"), MediaFile("b") });
+		// "Media players by index" is listed among the built-in sources only with the Bindings edition: the
+		// test starts behind that check with the source's points for (song, first player) and (song, second).
+		IBindingSource byIndex = new MidiChannelDescriptor(host);
+		var first = (IBindingTarget)byIndex.__n934dbc3c738c3946ac501a42(new[] { 0, 0 });
+		var second = (IBindingTarget)byIndex.__n934dbc3c738c3946ac501a42(new[] { 0, 1 });
+		const int FileIndex = 14;
+		second.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
+		Assert.Equal(0, player.SelectedFileIndex);
+		first.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
+		Assert.Equal(1, player.SelectedFileIndex);
+		// It looks the player up on each use: in a new song with no player the value is dropped.
 		host.NewSong();
-		try
-		{
-			// One player only: a second one would get the same name (its number format is a hidden string) and the
-			// insert would never return.
-			RackCommand("insert.mediaPlayer");
-			var player = host.GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().Single();
-			player.AddFiles(new[] { MediaFile("a"), MediaFile("b") });
-			// "Media players by index" is listed among the built-in sources only with the Bindings edition: the
-			// test starts behind that check with the source's points for (song, first player) and (song, second).
-			IBindingSource byIndex = new MidiChannelDescriptor(host);
-			var first = (IBindingTarget)byIndex.__n934dbc3c738c3946ac501a42(new[] { 0, 0 });
-			var second = (IBindingTarget)byIndex.__n934dbc3c738c3946ac501a42(new[] { 0, 1 });
-			const int FileIndex = 14;
-			second.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
-			Assert.Equal(0, player.SelectedFileIndex);
-			first.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
-			Assert.Equal(1, player.SelectedFileIndex);
-			// It looks the player up on each use: in a new song with no player the value is dropped.
-			host.NewSong();
-			first.__n65a3c93ce8406ce44ad137a2(FileIndex, 0, 0, 0);
-			Assert.Equal(1, player.SelectedFileIndex);
-		}
-		finally
-		{
-			host.NewSong();
-		}
+		first.__n65a3c93ce8406ce44ad137a2(FileIndex, 0, 0, 0);
+		Assert.Equal(1, player.SelectedFileIndex);
 	});
 }
