@@ -253,4 +253,36 @@ public class GuiKitWindowTests
 			window.Dispose();
 		}
 	});
+
+	sealed class MoveTarget : GuiKit.Composited.View
+	{
+		public override GuiKit.DataTransfer.DragAction OnDragOver(GuiKit.DataTransfer.IDragOperation op) => GuiKit.DataTransfer.DragAction.Move;
+	}
+
+	// The OS asks the window's drop target as a drag passes: the source allows copy, move and link, the view chooses move.
+	[Fact]
+	public void DropReportsTheEffectTheTargetChose() => Ui.Run(() =>
+	{
+		var window = new Window { ClientSize = new Size(100, 100), Content = new MoveTarget { Width = -1, Height = -1, DropFormats = new[] { GuiKit.DataTransfer.DataBundle.Format.FileList } } };
+		try
+		{
+			window.Show();
+			Ui.PumpFor(0.1);
+			var client = (GuiKit.Generic.GenericClient)window.Client;
+			var bundle = new GuiKit.DataTransfer.DataBundle();
+			bundle.Add(GuiKit.DataTransfer.DataBundle.Format.FileList, new GuiKit.DataTransfer.FileList());
+			var data = (System.Runtime.InteropServices.ComTypes.IDataObject)AppRoutingTests.Field(bundle, "obj");
+			var pt = new Win32.POINT(50, 50);
+			Win32.ClientToScreen(client.Handle, ref pt);
+			uint enter = 7, over = 7, drop = 7;
+			((Win32.IDropTarget)client).DragEnter(data, 0, pt, ref enter);
+			((Win32.IDropTarget)client).DragOver(0, pt, ref over);
+			((Win32.IDropTarget)client).Drop(data, 0, pt, ref drop);
+			Assert.Equal((2u, 2u, 2u), (enter, over, drop));
+		}
+		finally
+		{
+			window.Dispose();
+		}
+	});
 }

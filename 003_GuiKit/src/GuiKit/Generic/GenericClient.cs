@@ -565,6 +565,7 @@ namespace GuiKit.Generic
 		{
 			public Vector Point { get; set; }
 			public IDataBundle DataBundle { get; set; }
+			public uint Effect;
 		}
 
 		uint DropEffect(DragAction action, uint allowed)
@@ -577,7 +578,7 @@ namespace GuiKit.Generic
 		{
 			m_drag = new DragOperation { DataBundle = DataBundle.FromDataObject(pDataObj), Point = FromScreenNative(new Vector(pt.X, pt.Y)) };
 			var action = m_dropHandler == null ? DragAction.None : m_dropHandler.OnDragEnter(m_drag);
-			pdwEffect = DropEffect(action, pdwEffect);
+			pdwEffect = m_drag.Effect = DropEffect(action, pdwEffect);
 			return 0;
 		}
 
@@ -589,7 +590,7 @@ namespace GuiKit.Generic
 				return 0;
 			}
 			m_drag.Point = FromScreenNative(new Vector(pt.X, pt.Y));
-			pdwEffect = DropEffect(m_dropHandler.OnDragOver(m_drag), pdwEffect);
+			pdwEffect = m_drag.Effect = DropEffect(m_dropHandler.OnDragOver(m_drag), pdwEffect);
 			return 0;
 		}
 
@@ -603,12 +604,11 @@ namespace GuiKit.Generic
 
 		public int Drop(System.Runtime.InteropServices.ComTypes.IDataObject pDataObj, uint grfKeyState, Win32.POINT pt, ref uint pdwEffect)
 		{
-			var drag = m_drag ?? new DragOperation { DataBundle = DataBundle.FromDataObject(pDataObj) };
+			var drag = m_drag ?? new DragOperation { DataBundle = DataBundle.FromDataObject(pDataObj), Effect = pdwEffect };
 			m_drag = null;
 			drag.Point = FromScreenNative(new Vector(pt.X, pt.Y));
 			bool ok = m_dropHandler != null && m_dropHandler.OnDrop(drag);
-			if (!ok)
-				pdwEffect = 0;
+			pdwEffect = ok ? drag.Effect : 0;
 			return 0;
 		}
 
