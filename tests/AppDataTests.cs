@@ -7,20 +7,28 @@ using Xunit;
 
 namespace Tests;
 
-// A5 interval and time text, A8 blob cache, A9 settings text, A11 helpers (001's copies, which the program builds).
+// A5 interval and time text, A8 blob cache, A9 settings text, A11 helpers (the copies the program builds).
 public class AppDataTests
 {
 	[Fact]
 	public void IntervalsParseAndStepLikeTheTransposeSpinner()
 	{
-		Assert.Equal(-14, PitchFormatter.ParseSemitones(" -1.2"));
-		Assert.Equal(7, PitchFormatter.ParseSemitones("+0.7"));
+		Assert.Equal(-14, IntervalFormatter.ParseInterval(" -1.2"));
+		Assert.Equal(7, IntervalFormatter.ParseInterval("+0.7"));
 		// Out of range is 0, not clamped.
-		Assert.Equal(0, PitchFormatter.ParseSemitones("11.0"));
-		Assert.Equal("-1.2", PitchFormatter.FormatOctaveSemitone(-14, "0"));
+		Assert.Equal(0, IntervalFormatter.ParseInterval("11.0"));
+		Assert.Equal("-1.2", IntervalFormatter.FormatOffset(-14, "0"));
 		// Spinning formats the new value; its numeric head parses back, clamped to the range.
-		Assert.Equal(-8, PitchFormatter.ParseSemitones(PitchFormatter.OffsetTranspose("-0.5", -3)));
-		Assert.StartsWith("+10.7 (", PitchFormatter.OffsetTranspose("+1.2", 200));
+		Assert.Equal(-8, IntervalFormatter.ParseInterval(IntervalFormatter.ShiftInterval("-0.5", -3)));
+		Assert.StartsWith("+10.7 (", IntervalFormatter.ShiftInterval("+1.2", 200));
+	}
+
+	[Fact]
+	public void TransposeFilterDescriptionNamesTheInterval()
+	{
+		Assert.EndsWith(" Up diatonic fifth", new TransposeFilterItem { Transpose = 7 }.GetTitle());
+		Assert.EndsWith(" Down an octave and major sixth", new TransposeFilterItem { Transpose = -21 }.GetTitle());
+		Assert.Equal("+1.11 (1 octave, major seventh)", IntervalFormatter.ShiftInterval("+1.9", 2));
 	}
 
 	[Fact]

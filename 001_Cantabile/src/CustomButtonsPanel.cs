@@ -513,7 +513,7 @@ public sealed class CustomButtonsPanel : Splitter
 
         // Show popup
         var popup = new PopupListSelector<int>();
-        popup.SetItemText((int a) => { return PitchFormatter.FormatOctaveSemitone(a, StringTable2.cca(-1952078696)); });
+        popup.SetItemText((int a) => { return IntervalFormatter.FormatOffset(a, StringTable2.cca(-1952078696)); });
         popup.SetItemAction((int a) =>
         {
             // Reads the current song again at pick time because it may have changed, or gone,

@@ -790,7 +790,7 @@ public sealed class HostController
         {
             if (GetCurrentSong() == null)
                 return StringTable2.Get(-1952062836);
-            return PitchFormatter.FormatOctaveSemitone(GetTransposeTracker().ReadValue(), StringTable2.Get(-1952062836));
+            return IntervalFormatter.FormatOffset(GetTransposeTracker().ReadValue(), StringTable2.Get(-1952062836));
         });
     }
 

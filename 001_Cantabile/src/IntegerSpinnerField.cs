@@ -10,12 +10,12 @@ internal sealed class IntegerSpinnerField : TextField
     {
         Width = 290;
         HasSpinner = true;
-        SpinnerFunction = PitchFormatter.OffsetTranspose;
+        SpinnerFunction = IntervalFormatter.ShiftInterval;
     }
 
-    public int GetIntValue() => PitchFormatter.ParseSemitones(Text);
+    public int GetIntValue() => IntervalFormatter.ParseInterval(Text);
 
-    public void SetIntValue(int value) => Text = PitchFormatter.FormatInterval(value);
+    public void SetIntValue(int value) => Text = IntervalFormatter.FormatBoth(value);
 
     protected override void OnKillFocus()
     {

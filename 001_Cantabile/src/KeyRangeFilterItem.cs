@@ -94,7 +94,7 @@ sealed class KeyRangeFilterItem : MidiFilterItem
 
         if (Transpose != 0)
         {
-            sb.AppendFormat(Strings.MidiProcessing_KeyRangeTranspose, PitchFormatter.FormatOctaveSemitone(Transpose, string.Empty));
+            sb.AppendFormat(Strings.MidiProcessing_KeyRangeTranspose, IntervalFormatter.FormatOffset(Transpose, string.Empty));
         }
 
         if (NotesOnly)

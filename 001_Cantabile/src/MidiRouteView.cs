@@ -490,7 +490,7 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
 
             if (m.Transpose != 0)
             {
-                sb.AppendFormat(Localizer.Localize(StringTable2.Get(-1952185252)), PitchFormatter.FormatOctaveSemitone(m.Transpose, StringTable2.Get(-1952115277)));
+                sb.AppendFormat(Localizer.Localize(StringTable2.Get(-1952185252)), IntervalFormatter.FormatOffset(m.Transpose, StringTable2.Get(-1952115277)));
             }
 
             if (m.GetConditionEnabled())

@@ -134,7 +134,7 @@ public sealed class TrackStripView : NavigableListRow, IBindingHost, IProvideCom
 		// An empty or null caption shows "-" so the rename button never renders without text.
 		_nameButton.Text = string.IsNullOrEmpty(_inputPorts.GetUserNotes()) ? "-" : _inputPorts.GetUserNotes();
 
-		_transposeButton.Text = string.Format(Localizer.Localize("Transpose: {0}"), PitchFormatter.FormatOctaveSemitone(_inputPorts.Transpose, "0"));
+		_transposeButton.Text = string.Format(Localizer.Localize("Transpose: {0}"), IntervalFormatter.FormatOffset(_inputPorts.Transpose, "0"));
 	}
 
 	/// <summary>

@@ -79,7 +79,7 @@ sealed class TransposeFilterItem : MidiFilterItem
         if (Transpose!=0)
         {
             sb.Append(' ');
-            sb.Append(PitchFormatter.FormatIntervalLong(Transpose));
+            sb.Append(IntervalFormatter.FormatInterval(Transpose));
         }
 
         if (NewChannel >= 0)

@@ -30,9 +30,9 @@ internal static class IntervalFormatter
         Localizer.Translate("augmented fourth"),
         Localizer.Translate("diatonic fifth"),
         Localizer.Translate("augmented fifth"),
+        Localizer.Translate("major sixth"),
         Localizer.Translate("minor seventh"),
         Localizer.Translate("major seventh"),
-        Localizer.Translate("octave"),
     };
 
     // Parse an optional sign followed by octaves and an optional
@@ -100,30 +100,30 @@ internal static class IntervalFormatter
         // Handle negatives
         if (semiTones < 0)
         {
-            sb.Append(Localizer.Translate("C♭"));
+            sb.Append(Localizer.Translate("Down"));
             semiTones = -semiTones;
         }
         else
         {
-            sb.Append(Localizer.Translate("C♯"));
+            sb.Append(Localizer.Translate("Up"));
         }
 
         if (semiTones >= 12)
         {
             int octaves = semiTones / 12;
             if (octaves == 1)
-                sb.Append(Localizer.Translate("+octave"));
+                sb.Append(Localizer.Translate(" an octave"));
             else
-                sb.AppendFormat(Localizer.Translate("+{0}-th octaves"), octaves);
+                sb.AppendFormat(Localizer.Translate(" {0} octaves"), octaves);
             semiTones = semiTones % 12;
             if(semiTones != 0)
-                sb.Append(Localizer.Translate(", "));
+                sb.Append(Localizer.Translate(" and"));
         }
 
         if (semiTones != 0)
         {
             sb.Append(' ');
-            sb.Append(interval_names[semiTones]);
+            sb.Append(interval_descriptors[semiTones]);
         }
 
         return sb.ToString();
