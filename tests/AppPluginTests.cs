@@ -35,6 +35,18 @@ public class AppPluginTests : IDisposable
 		try { Directory.Delete(dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
 	}
 
+	// The start loads the plug-in library, scanning its folder first as the library's scan-at-start setting asks,
+	// before it starts the engine and opens an empty song (the startup choice given).
+	[Fact]
+	public void StartLoadsThePluginLibrary() => Ui.Run(() =>
+	{
+		var lib = AppStart.Host.GetCommandRouter();
+		lib.VstPluginPath = dir;
+		AppStartTests.Started(AppHost.StartupSongKind.EmptySong, null);
+		Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, lib.GetVisiblePlugins().Select(p => p.Name).OrderBy(n => n));
+		Assert.NotNull(AppStart.Host.GetCurrentSong());
+	});
+
 	// The plug-in page of the options dialog, applied and rescanned as ApplicationOptionsDialog.Show
 	// does on OK when the path changed. (OK itself fails in GeneralOptionsPage, which has no layout.)
 	static void ScanFromOptionsPage(string folder)

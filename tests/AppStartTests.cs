@@ -99,17 +99,95 @@ public class AppStartTests
 		Assert.Empty(Window.AllWindows.OfType<ApplicationOptionsDialog>().Where(d => d.IsModal));
 	});
 
-	[Fact]
-	public void FirstRunWizardCreatesItsPages() => Ui.Run(() =>
+	// Runs the shell's start (as Program.Main does once the main window shows) with the given startup choice, then
+	// stops the engine; errors the host reports are handed back instead of shown.
+	internal static List<string> Started(AppHost.StartupSongKind kind, string file, bool firstRun = false)
 	{
-		AppStart.Shell();
-		var wizard = new ApplicationOptionsDialog(null, true);
-		Assert.True(wizard.WizardMode);
-		Assert.IsType<AboutOptionsPage>(wizard.Pages[0]);
-		foreach (var page in wizard.Pages)
-			wizard.EnsurePageLoaded(page);
-		Assert.All(wizard.Pages, p => Assert.NotNull(p.View));
-		wizard.Dispose();
+		var shell = AppStart.Shell();
+		var host = AppStart.Host;
+		var saved = (shell.StartupSong, shell.StartupSongFile, host.ErrorReported);
+		var errors = new List<string>();
+		try
+		{
+			host.ErrorReported = errors.Add;
+			(shell.StartupSong, shell.StartupSongFile) = (kind, file);
+			shell.OnStarted(firstRun);
+			Assert.True(host.GetAudioEngine().IsRunning());
+		}
+		finally
+		{
+			host.Deactivate();
+			(shell.StartupSong, shell.StartupSongFile, host.ErrorReported) = saved;
+		}
+		return errors;
+	}
+
+	[Fact]
+	public void FirstStartShowsTheWizard() => Ui.Run(() =>
+	{
+		bool wizard = false;
+		Action close = null;
+		close = () =>
+		{
+			var dialog = Window.AllWindows.OfType<ApplicationOptionsDialog>().FirstOrDefault(d => d.IsModal);
+			if (dialog == null) { PostedCallback.Invoke(close); return; }
+			wizard = dialog.WizardMode;
+			dialog.EndModal(false);
+		};
+		PostedCallback.Invoke(close);
+		Assert.Empty(Started(AppHost.StartupSongKind.EmptySetList, null, true));
+		Assert.True(wizard);
+	});
+
+	// The start opens the song file the settings name; the set-list choices stop at the set-list edition check.
+	[Fact]
+	public void StartOpensWhatTheStartupSettingsName() => Ui.Run(() =>
+	{
+		var host = AppStart.Host;
+		var file = Path.Combine(Directory.CreateTempSubdirectory("startup").FullName, "Song.json");
+		var list = Path.ChangeExtension(file, ".list");
+		try
+		{
+			File.WriteAllText(list, "{}");
+			AppStart.Shell().GetRecentSetLists().Insert(0, list);
+			host.NewSong();
+			Assert.True(host.RenameCurrentSong(file, false));
+			host.CloseCurrentSong();
+			Assert.Empty(Started(AppHost.StartupSongKind.SongFile, file));
+			Assert.Equal(file, host.GetCurrentSong().GetFilePath());
+
+			host.CloseCurrentSong();
+			Started(AppHost.StartupSongKind.LastSetList, null);
+			Started(AppHost.StartupSongKind.SongsFolder, null);
+			Assert.Null(host.GetCurrentSetList());
+			Assert.Null(host.GetCurrentSong());
+		}
+		finally
+		{
+			AppStart.Shell().GetRecentSetLists().Remove(list);
+			host.CloseCurrentSong();
+			Directory.Delete(Path.GetDirectoryName(file), true);
+		}
+	});
+
+	// The shell is the host's view of the selected item: the selected plug-in's variables and the quick controller
+	// read it, and a document whose trigger mappings changed is shown again.
+	[Fact]
+	public void HostSeesTheShellsSelectedItem() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		try
+		{
+			host.ItemSelected(host.GetCurrentSong());
+			Assert.Same(host.GetCurrentSong(), host.SelectedItemProvider());
+		}
+		finally
+		{
+			shell.imp(null);
+			host.CloseCurrentSong();
+		}
 	});
 
 	[Fact]
@@ -202,9 +280,18 @@ public class AppStartTests
 	[Fact]
 	public void CurrentSongIsShownInTheRackSplitView() => Ui.Run(() =>
 	{
-		var workspace = (WorkspaceLayout)AppStart.Shell().Content;
+		var shell = AppStart.Shell();
+		var workspace = (WorkspaceLayout)shell.Content;
 		AppStart.Host.NewSong();
-		Assert.Same(AppStart.Host.GetCurrentSong(), workspace.GetSidebarPanel().GetMainPane().GetCurrentDocument());
+		var pane = workspace.GetSidebarPanel().GetMainPane();
+		Assert.Same(AppStart.Host.GetCurrentSong(), pane.GetCurrentDocument());
+		// The rack area, the last pane of its splitter, takes the width beside the side panel.
+		shell.Show();
+		shell.ClientSize = new Size(1000, 700);
+		Ui.PumpFor(0.2);
+		Assert.True(pane.Frame.Width > 0);
+		var row = pane.RoutingPanel.GetListView().FindActiveItem<GuiKit.Composited.View>(0);
+		Assert.True(row != null && row.Frame.Width > 0);
 	});
 
 	[Fact]

@@ -87,13 +87,14 @@ public class GuiKitViewTests
 		}
 	});
 
+	// The last pane fills what the others leave, whatever its own width.
 	[Fact]
 	public void SplitterPlacesPanesAndButtonClicksThroughHost() => Ui.Run(() =>
 	{
 		int clicks = 0;
 		var button = new GuiKit.Composited.Button("b") { Width = 60, Click = () => clicks++ };
 		var content = new View { ContentSize = new Size(139, 1000) };
-		var scroll = new ScrollView { Width = -1, ContentView = content };
+		var scroll = new ScrollView { ContentView = content };
 		var window = new Window { ClientSize = new Size(200, 100), Content = new Splitter(Orientation.Horizontal) { InitSubViews = new View[] { button, scroll } } };
 		try
 		{

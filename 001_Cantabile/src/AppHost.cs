@@ -92,6 +92,10 @@ public sealed class AppHost : Window, Application.ICloseListener
         host.FileRequested = (title, name) => NotificationPopup.Show(title, name, host.InvokeDeferredAction);
         // The metronome's flash switches (MetronomeController) reach the shell's tempo flash.
         host.ControllerLink = _tempoFlash;
+        // The object the panels work on is the host's selected item; a document whose trigger
+        // mappings changed is shown in the property panels again.
+        host.SelectedItemProvider = GetActiveObject;
+        host.ItemSelected = PropertyWindowInvalidate;
         host.RegisterPersistedObject(SettingsKey, this);
         host.RegisterPersistedObject("updates", UpdateService.Instance = new UpdateService());
         host.AddSessionChangedHandler(OnSessionChanged);
@@ -421,6 +425,76 @@ public sealed class AppHost : Window, Application.ICloseListener
         using (Process.Start(psi))
         {
         }
+    }
+
+    #endregion
+
+    #region Start
+
+    /// <summary>
+    /// Runs once the main window is shown: loads the plug-in library and the background rack and
+    /// starts the engine, shows the set-up wizard when the start found no settings file, then
+    /// opens what the startup settings name.
+    /// </summary>
+    public void OnStarted(bool firstRun)
+    {
+        var host = HostController.GetInstance();
+        host.ReloadRacks(true, false);
+        if (firstRun)
+            ApplicationOptionsDialog.Show(null, true);
+
+        switch (StartupSong)
+        {
+            case StartupSongKind.LastSetList:
+                OpenStartupSetList(_recentSetLists.FirstOrDefault());
+                break;
+            case StartupSongKind.SetListFile:
+                OpenStartupSetList(StartupSongFile);
+                break;
+            case StartupSongKind.SongsFolder:
+                // The song files of the songs folder, in name order, as a new set list.
+                host.NewSetList();
+                var folder = host.GetSongsFolder();
+                if (host.GetCurrentSetList() == null || !Directory.Exists(folder))
+                    break;
+                foreach (var file in Directory.GetFiles(folder, StringTable2.cca(-1952089633)).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
+                {
+                    var entry = new SongEntry();
+                    entry.SetSongFile(file);
+                    host.GetCurrentSetList().InsertSong(-1, entry);
+                }
+                ReloadStartupSetList();
+                break;
+            case StartupSongKind.EmptySetList:
+                host.NewSetList();
+                break;
+            case StartupSongKind.EmptySong:
+                host.NewSong();
+                break;
+            case StartupSongKind.SongFile:
+                OpenFile(StartupSongFile, null);
+                break;
+        }
+    }
+
+    void OpenStartupSetList(string path)
+    {
+        if (!string.IsNullOrEmpty(path) && File.Exists(path) && HostController.GetInstance().TryOpenSetList(path))
+            ReloadStartupSetList();
+    }
+
+    /// <summary>
+    /// Unless switched off, the set list opened at start loads its songs from their files,
+    /// starting with the first, after asking when the settings say so.
+    /// </summary>
+    void ReloadStartupSetList()
+    {
+        var setList = HostController.GetInstance().GetCurrentSetList();
+        if (setList == null || DontReloadSetList || setList.GetFirstItem() == null)
+            return;
+        if (PromptReloadSetList && !MessageBox.PromptYesNo(Localizer.Localize("#PromptReloadSetList")))
+            return;
+        setList.SelectFirst(ItemActionKind.SetList, true);
     }
 
     #endregion

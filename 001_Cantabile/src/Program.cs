@@ -1,9 +1,11 @@
 using System;
+using System.IO;
 using GuiKit;
 
 /// <summary>
 /// The program's start: starts the host with its settings, checks for an unclean shutdown, then
-/// runs the main window (the shell) until it closes; the shell saves the settings and shuts the
+/// runs the main window (the shell), which starts the engine and opens the startup files once
+/// shown, until it closes; the shell saves the settings and shuts the
 /// host down when the application closes.
 /// </summary>
 static class Program
@@ -15,6 +17,7 @@ static class Program
         HostController.SetInstance(host);
         if (!host.Start(null))
             return 1;
+        bool firstRun = !File.Exists(host.GetSettingsFilePath());
 
         int result = Application.Run(() =>
         {
@@ -22,6 +25,7 @@ static class Program
                 return 1;
             var shell = new AppHost();
             host.LoadSettings();
+            UiDispatcher.BeginInvoke(() => shell.OnStarted(firstRun));
             return shell;
         });
         CleanShutdownDialog.ClearShutdownMarker();

@@ -77,7 +77,7 @@ namespace GuiKit.Composited
 				{
 					var view = subViews[i];
 					// Set the height of the item
-					if (i == subViews.Count)
+					if (i == subViews.Count - 1)
 						rect.Bottom = Bounds.Bottom;
 					else if (view.Height == -1)
 						rect.Height = heightForStars.Snap(scale);
@@ -101,7 +101,7 @@ namespace GuiKit.Composited
 				{
 					var view = subViews[i];
 					// Set the width of the item
-					if (i == subViews.Count)
+					if (i == subViews.Count - 1)
 						rect.Right = Bounds.Right;
 					else if (view.Width == -1)
 						rect.Width = widthForStars;
