@@ -104,7 +104,7 @@ sealed class PreferencesPage : OptionsPage
             CreateProcRow(Localizer.Localize(StringTable2.cca(-1952148603)), Localizer.Localize(StringTable2.cca(-1952148556)), () =>
             {
                 // Zero means success. Any other value is shown in the error message.
-                int result = HostController.GetInstance().GetConsoleLog().RegisterFileType(System.Reflection.Assembly.GetEntryAssembly().Location);
+                int result = HostController.GetInstance().GetConsoleLog().RegisterFileType(Environment.ProcessPath);
                 if (result == 0)
                     MessageBox.Information(Localizer.Localize(StringTable2.cca(-1952150231)));
                 else
@@ -112,7 +112,7 @@ sealed class PreferencesPage : OptionsPage
             }),
             CreateProcRow(Localizer.Localize(StringTable2.cca(-1952149380)), Localizer.Localize(StringTable2.cca(-1952149399)), () =>
             {
-                int result = HostController.GetInstance().GetConsoleLog().UnregisterFileType(System.Reflection.Assembly.GetEntryAssembly().Location);
+                int result = HostController.GetInstance().GetConsoleLog().UnregisterFileType(Environment.ProcessPath);
                 if (result == 0)
                     MessageBox.Information(Localizer.Localize(StringTable2.cca(-1952150123)));
                 else
