@@ -278,7 +278,7 @@ public class AppStartTests
 		Assert.Equal(Localize(StringTable2.cca(-1952150231)), shown);
 		string registered = null;
 		CoreInterop.Interop_GetString(AppStart.Host.GetConsoleLog().GetHandle(), 7, 0, s => registered = s);
-		Assert.Equal(System.Reflection.Assembly.GetEntryAssembly().Location, registered);
+		Assert.Equal(Environment.ProcessPath, registered);
 	});
 
 	[Fact]
@@ -326,6 +326,40 @@ public class AppStartTests
 			shell.ExternalTools.AddRange(savedTools);
 			host.SaveSettings();
 			dialog.Dispose();
+		}
+	});
+
+	[Fact]
+	public void OptionsOkAppliesAfterTheInputPageWasShown() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var host = AppStart.Host;
+		bool saved = host.WrapAtEndOfSetList;
+		string savedPage = shell.LastSelectedOptionsPage, shown = null;
+		var timer = ConfirmMessageBoxes(text => shown = text);
+		PostedCallback.Invoke(() =>
+		{
+			var dialog = Window.AllWindows.OfType<ApplicationOptionsDialog>().Single(d => d.IsModal);
+			try
+			{
+				// The second box on the page: wrap at the end of the set list.
+				dialog.Pages.OfType<InputOptionsPage>().Single().View.AllSubViews().OfType<GuiKit.Forms.CheckBox>().ElementAt(1).Checked = !saved;
+				dialog.OnOK();
+			}
+			finally { if (dialog.Visible) dialog.EndModal(false); }
+		});
+		try
+		{
+			ApplicationOptionsDialog.Show(typeof(InputOptionsPage), false);
+			Assert.Null(shown);
+			Assert.Equal(!saved, host.WrapAtEndOfSetList);
+		}
+		finally
+		{
+			timer.Dispose();
+			host.WrapAtEndOfSetList = saved;
+			shell.LastSelectedOptionsPage = savedPage;
+			host.SaveSettings();
 		}
 	});
 

@@ -1,7 +1,6 @@
 using Cantabile;
 using Cantabile.Util;
 using GuiKit;
-using GuiKit.Composited;
 using GuiKit.Forms;
 using System.Linq;
 
@@ -28,6 +27,49 @@ internal sealed class InputOptionsPage : OptionsPage
     public override void OnDidLoad()
     {
         base.OnDidLoad();
+    }
+
+    /// <summary>
+    /// Builds the page filled with the current settings. The labels are not in the string table, so
+    /// they are named after the settings they stand for.
+    /// </summary>
+    public override View CreateLayout()
+    {
+        var host = HostController.GetInstance();
+        var quick = AppHost.Shell.QuickController;
+        System.Func<string, View, View> row = (name, control) => new LinearLayout(Orientation.Horizontal)
+        {
+            Height = -2, MarginTop = 5, Spacing = 5,
+            InitSubViews = new View[] { new Label(Localizer.Localize("#InputOptions_" + name)) { Width = 200 }, control }
+        };
+        System.Func<string, bool, CheckBox> check = (name, value) => new CheckBox(Localizer.Localize("#InputOptions_" + name)) { Checked = value };
+        var layout = new LinearLayout(Orientation.Vertical)
+        {
+            Padding = new EdgeInsets(20, -5, 10, 10),
+            InitSubViews = new View[]
+            {
+                new SectionHeader(Localizer.Localize("#InputOptions_QuickController")),
+                row("EnterKey", _enterKey = new ShortcutComboBox()),
+                row("SpaceKey", _spaceKey = new ShortcutComboBox()),
+                row("TabKey", _tabKey = new ShortcutComboBox()),
+                _showMenu = check("ShowMenu", quick.ShowMenu),
+                row("KeyboardCaptureMode", _keyboardCaptureMode = new ComboBox<KeyboardCaptureMode> { FormatItem = KeyboardCaptureModeName, LoadItems = (KeyboardCaptureMode[])System.Enum.GetValues(typeof(KeyboardCaptureMode)), SelectedItem = AppHost.Shell.KeyboardCaptureMode, Width = 200 }),
+                new SectionHeader(Localizer.Localize("#InputOptions_MouseWheel")),
+                row("WheelSupport", m_WheelSupport = new ComboBox<MouseWheelMode> { FormatItem = x => Localizer.Localize("#InputOptions_Wheel" + x), LoadItems = (MouseWheelMode[])System.Enum.GetValues(typeof(MouseWheelMode)), SelectedItem = host.MouseWheelMode, Width = 200 }),
+                new SectionHeader(Localizer.Localize("#InputOptions_ControlCurves")),
+                row("PrimaryGainControlCurve", _primaryGainControlCurve = new CurveComboBox(host.PrimaryGainControlCurveName)),
+                row("MidiGainControlCurve", _midiGainControlCurve = new CurveComboBox(host.MidiGainControlCurveName)),
+                row("LevelMeterControlCurve", _levelMeterControlCurve = new CurveComboBox(host.LevelMeterControlCurveName)),
+                new SectionHeader(Localizer.Localize("#InputOptions_SetListControls")),
+                WrapAtEndOfSetListCheckBox = check("WrapAtEndOfSetList", host.WrapAtEndOfSetList),
+                WrapAtEndOfSongStatesCheckBox = check("WrapAtEndOfSongStates", host.WrapAtEndOfSongStates),
+                WrapAtEndOfRackStatesCheckBox = check("WrapAtEndOfRackStates", host.WrapAtEndOfRackStates),
+            }
+        };
+        _enterKey.SetCommand(quick.EnterKeyCommand);
+        _spaceKey.SetCommand(quick.SpaceKeyCommand);
+        _tabKey.SetCommand(quick.TabKeyCommand);
+        return layout;
     }
 
     public override void ApplyChanges()
