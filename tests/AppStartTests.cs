@@ -126,11 +126,12 @@ public class AppStartTests
 	public void FirstStartShowsTheWizard() => Ui.Run(() =>
 	{
 		bool wizard = false;
+		int tries = 0;
 		Action close = null;
 		close = () =>
 		{
 			var dialog = Window.AllWindows.OfType<ApplicationOptionsDialog>().FirstOrDefault(d => d.IsModal);
-			if (dialog == null) { PostedCallback.Invoke(close); return; }
+			if (dialog == null) { if (++tries < 1000) PostedCallback.Invoke(close); return; }
 			wizard = dialog.WizardMode;
 			dialog.EndModal(false);
 		};
