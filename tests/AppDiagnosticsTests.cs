@@ -135,4 +135,21 @@ public class AppDiagnosticsTests
 				host.CloseCurrentSong();
 		}
 	});
+
+	[Fact]
+	public void EngineCpuFiguresAreComputedFromTheCpuTimes() => Ui.Run(() =>
+	{
+		var engine = AppStart.Host.GetAudioEngine();
+		// Refreshed twice (the engine is stopped): the figures are the CPU time used in between.
+		engine.RefreshAudioState();
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		while (clock.ElapsedMilliseconds < 100) { }
+		engine.RefreshAudioState();
+		// The machine's load and this process's share, as the registry hands them to a display.
+		foreach (int name in new[] { -1952119586, -1952119606 })
+		{
+			Assert.True(((DynamicBinderBase)engine.GetVariables()).TryGetChildValue(StringTable2.Get(name), out var figure));
+			Assert.NotEqual(double.NaN.ToString(), ((IBindingNotifier)figure).__ne73818991b8df327a4caffd1());
+		}
+	});
 }

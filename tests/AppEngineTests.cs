@@ -170,4 +170,40 @@ public class AppEngineTests
 		Assert.Equal(TransportState.Stopped, engine.GetTransport().GetTransportState());
 		Assert.Equal((float)host.GetCurrentSong().Metronome.Tempo, points.__n21ff4eb60e60b9be9ee6a447(Tempo));
 	});
+
+	[Fact]
+	public void HostShowsItsTrayIconOnStartAndAStartWhileItShowsStops()
+	{
+		// The shared host started and showed its icon; the icon is this process's own.
+		var host = AppStart.Host;
+		Assert.True(host.GetConsoleLog().IsVisible());
+		Assert.False(host.Start("tests"));
+	}
+
+	[Fact]
+	public void FilterDialogPreviewAppliesMidiSentWhileTheEngineRuns() => Running((host, engine) =>
+	{
+		var route = new MidiRoute();
+		var sostenuto = new SostenutoFilter();
+		route.GetMidiFilter().GetItems().Add(sostenuto);
+		var dlg = new MidiFilterDialog(route.GetMidiFilter());
+		dlg.Show();
+		try
+		{
+			AppRoutingTests.Call(dlg, "SelectItem", sostenuto);
+			var editor = ((System.Collections.IDictionary)AppRoutingTests.Field(dlg, "_editors"))[sostenuto];
+			var bar = (GuiKit.Forms.View)AppRoutingTests.Field(editor, "_channelMask");
+			// The channel bar has the focus, as a click on it gives it (the test display has no window manager).
+			typeof(GuiKit.Forms.Form).GetProperty("LastFocusedView").SetValue(dlg.Client, bar);
+			// The preview box, as a click ticks it: the monitor listens to the chain's inputs.
+			var preview = (GuiKit.Forms.CheckBox)AppRoutingTests.Field(dlg, "chkPreview");
+			preview.Toggle();
+			engine.GetMidiRouter().Send(MidiMessage.CreateControlChange(5, 66, 127, 0));
+			Assert.Equal(0x20u, sostenuto.ChannelMask);
+		}
+		finally
+		{
+			dlg.Close();
+		}
+	});
 }

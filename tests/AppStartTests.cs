@@ -260,25 +260,26 @@ public class AppStartTests
 	});
 
 	[Fact]
-	public void PreferencesRegisterButtonRegistersTheFileType() => Ui.Run(() =>
+	public void PreferencesRegisterButtonsRegisterAndUnregisterTheFileType() => Ui.Run(() =>
 	{
 		AppStart.Shell();
 		var dialog = new ApplicationOptionsDialog(typeof(PreferencesPage), false);
-		string shown = null;
-		var timer = ConfirmMessageBoxes(text => shown = text);
+		var shown = new List<string>();
+		var timer = ConfirmMessageBoxes(shown.Add);
+		var log = AppStart.Host.GetConsoleLog();
 		try
 		{
 			var page = dialog.Pages.OfType<PreferencesPage>().Single();
 			dialog.EnsurePageLoaded(page);
-			// The register button, as a click runs it: the shell registration of the host.
-			page.View.AllSubViews(false, false).OfType<GuiKit.Forms.Button>()
-				.Single(b => b.Text == Localize(StringTable2.cca(-1952148603))).OnClick();
+			// The register and unregister buttons, as a click runs them: the shell registration of the host.
+			GuiKit.Forms.Button Find(int text) => page.View.AllSubViews(false, false).OfType<GuiKit.Forms.Button>().Single(b => b.Text == Localize(StringTable2.cca(text)));
+			Find(-1952148603).OnClick();
+			Assert.True(log.IsRegistered());
+			Find(-1952149380).OnClick();
+			Assert.False(log.IsRegistered());
 		}
 		finally { timer.Dispose(); dialog.Dispose(); }
-		Assert.Equal(Localize(StringTable2.cca(-1952150231)), shown);
-		string registered = null;
-		CoreInterop.Interop_GetString(AppStart.Host.GetConsoleLog().GetHandle(), 7, 0, s => registered = s);
-		Assert.Equal(System.Reflection.Assembly.GetEntryAssembly().Location, registered);
+		Assert.Equal(new[] { Localize(StringTable2.cca(-1952150231)), Localize(StringTable2.cca(-1952150123)) }, shown);
 	});
 
 	[Fact]

@@ -76,7 +76,7 @@
 #define API __declspec(dllexport)
 #define HBASE 0x10000
 enum { T_INT = 1, T_REAL, T_STR, T_BYTES };
-enum { K_HOST = 4, K_SESSION = 13, K_ENDPOINT = 14, K_GRIDSIZE = 16, K_TRANSPORT = 18, K_PLUGIN = -1, K_DRIVER = 0x100, K_STANDIN = 0x200, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.AudioHost, .DriverSession, .Endpoint, .GridSize, .HostTransport; a plug-in; a driver (+ host); the stand-in's own driver */
+enum { K_HOST = 4, K_GROUP = 8, K_SESSION = 13, K_ENDPOINT = 14, K_GRIDSIZE = 16, K_TRANSPORT = 18, K_CHAIN = 30, K_SHELL = 37, K_PLUGIN = -1, K_DRIVER = 0x100, K_STANDIN = 0x200, PLUG_PARAMS = 8, PLUG_PROGRAMS = 8 }; /* HandleKind.AudioHost, .ChannelGroup, .DriverSession, .Endpoint, .GridSize, .HostTransport, .PluginChain, .ShellRegistration; a plug-in; a driver (+ host); the stand-in's own driver */
 
 typedef void (*StrCb)(const wchar_t *);
 typedef void (*IntCb)(int);
@@ -228,9 +228,13 @@ API intptr_t Interop_InvokeInt64(intptr_t h, int m, int64_t v) { return put(h, 0
 API intptr_t Interop_InvokeFloat(intptr_t h, int m, float v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
 API intptr_t Interop_InvokeDouble(intptr_t h, int m, double v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
 API intptr_t Interop_InvokeObject(intptr_t h, int m, intptr_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
+static HWND threadWindow(void);
 API intptr_t Interop_InvokePtr(intptr_t h, int m, intptr_t v)
 {
-	intptr_t owner = objKind(h) == K_TRANSPORT && m == 10 && v ? Interop_invoke(h, 14) : 0;
+	int k = objKind(h);
+	if (k == K_CHAIN && (m == 2 || m == 3)) put(v, 1, 1, T_INT, m == 3, 0, NULL, 0); /* a child put in / taken out */
+	if (k == K_ENDPOINT && m == 0 && v) put(h, 1, 0, T_INT, (intptr_t)threadWindow(), 0, NULL, 0); /* its MIDI thread */
+	intptr_t owner = k == K_TRANSPORT && m == 10 && v ? Interop_invoke(h, 14) : 0;
 	if (objKind(owner) == K_GRIDSIZE) { /* the "out NativeResult" form: time info from the owning grid size */
 		struct { double ppq, barStart, tempo; int64_t sample; int num, den, bar; } t = { 0, 0, (double)Interop_invoke(owner, 1), 0, (int)(Interop_invoke(owner, 0) >> 16), (int)(Interop_invoke(owner, 0) & 0xFFFF), 0 };
 		memcpy((void *)v, &t, sizeof t);
@@ -241,6 +245,7 @@ API intptr_t Interop_InvokePtr(intptr_t h, int m, intptr_t v)
 API intptr_t Interop_InvokeString(intptr_t h, int m, const wchar_t *v)
 {
 	if (objKind(h) == K_SESSION && (m == 0 || m == 2)) return sessionOp(h, m, v);
+	if (objKind(h) == K_SHELL && (m == 7 || m == 8)) put(h, 0, 9, T_INT, m == 7, 0, NULL, 0); /* (un)register: read by 9 */
 	wchar_t *c = wdup(v);
 	return put(h, 0, m, T_STR, 0, 0, c, c ? (int)wcslen(c) : 0);
 }
@@ -262,6 +267,7 @@ API intptr_t Interop_invoke(intptr_t h, int m)
 	if (k == K_HOST && (m == 0 || m == 2)) return objKind(Interop_invoke(h, 5)) == K_STANDIN;
 	if (k == K_STANDIN && (m == 5 || m == 7)) { intptr_t v = Interop_invoke(h, m == 5 ? 3 : 6); return v ? v : m == 5 ? 44100 : 256; }
 	if (k == K_TRANSPORT && m == 12) return Interop_invoke(h, 14) != 0;
+	if (k == K_SHELL && (m == 2 || m == 3)) return put(h, 0, 4, T_INT, m == 2, 0, NULL, 0); /* show / hide: read by 4 */
 	if (k == K_TRANSPORT && (m == 0 || m == 1 || m == 3)) {
 		put(h, 0, 4, T_INT, m == 0 ? 1 : m == 1 ? 2 : 0, 0, NULL, 0);
 		VoidCb cb = (VoidCb)Interop_invoke(h, 11);
@@ -272,6 +278,7 @@ API intptr_t Interop_invoke(intptr_t h, int m)
 	Slot *s = find(get(h), 0, m, T_INT);
 	intptr_t r = s ? (intptr_t)s->i : 0;
 	UNLOCK();
+	if (!r && k == K_GROUP && (m == 2 || m == 3)) put(h, 0, m, T_INT, r = make(K_ENDPOINT, NULL), 0, NULL, 0); /* a chain's inputs / outputs */
 	return r;
 }
 
@@ -592,6 +599,46 @@ API void BlobRelease(void *p)
 	if (b && b->magic == BLOB_MAGIC && InterlockedDecrement(&b->refs) == 0) { b->magic = 0; free(b); }
 }
 
+/* the endpoint's MIDI callback, when it hears: a callback (0), a target (1), not taken out of its chain */
+static MidiCb hearing(Obj *o, HWND *wnd)
+{
+	Slot *s = o && o->kind == K_ENDPOINT ? find(o, 0, 0, T_INT) : NULL, *w = find(o, 1, 0, T_INT), *out = find(o, 1, 1, T_INT);
+	if (wnd) *wnd = w ? (HWND)(intptr_t)w->i : NULL;
+	return s && s->i && find(o, 0, 1, T_INT) && !(out && out->i) ? (MidiCb)(intptr_t)s->i : NULL;
+}
+
+/* a window of the thread that set an endpoint's callback: MIDI injected on another thread is posted to it */
+static LRESULT CALLBACK midiProc(HWND w, UINT msg, WPARAM wp, LPARAM lp)
+{
+	if (msg != WM_APP) return DefWindowProcW(w, msg, wp, lp);
+	LOCK();
+	MidiCb cb = hearing(get((intptr_t)wp), NULL);
+	UNLOCK();
+	if (cb) cb(*(MidiEvent *)lp);
+	free((void *)lp);
+	return 0;
+}
+
+static HWND threadWindow(void)
+{
+	static DWORD tids[64];
+	static HWND wnds[64];
+	static int n;
+	DWORD tid = GetCurrentThreadId();
+	HWND w = NULL;
+	LOCK();
+	for (int i = 0; i < n && !w; i++) if (tids[i] == tid) w = wnds[i];
+	UNLOCK();
+	if (w) return w;
+	WNDCLASSW c = { 0, midiProc, 0, 0, GetModuleHandleW(NULL), NULL, NULL, NULL, NULL, L"CantabileCoreMidi" };
+	RegisterClassW(&c);
+	w = CreateWindowExW(0, c.lpszClassName, L"", 0, 0, 0, 0, 0, HWND_MESSAGE, NULL, c.hInstance, NULL);
+	LOCK();
+	if (w && n < 64) tids[n] = tid, wnds[n++] = w;
+	UNLOCK();
+	return w;
+}
+
 API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, const MidiEvent *ev)
 {
 	(void)h; (void)target; (void)flag;
@@ -599,9 +646,13 @@ API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, const MidiEvent *ev)
 	int n = 0, cap = 0;
 	LOCK();
 	for (size_t i = 0; ev && i < nobjs; i++) {
-		Slot *s = objs[i] && objs[i]->kind == K_ENDPOINT ? find(objs[i], 0, 0, T_INT) : NULL;
-		Slot *t = s ? find(objs[i], 0, 1, T_INT) : NULL;
-		if (s && s->i && t && (cbs = grow(cbs, &cap, n + 1, sizeof(MidiCb))) && n < cap) cbs[n++] = (MidiCb)(intptr_t)s->i;
+		HWND w;
+		MidiCb cb = hearing(objs[i], &w);
+		MidiEvent *copy = cb && w && GetWindowThreadProcessId(w, NULL) != GetCurrentThreadId() ? malloc(sizeof *copy) : NULL;
+		if (copy) {
+			*copy = *ev;
+			if (!PostMessageW(w, WM_APP, (WPARAM)(HBASE + (intptr_t)i * 16), (LPARAM)copy)) free(copy);
+		} else if (cb && (cbs = grow(cbs, &cap, n + 1, sizeof(MidiCb))) && n < cap) cbs[n++] = cb;
 	}
 	UNLOCK();
 	for (int i = 0; i < n; i++) cbs[i](*ev);
@@ -798,9 +849,18 @@ API int64_t SystemTimeUS(void)
 	QueryPerformanceFrequency(&f);
 	return c.QuadPart / f.QuadPart * 1000000 + c.QuadPart % f.QuadPart * 1000000 / f.QuadPart;
 }
-/* out ProductKeyData (24 bytes) and out CacheStats (40 bytes): zeros, "not measured" */
+/* out ProductKeyData (24 bytes): zeros, "not measured"; out CacheStats (40 bytes): the machine's idle,
+   kernel and user times, then this process's kernel and user times (100 ns units) */
 API unsigned char GetMemoryUsage(void *usage) { if (usage) memset(usage, 0, 24); return 0; }
-API unsigned char GetCpuTimes(void *times) { if (times) memset(times, 0, 40); return 0; }
+API unsigned char GetCpuTimes(void *times)
+{
+	FILETIME t[7];
+	uint64_t v[5] = { 0 };
+	int ok = GetSystemTimes(&t[0], &t[1], &t[2]) && GetProcessTimes(GetCurrentProcess(), &t[5], &t[6], &t[3], &t[4]);
+	for (int i = 0; ok && i < 5; i++) v[i] = (uint64_t)t[i].dwHighDateTime << 32 | t[i].dwLowDateTime;
+	if (times) memcpy(times, v, sizeof v);
+	return (unsigned char)ok;
+}
 
 /* ---- profiler (no audio thread to sample) ---- */
 
