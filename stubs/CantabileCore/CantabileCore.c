@@ -56,14 +56,23 @@
  *    transport callback (11). Its position is not kept. One owned by a grid size (the song's metronome)
  *    answers its time info (10, the "out NativeResult" form) with the owner's tempo (1) and time
  *    signature (0: numerator << 16 | denominator), at position 0.
- *  - InjectMidi hands the event at once to the MIDI callback (under 0) of every Endpoint handle
- *    that was given a target (under 1): there is no graph, so every monitor that listens to
- *    something hears every injected event. Attachment handles read back as 0, so a cleared
- *    target is not told from a set one.
+ *  - InjectMidi hands the event to the MIDI callback (under 0) of every Endpoint handle that was
+ *    given a target (under 1) and was not taken out of its chain (HandleKind.PluginChain 3; put back
+ *    by 2): there is no graph, so every monitor that listens to something hears every injected
+ *    event. Attachment handles read back as 0, so a cleared target is not told from a set one. The
+ *    callback runs on the thread that set it: called at once there, posted to that thread's
+ *    message-only window from any other thread (looked up again when the message arrives).
+ *  - A MIDI chain (HandleKind.ChannelGroup) answers its inputs (2) and outputs (3) with an Endpoint
+ *    handle of its own, made on the first read.
+ *  - A shell registration (HandleKind.ShellRegistration): Show (2) / Hide (3) set what IsVisible
+ *    (4) reads, Register (7) / Unregister (8) a file type set what IsRegistered (9) reads; both
+ *    are the handle's own (this process's), nothing reaches the shell or the registry.
+ *  - GetCpuTimes gives the machine's idle, kernel and user times and this process's kernel and
+ *    user times (GetSystemTimes, GetProcessTimes); GetMemoryUsage gives zeros.
  * Callbacks are called outside the lock: string callbacks get the stored string or "",
  * Interop_Stop and InjectCallback call theirs at once, the UI-block completion callback runs when
  * the block count returns to zero. Callbacks stored with a method number are kept, never called,
- * except a transport's (above).
+ * except a transport's and an endpoint's (above).
  * The log (SetLogFileName) is written to that file as UTF-8.
  */
 #define _WIN32_WINNT 0x0601
