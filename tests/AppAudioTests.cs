@@ -450,7 +450,8 @@ public class AppAudioTests
 		using (var file = new FileStream(Path.Combine(host.GetDataFolder(), "FileManagerErrorLog.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			text = new StreamReader(file).ReadToEnd();
 		// The start writes its application info first.
-		Assert.Contains("Application Info:", text);
-		Assert.EndsWith("audio test line\r\n", text);
+		// Compared ordinally: a culture-aware search of a log that has grown over many runs takes minutes.
+		Assert.Contains("Application Info:", text, StringComparison.Ordinal);
+		Assert.EndsWith("audio test line\r\n", text, StringComparison.Ordinal);
 	}
 }
