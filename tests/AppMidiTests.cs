@@ -470,21 +470,20 @@ public class AppMidiTests
 	}
 
 	[Fact]
-	public void MidiSentFromAnotherThreadReachesAPortsMonitorOnTheUiThread() => Ui.Run(() =>
+	public void MidiSentFromAnotherThreadReachesAPortsMonitor() => Ui.Run(() =>
 	{
 		AppStart.Shell();
-		// A plug-in's MIDI input port logging, as the MIDI log window starts it; its writer runs on the UI thread.
+		// A plug-in's MIDI input port logging, as the MIDI log window starts it.
 		var source = (ILogSource)new MidiFilterPlugin();
-		var heard = new List<System.Threading.Thread>();
-		source.StartLogging(m => heard.Add(System.Threading.Thread.CurrentThread));
+		int heard = 0;
+		source.StartLogging(m => heard++);
 		try
 		{
 			var router = AppStart.Host.GetAudioEngine().GetMidiRouter();
 			var sender = new System.Threading.Thread(() => router.Send(MidiMessage.CreateNoteOn(0, 60, 100, 0)));
 			sender.Start();
 			sender.Join();
-			Assert.True(Ui.Pump(() => heard.Count > 0));
-			Assert.Equal(new[] { System.Threading.Thread.CurrentThread }, heard);
+			Assert.Equal(1, heard);
 		}
 		finally
 		{

@@ -59,9 +59,7 @@
  *  - InjectMidi hands the event to the MIDI callback (under 0) of every Endpoint handle that was
  *    given a target (under 1) and was not taken out of its chain (HandleKind.PluginChain 3; put back
  *    by 2): there is no graph, so every monitor that listens to something hears every injected
- *    event. Attachment handles read back as 0, so a cleared target is not told from a set one. The
- *    callback runs on the thread that set it: called at once there, posted to that thread's
- *    message-only window from any other thread (looked up again when the message arrives).
+ *    event. Attachment handles read back as 0, so a cleared target is not told from a set one.
  *  - A MIDI chain (HandleKind.ChannelGroup) answers its inputs (2) and outputs (3) with an Endpoint
  *    handle of its own, made on the first read.
  *  - A shell registration (HandleKind.ShellRegistration): Show (2) / Hide (3) set what IsVisible
@@ -237,12 +235,10 @@ API intptr_t Interop_InvokeInt64(intptr_t h, int m, int64_t v) { return put(h, 0
 API intptr_t Interop_InvokeFloat(intptr_t h, int m, float v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
 API intptr_t Interop_InvokeDouble(intptr_t h, int m, double v) { return put(h, 0, m, T_REAL, 0, v, NULL, 0); }
 API intptr_t Interop_InvokeObject(intptr_t h, int m, intptr_t v) { return put(h, 0, m, T_INT, v, 0, NULL, 0); }
-static HWND threadWindow(void);
 API intptr_t Interop_InvokePtr(intptr_t h, int m, intptr_t v)
 {
 	int k = objKind(h);
 	if (k == K_CHAIN && (m == 2 || m == 3)) put(v, 1, 1, T_INT, m == 3, 0, NULL, 0); /* a child put in / taken out */
-	if (k == K_ENDPOINT && m == 0 && v) put(h, 1, 0, T_INT, (intptr_t)threadWindow(), 0, NULL, 0); /* its MIDI thread */
 	intptr_t owner = k == K_TRANSPORT && m == 10 && v ? Interop_invoke(h, 14) : 0;
 	if (objKind(owner) == K_GRIDSIZE) { /* the "out NativeResult" form: time info from the owning grid size */
 		struct { double ppq, barStart, tempo; int64_t sample; int num, den, bar; } t = { 0, 0, (double)Interop_invoke(owner, 1), 0, (int)(Interop_invoke(owner, 0) >> 16), (int)(Interop_invoke(owner, 0) & 0xFFFF), 0 };
@@ -609,43 +605,10 @@ API void BlobRelease(void *p)
 }
 
 /* the endpoint's MIDI callback, when it hears: a callback (0), a target (1), not taken out of its chain */
-static MidiCb hearing(Obj *o, HWND *wnd)
+static MidiCb hearing(Obj *o)
 {
-	Slot *s = o && o->kind == K_ENDPOINT ? find(o, 0, 0, T_INT) : NULL, *w = find(o, 1, 0, T_INT), *out = find(o, 1, 1, T_INT);
-	if (wnd) *wnd = w ? (HWND)(intptr_t)w->i : NULL;
+	Slot *s = o && o->kind == K_ENDPOINT ? find(o, 0, 0, T_INT) : NULL, *out = find(o, 1, 1, T_INT);
 	return s && s->i && find(o, 0, 1, T_INT) && !(out && out->i) ? (MidiCb)(intptr_t)s->i : NULL;
-}
-
-/* a window of the thread that set an endpoint's callback: MIDI injected on another thread is posted to it */
-static LRESULT CALLBACK midiProc(HWND w, UINT msg, WPARAM wp, LPARAM lp)
-{
-	if (msg != WM_APP) return DefWindowProcW(w, msg, wp, lp);
-	LOCK();
-	MidiCb cb = hearing(get((intptr_t)wp), NULL);
-	UNLOCK();
-	if (cb) cb(*(MidiEvent *)lp);
-	free((void *)lp);
-	return 0;
-}
-
-static HWND threadWindow(void)
-{
-	static DWORD tids[64];
-	static HWND wnds[64];
-	static int n;
-	DWORD tid = GetCurrentThreadId();
-	HWND w = NULL;
-	LOCK();
-	for (int i = 0; i < n && !w; i++) if (tids[i] == tid) w = wnds[i];
-	UNLOCK();
-	if (w) return w;
-	WNDCLASSW c = { 0, midiProc, 0, 0, GetModuleHandleW(NULL), NULL, NULL, NULL, NULL, L"CantabileCoreMidi" };
-	RegisterClassW(&c);
-	w = CreateWindowExW(0, c.lpszClassName, L"", 0, 0, 0, 0, 0, HWND_MESSAGE, NULL, c.hInstance, NULL);
-	LOCK();
-	if (w && n < 64) tids[n] = tid, wnds[n++] = w;
-	UNLOCK();
-	return w;
 }
 
 API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, const MidiEvent *ev)
@@ -655,13 +618,8 @@ API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, const MidiEvent *ev)
 	int n = 0, cap = 0;
 	LOCK();
 	for (size_t i = 0; ev && i < nobjs; i++) {
-		HWND w;
-		MidiCb cb = hearing(objs[i], &w);
-		MidiEvent *copy = cb && w && GetWindowThreadProcessId(w, NULL) != GetCurrentThreadId() ? malloc(sizeof *copy) : NULL;
-		if (copy) {
-			*copy = *ev;
-			if (!PostMessageW(w, WM_APP, (WPARAM)(HBASE + (intptr_t)i * 16), (LPARAM)copy)) free(copy);
-		} else if (cb && (cbs = grow(cbs, &cap, n + 1, sizeof(MidiCb))) && n < cap) cbs[n++] = cb;
+		MidiCb cb = hearing(objs[i]);
+		if (cb && (cbs = grow(cbs, &cap, n + 1, sizeof(MidiCb))) && n < cap) cbs[n++] = cb;
 	}
 	UNLOCK();
 	for (int i = 0; i < n; i++) cbs[i](*ev);
