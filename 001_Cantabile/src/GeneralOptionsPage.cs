@@ -207,10 +207,7 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 		AppHost shell = AppHost.Shell;
 		AppHost.MidiOutputSettings midi = shell.igg;
 		MetronomeSettings metronome = HostController.GetInstance().GetAudioEngine();
-		Func<string, View, View> row = (name, control) => new LinearLayout(Orientation.Horizontal) {
-			Height = -2, MarginTop = 5, Spacing = 5,
-			InitSubViews = new View[] { new Label(Localizer.Localize("#GeneralOptions_" + name)) { Width = 200 }, control }
-		};
+		Func<string, View, View> row = (name, control) => LabelledRow(Localizer.Localize("#GeneralOptions_" + name), control);
 		Func<string, bool, CheckBox> check = (name, value) => new CheckBox(Localizer.Localize("#GeneralOptions_" + name)) { Checked = value };
 		var layout = new LinearLayout(Orientation.Vertical) {
 			Padding = new EdgeInsets(20, -5, 10, 10),

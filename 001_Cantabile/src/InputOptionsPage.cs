@@ -37,11 +37,7 @@ internal sealed class InputOptionsPage : OptionsPage
     {
         var host = HostController.GetInstance();
         var quick = AppHost.Shell.QuickController;
-        System.Func<string, View, View> row = (name, control) => new LinearLayout(Orientation.Horizontal)
-        {
-            Height = -2, MarginTop = 5, Spacing = 5,
-            InitSubViews = new View[] { new Label(Localizer.Localize("#InputOptions_" + name)) { Width = 200 }, control }
-        };
+        System.Func<string, View, View> row = (name, control) => LabelledRow(Localizer.Localize("#InputOptions_" + name), control);
         System.Func<string, bool, CheckBox> check = (name, value) => new CheckBox(Localizer.Localize("#InputOptions_" + name)) { Checked = value };
         var layout = new LinearLayout(Orientation.Vertical)
         {

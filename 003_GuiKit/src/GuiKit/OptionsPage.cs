@@ -62,6 +62,18 @@ namespace GuiKit
 		{
 		}
 
+		/// <summary>
+		/// A row of a page's layout: the label at a fixed width, then its control.
+		/// </summary>
+		protected static Forms.View LabelledRow(string label, Forms.View control)
+		{
+			return new Forms.LinearLayout(Orientation.Horizontal)
+			{
+				Height = -2, MarginTop = 5, Spacing = 5,
+				InitSubViews = new Forms.View[] { new Forms.Label(label) { Width = 200 }, control }
+			};
+		}
+
 		public override string ToString()
 		{
 			return Title;
