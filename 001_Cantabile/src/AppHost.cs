@@ -454,14 +454,15 @@ public sealed class AppHost : Window, Application.ICloseListener
             case StartupSongKind.SongsFolder:
                 // The song files of the songs folder, in name order, as a new set list.
                 host.NewSetList();
+                var setList = host.GetCurrentSetList();
                 var folder = host.GetSongsFolder();
-                if (host.GetCurrentSetList() == null || !Directory.Exists(folder))
+                if (setList == null || !Directory.Exists(folder))
                     break;
                 foreach (var file in Directory.GetFiles(folder, StringTable2.cca(-1952089633)).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
                 {
                     var entry = new SongEntry();
                     entry.SetSongFile(file);
-                    host.GetCurrentSetList().InsertSong(-1, entry);
+                    setList.InsertSong(-1, entry);
                 }
                 ReloadStartupSetList();
                 break;

@@ -1,21 +1,5 @@
 internal static class IntervalFormatter
 {
-    // Interval names
-    private static string[] interval_names = new string[] {
-        string.Empty,
-        Localizer.Translate("C♭"),
-        Localizer.Translate("C"),
-        Localizer.Translate("minor third"),
-        Localizer.Translate("major third"),
-        Localizer.Translate("D"),
-        Localizer.Translate("D♯"),
-        Localizer.Translate("E♭"),
-        Localizer.Translate("augmented fifth"),
-        Localizer.Translate("minor seventh"),
-        Localizer.Translate("major seventh"),
-        Localizer.Translate("octave"),
-    };
-
     /// <summary>
     /// Indexed by semitones within an octave, 1 to 11. Index 0 is never read, because callers
     /// reduce modulo 12 and skip a zero remainder.
