@@ -15,7 +15,7 @@ namespace Tests;
 public class AppAudioTests
 {
 	[Fact]
-	public void StartAudioWithNoDriverOrNoDeviceReportsAndCleansUp()
+	public void StartAudioWithNoDriverOrNoDeviceReportsAndCleansUp() => Ui.Run(() =>
 	{
 		var host = AppStart.Host;
 		var engine = host.GetAudioEngine();
@@ -52,7 +52,7 @@ public class AppAudioTests
 			engine.AudioOutputPorts.RemoveAll(x => x == first || x == dup);
 			engine.AudioDriverSpec = saved;
 		}
-	}
+	});
 
 	[Fact]
 	public void TapTempoAveragesTapsAndRestartsAfterAPause()

@@ -476,13 +476,16 @@ public class AppMidiTests
 		// A plug-in's MIDI input port logging, as the MIDI log window starts it.
 		var source = (ILogSource)new MidiFilterPlugin();
 		int heard = 0;
-		source.StartLogging(m => heard++);
+		var ui = System.Threading.Thread.CurrentThread;
+		source.StartLogging(m => heard += System.Threading.Thread.CurrentThread == ui ? 1 : 100);
 		try
 		{
 			var router = AppStart.Host.GetAudioEngine().GetMidiRouter();
 			var sender = new System.Threading.Thread(() => router.Send(MidiMessage.CreateNoteOn(0, 60, 100, 0)));
 			sender.Start();
 			sender.Join();
+			// The monitor hears it on the UI thread that started it, from the message loop.
+			Assert.True(Ui.Pump(() => heard != 0));
 			Assert.Equal(1, heard);
 		}
 		finally

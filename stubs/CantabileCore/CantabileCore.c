@@ -60,6 +60,9 @@
  *    given a target (under 1) and was not taken out of its chain (HandleKind.PluginChain 3; put back
  *    by 2): there is no graph, so every monitor that listens to something hears every injected
  *    event. Attachment handles read back as 0, so a cleared target is not told from a set one.
+ *    The callback is called on the thread that set it: at once when that thread injects, else
+ *    from that thread's message loop (a message-only window of the stand-in's, made when the
+ *    callback is set), if the endpoint still hears by then.
  *  - A MIDI chain (HandleKind.ChannelGroup) answers its inputs (2) and outputs (3) with an Endpoint
  *    handle of its own, made on the first read.
  *  - A shell registration (HandleKind.ShellRegistration): Show (2) / Hide (3) set what IsVisible
@@ -208,6 +211,7 @@ static intptr_t put(intptr_t h, int space, int m, int type, int64_t i, double d,
 	return 0;
 }
 
+static HWND threadWindow(void);
 static int plugOp(intptr_t h, int m, int64_t v);
 static int plugBytes(intptr_t h, int m, BytesCb cb);
 static int plugLoad(intptr_t h, int m, int len, const void *data);
@@ -239,6 +243,7 @@ API intptr_t Interop_InvokePtr(intptr_t h, int m, intptr_t v)
 {
 	int k = objKind(h);
 	if (k == K_CHAIN && (m == 2 || m == 3)) put(v, 1, 1, T_INT, m == 3, 0, NULL, 0); /* a child put in / taken out */
+	if (k == K_ENDPOINT && m == 0 && v) put(h, 1, 0, T_INT, (intptr_t)threadWindow(), 0, NULL, 0); /* where the MIDI callback is called */
 	intptr_t owner = k == K_TRANSPORT && m == 10 && v ? Interop_invoke(h, 14) : 0;
 	if (objKind(owner) == K_GRIDSIZE) { /* the "out NativeResult" form: time info from the owning grid size */
 		struct { double ppq, barStart, tempo; int64_t sample; int num, den, bar; } t = { 0, 0, (double)Interop_invoke(owner, 1), 0, (int)(Interop_invoke(owner, 0) >> 16), (int)(Interop_invoke(owner, 0) & 0xFFFF), 0 };
@@ -611,19 +616,74 @@ static MidiCb hearing(Obj *o)
 	return s && s->i && find(o, 0, 1, T_INT) && !(out && out->i) ? (MidiCb)(intptr_t)s->i : NULL;
 }
 
+/* MIDI for a callback set on another thread waits here until that thread's window takes it */
+typedef struct Pending { struct Pending *next; intptr_t h; HWND wnd; MidiEvent ev; } Pending;
+static Pending *pending;
+#define WM_MIDI_PENDING (WM_APP + 0x4D)
+
+static LRESULT CALLBACK midiWindowProc(HWND wnd, UINT msg, WPARAM wp, LPARAM lp)
+{
+	if (msg != WM_MIDI_PENDING) return DefWindowProcW(wnd, msg, wp, lp);
+	for (;;) {
+		LOCK();
+		Pending **pp = &pending, *p;
+		while ((p = *pp) && p->wnd != wnd) pp = &p->next;
+		if (p) *pp = p->next;
+		MidiCb cb = p ? hearing(get(p->h)) : NULL;
+		UNLOCK();
+		if (!p) return 0;
+		if (cb) cb(p->ev);
+		free(p);
+	}
+}
+
+/* the calling thread's message-only window, made on first use */
+static HWND threadWindow(void)
+{
+	static DWORD slot = TLS_OUT_OF_INDEXES;
+	LOCK();
+	if (slot == TLS_OUT_OF_INDEXES) {
+		WNDCLASSW wc = { 0 };
+		wc.lpfnWndProc = midiWindowProc;
+		wc.hInstance = GetModuleHandleW(NULL);
+		wc.lpszClassName = L"StandInMidi";
+		RegisterClassW(&wc);
+		slot = TlsAlloc();
+	}
+	HWND wnd = TlsGetValue(slot);
+	UNLOCK();
+	if (!wnd && (wnd = CreateWindowExW(0, L"StandInMidi", NULL, 0, 0, 0, 0, 0, HWND_MESSAGE, NULL, GetModuleHandleW(NULL), NULL)))
+		TlsSetValue(slot, wnd);
+	return wnd;
+}
+
 API void InjectMidi(intptr_t h, intptr_t target, BOOL flag, const MidiEvent *ev)
 {
 	(void)h; (void)target; (void)flag;
-	MidiCb *cbs = NULL;
+	struct { MidiCb cb; intptr_t h; HWND wnd; } *hs = NULL;
 	int n = 0, cap = 0;
 	LOCK();
 	for (size_t i = 0; ev && i < nobjs; i++) {
 		MidiCb cb = hearing(objs[i]);
-		if (cb && (cbs = grow(cbs, &cap, n + 1, sizeof(MidiCb))) && n < cap) cbs[n++] = cb;
+		Slot *w = cb ? find(objs[i], 1, 0, T_INT) : NULL;
+		if (cb && (hs = grow(hs, &cap, n + 1, sizeof *hs)) && n < cap)
+			hs[n].cb = cb, hs[n].h = HBASE + (intptr_t)i * 16, hs[n++].wnd = w ? (HWND)(intptr_t)w->i : NULL;
 	}
 	UNLOCK();
-	for (int i = 0; i < n; i++) cbs[i](*ev);
-	free(cbs);
+	for (int i = 0; i < n; i++) {
+		if (!hs[i].wnd || GetWindowThreadProcessId(hs[i].wnd, NULL) == GetCurrentThreadId()) { hs[i].cb(*ev); continue; }
+		Pending *p = IsWindow(hs[i].wnd) ? malloc(sizeof(Pending) + ev->SysExLength) : NULL; /* no window: its thread has ended */
+		if (!p) continue;
+		*p = (Pending){ NULL, hs[i].h, hs[i].wnd, *ev };
+		if (ev->SysExLength && ev->SysExData) p->ev.SysExData = memcpy(p + 1, ev->SysExData, ev->SysExLength);
+		LOCK();
+		Pending **pp = &pending;
+		while (*pp) pp = &(*pp)->next;
+		*pp = p;
+		UNLOCK();
+		PostMessageW(hs[i].wnd, WM_MIDI_PENDING, 0, 0);
+	}
+	free(hs);
 }
 API void InjectCallback(intptr_t h, uint32_t time, BOOL flag, VoidCb cb) { (void)h; (void)time; (void)flag; if (cb) cb(); }
 

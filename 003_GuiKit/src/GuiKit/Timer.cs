@@ -21,7 +21,10 @@ namespace GuiKit
 
 		// Kept in a static field so the native side never calls a collected delegate.
 		static readonly TimerProc s_proc = OnTimerProc;
-		static readonly Dictionary<UIntPtr, Timer> s_running = new Dictionary<UIntPtr, Timer>();
+		// Thread timer ids are numbered per thread (each thread's first timer gets the same id), so
+		// each thread keeps its own map.
+		[ThreadStatic] static Dictionary<UIntPtr, Timer> t_running;
+		static Dictionary<UIntPtr, Timer> s_running => t_running ??= new Dictionary<UIntPtr, Timer>();
 		static readonly Stopwatch s_clock = Stopwatch.StartNew();
 
 		Action<Timer> callback;
