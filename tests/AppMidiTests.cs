@@ -470,6 +470,40 @@ public class AppMidiTests
 	}
 
 	[Fact]
+	public void RouteSettingsDialogKeepsEditsOnOKAndRollsThemBackOnEscape() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		var route = new MidiRoute { Enabled = true };
+		host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().AddItem(route);
+		try
+		{
+			// As the route view's edit.midiRouteSettings command opens it.
+			MidiRouteDialog.ShowForRoute(route);
+			var dlg = (MidiRouteDialog)typeof(MidiRouteDialog).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			Type(dlg, "keyRangeMinField", "60");
+			Type(dlg, "keyRangeMaxField", "84");
+			dlg.OnOK();
+			Assert.Equal((60, 84), (route.KeyRangeMin, route.KeyRangeMax));
+
+			MidiRouteDialog.ShowForRoute(route);
+			Type(dlg, "keyRangeMinField", "10");
+			Type(dlg, "transposeField", "+0.5");
+			Assert.Equal((10, 5), (route.KeyRangeMin, route.Transpose));
+			// Escape pressed in the key range field.
+			var field = (GuiKit.Forms.View)Field(dlg, "keyRangeMinField");
+			GuiKit.WinInterop.Win32.PostMessage(field.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)27, (IntPtr)1);
+			Assert.True(Ui.Pump(() => !dlg.Visible));
+			Assert.Equal((60, 84, 0), (route.KeyRangeMin, route.KeyRangeMax, route.Transpose));
+		}
+		finally
+		{
+			host.CloseCurrentSong();
+		}
+	});
+
+	[Fact]
 	public void MidiSentFromAnotherThreadReachesAPortsMonitor() => Ui.Run(() =>
 	{
 		AppStart.Shell();

@@ -61,13 +61,14 @@ public sealed partial class MidiRouteDialog : Dialog
     /// </summary>
     private static MidiRouteDialog instance;
     /// <summary>
-    /// Escape closes through Close rather than OK, so pending edits are rolled back.
+    /// Escape closes through OnClose, the close button's path, rather than OK, so pending edits
+    /// are rolled back.
     /// </summary>
     protected override bool OnPreviewKeyEvent(GuiKit.Key a)
     {
         if ((a.EventKind == KeyEventKind.Down) && (a.KeyCode == 27))
         {
-            base.Close();
+            this.OnClose();
             return true;
         }
         return base.OnPreviewKeyEvent(a);
