@@ -53,9 +53,10 @@ public partial class AudioSession : NativeObject {
     }
 
     /// <summary>
-    /// Drops the cached enumerations so they are rebuilt; the sample-rate cache is not cleared.
+    /// Drops the cached enumerations, including the sample rates, so they are rebuilt.
     /// </summary>
     private void OnNativeChanged() {
+        cachedIndices = null;
         cachedCodes = null;
         cachedItems = null;
         cachedNamedItems = null;
