@@ -118,7 +118,6 @@ public sealed class AutoRecorder : IJsonWriting, IJsonLoaded, SamplingProfiler.I
             UpdateRecordPorts();
         });
 
-        _location = Path.Combine(StoragePaths.GetUserDataPath(), StringTable2.Get(-1952079136));
         AudioFormat = SampleType.Int16LSB;
         Filename = StringTable2.Get(-1952153777);
         Counter = 1;
@@ -137,6 +136,8 @@ public sealed class AutoRecorder : IJsonWriting, IJsonLoaded, SamplingProfiler.I
             if (ItemMoved != null)
                 ItemMoved(from, to);
         };
+
+        Location = Path.Combine(StoragePaths.GetUserDataPath(), StringTable2.Get(-1952079136));
     }
 
     /// <summary>
@@ -160,9 +161,9 @@ public sealed class AutoRecorder : IJsonWriting, IJsonLoaded, SamplingProfiler.I
         var engine = HostController.GetInstance().GetAudioEngine();
 
         foreach (var port in engine.MidiInputPorts.Where(x => x.Enabled))
-            port.GetTarget().SetIsBypassed((AutoRecordPorts & AutoRecordPortFlags.MidiInput) == AutoRecordPortFlags.MidiInput);
+            port.GetTarget().SetIsBypassed((AutoRecordPorts & AutoRecordPortFlags.MidiInput) != AutoRecordPortFlags.MidiInput);
         foreach (var port in engine.MidiOutputPorts.Where(x => x.Enabled))
-            port.GetTarget().SetIsBypassed((AutoRecordPorts & AutoRecordPortFlags.MidiOutput) == AutoRecordPortFlags.MidiOutput);
+            port.GetTarget().SetIsBypassed((AutoRecordPorts & AutoRecordPortFlags.MidiOutput) != AutoRecordPortFlags.MidiOutput);
         foreach (var port in engine.AudioInputPorts.Where(x => x.Enabled))
             port.GetParameters().SetEnabled((AutoRecordPorts & AutoRecordPortFlags.AudioInput) == AutoRecordPortFlags.AudioInput);
         foreach (var port in engine.AudioOutputPorts.Where(x => x.Enabled))
