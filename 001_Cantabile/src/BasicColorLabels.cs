@@ -356,7 +356,7 @@ public sealed partial class TempoFlashController : AnimationTimer.IListener, IFl
 
         // The tempo is truncated to whole BPM for timing the flash.
         int beatIndicator = (int)(transport.GetTimeSignature().tempo);
-        if (_lastBeatIndicator != transport.GetTimeSignature().tempo)
+        if (_lastBeatIndicator != beatIndicator)
         {
             _beatIndicatorFlash = true;
         }
