@@ -110,4 +110,10 @@ public class AppExpressionTests
 		Assert.True(new ReflectionMemberBinder(typeof(Math)).TryGetChildValue("pi", out result));
 		Assert.Equal(Math.PI, result);
 	}
+	[Fact]
+	public void ChainedLogicalOperatorsInATemplateGiveABool()
+	{
+		var template = new BindingTemplate(new ExpressionHost());
+		Assert.Equal(true.ToString(), template.Resolve("[1 < 2 && 2 < 3 && 3 < 4]", null));
+	}
 }

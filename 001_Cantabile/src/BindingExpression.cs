@@ -77,7 +77,7 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
         if (o is double)
             _expression = ((double)o).ToString(CultureInfo.InvariantCulture);
         else if (o is string)
-            _expression = "\"" + ((string)o).Replace("\"", "\\\"") + "\"";
+            _expression = "\"" + ((string)o).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         else
             _expression = o.ToString();
     }
@@ -1417,7 +1417,7 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
         {
             // C# || short-circuits, so when the left side is true the right side is never
             // evaluated or watched. A non-bool right side is then never checked either.
-            return (ConvertToBool(_lhs.Evaluate(parser)) || ConvertToBool(_rhs.Evaluate(parser))) ? 1 : 0;
+            return ConvertToBool(_lhs.Evaluate(parser)) || ConvertToBool(_rhs.Evaluate(parser));
         }
     }
 
@@ -1436,7 +1436,7 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
         {
             // C# && short-circuits, so when the left side is false the right side is never
             // evaluated or watched.
-            return (ConvertToBool(_lhs.Evaluate(parser)) && ConvertToBool(_rhs.Evaluate(parser))) ? 1 : 0;
+            return ConvertToBool(_lhs.Evaluate(parser)) && ConvertToBool(_rhs.Evaluate(parser));
         }
     }
 
