@@ -258,11 +258,11 @@ public sealed class BindingPointTextField : TextField
                 break;
 
             case BindingPointKind.GainLevel:
-                // The input is lowercased but the searched words are mixed case, and Contains
-                // compares exactly.
-                if (str.ToLowerInvariant().Contains("GainMinusInfinity"))
+                // The input and the localized words are both lowercased before Contains compares
+                // them.
+                if (str.ToLowerInvariant().Contains(Localizer.Localize("GainMinusInfinity").ToLowerInvariant()))
                     return float.MaxValue;
-                if (str.ToLowerInvariant().Contains("GainMute"))
+                if (str.ToLowerInvariant().Contains(Localizer.Localize("GainMute").ToLowerInvariant()))
                     return 0;
 
                 double dVal;
