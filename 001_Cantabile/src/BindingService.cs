@@ -310,13 +310,13 @@ internal sealed class BindingService : RouteHandler
 		// Find the beginning match
 		if (name.StartsWith("global."))
 		{
-			targetName = "Global Script:" + name.Substring(15);
+			targetName = "Global Script:" + name.Substring(7);
 			epName = null;
 			return;
 		}
 		if (name.StartsWith("midiFilter."))
 		{
-			targetName = "MIDI Filter Script" + name.Substring(14);
+			targetName = "MIDI Filter Script:" + name.Substring(11);
 			epName = null;
 			return;
 		}
