@@ -489,7 +489,7 @@ class WebSocketSession
 			m_sendSignal.Set();
 		}
 	}
-	async void SendLoop()
+	void SendLoop()
 	{
 		try
 		{
@@ -504,7 +504,7 @@ class WebSocketSession
 				while (m_sendQueue.TryDequeue(out message))
 				{
 					byte[] data = Encoding.UTF8.GetBytes(message);
-					await m_socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, m_linkedCancelSource.Token);
+					m_socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, m_linkedCancelSource.Token).GetAwaiter().GetResult();
 				}
 			}
 		}
