@@ -101,6 +101,9 @@ sealed class ChannelProcessor : PlaybackBinding {
         }
         if (settings.midiPortAssignments != null) {
             foreach (var route in settings.midiPortAssignments) {
+                rack.GetMidiPorts().ForEach(delegate (MidiEndpoint x) {
+                    x.Processor.GetHooks().Remove(route.GetMidiFilter());
+                });
                 route.GetMidiFilter().SetContainer(null);
             }
         }
@@ -122,7 +125,7 @@ sealed class ChannelProcessor : PlaybackBinding {
             }
         }
 
-        for (var i = 0; i < nodes.Count; i++) {
+        for (var i = 0; nodes != null && i < nodes.Count; i++) {
             nodes[i].SetTarget(null);
             nodes[i].Dispose();
         }
