@@ -463,4 +463,18 @@ public class AppRoutingTests
 		Assert.Equal(new[] { names[1], names[0] }, port.GetChannels().Select(c => c.Name));
 		Assert.Same(player, port.GetSettings());
 	});
+
+	[Fact]
+	public void UnusedConnectionsListAPlugInsUnroutedMidiPort() => OnNewSong("Unused.cantabileSong", (host, file) =>
+	{
+		var plugin = new PluginHost();
+		var port = new MidiFilterPlugin();
+		port.SetName("MIDI In");
+		plugin.SetMidiPorts(new List<ProjectItem> { port });
+		var routing = new RackRouting();
+		routing.Objects.Add(plugin);
+		host.GetCurrentSong().PasteItems(routing, -1);
+		// As the rack editor lists the unused connections of all its plug-ins.
+		Assert.Contains(ConnectionCollector.CollectConnections(host.GetCurrentSong(), x => true), x => x.Name == "MIDI In");
+	});
 }

@@ -147,6 +147,8 @@ internal sealed class ConnectionCollector
 		}
 
 		var result = new List<ConnectionItem>();
+		result.AddRange(unusedMidiOutputs.Cast<ConnectionItem>());
+		result.AddRange(unusedMidiInputs.Cast<ConnectionItem>());
 		result.AddRange(unusedAudioOutputs);
 		result.AddRange(unusedAudioInputs);
 		return result;
