@@ -47,15 +47,15 @@ partial class ControllerBase
         }
 
         /// <summary>
-        /// Accepts 1 to 128 and returns the zero-based position, e.g. "1" gives 0 and "128" gives
-        /// 127.
+        /// Accepts a displayed number for positions 0 to 254 and returns the zero-based position,
+        /// e.g. with an offset of 1, "1" gives 0 and "255" gives 254.
         /// </summary>
         public int ParseIndex(string text)
         {
             int result;
-            if (int.TryParse(text, out result) && result >= 1 && result <= 128)
+            if (int.TryParse(text, out result) && result - ProgramNumberConverter.ProgramNumberOffset >= 0 && result - ProgramNumberConverter.ProgramNumberOffset < 255)
             {
-                return result - 1;
+                return result - ProgramNumberConverter.ProgramNumberOffset;
             }
 
             throw new FormatException(Localizer.Localize(StringTable2.Get(-1952057625)));

@@ -489,9 +489,8 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
             return StringTable2.cca(-1952057601);
         }
         /// <summary>
-        /// Undoes the display offset, then accepts only 0..127. This is narrower than the 255
-        /// entries GetIndices offers, so typed indices above 127 are rejected. Anything else throws
-        /// InvalidDataException.
+        /// Undoes the display offset, then accepts the 255 entries GetIndices offers (0..254).
+        /// Anything else throws InvalidDataException.
         /// </summary>
         public int ParseIndex(string text)
         {
@@ -499,7 +498,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
             if (int.TryParse(text, out index))
             {
                 index -= ProgramNumberConverter.ProgramNumberOffset;
-                if (index >= 0 && index <= 127)
+                if (index >= 0 && index < 255)
                 {
                     return index;
                 }
