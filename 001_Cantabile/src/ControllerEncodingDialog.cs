@@ -25,6 +25,7 @@ internal sealed class ControllerEncodingDialog : Dialog
             m_cbMidiEncoding = new ComboBox<ControllerEncoding> { Width = 230, FormatItem = x=>ParameterBinding.GetEncodingName(x), LoadItems = new ControllerEncoding[]
             {
                 ControllerEncoding.Absolute,
+                ControllerEncoding.AbsoluteWithJumpPrevention,
                 ControllerEncoding.RelativeMode1,
                 ControllerEncoding.RelativeMode2,
                 ControllerEncoding.RelativeMode3
