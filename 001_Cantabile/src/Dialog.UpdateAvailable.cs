@@ -41,12 +41,12 @@ public sealed class UpdateDialog : Dialog
 
 		// Changelog
 		string changeLog = null;
-		if (latest.Points != null)
+		if (latest != null && latest.Points != null)
 		{
 			// Points from all available builds are merged, not just the preferred build's. Only
 			// the first 30 are listed; for example, with 42 points, 30 are shown and the count 12
 			// is formatted into the trailing line.
-			var points = this.updateService.GetAvailableBuilds().SelectMany(x => x.Points).ToList();
+			var points = this.updateService.GetAvailableBuilds().Where(x => x.Points != null).SelectMany(x => x.Points).ToList();
 			changeLog = string.Join(StringTable2.cca(-1952101417), points.Take(30).Select(x => string.Format(StringTable2.cca(-1952089399), x)));
 			if (points.Count > 30)
 				changeLog += string.Format(StringTable2.cca(-1952089224), points.Count - 30);
@@ -69,7 +69,7 @@ public sealed class UpdateDialog : Dialog
 
 						new Label(info.Message) { Width = 380, Gone = String.IsNullOrEmpty(info.Message) },
 						new Label(changeLog) { Width = 360, MarginLeft=15, Gone = String.IsNullOrEmpty(changeLog) },
-						new Label(string.Format(Localizer.Localize(StringTable2.cca(-1952089091)), AppInfo.GetBuildNumber(), latest.GetBuildNumber())),
+						new Label(string.Format(Localizer.Localize(StringTable2.cca(-1952089091)), AppInfo.GetBuildNumber(), latest?.GetBuildNumber())),
 						statusLabel=new GuiKit.Forms.Label( StringTable2.cca(-1952099202)){Font=SystemMetrics.BoldSystemFont, Visible =false, Width=-1 },
 						new LinearLayout(Orientation.Horizontal)
 						{
@@ -139,8 +139,8 @@ public sealed class UpdateDialog : Dialog
 		}
 
 		// This runs after every state change. The more-info button is shown exactly when the skip
-		// button is hidden, which overrides the visibility set from MoreInfoUrl at construction.
-		moreInfoButton.Gone = !skipButton.Gone;
+		// button is hidden and a more-info address exists.
+		moreInfoButton.Gone = !skipButton.Gone || updateService.UpdateInfo.MoreInfoUrl == null;
 	}
 
 
