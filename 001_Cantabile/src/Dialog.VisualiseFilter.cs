@@ -192,7 +192,7 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 		targetStates.__nf28f6b86204ea08da742aac9(16, sourceStates.__n4062e85849c1255482517b30(16));
 		targetStates.__n3d08085882b64efc3f5901c4(1, sourceStates.__nb30ea2a6048992774a5da1b1(1));
 		targetStates.__n3d08085882b64efc3f5901c4(4, sourceStates.__nb30ea2a6048992774a5da1b1(64));
-		targetStates.__n3d08085882b64efc3f5901c4(8, sourceStates.__nb30ea2a6048992774a5da1b1(8) || sourceStates.__n4062e85849c1255482517b30(4));
+		targetStates.__n3d08085882b64efc3f5901c4(8, sourceStates.__nb30ea2a6048992774a5da1b1(8) || sourceStates.__nb30ea2a6048992774a5da1b1(4));
 		targetStates.__n3d08085882b64efc3f5901c4(2, sourceStates.__nb30ea2a6048992774a5da1b1(32));
 		targetStates.__n3d08085882b64efc3f5901c4(16, sourceStates.__nb30ea2a6048992774a5da1b1(16));
 
