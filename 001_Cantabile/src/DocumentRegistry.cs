@@ -644,7 +644,7 @@ public sealed class HttpServer
 				this.listener.Stop();
 				this.stoppedEvent.Set();
 			}
-		}, this.cancellation.Token);
+		});
 	}
 	public void Stop()
 	{
