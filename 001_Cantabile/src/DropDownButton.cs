@@ -12,7 +12,7 @@ internal sealed class DropDownButton : GuiKit.Composited.Button
             normal: new ImageDrawable(StringTable2.cca(-1952079971), Gravity.East),
             null,
             null,
-            normalAndChecked: new ImageDrawable(StringTable2.cca(-1952079940), Gravity = Gravity.East),
+            normalAndChecked: new ImageDrawable(StringTable2.cca(-1952079940), Gravity.East),
             null,
             null,
             null,
