@@ -581,4 +581,11 @@ public class AppDocumentTests : IDisposable
 			}
 		});
 	}
+
+	[Fact]
+	public void TemplateExpressionsKeepWholeNumbersWhole()
+	{
+		// Whole numbers stay whole, so an integer operator such as a shift works on them.
+		Assert.Equal("8", new ContextStack(TokenParser.ParseText("t", "{1 << 3}")).RenderToString());
+	}
 }

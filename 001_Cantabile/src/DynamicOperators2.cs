@@ -29,9 +29,34 @@ sealed class DynamicOperators2
 		var t1 = System.Type.GetTypeCode(o1.GetType());
 		var t2 = System.Type.GetTypeCode(o2.GetType());
 
-		// Indexed by TypeCode value; the table is 18 by 18, matching TypeCode.Empty through
-		// TypeCode.String.
-		return sm_cache[(int)t1, (int)t2];
+		// Indexed by table position; the table is 18 by 18, in the order of its row labels.
+		return sm_cache[GetTableIndex(t1), GetTableIndex(t2)];
+	}
+
+	// Row/column of the typecode lookup table for a TypeCode
+	private static int GetTableIndex(TypeCode t)
+	{
+		switch (t)
+		{
+			case TypeCode.SByte: return 0;
+			case TypeCode.Byte: return 1;
+			case TypeCode.Int16: return 2;
+			case TypeCode.UInt16: return 3;
+			case TypeCode.Int32: return 4;
+			case TypeCode.UInt32: return 5;
+			case TypeCode.Int64: return 6;
+			case TypeCode.UInt64: return 7;
+			case TypeCode.Char: return 8;
+			case TypeCode.Double: return 9;
+			case TypeCode.Single: return 10;
+			case TypeCode.Boolean: return 11;
+			case TypeCode.Decimal: return 12;
+			case TypeCode.DateTime: return 13;
+			case TypeCode.String: return 15;
+			case TypeCode.Empty:
+			case TypeCode.DBNull: return 17;
+			default: return 16;
+		}
 	}
 
 	public static object Add(object left, object right)
