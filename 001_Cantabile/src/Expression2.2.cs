@@ -458,17 +458,18 @@ public sealed partial class Expression2
 
 			// Look for a function that may be evaluated now
 			FunctionEntry fallback = null;
-			// Folding uses the first fallback table that defines the name, which can differ from
-			// the entry found above if a non-fallback scope shadows it.
+			// Folding is only done when the first table that defines the name is a fallback table,
+			// so the folded entry is the same one found above.
 			for (int i = 0; i < expression.Scopes.Count; i++)
 			{
-				if (expression.Scopes[i].IsFallback())
+				FunctionEntry found = expression.Scopes[i].Find(_name, _params.Length);
+				if (found != null)
 				{
-					fallback = expression.Scopes[i].Find(_name, _params.Length);
-					if (fallback != null)
+					if (expression.Scopes[i].IsFallback())
 					{
-						break;
+						fallback = found;
 					}
+					break;
 				}
 			}
 
