@@ -116,4 +116,12 @@ public class AppExpressionTests
 		var template = new BindingTemplate(new ExpressionHost());
 		Assert.Equal(true.ToString(), template.Resolve("[1 < 2 && 2 < 3 && 3 < 4]", null));
 	}
+
+	[Fact]
+	public void BlockCommentEndsAtItsTerminator()
+	{
+		// A comment closed by "**/" ends there, so the terms after it still count.
+		Assert.Equal(3, new Expression2("1 /* one **/ + 2").Evaluate());
+	}
+
 }

@@ -905,6 +905,7 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
                     if (ReadChar()=='*')
                     {
                         bool bDone = false;
+                        ReadChar();
                         while (!bDone && _current!='\0')
                         {
                             if (_current == '*')
@@ -912,6 +913,8 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
                                 ReadChar();
                                 if (_current == '/')
                                     bDone = true;
+                                else
+                                    continue;
                             }
 
                             ReadChar();

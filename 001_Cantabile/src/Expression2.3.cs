@@ -187,13 +187,18 @@ public sealed partial class Expression2
 									bool endOk = false;
 									// An unterminated block comment runs to end of input without
 									// error.
+									NextChar();
 									while (!endOk && _char != (char)0)
 									{
 										if (_char == '*')
 										{
 											NextChar();
 											if (_char == '/')
+											{
 												endOk = true;
+												NextChar();
+											}
+											continue;
 										}
 
 										NextChar();

@@ -234,6 +234,7 @@ internal sealed class JsonReader
                     // error.
                     case '*':
                         bool done = false;
+                        ReadChar();
                         while (!done && currentChar!='\0')
                         {
                             if (currentChar=='*')

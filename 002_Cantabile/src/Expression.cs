@@ -1169,6 +1169,7 @@ internal sealed partial class Expression
                                 bool complete = false;
                                 // An unterminated block comment runs to end of input without
                                 // error, and the next token is EOF.
+                                NextChar();
                                 while (!complete && current != 0)
                                 {
                                     if (current == '*')
