@@ -590,7 +590,7 @@ public sealed partial class Expression2
 			s_builtins.Register("Truncate", new Func<double, double>(Math.Truncate));
 			s_builtins.Register("isNaN", a => double.IsNaN(a) ? 1 : 0);
 			s_builtins.Register("isInfinity", a => double.IsInfinity(a) ? 1 : 0);
-			s_builtins.Register("PositiveInfinity", a => double.PositiveInfinity);
+			s_builtins.Register("PositiveInfinity", () => double.PositiveInfinity);
 			s_builtins.Register("NaN", () => double.NaN);
 			s_builtins.Register("Epsilon", () => double.Epsilon);
 			s_builtins.Register("Max_dB", () => double.MaxValue);
