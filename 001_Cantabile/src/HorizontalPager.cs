@@ -460,12 +460,14 @@ internal partial class HorizontalPager : View
 			_newVisibleItems.Add(vi);
 		}
 
-		// Reached even when CreateView returned null, so the source must return a view for every
-		// index.
-		vi.Container.StateSelected = index == _selectionIndex;
+		// Skipped when CreateView returned null, leaving that index without a view.
+		if (vi != null)
+		{
+			vi.Container.StateSelected = index == _selectionIndex;
 
-		if (index == _selectionFocusedIndex)
-			vi.Container.TakeFocus();
+			if (index == _selectionFocusedIndex)
+				vi.Container.TakeFocus();
+		}
 
 		return width;
 	}
