@@ -128,8 +128,8 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         if (ked().CanActivate() && kej() != null)
         {
             MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().MidiInputPorts, name);
-            if (bdp != null)
-                return mp_to_midi_in[bdp].GetDisplayNode();
+            if (bdp != null && mp_to_midi_in.TryGetValue(bdp, out PortBinding binding))
+                return binding.GetDisplayNode();
         }
         return null;
     }
