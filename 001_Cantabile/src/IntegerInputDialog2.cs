@@ -19,7 +19,7 @@ public sealed class IntegerInputDialog2 : Dialog
             Spacing = 10,
             InitSubViews = new View[]
             {
-                new LinearLayout(GuiKit.Orientation.Horz) 
+                new LinearLayout(GuiKit.Orientation.Horizontal) 
                 { 
                     Spacing = 5,
                     InitSubViews = new View[]
