@@ -41,8 +41,8 @@ public sealed class ItemSelectionPanel : LinearLayout, IListProvider, IProvideCo
 				Background = GuiTheme.ButtonFaceColor,
 				Width = LayoutSize.Fill,
 				Height = LayoutSize.Fill,
-				VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-				HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+				VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+				HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
 				MultiSelect = true,
 			}.Bind(out _listview),
 		};
@@ -203,7 +203,7 @@ public sealed class ItemSelectionPanel : LinearLayout, IListProvider, IProvideCo
 		};
 
 		// Show menu
-		TrackPopupMenu(menu, clientPos.Value, kind);
+		TrackPopupMenu(menu, clientPos.GetValueOrDefault(), kind);
 	}
 
 	void IListProvider.SetList(ListView forListView)
