@@ -184,7 +184,8 @@ internal sealed class JsonObjectMapper
                     return null;
                 });
                 // Ordinal sort by key, so the order does not depend on the current culture.
-                mapper.Members.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
+                if (mapper != null)
+                    mapper.Members.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
                 return mapper;
             }
 
