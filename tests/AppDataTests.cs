@@ -89,6 +89,13 @@ public class AppDataTests
 	}
 
 	[Fact]
+	public void SingleQuotedJsonStringsReadAnEscapedQuote()
+	{
+		var file = Serializer.Deserialize<SongSettings>("{'name':'Don\\'t Stop'}", SerializeOptions.None);
+		Assert.Equal("Don't Stop", file.GetTrackName());
+	}
+
+	[Fact]
 	public void FuzzyScoresFavourWordStartsAndRuns()
 	{
 		Assert.Equal(14, FuzzyMatcher.Score("ab", "AB"));

@@ -111,12 +111,12 @@ internal sealed class JsonReader
     // Abandon a previously captured snapshot
     public void DiscardState()
     {
-        // Capture stops only when the last snapshot is gone. After that, reads come from the page
-        // buffer again.
+        // Capture stops only when the last snapshot is gone. After that, and once any recorded
+        // characters have been replayed, reads come from the page buffer again.
         states.Pop();
 
         // If all snapshots gone, stop capturing user data
-        if (states.Count == 0)
+        if (states.Count == 0 && rewindPos >= rewindBuffer.Length)
         {
             rewindBuffer = null;
             rewindPos = 0;
@@ -171,6 +171,14 @@ internal sealed class JsonReader
         {
             location.Column++;
             return currentChar = rewindBuffer[rewindPos++];
+        }
+
+        // Replay finished with no snapshot active, so stop capturing
+        if (states.Count == 0)
+        {
+            rewindBuffer = null;
+            rewindPos = 0;
+            return ReadChar();
         }
 
         // read next page
@@ -330,6 +338,9 @@ internal sealed class JsonReader
                             {
                                 case '"':
                                     stringBuilder.Append('"');
+                                    break;
+                                case '\'':
+                                    stringBuilder.Append('\'');
                                     break;
                                 case '\\':
                                     stringBuilder.Append('\\');
