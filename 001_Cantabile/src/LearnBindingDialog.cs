@@ -531,7 +531,7 @@ public sealed class LearnBindingDialog : Dialog
 
         var learned = new LearnedEntry()
         {
-            Timestamp = Message.Channel,
+            Timestamp = AudioEngine.SystemTimeMS(),
             Source = (BindingSource)Source,
             Index = Message.Number,
             EventKind = Message.Kind,
