@@ -415,7 +415,7 @@ public sealed class MidiControllerOutput : AttachableObject, IAttachable
                 {
                     var data = new byte[] { 0xF0, 0x7F, 0, 0x04, 0, 0, 0, 0xF7};
                     data[2] = (byte)controller;
-                    data[4] = (byte)((eventKind == MidiControllerEventKind.MasterVolume) ? 0x01 : 0x00);
+                    data[4] = (byte)((eventKind == MidiControllerEventKind.MasterVolume) ? 0x01 : 0x02);
                     data[5] = (byte)(value & 0x7F);
                     data[6] = (byte)((value >> 7) & 0x7F);
                     Send(source, immediate, MidiMessage.CreateSysEx(data, timestamp));
