@@ -138,8 +138,8 @@ class ListPopup : Popup
             MaxHeight = 450;
             MinWidth = 280;
 
-            VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar;
-            HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar;
+            VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar;
+            HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar;
             Background = GuiTheme.ProgressTrackColor;
 
             ContentView.ContentInsets = new EdgeInsets(3);
