@@ -353,4 +353,17 @@ public class AppMediaTests
 		first.__n65a3c93ce8406ce44ad137a2(FileIndex, 0, 0, 0);
 		Assert.Equal(1, player.SelectedFileIndex);
 	});
+
+	[Fact]
+	public void EditingAFileAddedToAPlayerMarksTheSongModified() => OnNewSong(host =>
+	{
+		RackCommand("insert.mediaPlayer");
+		var song = host.GetCurrentSong();
+		var player = song.GetObjects().OfType<MediaPlayerRack>().Single();
+		var file = MediaFile("a");
+		player.AddFiles(new[] { file });
+		song.CommitModified();
+		file.SetLoopCount(3);
+		Assert.True(song.IsModifiedFlag());
+	});
 }

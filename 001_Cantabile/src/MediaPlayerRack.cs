@@ -600,16 +600,15 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
     }
 
     /// <summary>
-    /// Files already in the list are relinked first. The first added file becomes selected. When
-    /// nothing is added, neither the selection nor the modified flag changes.
+    /// Every file in the list, added ones included, is linked to this player. The first added file
+    /// becomes selected. When nothing is added, neither the selection nor the modified flag changes.
     /// </summary>
     public void AddFiles(IEnumerable<SongSettings> addFiles)
     {
-        files.ForEach(x => x.SetMediaSource(this));
-
         // Add
         int oldCount = files.Count;
         files.AddRange(addFiles);
+        files.ForEach(x => x.SetMediaSource(this));
 
         // Select the first of the added files
         if (files.Count > oldCount)
