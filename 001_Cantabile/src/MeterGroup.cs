@@ -58,7 +58,10 @@ internal sealed class MeterGroup : AudioOutput2
 
 	public void RemoveChild(AudioOutput2 source)
 	{
-		sources.Remove(source);
+		if (sources.Remove(source) && active)
+		{
+			source.Deactivate();
+		}
 		entries.RemoveAll((MeterEntry m) => m.Source == source);
 		if (entries.Any())
 		{
