@@ -81,7 +81,7 @@ public struct MidiControllerEventInfo
 		// This indexes the array directly, so a kind outside the table throws here. GetKindName
 		// returns "Unknown" instead.
 		sb.Append(s_KindName[(int)Kind]);
-		sb.AppendFormat("  Port: {0}", Value);
+		sb.AppendFormat("  Port: {0}", Channel);
 		return sb.ToString();
 	}
 
@@ -433,7 +433,7 @@ public struct MidiControllerEventInfo
 			case MidiControllerEventKind.BankedProgramChange:
 				{
 					// The number of distinct banked program values this kind can take.
-					return 4194304;
+					return 2097152;
 				}
 
 			case MidiControllerEventKind.Controller:
