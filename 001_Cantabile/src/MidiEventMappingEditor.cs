@@ -184,17 +184,19 @@ public sealed class MidiEventMappingEditor : MappingEditorBase
     }
 
     /// <summary>
-    /// Last kind the ranges were applied for; repeated calls for the same kind return early. Starts
-    /// at the enum's default value.
+    /// Last kind the ranges were applied for; once ranges have been applied, repeated calls for the
+    /// same kind return early.
     /// </summary>
     private VelocityCurveFilter.EventKinds m_prevEventKind;
+    private bool m_eventKindApplied;
 
     void OnEventKindChanged()
     {
         var newEventKind = this.m_eventKind.SelectedItem;
-        if (this.m_prevEventKind == newEventKind)
+        if (this.m_eventKindApplied && this.m_prevEventKind == newEventKind)
             return;
 
+        this.m_eventKindApplied = true;
         this.m_prevEventKind = newEventKind;
 
         // A fine base of 0 or less means the kind has no controller number, so the number field is
