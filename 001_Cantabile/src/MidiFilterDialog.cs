@@ -389,6 +389,7 @@ public sealed class MidiFilterDialog : Dialog
 		// while the engine runs.
 		chkPreview.Visible = HostController.GetInstance().GetAudioEngine().IsRunning();
 		chkPreview.Checked = false;
+		StopPreview();
 	}
 
 	void OnToolbarUpdated(MidiMessage e)
