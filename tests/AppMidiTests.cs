@@ -527,4 +527,27 @@ public class AppMidiTests
 			source.StopLogging();
 		}
 	});
+
+	[Fact]
+	public void RouteRowTransposeCommandsStepTheRoutesTranspose() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		try
+		{
+			var route = new MidiRoute { Enabled = true };
+			host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().AddItem(route);
+			var row = new MidiRouteView();
+			row.SetRoute(route);
+			var target = ((GuiKit.IProvideCommandTarget)row).GetCommandTarget("edit.incrementCoarse");
+			Assert.True(target.ExecuteCommand("edit.incrementCoarse", null));
+			Assert.True(target.ExecuteCommand("edit.decrementFine", null));
+			Assert.Equal(11, route.Transpose);
+		}
+		finally
+		{
+			host.CloseCurrentSong();
+		}
+	});
 }

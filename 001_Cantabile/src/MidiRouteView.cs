@@ -688,16 +688,16 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
         int adjustment = 0;
         switch (id)
         {
-            case "transposeUpOne":
+            case "edit.incrementFine":
                 adjustment = 1;
                 break;
-            case "transposeDownOne":
+            case "edit.decrementFine":
                 adjustment = -1;
                 break;
-            case "transposeUpSemitone":
+            case "edit.incrementCoarse":
                 adjustment = 12;
                 break;
-            case "transposeDownSemitone":
+            case "edit.decrementCoarse":
                 adjustment = -12;
                 break;
         }
