@@ -63,6 +63,10 @@ public sealed class MidiRouterNode : MixerChannelBase
         var properties = new NativeObjectProperties();
         properties.SetTarget(_inputGroup);
         properties.SetLabel3(Name);
+        if (_properties != null)
+        {
+            _properties.Dispose();
+        }
         _properties = properties;
 
         AudioSession.PageSection[] sections = settings.GetAudioCore().GetHostPlugin().GetInputChannels();
