@@ -52,6 +52,14 @@ public sealed class MidiRoutingPlugin : MixerChannelBase
     /// </summary>
     public override void ProcessBlock(MetronomeSettings settings, PluginChain input, PluginChain output)
     {
+        if (_group != null)
+        {
+            _settings.GetMixerNode().ApplyOwnerFilter(_group, false);
+            _group.SetContainer(null);
+            _group.Dispose();
+            _properties.Dispose();
+        }
+
         _settings = settings;
 
         _group = new MixerChannelGroup();
