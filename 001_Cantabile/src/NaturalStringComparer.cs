@@ -39,7 +39,8 @@ internal sealed class NaturalStringComparer : IComparer<string>
         {
             position++;
         }
-        return int.Parse(text.Substring(i, position - i));
+        int value;
+        return int.TryParse(text.Substring(i, position - i), out value) ? value : int.MaxValue;
     }
 
     public int Compare(string a, string b)
@@ -81,6 +82,16 @@ internal sealed class NaturalStringComparer : IComparer<string>
             if (numberB > numberA)
             {
                 return -1;
+            }
+            if (numberA == int.MaxValue)
+            {
+                string runA = a.Substring(digitA, posA - digitA).TrimStart('0');
+                string runB = b.Substring(digitB, posB - digitB).TrimStart('0');
+                int runResult = runA.Length != runB.Length ? runA.Length.CompareTo(runB.Length) : string.CompareOrdinal(runA, runB);
+                if (runResult != 0)
+                {
+                    return runResult;
+                }
             }
         }
         // Every number and prefix matched. The string that ran out first sorts first.

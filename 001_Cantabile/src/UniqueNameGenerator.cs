@@ -13,13 +13,13 @@ static class UniqueNameGenerator
             n--;
 
         int num = 1;
-        if (n < originalName.Length)
+        if (n < originalName.Length && int.TryParse(originalName.Substring(n), out num))
         {
-            num = int.Parse(originalName.Substring(n));
             originalName = originalName.Substring(0, n);
         }
         else
         {
+            num = 1;
             originalName = originalName + " ";
         }
 
