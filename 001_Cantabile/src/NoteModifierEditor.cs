@@ -63,7 +63,7 @@ public sealed class NoteModifierEditor : MappingEditorBase
                             modifierController,
                             new Label(Localizer.Localize("Monitored Note Range:")),
                             noteMin = new SpinnerTextField() { Changed = CommitChange },
-                            new Label(Localizer.Localize("Incoming Value Range:")),
+                            new Label(Localizer.Localize("to")),
                             noteMax = new SpinnerTextField() { Changed = CommitChange },
                             labelValue = new Label("Note Off:"),
                             minValue = new RangeSpinnerField() { Changed = CommitChange },
@@ -81,7 +81,7 @@ public sealed class NoteModifierEditor : MappingEditorBase
 
     /// <summary>
     /// Buttons mode labels the two value rows Note On and Note Off; any other mode labels them Note
-    /// Value and Target Channel.
+    /// Value and Max Value.
     /// </summary>
     private void UpdateModeLabels()
     {
@@ -93,7 +93,7 @@ public sealed class NoteModifierEditor : MappingEditorBase
         else
         {
             labelValue.Text = Localizer.Localize("Note Value:");
-            labelN.Text = Localizer.Localize("Target Channel:");
+            labelN.Text = Localizer.Localize("Max Value:");
         }
     }
 
