@@ -28,7 +28,9 @@ internal sealed class NumericKeypad : Composited.LinearLayout
             BuildRow("QWE", "ASD", "ZXC"),
             BuildRow("RTY", "FGH", "VBN"),
             BuildRow("UIO", "JKL", "M,."),
-            BuildRow("7 8 9", "4 5 6", "1 2 3"),
+            BuildRow("7", "8", "9"),
+            BuildRow("4", "5", "6"),
+            BuildRow("1", "2", "3"),
             new KeyButton("Clear") { Height = keyHeight }, 
         };
     }
