@@ -339,6 +339,8 @@ internal sealed class ObjectStateStore<TState> : NameIndex, IStateManager where 
             return null;
 
         var state = _wrapper.SaveState(_impBehaviour);
+        if (state == null)
+            return null;
         state.SavedBehaviour = _savedBehaviour;
         if (_wrapper is IStateSerializer<TState> exporter)
             return exporter.ExportState(state);
@@ -375,6 +377,8 @@ internal sealed class ObjectStateStore<TState> : NameIndex, IStateManager where 
         if (_resetState == null)
         {
             _resetState = _wrapper.SaveState(newRef);
+            if (_resetState != null)
+                _resetState.SavedBehaviour = _savedBehaviour;
         }
         else
         {
