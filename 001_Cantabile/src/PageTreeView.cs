@@ -122,7 +122,7 @@ internal sealed class PageTreeView : ListProviderBase
         if (view.node.Children == null || plugin.Children == null)
             return false;
 
-        if (view.node.Children.Count != plugin.Children.Count)
+        if (view.children.Count != plugin.Children.Count)
             return false;
 
         for (int i=0; i<view.node.Children.Count; i++)
