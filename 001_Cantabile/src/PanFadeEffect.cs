@@ -90,6 +90,7 @@ public sealed class PanFadeEffect : NativeObject
     public void SetBypassed(bool bypassed)
     {
         _bypassed = bypassed;
+        ApplyGain();
     }
 
     void ApplyGain()
