@@ -52,9 +52,9 @@ static class PanFadeHelpers
             return LC.Centre;
 
         if (s < 0)
-            return string.Format(LC._0__R, -100 * s);
+            return string.Format(LC._0__L, -100 * s);
 
-        return string.Format(LC._0__L, 100 * s);
+        return string.Format(LC._0__R, 100 * s);
     }
 
     public static double ParsePan(string s)
