@@ -2547,6 +2547,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		case BindingMode.Invalid:
 			break;
 		}
+		this.isSending = true;
 		try
 		{
 			if (this.targetPoint.Kind == BindingPointKind.Midi)
