@@ -334,8 +334,14 @@ public sealed class PlaylistItem : IStatefulObject, IStateful<PlaylistItem.Playl
 
         if (flags.Contains(1))
         {
+            bool wasEnabled = enabled;
             enabled = state.Enabled;
             modified = true;
+            if (wasEnabled != enabled)
+            {
+                foreach (var binding in items)
+                    binding.Rebind();
+            }
         }
 
         if (flags.Contains(2))
