@@ -119,8 +119,8 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 				Background = GuiTheme.ButtonFaceColor,
 				Width=-1,
 				Height=-1,
-				VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-				HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+				VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+				HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
 				MultiSelect = true,
 				InsertMarkerView = GuiTheme.CreateDivider(),
 			},
@@ -176,7 +176,7 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 		}
 
 		// Reload before moving the selection, otherwise row 0 may not exist in the view yet.
-		playlistTable.ReloadData();
+		PlaylistReloadData();
 		if (currentPlaylist != null && currentPlaylist.GetSongs().Count > 0)
 		{
 			playlistTable.MoveCurrentItem(0, SelectMode.Select, true);
@@ -514,13 +514,15 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 	}
 
 	/// <summary>
-	/// Heights use playlist indices even in filtered mode. Group rows are 22 and song rows and the
-	/// empty row are 28.
+	/// Filtered rows are all songs and are 28. Otherwise heights use playlist indices. Group rows
+	/// are 22 and song rows and the empty row are 28.
 	/// </summary>
 	public double GetItemHeight(int n)
 	{
 		if (currentPlaylist == null)
 			return 0;
+		if (filterResults != null)
+			return 28;
 		if (n >= currentPlaylist.GetSongs().Count)
 		{
 			return 28;
