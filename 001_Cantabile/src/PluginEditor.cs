@@ -220,9 +220,9 @@ public sealed class PluginEditor : Dialog, NativeSession.IPlaybackHandle, IListP
 
 			// Setup TooltipPopup style
 			tooltipPopup.TitleLabel.Font = GuiTheme.BoldFont;
-			tooltipPopup.TitleLabel.TextColor = GuiTheme.TransparentColor;
+			tooltipPopup.TitleLabel.TextColor = GuiTheme.SuccessColor;
 			tooltipPopup.DescriptionLabel.Font = GuiTheme.DefaultFont;
-			tooltipPopup.DescriptionLabel.TextColor = GuiTheme.TransparentColor;
+			tooltipPopup.DescriptionLabel.TextColor = GuiTheme.SuccessColor;
 			tooltipPopup.ContentView.Background = new GuiKit.Gradient(GuiTheme.FrameColor, GuiTheme.ClearColor, true);
 		}
 
@@ -1129,7 +1129,7 @@ public sealed class PluginEditor : Dialog, NativeSession.IPlaybackHandle, IListP
 	static string getPluginExportExtensions(NativeSession m)
 	{
 		if (m.GetProgramName() != null)
-			return "*." + m.GetProgramName();
+			return m.GetProgramName();
 		else
 			return String.Empty;
 	}
@@ -1137,7 +1137,7 @@ public sealed class PluginEditor : Dialog, NativeSession.IPlaybackHandle, IListP
 	static string getNativePluginSaveFiles(NativeSession m)
 	{
 		if (m.GetCreatorName() != null)
-			return "*." + m.GetCreatorName();
+			return m.GetCreatorName();
 		else
 			return String.Empty;
 	}
