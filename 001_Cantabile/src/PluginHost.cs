@@ -646,6 +646,13 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			inputGroup=null;
 		}
 
+		if (outputGroup!=null)
+		{
+			outputGroup.ClearChannels();
+			outputGroup.Dispose();
+			outputGroup=null;
+		}
+
 		foreach (var i in portGroups.Values)
 		{
 			i.ClearChannels();
@@ -1257,7 +1264,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 
 		OnChanged();
 
-		OnModified(stateManager.GetBehaviourFlag(64), ModifySource.PluginFade);
+		OnModified(stateManager.GetExternalBehaviourFlag(64), ModifySource.PluginFade);
 	}
 
 	public int GetPluginInputChannelCount()
