@@ -244,4 +244,25 @@ public class AppPluginTests : IDisposable
 		Ui.PumpFor(0.2);
 		Assert.Null(plugin.GetPluginInstance().GetSecondaryHandle());
 	});
+
+	// Hiding a plug-in (the selector's "hide") takes it out of the id lookup built before; showing it puts it back.
+	[Fact]
+	public void HiddenPluginIsNoLongerFoundById() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		var lib = AppStart.Host.GetCommandRouter();
+		var beta = lib.FindPlugin("beta", null);
+		Assert.NotNull(beta);
+		try
+		{
+			lib.SetHidden(beta, true);
+			Assert.Null(lib.FindPlugin("beta", null));
+		}
+		finally
+		{
+			lib.SetHidden(beta, false);
+		}
+		Assert.Same(beta, lib.FindPlugin("beta", null));
+	});
 }

@@ -133,8 +133,8 @@ public sealed class PluginLibrary
     public Action scanFinished;
 
     /// <summary>
-    /// Hidden state is keyed by file name. Effect, instrument and other caches are not reset here,
-    /// so they keep hidden items until the next rescan.
+    /// Hidden state is keyed by file name. Every cache drawn from the visible plug-ins is reset
+    /// here.
     /// </summary>
     public void SetHidden(AudioDeviceInfo info, bool flag)
     {
@@ -154,6 +154,12 @@ public sealed class PluginLibrary
 
         _hiddenPluginsCache = null;
         _visiblePluginsCache = null;
+        _pluginsById = null;
+        _effectsCache = null;
+        _instrumentsCache = null;
+        _otherPluginsCache = null;
+        _favouritesCache = null;
+        _recentItemsCache = null;
     }
 
     public bool IsHidden(AudioDeviceInfo info)
@@ -224,7 +230,7 @@ public sealed class PluginLibrary
     // Lookup a specific plugin
     public AudioDeviceInfo FindPlugin(string subType, string filePath)
     {
-        // The id lookup is built from visible plug-ins only and is reset by ResetAll, not by
+        // The id lookup is built from visible plug-ins only and is reset by ResetAll and
         // SetHidden.
         if (_pluginsById == null)
         {
@@ -486,8 +492,7 @@ public sealed class PluginLibrary
     // Reset state
     private void ResetAll(List<AudioDeviceInfo> allPlugins)
     {
-        // Favourite, hidden, preset and recent caches are kept; the favourite and hidden ones go
-        // stale after a rescan.
+        // Preset and recent path caches are kept, as they do not read the plug-in list.
         _allPlugins = allPlugins;
 
         // Nuke cached values
@@ -496,6 +501,9 @@ public sealed class PluginLibrary
         _effectsCache = null;
         _instrumentsCache = null;
         _otherPluginsCache = null;
+        _favouritesCache = null;
+        _hiddenPluginsCache = null;
+        _recentItemsCache = null;
     }
 
     // Load plugins
