@@ -280,7 +280,8 @@ public sealed class PluginScanner
             // through ScanShell.
             if (Math.Abs(file.LastWriteTimeUtc.Subtract(existingCacheEntry.modifiedTime).TotalSeconds) < 3 && existingCacheEntry.Category != PluginCategory.Shell)
             {
-                _pluginInfo.Add(existingCacheEntry);
+                if (existingCacheEntry.Category != PluginCategory.NotAPlugin)
+                    _pluginInfo.Add(existingCacheEntry);
                 return true;
             }
         }
