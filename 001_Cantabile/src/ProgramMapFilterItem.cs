@@ -56,7 +56,7 @@ internal sealed class ProgramMapFilterItem : MidiFilterItem
 
         // A target channel of -1 means the output channel is not changed, so the title omits it.
         if (_targetChannel == -1)
-            return string.Format(Localizer.Localize("Program Map - {0}, {1} => {2}"), ProgramNumberConverter.FormatProgramNumber(_sourceProgram), _targetProgram + ProgramNumberConverter.ProgramNumberOffset, FormatByteValue(ChannelMask));
+            return string.Format(Localizer.Localize("Program Map - {0}, {1} => {2}"), ProgramNumberConverter.FormatProgramNumber(_sourceProgram), FormatByteValue(ChannelMask), ProgramNumberConverter.FormatProgramNumber(_targetProgram));
 
         // The target channel index becomes a one-bit mask so it formats like ChannelMask.
         return string.Format(Localizer.Localize("Program Map - {0}, {1} => {2}, {3}"), ProgramNumberConverter.FormatProgramNumber(_sourceProgram), FormatByteValue(ChannelMask), ProgramNumberConverter.FormatProgramNumber(_targetProgram), FormatByteValue(1u << _targetChannel));
