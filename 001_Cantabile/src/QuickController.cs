@@ -215,10 +215,11 @@ public sealed partial class QuickController
                 case GuiKit.Keys.VK_MENU:
                 case GuiKit.Keys.VK_ESCAPE:
                     {
+                        var ended = OnCaptiveEnded;
                         SetMode(QuickControllerAction.Passive);
                         // Leaving captive input with Ctrl, Alt or Escape reports the cancel text
                         // to the waiting callback.
-                        OnCaptiveEnded?.Invoke(CANCEL_REASON);
+                        ended?.Invoke(CANCEL_REASON);
                         return true;
                     }
 
@@ -649,9 +650,10 @@ public sealed partial class QuickController
                 SetPlaceholder(string.Empty);
                 SetInput(string.Empty);
                 SetEnabled(false);
-                // Going passive tells any captive callback with null; the callback stays assigned.
+                // Going passive tells any captive callback with null, then unassigns it.
                 if (OnCaptiveEnded != null)
                     OnCaptiveEnded(null);
+                OnCaptiveEnded = null;
                 break;
             }
 
@@ -799,6 +801,7 @@ public sealed partial class QuickController
     /// </summary>
     public void BeginTextInput(Action<string> afterEnded, string text)
     {
+        SetMode(QuickControllerAction.Passive);
         SetPlaceholder(text);
         OnCaptiveEnded = afterEnded;
         SetMode(QuickControllerAction.Captive);
