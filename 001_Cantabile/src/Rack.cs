@@ -199,11 +199,11 @@ public sealed class Rack : RackDocument
     }
 
     /// <summary>
-    /// Calls OnStateLoaded on the base, then unbinds every audio port and detaches every MIDI port.
+    /// Calls OnChannelChanged on the base, then unbinds every audio port and detaches every MIDI port.
     /// </summary>
     internal override void OnChannelChanged()
     {
-        base.OnStateLoaded();
+        base.OnChannelChanged();
         _PortsAudio.ForEach(port => port.Unbind());
         _PortsMidi.ForEach(port => port.Detach());
     }
