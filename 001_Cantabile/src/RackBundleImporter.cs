@@ -1311,6 +1311,7 @@ internal sealed class RackBundleImporter
 							outputRoute.oio(StringTable2.cca(-1952139211));
 							outputRoute.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
 							outputRoute.ois(StringTable2.cca(-1952162868));
+							outputRoute.oiu(targetName);
 							player.GetRoutes().AddItem(outputRoute);
 						}
 						trackSettings.SetSpeed(trackNode.GetValue<int>(StringTable2.cca(-1951936330), 100) / 100f);
