@@ -588,4 +588,21 @@ public class AppDocumentTests : IDisposable
 		// Whole numbers stay whole, so an integer operator such as a shift works on them.
 		Assert.Equal("8", new ContextStack(TokenParser.ParseText("t", "{1 << 3}")).RenderToString());
 	}
+
+	// The state list's "insert state" with a state chosen to go before: the new state lands in front of it.
+	[Fact]
+	public void StateAddedBeforeAnotherIsInsertedInFrontOfIt()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			var song = host.GetCurrentSong();
+			song.AddState("Verse", 1, null, false, false);
+			var chorus = song.AddState("Chorus", 2, null, false, false);
+			song.AddState("Bridge", 3, chorus, false, false);
+			Assert.Equal(new[] { "Verse", "Bridge", "Chorus" }, song.GetStates().Select(x => x.GetName()));
+		});
+	}
 }

@@ -1164,8 +1164,8 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
         var state = new Scene(nextId, name, number);
         state.SetLocked(locked);
         state.SetResetOnLoad(resetOnLoad);
-        // Inserted through the undo stack at the end of the list, so the add can be undone.
-        undoManager.ShowScreen(this, new ListInsertionEdit(false, states.Count, state));
+        // Inserted through the undo stack before the next state, or at the end of the list, so the add can be undone.
+        undoManager.ShowScreen(this, new ListInsertionEdit(false, next == null ? states.Count : states.IndexOf(next), state));
 
         if (next == null)
         {
