@@ -201,7 +201,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 			Rack rack = m_Document as Rack;
 			if (rack != null && !rack.HasParentRack() && rack.IsModifiedFlag())
 			{
-				text += GuiTheme.MonoFontFamily;
+				text += "*";
 			}
 			header_Back.Text = text;
 		}
@@ -1106,7 +1106,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 			}
 
 			// Re-initializes UI
-			SetDocument(rack);
+			SetDocument(host.GetLoadedRack());
 		}
 		catch (Exception x)
 		{
@@ -1114,7 +1114,7 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 		}
 
 		TakeFocus();
-		SuperviewOfType<WorkspaceLayout>().GetInspectorPanel().GetRackList().SelectItem(rack);
+		SuperviewOfType<WorkspaceLayout>().GetInspectorPanel().GetRackList().SelectItem(host.GetLoadedRack());
 	}
 
 	[CommandText("file.options")]
@@ -1203,12 +1203,12 @@ public sealed class RackEditorView : ChannelPanel, IProvideCommandTarget, IDocum
 	}
 
 	/// <summary>
-	/// The zoom button is visible only in the mode set in SetDocument, so outside presses toggle
-	/// zoom only there.
+	/// The zoom button is visible only in the mode set in SetDocument, so outside presses close a
+	/// zoomed view only there.
 	/// </summary>
 	private void OnOutsidePress()
 	{
-		if (header_ZoomButton.Visible)
+		if (header_ZoomButton.Visible && SuperviewOfType<RackSplitView>().IsZoomed())
 		{
 			header_ZoomButton.Click();
 		}
