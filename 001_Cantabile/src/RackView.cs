@@ -251,7 +251,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 		string text = rackHost.ReadName();
 		if (rackHost.HasEditableRack())
 		{
-			text += GuiTheme.MonoFontFamily;
+			text += " *";
 		}
 		if (rackHost.IsEmbedded())
 		{
