@@ -425,7 +425,7 @@ public sealed class RecordingListView : LinearLayout, IListProvider, IProvideCom
                 new MenuItem(Localizer.Localize("delete"), "edit.delete"),
                 new MenuItem(Localizer.Localize("delete_keep_connections"), "edit.deleteKeepConnections"),
                 new MenuSeparator(),
-                new MenuItem(Localizer.Localize("clear_list"), "view.clearList"),
+                new MenuItem(Localizer.Localize("clear_list"), "edit.clearList"),
                 new MenuItem(Localizer.Localize("delete_unpinned"), "edit.deleteUnpinned"),
                 new MenuSeparator(),
                 new MenuItem(Platform.IsWindows ? Localizer.Localize("show_in_explorer") : Localizer.Localize("show_in_finder"), "view.openInShell"),
