@@ -121,7 +121,7 @@ sealed class ReflectedRoute : HandlerBase, IAsyncHandler
 
     private object ConvertArg(ParameterInfo p, string value)
     {
-        return Convert.ChangeType(value, p.ParameterType);
+        return Convert.ChangeType(value, Nullable.GetUnderlyingType(p.ParameterType) ?? p.ParameterType);
     }
 
     private Router _router;

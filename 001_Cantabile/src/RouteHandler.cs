@@ -71,7 +71,7 @@ public class RouteHandler
                 }
                 else
                 {
-                    arguments[i] = Convert.ChangeType(args[p.Name], p.ParameterType);
+                    arguments[i] = Convert.ChangeType(args[p.Name], Nullable.GetUnderlyingType(p.ParameterType) ?? p.ParameterType);
                 }
             }
             else if (args != null && p.ParameterType != typeof(object) && p.ParameterType.IsAssignableFrom(typeof(Dictionary<string, object>)))
@@ -332,7 +332,7 @@ public class RouteHandler
 
     object BuildParameter(ParameterInfo p, string s)
     {
-        return Convert.ChangeType(s, p.ParameterType);
+        return Convert.ChangeType(s, Nullable.GetUnderlyingType(p.ParameterType) ?? p.ParameterType);
     }
 
     private sealed class RouteInfo
