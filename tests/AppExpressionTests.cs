@@ -124,4 +124,11 @@ public class AppExpressionTests
 		Assert.Equal(3, new Expression2("1 /* one **/ + 2").Evaluate());
 	}
 
+	[Fact]
+	public void TemplateCallPassesANullArgumentToTheLibrary()
+	{
+		var template = new BindingTemplate(new ExpressionHost());
+		// length() takes any object and counts null as 1.
+		Assert.Equal("1", template.Resolve("[length(null)]", null));
+	}
 }

@@ -26,10 +26,10 @@ sealed class ReflectionMemberBinder : DynamicBinderBase
 	{
 		result = null;
 		// First tries an exact overload match on the runtime types of the arguments. A null
-		// argument throws here, because x.GetType() is called on it.
+		// argument is matched as type object.
 		var mi = _type.GetMethod(name,
 						(_obj==null ? BindingFlags.Static : BindingFlags.Instance) |
-						BindingFlags.Public | BindingFlags.IgnoreCase, null, CallingConventions.Any, args.Select(x=>x.GetType()).ToArray(), null);
+						BindingFlags.Public | BindingFlags.IgnoreCase, null, CallingConventions.Any, args.Select(x=>x==null ? typeof(object) : x.GetType()).ToArray(), null);
 		if (mi == null)
 		{
 			// Try again but "fix" the parameter types

@@ -43,7 +43,7 @@ internal sealed class ReflectiveAccessor : MemberAccessorBase
             Flags,
             null,
             CallingConventions.Any,
-            args.Select(a => a.GetType()).ToArray(),
+            args.Select(a => a == null ? typeof(object) : a.GetType()).ToArray(),
             null);
         if (method == null)
         {
