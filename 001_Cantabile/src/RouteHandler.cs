@@ -108,7 +108,7 @@ public class RouteHandler
 
         // Find handler method
         BindingDescriptor host;
-        var hi = FindHandler(context.Request.HttpMethod, remotepath, out host);
+        var hi = FindHandler(context.Request.HttpMethod.ToLowerInvariant(), remotepath, out host);
         if (hi == null)
             throw new HttpStatusException(404, $"No handler defined for {context.Request.HttpMethod} '{remotepath}'");
 
