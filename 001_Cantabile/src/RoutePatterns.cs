@@ -30,6 +30,7 @@ static class RoutePatterns
 					// ReadRegex leaves i just past the closing bracket; stepping back lets the
 					// loop increment land there.
 					i--;
+					continue;
 				}
 				else if (ch == ':')
 				{
