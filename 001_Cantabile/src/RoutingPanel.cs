@@ -579,6 +579,8 @@ public sealed class RoutingPanel
 
     void HandleMoveUp()
     {
+        if (!GetCanMoveUp())
+            return;
         var action = _list.SelectedItem as ChannelRow;
         if (action != null)
         {
@@ -594,6 +596,8 @@ public sealed class RoutingPanel
 
     void HandleMoveDown()
     {
+        if (!GetCanMoveDown())
+            return;
         var action = _list.SelectedItem as ChannelRow;
         if (action != null)
         {
