@@ -114,8 +114,8 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
 
     public SamplingProfiler(AudioEngine audioEngine)
     {
-        SetSampleRate(1);
         _audioEngine = audioEngine;
+        SetSampleRate(1);
         CoreInterop.GetProfileTimeFactor(out _startTimestamp, out _frequency);
         _processorCount = CoreInterop.GetProfilerQueueSize();
     }
@@ -156,6 +156,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
         if (shouldRun)
         {
             _currentSample = null;
+            _currentTracker = null;
             _trackers.Clear();
             AudioEngine.GetCpuTimes(out _lastCpuTimes);
             AudioEngine.GetMemoryUsage(out _lastUsage);
