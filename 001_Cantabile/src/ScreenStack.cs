@@ -168,8 +168,14 @@ public sealed class ScreenStack<T>
         ReversibleAction<T> step = _steps[_undoPosition - 1];
         // Read before reverting so the top-changed event reflects the step that was just undone.
         bool changesTop = step.CanApply();
-        step.Revert(context);
-        Unlock();
+        try
+        {
+            step.Revert(context);
+        }
+        finally
+        {
+            Unlock();
+        }
 
         // Decremented only after Revert succeeds; if Revert throws, the position and the lock
         // count stay as they were.
@@ -206,8 +212,14 @@ public sealed class ScreenStack<T>
         Lock();
         ReversibleAction<T> step = _steps[_undoPosition];
         bool changesTop = step.CanApply();
-        step.Apply(context);
-        Unlock();
+        try
+        {
+            step.Apply(context);
+        }
+        finally
+        {
+            Unlock();
+        }
 
         // Same order as undo: the position advances only after Apply completes.
         _undoPosition++;
