@@ -189,13 +189,16 @@ public sealed class SelectionManager
 
 		// Listeners hear only a real change, and only after the old item's hook and before the new
 		// one's.
-		if (current != previous && changed != null)
+		if (current != previous)
 		{
 			if (previous != null)
 			{
 				previous.__n0026ab848d95e1f251fa32b2();
 			}
-			changed();
+			if (changed != null)
+			{
+				changed();
+			}
 			if (current != null)
 			{
 				current.__n58c8b0c115d4e9efe78a8e02();
