@@ -191,8 +191,9 @@ internal static partial class Serializer
             // Parse errors are logged and rethrown as RouteException, carrying the stream position
             // and line/column.
             var pos = r is null ? default(LineColumn) : r.osn();
-            Console.WriteLine("{0}, filePos: {1}, {2}", pos, r.osk(), x.ToString());
-            throw new RouteException(x, r.osk(), pos);
+            var filePos = r is null ? default : r.osk();
+            Console.WriteLine("{0}, filePos: {1}, {2}", pos, filePos, x.ToString());
+            throw new RouteException(x, filePos, pos);
         }
     }
 
@@ -221,8 +222,9 @@ internal static partial class Serializer
         catch (Exception x)
         {
             var pos = r is null ? default(LineColumn) : r.osn();
-            Console.WriteLine("{0}, filePos: {1}, {2}", pos, r.osk(), x.ToString());
-            throw new RouteException(x, r.osk(), pos);
+            var filePos = r is null ? default : r.osk();
+            Console.WriteLine("{0}, filePos: {1}, {2}", pos, filePos, x.ToString());
+            throw new RouteException(x, filePos, pos);
         }
     }
 
@@ -280,7 +282,7 @@ internal static partial class Serializer
 
     public static void CopyInto(object from, object to)
     {
-        PopulateCopy(from, to);
+        PopulateCopy(to, from);
     }
 
     /// <summary>
