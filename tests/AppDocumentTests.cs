@@ -605,4 +605,21 @@ public class AppDocumentTests : IDisposable
 			Assert.Equal(new[] { "Verse", "Bridge", "Chorus" }, song.GetStates().Select(x => x.GetName()));
 		});
 	}
+
+	[Fact]
+	public void SavedCurrentSongIsAddedToTheSetList()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			var view = ShowSetList(Path.Combine(dir, "Gig.cantabileSetList"), "One");
+			host.NewSong();
+			string file = Path.Combine(dir, "Two" + Constants.CANTABILE_SONG_EXTENSION);
+			Assert.True(host.RenameCurrentSong(file, false));
+			// file.addCurrentSongToSetList (a refused file would show a warning box, answered here).
+			Answering(() => Assert.True(Execute(view, "file.addCurrentSongToSetList")), IDOK);
+			Assert.Equal(new[] { Path.Combine(dir, "One.cantabileSong"), file }, host.GetCurrentSetList().GetPlaylistItems().Select(x => x.GetSongFile()));
+		});
+	}
 }

@@ -177,9 +177,9 @@ public sealed class SetListEditor : ColorTarget
     public void AddSongFiles(IEnumerable<string> tracks)
     {
         List<string> tracksList = tracks.ToList();
-        // Any file with the song extension stops the whole add with a warning, and nothing from
+        // Any file without the song extension stops the whole add with a warning, and nothing from
         // the batch is inserted.
-        if (tracks.Any(x => x.EndsWith(Constants.CANTABILE_SONG_EXTENSION, StringComparison.InvariantCultureIgnoreCase)))
+        if (tracks.Any(x => !x.EndsWith(Constants.CANTABILE_SONG_EXTENSION, StringComparison.InvariantCultureIgnoreCase)))
         {
             MessageBox.Warning(Strings.SetListEditor_Error_NotASong);
             return;
@@ -232,7 +232,9 @@ public sealed class SetListEditor : ColorTarget
         }
 
         // Refresh set list
-        SetList.SetCurrentByName(HostController.GetInstance().GetCurrentSong().GetFilePath());
+        SongProject currentSong = HostController.GetInstance().GetCurrentSong();
+        if (currentSong != null)
+            SetList.SetCurrentByName(currentSong.GetFilePath());
     }
 
     #endregion
