@@ -622,4 +622,26 @@ public class AppDocumentTests : IDisposable
 			Assert.Equal(new[] { Path.Combine(dir, "One.cantabileSong"), file }, host.GetCurrentSetList().GetPlaylistItems().Select(x => x.GetSongFile()));
 		});
 	}
+
+	[Fact]
+	public void MovingAHiddenShowNoteKeepsTheVisibleNotes()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			var notes = host.GetCurrentSong().GetShowNotes();
+			notes.Insert2(-1, new TextNote { Text = "Intro" });
+			notes.Insert2(-1, new TextNote { Text = "Cue", Hidden = true });
+			notes.Insert2(-1, new TextNote { Text = "Outro" });
+			// The show notes panel, hidden notes filtered out.
+			var view = new ShowNoteListView();
+			view.SetDocument(host.GetCurrentSong());
+			// The hidden note moves (as undoing a move does); the visible rows stay.
+			notes.Move2(1, 2);
+			Assert.Equal(2, ((GuiKit.Composited.IListProvider)view).GetItemCount());
+			view.SetDocument(null);
+		});
+	}
 }

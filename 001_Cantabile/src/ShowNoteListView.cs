@@ -37,8 +37,8 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
                 Background = GuiTheme.LinkColor,
                 Width = -1,
                 Height = -1,
-                VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-                HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
                 MultiSelect = true,
                 ClearSelectionOnTap = true,
                 Provider = this,
@@ -312,6 +312,10 @@ public sealed class ShowNoteListView : LinearLayout, IListProvider, IListProvide
         if (!_showHiddenItems)
         {
             var item = _collection[nNewTrackingIndex];
+
+            // Ignore moves of hidden items
+            if (item.Hidden)
+                return;
 
             nOldTrackingIndex = _items.IndexOf(item);
             // The new view position counts only the visible notes before the item in the
