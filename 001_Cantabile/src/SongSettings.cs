@@ -211,8 +211,8 @@ public sealed class SongSettings : IJsonLoaded
     }
 
     /// <summary>
-    /// Appends routings to the existing audio list rather than replacing it; the MIDI branch
-    /// instead starts a fresh list. A null device leaves both untouched.
+    /// Replaces the audio list with fresh routings; the MIDI branch likewise starts a fresh
+    /// list. A null device leaves both untouched.
     /// </summary>
     public void BuildPortAssignments(MediaPlayerRack rack, DeviceControl device)
     {
@@ -226,6 +226,7 @@ public sealed class SongSettings : IJsonLoaded
             {
                 var port = rack.GetAudioPorts()[0];
                 var stream = (AudioStreamHost)(object)device;
+                audioPortAssignments = new List<ChannelRoute>();
 
                 // With a single port channel every source channel is mixed in at an equal share,
                 // for example three source channels each at 1/3, so the sum keeps unit level.
@@ -540,6 +541,9 @@ public sealed class SongSettings : IJsonLoaded
             // one is committed before it is dropped from the list.
             SetCurrentPlayRange(null);
             _markers.Remove(segment);
+
+            if (_markerListChangedHandlers != null)
+                _markerListChangedHandlers();
 
             // Update bindings
             MarkModified();
