@@ -102,11 +102,11 @@ public sealed class SoundFontSelectDialog : Dialog
             // SourceTrack can be negative or past the current mapping count, so it is only used as
             // an index after the range check.
             var mapping = device.ovq()[settings.SourceTrack];
-            if (mapping.ovu() && settings.PortName == null && this.portCombo.Items.Count > 0)
+            if (mapping.ovu() && settings.PortName == null && this.portCombo.Items.Count > 1)
             {
                 // Item 0 is the null "Use Default" entry, which is always present, so this selects
-                // the default port explicitly.
-                this.portCombo.SelectedIndex = 0;
+                // the first real port at item 1.
+                this.portCombo.SelectedIndex = 1;
             }
         }
     }
