@@ -147,18 +147,18 @@ sealed class StartupOptionsPage : OptionsPage
     }
 
     /// <summary>
-    /// Editing the path selects mode 0, and so does filling it from Last Used or Browse.
+    /// Editing the path selects mode 1, and so does filling it from Last Used or Browse.
     /// </summary>
     void TextFieldChanged()
     {
-        m_grpStartupMode.SelectedRadioIndex = 0;
+        m_grpStartupMode.SelectedRadioIndex = 1;
     }
 
     void LastUsedClicked()
     {
         // Relies on the button being disabled when there is no current song or its path is empty.
         m_txtStartupSong.Text = HostController.GetInstance().GetCurrentSong().GetFilePath();
-        m_grpStartupMode.SelectedRadioIndex = 0;
+        m_grpStartupMode.SelectedRadioIndex = 1;
     }
 
     void BrowseClicked()
@@ -171,6 +171,6 @@ sealed class StartupOptionsPage : OptionsPage
             return;
 
         m_txtStartupSong.Text = dlg.FileName;
-        m_grpStartupMode.SelectedRadioIndex = 0;
+        m_grpStartupMode.SelectedRadioIndex = 1;
     }
 }
