@@ -93,8 +93,8 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
                 Background = GuiTheme.ButtonFaceColor,
                 Width = -1,
                 Height = -1,
-                VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-                HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
                 ListLayout = new VerticalListLayout()
                 {
                     FixedItemHeight = 28
