@@ -222,7 +222,7 @@ public sealed class TabBar : LinearLayout
     }
 
     /// <summary>
-    /// A button that draws an arrow image over its caption
+    /// A button that draws an arrow image beside its caption
     /// </summary>
     public sealed class ArrowButton : Button
     {
@@ -248,7 +248,7 @@ public sealed class TabBar : LinearLayout
             TakesFocus = false;
 
 
-            // The wide right padding leaves room for the arrow image drawn over the caption.
+            // The wide right padding leaves room for the arrow image drawn beside the caption.
             Padding = new EdgeInsets(5, 0, 35, 0);
 
             m_ImageNormal = new Image("Cantabile.Gui/Resources/switcher_popup.png");
@@ -259,7 +259,7 @@ public sealed class TabBar : LinearLayout
         {
             base.OnDrawCaption(dc);
             var image = StatePressed ? m_ImageClicked : m_ImageNormal;
-            dc.DrawImage(image, Bounds.Inflate(-5, 0), Gravity.Centered, 1);
+            dc.DrawImage(image, Bounds.Inflate(-5, 0), Gravity.Right | Gravity.CenterVertical, 1);
         }
     }
 }
