@@ -644,4 +644,17 @@ public class AppDocumentTests : IDisposable
 			view.SetDocument(null);
 		});
 	}
+
+	[Fact]
+	public void PrintableSetListTemplateKeepsABraceAfterATagAsText()
+	{
+		Ui.Run(() =>
+		{
+			// tools.printableSetList's template: a brace followed by a space right after a tag is text.
+			var setList = new SetListModel();
+			var page = new StringWriter();
+			new ContextStack(TokenParser.ParseText("SetList.html", "<p>{SongCount}{ songs}</p>"), new Cantabile.ReportingShims.SetListShim(setList)).Render(page);
+			Assert.Equal("<p>0{ songs}</p>", page.ToString());
+		});
+	}
 }

@@ -251,7 +251,7 @@ internal sealed class TemplateLexer {
         if (cursor.IsEnd()) {
             return TokenKind.eof;
         }
-        if (inText && cursor.Current() != '{') {
+        if (inText && (cursor.Current() != '{' || cursor.Peek(1) == '\\' || char.IsWhiteSpace(cursor.Peek(1)))) {
             tokenStart = cursor.GetPosition();
             if (!cursor.TryFindChar('{')) {
                 cursor.MoveToEnd();
