@@ -63,6 +63,7 @@ sealed class TextCursor
         _startIndex = start;
         _index = start;
         _endIndex = start + length;
+        _parsedLines = null;
     }
 
     public string GetBuffer()
@@ -391,7 +392,7 @@ sealed class TextCursor
         if (!TryReadIdentifier(_str, ref _index, ref ident))
             return false;
 
-        if (_index >= _endIndex)
+        if (_index > _endIndex)
         {
             // pretend we didn't read it
             _index = indexSave;
