@@ -571,4 +571,20 @@ public class AppBindingTests
 			}
 		});
 	}
+
+	[Fact]
+	public void MetronomeDenominatorIndexReadsBackAsSet()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var host = AppStart.Host;
+			host.NewSong();
+			var metronome = (IBindingTarget)new MetronomeController(host);
+			// The metronome's denominator index (16), as a binding sets it and reads it back: 2 is a quarter note.
+			metronome.__n65a3c93ce8406ce44ad137a2(16, 2f, 0, 0);
+			Assert.Equal(4, host.GetCurrentSong().Metronome.TimeSignature.Denominator);
+			Assert.Equal(2f, metronome.__n21ff4eb60e60b9be9ee6a447(16));
+		});
+	}
 }

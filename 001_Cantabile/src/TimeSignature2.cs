@@ -29,7 +29,7 @@ public struct TimeSignature2
 
     public int GetDenominatorExponent()
     {
-        return ComputeBitLength(Denominator);
+        return ComputeBitLength(Denominator) - 1;
     }
 
     public void SetDenominatorExponent(int exponent)

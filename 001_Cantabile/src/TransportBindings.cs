@@ -249,7 +249,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
                 return transport.GetTimeSignature().Denominator;
 
             case BindingId.TimeSignatureDenominatorPower:
-                return TimeSignature2.ComputeBitLength(transport.GetTimeSignature().Denominator);
+                return TimeSignature2.ComputeBitLength(transport.GetTimeSignature().Denominator) - 1;
 
             case BindingId.TimeSignatureNumerator:
                 return transport.GetTimeSignature().Numerator;
