@@ -377,6 +377,8 @@ internal sealed class TimelineLayout : LinearLayout
 
             // Start at the nearest earlier sample on a ten second boundary
             int first = (int)Math.Floor(_offset / 10.0);
+            if (first >= items.Count)
+                first = items.Count - 1;
             if (first < 0)
                 first = 0;
             // Steps back to a ten second boundary so the ruler label starts at or before the left
