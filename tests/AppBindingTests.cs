@@ -587,4 +587,28 @@ public class AppBindingTests
 			Assert.Equal(2f, metronome.__n21ff4eb60e60b9be9ee6a447(16));
 		});
 	}
+
+	[Fact]
+	public void BindingGroupsDraggedTogetherKeepTheirOrder()
+	{
+		InSongWithPort((host, song, port) =>
+		{
+			var list = song.GetMidiAssignments();
+			int first = list.GetGroups().Count;
+			foreach (var name in new[] { "a", "b", "c", "d" })
+				list.InsertGroup(list.GetGroups().Count, new PlaylistItem(name));
+			var panel = new TreeListController();
+			panel.SetDocument(song);
+			try
+			{
+				// As a drag of the selected headers "a" and "b" onto the header "d" moves them.
+				((GuiKit.Composited.IListProviderWithMoveSupport)panel).Move(new[] { panel.GetFlatIndex(first, -1), panel.GetFlatIndex(first + 1, -1) }, panel.GetFlatIndex(first + 3, -1));
+				Assert.Equal(new[] { "c", "a", "b", "d" }, list.GetGroups().Skip(first).Select(g => g.GetName()));
+			}
+			finally
+			{
+				panel.SetDocument(null);
+			}
+		});
+	}
 }

@@ -832,6 +832,7 @@ public sealed class TreeListController : GroupedListBase, IProvideCommandTarget,
 					rowDest--;
 
 				_group.MoveGroup(from, rowDest);
+				rowDest++;
 			}
 
 			if (groups.Count() > 1)
