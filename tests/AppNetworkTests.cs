@@ -181,6 +181,24 @@ public class AppNetworkTests
 		});
 	}
 
+	// The blog feed is fetched from the server's root too: its hidden path is a URL fragment.
+	[Fact]
+	public void BlogFeedFromTheUpdateServerGivesTheNewestPostsLink()
+	{
+		WithUpdateServer((method, path) => method == "GET" && path == "/"
+			? ("200 OK", "<rss><channel><item><title>Post</title><link>http://127.0.0.1/post</link><description>Text</description></item></channel></rss>")
+			: ("404 Not Found", ""), () =>
+		{
+			var updates = UpdateService.Instance;
+			updates.CheckForUpdates(false, null);
+			Assert.True(Ui.Pump(() => updates.HasUnacknowledgedBlog(), 10), "no blog post from the update check");
+			// The blog button opens this URL and acknowledges the post.
+			string url = updates.GetMostRecentBlogUrl();
+			updates.AcknowledgeBlogUrl();
+			Assert.Equal("http://127.0.0.1/post", url);
+		});
+	}
+
 	[Fact]
 	public void NoticeHiddenByItsButtonCountsInTheHiddenMaskAndComesBackWithoutIt() => Ui.Run(() =>
 	{

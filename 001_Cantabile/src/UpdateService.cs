@@ -210,7 +210,7 @@ public sealed class UpdateService : IJsonLoaded
                     // Takes only the first item, so the most recent post must be listed first in
                     // the channel; a missing node throws and is swallowed below.
                     var item = xmlDoc.DocumentElement.SelectSingleNode("channel/item");
-                    _mostRecentBlogUrl = item.InnerText;
+                    _mostRecentBlogUrl = item.SelectSingleNode("link").InnerText;
                     // Raised only when the first item differs from the acknowledged one, so
                     // re-reading the same post stays silent.
                     if (HasUnacknowledgedBlog())
