@@ -951,6 +951,8 @@ internal sealed partial class ValueSlider : GuiKit.Composited.View, IDocumentPan
             case PointerEvent.Cancel:
                 // Both Up and Cancel end the interaction, so a cancelled touch still closes the
                 // popup's tracking and raises DragEnded.
+                if (pointerID != m_capturedPointerId)
+                    break;
                 m_capturedPointerId = -1;
                 if (m_popup != null)
                     m_popup.EndTrack(0);
