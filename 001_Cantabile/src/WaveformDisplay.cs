@@ -81,7 +81,7 @@ public sealed class WaveformDisplay : DisplayBase, IDisposable
         float[] data = _source.GetPeakData(rangeFrom, rangeTo);
 
         // Scale
-        int nItemCount = _source.GetChannelIndex();
+        int nItemCount = (int)(data.Length / (rangeTo - rangeFrom));
         // Data is interleaved by channel, so sample i of channel c sits at i * nItemCount + c.
         int nItems = data.Length / nItemCount;
 
