@@ -156,7 +156,7 @@ internal sealed class WebRequestContext
 
         if (includeQueryString && !string.IsNullOrEmpty(Request().Url.Query))
         {
-            url = url + "?" + Request().Url.Query;
+            url = url + Request().Url.Query;
         }
 
         LastError = null;
