@@ -157,10 +157,10 @@ sealed class XmlElementWriter
 		{
 			if (name != null && node.GetName() != name)
 				continue;
-			// The indexer throws if a candidate element lacks the attribute being filtered on.
-			if (label != null && node.attributes["label"] != label)
+			// A candidate element that lacks the attribute being filtered on is skipped.
+			if (label != null && (!node.attributes.ContainsKey("label") || node.attributes["label"] != label))
 				continue;
-			if (type != null && node.attributes["type"] != type)
+			if (type != null && (!node.attributes.ContainsKey("type") || node.attributes["type"] != type))
 				continue;
 
 			return node;
