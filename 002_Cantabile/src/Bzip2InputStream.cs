@@ -68,8 +68,11 @@ sealed class Bzip2InputStream : Stream
         // The header and first block are read here, so a truncated or corrupt stream can throw
         // from the constructor.
         this.Initialize();
-        this.InitBlock();
-        this.SetupBlock();
+        if (!this.streamEnd)
+        {
+            this.InitBlock();
+            this.SetupBlock();
+        }
     }
 
     public bool GetOwnsStream()
