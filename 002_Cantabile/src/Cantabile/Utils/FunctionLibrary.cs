@@ -176,7 +176,7 @@ namespace Cantabile.Utils
 			while (v != 0)
 			{
 				bytes.Insert(0, (byte)((v & 0x7F) | 0x80));
-				v = v >> 7;
+				v = (long)((ulong)v >> 7);
 			}
 
 			// Handle 0 and last byte
