@@ -250,6 +250,8 @@ internal sealed class JsonReader
                                 ReadChar();
                                 if (currentChar=='/')
                                     done = true;
+                                else
+                                    continue;
                             }
                             ReadChar();
                         }

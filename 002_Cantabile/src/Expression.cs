@@ -1179,6 +1179,10 @@ internal sealed partial class Expression
                                         {
                                             complete = true;
                                         }
+                                        else
+                                        {
+                                            continue;
+                                        }
                                     }
                                     NextChar();
                                 }
