@@ -222,8 +222,8 @@ internal sealed class PaddedEntryStream : Stream
 			throw new ArgumentOutOfRangeException( ResourceStrings.byg( -1339212249 ), ResourceStrings.byg( -1339212034 ) );
 		}
 
-		// Checked against bytes already counted; bytes still pending are not included.
-		if( ( mCount + count ) > ExpectedLength )
+		// Checked against bytes already counted plus bytes still pending.
+		if( ( mCount + mRecordsBytesWritten + count ) > ExpectedLength )
 		{
 			string msg = String.Format( ResourceStrings.byg( -1339212208 ), count, ExpectedLength );
 			throw new ArgumentOutOfRangeException( ResourceStrings.byg( -1339211877 ), msg );
