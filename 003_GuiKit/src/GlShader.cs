@@ -20,7 +20,7 @@ internal sealed class GlShader : GuiKit.OpenGL.GlContextObject
         string version = Gl.GetString(StringName.ShadingLanguageVersion);
 
         if (System.Environment.OSVersion.Platform == PlatformID.MacOSX)
-            code = string.Format("#version 120\n{0}", version.Replace("#version 150", string.Empty), code);
+            code = string.Format("#version 120\n{0}", code.Replace("#version 150", string.Empty));
 
         m_type = type;
         m_code = code;
