@@ -360,9 +360,9 @@ sealed class GridSizer
                     // we are constrained, remove the star from the list of stars so we don't keep flexing
                     usedSpace += width;
                     stars.RemoveAt (slotOffset);
+                } else {
+                    totalSatisfied += width;
                 }
-
-                totalSatisfied += width;
             }
 
             // Stops once the space is filled to within one unit, to avoid rounding loops.
