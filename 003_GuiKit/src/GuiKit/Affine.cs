@@ -167,7 +167,21 @@ namespace GuiKit
         /// </summary>
         public override int GetHashCode ()
         {
-            return base.GetHashCode ();
+            unchecked {
+                int h = HashOf (M11);
+                h = h * 31 + HashOf (M12);
+                h = h * 31 + HashOf (M21);
+                h = h * 31 + HashOf (M22);
+                h = h * 31 + HashOf (M31);
+                h = h * 31 + HashOf (M32);
+                return h;
+            }
+        }
+
+        private static int HashOf (double v)
+        {
+            // Positive and negative zero compare equal, so they share a hash.
+            return v == 0 ? 0 : v.GetHashCode ();
         }
 
         public static bool operator== (Affine a, Affine b)
