@@ -111,9 +111,18 @@ namespace GuiKit.Audio
                 }
 
                 var waveFormat = m_waveFormat;
+                if (m_audioClientInitialized)
+                {
+                    // An audio client can be initialised only once, so a fresh one is activated.
+                    Marshal.ReleaseComObject(m_audioClient);
+                    m_audioClient = null;
+                    m_audioClient = m_wasapiDevice.Activate(CLSCTX.ALL);
+                    m_audioClientInitialized = false;
+                }
                 // Shared mode with a 200000 × 100 ns = 20 ms buffer. A copy of the format is
                 // passed because the call takes it by ref.
                 m_audioClient.Initialize(AUDCLNT_SHAREMODE.SHARED, 0, 200000, 0, ref waveFormat, IntPtr.Zero);
+                m_audioClientInitialized = true;
                 // Half the device buffer is used per submit, so one half can play while the other
                 // is being filled.
                 m_bufferSize = (int)(m_audioClient.GetBufferSize() / 2);
@@ -335,6 +344,7 @@ namespace GuiKit.Audio
         private IAudioStream m_stream;
         private IMMDevice m_wasapiDevice;
         private IAudioClient m_audioClient;
+        private bool m_audioClientInitialized;
         private IAudioRenderClient m_renderClient;
         private WaveFormat m_waveFormat;
         private int m_bufferSize;
