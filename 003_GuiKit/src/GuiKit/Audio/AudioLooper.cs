@@ -40,6 +40,7 @@ namespace GuiKit.Audio {
 				// Only a rewind to zero is supported, and it also restarts the iteration count.
 				if (value == 0) {
 					// Rewind.
+					source.CurrentPosition = 0;
 					curPos = 0;
 					curIteration = 0;
 					return;
