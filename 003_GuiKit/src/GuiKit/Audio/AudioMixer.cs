@@ -143,6 +143,7 @@ namespace GuiKit.Audio {
 				// Seeking is supported only with exactly one input.
 				if (inputs.Count == 1) {
 					inputs[0].resampler.CurrentPosition = value;
+					curPos = value;
 				} else {
 					throw new NotImplementedException();
 				}
@@ -191,6 +192,8 @@ namespace GuiKit.Audio {
 					// A short read marks the input finished; it is disposed and removed after its
 					// last frames are mixed.
 					if (read < sampleFrames) {
+						Array.Clear(inp.buffer, read * inp.resampler.ChannelCount,
+							(sampleFrames - read) * inp.resampler.ChannelCount);
 						inp.finished = true;
 						anyFinished = true;
 					}
