@@ -114,4 +114,18 @@ public class GuiKitDataTests
 		Assert.Throws<InvalidDataException>(() => new WaveReader(Wave(8000, 1, 10, 0, bits: 24)));
 		Assert.Throws<InvalidDataException>(() => new WaveReader(Wave(8000, 1, 10, 0, format: 3)));
 	}
+
+	[Fact]
+	public void VoiceFadedBackUpBeforeItsFadeOutEndsKeepsPlaying()
+	{
+		var voice = new AudioVoice(new WaveReader(Wave(8000, 1, 8000, 16384)));
+		voice.FadeStop(0.05);
+		var block = new float[200];
+		voice.Read(block, 0, 200, out _);
+		voice.Fade(1f, 0.05);
+		for (int i = 0; i < 3; i++)
+			voice.Read(block, 0, 200, out _);
+		Assert.Equal(200, voice.Read(block, 0, 200, out float gain));
+		Assert.Equal(1f, gain);
+	}
 }

@@ -101,6 +101,9 @@ namespace GuiKit.Audio {
 				return;
 			}
 
+			if (targetGain != 0f) {
+				gainFadesOut = false;
+			}
 			gainStart = this.gain;
 			gainTarget = targetGain;
 			// Under one frame, e.g. seconds of 0, yields 0 and no fade runs.
