@@ -128,4 +128,20 @@ public class GuiKitDataTests
 		Assert.Equal(200, voice.Read(block, 0, 200, out float gain));
 		Assert.Equal(1f, gain);
 	}
+
+	// A file whose data chunk declares more frames than it holds ends at the frames present.
+	[Fact]
+	public void MixerStopsAVoiceAtTheEndOfAShortWaveFile()
+	{
+		var wave = Wave(8000, 1, 1000, 16384);
+		wave.SetLength(44 + 600 * 2);
+		var mixer = new AudioMixer(1, 8000, ResampleQuality.Medium);
+		mixer.AddInput(new AudioVoice(new WaveReader(wave)));
+		var buf = new float[512];
+		int total = 0, read;
+		while ((read = mixer.Read(buf, 0, 512, out _)) > 0)
+			total += read;
+		Assert.Equal(600, total);
+	}
+
 }

@@ -170,9 +170,15 @@ namespace GuiKit.Audio {
 					frameSize) {
 				tempSampleBuffer = new byte[sampleFrames * frameSize];
 			}
-			// The return value of Stream.Read is not checked, so a short read leaves old bytes in
-			// the temporary buffer.
-			stream.Read(tempSampleBuffer, 0, sampleFrames * frameSize);
+			// Stream.Read may return fewer bytes than asked, so reading repeats until the frames
+			// are filled or the stream ends; only whole frames read are converted.
+			int bytesRead = 0, n;
+			while (bytesRead < sampleFrames * frameSize &&
+					(n = stream.Read(tempSampleBuffer, bytesRead,
+						sampleFrames * frameSize - bytesRead)) > 0) {
+				bytesRead += n;
+			}
+			sampleFrames = bytesRead / frameSize;
 			SampleConversion.ToFloat(buf, bufIndex, tempSampleBuffer, 0,
 				sampleFrames * channelCount, 1f, sampleFormat);
 
