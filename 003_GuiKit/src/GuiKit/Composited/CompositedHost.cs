@@ -308,7 +308,7 @@ namespace GuiKit.Composited
 			{
 				newMouseOverView = this.MouseCapturedView;
 				
-				if (newMouseOverView == null)
+				if (newMouseOverView == null && m_rootView != null)
 					newMouseOverView = m_rootView.HitTest(PointerKind.Mouse, pt, true);
 				
 				PresenceUpdater.UpdatePresence(newMouseOverView, m_overView);
@@ -360,7 +360,7 @@ namespace GuiKit.Composited
 					
 					// With no tracker, Over, Drag and hold events bubble from the hit view up
 					// through every superview. Down events go only to the hit view.
-					for (View view = m_rootView.HitTest(View.GetPointerKind(pointerId), pt, true); view != null; view = view.Superview)
+					for (View view = (m_rootView != null) ? m_rootView.HitTest(View.GetPointerKind(pointerId), pt, true) : null; view != null; view = view.Superview)
 					{
 						Vector point = view.FromHost(pt);
 						m_pointerPositions[pointerId] = point;
@@ -492,7 +492,7 @@ namespace GuiKit.Composited
 			
 			View captured = this.MouseCapturedView;
 			View target = captured;
-			if (target == null)
+			if (target == null && m_rootView != null)
 				target = m_rootView.HitTest(PointerKind.Mouse, point, true);
 			
 			if (target != null)
@@ -691,7 +691,7 @@ namespace GuiKit.Composited
 				if (tap.released && Math.Abs(tap.position.X - pt.X) < SystemMetrics.DoubleClickArea*2 && Math.Abs(tap.position.Y - pt.Y) < SystemMetrics.DoubleClickArea*2)
 				{
 					e = PointerEvent.PrimaryDouble;
-					tap.released = true;
+					m_possibleDoubleClicks.RemoveAt(i);
 					break;
 				}
 			}
@@ -715,7 +715,7 @@ namespace GuiKit.Composited
 			if (!state.dragged && View.GetPointerKind(state.pointerId) == PointerKind.Touch)
 			{
 				View queryTarget = m_rootView.HitTest(View.GetPointerKind(state.pointerId), state.downPosition, true);
-				if (!queryTarget.ShouldSuppressLongTapEvents())
+				if (queryTarget != null && !queryTarget.ShouldSuppressLongTapEvents())
 				{
 					if (m_captionControl != null)
 					{
@@ -1031,7 +1031,7 @@ namespace GuiKit.Composited
 			if (PopupWindow.Current != null)
 				return;
 			
-			View view = m_rootView.HitTest(PointerKind.Mouse, m_tooltipShowPoint, false);
+			View view = (m_rootView != null) ? m_rootView.HitTest(PointerKind.Mouse, m_tooltipShowPoint, false) : null;
 			TooltipInfo tooltip = null;
 			for (; view != null; view = view.Superview)
 			{
