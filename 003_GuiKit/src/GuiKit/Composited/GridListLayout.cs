@@ -155,7 +155,7 @@ namespace GuiKit.Composited
 			double y = CalculateYOffsetOfRow(sectionIndex, row);
 			double bottom = Bounds.Bottom;
 
-			double rowHeight = SnapExtensions.Snap(this.rowHeight, listview.PixelScale);
+			double rowHeight = RowHeight;
 			double colWidth = ColumnWidth;
 
 			while(y <= bottom && sectionIndex < sections.Count) {
@@ -419,12 +419,14 @@ namespace GuiKit.Composited
 				}
 			}
 			int row = (int)(pt.Y / RowHeight);
+			int col = (int)(pt.X / ColumnWidth);
+			int index = col * section.columnCount + row;
 
-			if(row >= section.itemCount) {
-				row = section.itemCount - 1;
+			if(index >= section.itemCount) {
+				index = section.itemCount - 1;
 			}
 
-			return section.firstItemIndex + row;
+			return section.firstItemIndex + index;
 		}
 
 		public int CellFromPoint(Vector pt) {
