@@ -146,9 +146,9 @@ namespace GuiKit.Composited
 					width = MaxWidth;
 				}
 
-				// Multiline measures with Text, not the measurement text, up to the width cap and
+				// Multiline measures the same text, up to the width cap and
 				// an effectively unbounded height.
-				var sz = FontExtensions.MeasureString(Font, Text, ResolvedScale * WindowScale, new Size(width, 1e6), lineMode);
+				var sz = FontExtensions.MeasureString(Font, text, ResolvedScale * WindowScale, new Size(width, 1e6), lineMode);
 
 				// One extra unit of width is added on top of the text and padding.
 				return sz + padding.TotalSize + new Size(1, 0);
