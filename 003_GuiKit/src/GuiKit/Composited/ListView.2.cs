@@ -40,7 +40,7 @@ namespace GuiKit.Composited
 						var o = final[j];
 						// Items between from and to shift down by one after the earlier item is
 						// removed.
-						if (o > from && o < to)
+						if (o > from && o <= to)
 							final[j] = o - 1;
 					}
 
