@@ -107,4 +107,51 @@ public class GuiKitListTests
 		// A horizontal grid needs its column count.
 		Assert.Throws<InvalidOperationException>(() => GridLayoutEngine.Measure(new Grid(), 100, 100));
 	}
+
+	sealed class MovableRows : ManagedListViewProvider<string>, IListProviderWithMoveSupport
+	{
+		public List<(int[] items, int target)> Moves = new List<(int[] items, int target)>();
+		public override View GetItemView(string item)
+		{
+			var row = List.GetReusableView<ListViewRow>() ?? new ListViewRow();
+			row.Tag = item;
+			return row;
+		}
+		public bool CanMove(IEnumerable<int> items) => true;
+		public bool CanMove(IEnumerable<int> items, ref int target) => true;
+		public void Move(IEnumerable<int> items, int target) => Moves.Add((items.ToArray(), target));
+	}
+
+	[System.Runtime.InteropServices.DllImport("user32.dll")]
+	static extern bool SetKeyboardState(byte[] state);
+
+	// Ctrl+Down on the second-to-last row moves it to the end insert point.
+	[Fact]
+	public void CtrlDownMovesTheSecondToLastRowToTheEnd() => Ui.Run(() =>
+	{
+		var rows = new MovableRows { RowHeight = 20 };
+		rows.LoadItems = Enumerable.Range(0, 5).Select(i => "item " + i);
+		var list = new ListView { Width = -1, Height = -1, Provider = rows, ListLayout = new VerticalListLayout(), MultiSelect = true };
+		var window = new Window { ClientSize = new Size(200, 200), Content = list };
+		var keys = new byte[256];
+		try
+		{
+			window.Show();
+			Ui.PumpFor(0.1);
+			list.MoveCurrentItem(3, SelectMode.Select);
+			keys[KeyCodes.control] = 0x80;
+			SetKeyboardState(keys);
+			list.HandleKeyEvent(null, new Key { EventKind = KeyEventKind.KeyDown, KeyCode = KeyCodes.downArrow });
+			Assert.Single(rows.Moves);
+			Assert.Equal(new[] { 3 }, rows.Moves[0].items);
+			Assert.Equal(5, rows.Moves[0].target);
+		}
+		finally
+		{
+			keys[KeyCodes.control] = 0;
+			SetKeyboardState(keys);
+			window.Dispose();
+		}
+	});
+
 }

@@ -1981,9 +1981,9 @@ namespace GuiKit.Composited
             }
 
 
-            // Targets outside 0..count-1 are rejected; for a downward move this also rejects an
-            // insert point equal to the count.
-            if (targetPos < 0 || (targetPos + 1) > _listLayout.CurrentItemCount)
+            // Targets outside 0..count are rejected; an insert point equal to the count places
+            // the item at the end.
+            if (targetPos < 0 || targetPos > _listLayout.CurrentItemCount)
             {
                 // Can't move outside of the list
                 return true;
@@ -2795,9 +2795,9 @@ namespace GuiKit.Composited
                     // Adjust the remaining items for the move just made
                     for (int j = i; j < pending.Count; j++)
                     {
-                        // Only pending indices strictly between the old and new slot shift down by
-                        // one; indices outside that span keep their position.
-                        if (pending[j] > from && pending[j] < to)
+                        // Pending indices after the old slot, up to and including the new one, shift
+                        // down by one; indices outside that span keep their position.
+                        if (pending[j] > from && pending[j] <= to)
                         {
                             pending[j] = pending[j] - 1;
                         }
