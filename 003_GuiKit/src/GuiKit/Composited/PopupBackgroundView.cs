@@ -36,6 +36,9 @@ namespace GuiKit.Composited
 		
 		protected override void OnBoundsChanged()
 		{
+			if(path != null)
+				path.Dispose();
+			path = null;
 			if(SubViews.Count > 0)
 				SubViews[0].Frame = ContentBounds;
 			base.OnBoundsChanged();
