@@ -570,7 +570,8 @@ namespace GuiKit.Composited
                             ptPosNew = ptPosDown + pt.Y - ptDown.Y;
                             ptPosNew = (ptPosNew - getFirst()) * (_range - _pageSize) / (getLast() - getFirst() - steelSize);
 
-                            SetScrollPosition(ptPosNew, true);
+                            if (!double.IsNaN(ptPosNew))
+                                SetScrollPosition(ptPosNew, true);
                         }
                         else
                         {
@@ -578,7 +579,8 @@ namespace GuiKit.Composited
                             ptHPosNew = ptPosDown + pt.X - ptDown.X;
                             ptHPosNew = (ptHPosNew - getFirstH()) * (_range - _pageSize) / (getLastH() - getFirstH() - steelHSize);
 
-                            SetScrollPosition(ptHPosNew, true);
+                            if (!double.IsNaN(ptHPosNew))
+                                SetScrollPosition(ptHPosNew, true);
                         }
                     }
                     else
