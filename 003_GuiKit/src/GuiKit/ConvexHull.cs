@@ -139,9 +139,9 @@ namespace GuiKit
             {
                 var turn = Orientation (origin, a, b);
                 if (turn == AngleKind.Collinear) {
-                    // For collinear points the nearer one sorts first, and ties count as a before
-                    // b. This keeps the farthest point last for the filter above.
-                    return SquaredDistance (origin, b) >= SquaredDistance (origin, a) ? -1 : 1;
+                    // For collinear points the nearer one sorts first, and equal distances compare
+                    // as equal. This keeps the farthest point last for the filter above.
+                    return SquaredDistance (origin, a).CompareTo (SquaredDistance (origin, b));
                 }
 
                 // A left turn from a to b means b sorts before a.
