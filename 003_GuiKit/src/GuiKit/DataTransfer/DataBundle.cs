@@ -205,9 +205,9 @@ namespace GuiKit.DataTransfer
                     Marshal.ThrowExceptionForHR (DV_E_TYMED);
                 }
 
-                short cf = formatetc.cfFormat;
-                // Here the id is compared to the signed short without masking, so ids at 0x8000
-                // and above never match, unlike in GetData.
+                int cf = formatetc.cfFormat & 0xffff;
+                // The mask reads the short clipboard id as unsigned, as in GetData, so ids at
+                // 0x8000 and above still match.
                 var i = st.items.FirstOrDefault (s => (uint)ClipboardFormats.GetFormatId (s.Format2) == cf);
                 if (i == null) {
                     Marshal.ThrowExceptionForHR (DV_E_TYMED);
