@@ -18,7 +18,7 @@ namespace GuiKit.Forms
 		bool isCancel;
 		bool hasDropArrow;
 		Menu popupMenu;
-		static short buttonNum = 10;
+		static short buttonNum = 100;
 		bool popupBelow = true;
 
 		public Button(string caption = null)
