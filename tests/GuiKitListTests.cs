@@ -154,4 +154,14 @@ public class GuiKitListTests
 		}
 	});
 
+	// A frame of unknown height keeps the explicit width of a child that fills its height.
+	[Fact]
+	public void FrameOfUnknownHeightKeepsAFillHeightChildsWidth()
+	{
+		var tall = new View { Width = 50, Height = 20 };
+		var bar = new View { Width = 10, Height = -1 };
+		var frame = new GuiKit.Composited.FrameLayout { InitSubViews = new[] { tall, bar } };
+		frame.Measure(100, double.MaxValue);
+		Assert.Equal(new Size(10, 20), (Size)bar.LayoutSize);
+	}
 }

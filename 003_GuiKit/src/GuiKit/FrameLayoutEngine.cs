@@ -98,6 +98,7 @@ namespace GuiKit
 
 			foreach (ILayoutElement element in remainders)
 			{
+				Size wantedSize = element.Measure(parentWidth, parentHeight);
 				double w = 0;
 				if (element.Width == -1)
 				{
@@ -106,6 +107,8 @@ namespace GuiKit
 					if (gotFirstWidth)
 						w = greatestWidth;
 				}
+				else
+					w = wantedSize.Width;
 
 				double h = 0;
 				if (element.Height == -1)
@@ -113,6 +116,8 @@ namespace GuiKit
 					if (gotFirstWidth)
 						h = greatestHeight;
 				}
+				else
+					h = wantedSize.Height;
 
 				element.LayoutSize = new Size(w, h);
 			}
