@@ -15,7 +15,7 @@ namespace GuiKit
 		{
 			// Passing true frees structures already referenced from ptr before writing, so ptr
 			// must hold an initialized T.
-			Marshal.StructureToPtr(t, ptr, true);
+			Marshal.StructureToPtr(t, ptr, deleteOld);
 		}
 	}
 }
