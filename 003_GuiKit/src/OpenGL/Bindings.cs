@@ -296,7 +296,7 @@ namespace OpenGL
                 // wglGetProcAddress serves only functions newer than GL 1.1. The 1.1 core
                 // (glClear, glViewport, ...) comes from the library's own exports below.
                 nint funcAddress = Win32.wglGetProcAddress(field.Name);
-                if (funcAddress == System.IntPtr.Zero)
+                if (funcAddress == System.IntPtr.Zero || funcAddress == 1 || funcAddress == 2 || funcAddress == 3 || funcAddress == -1)
                 {
                     funcAddress = Win32.GetProcAddress(lib, field.Name);
                     if (funcAddress == System.IntPtr.Zero)
