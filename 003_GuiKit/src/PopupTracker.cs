@@ -157,6 +157,8 @@ internal sealed class PopupTracker
                     m_popupStack[m_popupStack.Count - 1].OnTrackingDeactivate();
                     m_popupStack[m_popupStack.Count - 1].OnTrackingFinished();
                     m_popupStack.RemoveAt(m_popupStack.Count - 1);
+                    if (m_popupStack.Count > 0)
+                        m_popupStack[m_popupStack.Count - 1].OnTrackingActivate();
                     handled = false;
                 }
                 else
@@ -181,7 +183,7 @@ internal sealed class PopupTracker
                 {
                     // Searches from the top of the stack so the innermost popup that owns the
                     // window gets the message.
-                    if (Win32.IsChild(m_popupStack[i].Handle, msg.hWnd))
+                    if (m_popupStack[i].Handle == msg.hWnd || Win32.IsChild(m_popupStack[i].Handle, msg.hWnd))
                     {
                         targetPopup = m_popupStack[i];
                         break;
