@@ -144,4 +144,21 @@ public class GuiKitDataTests
 		Assert.Equal(600, total);
 	}
 
+	// Doubling the rate puts each new frame midway between two source frames.
+	[Fact]
+	public void MixerUpsamplesFramesBetweenSourceFrames()
+	{
+		var wave = Wave(8000, 1, 1000, 0);
+		var data = wave.GetBuffer();
+		for (int i = 0; i < 1000; i++)
+			BitConverter.TryWriteBytes(data.AsSpan(44 + 2 * i), (short)(16384 * Math.Sin(2 * Math.PI * 200 * i / 8000)));
+		var mixer = new AudioMixer(1, 16000, ResampleQuality.Medium);
+		mixer.AddInput(new AudioVoice(new WaveReader(wave)));
+		var buf = new float[512];
+		mixer.Read(buf, 0, 512, out _);
+		mixer.Read(buf, 0, 512, out _);
+		// Frame 512 + k of the output lies at source frame (512 + k) / 2.
+		for (int k = 1; k < 100; k += 2)
+			Assert.Equal(0.5 * Math.Sin(2 * Math.PI * 200 * (512 + k) / 2 / 8000), buf[k], 2);
+	}
 }

@@ -141,7 +141,7 @@ internal sealed class SincResampler
         int tableIndex = tableIndexInt * 2;
 
         // Right half: the phase is the distance to the next frame, and the taps go forwards from
-        // the same frame, so the centre frame is weighted twice.
+        // that next frame.
         double overshootNext = 1d - overshootPrevious;
 
         double tableTargetPosition = overshootNext * m_table.Phases();
@@ -164,7 +164,7 @@ internal sealed class SincResampler
             for (int tapIndex = 0; tapIndex < m_table.Taps(); tapIndex++)
             {
                 double value = (values[tableIndexTarget + 1] * tableIndexTargetOvershoot) + values[tableIndexTarget];
-                valueSum += value * source[sourceLocationInt + tapIndex];
+                valueSum += value * source[sourceLocationInt + 1 + tapIndex];
                 tableIndexTarget += m_tableUpsampling;
             }
             target[targetIndex] = (float)valueSum;
@@ -185,8 +185,8 @@ internal sealed class SincResampler
             for (int tapIndex = 0; tapIndex < m_table.Taps(); tapIndex++)
             {
                 double value = (values[tableIndexTarget + 1] * tableIndexTargetOvershoot) + values[tableIndexTarget];
-                valueSum0 += value * source[(sourceLocationInt + tapIndex) * 2];
-                valueSum1 += value * source[(sourceLocationInt + tapIndex) * 2 + 1];
+                valueSum0 += value * source[(sourceLocationInt + 1 + tapIndex) * 2];
+                valueSum1 += value * source[(sourceLocationInt + 1 + tapIndex) * 2 + 1];
                 tableIndexTarget += m_tableUpsampling;
             }
             target[targetIndex] = (float)valueSum0;
@@ -216,7 +216,7 @@ internal sealed class SincResampler
             double value = (values[tableIndexTarget + 1] * tableIndexTargetOvershoot) + values[tableIndexTarget];
             for (int i = 0; i < channelCount; ++i)
             {
-                target[targetIndex + i] += (float)(value * source[(sourceLocationInt + tapIndex) * channelCount + i]);
+                target[targetIndex + i] += (float)(value * source[(sourceLocationInt + 1 + tapIndex) * channelCount + i]);
             }
             tableIndexTarget += m_tableUpsampling;
         }
@@ -265,7 +265,7 @@ internal sealed class SincResampler
                 double overshoot = (tablePositionNext & PhaseFractionMask) * PhaseFractionScale;
                 tableIndexB = (tablePositionNext >> PhaseFractionBits) * 2;
                 double value = (values[tableIndexB + 1] * overshoot) + values[tableIndexB];
-                valueSum += value * source[sourceLocationInt + tapIndex];
+                valueSum += value * source[sourceLocationInt + 1 + tapIndex];
                 tablePositionNext += decimationStep;
             }
 
@@ -295,8 +295,8 @@ internal sealed class SincResampler
                 double overshoot = (tablePositionNext & PhaseFractionMask) * PhaseFractionScale;
                 tableIndexB = (tablePositionNext >> PhaseFractionBits) * 2;
                 double value = (values[tableIndexB + 1] * overshoot) + values[tableIndexB];
-                valueSum0 += value * source[(sourceLocationInt + tapIndex) * 2];
-                valueSum1 += value * source[(sourceLocationInt + tapIndex) * 2 + 1];
+                valueSum0 += value * source[(sourceLocationInt + 1 + tapIndex) * 2];
+                valueSum1 += value * source[(sourceLocationInt + 1 + tapIndex) * 2 + 1];
                 tablePositionNext += decimationStep;
             }
 
@@ -327,7 +327,7 @@ internal sealed class SincResampler
             double value = (values[tableIndexB + 1] * overshoot) + values[tableIndexB];
             for (int i = 0; i < channelCount; ++i)
             {
-                target[targetIndex + i] += (float)(value * source[(sourceLocationInt + tapIndex) * channelCount + i]);
+                target[targetIndex + i] += (float)(value * source[(sourceLocationInt + 1 + tapIndex) * channelCount + i]);
             }
             tablePositionNext += decimationStep;
         }
