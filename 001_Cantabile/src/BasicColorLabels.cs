@@ -68,8 +68,8 @@ public abstract class ListPanelBase : LinearLayout, IListPanel
                 Width = -1,
                 Height = -1,
 
-                VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-                HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
 
                 MultiSelect = true,
                 IsLocalFocusContainer = true,

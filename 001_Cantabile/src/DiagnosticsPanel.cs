@@ -41,8 +41,8 @@ public sealed class DiagnosticsPanel : LinearLayout, IListProvider
 		((View)listView).Background = (IDrawable)GuiTheme.ButtonFaceColor;
 		((LayoutElement)listView).Width = -1.0;
 		((LayoutElement)listView).Height = -1.0;
-		((ScrollView)listView).VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar;
-		((ScrollView)listView).HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar;
+		((ScrollView)listView).VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar;
+		((ScrollView)listView).HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar;
 		listView.MultiSelect = true;
 		subViews[1] = listView;
 		base.InitSubViews = subViews;

@@ -32,8 +32,8 @@ sealed class FileInfoPanel : LinearLayout, IListProvider
                 Background = GuiTheme.ButtonFaceColor,
                 Width = -1,
                 Height = -1,
-                VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-                HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
                 MultiSelect = true
             })
         };

@@ -62,8 +62,8 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
                 Background = GuiTheme.LinkColor,
                 Width = -1,
                 Height = -1,
-                VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-                HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
                 MultiSelect = true,
             }),
 

@@ -25,7 +25,7 @@ public sealed class ItemListPanel : LinearLayout, IListProvider
         InitSubViews = new View[]
         {
             new Label(Localizer.Localize("TriggerPicker")) { Width=-1, Height=22, Gravity = Gravity.Left|Gravity.CenterVertical, Multiline = false, Background = new Gradient(GuiTheme.SelectionColor, GuiTheme.SelectionTextColor, true), Padding = new EdgeInsets(3, 0, 0, 0), Font = GuiTheme.DefaultFont, TextColor = GuiTheme.SuccessColor },
-            new ListView() { Background = GuiTheme.ButtonFaceColor, Width=-1, Height=-1, VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar, HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar, MultiSelect = true, ListLayout = new VerticalListLayout { FixedItemHeight=28 } },
+            new ListView() { Background = GuiTheme.ButtonFaceColor, Width=-1, Height=-1, VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar, HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar, MultiSelect = true, ListLayout = new VerticalListLayout { FixedItemHeight=28 } },
         };
 
         ((ListView)this.SubViews[1]).Provider = this;

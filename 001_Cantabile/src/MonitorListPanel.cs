@@ -23,8 +23,8 @@ public sealed class MonitorListPanel : LinearLayout, IListProvider
                 Background = GuiTheme.ButtonFaceColor,
                 Width = -1,
                 Height = -1,
-                VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-                HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
                 MultiSelect = true,
             });
 

@@ -153,8 +153,8 @@ public sealed class PluginEditor : Dialog, NativeSession.IPlaybackHandle, IListP
 						Height = -1,
 						ListLayout = new VerticalListLayout() { FixedItemHeight = 25 },
 						ContentInsets = new GuiKit.EdgeInsets(5),
-						HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
-						VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
+						HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
+						VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
 						MaxMeasuredHeight = 320,
 					})
 				}

@@ -34,8 +34,8 @@ public sealed class RecordingListView : LinearLayout, IListProvider, IProvideCom
                 Background = GuiTheme.ButtonFaceColor,
                 Width = -1,
                 Height = -1,
-                VerticalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
-                HorizontalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                VerticalScrollbarAppearance = GuiTheme.VerticalScrollbar,
+                HorizontalScrollbarAppearance = GuiTheme.HorizontalScrollbar,
                 MultiSelect = true,
                 ListLayout = new VerticalListLayout()
                 {
