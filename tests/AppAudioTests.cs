@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 6: engine start/stop, tempo, media playlist and play ranges, recordings, gain curves, profiler
+// Engine start/stop, tempo, media playlist and play ranges, recordings, gain curves, profiler
 // sessions, port settings, driver and clock pages, the live control bar and the logs, through the
 // program's own classes on the engine stand-in.
 public class AppAudioTests

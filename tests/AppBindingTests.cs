@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 9: bindings (ParameterBinding in a song's binding list), MIDI learn, the mode dialogs, the value path, binding
+// Bindings (ParameterBinding in a song's binding list), MIDI learn, the mode dialogs, the value path, binding
 // sources and targets, template variables.
 public class AppBindingTests
 {

@@ -9,7 +9,7 @@ using static Tests.AppRoutingTests;
 
 namespace Tests;
 
-// Issue 6: assigning the environment's audio port channels to the driver's channels (auto-assign,
+// Assigning the environment's audio port channels to the driver's channels (auto-assign,
 // the channel menu, the channel route dialog) and the groups of the audio ports options page, on
 // the stand-in's driver (inputs "In 1", "In 2"; outputs "Out 1", "Out 2").
 public class AppChannelTests

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 6: diagnostics (the side panel's info list, the debug options page) and the metronome toolbar's tempo entry as
+// Diagnostics (the side panel's info list, the debug options page) and the metronome toolbar's tempo entry as
 // the shell holds them.
 public class AppDiagnosticsTests
 {

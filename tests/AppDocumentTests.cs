@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 7: songs, racks, states, set lists and show notes, through the host and the document classes.
+// Songs, racks, states, set lists and show notes, through the host and the document classes.
 public class AppDocumentTests : IDisposable
 {
 	readonly string dir = Path.Combine(Path.GetTempPath(), "docs-" + Guid.NewGuid().ToString("N"));

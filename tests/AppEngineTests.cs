@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 6: the running engine on the stand-in's own driver: start, restart and stop with a song loaded; the transport
+// The running engine on the stand-in's own driver: start, restart and stop with a song loaded; the transport
 // strip, the metronome and the song's tempo while it runs.
 public class AppEngineTests
 {

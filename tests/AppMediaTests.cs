@@ -9,7 +9,7 @@ using static Tests.AppRoutingTests;
 
 namespace Tests;
 
-// Issue 6: the media player's playlist editor, the recordings panel, the profiler window, the quick controller
+// The media player's playlist editor, the recordings panel, the profiler window, the quick controller
 // and the current song's transpose window, through the program's own classes with no running engine.
 public class AppMediaTests
 {

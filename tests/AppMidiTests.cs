@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 8: MIDI routes, MIDI filters and their files, SysEx patterns.
+// MIDI routes, MIDI filters and their files, SysEx patterns.
 public class AppMidiTests
 {
 	const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;

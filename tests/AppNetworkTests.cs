@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 11: the licence stand-in, the update check with its dialog and promo banner, the notices,
+// The licence stand-in, the update check with its dialog and promo banner, the notices,
 // and the parts of the network server that run here. Every request goes to 127.0.0.1 on a free
 // port, a few at a time, each bounded in time. The server itself is not started: WebHostServer.Start
 // throws in Router.Map, whose separator is a hidden string that the hidden mount paths neither start

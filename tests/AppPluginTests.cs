@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 10: plug-in scan, library, selector, hosting in a rack and the plug-in editor. The engine
+// Plug-in scan, library, selector, hosting in a rack and the plug-in editor. The engine
 // stand-in answers plug-in files as plain plug-ins (8 programs of 8 parameters); none is run.
 public class AppPluginTests : IDisposable
 {

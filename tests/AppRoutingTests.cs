@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 6: audio and MIDI ports and channel layouts of the environment and of racks, the monitor
+// Audio and MIDI ports and channel layouts of the environment and of racks, the monitor
 // panel, the routing graph's routes and faders, through the program's own pages, dialogs and commands.
 public class AppRoutingTests
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 5: the program's start — the shell, its settings, command routing, the options dialog and wizard,
+// The program's start — the shell, its settings, command routing, the options dialog and wizard,
 // the clean-shutdown marker, the theme and notifications, through the host started as Program.Main does.
 public class AppStartTests
 {

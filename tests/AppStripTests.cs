@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests;
 
-// Issue 6: the transport strip's view and tempo commands (input levels, console, tap tempo and its menu) as the shell
+// The transport strip's view and tempo commands (input levels, console, tap tempo and its menu) as the shell
 // handles them.
 public class AppStripTests
 {
