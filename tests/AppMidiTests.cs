@@ -48,7 +48,7 @@ public class AppMidiTests
 				Assert.True(host.OpenSong(file, null));
 
 				var loaded = host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().OfType<MidiRoute>().Single();
-				Assert.Equal(("Main Keyboard", RoutableObjectKind.OutputPortProvider, "Main Output"), (loaded.oin(), loaded.oip(), loaded.oit()));
+				Assert.Equal(("Main Keyboard", RoutableObjectKind.OutputPortProvider, "Main Output"), (loaded.GetSourcePort(), loaded.GetTargetKind(), loaded.GetTargetPort()));
 				Assert.Equal((0x0005u, 3, 36, 59, -12), (loaded.SourceChannelMask, loaded.TargetChannel, loaded.KeyRangeMin, loaded.KeyRangeMax, loaded.Transpose));
 				Assert.Equal((true, true, 7, true), (loaded.GetIgnoreSharedTranspose(), loaded.GetSourceProgramEnabled(), loaded.GetSourceProgramNumber(), loaded.GetShowKeyRange()));
 

@@ -114,8 +114,8 @@ class ChannelRouteAction : ReversibleAction<RackDocument>
                 // the index of another still to be removed from the same list.
                 foreach (var r in routes.AsEnumerable().Reverse())
                 {
-                    RoutableObject list = r.Route.ohs();
-                    if (r.Route.ohs() != null)
+                    RoutableObject list = r.Route.GetOwner();
+                    if (r.Route.GetOwner() != null)
                     {
                         list.GetRoutes().RemoveAt(r.GetSourceIndex());
                     }

@@ -101,7 +101,6 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
     public RoutableObject GetSourceObject() => _owner;
     public RoutableObject GetParent() => _owner;
     public RoutableObject GetOwner() => _owner;
-    public RoutableObject ohs() => _owner;
 
     public RoutableObjectKind GetSourceKind() => _owner == null ? RoutableObjectKind.None : _owner.GetKind();
 
@@ -119,7 +118,6 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
     #region Ports and target
 
     public string GetSourcePort() => sourcePort;
-    public string oin() => sourcePort;
     public void SetSourcePort(string value) => ChangeRouting(() => sourcePort = value);
     public void oio(string value) => SetSourcePort(value);
     public void SetSource(string port) => SetSourcePort(port);
@@ -127,18 +125,15 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
     public void SetFile(string port) => SetSourcePort(port);
 
     public RoutableObjectKind GetTargetKind() => targetKind;
-    public RoutableObjectKind oip() => targetKind;
     public void SetTargetKind(RoutableObjectKind value) => ChangeRouting(() => targetKind = value);
     public void oiq(RoutableObjectKind value) => SetTargetKind(value);
 
     public string GetTargetName() => targetName;
-    public string oir() => targetName;
     public string GetTargetObjectName() => targetName;
     public void SetTargetName(string value) => ChangeRouting(() => targetName = value);
     public void ois(string value) => SetTargetName(value);
 
     public string GetTargetPort() => targetPort;
-    public string oit() => targetPort;
     public string GetTargetPortName() => targetPort;
     public void SetTargetPort(string value) => ChangeRouting(() => targetPort = value);
     public void oiu(string value) => SetTargetPort(value);

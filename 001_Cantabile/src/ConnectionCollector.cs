@@ -107,8 +107,8 @@ internal sealed class ConnectionCollector
 			{
 				if (route is MidiRoute)
 				{
-					removeMidiTarget(route.oip(), route.oir(), route.oit());
-					removeMidiSource(source, route.oin());
+					removeMidiTarget(route.GetTargetKind(), route.GetTargetName(), route.GetTargetPort());
+					removeMidiSource(source, route.GetSourcePort());
 
 					// Each scene may store its own route state, and scenes with none are skipped.
 					// The flag checks on 4 and 2 decide whether a scene's target and source ports
@@ -128,8 +128,8 @@ internal sealed class ConnectionCollector
 
 				if (route is AudioRouteObject)
 				{
-					removeAudioTarget(route.oip(), route.oir(), route.oit());
-					removeAudioSource(source, route.oin());
+					removeAudioTarget(route.GetTargetKind(), route.GetTargetName(), route.GetTargetPort());
+					removeAudioSource(source, route.GetSourcePort());
 
 					var states = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00();
 					foreach (var state in document.GetStates()

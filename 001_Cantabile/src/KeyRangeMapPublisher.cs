@@ -59,7 +59,7 @@ internal sealed class KeyRangeMapPublisher : RouteHandler
         // active.
         return list.Where(x => x.KeyRangeMin != 0 || x.KeyRangeMax != 127).Select(o =>
         {
-            var songband = o.ohs().GetHost().FindObject(o.oip(), o.oir());
+            var songband = o.GetOwner().GetHost().FindObject(o.GetTargetKind(), o.GetTargetName());
             return new KeyRangeEntry
             {
                 LowKey = o.KeyRangeMin,

@@ -13,7 +13,7 @@ internal sealed class ListRemovalCommand : ReversibleAction<RackDocument>
 
     public ListRemovalCommand(Connection connection)
     {
-        __owner = connection.ohs();
+        __owner = connection.GetOwner();
         __connection = connection;
         __index = __owner.GetRoutes().IndexOf(__connection);
     }

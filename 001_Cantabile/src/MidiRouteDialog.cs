@@ -146,9 +146,9 @@ public sealed partial class MidiRouteDialog : Dialog
     /// </summary>
     public override void OnClose()
     {
-        if ((((this.undoPending && (this.route != null)) && (this.savedState != null)) && (this.route.ohs() != null)) && (this.route.ohs().GetHost() != null))
+        if ((((this.undoPending && (this.route != null)) && (this.savedState != null)) && (this.route.GetOwner() != null)) && (this.route.GetOwner().GetHost() != null))
         {
-            this.route.ohs().GetHost().RunSuspended(new Action(this.RestoreSavedState));
+            this.route.GetOwner().GetHost().RunSuspended(new Action(this.RestoreSavedState));
         }
         base.Hide();
         // Detach comes after the restore so the route is still set while RestoreSavedState runs.

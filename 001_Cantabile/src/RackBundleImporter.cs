@@ -1432,7 +1432,7 @@ internal sealed class RackBundleImporter
 	
 	private bool CanMerge(MidiRoute first, MidiRoute second, System.Collections.Generic.List<long> stateIds)
 	{
-		if (first.oin() != second.oin())
+		if (first.GetSourcePort() != second.GetSourcePort())
 		{
 			return false;
 		}
@@ -1533,9 +1533,9 @@ internal sealed class RackBundleImporter
 						routeState = new MidiRoute.RouteState();
 						routeState.enabled = !stateNode.GetValue<bool>(StringTable2.cca(-1952159840), false);
 						routeState.targetChannel = route.TargetChannel;
-						routeState.targetPort = route.oit();
-						routeState.targetName = route.oir();
-						routeState.targetKind = route.oip();
+						routeState.targetPort = route.GetTargetPort();
+						routeState.targetName = route.GetTargetName();
+						routeState.targetKind = route.GetTargetKind();
 						routeState.keyRangeMin = route.KeyRangeMin;
 						routeState.keyRangeMax = route.KeyRangeMax;
 						routeState.transpose = route.Transpose;

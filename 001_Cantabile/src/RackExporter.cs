@@ -307,39 +307,39 @@ internal sealed class RackExporter
             // Check the source port
             if (connection is AudioRouteObject)
             {
-                if (connection.ohs().GetPortLabel(connection.oin()) == null)
+                if (connection.GetOwner().GetPortLabel(connection.GetSourcePort()) == null)
                 {
-                    Report(StringTable2.cca(-1951929174), new object[] { connection.oin() });
+                    Report(StringTable2.cca(-1951929174), new object[] { connection.GetSourcePort() });
                 }
             }
-            else if (connection.ohs().GetInputLabel(connection.oin()) == null)
+            else if (connection.GetOwner().GetInputLabel(connection.GetSourcePort()) == null)
             {
-                Report(StringTable2.cca(-1951929335), new object[] { connection.oin() });
+                Report(StringTable2.cca(-1951929335), new object[] { connection.GetSourcePort() });
             }
 
             // A route with no target name or with the default target kind has nothing to resolve,
             // so target checks stop here. The saved states below are still checked.
-            if (string.IsNullOrEmpty(connection.oir()) || connection.oip() == default(RoutableObjectKind))
+            if (string.IsNullOrEmpty(connection.GetTargetName()) || connection.GetTargetKind() == default(RoutableObjectKind))
                 return;
 
             // Check the target
-            RoutableObject target = connection.ohs().GetHost().FindObject(connection.oip(), connection.oir());
+            RoutableObject target = connection.GetOwner().GetHost().FindObject(connection.GetTargetKind(), connection.GetTargetName());
             if (target == null)
             {
-                Report(StringTable2.cca(-1951929126), new object[] { connection.oip().ToString(), connection.oir() });
+                Report(StringTable2.cca(-1951929126), new object[] { connection.GetTargetKind().ToString(), connection.GetTargetName() });
                 return;
             }
 
             if (connection is AudioRouteObject)
             {
-                if (target.GetAuxiliaryLabel(connection.oit()) == null)
+                if (target.GetAuxiliaryLabel(connection.GetTargetPort()) == null)
                 {
-                    Report(StringTable2.cca(-1951927456), new object[] { connection.oit(), target.ReadName() });
+                    Report(StringTable2.cca(-1951927456), new object[] { connection.GetTargetPort(), target.ReadName() });
                 }
             }
-            else if (target.GetOutputLabel(connection.oit()) == null)
+            else if (target.GetOutputLabel(connection.GetTargetPort()) == null)
             {
-                Report(StringTable2.cca(-1951929114), new object[] { connection.oit(), target.ReadName() });
+                Report(StringTable2.cca(-1951929114), new object[] { connection.GetTargetPort(), target.ReadName() });
             }
         }
 
@@ -357,14 +357,14 @@ internal sealed class RackExporter
                 if (!connection.Enabled && !stateReader.__n4062e85849c1255482517b30(1) || !state.enabled)
                     return;
 
-                if (stateReader.__n4062e85849c1255482517b30(2) && connection.ohs().GetInputLabel(state.sourcePort) == null)
+                if (stateReader.__n4062e85849c1255482517b30(2) && connection.GetOwner().GetInputLabel(state.sourcePort) == null)
                 {
                     Report(StringTable2.cca(-1951929335), new object[] { state.sourcePort });
                 }
 
                 if (stateReader.__n4062e85849c1255482517b30(4))
                 {
-                    RoutableObject target = connection.ohs().GetHost().FindObject(state.targetKind, state.targetName);
+                    RoutableObject target = connection.GetOwner().GetHost().FindObject(state.targetKind, state.targetName);
                     if (target == null)
                     {
                         Report(StringTable2.cca(-1951929126), new object[] { state.targetKind.ToString(), state.targetName });
@@ -389,14 +389,14 @@ internal sealed class RackExporter
             if (!connection.Enabled && !stateReader.__n4062e85849c1255482517b30(1) || !state.enabled)
                 return;
 
-            if (stateReader.__n4062e85849c1255482517b30(2) && connection.ohs().GetPortLabel(state.sourcePort) == null)
+            if (stateReader.__n4062e85849c1255482517b30(2) && connection.GetOwner().GetPortLabel(state.sourcePort) == null)
             {
                 Report(StringTable2.cca(-1951929174), new object[] { state.sourcePort });
             }
 
             if (stateReader.__n4062e85849c1255482517b30(4))
             {
-                RoutableObject target = connection.ohs().GetHost().FindObject(state.targetKind, state.targetName);
+                RoutableObject target = connection.GetOwner().GetHost().FindObject(state.targetKind, state.targetName);
                 if (target == null)
                 {
                     Report(StringTable2.cca(-1951929126), new object[] { state.targetKind.ToString(), state.targetName });
