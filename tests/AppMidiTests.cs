@@ -32,7 +32,7 @@ public class AppMidiTests
 			try
 			{
 				var route = new MidiRoute();
-				route.oio("Main Keyboard"); route.oiq(RoutableObjectKind.OutputPortProvider); route.ois("Output Ports"); route.oiu("Main Output");
+				route.SetSourcePort("Main Keyboard"); route.SetTargetKind(RoutableObjectKind.OutputPortProvider); route.SetTargetName("Output Ports"); route.SetTargetPort("Main Output");
 				(route.SourceChannelMask, route.TargetChannel, route.KeyRangeMin, route.KeyRangeMax, route.Transpose) = (0x0005, 3, 36, 59, -12);
 				route.SetIgnoreSharedTranspose(true); route.SetSourceProgramEnabled(true); route.SetSourceProgramNumber(7); route.SetShowKeyRange(true);
 				var chain = route.GetMidiFilter().GetItems();

@@ -533,16 +533,16 @@ internal sealed class RackBundleImporter
 				{
 					AudioRouteObject audioRoute;
 					audioRoute = new AudioRouteObject();
-					audioRoute.oiq(Cantabile.Racks.RoutableObjectKind.Plugin);
-					audioRoute.oiu(StringTable2.cca(-1951937464));
-					audioRoute.ois(plugin.ReadName());
+					audioRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.Plugin);
+					audioRoute.SetTargetPort(StringTable2.cca(-1951937464));
+					audioRoute.SetTargetName(plugin.ReadName());
 					if (previous is InputPorts)
 					{
-						audioRoute.oio(StringTable2.cca(-1951937040));
+						audioRoute.SetSourcePort(StringTable2.cca(-1951937040));
 					}
 					else
 					{
-						audioRoute.oio(StringTable2.cca(-1951937498));
+						audioRoute.SetSourcePort(StringTable2.cca(-1951937498));
 					}
 					previous.GetRoutes().AddItem(audioRoute);
 				}
@@ -554,16 +554,16 @@ internal sealed class RackBundleImporter
 					{
 						MidiRoute midiRoute;
 						midiRoute = new MidiRoute();
-						midiRoute.oiq(Cantabile.Racks.RoutableObjectKind.Plugin);
-						midiRoute.oiu(StringTable2.cca(-1952139257));
-						midiRoute.ois(plugin.ReadName());
+						midiRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.Plugin);
+						midiRoute.SetTargetPort(StringTable2.cca(-1952139257));
+						midiRoute.SetTargetName(plugin.ReadName());
 						if (previous is InputPorts)
 						{
-							midiRoute.oio(StringTable2.cca(-1951937147));
+							midiRoute.SetSourcePort(StringTable2.cca(-1951937147));
 						}
 						else
 						{
-							midiRoute.oio(StringTable2.cca(-1952139211));
+							midiRoute.SetSourcePort(StringTable2.cca(-1952139211));
 						}
 						previous.GetRoutes().AddItem(midiRoute);
 					}
@@ -571,10 +571,10 @@ internal sealed class RackBundleImporter
 					{
 						MidiRoute extraRoute;
 						extraRoute = new MidiRoute();
-						extraRoute.oiq(Cantabile.Racks.RoutableObjectKind.Plugin);
-						extraRoute.oiu(StringTable2.cca(-1952139257));
-						extraRoute.ois(plugin.ReadName());
-						extraRoute.oio(StringTable2.cca(-1952159905));
+						extraRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.Plugin);
+						extraRoute.SetTargetPort(StringTable2.cca(-1952139257));
+						extraRoute.SetTargetName(plugin.ReadName());
+						extraRoute.SetSourcePort(StringTable2.cca(-1952159905));
 						previous.GetRoutes().AddItem(extraRoute);
 					}
 				}
@@ -640,32 +640,32 @@ internal sealed class RackBundleImporter
 		{
 			AudioRouteObject outputRoute;
 			outputRoute = new AudioRouteObject();
-			outputRoute.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
-			outputRoute.oiu(StringTable2.cca(-1951935974));
-			outputRoute.ois(StringTable2.cca(-1952162868));
+			outputRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
+			outputRoute.SetTargetPort(StringTable2.cca(-1951935974));
+			outputRoute.SetTargetName(StringTable2.cca(-1952162868));
 			if (previous is InputPorts)
 			{
-				outputRoute.oio(StringTable2.cca(-1951937040));
+				outputRoute.SetSourcePort(StringTable2.cca(-1951937040));
 			}
 			else
 			{
-				outputRoute.oio(StringTable2.cca(-1951937498));
+				outputRoute.SetSourcePort(StringTable2.cca(-1951937498));
 			}
 			previous.GetRoutes().AddItem(outputRoute);
 			if (previousInfo == null || previousInfo.SendsMidi)
 			{
 				MidiRoute midiOutputRoute;
 				midiOutputRoute = new MidiRoute();
-				midiOutputRoute.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
-				midiOutputRoute.oiu(StringTable2.cca(-1951936000));
-				midiOutputRoute.ois(StringTable2.cca(-1952162868));
+				midiOutputRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
+				midiOutputRoute.SetTargetPort(StringTable2.cca(-1951936000));
+				midiOutputRoute.SetTargetName(StringTable2.cca(-1952162868));
 				if (previous is InputPorts)
 				{
-					midiOutputRoute.oio(StringTable2.cca(-1951937147));
+					midiOutputRoute.SetSourcePort(StringTable2.cca(-1951937147));
 				}
 				else
 				{
-					midiOutputRoute.oio(StringTable2.cca(-1952139211));
+					midiOutputRoute.SetSourcePort(StringTable2.cca(-1952139211));
 				}
 				previous.GetRoutes().AddItem(midiOutputRoute);
 			}
@@ -673,10 +673,10 @@ internal sealed class RackBundleImporter
 			{
 				MidiRoute extraOutputRoute;
 				extraOutputRoute = new MidiRoute();
-				extraOutputRoute.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
-				extraOutputRoute.oiu(StringTable2.cca(-1951936000));
-				extraOutputRoute.ois(StringTable2.cca(-1952162868));
-				extraOutputRoute.oio(StringTable2.cca(-1952159905));
+				extraOutputRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
+				extraOutputRoute.SetTargetPort(StringTable2.cca(-1951936000));
+				extraOutputRoute.SetTargetName(StringTable2.cca(-1952162868));
+				extraOutputRoute.SetSourcePort(StringTable2.cca(-1952159905));
 				previous.GetRoutes().AddItem(extraOutputRoute);
 			}
 		}
@@ -736,11 +736,11 @@ internal sealed class RackBundleImporter
 					midiRoute = new MidiRoute();
 					midiRoute.SourceChannelMask = (uint) rackNode.GetValue<int>(StringTable2.cca(-1951935796), 0);
 					midiRoute.TargetChannel = -1;
-					midiRoute.oio(sourcePort);
+					midiRoute.SetSourcePort(sourcePort);
 					midiRoute.Enabled = true;
-					midiRoute.oiq(Cantabile.Racks.RoutableObjectKind.RackHost);
-					midiRoute.ois(host.ReadName());
-					midiRoute.oiu(StringTable2.cca(-1952139257));
+					midiRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.RackHost);
+					midiRoute.SetTargetName(host.ReadName());
+					midiRoute.SetTargetPort(StringTable2.cca(-1952139257));
 					midiRoute.KeyRangeMin = rackNode.GetValue<int>(StringTable2.cca(-1951935746), -1);
 					midiRoute.KeyRangeMax = rackNode.GetValue<int>(StringTable2.cca(-1951935768), -1);
 					midiRoute.Transpose = rackNode.GetValue<int>(StringTable2.cca(-1952065429), 0);
@@ -751,10 +751,10 @@ internal sealed class RackBundleImporter
 				if (rackNode.GetValue<bool>(StringTable2.cca(-1951935846), false))
 				{
 					audioRoute = new AudioRouteObject();
-					audioRoute.oio(StringTable2.cca(-1951935865));
-					audioRoute.oiq(Cantabile.Racks.RoutableObjectKind.RackHost);
-					audioRoute.ois(host.ReadName());
-					audioRoute.oiu(StringTable2.cca(-1951937464));
+					audioRoute.SetSourcePort(StringTable2.cca(-1951935865));
+					audioRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.RackHost);
+					audioRoute.SetTargetName(host.ReadName());
+					audioRoute.SetTargetPort(StringTable2.cca(-1951937464));
 					this.document.GetFirstEntryPoint().GetRoutes().AddItem(audioRoute);
 				}
 				this.LoadBindings(this.document, rackNode.GetOrAddChild(StringTable2.cca(-1951935817), true), StringTable2.cca(-1951935651), string.Format(StringTable2.cca(-1952156753), host.ReadName()));
@@ -856,18 +856,18 @@ internal sealed class RackBundleImporter
 					target = this.rackHosts[targetIndex];
 					AudioRouteObject audioRoute;
 					audioRoute = new AudioRouteObject();
-					audioRoute.oio(StringTable2.cca(-1951937498));
-					audioRoute.oiq(Cantabile.Racks.RoutableObjectKind.RackHost);
-					audioRoute.ois(target.ReadName());
-					audioRoute.oiu(StringTable2.cca(-1951937464));
+					audioRoute.SetSourcePort(StringTable2.cca(-1951937498));
+					audioRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.RackHost);
+					audioRoute.SetTargetName(target.ReadName());
+					audioRoute.SetTargetPort(StringTable2.cca(-1951937464));
 					host.GetRoutes().AddItem(audioRoute);
 					{
 						MidiRoute midiRoute;
 						midiRoute = new MidiRoute();
-						midiRoute.oio(StringTable2.cca(-1952139211));
-						midiRoute.oiq(Cantabile.Racks.RoutableObjectKind.RackHost);
-						midiRoute.ois(target.ReadName());
-						midiRoute.oiu(StringTable2.cca(-1952139257));
+						midiRoute.SetSourcePort(StringTable2.cca(-1952139211));
+						midiRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.RackHost);
+						midiRoute.SetTargetName(target.ReadName());
+						midiRoute.SetTargetPort(StringTable2.cca(-1952139257));
 						host.GetRoutes().AddItem(midiRoute);
 					}
 				}
@@ -894,18 +894,18 @@ internal sealed class RackBundleImporter
 						}
 						MidiRoute outputRoute;
 						outputRoute = new MidiRoute();
-						outputRoute.oio(StringTable2.cca(-1952139211));
-						outputRoute.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
-						outputRoute.ois(StringTable2.cca(-1952162868));
-						outputRoute.oiu(portName);
+						outputRoute.SetSourcePort(StringTable2.cca(-1952139211));
+						outputRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
+						outputRoute.SetTargetName(StringTable2.cca(-1952162868));
+						outputRoute.SetTargetPort(portName);
 						host.GetRoutes().AddItem(outputRoute);
 					}
 					AudioRouteObject audioOutputRoute;
 					audioOutputRoute = new AudioRouteObject();
-					audioOutputRoute.oio(StringTable2.cca(-1951937498));
-					audioOutputRoute.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
-					audioOutputRoute.ois(StringTable2.cca(-1952162868));
-					audioOutputRoute.oiu(StringTable2.cca(-1951935716));
+					audioOutputRoute.SetSourcePort(StringTable2.cca(-1951937498));
+					audioOutputRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
+					audioOutputRoute.SetTargetName(StringTable2.cca(-1952162868));
+					audioOutputRoute.SetTargetPort(StringTable2.cca(-1951935716));
 					host.GetRoutes().AddItem(audioOutputRoute);
 				}
 				System.Collections.Generic.IEnumerator<SettingsNode> enumerator2 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
@@ -925,10 +925,10 @@ internal sealed class RackBundleImporter
 							sendTarget = this.rackHosts[sendIndex];
 							AudioRouteObject sendRoute;
 							sendRoute = new AudioRouteObject();
-							sendRoute.oio(StringTable2.cca(-1951937498));
-							sendRoute.oiq(Cantabile.Racks.RoutableObjectKind.RackHost);
-							sendRoute.ois(sendTarget.ReadName());
-							sendRoute.oiu(StringTable2.cca(-1951937464));
+							sendRoute.SetSourcePort(StringTable2.cca(-1951937498));
+							sendRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.RackHost);
+							sendRoute.SetTargetName(sendTarget.ReadName());
+							sendRoute.SetTargetPort(StringTable2.cca(-1951937464));
 							sendRoute.SetGainLevel(sendNode.GetValue<float>(StringTable2.cca(-1951935686), 0f));
 							host.GetRoutes().AddItem(sendRoute);
 							IStateManager stateManager;
@@ -1234,20 +1234,20 @@ internal sealed class RackBundleImporter
 						{
 							AudioRouteObject rackRoute;
 							rackRoute = new AudioRouteObject();
-							rackRoute.oio(StringTable2.cca(-1951937498));
-							rackRoute.oiq(Cantabile.Racks.RoutableObjectKind.RackHost);
-							rackRoute.ois(targetHost.ReadName());
-							rackRoute.oiu(StringTable2.cca(-1951937464));
+							rackRoute.SetSourcePort(StringTable2.cca(-1951937498));
+							rackRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.RackHost);
+							rackRoute.SetTargetName(targetHost.ReadName());
+							rackRoute.SetTargetPort(StringTable2.cca(-1951937464));
 							player.GetRoutes().AddItem(rackRoute);
 						}
 						else
 						{
 							AudioRouteObject outputRoute;
 							outputRoute = new AudioRouteObject();
-							outputRoute.oio(StringTable2.cca(-1951937498));
-							outputRoute.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
-							outputRoute.ois(StringTable2.cca(-1952162868));
-							outputRoute.oiu(StringTable2.cca(-1951935716));
+							outputRoute.SetSourcePort(StringTable2.cca(-1951937498));
+							outputRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
+							outputRoute.SetTargetName(StringTable2.cca(-1952162868));
+							outputRoute.SetTargetPort(StringTable2.cca(-1951935716));
 							player.GetRoutes().AddItem(outputRoute);
 						}
 						System.Collections.Generic.IEnumerator<SettingsNode> enumerator3 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
@@ -1298,10 +1298,10 @@ internal sealed class RackBundleImporter
 						{
 							MidiRoute rackRoute;
 							rackRoute = new MidiRoute();
-							rackRoute.oio(StringTable2.cca(-1952139211));
-							rackRoute.oiq(Cantabile.Racks.RoutableObjectKind.RackHost);
-							rackRoute.ois(targetHost.ReadName());
-							rackRoute.oiu(StringTable2.cca(-1952139257));
+							rackRoute.SetSourcePort(StringTable2.cca(-1952139211));
+							rackRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.RackHost);
+							rackRoute.SetTargetName(targetHost.ReadName());
+							rackRoute.SetTargetPort(StringTable2.cca(-1952139257));
 							player.GetRoutes().AddItem(rackRoute);
 						}
 						else
@@ -1485,7 +1485,7 @@ internal sealed class RackBundleImporter
 				route.KeyRangeMax = routeNode.GetValue<int>(StringTable2.cca(-1951935768), -1);
 				route.Transpose = routeNode.GetValue<int>(StringTable2.cca(-1952065429), 0);
 				route.TargetChannel = routeNode.GetValue<int>(StringTable2.cca(-1951936064), -1);
-				route.oio(this.ResolvePortName(routeNode.GetValue<string>(StringTable2.cca(-1951935779), null)));
+				route.SetSourcePort(this.ResolvePortName(routeNode.GetValue<string>(StringTable2.cca(-1951935779), null)));
 				string targetName;
 				targetName = routeNode.GetValue<string>(StringTable2.cca(-1951935635), null);
 				RackHost2 targetHost;
@@ -1495,15 +1495,15 @@ internal sealed class RackBundleImporter
 				}				);
 				if (targetHost != null)
 				{
-					route.oiq(Cantabile.Racks.RoutableObjectKind.RackHost);
-					route.ois(targetName);
-					route.oiu(StringTable2.cca(-1952139257));
+					route.SetTargetKind(Cantabile.Racks.RoutableObjectKind.RackHost);
+					route.SetTargetName(targetName);
+					route.SetTargetPort(StringTable2.cca(-1952139257));
 				}
 				else
 				{
-					route.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
-					route.ois(StringTable2.cca(-1952162868));
-					route.oiu(targetName);
+					route.SetTargetKind(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
+					route.SetTargetName(StringTable2.cca(-1952162868));
+					route.SetTargetPort(targetName);
 				}
 				SettingsNode filterNode;
 				filterNode = routeNode.GetOrAddChild(StringTable2.cca(-1951936020), true);
