@@ -104,11 +104,11 @@ public class AppMediaTests
 		try
 		{
 			// The button's context menu item runs its command through the shell.
-			Assert.True(shell.igy().ExecuteCommand("Recorder.ToggleAutoRecord", null));
+			Assert.True(shell.GetCommandDispatcher().ExecuteCommand("Recorder.ToggleAutoRecord", null));
 			Assert.Equal((!auto, 1), (recorder.EnableAutoRecord, changes));
 			// A click asks the recorder (the command is handled); without the Recording edition it starts nothing.
 			record.OnClick();
-			Assert.NotEqual((CommandState)0, shell.igy().GetCommandState("Recorder.Record"));
+			Assert.NotEqual((CommandState)0, shell.GetCommandDispatcher().GetCommandState("Recorder.Record"));
 			Assert.False(recorder.IsRecording());
 		}
 		finally

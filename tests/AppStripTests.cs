@@ -61,7 +61,7 @@ public class AppStripTests
 			{
 				if (i > 0)
 					Thread.Sleep(250);
-				Assert.True(shell.igy().ExecuteCommand("Tempo.Tap", null));
+				Assert.True(shell.GetCommandDispatcher().ExecuteCommand("Tempo.Tap", null));
 			}
 			Assert.InRange(metronome.Tempo, 200, 280);
 		}
@@ -80,7 +80,7 @@ public class AppStripTests
 		try
 		{
 			shell.SetMetronomeVisible(false);
-			Assert.True(shell.igy().ExecuteCommand("Tempo.Settings", null));
+			Assert.True(shell.GetCommandDispatcher().ExecuteCommand("Tempo.Settings", null));
 			Assert.True(shell.GetMetronomeVisible());
 		}
 		finally

@@ -660,11 +660,6 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// Runs commands on the focused view or the nearest view around it that handles them, then
     /// on the workspace, then on the shell itself.
     /// </summary>
-    public ICommandTarget igy()
-    {
-        return _router;
-    }
-
     public ICommandTarget GetCommandDispatcher() => _router;
 
     public ICommandTarget GetCommandRouter() => _router;

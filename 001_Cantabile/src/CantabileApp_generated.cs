@@ -372,7 +372,7 @@ class CommandButton : GuiKit.Composited.Button, ITitled
 	public override void OnClick()
 	{
 		// The command runs before the base click handling.
-		if (m_command!=null) AppHost.Shell.igy().ExecuteCommand(m_command, null);
+		if (m_command!=null) AppHost.Shell.GetCommandDispatcher().ExecuteCommand(m_command, null);
 		base.OnClick();
 	}
 	

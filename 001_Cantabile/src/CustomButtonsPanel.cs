@@ -83,7 +83,7 @@ public sealed class CustomButtonsPanel : Splitter
                                         TextColor = new SelectColor(GuiTheme.ShadowTintColor, GuiTheme.CheckmarkColor, null, null, null),
                                         Font = GuiTheme.TitleFont, Gravity = Gravity.Center,
                                         Width = 44, Height = -1, TakesFocus = false,
-                                        Click = () => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952078029), null),
+                                        Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952078029), null),
                                         Tag = new IndexSelection(TransposeController.displayName, new int[] { 3 }),
                                     },
                                     transposeLabel,
@@ -92,7 +92,7 @@ public sealed class CustomButtonsPanel : Splitter
                                         TextColor = new SelectColor(GuiTheme.ShadowTintColor, GuiTheme.CheckmarkColor, null, null, null),
                                         Font = GuiTheme.TitleFont, Gravity = Gravity.Center,
                                         Width = 44, Height = -1, TakesFocus = false,
-                                        Click = () => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952078071), null),
+                                        Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952078071), null),
                                         Tag = new IndexSelection(TransposeController.displayName, new int[] { 2 }),
                                     },
                                 }
@@ -146,7 +146,7 @@ public sealed class CustomButtonsPanel : Splitter
                                             new ImageDrawable(StringTable2.cca(-1952077149), Gravity.Center),
                                             null, null, null, null, null, null, null),
                                         Width = 44, Height = -1, TakesFocus = false,
-                                        Click = () => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952082693), null),
+                                        Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952082693), null),
                                         Tag = new IndexSelection(StringTable2.cca(-1952057679), new int[] { 6, 7 }),
                                     },
                                     songNoteLabel,
@@ -156,7 +156,7 @@ public sealed class CustomButtonsPanel : Splitter
                                             new ImageDrawable(StringTable2.cca(-1952077053), Gravity.Center),
                                             null, null, null, null, null, null, null),
                                         Width = 44, Height = -1, TakesFocus = false,
-                                        Click = () => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952082734), null),
+                                        Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952082734), null),
                                         Tag = new IndexSelection(StringTable2.cca(-1952057679), new int[] { 4, 5 }),
                                     },
                                 }
@@ -185,7 +185,7 @@ public sealed class CustomButtonsPanel : Splitter
                                             new ImageDrawable(StringTable2.cca(-1952077149), Gravity.Center),
                                             null, null, null, null, null, null, null),
                                         Width = 44, Height = -1, TakesFocus = false,
-                                        Click = () => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952081813), null),
+                                        Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952081813), null),
                                         Tag = new IndexSelection(ProjectPanel.tabKey, new int[] { 11, 10 }),
                                     },
                                     songControllerLabel,
@@ -195,7 +195,7 @@ public sealed class CustomButtonsPanel : Splitter
                                             new ImageDrawable(StringTable2.cca(-1952077053), Gravity.Center),
                                             null, null, null, null, null, null, null),
                                         Width = 44, Height = -1, TakesFocus = false,
-                                        Click = () => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952081850), null),
+                                        Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952081850), null),
                                         Tag = new IndexSelection(ProjectPanel.tabKey, new int[] { 9, 8 }),
                                     },
                                 }
@@ -222,7 +222,7 @@ public sealed class CustomButtonsPanel : Splitter
                                     new ImageDrawable(StringTable2.cca(-1952077786), Gravity.Center),
                                     null, null, null, null, null, null, null),
                                 Width = -1, Height = -1, TakesFocus = false,
-                                Click = () => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952081214), null),
+                                Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952081214), null),
                                 Tag = new IndexSelection(StringTable2.cca(-1952057679), new int[] { 13, 12 }),
                             },
                         }
@@ -834,7 +834,7 @@ public sealed class CustomButtonsPanel : Splitter
             // the command.
             if (Command != null)
             {
-                AppHost.Shell.igy().ExecuteCommand(Command, null);
+                AppHost.Shell.GetCommandDispatcher().ExecuteCommand(Command, null);
             }
             else
             {

@@ -36,7 +36,7 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
                             new StyleSelector<IDrawable>.Option(ControlState.Checked, ControlState.Checked, new ImageDrawable(StringTable2.cca(-1952165564), Gravity.Center, GuiTheme.TooltipColor)),
                             new StyleSelector<IDrawable>.Option(new ImageDrawable(StringTable2.cca(-1952165724), Gravity.Center, GuiTheme.TooltipColor)),
                         }),
-                        Click = () => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952082021), null),
+                        Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952082021), null),
                         Gone = !AppInfo.HasEdition(FeatureFlag.Advanced),
                         TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952165604)), Localizer.Localize(StringTable2.cca(-1952165624))),
                         Tag = new IndexSelection(new int[] { 18 }),
@@ -600,7 +600,7 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
 
     void IListHost.CheckSetListLock()
     {
-        AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952081975), null);
+        AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952081975), null);
     }
 
     string ITitled.GetTitle()
@@ -752,7 +752,7 @@ public sealed class ItemBrowserPanel : ChannelPanel, IListProvider, IProvideComm
             // in either case.
             if (panel != null && !panel.IsExpanded())
             {
-                AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952081930), null);
+                AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952081930), null);
             }
             if (panel != null)
                 panel.HideQuickSearch();

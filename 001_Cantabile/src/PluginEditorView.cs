@@ -171,7 +171,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 					Spacing=5,
 					InitSubViews = new View[]
 					{
-						this.resetButton = new ImageToggleButton(Localizer.Localize(StringTable2.cca(-1952088861)), StringTable2.cca(-1952139442), StringTable2.cca(-1952139423)) {ID=8, Click=() => AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952079907), null), TakesFocus=true, TakesFocusOnClick = true, TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952088861)), Localizer.Localize(StringTable2.cca(-1952139463))), Visible=AppInfo.HasEdition(FeatureFlag.ProgramBrowser) }, 
+						this.resetButton = new ImageToggleButton(Localizer.Localize(StringTable2.cca(-1952088861)), StringTable2.cca(-1952139442), StringTable2.cca(-1952139423)) {ID=8, Click=() => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952079907), null), TakesFocus=true, TakesFocusOnClick = true, TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952088861)), Localizer.Localize(StringTable2.cca(-1952139463))), Visible=AppInfo.HasEdition(FeatureFlag.ProgramBrowser) }, 
 
 						this.gainSlider,
 

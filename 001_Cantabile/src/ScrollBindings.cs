@@ -206,7 +206,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
                 return;
 
             case BindingCommand.ShowOverlay:
-                AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952080271), null);
+                AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952080271), null);
                 return;
 
             case BindingCommand.PageUp:
@@ -235,17 +235,17 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
             // as HideOverlay.
             case BindingCommand.Overlay:
                 if (ParameterBinding.IsAboveHalf(value))
-                    AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952080271), null);
+                    AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952080271), null);
                 else
-                    AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952079877), null);
+                    AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952079877), null);
                 return;
 
             case BindingCommand.HideOverlay:
-                AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952079877), null);
+                AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952079877), null);
                 return;
 
             case BindingCommand.NextOverlay:
-                AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952080138), null);
+                AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952080138), null);
                 return;
 
             case BindingCommand.ShowLayout:

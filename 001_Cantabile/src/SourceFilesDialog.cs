@@ -215,13 +215,13 @@ public sealed class SourceFilesDialog : Dialog
     private void ExecuteFirstShellCommand()
     {
         suppressRefresh = true;
-        AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952082396), null);
+        AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952082396), null);
         suppressRefresh = false;
     }
 
     private void ExecuteSecondShellCommand()
     {
-        AppHost.Shell.igy().ExecuteCommand(StringTable2.cca(-1952082234), null);
+        AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.cca(-1952082234), null);
     }
 
     private void ExecuteTargetCommand()
