@@ -23,7 +23,7 @@ public sealed class AudioPort : MonitorItemBase, IChannelCollection, ConnectionI
         _parent = parent;
     }
 
-    public List<AssignmentBlock> lns()
+    public List<AssignmentBlock> GetChannels()
     {
         return _channels;
     }

@@ -250,7 +250,7 @@ internal sealed class ChannelLayoutBuilder
                 }
 
                 var stemConfig = new AssignmentBlock() { Name = channelName };
-                portConfig.lns().Add(stemConfig);
+                portConfig.GetChannels().Add(stemConfig);
 
                 var routing = new ChannelMixSettings()
                 {
@@ -301,15 +301,15 @@ internal sealed class ChannelLayoutBuilder
                 var iFirstInput = iDuplicateInputs[i];
                 var iFirstOutput = iDuplicateOutputs[i];
 
-                if (iFirstInput.lns().Count == iFirstOutput.lns().Count)
+                if (iFirstInput.GetChannels().Count == iFirstOutput.GetChannels().Count)
                 {
-                    for (int ich = 0; ich < iFirstInput.lns().Count; ich++)
+                    for (int ich = 0; ich < iFirstInput.GetChannels().Count; ich++)
                     {
                         // The input channel's first assignment is read for its source, which
                         // BuildPortConfigs always creates, giving strings such as "Group Input3".
-                        iFirstOutput.lns()[ich].GetAssignments().Add(new ChannelMixSettings()
+                        iFirstOutput.GetChannels()[ich].GetAssignments().Add(new ChannelMixSettings()
                         {
-                            AssignedChannel = "Group " + iFirstInput.lns()[ich].GetAssignments()[0].AssignedChannel
+                            AssignedChannel = "Group " + iFirstInput.GetChannels()[ich].GetAssignments()[0].AssignedChannel
                         });
                     }
                 }

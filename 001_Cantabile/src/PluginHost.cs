@@ -408,7 +408,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			o.SetOffset(panPosition);
 			o.SetBalance(fadePosition);
 
-			foreach (AssignmentBlock j in i.lns())
+			foreach (AssignmentBlock j in i.GetChannels())
 			{
 				var k=new ItemContainer();
 				o.GetChannels().AddItem(k);
@@ -429,7 +429,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			{
 				// Route the port directly into the plugin's input channels
 				int st=0;
-				foreach (AssignmentBlock j in o.lns())
+				foreach (AssignmentBlock j in o.GetChannels())
 				{
 					foreach (ChannelMixSettings k in j.GetAssignments())
 					{
@@ -456,7 +456,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			{
 				// Connect outputs to their destination
 				int sp=0;
-				foreach (AssignmentBlock j in o.lns())
+				foreach (AssignmentBlock j in o.GetChannels())
 				{
 					foreach (ChannelMixSettings k in j.GetAssignments())
 					{
@@ -509,13 +509,13 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 								var sc=GetAudioPorts().FirstOrDefault(n => n.Name==imap[0]);
 								if (sc!=null)
 								{
-									var scp=sc.lns().FirstOrDefault(n=>n.Name==imap[1]);
+									var scp=sc.GetChannels().FirstOrDefault(n=>n.Name==imap[1]);
 									if (scp!=null)
 									{
 										// The destination slot is the position of the named block
 										// in the other port, matching the channel created for it
 										// above.
-										int ist = sc.lns().IndexOf(scp);
+										int ist = sc.GetChannels().IndexOf(scp);
 										var effect=new PanFadeEffect();
 										effect.SetBaseGain(k.MixLevel);
 										effect.SetOutputGain(1f);

@@ -302,7 +302,7 @@ internal sealed class RackBundleImporter
 			while (enumerator.MoveNext())
 			{
 				PanSettings channel = enumerator.Current;
-				port.lns().Add(new AssignmentBlock()
+				port.GetChannels().Add(new AssignmentBlock()
 				{
 					Name = channel.panName
 				});
@@ -337,7 +337,7 @@ internal sealed class RackBundleImporter
 						mix.FadePlacement = Cantabile.FadePlacement.None;
 						mix.MixLevel = level;
 						mix.AssignedChannel = string.Format(StringTable2.cca(-1952057654), channel.displayIndex);
-						port.lns()[portIndex].GetAssignments().Add(mix);
+						port.GetChannels()[portIndex].GetAssignments().Add(mix);
 					}
 				}
 			}
@@ -361,7 +361,7 @@ internal sealed class RackBundleImporter
 			while (enumerator.MoveNext())
 			{
 				PanSettings channel = enumerator.Current;
-				port.lns().Add(new AssignmentBlock()
+				port.GetChannels().Add(new AssignmentBlock()
 				{
 					Name = channel.panName
 				});
@@ -402,8 +402,8 @@ internal sealed class RackBundleImporter
 						balanceMix.FadePlacement = Cantabile.FadePlacement.FrontBalance;
 						balanceMix.MixLevel = level;
 						balanceMix.AssignedChannel = string.Format(StringTable2.cca(-1952093817), portChannel);
-						port.lns()[channel.displayIndex].GetAssignments().Add(balanceMix);
-						port.lns()[channel.displayIndex].GetAssignments().Add(plainMix);
+						port.GetChannels()[channel.displayIndex].GetAssignments().Add(balanceMix);
+						port.GetChannels()[channel.displayIndex].GetAssignments().Add(plainMix);
 					}
 				}
 			}
