@@ -18,7 +18,7 @@ public sealed class AudioPort : MonitorItemBase, IChannelCollection, ConnectionI
 
     public PluginHost GetParent { get { return _parent; } }
 
-    public void lnr(PluginHost parent)
+    public void SetParent(PluginHost parent)
     {
         _parent = parent;
     }

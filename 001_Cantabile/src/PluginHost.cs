@@ -1157,12 +1157,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 	public void SetAudioPorts(List<AudioPort> value)
 	{
 		if (audioPorts!=null)
-			audioPorts.ForEach(p => p.lnr(null));
+			audioPorts.ForEach(p => p.SetParent(null));
 
 		audioPorts=value;
 
 		if (audioPorts!=null)
-			audioPorts.ForEach(p => p.lnr(this));
+			audioPorts.ForEach(p => p.SetParent(this));
 
 		Refresh();
 
@@ -1536,7 +1536,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			return;
 
 		audioPorts = ChannelLayoutBuilder.CreateChannelList(session, true).ToList();
-		audioPorts.ForEach(a => a.lnr(this));
+		audioPorts.ForEach(a => a.SetParent(this));
 	}
 
 	void EnsureMidiPorts()
@@ -1608,7 +1608,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		if (midiPorts!=null)
 			midiPorts.ForEach(a => a.SetOwner(this));
 		if (audioPorts!=null)
-			audioPorts.ForEach(a => a.lnr(this));
+			audioPorts.ForEach(a => a.SetParent(this));
 
 		// Register blob references
 		foreach (PluginState i in stateManager.EnumerateStates())
