@@ -85,14 +85,4 @@ public sealed class CommandCatalog
             return name;
         return command ?? string.Empty;
     }
-
-    public IEnumerable<string> rfl()
-    {
-        return GetCommandNames();
-    }
-
-    public string rfk(string command)
-    {
-        return GetDisplayName(command);
-    }
 }

@@ -37,7 +37,7 @@ internal sealed class ShortcutOptionsPage : global::GuiKit.OptionsPage
 		_list.Items.AddRange(
 			AppHost.Shell.ShortcutKeys.Where(x => CommandAuth.IsCommandAuthorized(x.id))
 			.Select(a => new ShortcutKey(a))
-			.OrderBy(a => _commands.rfk(a.id)));
+			.OrderBy(a => _commands.GetDisplayName(a.id)));
 		// Selects the first row even when the list is empty.
 		_list.SelectedIndex = 0;
 		UpdateUI();
@@ -59,7 +59,7 @@ internal sealed class ShortcutOptionsPage : global::GuiKit.OptionsPage
 				{
 					// Throwing stops ApplyChanges before the live shortcut set is cleared, leaving
 					// it untouched.
-					throw new System.InvalidOperationException(string.Format(Localizer.Localize(StringTable2.cca(-1952150984)), k1.DisplayKey, _commands.rfk(k1.id), _commands.rfk(k2.id)));
+					throw new System.InvalidOperationException(string.Format(Localizer.Localize(StringTable2.cca(-1952150984)), k1.DisplayKey, _commands.GetDisplayName(k1.id), _commands.GetDisplayName(k2.id)));
 				}
 			}
 		}
@@ -133,11 +133,11 @@ internal sealed class ShortcutOptionsPage : global::GuiKit.OptionsPage
 	// Find where to insert an item so that the list remains sorted
 	int FindInsertionPoint(ShortcutKey key)
 	{
-		var text = _commands.rfk(key.id);
+		var text = _commands.GetDisplayName(key.id);
 
 		for (int i = 0; i < _list.Items.Count; i++)
 		{
-			if (string.Compare(_commands.rfk(_list.Items[i].id), text) > 0)
+			if (string.Compare(_commands.GetDisplayName(_list.Items[i].id), text) > 0)
 			{
 				return i;
 			}
@@ -191,7 +191,7 @@ internal sealed class ShortcutOptionsPage : global::GuiKit.OptionsPage
 						new ListViewColumn(Localizer.Localize(StringTable2.cca(-1952150911)), 280, CommandColumn, Gravity.Left),
 						new ListViewColumn(Localizer.Localize(StringTable2.cca(-1952150857)), 150, KeyColumn, Gravity.Left),
 					},
-					FormatItem = (row, col) => col == CommandColumn ? _commands.rfk(row.id) : row.DisplayKey,
+					FormatItem = (row, col) => col == CommandColumn ? _commands.GetDisplayName(row.id) : row.DisplayKey,
 					SelectionChanged = OnListSelChanged,
 					DoubleClick = () => Edit(),
 					GetIsBold = (x) => !_boldabilityTracker.Contains(x),
@@ -279,9 +279,9 @@ internal sealed class ShortcutOptionsPage : global::GuiKit.OptionsPage
 					new Label(Localizer.Localize(StringTable2.cca(-1952152958))),
 					(_commandCombo = new ComboBox<string>
 					{
-						FormatItem = x => _form._commands.rfk(x),
+						FormatItem = x => _form._commands.GetDisplayName(x),
 						Width = -1,
-						LoadItems = _form._commands.rfl(),
+						LoadItems = _form._commands.GetCommandNames(),
 						SelectedItem = _shortcutKey.id,
 						MinWidth = 300,
 					}),
@@ -329,7 +329,7 @@ internal sealed class ShortcutOptionsPage : global::GuiKit.OptionsPage
 				return;
 			}
 
-			_commandDetailsLabel.Text = string.Format(Localizer.Localize(StringTable2.cca(-1952152145)), _form._commands.rfk(existingCommand.id));
+			_commandDetailsLabel.Text = string.Format(Localizer.Localize(StringTable2.cca(-1952152145)), _form._commands.GetDisplayName(existingCommand.id));
 		}
 
 		public override void OnOK()
