@@ -233,7 +233,7 @@ public class AppMediaTests
 			var file = MediaFile("a");
 			player.AddFiles(new[] { file });
 			// Selecting the player (as the rack's rows do) makes it the timeline's player and its drop target.
-			shell.imp(player);
+			shell.SetActiveObject(player);
 			Assert.Same(player, ((FileDropHandler)Field(timeline, "_dragHandler")).GetDropTarget());
 			// The loop label's last entry opens the loop-count dialog seeded with the file's count.
 			int seeded = -1;
@@ -249,7 +249,7 @@ public class AppMediaTests
 		}
 		finally
 		{
-			shell.imp(null);
+			shell.SetActiveObject(null);
 		}
 	});
 

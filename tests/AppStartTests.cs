@@ -186,7 +186,7 @@ public class AppStartTests
 		}
 		finally
 		{
-			shell.imp(null);
+			shell.SetActiveObject(null);
 			host.CloseCurrentSong();
 		}
 	});

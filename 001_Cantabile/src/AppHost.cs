@@ -916,7 +916,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// The object the focused panel works on (plug-in, route, rack...): the property panels
     /// follow it. Handlers run only when it changes.
     /// </summary>
-    public void imp(object activeObject)
+    public void SetActiveObject(object activeObject)
     {
         if (_activeObject == activeObject)
             return;
@@ -927,7 +927,7 @@ public sealed class AppHost : Window, Application.ICloseListener
 
     public void PropertyWindowInvalidate(object activeObject)
     {
-        imp(activeObject);
+        SetActiveObject(activeObject);
     }
 
     public object GetActiveObject()

@@ -615,10 +615,10 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 			}
 
 			// Refresh the UI
-			AppHost.Shell.imp(null);
+			AppHost.Shell.SetActiveObject(null);
 			// Passing null first makes the second call a real change of value, even though the
 			// plugin object is the same.
-			AppHost.Shell.imp(this.plugin);
+			AppHost.Shell.SetActiveObject(this.plugin);
 		}
 		catch (Exception x)
 		{

@@ -251,7 +251,7 @@ internal sealed class WorkspaceLayout : LinearLayout, IProvideCommandTarget
                 {
                     return;
                 }
-                AppHost.Shell.imp(host.__n2199850ec9b582bccaaf36a4());
+                AppHost.Shell.SetActiveObject(host.__n2199850ec9b582bccaaf36a4());
                 return;
             }
             else
@@ -259,7 +259,7 @@ internal sealed class WorkspaceLayout : LinearLayout, IProvideCommandTarget
                 a = a.Superview;
             }
         }
-        AppHost.Shell.imp(null);
+        AppHost.Shell.SetActiveObject(null);
     }
 
     public override void OnContextMenu(PointerKind a, View b, Vector? o)
