@@ -806,7 +806,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// <summary>
     /// The show notes of the song in the main rack pane.
     /// </summary>
-    public ShowNoteListView iiw()
+    public ShowNoteListView GetShowNotesView()
     {
         return GetWorkspace().GetSidebarPanel().GetMainPaneContent();
     }
@@ -1127,8 +1127,8 @@ public sealed class AppHost : Window, Application.ICloseListener
     public void SetTickerBarSongStates(bool value) => GetWorkspace().GetEffectsPanel().SetStateListShown(value);
     public bool GetMetronomeVisible() => !GetWorkspace().GetRoutingPanel().Gone;
     public void SetMetronomeVisible(bool value) => GetWorkspace().GetRoutingPanel().Gone = !value;
-    public bool GetShowHiddenShowNotes() => iiw().IsShowHiddenItems();
-    public void SetShowHiddenShowNotes(bool value) => iiw().SetShowHiddenItems(value);
+    public bool GetShowHiddenShowNotes() => GetShowNotesView().IsShowHiddenItems();
+    public void SetShowHiddenShowNotes(bool value) => GetShowNotesView().SetShowHiddenItems(value);
     public bool GetSetListGridVisible() => GetWorkspace().IsSidebarOpen();
     public void SetSetListGridVisible(bool value) => GetWorkspace().SetSidebarOpen(value);
     public ItemBrowserPanel GetSetListGrid() => GetWorkspace().GetSidebarToggleView();

@@ -178,11 +178,11 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
             // Reports the position as a fraction of MaxPosition. For example, Position 250 with
             // MaxPosition 1000 gives 0.25.
             case BindingCommand.SongPosition:
-                double maxPosition = AppHost.Shell.iiw().GetVerticalScrollbar().MaxPosition;
+                double maxPosition = AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().MaxPosition;
                 // When MaxPosition is 0, return 0 instead of dividing by zero.
                 if (maxPosition == 0)
                     return 0f;
-                return (float)(AppHost.Shell.iiw().GetVerticalScrollbar().Position / maxPosition);
+                return (float)(AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().Position / maxPosition);
 
             default:
                 throw new NotImplementedException();
@@ -210,25 +210,25 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
                 return;
 
             case BindingCommand.PageUp:
-                AppHost.Shell.iiw().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)3);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)3);
                 return;
 
             case BindingCommand.PageDown:
-                AppHost.Shell.iiw().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)5);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)5);
                 return;
 
             case BindingCommand.LineUp:
-                AppHost.Shell.iiw().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)2);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)2);
                 return;
 
             case BindingCommand.LineDown:
-                AppHost.Shell.iiw().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)4);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)4);
                 return;
 
             // Scales the 0 to 1 value back up to the scroll range. For example, 0.25 with
             // MaxPosition 1000 scrolls to 250.
             case BindingCommand.SongPosition:
-                AppHost.Shell.iiw().GetVerticalScrollbar().SetScrollPosition(AppHost.Shell.iiw().GetVerticalScrollbar().MaxPosition * value, true);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().SetScrollPosition(AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().MaxPosition * value, true);
                 return;
 
             // Above half runs the same command as ShowOverlay; otherwise it runs the same command
