@@ -1045,7 +1045,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     public bool ijr() => _notesShown;
     public void ijs(bool value) => _notesShown = value;
 
-    public SongFollower ihx() => _songFollower;
+    public SongFollower GetSongFollower() => _songFollower;
 
     /// <summary>
     /// Whether the main rack pane follows the current song, and showing a song there.
