@@ -502,7 +502,7 @@ public class AppDocumentTests : IDisposable
 			Assert.True(host.GetCurrentSong().IsModifiedFlag());
 
 			// file.revert in the song's rack area: the discard prompt, then the saved song again.
-			shell.GetSongFollower().psk(host.GetCurrentSong());
+			shell.GetSongFollower().ShowSong(host.GetCurrentSong());
 			var editor = ((WorkspaceLayout)shell.Content).GetSidebarPanel().GetMainPane();
 			Answering(() => Assert.True(Execute(editor, "file.revert")), IDYES);
 			Assert.Equal(new[] { "Verse" }, host.GetCurrentSong().GetStates().Select(x => x.GetName()));

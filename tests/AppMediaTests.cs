@@ -16,7 +16,7 @@ public class AppMediaTests
 	// A command as the rack area (the song's RackEditorView) runs it from its menus, showing the current song.
 	static void RackCommand(string command)
 	{
-		AppStart.Shell().GetSongFollower().psk(AppStart.Host.GetCurrentSong());
+		AppStart.Shell().GetSongFollower().ShowSong(AppStart.Host.GetCurrentSong());
 		var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
 		Assert.True(workspace.GetSidebarPanel().GetCommandTarget(command).ExecuteCommand(command, null));
 	}

@@ -99,7 +99,7 @@ public class AppPluginTests : IDisposable
 		PostedCallback.Invoke(choose);
 		// The song shown in the rack area (the shell does not yet do this on NewSong by itself), and
 		// the command as the shell's routing reaches that area.
-		AppStart.Shell().GetSongFollower().psk(AppStart.Host.GetCurrentSong());
+		AppStart.Shell().GetSongFollower().ShowSong(AppStart.Host.GetCurrentSong());
 		var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
 		var target = workspace.GetSidebarPanel().GetCommandTarget("insert.plugin");
 		Assert.True(target.ExecuteCommand("insert.plugin", null));

@@ -106,8 +106,8 @@ public sealed class AppHost : Window, Application.ICloseListener
             if (song != null)
                 _recentSongs.AddRecent(song.GetFilePath());
             // The main rack pane shows the new current song unless following is switched off.
-            if (_songFollower.psi())
-                _songFollower.psk(song);
+            if (_songFollower.IsFollowing())
+                _songFollower.ShowSong(song);
         });
         host.AddSetListSwitchedHandler(previous =>
         {
@@ -1054,11 +1054,11 @@ public sealed class AppHost : Window, Application.ICloseListener
     {
         bool _follow = true;
 
-        public bool psi() => _follow;
+        public bool IsFollowing() => _follow;
 
-        public void psj(bool follow) => _follow = follow;
+        public void SetFollowing(bool follow) => _follow = follow;
 
-        public void psk(SongProject song)
+        public void ShowSong(SongProject song)
         {
             var workspace = Shell == null ? null : Shell.GetWorkspace();
             if (workspace != null)

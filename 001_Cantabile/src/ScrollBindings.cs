@@ -173,7 +173,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
                 return AppHost.Shell.ijr() ? 1 : 0;
 
             case BindingCommand.Follow:
-                return AppHost.Shell.GetSongFollower().psi() ? 1 : 0;
+                return AppHost.Shell.GetSongFollower().IsFollowing() ? 1 : 0;
 
             // Reports the position as a fraction of MaxPosition. For example, Position 250 with
             // MaxPosition 1000 gives 0.25.
@@ -278,11 +278,11 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
 
             // Ignores the value and loads the song that HostController reports as current.
             case BindingCommand.LoadSong:
-                AppHost.Shell.GetSongFollower().psk(HostController.GetInstance().GetCurrentSong());
+                AppHost.Shell.GetSongFollower().ShowSong(HostController.GetInstance().GetCurrentSong());
                 return;
 
             case BindingCommand.Follow:
-                AppHost.Shell.GetSongFollower().psj(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.GetSongFollower().SetFollowing(ParameterBinding.IsAboveHalf(value));
                 return;
 
             // Reserved and unknown ids do nothing here, whereas GetValue throws for ids it does
