@@ -1025,25 +1025,25 @@ public sealed class AppHost : Window, Application.ICloseListener
 
     #region Song view switches (binding points)
 
-    public bool ihp() => _auto;
-    public void ihq(bool value) => _auto = value;
-    public bool ilt() => _transposeShown;
-    public void ilu(bool value) => _transposeShown = value;
-    public int iij() => _overlay;
-    public bool ijj() => _layoutShown;
-    public void ijk(bool value) => _layoutShown = value;
-    public bool ijl() => _internalShown;
-    public void ijm(bool value) => _internalShown = value;
-    public bool ijf() => _dawShown;
-    public void ijg(bool value) => _dawShown = value;
-    public bool iix() => _presetShown;
-    public void iiy(bool value) => _presetShown = value;
-    public bool ijd() => _detailsShown;
-    public void ije(bool value) => _detailsShown = value;
-    public bool ihy() => _scrollLock;
-    public void ihz(bool value) => _scrollLock = value;
-    public bool ijr() => _notesShown;
-    public void ijs(bool value) => _notesShown = value;
+    public bool IsAuto() => _auto;
+    public void SetAuto(bool value) => _auto = value;
+    public bool IsTransposeShown() => _transposeShown;
+    public void SetTransposeShown(bool value) => _transposeShown = value;
+    public int GetOverlay() => _overlay;
+    public bool IsLayoutShown() => _layoutShown;
+    public void SetLayoutShown(bool value) => _layoutShown = value;
+    public bool IsInternalShown() => _internalShown;
+    public void SetInternalShown(bool value) => _internalShown = value;
+    public bool IsDawShown() => _dawShown;
+    public void SetDawShown(bool value) => _dawShown = value;
+    public bool IsPresetShown() => _presetShown;
+    public void SetPresetShown(bool value) => _presetShown = value;
+    public bool IsDetailsShown() => _detailsShown;
+    public void SetDetailsShown(bool value) => _detailsShown = value;
+    public bool IsScrollLocked() => _scrollLock;
+    public void SetScrollLocked(bool value) => _scrollLock = value;
+    public bool IsNotesShown() => _notesShown;
+    public void SetNotesShown(bool value) => _notesShown = value;
 
     public SongFollower GetSongFollower() => _songFollower;
 

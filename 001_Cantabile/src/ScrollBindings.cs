@@ -141,36 +141,36 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
         switch ((BindingCommand)id)
         {
             case BindingCommand.Auto:
-                return AppHost.Shell.ihp() ? 1 : 0;
+                return AppHost.Shell.IsAuto() ? 1 : 0;
 
             case BindingCommand.Transpose:
-                return AppHost.Shell.ilt() ? 1 : 0;
+                return AppHost.Shell.IsTransposeShown() ? 1 : 0;
 
-            // This reads inverted compared with the other switches: 1 when iij() returns zero,
+            // This reads inverted compared with the other switches: 1 when GetOverlay() returns zero,
             // otherwise 0.
             case BindingCommand.Overlay:
-                return AppHost.Shell.iij() != 0 ? 0 : 1;
+                return AppHost.Shell.GetOverlay() != 0 ? 0 : 1;
 
             case BindingCommand.ShowLayout:
-                return AppHost.Shell.ijj() ? 1 : 0;
+                return AppHost.Shell.IsLayoutShown() ? 1 : 0;
 
             case BindingCommand.ShowInternal:
-                return AppHost.Shell.ijl() ? 1 : 0;
+                return AppHost.Shell.IsInternalShown() ? 1 : 0;
 
             case BindingCommand.ShowDaw:
-                return AppHost.Shell.ijf() ? 1 : 0;
+                return AppHost.Shell.IsDawShown() ? 1 : 0;
 
             case BindingCommand.ShowPreset:
-                return AppHost.Shell.iix() ? 1 : 0;
+                return AppHost.Shell.IsPresetShown() ? 1 : 0;
 
             case BindingCommand.ShowDetails:
-                return AppHost.Shell.ijd() ? 1 : 0;
+                return AppHost.Shell.IsDetailsShown() ? 1 : 0;
 
             case BindingCommand.ScrollLock:
-                return AppHost.Shell.ihy() ? 1 : 0;
+                return AppHost.Shell.IsScrollLocked() ? 1 : 0;
 
             case BindingCommand.ShowNotes:
-                return AppHost.Shell.ijr() ? 1 : 0;
+                return AppHost.Shell.IsNotesShown() ? 1 : 0;
 
             case BindingCommand.Follow:
                 return AppHost.Shell.GetSongFollower().IsFollowing() ? 1 : 0;
@@ -198,11 +198,11 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
         switch ((BindingCommand)id)
         {
             case BindingCommand.Auto:
-                AppHost.Shell.ihq(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetAuto(ParameterBinding.IsAboveHalf(value));
                 return;
 
             case BindingCommand.Transpose:
-                AppHost.Shell.ilu(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetTransposeShown(ParameterBinding.IsAboveHalf(value));
                 return;
 
             case BindingCommand.ShowOverlay:
@@ -249,31 +249,31 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
                 return;
 
             case BindingCommand.ShowLayout:
-                AppHost.Shell.ijk(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetLayoutShown(ParameterBinding.IsAboveHalf(value));
                 return;
 
             case BindingCommand.ShowInternal:
-                AppHost.Shell.ijm(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetInternalShown(ParameterBinding.IsAboveHalf(value));
                 return;
 
             case BindingCommand.ShowDaw:
-                AppHost.Shell.ijg(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetDawShown(ParameterBinding.IsAboveHalf(value));
                 return;
 
             case BindingCommand.ShowPreset:
-                AppHost.Shell.iiy(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetPresetShown(ParameterBinding.IsAboveHalf(value));
                 return;
 
             case BindingCommand.ShowDetails:
-                AppHost.Shell.ije(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetDetailsShown(ParameterBinding.IsAboveHalf(value));
                 return;
 
             case BindingCommand.ScrollLock:
-                AppHost.Shell.ihz(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetScrollLocked(ParameterBinding.IsAboveHalf(value));
                 return;
 
             case BindingCommand.ShowNotes:
-                AppHost.Shell.ijs(ParameterBinding.IsAboveHalf(value));
+                AppHost.Shell.SetNotesShown(ParameterBinding.IsAboveHalf(value));
                 return;
 
             // Ignores the value and loads the song that HostController reports as current.
