@@ -80,8 +80,8 @@ public class SupportCompressionTests
 	static ArchiveEntry Entry(string name, long size)
 	{
 		var e = new ArchiveEntry();
-		e.ckm().beb(name);
-		e.ckm().beb(size);
+		e.ckm().SetName(name);
+		e.ckm().SetSize(size);
 		return e;
 	}
 

@@ -25,6 +25,6 @@ internal sealed class ArchiveEntry
 	/// </summary>
 	public void anv(byte[] buffer)
 	{
-		m_Header.bec(buffer);
+		m_Header.WriteTo(buffer);
 	}
 }

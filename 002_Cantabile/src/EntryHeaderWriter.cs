@@ -17,28 +17,28 @@ internal sealed class EntryHeaderWriter
 	internal string UserName = string.Empty;
 	internal string GroupName = string.Empty;
 
-	public string beb() { return Name; }
-	public void beb(string name) { Name = name ?? string.Empty; }
-	public void beb(byte typeFlag) { TypeFlag = typeFlag; }
-	public void beb(int mode) { Mode = mode; }
-	public void beb(long size) { Size = size; }
-	public void bec(int userId) { UserId = userId; }
-	public void bec(string linkName) { LinkName = linkName ?? string.Empty; }
-	public void bed(int groupId) { GroupId = groupId; }
-	public void bef(string userName) { UserName = userName ?? string.Empty; }
-	public void beg(string groupName) { GroupName = groupName ?? string.Empty; }
+	public string GetName() { return Name; }
+	public void SetName(string name) { Name = name ?? string.Empty; }
+	public void SetTypeFlag(byte typeFlag) { TypeFlag = typeFlag; }
+	public void SetMode(int mode) { Mode = mode; }
+	public void SetSize(long size) { Size = size; }
+	public void SetUserId(int userId) { UserId = userId; }
+	public void SetLinkName(string linkName) { LinkName = linkName ?? string.Empty; }
+	public void SetGroupId(int groupId) { GroupId = groupId; }
+	public void SetUserName(string userName) { UserName = userName ?? string.Empty; }
+	public void SetGroupName(string groupName) { GroupName = groupName ?? string.Empty; }
 
 	/// <summary>
 	/// Writes the header into the first 512 bytes of buffer.
 	/// </summary>
-	public void bec(byte[] buffer)
+	public void WriteTo(byte[] buffer)
 	{
 		if (buffer == null)
 			throw new ArgumentNullException(nameof(buffer));
 		if (buffer.Length < 512)
 			throw new ArgumentException("Header buffer must hold 512 bytes", nameof(buffer));
 		Array.Clear(buffer, 0, 512);
-		bec(Name, 0, buffer, 0, 100);
+		WriteText(Name, 0, buffer, 0, 100);
 		WriteOctal(Mode, buffer, 100, 8);
 		WriteOctal(UserId, buffer, 108, 8);
 		WriteOctal(GroupId, buffer, 116, 8);
@@ -47,10 +47,10 @@ internal sealed class EntryHeaderWriter
 		for (int i = 148; i < 156; i++)
 			buffer[i] = (byte)' ';
 		buffer[156] = TypeFlag;
-		bec(LinkName, 0, buffer, 157, 100);
-		bec("ustar  ", 0, buffer, 257, 8);
-		bec(UserName, 0, buffer, 265, 32);
-		bec(GroupName, 0, buffer, 297, 32);
+		WriteText(LinkName, 0, buffer, 157, 100);
+		WriteText("ustar  ", 0, buffer, 257, 8);
+		WriteText(UserName, 0, buffer, 265, 32);
+		WriteText(GroupName, 0, buffer, 297, 32);
 
 		// The checksum is the byte sum with its own field read as spaces: six octal digits, NUL, space.
 		long sum = 0;
@@ -63,7 +63,7 @@ internal sealed class EntryHeaderWriter
 	/// Copies up to length characters of text, from textOffset on, as ASCII into buffer at
 	/// bufferOffset; the rest of the field is zero-filled.
 	/// </summary>
-	public static void bec(string text, int textOffset, byte[] buffer, int bufferOffset, int length)
+	public static void WriteText(string text, int textOffset, byte[] buffer, int bufferOffset, int length)
 	{
 		byte[] bytes = Encoding.ASCII.GetBytes(text ?? string.Empty);
 		int count = Math.Max(0, Math.Min(length, bytes.Length - textOffset));

@@ -134,33 +134,33 @@ internal sealed class PaddedEntryStream : Stream
 			throw new ArgumentNullException( ResourceStrings.byg( -1339212429 ) );
 		}
 
-		// When a.ckm().beb() is longer than 100 characters, it goes ahead of the main header in
+		// When a.ckm().GetName() is longer than 100 characters, it goes ahead of the main header in
 		// its own 512-byte records, after an extra header whose size field is that length plus
 		// one.
-		if( a.ckm().beb().Length > 100 )
+		if( a.ckm().GetName().Length > 100 )
 		{
 			EntryHeaderWriter dir = new EntryHeaderWriter();
-			dir.beb( ( byte )76 );
-			dir.beb( dir.beb() + ResourceStrings.byg( -1339212420 ) );
+			dir.SetTypeFlag( ( byte )76 );
+			dir.SetName( dir.GetName() + ResourceStrings.byg( -1339212420 ) );
 
-			dir.beb( 420 );
-			dir.bec( a.cko() );
-			dir.bed( a.anw() );
-			dir.beg( a.anx() );
-			dir.bef( a.ckv() );
-			dir.bec( string.Empty );
-			dir.beb( ( long )( a.ckm().beb().Length + 1 ) );
+			dir.SetMode( 420 );
+			dir.SetUserId( a.cko() );
+			dir.SetGroupId( a.anw() );
+			dir.SetGroupName( a.anx() );
+			dir.SetUserName( a.ckv() );
+			dir.SetLinkName( string.Empty );
+			dir.SetSize( ( long )( a.ckm().GetName().Length + 1 ) );
 
-			dir.bec( HeaderBuffer );
+			dir.WriteTo( HeaderBuffer );
 			Engine.cjq( HeaderBuffer );
 
 			int index = 0;
 			// Length + 1 bytes are written in 512-byte slices, each cleared first so the last is
 			// zero-padded. Example: 600 characters gives 601 bytes in two records.
-			while( index < a.ckm().beb().Length + 1 )
+			while( index < a.ckm().GetName().Length + 1 )
 			{
 				Array.Clear( HeaderBuffer, 0, HeaderBuffer.Length );
-				EntryHeaderWriter.bec( a.ckm().beb(), index, HeaderBuffer, 0, 512 );
+				EntryHeaderWriter.WriteText( a.ckm().GetName(), index, HeaderBuffer, 0, 512 );
 
 				index += 512;
 				Engine.cjq( HeaderBuffer );
