@@ -80,8 +80,8 @@ public class SupportCompressionTests
 	static ArchiveEntry Entry(string name, long size)
 	{
 		var e = new ArchiveEntry();
-		e.ckm().SetName(name);
-		e.ckm().SetSize(size);
+		e.GetHeader().SetName(name);
+		e.GetHeader().SetSize(size);
 		return e;
 	}
 

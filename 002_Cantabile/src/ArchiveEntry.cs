@@ -5,17 +5,17 @@ internal sealed class ArchiveEntry
 {
 	readonly EntryHeaderWriter m_Header = new EntryHeaderWriter();
 
-	public EntryHeaderWriter ckm() { return m_Header; }
-	public int cko() { return m_Header.UserId; }
-	public int anw() { return m_Header.GroupId; }
-	public string anx() { return m_Header.GroupName; }
-	public string ckv() { return m_Header.UserName; }
-	public long ckq() { return m_Header.Size; }
+	public EntryHeaderWriter GetHeader() { return m_Header; }
+	public int GetUserId() { return m_Header.UserId; }
+	public int GetGroupId() { return m_Header.GroupId; }
+	public string GetGroupName() { return m_Header.GroupName; }
+	public string GetUserName() { return m_Header.UserName; }
+	public long GetSize() { return m_Header.Size; }
 
 	/// <summary>
 	/// Directories are typed '5' or have a name ending in '/'.
 	/// </summary>
-	public bool ckr()
+	public bool IsDirectory()
 	{
 		return m_Header.TypeFlag == (byte)'5' || m_Header.Name.EndsWith("/");
 	}
@@ -23,7 +23,7 @@ internal sealed class ArchiveEntry
 	/// <summary>
 	/// Writes the entry's 512-byte header into buffer.
 	/// </summary>
-	public void anv(byte[] buffer)
+	public void WriteHeader(byte[] buffer)
 	{
 		m_Header.WriteTo(buffer);
 	}

@@ -134,22 +134,22 @@ internal sealed class PaddedEntryStream : Stream
 			throw new ArgumentNullException( ResourceStrings.byg( -1339212429 ) );
 		}
 
-		// When a.ckm().GetName() is longer than 100 characters, it goes ahead of the main header in
+		// When a.GetHeader().GetName() is longer than 100 characters, it goes ahead of the main header in
 		// its own 512-byte records, after an extra header whose size field is that length plus
 		// one.
-		if( a.ckm().GetName().Length > 100 )
+		if( a.GetHeader().GetName().Length > 100 )
 		{
 			EntryHeaderWriter dir = new EntryHeaderWriter();
 			dir.SetTypeFlag( ( byte )76 );
 			dir.SetName( dir.GetName() + ResourceStrings.byg( -1339212420 ) );
 
 			dir.SetMode( 420 );
-			dir.SetUserId( a.cko() );
-			dir.SetGroupId( a.anw() );
-			dir.SetGroupName( a.anx() );
-			dir.SetUserName( a.ckv() );
+			dir.SetUserId( a.GetUserId() );
+			dir.SetGroupId( a.GetGroupId() );
+			dir.SetGroupName( a.GetGroupName() );
+			dir.SetUserName( a.GetUserName() );
 			dir.SetLinkName( string.Empty );
-			dir.SetSize( ( long )( a.ckm().GetName().Length + 1 ) );
+			dir.SetSize( ( long )( a.GetHeader().GetName().Length + 1 ) );
 
 			dir.WriteTo( HeaderBuffer );
 			Engine.cjq( HeaderBuffer );
@@ -157,24 +157,24 @@ internal sealed class PaddedEntryStream : Stream
 			int index = 0;
 			// Length + 1 bytes are written in 512-byte slices, each cleared first so the last is
 			// zero-padded. Example: 600 characters gives 601 bytes in two records.
-			while( index < a.ckm().GetName().Length + 1 )
+			while( index < a.GetHeader().GetName().Length + 1 )
 			{
 				Array.Clear( HeaderBuffer, 0, HeaderBuffer.Length );
-				EntryHeaderWriter.WriteText( a.ckm().GetName(), index, HeaderBuffer, 0, 512 );
+				EntryHeaderWriter.WriteText( a.GetHeader().GetName(), index, HeaderBuffer, 0, 512 );
 
 				index += 512;
 				Engine.cjq( HeaderBuffer );
 			}
 		}
 
-		a.anv( HeaderBuffer );
+		a.WriteHeader( HeaderBuffer );
 		Engine.cjq( HeaderBuffer );
 
 		// Counting restarts for each entry. Call FinishEntry before the next BeginEntry, since
 		// pending bytes are not cleared here.
 		mCount = 0;
-		// Declared length 0 when a.ckr() is true, so any non-empty Write for that entry throws.
-		ExpectedLength = a.ckr() ? 0 : a.ckq();
+		// Declared length 0 when a.IsDirectory() is true, so any non-empty Write for that entry throws.
+		ExpectedLength = a.IsDirectory() ? 0 : a.GetSize();
 	}
 
 	public void FinishEntry()
