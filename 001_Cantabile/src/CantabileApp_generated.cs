@@ -784,6 +784,6 @@ sealed class PitchedVelocityRampItem : MidiFilterItem
 		// A zero mask means no channel is selected, and a separate title is used.
 		if (ChannelMask==0)
 			return Localizer.Localize(StringTable2.cca(-1952072368));
-		return string.Format(Localizer.Localize(StringTable2.cca(-1952072334)), AdjustNotesBelow ? "and above " : string.Empty, NoteNameFormatter.rfe(KeyRangeMin), NoteNameFormatter.rfe(KeyRangeMax), AdjustNotesAbove ? "and below " : string.Empty, VelocityScaleMin * 100, VelocityScaleMax * 100, MidiFilterItem.FormatByteValue(ChannelMask));
+		return string.Format(Localizer.Localize(StringTable2.cca(-1952072334)), AdjustNotesBelow ? "and above " : string.Empty, NoteNameFormatter.FormatNoteName(KeyRangeMin), NoteNameFormatter.FormatNoteName(KeyRangeMax), AdjustNotesAbove ? "and below " : string.Empty, VelocityScaleMin * 100, VelocityScaleMax * 100, MidiFilterItem.FormatByteValue(ChannelMask));
 	}
 }

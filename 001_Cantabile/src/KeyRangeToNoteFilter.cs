@@ -96,8 +96,8 @@ internal sealed class KeyRangeToNoteFilter : MidiFilterItem {
 			return Localizer.Localize(StringTable2.cca(-1952071980));
 		}
 		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.AppendFormat(Localizer.Localize(StringTable2.cca(-1952071828)), NoteNameFormatter.rfe(keyRangeLow), NoteNameFormatter.rfe(keyRangeHigh), MidiFilterItem.FormatByteValue(channelMask));
-		stringBuilder.AppendFormat(Localizer.Localize(StringTable2.cca(-1952071925)), NoteNameFormatter.rfe(targetNote));
+		stringBuilder.AppendFormat(Localizer.Localize(StringTable2.cca(-1952071828)), NoteNameFormatter.FormatNoteName(keyRangeLow), NoteNameFormatter.FormatNoteName(keyRangeHigh), MidiFilterItem.FormatByteValue(channelMask));
+		stringBuilder.AppendFormat(Localizer.Localize(StringTable2.cca(-1952071925)), NoteNameFormatter.FormatNoteName(targetNote));
 		// Optional suffixes are appended in this order: retrigger first, then suppression.
 		if (retriggerable) {
 			stringBuilder.Append(Localizer.Localize(StringTable2.cca(-1952071879)));

@@ -12,7 +12,6 @@ internal static class NoteNameFormatter
     public static string FormatNote(int note) => FormatNoteName(note);
     public static string GetNoteName(int note) => FormatNoteName(note);
     public static string NoteNumberToName(int note) => FormatNoteName(note);
-    public static string rfe(int note) => FormatNoteName(note);
     public static string ToStringOneBased(int note) => FormatNoteName(note);
 
     // "60 (C4)"

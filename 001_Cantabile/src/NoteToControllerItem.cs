@@ -169,10 +169,10 @@ internal sealed class NoteToControllerItem : MidiFilterItem
             return Localizer.Localize("(Key Sweep Requires Note Range)");
         }
         var modifierText = this._modifierController >= 0 ? string.Format(Localizer.Localize("[{0}]:"), this._modifierController) : string.Empty;
-        var noteText = NoteNameFormatter.rfe(this._noteMin);
+        var noteText = NoteNameFormatter.FormatNoteName(this._noteMin);
         if (this._noteMax != this._noteMin)
         {
-            noteText += StringTable2.cca(-1952062836) + NoteNameFormatter.rfe(this._noteMax);
+            noteText += StringTable2.cca(-1952062836) + NoteNameFormatter.FormatNoteName(this._noteMax);
         }
         string controllerText;
         if (this._mode == NoteMode.Variable)
