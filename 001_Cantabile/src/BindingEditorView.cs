@@ -232,7 +232,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                         // Delay pairs already used by other bindings on the same rack node are
                         // offered first. Pairs with both delays zero are skipped here because the
                         // fixed presets below add (0,0).
-                        List<BindingSlot> slots = binding.GetRackNode().ygk()
+                        List<BindingSlot> slots = binding.GetRackNode().GetBindings()
                             .Where(other => other.GetPreDelay() != 0 || other.GetPostDelay() != 0)
                             .Select(other => new BindingSlot(other.GetPreDelay(), other.GetPostDelay(), other.GetBlockingDelay()))
                             .ToList();

@@ -150,7 +150,6 @@ public sealed class ItemList
 
     // All bindings, group by group
     public IEnumerable<ParameterBinding> GetBindings() => _groups.SelectMany(g => g.GetItems());
-    public IEnumerable<ParameterBinding> ygk() => GetBindings();
 
     // Bindings saved without groups (older files) go to the default group
     public void SetBindings(IEnumerable<ParameterBinding> bindings)

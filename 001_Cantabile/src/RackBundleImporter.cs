@@ -2122,7 +2122,7 @@ internal sealed class RackBundleImporter
 						binding.SetSourceBindingPointName(string.Format(StringTable2.cca(-1952061237), bindingNode.GetValue<int>(StringTable2.cca(-1952093527), 0) + 1));
 						binding.SetTargetObject(targetObject);
 						binding.SetTargetBindingPointName(targetPoint);
-						binding.uniqueId = System.Linq.Enumerable.Count<ParameterBinding>(target.GetMidiAssignments().ygk()) + 1;
+						binding.uniqueId = System.Linq.Enumerable.Count<ParameterBinding>(target.GetMidiAssignments().GetBindings()) + 1;
 						binding.SetSwitchMode((Cantabile.Core.SwitchMode) (isSwitch ? 1 : 0));
 						binding.SetTargetIndices(indices);
 						int eventType;

@@ -202,10 +202,10 @@ internal sealed class RackExporter
             }
             _report.EndSection(false);
 
-            if (document.GetMidiAssignments().ygk().Count() > 0)
+            if (document.GetMidiAssignments().GetBindings().Count() > 0)
             {
                 _report.BeginSection(StringTable2.cca(-1952164320), StringTable2.cca(-1951927805));
-                List<ParameterBinding> bindings = document.GetMidiAssignments().ygk().ToList();
+                List<ParameterBinding> bindings = document.GetMidiAssignments().GetBindings().ToList();
                 for (int i = 0; i < bindings.Count; i++)
                 {
                     ProcessRackItem(bindings[i], i);
