@@ -112,10 +112,10 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
             {
                 // Edits the block's note in a modal dialog. The note is written back only when the
                 // dialog is confirmed.
-                TextInputDialog dialog = new TextInputDialog(this.block.ykb());
+                TextInputDialog dialog = new TextInputDialog(this.block.GetUserNotes());
                 if (dialog.DoModal())
                 {
-                    this.block.ykc(dialog.GetText());
+                    this.block.SetUserNotes(dialog.GetText());
                 }
             },
             TooltipInfo = new GuiKit.TooltipInfo(Localizer.Localize(StringTable2.cca(-1952088004)), Localizer.Localize(StringTable2.cca(-1952086736)))
@@ -133,7 +133,7 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
         this.menuButton.Text = Localizer.Localize(StringTable2.cca(-1952146232));
         this.gainSlider.TrySetValue(this.block.GetOutputGain());
         // An empty note shows a placeholder text in its place.
-        this.noteButton.Text = (string.IsNullOrEmpty(this.block.ykb()) ? StringTable2.cca(-1952062836) : this.block.ykb());
+        this.noteButton.Text = (string.IsNullOrEmpty(this.block.GetUserNotes()) ? StringTable2.cca(-1952062836) : this.block.GetUserNotes());
     }
 
     /// <summary>

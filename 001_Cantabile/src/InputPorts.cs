@@ -357,7 +357,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         {
             InputGain = GetInputGain(),
             Transpose2 = Transpose,
-            UserNotes = ykb(),
+            UserNotes = GetUserNotes(),
             SlotColor = Color
         };
         return o;
@@ -378,7 +378,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         if (flags.Contains(2))
             Transpose = state.Transpose2;
         if (flags.Contains(4))
-            ykc(state.UserNotes);
+            SetUserNotes(state.UserNotes);
         if (flags.Contains(8))
             Color = state.SlotColor;
     }

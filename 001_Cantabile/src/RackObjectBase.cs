@@ -61,8 +61,6 @@ public abstract class RackObjectBase : RoutableObject
         OnChanged();
     }
 
-    public string ykb() => GetUserNotes();
-    public void ykc(string value) => SetUserNotes(value);
 
     // Tell the views the object changed
     protected void OnModified() => OnChanged();
