@@ -26,7 +26,7 @@ public sealed class ControllerMappingEditor2 : MappingEditorBase
         var numberBox = new ControllerNumberBox();
         // The number and value boxes are built before the layout because the kind list's handler
         // uses both, and both are stored in fields through the initializer below.
-        numberBox.opl(true);
+        numberBox.SetShowsFirstSpecialText(true);
         numberBox.Changed = this.CommitChange;
         var rangeField = new RangeSpinnerField();
         rangeField.SetAllowsEmpty(true);
@@ -51,7 +51,7 @@ public sealed class ControllerMappingEditor2 : MappingEditorBase
                 RowSpacing = 10,
                 InitSubViews = new View[] {
                     new Label(Localizer.Localize(StringTable2.cca(-1952094283))),
-                    this.controllerKindList = new CCMapEditor.ControllerKindList() { ColumnSpan = 4, SelectionChanged = () => { this.controllerNumberBox.opf(this.controllerKindList.SelectedItem); this.valueField.SetRangeForKind(this.controllerKindList.SelectedItem); this.CommitChange(); } },
+                    this.controllerKindList = new CCMapEditor.ControllerKindList() { ColumnSpan = 4, SelectionChanged = () => { this.controllerNumberBox.SetControllerKind(this.controllerKindList.SelectedItem); this.valueField.SetRangeForKind(this.controllerKindList.SelectedItem); this.CommitChange(); } },
                     new Label(Localizer.Localize(StringTable2.cca(-1952095139))),
                     this.controllerNumberBox = numberBox,
                     new Label(Localizer.Localize(StringTable2.cca(-1952095161))),
@@ -70,8 +70,8 @@ public sealed class ControllerMappingEditor2 : MappingEditorBase
     {
         this.channelBar.Channel = this.item.Channel;
         this.controllerKindList.SelectedItem = this.item.ControllerKind;
-        this.controllerNumberBox.opf(this.item.ControllerKind);
-        this.controllerNumberBox.opr(this.item.Controller);
+        this.controllerNumberBox.SetControllerKind(this.item.ControllerKind);
+        this.controllerNumberBox.DisplayValue(this.item.Controller);
         this.valueField.SetRangeForKind(this.item.ControllerKind);
         this.valueField.DisplayValue(this.item.Value);
         this.patternField.Text = this.item.SysexPattern;
@@ -82,7 +82,7 @@ public sealed class ControllerMappingEditor2 : MappingEditorBase
     {
         this.item.Channel = this.channelBar.Channel;
         this.item.ControllerKind = this.controllerKindList.SelectedItem;
-        this.item.Controller = this.controllerNumberBox.opq();
+        this.item.Controller = this.controllerNumberBox.ParseValue();
         this.item.Value = this.valueField.ParseValue();
         this.item.SysexPattern = this.patternField.Text;
         this.item.Suppress = this.suppressCheckBox.Checked;

@@ -201,7 +201,7 @@ public sealed partial class MidiRouteDialog : Dialog
             this.keyRangeMaxField.DisplayValue((this.route.KeyRangeMax < 0) ? 0x7f : this.route.KeyRangeMax);
             this.transposeField.SetIntValue(this.route.Transpose);
             this.conditionCheck.Checked = this.route.GetConditionEnabled();
-            this.conditionControllerBox.opr(this.route.GetConditionCC());
+            this.conditionControllerBox.DisplayValue(this.route.GetConditionCC());
             this.conditionOperatorCombo.SelectedItem = this.route.ConditionOperator;
             this.conditionValueField.DisplayValue(this.route.ConditionValue);
             this.ignoreTransposeCheck.Checked = this.route.GetIgnoreSharedTranspose();
@@ -402,7 +402,7 @@ public sealed partial class MidiRouteDialog : Dialog
     }
     private void ApplyConditionController()
     {
-        this.route.SetConditionCC(this.conditionControllerBox.opq());
+        this.route.SetConditionCC(this.conditionControllerBox.ParseValue());
     }
     private void ApplyConditionOperator()
     {

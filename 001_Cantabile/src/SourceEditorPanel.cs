@@ -112,7 +112,7 @@ public sealed class SourceEditorPanel : MappingEditorBase
         _channels.ChannelMask = _filter.ChannelMask;
         _kind.SelectedItem = _filter.SourceKind;
         _note.DisplayValue(_filter.SourceNote);
-        _controller.opr(_filter.TargetController);
+        _controller.DisplayValue(_filter.TargetController);
         _channel.SelectedItem = _filter.TargetChannel;
     }
 
@@ -121,7 +121,7 @@ public sealed class SourceEditorPanel : MappingEditorBase
         _filter.ChannelMask = _channels.ChannelMask;
         _filter.SourceKind = _kind.SelectedItem;
         _filter.SourceNote = _note.ParseValue();
-        _filter.TargetController = _controller.opq();
+        _filter.TargetController = _controller.ParseValue();
         _filter.TargetChannel = _channel.SelectedItem;
     }
 
