@@ -193,11 +193,11 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         {
             ID = 5,
             Draggable = true,
-            ekx = ShowSourceObjectPopup
+            OnClick = ShowSourceObjectPopup
         };
         // The source object button also carries the context menu built by CreateSourceMenu.
-        sourceObjectButton.ele(true);
-        sourceObjectButton.elb = CreateSourceMenu;
+        sourceObjectButton.ShowArrow(true);
+        sourceObjectButton.MenuProvider = CreateSourceMenu;
         sourceObjectButton.TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952085946)), Localizer.Localize(StringTable2.cca(-1952085902)));
 
         var layout = new RootLayout();
@@ -209,7 +209,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             {
                 ID = 6,
                 TrackPopup = ShowSourcePointPopup,
-                elc = ParseSourcePoint,
+                FilterPredicate = ParseSourcePoint,
                 TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952085771)), Localizer.Localize(StringTable2.cca(-1952085792)))
             },
             sourceKindButton = new MenuButton(string.Empty)
@@ -217,7 +217,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 ID = 7,
                 TrackPopup = ShowSourceKindPopup,
                 Click = EditSourceParameter,
-                elc = RejectText,
+                FilterPredicate = RejectText,
                 TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952085690)), Localizer.Localize(StringTable2.cca(-1952085645)))
             },
             sourceValueButton = new MenuButton(string.Empty)
@@ -293,7 +293,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                     return false;
                 },
                 Click = EditSourceValue,
-                elc = ParseSourceValue,
+                FilterPredicate = ParseSourceValue,
                 TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952085538)), Localizer.Localize(StringTable2.cca(-1952085562)))
             },
             targetObjectButton = new MenuButton(string.Empty)
@@ -344,7 +344,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 ID = 12,
                 TrackPopup = ShowTargetValuePopup,
                 Click = EditTargetValue,
-                elc = ParseTargetValue,
+                FilterPredicate = ParseTargetValue,
                 TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952084226)), Localizer.Localize(StringTable2.cca(-1952084250)))
             },
             modeButton = new MenuButton(string.Empty)
@@ -352,7 +352,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 ID = 13,
                 TrackPopup = ShowModePopup,
                 Click = EditMode,
-                elc = (string text) => false,
+                FilterPredicate = (string text) => false,
                 TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952084135)), Localizer.Localize(StringTable2.cca(-1952084155)))
             },
             notesButton = new MenuButton(string.Empty)

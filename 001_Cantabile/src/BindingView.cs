@@ -61,7 +61,7 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
         {
             ID = 6,
 
-            elb = new Func<Menu>(this.BuildMenu)
+            MenuProvider = new Func<Menu>(this.BuildMenu)
         });
         rootViews[2] = (this.detailButton = new MenuButton(string.Empty)
         {

@@ -13,13 +13,6 @@ class MenuButton : GuiKit.Composited.Button, IDocumentPanel
     public Func<GuiKit.Menu> MenuProvider;
     public Func<string, bool> FilterPredicate;
 
-    // The names callers use for the handlers above.
-    public Action ekx { get { return OnClick; } set { OnClick = value; } }
-    public Action<GuiKit.Vector> ela { get { return OnPointerPressed; } set { OnPointerPressed = value; } }
-    public Func<GuiKit.Menu> elb { get { return MenuProvider; } set { MenuProvider = value; } }
-    public Func<string, bool> elc { get { return FilterPredicate; } set { FilterPredicate = value; } }
-    public void ele(bool value) { ShowArrow(value); }
-
     public MenuButton(string text) : base(text)
     {
         Height = 24;

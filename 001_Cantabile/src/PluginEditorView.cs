@@ -148,7 +148,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 					// The Alt key picks the second command. This same handler also runs for
 					// pointer clicks through OnNameButtonPointClick.
 					ID = 6,
-					elb = this.BuildContextMenu,
+					MenuProvider = this.BuildContextMenu,
 					Draggable = true,
 					KeyClick = () =>
 					{
@@ -160,11 +160,11 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 						}
 						this.commandDispatcher.ExecuteCommand(StringTable2.cca(-1952089017), null);
 					},
-					ela = this.OnNameButtonPointClick,
+					OnPointerPressed = this.OnNameButtonPointClick,
 					TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952132763)), Localizer.Localize(StringTable2.cca(-1952139754))),
 				},
 
-				this.programButton = new MenuButton(Localizer.Localize(StringTable2.cca(-1952064328))) {ID=7, TrackPopup = this.ShowProgramPopup, elc=this.OnProgramTextEntered, TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952139619)), Localizer.Localize(StringTable2.cca(-1952139633))), Tag=new IndexSelection(new int[] { 6, 5, 9, 10 }) },
+				this.programButton = new MenuButton(Localizer.Localize(StringTable2.cca(-1952064328))) {ID=7, TrackPopup = this.ShowProgramPopup, FilterPredicate=this.OnProgramTextEntered, TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952139619)), Localizer.Localize(StringTable2.cca(-1952139633))), Tag=new IndexSelection(new int[] { 6, 5, 9, 10 }) },
 				
 				new LinearLayout(Orientation.Vertical) { 
 					Gravity = Gravity.TopCenter, 

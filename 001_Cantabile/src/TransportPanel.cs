@@ -127,10 +127,10 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		this.nameButton = new MenuButton(Localizer.Localize(StringTable2.cca(-1952132740)))
 		{
 			ID = 6,
-			elb = new System.Func<GuiKit.Menu>(this.BuildMenu),
+			MenuProvider = new System.Func<GuiKit.Menu>(this.BuildMenu),
 			Draggable = true,
 			KeyClick = new System.Action(this.OnNameKeyClick),
-			ela = new System.Action<GuiKit.Vector>(this.OnNameActivate),
+			OnPointerPressed = new System.Action<GuiKit.Vector>(this.OnNameActivate),
 			TooltipInfo = new GuiKit.TooltipInfo(Localizer.Localize(StringTable2.cca(-1952132763)), Localizer.Localize(StringTable2.cca(-1952132841)))
 		};
 		rows[1] = this.nameButton;
@@ -138,7 +138,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		this.fileButton = new MenuButton(Localizer.Localize(StringTable2.cca(-1952064328)));
 		this.fileButton.ID = 7;
 		this.fileButton.TrackPopup = new System.Func<bool>(this.ShowFilePopup);
-		this.fileButton.elc = new System.Func<System.String, bool>(this.OnFileTextEntered);
+		this.fileButton.FilterPredicate = new System.Func<System.String, bool>(this.OnFileTextEntered);
 		this.fileButton.TooltipInfo = new GuiKit.TooltipInfo(Localizer.Localize(StringTable2.cca(-1952097430)), Localizer.Localize(StringTable2.cca(-1952132663)));
 		this.fileButton.Tag = new IndexSelection(new System.Int32[] {14, 13, 15, 16});
 		rows[2] = this.fileButton;
