@@ -1,13 +1,11 @@
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// A plug-in MIDI port, from CoreInterop.Plugin_GetMidiPortInfo. gcf is the port name as well.
+/// A plug-in MIDI port, from CoreInterop.Plugin_GetMidiPortInfo.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 public struct ChannelDetail
 {
     [MarshalAs(UnmanagedType.LPWStr)]
     public string Name;
-
-    public string gcf => Name;
 }

@@ -1560,8 +1560,8 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			// Create midi ports
 			ChannelDetail p = session.GetChannelDetail(true, i);
 			var x = new MidiFilterPlugin();
-			x.SetName(p.gcf);
-			x.PluginPortName = p.gcf;
+			x.SetName(p.Name);
+			x.PluginPortName = p.Name;
 			midiPorts.Add(x);
 		}
 
@@ -1570,8 +1570,8 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			// Create midi ports
 			ChannelDetail p = session.GetChannelDetail(false, i);
 			var x=new PluginController();
-			x.SetName(p.gcf);
-			x.PluginPortName = p.gcf;
+			x.SetName(p.Name);
+			x.PluginPortName = p.Name;
 			midiPorts.Add(x);
 		}
 
