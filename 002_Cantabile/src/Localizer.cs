@@ -19,11 +19,6 @@ internal static class Localizer
         return text;
     }
 
-    public static string aay(string text)
-    {
-        return Translate(text);
-    }
-
     /// <summary>
     /// Tries the three-letter, then the two-letter language code, the full culture name, then
     /// English. Each entry is an object whose "translation" member holds the text.

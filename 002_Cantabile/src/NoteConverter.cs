@@ -79,7 +79,7 @@ internal static class NoteConverter
 			// A note letter with no octave throws instead of returning false.
 			if( !data.ParseInt( ref oct ) )
 			{
-				throw new InvalidOperationException( Localizer.aay( ResourceStrings.byg( -1339220318 ) ) );
+				throw new InvalidOperationException( Localizer.Translate( ResourceStrings.byg( -1339220318 ) ) );
 			}
 
 			intresult = ToNoteNumber(key, oct * sign);
@@ -103,7 +103,7 @@ internal static class NoteConverter
 		int Result;
 		if( !TryParseNote( new StringPointer( val ), out Result ) )
 		{
-			throw new InvalidOperationException( Localizer.aay( ResourceStrings.byg( -1339220318 ) ) );
+			throw new InvalidOperationException( Localizer.Translate( ResourceStrings.byg( -1339220318 ) ) );
 		}
 
 		return Result;
@@ -157,7 +157,7 @@ internal static class NoteConverter
 		int basis = 60;
 		// Empty text or the localized placeholder counts as -1, so rel 1 gives note 0. Unparseable
 		// text counts as 60.
-		if( ( String.Compare( prev, Localizer.aay( ResourceStrings.byg( -1339224768 ) ), true ) == 0 ) || ( String.IsNullOrEmpty( prev ) ) )
+		if( ( String.Compare( prev, Localizer.Translate( ResourceStrings.byg( -1339224768 ) ), true ) == 0 ) || ( String.IsNullOrEmpty( prev ) ) )
 		{
 			basis = -1;
 		}
@@ -177,7 +177,7 @@ internal static class NoteConverter
 		// Below 0 gives back the placeholder text instead of a number.
 		if( basis < 0 )
 		{
-			return Localizer.aay( ResourceStrings.byg( -1339224768 ) );
+			return Localizer.Translate( ResourceStrings.byg( -1339224768 ) );
 		}
 
 		if( basis > 127 )

@@ -63,7 +63,7 @@ static class RpnCodec
         {
             // Every failure, including a null string or a non-number, surfaces as a
             // FormatException with a localized message.
-            throw new FormatException(Localizer.aay(ResourceStrings.byg(-1339224166)));
+            throw new FormatException(Localizer.Translate(ResourceStrings.byg(-1339224166)));
         }
     }
 
