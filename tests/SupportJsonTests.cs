@@ -60,14 +60,14 @@ public class SupportJsonTests
 		string path = TempFile();
 		try
 		{
-			JsonStore.bqc(path, doc, SerializerOptions.None, null);
+			JsonStore.WriteFileSafely(path, doc, SerializerOptions.None, null);
 			string text = File.ReadAllText(path);
 			Assert.Contains("\"ratio\":\"3/4\"", text);
 			Assert.DoesNotContain("hidden", text);
 
 			var back = new JsonDoc();
 			var child = back.Child;
-			JsonStore.bqd(path, back, SerializerOptions.None);
+			JsonStore.PopulateFile(path, back, SerializerOptions.None);
 			Assert.Equal(doc.Name, back.Name);
 			Assert.Equal(42, back.Count);
 			Assert.Equal(-3.25, back.Gain);
@@ -96,12 +96,12 @@ public class SupportJsonTests
 		{
 			File.WriteAllText(path, "{\"other\":\"x\", \"unknown\":[1,{\"a\":null}], \"id\":\"7\"}");
 			var named = new JsonNamed();
-			JsonStore.bqd(path, named, SerializerOptions.None);
+			JsonStore.PopulateFile(path, named, SerializerOptions.None);
 			Assert.Equal("7", named.Id);
 			Assert.Null(named.Other);
 
 			File.WriteAllText(path, "{\"id\":\"8\"} {");
-			Assert.Throws<InvalidDataException>(() => JsonStore.bqd(path, new JsonNamed(), SerializerOptions.None));
+			Assert.Throws<InvalidDataException>(() => JsonStore.PopulateFile(path, new JsonNamed(), SerializerOptions.None));
 		}
 		finally
 		{

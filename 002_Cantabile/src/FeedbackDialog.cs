@@ -154,7 +154,7 @@ public sealed class FeedbackDialog : Dialog
         {
             // Fills EmailAddress from the details file through its JsonName. Any failure, such as
             // no file yet, leaves the default from EmailDefaults.
-            JsonStore.bqd(GetReportFilePath(), this, SerializerOptions.None);
+            JsonStore.PopulateFile(GetReportFilePath(), this, SerializerOptions.None);
         }
         catch
         {
@@ -211,7 +211,7 @@ public sealed class FeedbackDialog : Dialog
         string jsonTemp = System.IO.Path.GetTempFileName();
         // The report is written to its own temp file so it can be added to the archive as a named
         // entry.
-        JsonStore.bqc(jsonTemp, new FeedbackReport
+        JsonStore.WriteFileSafely(jsonTemp, new FeedbackReport
         {
             Email = email.Text,
             Info = userInfo.Text,

@@ -9,7 +9,7 @@ internal static class JsonStore
     /// <summary>
     /// Fills target from the JSON file at path; keys with no matching member are skipped.
     /// </summary>
-    public static void bqd(string path, object target, SerializerOptions options)
+    public static void PopulateFile(string path, object target, SerializerOptions options)
     {
         using (StreamReader stream = new StreamReader(path))
         {
@@ -24,7 +24,7 @@ internal static class JsonStore
     /// Writes value as JSON to path. The text goes to a new file first, which then replaces path,
     /// so a failed write leaves the old file; the old file is kept as backupFile unless that is null.
     /// </summary>
-    public static void bqc(string path, object value, SerializerOptions options, string backupFile)
+    public static void WriteFileSafely(string path, object value, SerializerOptions options, string backupFile)
     {
         string newFile = path + ".write_new";
         try

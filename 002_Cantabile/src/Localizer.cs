@@ -35,7 +35,7 @@ internal static class Localizer
             try
             {
                 var entries = new Dictionary<string, Dictionary<string, object>>();
-                JsonStore.bqd(path, entries, SerializerOptions.None);
+                JsonStore.PopulateFile(path, entries, SerializerOptions.None);
                 foreach (KeyValuePair<string, Dictionary<string, object>> entry in entries)
                 {
                     object translation;
