@@ -798,7 +798,7 @@ public sealed class AppHost : Window, Application.ICloseListener
         return ClientSize.Width < 800;
     }
 
-    public SidePanelView iic()
+    public SidePanelView GetSidePanel()
     {
         return GetWorkspace().GetInspectorPanel();
     }

@@ -758,7 +758,7 @@ public static class SongSaver
 				}
 				if (AppInfo.HasEdition(FeatureFlag.SetLists) && HostController.GetInstance().GetCurrentSetList() != null && !string.IsNullOrEmpty(HostController.GetInstance().GetCurrentSetList().GetFilePath()) && MessageBox.PromptYesNo(string.Format(Localizer.Localize(StringTable2.cca(-1952178207)), Path.GetFileNameWithoutExtension(dialog.FileName), Path.GetFileNameWithoutExtension(HostController.GetInstance().GetCurrentSetList().GetFilePath()))))
 				{
-					AppHost.Shell.iic().GetSetListPanel().GetCommands().AddSongFiles(new string[]
+					AppHost.Shell.GetSidePanel().GetSetListPanel().GetCommands().AddSongFiles(new string[]
 					{
 						dialog.FileName
 					});

@@ -188,7 +188,7 @@ public sealed class SourceFilesDialog : Dialog
         suppressRefresh = true;
         // The guard is set before the set list changes so RefreshInstance, if called during the
         // add, leaves the list alone for the removal below.
-        AppHost.Shell.iic().GetSetListPanel().GetCommands().AddSongFiles(fileList.SelectedItems);
+        AppHost.Shell.GetSidePanel().GetSetListPanel().GetCommands().AddSongFiles(fileList.SelectedItems);
         suppressRefresh = false;
         if (!showAllCheckBox.Checked)
         {
@@ -226,7 +226,7 @@ public sealed class SourceFilesDialog : Dialog
 
     private void ExecuteTargetCommand()
     {
-        ICommandTarget commandTarget = AppHost.Shell.iic().GetSetListPanel().GetCommandTarget(StringTable2.cca(-1952088283));
+        ICommandTarget commandTarget = AppHost.Shell.GetSidePanel().GetSetListPanel().GetCommandTarget(StringTable2.cca(-1952088283));
         // The command runs only when its target reports it enabled, matching the button state set
         // in UpdateTargetCommandButton.
         if (commandTarget.GetCommandState(StringTable2.cca(-1952088283)) == CommandState.Enabled)
@@ -237,7 +237,7 @@ public sealed class SourceFilesDialog : Dialog
 
     private void ExecuteOtherTargetCommand()
     {
-        ICommandTarget commandTarget = AppHost.Shell.iic().GetSetListPanel().GetCommandTarget(StringTable2.cca(-1952082332));
+        ICommandTarget commandTarget = AppHost.Shell.GetSidePanel().GetSetListPanel().GetCommandTarget(StringTable2.cca(-1952082332));
         commandTarget.ExecuteCommand(StringTable2.cca(-1952082332), null);
     }
 
@@ -267,7 +267,7 @@ public sealed class SourceFilesDialog : Dialog
 
     private void UpdateTargetCommandButton()
     {
-        ICommandTarget commandTarget = AppHost.Shell.iic().GetSetListPanel().GetCommandTarget(StringTable2.cca(-1952088283));
+        ICommandTarget commandTarget = AppHost.Shell.GetSidePanel().GetSetListPanel().GetCommandTarget(StringTable2.cca(-1952088283));
         targetCommandButton.Enabled = (commandTarget.GetCommandState(StringTable2.cca(-1952088283)) == CommandState.Enabled);
     }
 
