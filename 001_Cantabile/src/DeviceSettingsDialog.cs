@@ -30,7 +30,7 @@ public sealed class DeviceSettingsDialog : Dialog
 		{
 			// The dialog edits a copy so that Cancel leaves the caller's settings untouched;
 			// changes reach the original only in ApplyChanges.
-			editSettings = Serializer.vip<AudioDriverSetup>(settings); // Make a copy
+			editSettings = Serializer.DeepCopy<AudioDriverSetup>(settings); // Make a copy
 			allDevices = AudioDevice.ListDevices();
 
 			// Make sure all drivers have something 
@@ -206,7 +206,7 @@ public sealed class DeviceSettingsDialog : Dialog
 		editSettings.SubDrivers.RemoveAll((a) => !a.Enabled);
 
 		// Save to the original settings
-		Serializer.viq(originalSettings, editSettings);
+		Serializer.PopulateCopy(originalSettings, editSettings);
 	}
 
 	/// <summary>

@@ -14,7 +14,7 @@ internal sealed class IdentityRestoreAction : ReversibleAction<SetListModel>
     {
         SetName(Localizer.Localize(StringTable2.cca(-1952091962)));
         _item = item;
-        _before = Serializer.vik(item, SerializeOptions.None);
+        _before = Serializer.ToJsonString(item, SerializeOptions.None);
         _edit = edit;
     }
 
@@ -31,21 +31,21 @@ internal sealed class IdentityRestoreAction : ReversibleAction<SetListModel>
         {
             _edit();
             _edit = null;
-            _after = Serializer.vik(_item, SerializeOptions.None);
+            _after = Serializer.ToJsonString(_item, SerializeOptions.None);
             // An edit that changed nothing throws, so no empty undo step is kept.
             if (_after == _before)
                 throw new BridgeException();
         }
         else
         {
-            Serializer.vim(_after, _item, SerializeOptions.None);
+            Serializer.PopulateFromString(_after, _item, SerializeOptions.None);
         }
         model.OnSongUpdated(ItemActionKind.Changed, _item);
     }
 
     public override void Revert(SetListModel model)
     {
-        Serializer.vim(_before, _item, SerializeOptions.None);
+        Serializer.PopulateFromString(_before, _item, SerializeOptions.None);
         model.OnSongUpdated(ItemActionKind.Changed, _item);
     }
 }

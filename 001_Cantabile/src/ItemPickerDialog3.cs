@@ -54,7 +54,7 @@ public sealed class ItemPickerDialog3 : Dialog, RoutingPanel.IRoutingHost
 
 		// Returns a serialized copy of the ports, so edits stay inside the dialog until
 		// ApplyChanges writes them back.
-		return Serializer.vip<List<AudioPort>>(pluginHost.GetAudioPorts());
+		return Serializer.DeepCopy<List<AudioPort>>(pluginHost.GetAudioPorts());
 	}
 	public IChannelCollection CreateGroup(bool isInput)
 	{

@@ -59,7 +59,7 @@ static class Localizer
 			try
 			{
 				if (path != null)
-					_lang = Serializer.vin<Dictionary<string, TranslationEntry>>(path, SerializeOptions.None);
+					_lang = Serializer.ReadFile<Dictionary<string, TranslationEntry>>(path, SerializeOptions.None);
 			}
 			catch (Exception x)
 			{

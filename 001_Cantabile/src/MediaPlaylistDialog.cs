@@ -20,7 +20,7 @@ internal sealed class MediaPlaylistDialog : Dialog
 
         // Round-trips the rack's list through the serializer, giving a working copy so cancelling
         // leaves the rack untouched.
-        List<SongSettings> items = Serializer.vip<List<SongSettings>>(rack.GetFiles());
+        List<SongSettings> items = Serializer.DeepCopy<List<SongSettings>>(rack.GetFiles());
         // Labels are filled in once here; edits later made in the settings dialog do not refresh
         // them.
         items.ForEach(item => item.label = item.GetTrackName());

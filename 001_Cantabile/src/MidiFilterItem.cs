@@ -42,7 +42,7 @@ public abstract class MidiFilterItem : NativeObject, PetaJson.IJsonWriting, IAtt
     /// </summary>
     internal static void RegisterJsonReader()
     {
-        Serializer.viw(typeof(MidiFilterItem), (ctx, json_ctx) =>
+        Serializer.RegisterKeyedReader(typeof(MidiFilterItem), (ctx, json_ctx) =>
         {
             // Any other key returns null so the serializer handles it normally.
             if (json_ctx != StringTable2.cca(-1952073842))

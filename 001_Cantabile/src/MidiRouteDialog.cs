@@ -117,7 +117,7 @@ public sealed partial class MidiRouteDialog : Dialog
             // The snapshot is taken after loading and binding, so undo returns the route to
             // exactly the state the dialog opened on.
             this.undoPending = true;
-            this.savedState = Serializer.vik(this.route, 0);
+            this.savedState = Serializer.ToJsonString(this.route, 0);
         }
     }
     /// <summary>
@@ -449,7 +449,7 @@ public sealed partial class MidiRouteDialog : Dialog
     /// </summary>
     private void RestoreSavedState()
     {
-        Serializer.vim(this.savedState, this.route, 0);
+        Serializer.PopulateFromString(this.savedState, this.route, 0);
         this.savedState = null;
     }
 }

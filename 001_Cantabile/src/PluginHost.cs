@@ -1883,7 +1883,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 
 	PluginState IStateSerializer<PluginState>.ExportState(PluginState state)
 	{
-		var temp = Serializer.vip(state);
+		var temp = Serializer.DeepCopy(state);
 		// Exported states carry the bank bytes inline instead of a cache key. ImportState reverses
 		// this by storing the bytes and keeping only the key.
 		temp.BankBlob = null;
@@ -1893,7 +1893,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 
 	PluginState IStateSerializer<PluginState>.ImportState(PluginState state)
 	{
-		var temp = Serializer.vip(state);
+		var temp = Serializer.DeepCopy(state);
 		temp.BankBlob = blobs.Store(state.BankData2);
 		temp.BankData2=null;
 		return temp;
@@ -2686,7 +2686,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		{
 			PluginId = session.GetWarningText(),
 			BankData = session.GetTitleBlob(),
-			MorphSets = this.morphSets == null ? null : Serializer.vip(morphSets),
+			MorphSets = this.morphSets == null ? null : Serializer.DeepCopy(morphSets),
 		};
 	}
 
@@ -2698,7 +2698,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			throw new InvalidOperationException(StringTable2.cca(-1952159983)); // Different plugin
 
 		// Load back in the state
-		morphSets = config.MorphSets == null ? null : Serializer.vip(config.MorphSets);
+		morphSets = config.MorphSets == null ? null : Serializer.DeepCopy(config.MorphSets);
 		// Tracking is suppressed while the bank loads, so the loaded levels do not overwrite the
 		// restored morph points.
 		suppressMorphTracking = true;
@@ -2734,7 +2734,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		morphSets.TryGetValue(SelectedProgram, out m);
 		if (m != null)
 		{
-			m = Serializer.vip(m);
+			m = Serializer.DeepCopy(m);
 			// The stored copy has no program number. ApplyProgramSnapshot reassigns it to whatever
 			// program is current at that time.
 			m.ProgramNumber = -1;
@@ -2758,7 +2758,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		// Update/Remove the current morph config
 		if (config.MorphSet != null)
 		{
-			var mset = Serializer.vip(config.MorphSet);
+			var mset = Serializer.DeepCopy(config.MorphSet);
 			// The morph set is attached to the session's current program, not to the program it
 			// was captured from.
 			mset.ProgramNumber = session.GetOffset();

@@ -59,7 +59,7 @@ internal sealed class PluginHost2 : IDisposable {
         try {
             helper.AttachWithSuffix(script);
             string data = helper.ReadResult();
-            result = Serializer.vil<ScanResult>(data, SerializeOptions.None);
+            result = Serializer.ReadFromString<ScanResult>(data, SerializeOptions.None);
         } catch(Exception ex) {
             helper.Close();
             if (reset)

@@ -2422,7 +2422,7 @@ internal sealed class RackBundleImporter
 						}
 						hostState.SelectedState = scene.GetName();
 						stateManager.__n1c9d314cd89549995e3d63cf(scene.GetId(), hostState);
-						host.EmbeddedRack.GetStates().AddItem(Serializer.vip(scene));
+						host.EmbeddedRack.GetStates().AddItem(Serializer.DeepCopy(scene));
 					}
 				}
 				finally

@@ -1249,7 +1249,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             // Clone patch state
             if (other.ExportedState != null)
             {
-                result.ExportedState = Serializer.vip<ValueSource>(other.ExportedState);
+                result.ExportedState = Serializer.DeepCopy<ValueSource>(other.ExportedState);
             }
             else
                 result.ExportedState = null;

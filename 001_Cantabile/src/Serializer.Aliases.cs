@@ -10,7 +10,6 @@ internal static partial class Serializer
     // Files
     public static T Load<T>(string file, SerializeOptions options) => ReadFile<T>(file, options);
     public static T LoadFromFile<T>(string file, SerializeOptions options) => ReadFile<T>(file, options);
-    public static T vin<T>(string file, SerializeOptions options) => ReadFile<T>(file, options);
     public static void Load(string file, object instance, SerializeOptions options) => PopulateFile(file, instance, options);
     public static void LoadInto(string file, object instance, SerializeOptions options) => PopulateFile(file, instance, options);
     public static void Reload(string file, object instance, SerializeOptions options) => PopulateFile(file, instance, options);
@@ -22,21 +21,16 @@ internal static partial class Serializer
     // Strings
     public static string Serialize(object val, SerializeOptions options) => ToJsonString(val, options);
     public static string SaveToString(object val, SerializeOptions options) => ToJsonString(val, options);
-    public static string vik(object val, SerializeOptions options) => ToJsonString(val, options);
     public static T Deserialize<T>(string json, SerializeOptions options) => ReadFromString<T>(json, options);
     public static T LoadFromString<T>(string json, SerializeOptions options) => ReadFromString<T>(json, options);
-    public static T vil<T>(string json, SerializeOptions options) => ReadFromString<T>(json, options);
     public static object Deserialize(string json, Type type, SerializeOptions options) => ReadFromString(json, type, options);
     public static void Deserialize(string json, object instance, SerializeOptions options) => PopulateFromString(json, instance, options);
-    public static void vim(string json, object instance, SerializeOptions options) => PopulateFromString(json, instance, options);
 
     // Copies through JSON
     public static T Clone<T>(T instance) => DeepCopy(instance);
     public static T DeepClone<T>(T instance) => DeepCopy(instance);
-    public static T vip<T>(T instance) => DeepCopy(instance);
     public static T Convert<T>(object val) => CloneAs<T>(val);
     public static void Populate(object instance, object val) => PopulateCopy(instance, val);
-    public static void viq(object instance, object val) => PopulateCopy(instance, val);
 
     // Checks that a value can be written (throws when it cannot)
     public static void Prepare(object val, SerializeOptions options) => ToJsonString(val, options);
@@ -46,7 +40,6 @@ internal static partial class Serializer
     public static void RegisterTypeFactory(Type type, Func<IJsonReader, string, object> fn) => RegisterKeyedReader(type, fn);
     public static void RegisterClassFactory(Type type, Func<IJsonReader, string, object> fn) => RegisterKeyedReader(type, fn);
     public static void RegisterCustomReader(Type type, Func<IJsonReader, string, object> fn) => RegisterKeyedReader(type, fn);
-    public static void viw(Type type, Func<IJsonReader, string, object> fn) => RegisterKeyedReader(type, fn);
     public static void RegisterFactory<T>(Func<object, T> fn) => RegisterReader(fn);
 
     // Settings dictionaries and backups

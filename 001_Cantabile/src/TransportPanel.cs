@@ -593,7 +593,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 	[CommandAttribute("edit.preset")]
 	private void EditPreset ()
 	{
-		SongSettings settings = Serializer.vip<SongSettings>(this.player.CurrentFile());
+		SongSettings settings = Serializer.DeepCopy<SongSettings>(this.player.CurrentFile());
 		RecorderSettingsDialog dialog = new RecorderSettingsDialog(this.player, settings);
 		// The rack's file is replaced only when the dialog is confirmed. If it is cancelled, the
 		// player is left as it was.
