@@ -4,7 +4,7 @@ using System;
 
 public sealed class NoteModifierEditor : MappingEditorBase
 {
-    private NoteToControllerItem bst;
+    private NoteToControllerItem filter;
     private MidiChannelBar channel;
     private ComboBox<NoteToControllerItem.NoteMode> mode;
     private ControllerNumberBox modifierController;
@@ -22,7 +22,7 @@ public sealed class NoteModifierEditor : MappingEditorBase
     {
         // The filter passed in must be a NoteToControllerItem, or this cast throws at
         // construction.
-        bst = (NoteToControllerItem)c;
+        filter = (NoteToControllerItem)c;
     }
 
     public override View BuildView()
@@ -106,15 +106,15 @@ public sealed class NoteModifierEditor : MappingEditorBase
 
     protected override void LoadFromModel()
     {
-        channel.ChannelMask = bst.ChannelMask;
-        mode.SelectedItem = bst.Mode;
-        modifierController.DisplayValue(bst.ModifierController);
-        noteMin.DisplayValue(bst.NoteMin);
-        noteMax.DisplayValue(bst.NoteMax);
-        minValue.DisplayValue(bst.MinValue);
-        maxValue.DisplayValue(bst.MaxValue);
-        targetChannel.SelectedItem = bst.TargetChannel;
-        targetController.DisplayValue(bst.TargetController);
+        channel.ChannelMask = filter.ChannelMask;
+        mode.SelectedItem = filter.Mode;
+        modifierController.DisplayValue(filter.ModifierController);
+        noteMin.DisplayValue(filter.NoteMin);
+        noteMax.DisplayValue(filter.NoteMax);
+        minValue.DisplayValue(filter.MinValue);
+        maxValue.DisplayValue(filter.MaxValue);
+        targetChannel.SelectedItem = filter.TargetChannel;
+        targetController.DisplayValue(filter.TargetController);
 
         // Setting SelectedItem above may or may not raise SelectionChanged, so the labels are
         // refreshed here from the loaded mode either way.
@@ -123,15 +123,15 @@ public sealed class NoteModifierEditor : MappingEditorBase
 
     protected override void SaveToModel()
     {
-        bst.ChannelMask = channel.ChannelMask;
-        bst.Mode = mode.SelectedItem;
-        bst.ModifierController = modifierController.ParseValue();
-        bst.NoteMin = noteMin.ParseValue();
-        bst.NoteMax = noteMax.ParseValue();
-        bst.MinValue = minValue.ParseValue();
-        bst.MaxValue = maxValue.ParseValue();
-        bst.TargetChannel = targetChannel.SelectedItem;
-        bst.TargetController = targetController.ParseValue();
+        filter.ChannelMask = channel.ChannelMask;
+        filter.Mode = mode.SelectedItem;
+        filter.ModifierController = modifierController.ParseValue();
+        filter.NoteMin = noteMin.ParseValue();
+        filter.NoteMax = noteMax.ParseValue();
+        filter.MinValue = minValue.ParseValue();
+        filter.MaxValue = maxValue.ParseValue();
+        filter.TargetChannel = targetChannel.SelectedItem;
+        filter.TargetController = targetController.ParseValue();
     }
 
     /// <summary>
