@@ -9,10 +9,10 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential)]
 public struct RawEvent
 {
-    public EventKind eus;
-    public ulong eut;
-    public IntPtr euu;
-    public IntPtr euv;
+    public EventKind Kind;
+    public ulong Ticks;
+    public IntPtr Value;
+    public IntPtr Name;
 }
 
 /// <summary>

@@ -308,17 +308,17 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
     {
         for (; count > 0; p++, count--)
         {
-            switch (p->eus)
+            switch (p->Kind)
             {
                 case EventKind.Context:
-                    _currentTracker = GetTracker(p->euu);
+                    _currentTracker = GetTracker(p->Value);
                     continue;
 
                 case EventKind.Depth:
                     {
                         if (_currentSample == null)
                             continue;
-                        int depth = p->euu.ToInt32();
+                        int depth = p->Value.ToInt32();
                         if (depth > _currentSample.maxDepth)
                             _currentSample.maxDepth = depth;
                     }
@@ -330,11 +330,11 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
             if (_currentTracker == null)
                 continue;
 
-            switch (p->eus)
+            switch (p->Kind)
             {
                 case EventKind.CycleStart:
                     {
-                        uint time = (uint)p->euu.ToInt64();
+                        uint time = (uint)p->Value.ToInt64();
                         uint now = AudioEngine.SystemTimeMS();
                         // A new sample opens on the first cycle and whenever more than 1000 ms of
                         // native time has passed since this one began. The uint subtraction still
@@ -345,14 +345,14 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
                             {
                                 // Ticks are truncated to uint, so a sample longer than 2^32 ticks
                                 // wraps around.
-                                _currentSample.totalTicks = (uint)(p->eut - _sampleStartTicks);
+                                _currentSample.totalTicks = (uint)(p->Ticks - _sampleStartTicks);
                                 _currentSample.SortAndFinish();
                                 // Statistics go to the UI thread through the captured context, and
                                 // the finished record is no longer touched here after this post.
                                 _synchronizationContext.Post(OnSampleCompleted, _currentSample);
                             }
 
-                            _sampleStartTicks = p->eut;
+                            _sampleStartTicks = p->Ticks;
                             _sampleStartTime = time;
                             _currentSample = new SampleRecord()
                             {
@@ -380,7 +380,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
                             _nodes.Clear();
                         }
 
-                        _cycleStartTicks = p->eut;
+                        _cycleStartTicks = p->Ticks;
                         // Trackers that survive across samples are pointed at the new sample,
                         // while their open frames stay on their own stacks.
                         foreach (var tracker in _trackers.Values)
@@ -391,7 +391,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
                 case EventKind.CycleEnd:
                     if (_currentSample == null)
                         break;
-                    _currentSample.AddSample((uint)(p->eut - _cycleStartTicks));
+                    _currentSample.AddSample((uint)(p->Ticks - _cycleStartTicks));
                     break;
 
                 case EventKind.BeginScope:
@@ -511,8 +511,8 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
             _stack.Push(_current);
             _current = new Frame()
             {
-                startTime = e->eut,
-                node = _profiler.GetNode(e->euu),
+                startTime = e->Ticks,
+                node = _profiler.GetNode(e->Value),
                 isMarker = false,
                 isScope = true,
                 childIndex = 0
@@ -530,7 +530,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
             // is left open.
             if (!_current.isScope)
                 return;
-            _current.node.AddSample((uint)(e->eut - _current.startTime));
+            _current.node.AddSample((uint)(e->Ticks - _current.startTime));
             _current = _stack.Pop();
         }
 
@@ -539,7 +539,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
             if (_current == null)
                 return;
 
-            string name = GetString(e->euv);
+            string name = GetString(e->Name);
             CallNode child = null;
             if (_current.node.Children == null)
             {
@@ -573,7 +573,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
             _current = new Frame()
             {
                 node = child,
-                startTime = e->eut,
+                startTime = e->Ticks,
                 isScope = false,
                 isMarker = false,
                 childIndex = 0
@@ -589,7 +589,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
             // A named leave stops at a scope frame so it never pops past its enclosing scope.
             if (_current.isScope || _current.isMarker)
                 return;
-            _current.node.AddSample((uint)(e->eut - _current.startTime));
+            _current.node.AddSample((uint)(e->Ticks - _current.startTime));
             _current = _stack.Pop();
         }
 
@@ -607,7 +607,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
 
         private unsafe void PopFrame(RawEvent* e)
         {
-            _current.node.AddSample((uint)(e->eut - _current.startTime));
+            _current.node.AddSample((uint)(e->Ticks - _current.startTime));
             _current = _stack.Pop();
         }
 
