@@ -236,15 +236,15 @@ public sealed class HostTransport : AttachableObject, ITransportHost
 		int high=entries.Length-1;
 		// Entries are assumed sorted by start tick; a tick at or past the last entry's start
 		// belongs to the last entry.
-		if (ticks>=entries[high].qrc) return high;
+		if (ticks>=entries[high].startTick) return high;
 		if (ticks < 0) return 0;
-		// Binary search keeps entries[low].qrc <= ticks < entries[high].qrc, so the result is the
+		// Binary search keeps entries[low].startTick <= ticks < entries[high].startTick, so the result is the
 		// last entry starting at or before ticks. Example: starts {0, 1920, 3840}, ticks 2500
 		// gives index 1.
 		while (high-low>1)
 		{
 			int mid=(low+high)/2;
-			long time=entries[mid].qrc;
+			long time=entries[mid].startTick;
 			if (time == ticks) return mid;
 			if (ticks<time)
 				high = mid;
@@ -259,7 +259,7 @@ public sealed class HostTransport : AttachableObject, ITransportHost
 		{
 			// Computed once and cached; -1 marks "not yet computed". Min throws on an empty entry
 			// list.
-			m_minSpan = GetEntries().Min(entry=>entry.qrf*entry.qrd);
+			m_minSpan = GetEntries().Min(entry=>entry.beatsPerBar*entry.ticksPerBeat);
 		}
 		return m_minSpan;
 	}
