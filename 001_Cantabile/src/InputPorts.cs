@@ -212,10 +212,10 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     public void SetInputGain(float value)
     {
         // The stored gain is updated first so deployment_SetInputGain reads the new value. The
-        // live routing is updated only when keg() is true; otherwise the value takes effect at the
+        // live routing is updated only when IsActive() is true; otherwise the value takes effect at the
         // next RebuildBindings.
         _inputGain = value;
-        if (keg())
+        if (IsActive())
             deployment_SetInputGain();
         __n2590983462f004c3de489d99();
         // Flag 1 matches the gain bit used in LoadState, MergeStates and the state option list.

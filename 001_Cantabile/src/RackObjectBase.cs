@@ -81,7 +81,6 @@ public abstract class RackObjectBase : RoutableObject
     #region Bindings
 
     public bool IsActive() => _active;
-    public bool keg() => _active;
 
     public override void Enable()
     {
