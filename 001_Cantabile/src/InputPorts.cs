@@ -405,7 +405,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     #region IHaveDefaultObjectName
     public string __n4b52f7df25d4610ce5a07d19()
     {
-        return string.Format(StringTable2.cca(-1952163064), kdf);
+        return string.Format(StringTable2.cca(-1952163064), UniqueId);
     }
     #endregion
 

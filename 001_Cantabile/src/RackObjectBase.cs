@@ -36,8 +36,6 @@ public abstract class RackObjectBase : RoutableObject
     public MetronomeSettings GetPortNamesRack() => GetHostInfo();
     public MetronomeSettings kej() => GetHostInfo();
 
-    protected int kdf => UniqueId;
-
     // Text shown as the object's state title
     protected string StateSummary => ReadName();
 
