@@ -987,7 +987,6 @@ public sealed class AppHost : Window, Application.ICloseListener
 
     public List<string> GetRecentFiles() => _recentSetLists;
 
-    public IEnumerable<string> ihv() => _recentSongs;
 
     /// <summary>
     /// A path in the form used to compare known files: full and without a trailing separator.

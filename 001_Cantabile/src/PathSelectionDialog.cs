@@ -140,7 +140,7 @@ public sealed class PathSelectionDialog : Dialog
         foreach (var i in _mod.GetPlaylistItems())
             yield return i.GetSongFile();
 
-        foreach (var i in AppHost.Shell.ihv())
+        foreach (var i in AppHost.Shell.GetRecentSongs())
             yield return i;
 
         // Then the known paths
