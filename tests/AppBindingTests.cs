@@ -553,7 +553,7 @@ public class AppBindingTests
 	{
 		Ui.Run(() =>
 		{
-			var flash = AppStart.Shell().igh;
+			var flash = AppStart.Shell().TempoFlash;
 			var host = AppStart.Host;
 			host.NewSong();
 			bool was = flash.GetFlashingEnabled();

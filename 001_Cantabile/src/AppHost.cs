@@ -820,8 +820,6 @@ public sealed class AppHost : Window, Application.ICloseListener
 
     public TempoFlashController TempoFlash => _tempoFlash;
 
-    public TempoFlashController igh => _tempoFlash;
-
     /// <summary>
     /// With hide false the trace console is shown or hidden in turn; with hide true it is
     /// closed if open.

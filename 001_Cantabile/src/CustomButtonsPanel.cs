@@ -257,7 +257,7 @@ public sealed class CustomButtonsPanel : Splitter
         buttonsSplitter.SubViews.Add(new View() { Width = -1 });
         HostController.GetInstance().RegisterPersistedObject(Messages.CustomButtonsPersistKey, this);
 
-        tickManager = AppHost.Shell.igh;
+        tickManager = AppHost.Shell.TempoFlash;
         // The flash controller calls back on every state change so the tap button background
         // follows the beat.
         tickManager.AddStateChanged(OnUpdateTickLabel);
