@@ -985,11 +985,10 @@ public sealed class AppHost : Window, Application.ICloseListener
 
     public List<string> GetRecentFiles() => _recentSetLists;
 
-
     /// <summary>
     /// A path in the form used to compare known files: full and without a trailing separator.
     /// </summary>
-    public static string ihk(string path)
+    public static string NormalizePath(string path)
     {
         return string.IsNullOrEmpty(path) ? path : Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
     }

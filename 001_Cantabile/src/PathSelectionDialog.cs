@@ -60,9 +60,9 @@ public sealed class PathSelectionDialog : Dialog
                                         if (!dlg.PromptOpen())
                                             return;
 
-                                        // The chosen path is normalised through AppHost.ihk before
+                                        // The chosen path is normalised through AppHost.NormalizePath before
                                         // it is compared with the cache's known paths.
-                                        string showName = AppHost.ihk(dlg.FileName);
+                                        string showName = AppHost.NormalizePath(dlg.FileName);
                                         // Loading the file into the cache is what registers it as
                                         // a known path; a file the cache did not take in is
                                         // silently ignored by the check below.
