@@ -383,7 +383,7 @@ public sealed class AppHost : Window, Application.ICloseListener
         SetThreadExecutionState(flags);
     }
 
-    public MidiOutputSettings igg => _midiOutput;
+    public MidiOutputSettings MidiOutput => _midiOutput;
 
     /// <summary>
     /// True when the display settings differ from those the program started with, which only a

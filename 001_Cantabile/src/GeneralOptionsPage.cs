@@ -205,7 +205,7 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 	/// </summary>
 	public override View CreateLayout() {
 		AppHost shell = AppHost.Shell;
-		AppHost.MidiOutputSettings midi = shell.igg;
+		AppHost.MidiOutputSettings midi = shell.MidiOutput;
 		MetronomeSettings metronome = HostController.GetInstance().GetAudioEngine();
 		Func<string, View, View> row = (name, control) => LabelledRow(Localizer.Localize("#GeneralOptions_" + name), control);
 		Func<string, bool, CheckBox> check = (name, value) => new CheckBox(Localizer.Localize("#GeneralOptions_" + name)) { Checked = value };
@@ -269,7 +269,7 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 			}
 			AppHost.Shell.iha(true);
 		}
-		AppHost.MidiOutputSettings settings = AppHost.Shell.igg;
+		AppHost.MidiOutputSettings settings = AppHost.Shell.MidiOutput;
 		settings.BaseProgramNumber = ((ListControl<int>)baseProgramNumberComboBox).SelectedItem;
 		settings.ProgramNumberFormat = ((ListControl<ProgramNumberFormat>)programNumberFormatComboBox).SelectedItem;
 		settings.RpnFormat = ((ListControl<RpnFormat>)rpnFormatComboBox).SelectedItem;
