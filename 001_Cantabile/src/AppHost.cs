@@ -389,7 +389,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// True when the display settings differ from those the program started with, which only a
     /// restart applies.
     /// </summary>
-    public bool igz()
+    public bool HaveDisplaySettingsChanged()
     {
         return DpiMode != SystemMetrics.DpiMode || MainWindowScale != SystemMetrics.CompositedScale || FormsScale != SystemMetrics.FormsScale;
     }
