@@ -203,7 +203,7 @@ public sealed class AppHost : Window, Application.ICloseListener
         // Loaded settings go to the views, the formatters and the power settings, and the tools
         // marked to run at start are run.
         _layout.SaveTo(this);
-        _midiOutput.iqv();
+        _midiOutput.ApplyToFormatters();
         ShortcutKeys.UpdateMenu(Menu, false);
         UpdateExecutionState();
         foreach (var tool in ExternalTools.Where(x => x.RunOnStartup).ToList())
@@ -1165,7 +1165,7 @@ public sealed class AppHost : Window, Application.ICloseListener
         /// <summary>
         /// Applies the settings to the formatters; true when that changed how values are shown.
         /// </summary>
-        public bool iqv()
+        public bool ApplyToFormatters()
         {
             bool changed = ProgramNumberConverter.ProgramNumberOffset != BaseProgramNumber
                 || ProgramNumberConverter.NumberFormat != ProgramNumberFormat

@@ -275,9 +275,9 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 		settings.RpnFormat = ((ListControl<RpnFormat>)rpnFormatComboBox).SelectedItem;
 		settings.OctaveOffset = ((ListControl<int>)octaveOffsetComboBox).SelectedItem;
 		AppHost shell = AppHost.Shell;
-		// Because | does not short-circuit, HaveDisplaySettingsChanged() and iqv() both always run before iha receives
+		// Because | does not short-circuit, HaveDisplaySettingsChanged() and ApplyToFormatters() both always run before iha receives
 		// the combined flag.
-		shell.iha(shell.HaveDisplaySettingsChanged() | settings.iqv());
+		shell.iha(shell.HaveDisplaySettingsChanged() | settings.ApplyToFormatters());
 		MetronomeSettings metronome = HostController.GetInstance().GetAudioEngine();
 		metronome.MetronomeSoundsKind = ((ListControl<MetronomeSoundsKind>)metronomeSoundsComboBox).SelectedItem;
 		metronome.MetronomeBeatSound = ((TextBase)beatSoundTextField).Text;
