@@ -397,11 +397,6 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// <summary>
     /// Records that a changed setting needs a restart (false leaves the state as it is).
     /// </summary>
-    public void iha(bool restartRequired)
-    {
-        NotifyRestartRequired(restartRequired);
-    }
-
     public void NotifyRestartRequired(bool restartRequired)
     {
         if (restartRequired)

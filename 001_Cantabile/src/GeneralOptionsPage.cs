@@ -244,7 +244,7 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 	}
 
 	public override void ApplyChanges() {
-		// The old mode is captured first so that iha(true) runs only when the mode actually
+		// The old mode is captured first so that NotifyRestartRequired(true) runs only when the mode actually
 		// changes.
 		DpiMode dpiMode = AppHost.Shell.DpiMode;
 		// When scaling is unchecked it is disabled whatever the per-screen box says.
@@ -256,7 +256,7 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 			AppHost.Shell.DpiMode = DpiMode.Process;
 		}
 		if (dpiMode != AppHost.Shell.DpiMode) {
-			AppHost.Shell.iha(true);
+			AppHost.Shell.NotifyRestartRequired(true);
 		}
 		AppHost.Shell.EnableOpenGLRendering = openGLRenderingCheckBox.Checked;
 		// A null theme selection never counts as a change and never replaces the current theme.
@@ -267,7 +267,7 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 			if (((ListControl<string>)themeComboBox).SelectedItem != null) {
 				AppHost.Shell.Theme = ((ListControl<string>)themeComboBox).SelectedItem;
 			}
-			AppHost.Shell.iha(true);
+			AppHost.Shell.NotifyRestartRequired(true);
 		}
 		AppHost.MidiOutputSettings settings = AppHost.Shell.MidiOutput;
 		settings.BaseProgramNumber = ((ListControl<int>)baseProgramNumberComboBox).SelectedItem;
@@ -275,9 +275,9 @@ internal sealed class GeneralOptionsPage : OptionsPage {
 		settings.RpnFormat = ((ListControl<RpnFormat>)rpnFormatComboBox).SelectedItem;
 		settings.OctaveOffset = ((ListControl<int>)octaveOffsetComboBox).SelectedItem;
 		AppHost shell = AppHost.Shell;
-		// Because | does not short-circuit, HaveDisplaySettingsChanged() and ApplyToFormatters() both always run before iha receives
+		// Because | does not short-circuit, HaveDisplaySettingsChanged() and ApplyToFormatters() both always run before NotifyRestartRequired receives
 		// the combined flag.
-		shell.iha(shell.HaveDisplaySettingsChanged() | settings.ApplyToFormatters());
+		shell.NotifyRestartRequired(shell.HaveDisplaySettingsChanged() | settings.ApplyToFormatters());
 		MetronomeSettings metronome = HostController.GetInstance().GetAudioEngine();
 		metronome.MetronomeSoundsKind = ((ListControl<MetronomeSoundsKind>)metronomeSoundsComboBox).SelectedItem;
 		metronome.MetronomeBeatSound = ((TextBase)beatSoundTextField).Text;
