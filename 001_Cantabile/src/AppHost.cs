@@ -214,7 +214,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// Registers an action run just before the settings are saved, to store state held elsewhere
     /// (such as a tool window's placement).
     /// </summary>
-    public void ijx(Action beforeSave)
+    public void RegisterBeforeSave(Action beforeSave)
     {
         _beforeSave.Add(beforeSave);
     }
@@ -845,7 +845,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     public void ShowUpdateStatus()
     {
         if (UpdateService.Instance.IsUpdateAvailable())
-            ikc();
+            ShowUpdateDialog();
         else
             MessageBox.Information(Localizer.Localize("#NoUpdateAvailable"));
     }
@@ -853,7 +853,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// <summary>
     /// The transport bar's update button: shows the update dialog.
     /// </summary>
-    public void ikc()
+    public void ShowUpdateDialog()
     {
         new UpdateDialog(UpdateService.Instance) { Owner = this }.DoModal();
     }
@@ -861,7 +861,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// <summary>
     /// The transport bar's news button: opens the latest blog post and marks it read.
     /// </summary>
-    public void ikb()
+    public void OpenLatestBlogPost()
     {
         Platform.OpenURL(UpdateService.Instance.GetMostRecentBlogUrl());
         UpdateService.Instance.AcknowledgeBlogUrl();
@@ -896,7 +896,7 @@ public sealed class AppHost : Window, Application.ICloseListener
     /// <summary>
     /// The progress dialog of a running load, or null.
     /// </summary>
-    public static void iom(ProgressDialog dialog)
+    public static void SetBusyDialog(ProgressDialog dialog)
     {
         s_busyDialog = dialog;
     }

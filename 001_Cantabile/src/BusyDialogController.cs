@@ -27,7 +27,7 @@ public sealed class BusyDialogController : ILoadProgress
             // Nulling the dialog lets the next PumpDialog open a new one, and makes a repeated
             // EndDialog call do nothing.
             dialog = null;
-            AppHost.iom(null);
+            AppHost.SetBusyDialog(null);
             Application.EndModalSession(); // End modal session
         }
     }
@@ -43,7 +43,7 @@ public sealed class BusyDialogController : ILoadProgress
             {
                 dialog = new ProgressDialog();
                 Application.StartModalSession(dialog);
-                AppHost.iom(dialog);
+                AppHost.SetBusyDialog(dialog);
             }
         }
 

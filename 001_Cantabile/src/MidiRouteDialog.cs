@@ -256,7 +256,7 @@ public sealed partial class MidiRouteDialog : Dialog
             // Switching songs hides the dialog; hiding ends in OnDidDisappear, which detaches the
             // route.
             HostController.GetInstance().AddDocumentSwitchedHandler(song => instance.Hide());
-            AppHost.Shell.ijx(() => AppHost.Shell.MidiRouteSettingsDialogPlacement = instance.Placement);
+            AppHost.Shell.RegisterBeforeSave(() => AppHost.Shell.MidiRouteSettingsDialogPlacement = instance.Placement);
         }
         else
         {

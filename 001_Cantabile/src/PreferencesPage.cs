@@ -278,7 +278,7 @@ public sealed class TransposeDialog : Dialog
             _instance.Owner = AppHost.Shell;
             _instance.Placement = AppHost.Shell.TransposeDialogPlacement;
             // Stores the dialog's placement back into the shell through this callback.
-            AppHost.Shell.ijx(() =>
+            AppHost.Shell.RegisterBeforeSave(() =>
             {
                 AppHost.Shell.TransposeDialogPlacement = _instance.Placement;
             });

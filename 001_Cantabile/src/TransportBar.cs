@@ -93,7 +93,7 @@ class TransportBar : View, IRowSource
         {
             Image = new ImageDrawable(StringTable2.cca(-1952176746), Gravity.Center),
             Visible = UpdateService.Instance.IsUpdateAvailable(),
-            Click = () => { AppHost.Shell.ikc(); },
+            Click = () => { AppHost.Shell.ShowUpdateDialog(); },
             AccessibilityText = Localizer.Localize(StringTable2.cca(-1952176727)),
             TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952089261)), Localizer.Localize(StringTable2.cca(-1952175544))),
         });
@@ -102,7 +102,7 @@ class TransportBar : View, IRowSource
         {
             Image = new ImageDrawable(StringTable2.cca(-1952175611), Gravity.Center),
             Visible = UpdateService.Instance.IsUpdateAvailable(),
-            Click = () => { AppHost.Shell.ikb(); },
+            Click = () => { AppHost.Shell.OpenLatestBlogPost(); },
             AccessibilityText = Localizer.Localize(StringTable2.cca(-1952175394)),
             TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952175364)), Localizer.Localize(StringTable2.cca(-1952175384))),
         });
