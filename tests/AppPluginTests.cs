@@ -162,7 +162,7 @@ public class AppPluginTests : IDisposable
 			row.AllSubViews(false).OfType<ValueSlider>().Single().ValueChanged(0.25);
 			Assert.Equal(3, session.GetOffset());
 			Assert.Equal(0.25f, session.GetLevel(2));
-			Assert.Equal(0.75f, session.xgq(0)[2]);
+			Assert.Equal(0.75f, session.GetProgramParameters(0)[2]);
 			Ui.PumpFor(0.2);
 
 			// Program file: export, change, import.
@@ -179,7 +179,7 @@ public class AppPluginTests : IDisposable
 			session.SetLevel(2, 0.1f, true);
 			plugin.ApplyMorphSnapshot(Serializer.Load<PluginHost.BankSnapshot>(bankFile, SerializeOptions.None));
 			Assert.Equal(0.75f, session.GetLevel(2));
-			Assert.Equal(0.25f, session.xgq(3)[2]);
+			Assert.Equal(0.25f, session.GetProgramParameters(3)[2]);
 		}
 		finally
 		{

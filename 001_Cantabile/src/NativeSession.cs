@@ -270,7 +270,7 @@ public sealed class NativeSession : AttachableObject, AudioNode, ILabelSource
     /// The parameter values of a program: the plugin is switched to it for the read and then back
     /// to the current program.
     /// </summary>
-    public unsafe float[] xgq(int program)
+    public unsafe float[] GetProgramParameters(int program)
     {
         int current = GetOffset();
         if (program != current)

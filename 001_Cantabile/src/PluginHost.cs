@@ -2546,7 +2546,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		}
 
 		// Get the parameter settings for the preset we're switching to
-		var values=session.xgq(program);
+		var values=session.GetProgramParameters(program);
 
 		// Store the values as the morph start or end point
 		for (int i=0; i<session.GetLevelCount(); i++)
