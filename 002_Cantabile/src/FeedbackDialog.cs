@@ -180,10 +180,10 @@ public sealed class FeedbackDialog : Dialog
     {
         try
         {
-            int id = zip.ra(name, true);
+            int id = zip.FindEntry(name, true);
             if (id >= 0)
             {
-                using (var stream = zip.ra((long)id))
+                using (var stream = zip.GetInputStream((long)id))
                 {
                     using (var r = new StreamReader(stream))
                     {
@@ -225,10 +225,10 @@ public sealed class FeedbackDialog : Dialog
         ZipArchive zip = new ZipArchive(this._message);
         // The archive is finished before the temp file is deleted and before the upload, which
         // reads _message from disk.
-        zip.cgx();
-        zip.ra(jsonTemp, ResourceStrings.byg(-1339224022));
-        zip.cha();
-        zip.cgj();
+        zip.BeginUpdate();
+        zip.Add(jsonTemp, ResourceStrings.byg(-1339224022));
+        zip.CommitUpdate();
+        zip.Close();
 
         // Delete the temp file
         try

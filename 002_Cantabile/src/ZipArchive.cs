@@ -3,8 +3,8 @@ using System.IO;
 using System.IO.Compression;
 
 /// <summary>
-/// A zip file on disk, read through System.IO.Compression. Entries are added between cgx
-/// (begin update) and cha (commit), which rewrites the file.
+/// A zip file on disk, read through System.IO.Compression. Entries are added between BeginUpdate
+/// (begin update) and CommitUpdate (commit), which rewrites the file.
 /// </summary>
 internal sealed class ZipArchive
 {
@@ -22,9 +22,9 @@ internal sealed class ZipArchive
 	}
 
 	/// <summary>
-	/// Begins an update: entries may be added until cha commits them.
+	/// Begins an update: entries may be added until CommitUpdate commits them.
 	/// </summary>
-	public void cgx()
+	public void BeginUpdate()
 	{
 		if (m_Updating)
 			return;
@@ -36,7 +36,7 @@ internal sealed class ZipArchive
 	/// <summary>
 	/// Adds the file at fileName as entryName, replacing an entry of that name.
 	/// </summary>
-	public void ra(string fileName, string entryName)
+	public void Add(string fileName, string entryName)
 	{
 		if (!m_Updating)
 			throw new InvalidOperationException("Entries can only be added during an update");
@@ -49,7 +49,7 @@ internal sealed class ZipArchive
 	/// <summary>
 	/// Commits the update, writing the file, and reopens it for reading.
 	/// </summary>
-	public void cha()
+	public void CommitUpdate()
 	{
 		if (!m_Updating)
 			return;
@@ -61,7 +61,7 @@ internal sealed class ZipArchive
 	/// <summary>
 	/// Index of the entry called name, or -1.
 	/// </summary>
-	public int ra(string name, bool ignoreCase)
+	public int FindEntry(string name, bool ignoreCase)
 	{
 		StringComparison comparison = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 		for (int i = 0; i < m_Archive.Entries.Count; i++)
@@ -75,7 +75,7 @@ internal sealed class ZipArchive
 	/// <summary>
 	/// Opens the entry at index for reading its uncompressed contents.
 	/// </summary>
-	public Stream ra(long index)
+	public Stream GetInputStream(long index)
 	{
 		return m_Archive.Entries[checked((int)index)].Open();
 	}
@@ -83,7 +83,7 @@ internal sealed class ZipArchive
 	/// <summary>
 	/// Closes the file. An update still open is written, as System.IO.Compression does on close.
 	/// </summary>
-	public void cgj()
+	public void Close()
 	{
 		if (m_Archive == null)
 			return;
