@@ -63,7 +63,6 @@ public sealed class ItemList
 
     // Order in which the racks' bindings see MIDI (the background rack is highest)
     public void SetPriority(int priority) => _priority = priority;
-    public void ygj(int priority) => SetPriority(priority);
 
     public void SetModified(bool modified) => _document?.MarkModified(modified, ModifySource.BindingContext);
     public void RequestSave(bool modified) => SetModified(modified);

@@ -378,7 +378,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
             _displayOrder = value;
             if (_embeddedRack != null)
             {
-                _embeddedRack.GetMidiAssignments().ygj(value);
+                _embeddedRack.GetMidiAssignments().SetPriority(value);
             }
         }
     }
@@ -429,7 +429,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
     {
         // The display order is passed to the rack's MIDI assignments before pins are built;
         // SetDisplayOrder keeps this in sync later.
-        _embeddedRack.GetMidiAssignments().ygj(_displayOrder);
+        _embeddedRack.GetMidiAssignments().SetPriority(_displayOrder);
         // Pins are rebuilt now and again each time the rack reports it has loaded, so ports added
         // by a later load also get bindings.
         _embeddedRack.AddLoadedHandler(RebuildPins);
