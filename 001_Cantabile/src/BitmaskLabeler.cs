@@ -8,10 +8,10 @@ static class BitmaskLabeler
     /// </summary>
     public static string Format(uint grid)
     {
-        return vxp(grid, Localizer.Localize("Exciter"), Localizer.Localize("Exciter"), Localizer.Localize("Auto Selected Exciter"));
+        return Format(grid, Localizer.Localize("Exciter"), Localizer.Localize("Exciter"), Localizer.Localize("Auto Selected Exciter"));
     }
     
-    public static string vxp(uint grid, string singular, string plural, string all)
+    public static string Format(uint grid, string singular, string plural, string all)
     {
         for (int i = 0; i < 16; i++)
         {

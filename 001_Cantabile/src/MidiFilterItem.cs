@@ -208,7 +208,7 @@ public abstract class MidiFilterItem : NativeObject, PetaJson.IJsonWriting, IAtt
     public static string FormatByteValue(uint value)
     {
         // Formats a value as a bit mask using three localized labels.
-        return BitmaskLabeler.vxp(value, Localizer.Localize(StringTable2.cca(-1952073119)), Localizer.Localize(StringTable2.cca(-1952073193)), Localizer.Localize(StringTable2.cca(-1952073212)));
+        return BitmaskLabeler.Format(value, Localizer.Localize(StringTable2.cca(-1952073119)), Localizer.Localize(StringTable2.cca(-1952073193)), Localizer.Localize(StringTable2.cca(-1952073212)));
     }
 
     // Holds the owner control that is displaying this MidiFilter
