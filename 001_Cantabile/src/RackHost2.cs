@@ -1546,7 +1546,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         // Loaded exported state is post-processed right after JSON reading, as RackHostState also
         // does for its copy.
         if (_exportedRackStateValue != null)
-            _exportedRackStateValue.ojo();
+            _exportedRackStateValue.DropEmptyValues();
     }
 
     [Configurable("solo")]
@@ -1748,7 +1748,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         void IJsonLoaded.OnJsonLoaded(IJsonReader r)
         {
             if (ExportedState != null)
-                ExportedState.ojo();
+                ExportedState.DropEmptyValues();
         }
     }
 

@@ -27,7 +27,7 @@ public sealed class ValueSource : Dictionary<string, object>
     /// Tidies a source just read from JSON: entries without a value are dropped, as CaptureStates
     /// never stores them.
     /// </summary>
-    public void ojo()
+    public void DropEmptyValues()
     {
         foreach (var key in new List<string>(Keys))
         {
