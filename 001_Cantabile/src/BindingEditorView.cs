@@ -162,9 +162,9 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
     {
         commandDispatcher = new CommandDispatcher(this);
 
-        var headerLayout = new LinearLayout((Orientation)0)
+        var headerLayout = new LinearLayout(Orientation.Horizontal)
         {
-            Gravity = (Gravity)33,
+            Gravity = Gravity.BottomLeft,
             MarginLeft = 31d
         };
         activityIcon = new AnimatedIconView();
@@ -268,7 +268,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                         // passed.
                         slotSelector.SelectItem(orderedSlots.FirstOrDefault(slot => slot.first == binding.GetPreDelay() && slot.second == binding.GetPostDelay()));
                         slotSelector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084684)));
-                        slotSelector.ShowPopup(sourceValueButton, (Gravity)2);
+                        slotSelector.ShowPopup(sourceValueButton, Gravity.Right);
                         return true;
                     }
                     if (binding.GetSourceBindingInfo().Kind == BindingPointKind.Midi)
@@ -287,7 +287,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                         valueSelector.AddItems(values);
                         valueSelector.SelectItem(binding.GetSourceController());
                         valueSelector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084697)));
-                        valueSelector.ShowPopup(sourceValueButton, (Gravity)2);
+                        valueSelector.ShowPopup(sourceValueButton, Gravity.Right);
                         return true;
                     }
                     return false;
@@ -697,7 +697,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         BindingSource source = binding.FindSourceTarget();
         selector.SelectItem(source?.__nca16e56a6977fe8dc0ed0c96());
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952068183)));
-        selector.ShowPopup(sourceObjectButton, (Gravity)2);
+        selector.ShowPopup(sourceObjectButton, Gravity.Right);
     }
 
     private bool ShowSourcePointPopup()
@@ -720,7 +720,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         selector.AddItems(source.__nc6135a8a190dc6da04dde951(true, false));
         selector.SetSelectedIndex(EnumerableExtensions.FindFirstIndex(source.__nc6135a8a190dc6da04dde951(true, false), point => point.Name == binding.GetSourceBindingPointName()));
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084652)) + source.__n1e45798f8283c76fdcc6dc64(false));
-        selector.ShowPopup(sourcePointButton, (Gravity)2);
+        selector.ShowPopup(sourcePointButton, Gravity.Right);
         return true;
     }
 
@@ -761,7 +761,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             selector.AddItems(sourceEventKinds);
             selector.SelectItem(binding.GetSourceMidiEventKind());
             selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084662)));
-            selector.ShowPopup(sourceKindButton, (Gravity)2);
+            selector.ShowPopup(sourceKindButton, Gravity.Right);
             return true;
         }
         if (sourcePoint.ParameterKind == BindingPointParameterKind.Popup)
@@ -775,7 +775,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 selector.AddItems(provider.__ne480aa444cd6b33156376500());
                 selector.SelectItem(binding.GetSourceController());
                 selector.SetFilterText(provider.__n884d99358c9c70e059427bc8());
-                selector.ShowPopup(sourceKindButton, (Gravity)2);
+                selector.ShowPopup(sourceKindButton, Gravity.Right);
                 return true;
             }
         }
@@ -946,7 +946,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         BindingSource target = binding.FindTargetBindingPoint();
         selector.SelectItem(target?.__nca16e56a6977fe8dc0ed0c96());
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084492)));
-        selector.ShowPopup(targetObjectButton, (Gravity)2);
+        selector.ShowPopup(targetObjectButton, Gravity.Right);
         return true;
     }
 
@@ -972,7 +972,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         selector.AddItems(target.__nc6135a8a190dc6da04dde951(false, true));
         selector.SetSelectedIndex(EnumerableExtensions.FindFirstIndex(target.__nc6135a8a190dc6da04dde951(false, true), point => point.Name == binding.GetTargetBindingPointName()));
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084652)) + target.__n1e45798f8283c76fdcc6dc64(true));
-        selector.ShowPopup(targetPointButton, (Gravity)2);
+        selector.ShowPopup(targetPointButton, Gravity.Right);
         return true;
     }
 
@@ -986,7 +986,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             selector.AddItems(targetEventKinds);
             selector.SelectItem(binding.GetTargetMidiEventKind());
             selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084662)));
-            selector.ShowPopup(targetKindButton, (Gravity)2);
+            selector.ShowPopup(targetKindButton, Gravity.Right);
             return true;
         }
         if (binding.GetTargetBindingInfo().ParameterKind == BindingPointParameterKind.Popup)
@@ -1000,7 +1000,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 selector.AddItems(provider.__ne480aa444cd6b33156376500());
                 selector.SelectItem(binding.GetTargetParameter());
                 selector.SetFilterText(provider.__n884d99358c9c70e059427bc8());
-                selector.ShowPopup(targetKindButton, (Gravity)2);
+                selector.ShowPopup(targetKindButton, Gravity.Right);
                 return true;
             }
         }
@@ -1063,7 +1063,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             selector.AddItems(values);
             selector.SelectItem(binding.GetTargetParameter());
             selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084697)));
-            selector.ShowPopup(targetValueButton, (Gravity)2);
+            selector.ShowPopup(targetValueButton, Gravity.Right);
             return true;
         }
         return false;
@@ -1168,7 +1168,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 selector.AddItems(new LatchMode[] { LatchMode.Toggle, LatchMode.On, LatchMode.Off });
                 selector.SelectItem(binding.GetLatchMode());
                 selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952083212)));
-                selector.ShowPopup(modeButton, (Gravity)2);
+                selector.ShowPopup(modeButton, Gravity.Right);
                 return true;
             }
             case BindingMode.Invertable:
@@ -1179,7 +1179,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 selector.AddItems(new SwitchMode[] { SwitchMode.Normal, SwitchMode.Inverted });
                 selector.SelectItem(binding.GetSwitchMode());
                 selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952083212)));
-                selector.ShowPopup(modeButton, (Gravity)2);
+                selector.ShowPopup(modeButton, Gravity.Right);
                 return true;
             }
             case BindingMode.InvokeOnOff:
@@ -1190,7 +1190,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 selector.AddItems(new SwitchMode[] { SwitchMode.Normal, SwitchMode.Inverted, SwitchMode.AutoRepeatFast, SwitchMode.AutoRepeatSlow });
                 selector.SelectItem(binding.GetSwitchMode());
                 selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952083222)));
-                selector.ShowPopup(modeButton, (Gravity)2);
+                selector.ShowPopup(modeButton, Gravity.Right);
                 return true;
             }
             default:

@@ -29,7 +29,7 @@ public sealed class DiagnosticsPanel : LinearLayout, IListProvider
 		{
 			Width = -1.0,
 			Height = 22.0,
-			Gravity = (Gravity)33,
+			Gravity = Gravity.BottomLeft,
 			Multiline = false,
 			Background = new Gradient(GuiTheme.SelectionColor, GuiTheme.SelectionTextColor, true),
 			Padding = new EdgeInsets(3.0, 0.0, 0.0, 0.0),
@@ -139,7 +139,7 @@ public sealed class DiagnosticsPanel : LinearLayout, IListProvider
 				new StyleSelector<IDrawable>.Option((ControlState)520, (ControlState)520, GuiTheme.SelectedRowGradient)
 			});
 			LinearLayout layout = new LinearLayout(Orientation.Horizontal);
-			((LayoutContainer)layout).Gravity = (Gravity)33;
+			((LayoutContainer)layout).Gravity = Gravity.BottomLeft;
 			View[] subviews = new View[2];
 			nameLabel = new BoundLabel(null)
 			{
@@ -156,7 +156,7 @@ public sealed class DiagnosticsPanel : LinearLayout, IListProvider
 			{
 				Width = -1.0,
 				MaxWidth = 100.0,
-				Gravity = (Gravity)36,
+				Gravity = Gravity.CenterBottom,
 				MarginRight = 5.0,
 				Font = GuiTheme.DefaultFont,
 				Multiline = false,

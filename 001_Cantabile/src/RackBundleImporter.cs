@@ -1221,7 +1221,7 @@ internal sealed class RackBundleImporter
 					trackSettings.SetTimeSignature(new TimeSignature2(trackNode.GetValue<int>(StringTable2.cca(-1951936480), 0), trackNode.GetValue<int>(StringTable2.cca(-1951936301), 0)));
 					trackSettings.SetTempo((int) trackNode.GetValue<float>(StringTable2.cca(-1952064580), 0f));
 					trackSettings.SetPositions(trackNode.GetValue<long>(StringTable2.cca(-1951936318), 0L), trackNode.GetValue<long>(StringTable2.cca(-1951936279), 0L));
-					if (trackSettings.GetMediaKind() == (SourceKind) 1)
+					if (trackSettings.GetMediaKind() == SourceKind.Audio)
 					{
 						string rackName;
 						rackName = trackNode.GetValue<string>(StringTable2.cca(-1951936358), null);

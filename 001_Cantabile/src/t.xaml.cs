@@ -54,7 +54,7 @@ public sealed class MidiFilterEditorView : MappingEditorBase
                         },
                         new Label(Localizer.Localize(StringTable2.cca(-1952094341))),
                         notesCheckBox = new TextField() { Changed = CommitChange },
-                        new Label(Localizer.Localize(StringTable2.cca(-1952094361))) { GravityOverride = (Gravity)1 },
+                        new Label(Localizer.Localize(StringTable2.cca(-1952094361))) { GravityOverride = Gravity.Left },
                         controllersBehaviourComboBox = new ComboBox<bool>()
                         {
                             FormatItem = value => value ? Localizer.Localize(StringTable2.cca(-1952094393)) : Localizer.Localize(StringTable2.cca(-1952083265)),
@@ -64,14 +64,14 @@ public sealed class MidiFilterEditorView : MappingEditorBase
                         },
                         new Label(Localizer.Localize(StringTable2.cca(-1952094448))),
                         controllersTextBox = new TextField() { Changed = CommitChange },
-                        new Label(Localizer.Localize(StringTable2.cca(-1952094406))) { GravityOverride = (Gravity)1 },
+                        new Label(Localizer.Localize(StringTable2.cca(-1952094406))) { GravityOverride = Gravity.Left },
                     },
                 },
                 new GridLayout()
                 {
                     Rows = GridMetrics.Repeat(2, -2),
                     ColumnSpacing = 10,
-                    LayoutDirection = (GridLayoutDirection)1,
+                    LayoutDirection = GridLayoutDirection.Vertical,
                     InitSubViews = new View[]
                     {
                         aftertouchCheckBox = new CheckBox(Localizer.Localize(StringTable2.cca(-1952094432))) { Click = CommitChange },
