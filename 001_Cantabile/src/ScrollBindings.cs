@@ -210,19 +210,19 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
                 return;
 
             case BindingCommand.PageUp:
-                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)3);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton(Scrollbar.Button.LineUp);
                 return;
 
             case BindingCommand.PageDown:
-                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)5);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton(Scrollbar.Button.LineDown);
                 return;
 
             case BindingCommand.LineUp:
-                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)2);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton(Scrollbar.Button.PageUp);
                 return;
 
             case BindingCommand.LineDown:
-                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton((Scrollbar.Button)4);
+                AppHost.Shell.GetShowNotesView().GetVerticalScrollbar().OnScrollButton(Scrollbar.Button.PageDown);
                 return;
 
             // Scales the 0 to 1 value back up to the scroll range. For example, 0.25 with
