@@ -202,7 +202,6 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
         return this is AudioRouteObject ? target.FormatLinkTitle(targetPort) : target.FormatOutputTitle(targetPort);
     }
 
-    public string oiv() => GetTargetDescription();
 
     public bool RenameEndpoint(RoutableObjectKind kind, string oldName, string newName) => RenameTarget(kind, oldName, newName);
 
@@ -238,7 +237,6 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
         RaiseNameChanged();
     }
 
-    public void oim(string label) => SetName(label);
 
     /// <summary>
     /// The label when one is set, otherwise "source.port".
@@ -447,8 +445,6 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
 
     public void AddNameChangedHandler(Action handler) => _nameChanged += handler;
     public void RemoveNameChangedHandler(Action handler) => _nameChanged -= handler;
-    public void oie(Action handler) => AddNameChangedHandler(handler);
-    public void oif(Action handler) => RemoveNameChangedHandler(handler);
 
     // Raised when the route leaves its owner
     public void AddClosedHandler(Action handler) => _closed += handler;

@@ -66,7 +66,7 @@ internal sealed class KeyRangeMapPublisher : RouteHandler
                 HighKey = o.KeyRangeMax,
                 TransposeAmount = o.Transpose,
                 ColorIndex = (int)(o.GetKeyRangeColor() == BasicColor.Auto ? (songband == null ? BasicColor.Default : songband.Color) : o.GetKeyRangeColor()),
-                LabelText = songband == null ? null : o.oiv(),
+                LabelText = songband == null ? null : o.GetTargetDescription(),
             };
         }).ToList();
     }

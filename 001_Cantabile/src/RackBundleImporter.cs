@@ -1515,7 +1515,7 @@ internal sealed class RackBundleImporter
 				bindingsNode = routeNode.GetOrAddChild(StringTable2.cca(-1951935817), true);
 				if (bindingsNode.children.Count > 0)
 				{
-					route.oim(routeNode.name);
+					route.SetName(routeNode.name);
 					this.LoadBindings(this.document, bindingsNode, StringTable2.cca(-1951936029), string.Format(StringTable2.cca(-1951936105), routeNode.name));
 				}
 				IStateManager stateManager;
