@@ -27,7 +27,7 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 		foreach (var item in this)
 		{
 			var binding = new ParameterBinding();
-			items.ygc().AddItem(binding);
+			items.GetDefaultGroup().AddItem(binding);
 			ApplyMapping(item, binding, ref canChainShortcuts);
 		}
 		Clear();

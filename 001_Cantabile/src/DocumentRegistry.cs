@@ -360,7 +360,7 @@ public sealed class ItemRegistry
 	{
 		foreach (ItemRegistry.ItemEntry registryEntry in this.entries)
 		{
-			registryEntry.Item.GetMidiAssignments().ygx();
+			registryEntry.Item.GetMidiAssignments().RebindAll();
 		}
 	}
 	public int GetCount()

@@ -99,7 +99,6 @@ public sealed class ItemList
         return _groups[0];
     }
 
-    public PlaylistItem ygc() => GetDefaultGroup();
 
     public void InsertGroup(int index, PlaylistItem group)
     {
@@ -300,9 +299,8 @@ public sealed class ItemList
 
     public void OnFileOpened() => RebindAll();
     public void OnFileClosed() => RebindAll();
-    public void ygx() => RebindAll();
 
-    void RebindAll()
+    public void RebindAll()
     {
         foreach (var binding in GetBindings().ToList())
             binding.RebindIfBound();

@@ -2330,7 +2330,7 @@ internal sealed class RackBundleImporter
 								((System.IDisposable)enumerator2).Dispose();
 							}
 						}
-						target.GetMidiAssignments().ygc().AddItem(binding);
+						target.GetMidiAssignments().GetDefaultGroup().AddItem(binding);
 					}
 				}
 			}
