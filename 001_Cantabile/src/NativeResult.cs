@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 /// Transport position and time signature, filled by the native transport. The lower-case names
 /// are the same values under the names the beat indicators use: the beat within the bar is
 /// (beats - beatsOffset) * beatsPerBar / 4, i.e. quarter notes from the bar start in units of
-/// the denominator, and mmy is the number of beats in the bar.
+/// the denominator, and TimeSigNumerator is the number of beats in the bar.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
 public struct NativeResult
@@ -23,8 +23,4 @@ public struct NativeResult
     public double beats => PpqPosition;
     public double beatsOffset => BarStartPpq;
     public int beatsPerBar => TimeSigDenominator;
-    public double mmr => PpqPosition;
-    public double mmu => BarStartPpq;
-    public int mmz => TimeSigDenominator;
-    public int mmy => TimeSigNumerator;
 }

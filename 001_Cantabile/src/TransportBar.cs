@@ -318,7 +318,7 @@ class TransportBar : View, IRowSource
         if (transport == null)
             return 0;
         else
-            return transport.GetTimeSignature().mmy;
+            return transport.GetTimeSignature().TimeSigNumerator;
     }
 
     int IRowSource.__n84f20029bbefefd81131b9ae()
@@ -328,9 +328,9 @@ class TransportBar : View, IRowSource
             return -1;
 
         var info = transport.GetTimeSignature();
-        // The value is (mmr - mmu) * mmz / 4.0, cast to int by truncation. For example, (2.5 - 0)
+        // The value is (PpqPosition - BarStartPpq) * TimeSigDenominator / 4.0, cast to int by truncation. For example, (2.5 - 0)
         // * 4 / 4.0 = 2.5, which returns 2.
-        double percent = (info.mmr - info.mmu) * info.mmz / 4.0;
+        double percent = (info.PpqPosition - info.BarStartPpq) * info.TimeSigDenominator / 4.0;
         // While the transport state is 0 this returns -1 just as a missing transport does, even
         // though the value has already been computed.
         if (transport.GetTransportState() == 0)
