@@ -55,8 +55,6 @@ public sealed class FileDevice : DeviceControl
 
         public string GetName() => _device.GetStringOption(5, _index);
 
-        public string ovs() => GetName();
-
         public string GetEventSummary() => _device.GetStringOption(6, _index);
 
         // The track holds events

@@ -52,7 +52,7 @@ public sealed class SoundFontSelectDialog : Dialog
                                 // Combo items are 0-based mapping indices but are shown 1-based.
                                 // Index 0 with name "Piano" shows as "Audio Device 1 - Piano".
                                 var mapping = this.device.ovq()[index];
-                                var name = mapping.ovs();
+                                var name = mapping.GetName();
                                 if (string.IsNullOrEmpty(name))
                                     return string.Format("Audio Device {0}", index + 1);
                                 else
