@@ -491,7 +491,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         // Span and column are reset on every refresh, because the script branch widens the kind
         // button over the value column.
         targetKindButton.ColumnSpan = 1;
-        (ContentView as RootLayout).ovy(targetKindButton, 1);
+        (ContentView as RootLayout).SetColumnSpan(targetKindButton, 1);
         targetValueButton.Gone = false;
         BindingPoint targetPoint = binding.GetTargetBindingInfo();
         if (targetPoint.Kind == BindingPointKind.Midi)
@@ -530,7 +530,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             {
                 targetKindButton.Text = binding.GetScriptFirstLine();
             }
-            (ContentView as RootLayout).ovy(targetKindButton, 2);
+            (ContentView as RootLayout).SetColumnSpan(targetKindButton, 2);
             targetValueButton.Text = StringTable2.cca(-1952062836);
             targetKindButton.Visible = true;
             targetValueButton.Gone = true;

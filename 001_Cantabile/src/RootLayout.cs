@@ -40,7 +40,7 @@ public class RootLayout : LayoutContainer
 	/// <summary>
 	/// Sets how many columns the view spans.
 	/// </summary>
-	public void ovy(View view, int span)
+	public void SetColumnSpan(View view, int span)
 	{
 		view.ColumnSpan = Math.Max(1, span);
 		OnLayoutChanged();
