@@ -153,7 +153,7 @@ sealed class ValueDialog : Dialog
 		var prompt = new Label(Localizer.Localize(StringTable2.cca(-1952092630)));
 
 		_input = new InputSelector(option);
-		_input.dot(value);
+		_input.DisplayValue(value);
 		_input.Width = 300;
 		_input.MarginTop = -3;
 
@@ -174,7 +174,7 @@ sealed class ValueDialog : Dialog
 		};
 	}
 
-	public int GetValue() => this._input.dos();
+	public int GetValue() => this._input.ParseValue();
 
 	/// <summary>
 	/// Invalid input shows an error and returns without calling the base, so the dialog stays open
@@ -182,7 +182,7 @@ sealed class ValueDialog : Dialog
 	/// </summary>
 	public override void OnOK()
 	{
-		if (!_input.dor())
+		if (!_input.IsValid())
 		{
 			MessageBox.Error(Localizer.Localize(StringTable2.cca(-1952092503)));
 			return;

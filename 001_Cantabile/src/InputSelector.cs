@@ -14,20 +14,20 @@ internal sealed class InputSelector : TextField
     }
 
     // Shows the value; a negative value shows blank.
-    public void dot(int value)
+    public void DisplayValue(int value)
     {
         Text = ProgramNumberConverter.FormatProgramNumber(value);
     }
 
     // The entered value, or -1 when blank or invalid.
-    public int dos()
+    public int ParseValue()
     {
         int value;
         return ProgramNumberConverter.TryParseProgramNumber(Text, out value) ? value : -1;
     }
 
     // Whether the text is a valid program number.
-    public bool dor()
+    public bool IsValid()
     {
         int value;
         if (!ProgramNumberConverter.TryParseProgramNumber(Text, out value))

@@ -194,7 +194,7 @@ public sealed partial class MidiRouteDialog : Dialog
             this.sourceChannelBar.ChannelMask = this.route.SourceChannelMask;
             this.targetChannelBar.Channel = this.route.TargetChannel;
             this.programEnabledCheck.Checked = this.route.GetSourceProgramEnabled();
-            this.programSelector.dot(this.route.GetSourceProgramNumber());
+            this.programSelector.DisplayValue(this.route.GetSourceProgramNumber());
             // A negative stored bound is shown as the open end of the key range: 0 for the
             // minimum, 127 for the maximum.
             this.keyRangeMinField.DisplayValue((this.route.KeyRangeMin < 0) ? 0 : this.route.KeyRangeMin);
@@ -393,7 +393,7 @@ public sealed partial class MidiRouteDialog : Dialog
     }
     private void ApplyProgramNumber()
     {
-        this.route.SetSourceProgramNumber(this.programSelector.dos());
+        this.route.SetSourceProgramNumber(this.programSelector.ParseValue());
     }
     private void ApplyConditionEnabled()
     {
