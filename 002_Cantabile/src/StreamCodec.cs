@@ -21,7 +21,7 @@ internal static class StreamCodec
 			using( var flate = new InflateStream( input ) )
 			{
 				flate.amh( closeStreams );
-				StreamUtil.ati( flate, output, new byte[ 4096 ] );
+				StreamUtil.Copy( flate, output, new byte[ 4096 ] );
 			}
 		}
 		finally
@@ -62,7 +62,7 @@ internal static class StreamCodec
 			{
 				flate.SetCompressionLevel( level );
 				flate.axt( closeStreams );
-				StreamUtil.ati( input, flate, new byte[ blkSize ] );
+				StreamUtil.Copy( input, flate, new byte[ blkSize ] );
 			}
 		}
 		finally
