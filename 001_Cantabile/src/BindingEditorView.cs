@@ -1089,7 +1089,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                     bvl sysExDialog = new bvl(binding.GetCurrentValue(), binding.GetSysExData());
                     if (sysExDialog.DoModal())
                     {
-                        binding.SetSysExData(sysExDialog.yjn());
+                        binding.SetSysExData(sysExDialog.GetPattern());
                     }
                     break;
                 }

@@ -35,7 +35,7 @@ internal sealed class bvl : Dialog
     /// <summary>
     /// The edited pattern.
     /// </summary>
-    public string yjn()
+    public string GetPattern()
     {
         return _pattern.Text;
     }
