@@ -748,7 +748,7 @@ public static class SongSaver
 			{
 				// When related files are processed and copying them fails, the save is aborted
 				// before the song is renamed.
-				if (AppHost.Shell.ProcessRelatedSongFiles && !SongFileLinker.rdv(document.GetFilePath(), dialog.FileName, SongSaver.RelatedExtensions))
+				if (AppHost.Shell.ProcessRelatedSongFiles && !SongFileLinker.CopyRelatedFiles(document.GetFilePath(), dialog.FileName, SongSaver.RelatedExtensions))
 				{
 					return false;
 				}

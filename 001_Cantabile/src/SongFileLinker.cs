@@ -43,7 +43,7 @@ public static class SongFileLinker
     /// Copies the related files of a song to the base name of its new file (Save As); the song
     /// file itself is written by the caller.
     /// </summary>
-    public static bool rdv(string from, string to, string[] extensions)
+    public static bool CopyRelatedFiles(string from, string to, string[] extensions)
     {
         if (string.IsNullOrEmpty(from))
             return true;
