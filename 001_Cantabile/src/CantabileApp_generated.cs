@@ -428,7 +428,7 @@ class WebSocketSession
 				m_sendThread = new Thread(SendLoop);
 				m_sendThread.Start();
 				OnConnected();
-				m_server.ojz(this);
+				m_server.AddSession(this);
 				byte[] buffer = new byte[m_server.ojw()];
 				while (m_socket.State == WebSocketState.Open)
 				{

@@ -39,7 +39,7 @@ internal abstract class FactoryBase : HandlerBase, IAsyncHandler
     }
 
     // Session connected
-    internal void ojz(WebSocketSession session)
+    internal void AddSession(WebSocketSession session)
     {
         lock (_sessions)
             _sessions.Add(session);
