@@ -455,7 +455,7 @@ class WebSocketSession
 		}
 		finally
 		{
-			m_server.oka(this);
+			m_server.RemoveSession(this);
 			// Set the closing flag before signalling, so the send thread wakes, sees it and exits;
 			// Join then waits for it.
 			m_closing = true;

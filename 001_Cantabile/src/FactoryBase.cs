@@ -52,7 +52,7 @@ internal abstract class FactoryBase : HandlerBase, IAsyncHandler
     }
 
     // Session disconnected
-    internal void oka(WebSocketSession session)
+    internal void RemoveSession(WebSocketSession session)
     {
         lock (_sessions)
             _sessions.Remove(session);
