@@ -429,7 +429,7 @@ class WebSocketSession
 				m_sendThread.Start();
 				OnConnected();
 				m_server.AddSession(this);
-				byte[] buffer = new byte[m_server.ojw()];
+				byte[] buffer = new byte[m_server.GetReceiveBufferSize()];
 				while (m_socket.State == WebSocketState.Open)
 				{
 					WebSocketReceiveResult result = await m_socket.ReceiveAsync(new ArraySegment<byte>(buffer), m_linkedCancelSource.Token);

@@ -46,7 +46,7 @@ internal abstract class FactoryBase : HandlerBase, IAsyncHandler
     }
 
     // Size of the receive buffer of a session
-    internal int ojw()
+    internal int GetReceiveBufferSize()
     {
         return ReceiveBufferSize;
     }
