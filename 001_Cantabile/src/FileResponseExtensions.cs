@@ -13,7 +13,7 @@ internal static class FileResponseExtensions
     {
         using (FileStream fs = File.OpenRead(filepath))
         {
-            return WriteStreamAsync(context, fs, File.GetLastWriteTime(filepath), MimeResolver.tqd(filepath), enablecaching);
+            return WriteStreamAsync(context, fs, File.GetLastWriteTime(filepath), MimeResolver.GetMimeType(filepath), enablecaching);
         }
     }
 

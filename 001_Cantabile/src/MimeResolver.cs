@@ -24,9 +24,4 @@ internal static class MimeResolver
         string type;
         return s_types.TryGetValue(Path.GetExtension(path ?? string.Empty), out type) ? type : "application/octet-stream";
     }
-
-    public static string tqd(string path)
-    {
-        return GetMimeType(path);
-    }
 }
