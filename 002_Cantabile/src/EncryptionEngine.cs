@@ -25,7 +25,7 @@ internal sealed class EncryptionEngine
 	/// <summary>
 	/// Creates the record writer for output.
 	/// </summary>
-	public static EncryptionEngine ady(Stream output, int blockFactor)
+	public static EncryptionEngine Create(Stream output, int blockFactor)
 	{
 		if (output == null)
 			throw new ArgumentNullException(nameof(output));
@@ -35,12 +35,12 @@ internal sealed class EncryptionEngine
 	/// <summary>
 	/// Whether closing also disposes the output stream (the default).
 	/// </summary>
-	public bool cjl()
+	public bool IsStreamOwner()
 	{
 		return m_OwnsStream;
 	}
 
-	public void adx(bool ownsStream)
+	public void SetStreamOwner(bool ownsStream)
 	{
 		m_OwnsStream = ownsStream;
 	}
@@ -48,7 +48,7 @@ internal sealed class EncryptionEngine
 	/// <summary>
 	/// Size in bytes of one record.
 	/// </summary>
-	public int adx()
+	public int GetRecordSize()
 	{
 		return m_Record.Length;
 	}
@@ -56,19 +56,19 @@ internal sealed class EncryptionEngine
 	/// <summary>
 	/// Writes one 512-byte block.
 	/// </summary>
-	public void cjq(byte[] block)
+	public void WriteBlock(byte[] block)
 	{
 		if (block == null)
 			throw new ArgumentNullException(nameof(block));
 		if (block.Length != BlockSize)
 			throw new ArgumentException("Block must be 512 bytes", nameof(block));
-		adx(block, 0);
+		WriteBlock(block, 0);
 	}
 
 	/// <summary>
 	/// Writes the 512 bytes of buffer starting at offset as one block.
 	/// </summary>
-	public void adx(byte[] buffer, int offset)
+	public void WriteBlock(byte[] buffer, int offset)
 	{
 		if (buffer == null)
 			throw new ArgumentNullException(nameof(buffer));
@@ -89,7 +89,7 @@ internal sealed class EncryptionEngine
 	/// <summary>
 	/// Pads and writes a partly filled record, then flushes or disposes the output.
 	/// </summary>
-	public void cjo()
+	public void Close()
 	{
 		if (m_BlockIndex > 0)
 		{

@@ -19,7 +19,7 @@ internal sealed class PaddedEntryStream : Stream
 		}
 
 		InnerStream = fileInputStream;
-		Engine = EncryptionEngine.ady( fileInputStream, blockFactor );
+		Engine = EncryptionEngine.Create( fileInputStream, blockFactor );
 		// Both buffers hold one 512-byte record, and Write uses HeaderBuffer.Length as the record
 		// size.
 		PendingBuffer = new byte[ 512 ];
@@ -28,12 +28,12 @@ internal sealed class PaddedEntryStream : Stream
 
 	public bool IsEncryptionActive()
 	{
-		return Engine.cjl();
+		return Engine.IsStreamOwner();
 	}
 
 	public void SetEncryptionActive( bool val )
 	{
-		Engine.adx( val );
+		Engine.SetStreamOwner( val );
 	}
 
 	public override bool CanRead 
@@ -108,18 +108,18 @@ internal sealed class PaddedEntryStream : Stream
 		{
 			closed = true;
 			Complete();
-			Engine.cjo();
+			Engine.Close();
 		}
 	}
 
 	public int ReadCheckByte()
 	{
-		return Engine.adx();
+		return Engine.GetRecordSize();
 	}
 
 	public int ReadVerifyByte()
 	{
-		return Engine.adx();
+		return Engine.GetRecordSize();
 	}
 
 	private bool roomLeft()
@@ -152,7 +152,7 @@ internal sealed class PaddedEntryStream : Stream
 			dir.SetSize( ( long )( a.GetHeader().GetName().Length + 1 ) );
 
 			dir.WriteTo( HeaderBuffer );
-			Engine.cjq( HeaderBuffer );
+			Engine.WriteBlock( HeaderBuffer );
 
 			int index = 0;
 			// Length + 1 bytes are written in 512-byte slices, each cleared first so the last is
@@ -163,12 +163,12 @@ internal sealed class PaddedEntryStream : Stream
 				EntryHeaderWriter.WriteText( a.GetHeader().GetName(), index, HeaderBuffer, 0, 512 );
 
 				index += 512;
-				Engine.cjq( HeaderBuffer );
+				Engine.WriteBlock( HeaderBuffer );
 			}
 		}
 
 		a.WriteHeader( HeaderBuffer );
-		Engine.cjq( HeaderBuffer );
+		Engine.WriteBlock( HeaderBuffer );
 
 		// Counting restarts for each entry. Call FinishEntry before the next BeginEntry, since
 		// pending bytes are not cleared here.
@@ -183,7 +183,7 @@ internal sealed class PaddedEntryStream : Stream
 		{
 			// The partial record is zero-padded to 512 bytes before it is handed on.
 			Array.Clear( PendingBuffer, mRecordsBytesWritten, PendingBuffer.Length - mRecordsBytesWritten );
-			Engine.cjq( PendingBuffer );
+			Engine.WriteBlock( PendingBuffer );
 			mCount += mRecordsBytesWritten;
 			mRecordsBytesWritten = 0;
 		}
@@ -241,7 +241,7 @@ internal sealed class PaddedEntryStream : Stream
 				Array.Copy( PendingBuffer, 0, HeaderBuffer, 0, mRecordsBytesWritten );
 				Array.Copy( buffer, offset, HeaderBuffer, mRecordsBytesWritten, Resolution );
 
-				Engine.cjq( HeaderBuffer );
+				Engine.WriteBlock( HeaderBuffer );
 				mCount += HeaderBuffer.Length;
 
 				offset += Resolution;
@@ -270,7 +270,7 @@ internal sealed class PaddedEntryStream : Stream
 
 			// Whole records go to the engine straight from the caller's buffer, without being
 			// copied.
-			Engine.adx( buffer, offset );
+			Engine.WriteBlock( buffer, offset );
 
 			int skipCount = HeaderBuffer.Length;
 
@@ -285,8 +285,8 @@ internal sealed class PaddedEntryStream : Stream
 		// Two zero-filled records end the archive.
 		Array.Clear( HeaderBuffer, 0, HeaderBuffer.Length );
 
-		Engine.cjq( HeaderBuffer );
-		Engine.cjq( HeaderBuffer );
+		Engine.WriteBlock( HeaderBuffer );
+		Engine.WriteBlock( HeaderBuffer );
 	}
 
 	//~ Fields ...............................................................
