@@ -25,9 +25,9 @@ internal sealed partial class BytecodeEncoder
 			}
 
 			ValueToken node = new ValueToken( ( string )null );
-			node.bnu( true );
+			node.SetAllowDeclarations( true );
 			// This call must move i forward, or the loop never ends.
-			node.bnu( ObjectDescription, ref i );
+			node.Parse( ObjectDescription, ref i );
 
 			mInput.Add( node );
 		}
@@ -45,7 +45,7 @@ internal sealed partial class BytecodeEncoder
 		object evalVal;
 		foreach( ValueToken eval in mInput )
 		{
-			evalVal = eval.bnu( mSlave );
+			evalVal = eval.Evaluate( mSlave );
 			val = evalVal as VariableReference;
 			// Variable references define a value for later tokens and emit no bytes, so token
 			// order matters.

@@ -39,7 +39,7 @@ internal sealed class ValueToken
 		if( !string.IsNullOrWhiteSpace( text ) )
 		{
 			int position = 0;
-			bnu( text, ref position );
+			Parse( text, ref position );
 			if( position < text.Length )
 			{
 				throw new InvalidDataException( string.Format( "Unexpected '{0}'", text[ position ] ) );
@@ -50,7 +50,7 @@ internal sealed class ValueToken
 	/// <summary>
 	/// Allows a leading "var name = value" declaration.
 	/// </summary>
-	public void bnu( bool allowDeclarations )
+	public void SetAllowDeclarations( bool allowDeclarations )
 	{
 		mAllowDeclarations = allowDeclarations;
 	}
@@ -59,7 +59,7 @@ internal sealed class ValueToken
 	/// Parses one value from text starting at position, which is moved to the first character not
 	/// used (white space, ',' or ';' end a value).
 	/// </summary>
-	public bool bnu( string text, ref int position )
+	public bool Parse( string text, ref int position )
 	{
 		mText = text;
 		mPos = position;
@@ -76,7 +76,7 @@ internal sealed class ValueToken
 		}
 	}
 
-	public object bnu( MemberAccessorBase scope )
+	public object Evaluate( MemberAccessorBase scope )
 	{
 		if( mRoot == null )
 		{
