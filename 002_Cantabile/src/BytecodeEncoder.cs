@@ -37,7 +37,7 @@ internal sealed partial class BytecodeEncoder
 	{
 		// A fresh scope on each call, so variables do not carry over between encodings.
 		mSlave = new VariableScope();
-		mSlave.awy( ResourceStrings.byg( -1339221929 ), ProjManager, true );
+		mSlave.AddChild( ResourceStrings.byg( -1339221929 ), ProjManager, true );
 
 		List<byte> Result = new List<byte>();
 
@@ -51,7 +51,7 @@ internal sealed partial class BytecodeEncoder
 			// order matters.
 			if( val != null )
 			{
-				mSlave.awy( val.bva(), val.cpx() );
+				mSlave.SetValue( val.GetName(), val.GetValue() );
 			}
 			else
 			{

@@ -12,12 +12,12 @@ internal sealed class VariableReference
 		mValue = value;
 	}
 
-	public string bva()
+	public string GetName()
 	{
 		return mName;
 	}
 
-	public object cpx()
+	public object GetValue()
 	{
 		return mValue;
 	}

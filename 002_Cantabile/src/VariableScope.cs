@@ -15,7 +15,7 @@ internal class VariableScope : MemberAccessorBase
 	/// <summary>
 	/// Adds a child reachable by name; an inherited child's members are also reachable directly.
 	/// </summary>
-	public void awy( string name, MemberAccessorBase child, bool inherited )
+	public void AddChild( string name, MemberAccessorBase child, bool inherited )
 	{
 		mChildren.Add( new KeyValuePair<string, MemberAccessorBase>( name, child ) );
 		if( inherited )
@@ -24,7 +24,7 @@ internal class VariableScope : MemberAccessorBase
 		}
 	}
 
-	public void awy( string name, object value )
+	public void SetValue( string name, object value )
 	{
 		if( mValues == null )
 		{
