@@ -32,7 +32,7 @@ internal class DeflateOutputStream : Stream
 	/// <summary>
 	/// Whether disposing this stream also disposes the underlying one.
 	/// </summary>
-	public void axt(bool ownsStream)
+	public void SetStreamOwner(bool ownsStream)
 	{
 		m_OwnsStream = ownsStream;
 	}

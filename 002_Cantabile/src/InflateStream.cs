@@ -23,7 +23,7 @@ internal sealed class InflateStream : Stream
 	/// <summary>
 	/// Whether disposing this stream also disposes the underlying one (the default).
 	/// </summary>
-	public void amh(bool ownsStream)
+	public void SetStreamOwner(bool ownsStream)
 	{
 		m_OwnsStream = ownsStream;
 	}

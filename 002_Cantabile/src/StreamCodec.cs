@@ -20,7 +20,7 @@ internal static class StreamCodec
 			// finally block even if the copy throws.
 			using( var flate = new InflateStream( input ) )
 			{
-				flate.amh( closeStreams );
+				flate.SetStreamOwner( closeStreams );
 				StreamUtil.Copy( flate, output, new byte[ 4096 ] );
 			}
 		}
@@ -61,7 +61,7 @@ internal static class StreamCodec
 			using( var flate = new GzipCompressStream( output, blkSize ) )
 			{
 				flate.SetCompressionLevel( level );
-				flate.axt( closeStreams );
+				flate.SetStreamOwner( closeStreams );
 				StreamUtil.Copy( input, flate, new byte[ blkSize ] );
 			}
 		}
