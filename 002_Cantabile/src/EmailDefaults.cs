@@ -6,7 +6,7 @@ internal sealed class EmailDefaults
     /// <summary>
     /// No address is known before the user's saved details are loaded, so the field starts empty.
     /// </summary>
-    public string ciy()
+    public string GetEmail()
     {
         return string.Empty;
     }

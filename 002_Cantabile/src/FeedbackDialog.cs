@@ -105,7 +105,7 @@ public sealed class FeedbackDialog : Dialog
                     {
                         MarginTop = -5,
                         Width = Length.Star(1),
-                        Text = new EmailDefaults().ciy()
+                        Text = new EmailDefaults().GetEmail()
                     }),
 
                     // User entered info
