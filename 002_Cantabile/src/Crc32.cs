@@ -25,7 +25,7 @@ internal sealed class Crc32
 	/// <summary>
 	/// One raw update step, with no pre- or post-inversion; the PKWARE key schedule uses it directly.
 	/// </summary>
-	public static uint ps(uint crc, byte value)
+	public static uint ComputeCrc32(uint crc, byte value)
 	{
 		return Table[(crc ^ value) & 0xFF] ^ (crc >> 8);
 	}
@@ -34,7 +34,7 @@ internal sealed class Crc32
 	{
 		uint crc = m_Crc;
 		for (int i = 0; i < data.Count; i++)
-			crc = ps(crc, data.Array[data.Offset + i]);
+			crc = ComputeCrc32(crc, data.Array[data.Offset + i]);
 		m_Crc = crc;
 	}
 

@@ -31,11 +31,11 @@ internal abstract class PasswordKeyBuilder : SymmetricAlgorithm
 
 		for( int pos = 0; pos < inputData.Length; pos++ )
 		{
-			crc_keys[ 0 ] = Crc32.ps( crc_keys[ 0 ], inputData[ pos ] );
+			crc_keys[ 0 ] = Crc32.ComputeCrc32( crc_keys[ 0 ], inputData[ pos ] );
 			crc_keys[ 1 ] = crc_keys[ 1 ] + ( byte )( crc_keys[ 0 ] );
 			// Linear congruential step: key1 = key1 * 134775813 + 1.
 			crc_keys[ 1 ] = crc_keys[ 1 ] * 134775813 + 1;
-			crc_keys[ 2 ] = Crc32.ps( crc_keys[ 2 ], ( byte )( crc_keys[ 1 ] >> 24 ) );
+			crc_keys[ 2 ] = Crc32.ComputeCrc32( crc_keys[ 2 ], ( byte )( crc_keys[ 1 ] >> 24 ) );
 		}
 
 		// Returns 12 bytes: key0, key1 and key2, each little-endian.
