@@ -167,9 +167,9 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
         if (kej() != null && ked().CanActivate())
         {
-            MidiRouterNode mp = (MidiRouterNode)RackObjectBase.yka(kej().AudioInputPorts, name);
-            if (mp != null)
-                return mp.GetInputBus();
+            MidiRouterNode port = (MidiRouterNode)RackObjectBase.yka(kej().AudioInputPorts, name);
+            if (port != null)
+                return port.GetInputBus();
         }
         return null;
     }
@@ -197,9 +197,9 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
         if (kej() != null && ked().CanActivate())
         {
-            MidiRouterNode mp = (MidiRouterNode)RackObjectBase.yka(kej().AudioInputPorts, name);
-            if (mp != null)
-                return mp.Name;
+            MidiRouterNode port = (MidiRouterNode)RackObjectBase.yka(kej().AudioInputPorts, name);
+            if (port != null)
+                return port.Name;
         }
         return null;
     }
