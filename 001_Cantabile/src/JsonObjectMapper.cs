@@ -93,9 +93,9 @@ internal sealed class JsonObjectMapper
             }
 
 
-            var wxx = o as IJsonWritten;
-            if (wxx != null)
-                wxx.OnJsonWritten(w);
+            var written = o as IJsonWritten;
+            if (written != null)
+                written.OnJsonWritten(w);
         });
     }
 
@@ -105,9 +105,9 @@ internal sealed class JsonObjectMapper
     public void ReadObject(IJsonReader r, object o)
     {
         // Notify before
-        var rxx = o as IJsonLoading;
-        if (rxx != null)
-            rxx.OnJsonLoading(r);
+        var loading = o as IJsonLoading;
+        if (loading != null)
+            loading.OnJsonLoading(r);
 
         // Parse
         r.ParseDictionary(field => ReadMember(r, o, field));
