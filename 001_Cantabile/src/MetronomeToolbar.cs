@@ -423,15 +423,15 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
 
     void AddTS()
     {
-        SizeDialog tsw = new SizeDialog();
-        tsw.SetValue(JamCore.Metronome.TimeSignature);
-        if (!tsw.DoModal())
+        SizeDialog dialog = new SizeDialog();
+        dialog.SetValue(JamCore.Metronome.TimeSignature);
+        if (!dialog.DoModal())
             return;
         // Only values not already in the list are added, so the list has no duplicates; the value
         // is applied either way.
-        if (!TimeSignaturePresets.Contains(tsw.GetValue()))
-            TimeSignaturePresets.Add(tsw.GetValue());
-        JamCore.Metronome.TimeSignature = tsw.GetValue();
+        if (!TimeSignaturePresets.Contains(dialog.GetValue()))
+            TimeSignaturePresets.Add(dialog.GetValue());
+        JamCore.Metronome.TimeSignature = dialog.GetValue();
     }
 
     void AddTempo()
