@@ -103,9 +103,9 @@ sealed class MidiSuppressFilter : MidiFilterItem
 
             // _notes keeps the text exactly as given. Only the notified value is parsed into a
             // RangeSet and reformatted.
-            RangeSet mnc = new RangeSet();
-            mnc.Parse(value, true);
-            SetValueAndNotify(59, mnc.Format(false));
+            RangeSet ranges = new RangeSet();
+            ranges.Parse(value, true);
+            SetValueAndNotify(59, ranges.Format(false));
         }
     }
 
