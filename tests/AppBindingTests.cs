@@ -39,7 +39,7 @@ public class AppBindingTests
 
 	// The song's binding source for the port (the engine may hold more MIDI input ports).
 	static IBindingSource InputOf(SongProject song, MidiInputTrack port) =>
-		song.EnumerateRoutes(false).Single(r => r.__n7b1c92a38126d36a3ff79155() && ((IChainHolder)r.__n934dbc3c738c3946ac501a42(null)).GetChildHost() == port.GetInputBindings());
+		song.EnumerateRoutes(false).Single(r => r.__n7b1c92a38126d36a3ff79155() && ((IChainHolder)r.ResolveBindingPoints(null)).GetChildHost() == port.GetInputBindings());
 
 	[Fact]
 	public void MidiControllerBindingIsEditedSavedAndReopened()
@@ -50,7 +50,7 @@ public class AppBindingTests
 			IBindingSource input = InputOf(song, port);
 
 			var metronome = new MetronomeController(host);
-			BindingPoint beat = ((IBindingSource)metronome).__n934dbc3c738c3946ac501a42(new int[0]).__nc6135a8a190dc6da04dde951(false, true).First();
+			BindingPoint beat = ((IBindingSource)metronome).ResolveBindingPoints(new int[0]).__nc6135a8a190dc6da04dde951(false, true).First();
 
 			// As the binding list's "add" command does: insert through the undoable list, then fill it in.
 			var list = song.GetMidiAssignments();
@@ -59,7 +59,7 @@ public class AppBindingTests
 			var binding = new ParameterBinding();
 			list.InsertBinding(group, -1, binding);
 			Assert.Same(song, binding.GetSourceContainer());
-			binding.SetSourceObject(input.__nd289ea480e73ac87b084f36e());
+			binding.SetSourceObject(input.GetStoredName());
 			// A MIDI source starts on its first point (omni) with controller events.
 			Assert.Equal(-1, binding.GetSourceBindingInfo().Id);
 			Assert.Equal(MidiControllerEventKind.Controller, binding.GetSourceMidiEventKind());
@@ -71,7 +71,7 @@ public class AppBindingTests
 			string channel3 = binding.FindSourceTarget().__nc6135a8a190dc6da04dde951(true, false).ElementAt(3).Name;
 			binding.SetSourceBindingPointName(channel3);
 			binding.SetSourceController(7);
-			binding.SetTargetObject(((IBindingSource)metronome).__nd289ea480e73ac87b084f36e());
+			binding.SetTargetObject(((IBindingSource)metronome).GetStoredName());
 			binding.SetTargetBindingPointName(beat.Name);
 			binding.SourceRangeMin = 10;
 			binding.SourceRangeMax = 100;
@@ -92,10 +92,10 @@ public class AppBindingTests
 				var b = Assert.Single(reopened.GetMidiAssignments().GetBindings());
 				// Bindings are saved flat, naming their group; they come back inside it.
 				Assert.Same(reopened.GetMidiAssignments().GetGroups()[1], b.GetOwner());
-				Assert.Equal(input.__nd289ea480e73ac87b084f36e(), b.GetSourceObject());
+				Assert.Equal(input.GetStoredName(), b.GetSourceObject());
 				Assert.Equal(channel3, b.GetSourceBindingPointName());
 				Assert.Equal((MidiControllerEventKind.Controller, 7), (b.GetSourceMidiEventKind(), b.GetSourceController()));
-				Assert.Equal((((IBindingSource)metronome).__nd289ea480e73ac87b084f36e(), beat.Name), (b.GetTargetObject(), b.GetTargetBindingPointName()));
+				Assert.Equal((((IBindingSource)metronome).GetStoredName(), beat.Name), (b.GetTargetObject(), b.GetTargetBindingPointName()));
 				Assert.Equal((10f, 100f, 0.25f, 0.75f), (b.SourceRangeMin, b.SourceRangeMax, b.TargetRangeMin, b.TargetRangeMax));
 				Assert.Equal((CurveKind.ExpandCompress, 0.5, OutOfRangeMode.Clamp), (b.CurveKind, b.CurveAmount, b.OutOfRangeMode));
 			}
@@ -132,10 +132,10 @@ public class AppBindingTests
 				new MetronomeController(host), new TransportBindings(host), host.GetExtensionManager(), new BindingSourceProvider(host), new MidiChannelOption(host),
 				new MidiChannelDescriptor(host), new PluginDescriptor2(host), new ItemSource(), new DefaultBindingSource(), new SelectionBindingProvider(host),
 				new BindingProvider(host), new RecorderBindings(host), new ProjectPanel(host) };
-			Assert.Equal(sources.Length, sources.Select(s => s.__nd289ea480e73ac87b084f36e()).Distinct().Count());
+			Assert.Equal(sources.Length, sources.Select(s => s.GetStoredName()).Distinct().Count());
 			Assert.Same(host.GetExtensionManager(), Assert.Single(sources, s => s.__n7b1c92a38126d36a3ff79155()));
 			foreach (var s in sources)
-				Assert.NotEmpty(s.__n934dbc3c738c3946ac501a42(new int[s.__n0dcb05221b0b32f18cd81cb6()]).__nc6135a8a190dc6da04dde951(true, true));
+				Assert.NotEmpty(s.ResolveBindingPoints(new int[s.GetIndexLevelCount()]).__nc6135a8a190dc6da04dde951(true, true));
 		});
 	}
 
@@ -178,11 +178,11 @@ public class AppBindingTests
 	{
 		var binding = new ParameterBinding();
 		song.GetMidiAssignments().InsertBinding(null, -1, binding);
-		binding.SetSourceObject(InputOf(song, port).__nd289ea480e73ac87b084f36e());
+		binding.SetSourceObject(InputOf(song, port).GetStoredName());
 		binding.SetSourceController(7);
 		var target = (IBindingSource)player;
-		binding.SetTargetObject(target.__nd289ea480e73ac87b084f36e());
-		binding.SetTargetBindingPointName(target.__n934dbc3c738c3946ac501a42(null).__nc6135a8a190dc6da04dde951(false, true).Single(p => p.Id == id).Name);
+		binding.SetTargetObject(target.GetStoredName());
+		binding.SetTargetBindingPointName(target.ResolveBindingPoints(null).__nc6135a8a190dc6da04dde951(false, true).Single(p => p.Id == id).Name);
 		return binding;
 	}
 
@@ -297,7 +297,7 @@ public class AppBindingTests
 
 			// A controller to an index point: the encoding and its speed, shown in percent.
 			binding.SetSourceMidiEventKind(MidiControllerEventKind.Controller);
-			binding.SetTargetBindingPointName(((IBindingSource)player).__n934dbc3c738c3946ac501a42(null).__nc6135a8a190dc6da04dde951(false, true).Single(p => p.Id == FileIndex).Name);
+			binding.SetTargetBindingPointName(((IBindingSource)player).ResolveBindingPoints(null).__nc6135a8a190dc6da04dde951(false, true).Single(p => p.Id == FileIndex).Name);
 			Assert.Equal(BindingMode.EncodedIndex, binding.GetMode());
 			EditMode(binding, d =>
 			{
@@ -326,8 +326,8 @@ public class AppBindingTests
 				dialog.OnOK();
 				var b = Assert.Single(song.GetMidiAssignments().GetBindings());
 				var input = InputOf(song, port);
-				Assert.Equal(input.__nd289ea480e73ac87b084f36e(), b.GetSourceObject());
-				Assert.Equal(input.__n934dbc3c738c3946ac501a42(null).GetNameByCode(false, 2), b.GetSourceBindingPointName());
+				Assert.Equal(input.GetStoredName(), b.GetSourceObject());
+				Assert.Equal(input.ResolveBindingPoints(null).GetNameByCode(false, 2), b.GetSourceBindingPointName());
 				Assert.Equal((MidiControllerEventKind.Controller, 7), (b.GetSourceMidiEventKind(), b.GetSourceController()));
 				// The dialog has closed and let go of the port.
 				Assert.True(Ui.Pump(() => CoreInterop.Interop_invoke(hosted, 1) == IntPtr.Zero));
@@ -494,7 +494,7 @@ public class AppBindingTests
 			BindingPoint press = ((BindingSource)keys).__nc6135a8a190dc6da04dde951(true, false).First();
 			var binding = new ParameterBinding();
 			host.GetCurrentSong().GetMidiAssignments().InsertBinding(null, -1, binding);
-			binding.SetSourceObject(((IBindingSource)keys).__nd289ea480e73ac87b084f36e());
+			binding.SetSourceObject(((IBindingSource)keys).GetStoredName());
 			binding.SetSourceBindingPointName(press.Name);
 			binding.SetSourceParameter("Ctrl+F5");
 			int triggered = 0;

@@ -341,8 +341,8 @@ public class AppMediaTests
 		// "Media players by index" is listed among the built-in sources only with the Bindings edition: the
 		// test starts behind that check with the source's points for (song, first player) and (song, second).
 		IBindingSource byIndex = new MidiChannelDescriptor(host);
-		var first = (IBindingTarget)byIndex.__n934dbc3c738c3946ac501a42(new[] { 0, 0 });
-		var second = (IBindingTarget)byIndex.__n934dbc3c738c3946ac501a42(new[] { 0, 1 });
+		var first = (IBindingTarget)byIndex.ResolveBindingPoints(new[] { 0, 0 });
+		var second = (IBindingTarget)byIndex.ResolveBindingPoints(new[] { 0, 1 });
 		const int FileIndex = 14;
 		second.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
 		Assert.Equal(0, player.SelectedFileIndex);

@@ -52,13 +52,13 @@ public sealed class ActionMenuView : NavigableListRow, IRetirableView
     private bool SetLayout()
     {
         PopupListSelector<IBindingSource> helper = new PopupListSelector<IBindingSource>();
-        helper.SetItemText(x => (x != null) ? x.__n85c92a235eb4ba2cc6043d49() : Localizer.Localize("RehearsalMarksNoLayout"));
+        helper.SetItemText(x => (x != null) ? x.GetBindingDisplayName() : Localizer.Localize("RehearsalMarksNoLayout"));
         helper.SetItemAction(new Action<IBindingSource>(this.OnSelectLayout));
         // A single null entry is placed first, shown with the "no layout" text; after it come the
         // available routes, sorted by display name.
         helper.AddItems(Enumerable.Repeat<IBindingSource>(null, 1).Concat(this.m_Model.GetOwner().GetDocument().EnumerateRoutes(true)
             .Where(x => x.__n7b1c92a38126d36a3ff79155())
-            .OrderBy(x => x.__n85c92a235eb4ba2cc6043d49())));
+            .OrderBy(x => x.GetBindingDisplayName())));
         helper.SetFilterText(Localizer.Localize("RehearsalMarksFilter"));
         helper.ShowPopup(this.m_Layouts, Gravity.Right);
         // Returning true reports that the popup was handled here.
@@ -83,12 +83,12 @@ public sealed class ActionMenuView : NavigableListRow, IRetirableView
         {
             this.HandleInsertNewSongClick();
         }
-        else if (layout.__n0dcb05221b0b32f18cd81cb6() == 0)
+        else if (layout.GetIndexLevelCount() == 0)
         {
             ParameterBinding binding = new ParameterBinding();
             // The binding is added first, at index -1, and its source is set afterwards.
             this.m_Model.GetOwner().AddBinding(this.m_Model, -1, binding);
-            binding.SetSourceObject(layout.__nd289ea480e73ac87b084f36e());
+            binding.SetSourceObject(layout.GetStoredName());
         }
         else
         {
@@ -99,7 +99,7 @@ public sealed class ActionMenuView : NavigableListRow, IRetirableView
                 ParameterBinding binding = new ParameterBinding();
                 this.m_Model.GetOwner().AddBinding(this.m_Model, -1, binding);
                 binding.SetSourceIndices(dlg.SelectedValues);
-                binding.SetSourceObject(layout.__nd289ea480e73ac87b084f36e());
+                binding.SetSourceObject(layout.GetStoredName());
             }
         }
     }

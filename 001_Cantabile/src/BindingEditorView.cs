@@ -432,7 +432,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
                 enableButton.SetImage(StringTable2.cca(-1952086709), StringTable2.cca(-1952084017));
                 break;
         }
-        sourceObjectButton.Text = (source == null) ? binding.GetSourceObject() : source.__n85c92a235eb4ba2cc6043d49();
+        sourceObjectButton.Text = (source == null) ? binding.GetSourceObject() : source.GetBindingDisplayName();
         sourcePointButton.Text = TextOrNone(binding.GetSourceBindingName());
         BindingPoint sourcePoint = binding.GetSourceBindingInfo();
         if (sourcePoint.Kind == BindingPointKind.Midi)
@@ -485,7 +485,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             }
             sourceValueButton.Visible = true;
         }
-        targetObjectButton.Text = TextOrNone((target == null) ? Localizer.Localize(StringTable2.cca(-1952084070)) : target.__n85c92a235eb4ba2cc6043d49());
+        targetObjectButton.Text = TextOrNone((target == null) ? Localizer.Localize(StringTable2.cca(-1952084070)) : target.GetBindingDisplayName());
         targetPointButton.Text = TextOrNone(binding.GetTargetBindingName());
         targetPointButton.Visible = target != null;
         // Span and column are reset on every refresh, because the script branch widens the kind
@@ -666,34 +666,34 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
     private void ShowSourceObjectPopup()
     {
         PopupListSelector<IBindingSource> selector = new PopupListSelector<IBindingSource>();
-        selector.SetItemText(item => (item == null) ? Localizer.Localize(StringTable2.cca(-1952068148)) : item.__n85c92a235eb4ba2cc6043d49());
+        selector.SetItemText(item => (item == null) ? Localizer.Localize(StringTable2.cca(-1952068148)) : item.GetBindingDisplayName());
         selector.SetItemAction(item =>
         {
             if (item == null)
             {
                 LearnSource();
             }
-            else if (item.__n0dcb05221b0b32f18cd81cb6() == 0)
+            else if (item.GetIndexLevelCount() == 0)
             {
                 binding.SetSourceIndices(null);
-                binding.SetSourceObject(item.__nd289ea480e73ac87b084f36e());
+                binding.SetSourceObject(item.GetStoredName());
             }
             else
             {
                 // Existing target indices are offered as the starting selection only when this
                 // item is the current target object.
-                ComboSelectDialog dialog = new ComboSelectDialog(item, (binding.GetTargetObject() == item.__nd289ea480e73ac87b084f36e()) ? binding.GetTargetIndices() : null);
+                ComboSelectDialog dialog = new ComboSelectDialog(item, (binding.GetTargetObject() == item.GetStoredName()) ? binding.GetTargetIndices() : null);
                 if (dialog.DoModal())
                 {
                     binding.SetSourceIndices(dialog.SelectedValues);
-                    binding.SetSourceObject(item.__nd289ea480e73ac87b084f36e());
+                    binding.SetSourceObject(item.GetStoredName());
                 }
             }
         });
         // A leading null item stands for "learn". Choosing it opens the learn dialog instead of
         // setting an object.
         selector.AddItems(Enumerable.Repeat<IBindingSource>(null, 1)
-            .Concat(binding.GetSourceContainer().EnumerateRoutes(true).Where(item => item.__n7b1c92a38126d36a3ff79155()).OrderBy(item => item.__n85c92a235eb4ba2cc6043d49())));
+            .Concat(binding.GetSourceContainer().EnumerateRoutes(true).Where(item => item.__n7b1c92a38126d36a3ff79155()).OrderBy(item => item.GetBindingDisplayName())));
         BindingSource source = binding.FindSourceTarget();
         selector.SelectItem(source?.__nca16e56a6977fe8dc0ed0c96());
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952068183)));
@@ -924,25 +924,25 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         }
         PopupListSelector<IBindingSource> selector = new PopupListSelector<IBindingSource>();
         // The appended marker flags objects that need an index selection dialog.
-        selector.SetItemText(item => item.__n85c92a235eb4ba2cc6043d49() + ((item.__n0dcb05221b0b32f18cd81cb6() > 0) ? StringTable2.cca(-1952086929) : string.Empty));
+        selector.SetItemText(item => item.GetBindingDisplayName() + ((item.GetIndexLevelCount() > 0) ? StringTable2.cca(-1952086929) : string.Empty));
         selector.SetItemAction(item =>
         {
-            if (item.__n0dcb05221b0b32f18cd81cb6() == 0)
+            if (item.GetIndexLevelCount() == 0)
             {
                 binding.SetTargetIndices(null);
-                binding.SetTargetObject(item.__nd289ea480e73ac87b084f36e());
+                binding.SetTargetObject(item.GetStoredName());
             }
             else
             {
-                ComboSelectDialog dialog = new ComboSelectDialog(item, (binding.GetTargetObject() == item.__nd289ea480e73ac87b084f36e()) ? binding.GetTargetIndices() : null);
+                ComboSelectDialog dialog = new ComboSelectDialog(item, (binding.GetTargetObject() == item.GetStoredName()) ? binding.GetTargetIndices() : null);
                 if (dialog.DoModal())
                 {
                     binding.SetTargetIndices(dialog.SelectedValues);
-                    binding.SetTargetObject(item.__nd289ea480e73ac87b084f36e());
+                    binding.SetTargetObject(item.GetStoredName());
                 }
             }
         });
-        selector.AddItems(binding.GetSourceContainer().EnumerateRoutes(true).Where(item => item.__nc33d0a79aac608246642db13()).OrderBy(item => item.__n85c92a235eb4ba2cc6043d49()));
+        selector.AddItems(binding.GetSourceContainer().EnumerateRoutes(true).Where(item => item.CanBindAsTarget()).OrderBy(item => item.GetBindingDisplayName()));
         BindingSource target = binding.FindTargetBindingPoint();
         selector.SelectItem(target?.__nca16e56a6977fe8dc0ed0c96());
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084492)));

@@ -59,17 +59,17 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             }
         }
 
-        string IBindingSource.__nd289ea480e73ac87b084f36e()
+        string IBindingSource.GetStoredName()
         {
             return StringTable2.Lookup(-1952059732);
         }
 
-        string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+        string IBindingSource.GetBindingDisplayName()
         {
-            return __n85c92a235eb4ba2cc6043d49();
+            return GetBindingDisplayName();
         }
 
-        System.Collections.Generic.IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+        System.Collections.Generic.IEnumerable<string> IBindingSource.GetBindingAliases()
         {
             yield break;
         }
@@ -79,7 +79,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             return AppInfo.HasEdition(FeatureFlag.Bindings);
         }
 
-        bool IBindingSource.__nc33d0a79aac608246642db13()
+        bool IBindingSource.CanBindAsTarget()
         {
             return true;
         }
@@ -88,22 +88,22 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         /// With zero groups, callers are not expected to call the group accessors below, which
         /// throw.
         /// </summary>
-        int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+        int IBindingSource.GetIndexLevelCount()
         {
             return 0;
         }
 
-        string IBindingSource.__n76a298253528f84c9280ebb9(int group)
+        string IBindingSource.GetIndexLevelName(int group)
         {
             throw new System.NotImplementedException();
         }
 
-        System.Collections.Generic.IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int group)
+        System.Collections.Generic.IEnumerable<int> IBindingSource.GetIndexLevelValues(int group)
         {
             throw new System.NotImplementedException();
         }
 
-        string IBindingSource.__nbd824af3c355cc4531522082(int group, int index)
+        string IBindingSource.GetIndexValueText(int group, int index)
         {
             throw new System.NotImplementedException();
         }
@@ -111,7 +111,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         /// <summary>
         /// The path is ignored; this provider is its own single view.
         /// </summary>
-        BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] path)
+        BindingSource IBindingSource.ResolveBindingPoints(int[] path)
         {
             return this;
         }
@@ -121,7 +121,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public string __n85c92a235eb4ba2cc6043d49()
+        public string GetBindingDisplayName()
         {
             return Localizer.Localize(StringTable2.Lookup(-1952059743));
         }

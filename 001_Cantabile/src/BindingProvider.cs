@@ -38,7 +38,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		return ItemName;
 	}
 
-	public string __n85c92a235eb4ba2cc6043d49()
+	public string GetBindingDisplayName()
 	{
 		return Localizer.Localize(StringTable2.cca(-1952087123));
 	}
@@ -136,17 +136,17 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		return null;
 	}
 
-	string IBindingSource.__nd289ea480e73ac87b084f36e()
+	string IBindingSource.GetStoredName()
 	{
 		return GetItemName();
 	}
 
-	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+	string IBindingSource.GetBindingDisplayName()
 	{
-		return __n85c92a235eb4ba2cc6043d49();
+		return GetBindingDisplayName();
 	}
 
-	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+	IEnumerable<string> IBindingSource.GetBindingAliases()
 	{
 		yield break;
 	}
@@ -156,32 +156,32 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		return AppInfo.HasEdition(FeatureFlag.CustomBindings);
 	}
 
-	bool IBindingSource.__nc33d0a79aac608246642db13()
+	bool IBindingSource.CanBindAsTarget()
 	{
 		return true;
 	}
 
-	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+	int IBindingSource.GetIndexLevelCount()
 	{
 		return 0;
 	}
 
-	string IBindingSource.__n76a298253528f84c9280ebb9(int index)
+	string IBindingSource.GetIndexLevelName(int index)
 	{
 		throw new NotSupportedException();
 	}
 
-	IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
+	IEnumerable<int> IBindingSource.GetIndexLevelValues(int index)
 	{
 		throw new NotSupportedException();
 	}
 
-	string IBindingSource.__nbd824af3c355cc4531522082(int index, int value)
+	string IBindingSource.GetIndexValueText(int index, int value)
 	{
 		throw new NotSupportedException();
 	}
 
-	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
+	BindingSource IBindingSource.ResolveBindingPoints(int[] indices)
 	{
 		return this;
 	}

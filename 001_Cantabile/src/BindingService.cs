@@ -60,15 +60,15 @@ internal sealed class BindingService : RouteHandler
 		// global flag equals includeFull. Invoke passes false, while Query and Watch pass true, so
 		// each can resolve a different set of points. The first match in enumeration order wins,
 		// so plugins take precedence over rack items with the same name.
-		return EnumerateBindingPoints().Where(x => x.__nd289ea480e73ac87b084f36e() == name && (x.__n7b1c92a38126d36a3ff79155() && x.__nc33d0a79aac608246642db13() || x.__n7b1c92a38126d36a3ff79155() == includeFull)).FirstOrDefault();
+		return EnumerateBindingPoints().Where(x => x.GetStoredName() == name && (x.__n7b1c92a38126d36a3ff79155() && x.CanBindAsTarget() || x.__n7b1c92a38126d36a3ff79155() == includeFull)).FirstOrDefault();
 	}
 
 	IEnumerable<string> GetIndiciesAsStrings(IBindingSource t)
 	{
-		int c = t.__n0dcb05221b0b32f18cd81cb6();
+		int c = t.GetIndexLevelCount();
 		for (int i = 0; i < c; i++)
 		{
-			yield return t.__n76a298253528f84c9280ebb9(i);
+			yield return t.GetIndexLevelName(i);
 		}
 	}
 
@@ -80,14 +80,14 @@ internal sealed class BindingService : RouteHandler
 			// A zeroed index array of the source's cycling count is used only to obtain a
 			// representative array for classifying the source. The descriptor itself lists the
 			// index names, so clients know how many indices to supply.
-			int[] i = new int[t.__n0dcb05221b0b32f18cd81cb6()];
-			var a = t.__n934dbc3c738c3946ac501a42(i);
+			int[] i = new int[t.GetIndexLevelCount()];
+			var a = t.ResolveBindingPoints(i);
 
 			if (a is IHasInputPort)
 			{
 				yield return new ParameterDescriptor<string, string, bool, string[], string, string>(
-					Regex.Replace(t.__nd289ea480e73ac87b084f36e(), @"[^\w]", "_", RegexOptions.Singleline),
-					t.__n85c92a235eb4ba2cc6043d49(),
+					Regex.Replace(t.GetStoredName(), @"[^\w]", "_", RegexOptions.Singleline),
+					t.GetBindingDisplayName(),
 					false,
 					GetIndiciesAsStrings(t).ToArray(),
 					"MidiMessage",
@@ -97,12 +97,12 @@ internal sealed class BindingService : RouteHandler
 			{
 				// Whitespace is replaced first, then any remaining non-word character. Both map to
 				// "_", so "My Port!" becomes "My_Port_".
-				string name = Regex.Replace(t.__nd289ea480e73ac87b084f36e(), @"\s", "_", RegexOptions.Singleline);
+				string name = Regex.Replace(t.GetStoredName(), @"\s", "_", RegexOptions.Singleline);
 				name = Regex.Replace(name, @"[^\w]", "_", RegexOptions.Singleline);
 
 				yield return new ParameterDescriptor<string, string, bool, string[], string, string>(
 					name,
-					t.__n85c92a235eb4ba2cc6043d49(),
+					t.GetBindingDisplayName(),
 					true,
 					GetIndiciesAsStrings(t).ToArray(),
 					"MidiMessage",
@@ -117,13 +117,13 @@ internal sealed class BindingService : RouteHandler
 				{
 					foreach (var ep in a.__nc6135a8a190dc6da04dde951(pass == 1, pass != 1))
 					{
-						string name = t.__nd289ea480e73ac87b084f36e() + "." + ep.Name;
+						string name = t.GetStoredName() + "." + ep.Name;
 						string kind = ToCamelCase(ep.Kind.ToString());
 						string param_type = ToCamelCase(ep.ParameterKind.ToString());
 
 						yield return new ParameterDescriptor<string, string, bool, string[], string, string>(
 							name,
-							t.__n85c92a235eb4ba2cc6043d49() + ":" + ep.Label,
+							t.GetBindingDisplayName() + ":" + ep.Label,
 							pass == 1,
 							GetIndiciesAsStrings(t).ToArray(),
 							kind,
@@ -359,13 +359,13 @@ internal sealed class BindingService : RouteHandler
 		var ii = AsIndicies(indicies);
 		// The number of supplied indices must equal the target's cycling count exactly. A null or
 		// blank argument counts as zero indices.
-		if (target.__n0dcb05221b0b32f18cd81cb6() != (ii == null ? 0 : ii.Length))
+		if (target.GetIndexLevelCount() != (ii == null ? 0 : ii.Length))
 		{
-			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.__n0dcb05221b0b32f18cd81cb6(), ii == null ? 0 : ii.Length));
+			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.GetIndexLevelCount(), ii == null ? 0 : ii.Length));
 		}
 
 		// Get the target array
-		var arr = target.__n934dbc3c738c3946ac501a42(ii);
+		var arr = target.ResolveBindingPoints(ii);
 
 
 		// Is it a midi target?
@@ -580,13 +580,13 @@ internal sealed class BindingService : RouteHandler
 		}
 
 		var ii = AsIndicies(indicies);
-		if (target.__n0dcb05221b0b32f18cd81cb6() != (ii == null ? 0 : ii.Length))
+		if (target.GetIndexLevelCount() != (ii == null ? 0 : ii.Length))
 		{
-			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.__n0dcb05221b0b32f18cd81cb6(), ii == null ? 0 : ii.Length));
+			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.GetIndexLevelCount(), ii == null ? 0 : ii.Length));
 		}
 
 		// Get the target array
-		var arr = target.__n934dbc3c738c3946ac501a42(ii);
+		var arr = target.ResolveBindingPoints(ii);
 
 		// Create watch data
 		var wd = new WatchHandler(this, _nextWatchId++);
@@ -674,13 +674,13 @@ internal sealed class BindingService : RouteHandler
 		}
 
 		var ii = AsIndicies(indicies);
-		if (target.__n0dcb05221b0b32f18cd81cb6() != (ii == null ? 0 : ii.Length))
+		if (target.GetIndexLevelCount() != (ii == null ? 0 : ii.Length))
 		{
-			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.__n0dcb05221b0b32f18cd81cb6(), ii == null ? 0 : ii.Length));
+			throw new InvalidOperationException(string.Format("Target is indexed by {0} indicies but {1} have been supplied", target.GetIndexLevelCount(), ii == null ? 0 : ii.Length));
 		}
 
 		// Get the target array
-		var arr = target.__n934dbc3c738c3946ac501a42(ii);
+		var arr = target.ResolveBindingPoints(ii);
 
 		// Make a watch data
 		var wd = new WatchHandler(this, _nextWatchId++);

@@ -9,7 +9,7 @@ public interface BindingSource
     IBindingSource __nca16e56a6977fe8dc0ed0c96();
 
     /// <summary>Display name.</summary>
-    string __n85c92a235eb4ba2cc6043d49();
+    string GetBindingDisplayName();
 
     /// <summary>Description shown when picking a source (false) or a target (true).</summary>
     string __n1e45798f8283c76fdcc6dc64(bool target);

@@ -25,7 +25,7 @@ sealed class BindingSourceAdapter : TransportControl
     protected override string GetLabel()
     {
         // The label is the rack's bundle key.
-        return ((IBindingSource)_parent).__nd289ea480e73ac87b084f36e();
+        return ((IBindingSource)_parent).GetStoredName();
     }
 
 }

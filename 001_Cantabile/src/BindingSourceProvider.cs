@@ -14,17 +14,17 @@ sealed class BindingSourceProvider : IBindingSource
         this.host = host;
     }
 
-    public string __nd289ea480e73ac87b084f36e()
+    public string GetStoredName()
     {
         return "AudioEngine";
     }
 
-    public string __n85c92a235eb4ba2cc6043d49()
+    public string GetBindingDisplayName()
     {
         return Localizer.Localize("Audio Engine");
     }
 
-    public IEnumerable<string> __n9b169f024526e1b0b79ed45e()
+    public IEnumerable<string> GetBindingAliases()
     {
         yield break;
     }
@@ -34,17 +34,17 @@ sealed class BindingSourceProvider : IBindingSource
         return AppInfo.HasEdition(FeatureFlag.EngineBindings);
     }
 
-    public bool __nc33d0a79aac608246642db13()
+    public bool CanBindAsTarget()
     {
         return true;
     }
 
-    public int __n0dcb05221b0b32f18cd81cb6()
+    public int GetIndexLevelCount()
     {
         return 2;
     }
 
-    public string __n76a298253528f84c9280ebb9(int index)
+    public string GetIndexLevelName(int index)
     {
         switch (index)
         {
@@ -54,7 +54,7 @@ sealed class BindingSourceProvider : IBindingSource
         }
     }
 
-    public IEnumerable<int> __n5858dddef8a5a5ed474e5e2b(int level)
+    public IEnumerable<int> GetIndexLevelValues(int level)
     {
         switch (level)
         {
@@ -66,7 +66,7 @@ sealed class BindingSourceProvider : IBindingSource
         }
     }
 
-    public string __nbd824af3c355cc4531522082(int level, int index)
+    public string GetIndexValueText(int level, int index)
     {
         switch (level)
         {
@@ -92,7 +92,7 @@ sealed class BindingSourceProvider : IBindingSource
     /// <summary>
     /// Missing or short index arrays default to 0 for each level.
     /// </summary>
-    public BindingSource __n934dbc3c738c3946ac501a42(int[] indexes)
+    public BindingSource ResolveBindingPoints(int[] indexes)
     {
         var second = 0;
         var first = 0;

@@ -550,31 +550,31 @@ public sealed class SubscriptionTable {
 internal sealed class ScriptDescriptor : IBindingSource, IBindingTarget, BindingSource {
     public ScriptDescriptor() {
     }
-    global::System.Collections.Generic.IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e() {
+    global::System.Collections.Generic.IEnumerable<string> IBindingSource.GetBindingAliases() {
         yield break;
     }
     IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() {
         return this;
     }
-    string BindingSource.__n85c92a235eb4ba2cc6043d49() {
+    string BindingSource.GetBindingDisplayName() {
         return Localizer.Localize(StringTable2.cca(-1952061897));
     }
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49() {
+    string IBindingSource.GetBindingDisplayName() {
         return Localizer.Localize(StringTable2.cca(-1952061897));
     }
     bool IBindingSource.__n7b1c92a38126d36a3ff79155() {
         return false;
     }
-    bool IBindingSource.__nc33d0a79aac608246642db13() {
+    bool IBindingSource.CanBindAsTarget() {
         return true;
     }
-    string IBindingSource.__nd289ea480e73ac87b084f36e() {
+    string IBindingSource.GetStoredName() {
         return StringTable2.cca(-1952061731);
     }
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices) {
+    BindingSource IBindingSource.ResolveBindingPoints(int[] indices) {
         return this;
     }
-    string IBindingSource.__nbd824af3c355cc4531522082(int index, int subIndex) {
+    string IBindingSource.GetIndexValueText(int index, int subIndex) {
         throw new global::System.InvalidOperationException();
     }
     FloatRange IBindingTarget.__nebcecbef9298a68c78d6a31e(int index) {
@@ -593,14 +593,14 @@ internal sealed class ScriptDescriptor : IBindingSource, IBindingTarget, Binding
             yield return new BindingPoint(0, StringTable2.cca(-1952061933), Localizer.Localize(StringTable2.cca(-1952061951)), global::Cantabile.BindingPointKind.Variant, global::Cantabile.BindingPointParameterKind.Script);
         }
     }
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6() {
+    int IBindingSource.GetIndexLevelCount() {
         // Reports zero entries, so the index-based members below have no valid index and throw.
         return 0;
     }
-    string IBindingSource.__n76a298253528f84c9280ebb9(int index) {
+    string IBindingSource.GetIndexLevelName(int index) {
         throw new global::System.InvalidOperationException();
     }
-    global::System.Collections.Generic.IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index) {
+    global::System.Collections.Generic.IEnumerable<int> IBindingSource.GetIndexLevelValues(int index) {
         throw new global::System.InvalidOperationException();
     }
     /// <summary>

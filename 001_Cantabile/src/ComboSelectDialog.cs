@@ -37,19 +37,19 @@ public sealed class ComboSelectDialog : Dialog
         var labelsGrid = ClientLayout.SubViews[0] as GridLayout;
 		// One label and one combo per input, added in pairs to fill the grid's two columns row by
 		// row.
-		for (int i=0; i<host.__n0dcb05221b0b32f18cd81cb6(); i++)
+		for (int i=0; i<host.GetIndexLevelCount(); i++)
 		{
 			// Capture anonymous lambdas
 			int inputIndex=i;
 
 			// Label
-            labelsGrid.SubViews.Add(new Label(host.__n76a298253528f84c9280ebb9(inputIndex) + ":"));
+            labelsGrid.SubViews.Add(new Label(host.GetIndexLevelName(inputIndex) + ":"));
 
 			// Combo box
             ComboBox<int> combo = new ComboBox<int>()
             {
-                LoadItems = host.__n5858dddef8a5a5ed474e5e2b(inputIndex),
-                FormatItem = l => host.__nbd824af3c355cc4531522082(inputIndex, l),
+                LoadItems = host.GetIndexLevelValues(inputIndex),
+                FormatItem = l => host.GetIndexValueText(inputIndex, l),
             };
 
             // A missing or short selection array falls back to the first entry for the remaining

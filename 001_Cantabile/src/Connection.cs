@@ -415,16 +415,16 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
 
     public virtual FloatRange GetParameterRange(int id) => FloatRange.Zero;
 
-    string IBindingSource.__nd289ea480e73ac87b084f36e() => _label;
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49() => _label;
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e() => Enumerable.Empty<string>();
+    string IBindingSource.GetStoredName() => _label;
+    string IBindingSource.GetBindingDisplayName() => _label;
+    IEnumerable<string> IBindingSource.GetBindingAliases() => Enumerable.Empty<string>();
     bool IBindingSource.__n7b1c92a38126d36a3ff79155() => AppInfo.HasEdition(FeatureFlag.RoutingBindings);
-    bool IBindingSource.__nc33d0a79aac608246642db13() => !string.IsNullOrEmpty(_label);
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6() => 0;
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices) => this;
+    bool IBindingSource.CanBindAsTarget() => !string.IsNullOrEmpty(_label);
+    int IBindingSource.GetIndexLevelCount() => 0;
+    BindingSource IBindingSource.ResolveBindingPoints(int[] indices) => this;
 
     IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() => this;
-    string BindingSource.__n85c92a235eb4ba2cc6043d49() => _label;
+    string BindingSource.GetBindingDisplayName() => _label;
     string BindingSource.__n1e45798f8283c76fdcc6dc64(bool target) => GetTitle();
     IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool sources, bool targets) => GetBindingPoints(sources, targets);
 

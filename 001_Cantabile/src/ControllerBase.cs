@@ -133,17 +133,17 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
         }
     }
 
-    string IBindingSource.__nd289ea480e73ac87b084f36e()
+    string IBindingSource.GetStoredName()
     {
         return this.PrimaryText();
     }
 
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+    string IBindingSource.GetBindingDisplayName()
     {
         return this.SecondaryText();
     }
 
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+    IEnumerable<string> IBindingSource.GetBindingAliases()
     {
         yield break;
     }
@@ -157,7 +157,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
         return AppInfo.HasEdition(FeatureFlag.StateBindings);
     }
 
-    bool IBindingSource.__nc33d0a79aac608246642db13()
+    bool IBindingSource.CanBindAsTarget()
     {
         return true;
     }
@@ -166,32 +166,32 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// The source has no index dimensions, so the index-name lookups below are never meant to be
     /// reached.
     /// </summary>
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+    int IBindingSource.GetIndexLevelCount()
     {
         return 0;
     }
 
-    string IBindingSource.__n76a298253528f84c9280ebb9(int index)
+    string IBindingSource.GetIndexLevelName(int index)
     {
         throw new NotImplementedException();
     }
 
-    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
+    IEnumerable<int> IBindingSource.GetIndexLevelValues(int index)
     {
         throw new NotImplementedException();
     }
 
-    string IBindingSource.__nbd824af3c355cc4531522082(int index, int value)
+    string IBindingSource.GetIndexValueText(int index, int value)
     {
         throw new NotImplementedException();
     }
 
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
+    BindingSource IBindingSource.ResolveBindingPoints(int[] indices)
     {
         return this;
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49() => this.SecondaryText();
+    string BindingSource.GetBindingDisplayName() => this.SecondaryText();
 
     [System.Runtime.CompilerServices.SpecialName]
     public IBindingSource __nca16e56a6977fe8dc0ed0c96()

@@ -264,7 +264,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
         return GetDataSource();
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49()
+    string BindingSource.GetBindingDisplayName()
     {
         return GetDisplayName();
     }

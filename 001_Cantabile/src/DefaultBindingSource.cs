@@ -10,12 +10,12 @@ internal sealed class DefaultBindingSource : IBindingSource
 	{
 	}
 
-	public IEnumerable<string> __n9b169f024526e1b0b79ed45e()
+	public IEnumerable<string> GetBindingAliases()
 	{
 		yield break;
 	}
 
-	public string __n85c92a235eb4ba2cc6043d49()
+	public string GetBindingDisplayName()
 	{
 		return Localizer.Localize(StringTable2.cca(-1952128770));
 	}
@@ -25,38 +25,38 @@ internal sealed class DefaultBindingSource : IBindingSource
 		return false;
 	}
 
-	public bool __nc33d0a79aac608246642db13()
+	public bool CanBindAsTarget()
 	{
 		return true;
 	}
 
-	public string __nd289ea480e73ac87b084f36e()
+	public string GetStoredName()
 	{
 		return StringTable2.cca(-1952128849);
 	}
 
-	public BindingSource __n934dbc3c738c3946ac501a42(int[] indices)
+	public BindingSource ResolveBindingPoints(int[] indices)
 	{
 		// Each call returns a new keyboard command source wrapping this one.
 		return new KeyboardCommandSource(this);
 	}
 
-	public string __nbd824af3c355cc4531522082(int index, int subIndex)
+	public string GetIndexValueText(int index, int subIndex)
 	{
 		throw new NotSupportedException();
 	}
 
-	public int __n0dcb05221b0b32f18cd81cb6()
+	public int GetIndexLevelCount()
 	{
 		return 0;
 	}
 
-	public string __n76a298253528f84c9280ebb9(int index)
+	public string GetIndexLevelName(int index)
 	{
 		throw new NotSupportedException();
 	}
 
-	public IEnumerable<int> __n5858dddef8a5a5ed474e5e2b(int index)
+	public IEnumerable<int> GetIndexLevelValues(int index)
 	{
 		throw new NotSupportedException();
 	}

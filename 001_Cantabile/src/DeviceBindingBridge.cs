@@ -225,7 +225,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         return GetDescriptor();
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49()
+    string BindingSource.GetBindingDisplayName()
     {
         return GetDisplayName();
     }

@@ -21,13 +21,13 @@ internal sealed class ExtensionsOptionsPage : OptionsPage
     {
         base.OnDidLoad();
         _list.Items.Clear();
-        _list.Items.AddRange(HostController.GetInstance().EnumeratePlugins().OrderBy(x => x.__n85c92a235eb4ba2cc6043d49()));
+        _list.Items.AddRange(HostController.GetInstance().EnumeratePlugins().OrderBy(x => x.GetBindingDisplayName()));
     }
 
     static string DescribeKind(IBindingSource source)
     {
         bool input = source.__n7b1c92a38126d36a3ff79155();
-        bool output = source.__nc33d0a79aac608246642db13();
+        bool output = source.CanBindAsTarget();
         return Localizer.Localize(input && output ? "#SourceAndTarget" : input ? "#Source" : output ? "#Target" : "#None");
     }
 
@@ -50,7 +50,7 @@ internal sealed class ExtensionsOptionsPage : OptionsPage
                         new ListViewColumn(Localizer.Localize("#Name"), 280, NameColumn, Gravity.Left),
                         new ListViewColumn(Localizer.Localize("#Kind"), 150, KindColumn, Gravity.Left),
                     },
-                    FormatItem = (row, col) => col == NameColumn ? row.__n85c92a235eb4ba2cc6043d49() : DescribeKind(row),
+                    FormatItem = (row, col) => col == NameColumn ? row.GetBindingDisplayName() : DescribeKind(row),
                 }),
             }
         };

@@ -4,5 +4,5 @@
 public interface IDescribable
 {
     // Objects without a title of their own use their binding-source name, their path or text
-    string GetTitle() => (this as IBindingSource)?.__nd289ea480e73ac87b084f36e() ?? (this as ProjectItem)?.DescribePath() ?? ToString();
+    string GetTitle() => (this as IBindingSource)?.GetStoredName() ?? (this as ProjectItem)?.DescribePath() ?? ToString();
 }

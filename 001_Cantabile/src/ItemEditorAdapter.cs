@@ -20,6 +20,6 @@ sealed class ItemEditorAdapter : DeviceBindingBridge
 
 	protected override string GetDisplayName()
 	{
-		return GetDescriptor().__nd289ea480e73ac87b084f36e();
+		return GetDescriptor().GetStoredName();
 	}
 }

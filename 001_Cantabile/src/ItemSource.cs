@@ -9,13 +9,13 @@ sealed class ItemSource : IBindingSource
 	{
 	}
 
-	public IEnumerable<string> __n9b169f024526e1b0b79ed45e()
+	public IEnumerable<string> GetBindingAliases()
 	{
 		// Empty sequence, consistent with GetCount returning zero.
 		yield break;
 	}
 
-	public string __n85c92a235eb4ba2cc6043d49()
+	public string GetBindingDisplayName()
 	{
 		return Localizer.Localize("View Scenes");
 	}
@@ -25,23 +25,23 @@ sealed class ItemSource : IBindingSource
 		return false;
 	}
 
-	public bool __nc33d0a79aac608246642db13()
+	public bool CanBindAsTarget()
 	{
 		return true;
 	}
 
-	public string __nd289ea480e73ac87b084f36e()
+	public string GetStoredName()
 	{
 		return "ViewScenesAndSequencesDockStyle";
 	}
 
-	public BindingSource __n934dbc3c738c3946ac501a42(int[] a)
+	public BindingSource ResolveBindingPoints(int[] a)
 	{
 		// The index array is ignored.
 		return new ScrollBindings(this);
 	}
 
-	public int __n0dcb05221b0b32f18cd81cb6()
+	public int GetIndexLevelCount()
 	{
 		return 0;
 	}

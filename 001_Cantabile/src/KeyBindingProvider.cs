@@ -18,17 +18,17 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 
 	public static string ProviderLabel = StringTable2.Get(-1952059807);
 
-	string IBindingSource.__nd289ea480e73ac87b084f36e()
+	string IBindingSource.GetStoredName()
 	{
 		return ProviderLabel;
 	}
 
-	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+	string IBindingSource.GetBindingDisplayName()
 	{
 		return Title;
 	}
 
-	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+	IEnumerable<string> IBindingSource.GetBindingAliases()
 	{
 		yield break;
 	}
@@ -41,32 +41,32 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 		return true;
 	}
 
-	bool IBindingSource.__nc33d0a79aac608246642db13()
+	bool IBindingSource.CanBindAsTarget()
 	{
 		return false;
 	}
 
-	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+	int IBindingSource.GetIndexLevelCount()
 	{
 		return 0;
 	}
 
-	string IBindingSource.__n76a298253528f84c9280ebb9(int index)
+	string IBindingSource.GetIndexLevelName(int index)
 	{
 		return null;
 	}
 
-	IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
+	IEnumerable<int> IBindingSource.GetIndexLevelValues(int index)
 	{
 		return Enumerable.Empty<int>();
 	}
 
-	string IBindingSource.__nbd824af3c355cc4531522082(int index, int subIndex)
+	string IBindingSource.GetIndexValueText(int index, int subIndex)
 	{
 		return null;
 	}
 
-	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
+	BindingSource IBindingSource.ResolveBindingPoints(int[] indices)
 	{
 		return this;
 	}
@@ -76,7 +76,7 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 		return this;
 	}
 
-	string BindingSource.__n85c92a235eb4ba2cc6043d49() => Title;
+	string BindingSource.GetBindingDisplayName() => Title;
 
 	public string Title
 	{

@@ -29,7 +29,7 @@ internal sealed class KeyboardCommandSource : IBindingTarget, BindingSource
         }
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
+    string BindingSource.GetBindingDisplayName() => Caption;
 
     public string Caption
     {

@@ -95,14 +95,14 @@ public sealed class LearnBindingDialog : Dialog
 
                 return string.Format(Localizer.Localize("Learned Controller {0}, {1} on {2} / Channel {3}"),
                     MidiControllerEventInfo.GetKindName(EventKind), extra,
-                    Source.__n85c92a235eb4ba2cc6043d49(), this.Index + 1);
+                    Source.GetBindingDisplayName(), this.Index + 1);
             }
             else
             {
                 // Non-message entries store a binding point Id in Index, so the label is looked up
                 // by Id here.
                 var preset = Source.__nc6135a8a190dc6da04dde951(true, false).FirstOrDefault(x => x.Id == Index);
-                return string.Format("{0} / Preset {1}", Source.__n85c92a235eb4ba2cc6043d49(), preset.Label);
+                return string.Format("{0} / Preset {1}", Source.GetBindingDisplayName(), preset.Label);
             }
         }
     }
@@ -149,7 +149,7 @@ public sealed class LearnBindingDialog : Dialog
                         PortFilterElement = new ComboBox<BindingSource>()
                         {
                             Width = -1,
-                            FormatItem = (o) => o != null ? o.__n85c92a235eb4ba2cc6043d49() : Localizer.Localize("any"),
+                            FormatItem = (o) => o != null ? o.GetBindingDisplayName() : Localizer.Localize("any"),
                         },
                     }
                 },
@@ -257,7 +257,7 @@ public sealed class LearnBindingDialog : Dialog
         if (TargetSource == null)
             return "default";
 
-        return TargetSource.__n85c92a235eb4ba2cc6043d49() + " on " + P.Label;
+        return TargetSource.GetBindingDisplayName() + " on " + P.Label;
     }
 
     /// <summary>
@@ -301,7 +301,7 @@ public sealed class LearnBindingDialog : Dialog
         // Target source
         if (Data != null && Data.Document != null)
         {
-            TargetSource = Data.Document.__n934dbc3c738c3946ac501a42(null);
+            TargetSource = Data.Document.ResolveBindingPoints(null);
         }
 
         // Clear data
@@ -352,10 +352,10 @@ public sealed class LearnBindingDialog : Dialog
         var sources = new HashSet<BindingSource>();
 
         // Iterate the patches
-        foreach (var activeSwitch in SelectedPatch.EnumerateRoutes(true).Where((by) => by.__n7b1c92a38126d36a3ff79155() && by.__n0dcb05221b0b32f18cd81cb6() == 0 && (by != Data.Document)))
+        foreach (var activeSwitch in SelectedPatch.EnumerateRoutes(true).Where((by) => by.__n7b1c92a38126d36a3ff79155() && by.GetIndexLevelCount() == 0 && (by != Data.Document)))
         {
             // Setup for joint learn
-            var wrapper = activeSwitch.__n934dbc3c738c3946ac501a42(null);
+            var wrapper = activeSwitch.ResolveBindingPoints(null);
             var ci = wrapper as IChainHolder;
             if (ci != null)
             {
@@ -379,7 +379,7 @@ public sealed class LearnBindingDialog : Dialog
         PortFilterElement.Items.Clear();
         // A leading null entry means "any"; filters in OnControllerInput and OnPortEvent treat
         // null as accept-all.
-        PortFilterElement.Items.AddRange(Enumerable.Repeat<BindingSource>(null, 1).Concat(sources.OrderBy((s) => s.__n85c92a235eb4ba2cc6043d49())));
+        PortFilterElement.Items.AddRange(Enumerable.Repeat<BindingSource>(null, 1).Concat(sources.OrderBy((s) => s.GetBindingDisplayName())));
         PortFilterElement.SelectedItem = null;
     }
 
@@ -448,7 +448,7 @@ public sealed class LearnBindingDialog : Dialog
             BindingSource source = Result.Source;
 
             // Fill in the record
-            Data.Settings.SetSourceObject(source.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e());
+            Data.Settings.SetSourceObject(source.__nca16e56a6977fe8dc0ed0c96().GetStoredName());
             Data.Settings.SetSourceBindingPointName(source.GetNameByCode(false, Result.Index));
             Data.Settings.SetSourceMidiEventKind(Result.EventKind);
             Data.Settings.SetSourceController(Result.Data);
@@ -457,7 +457,7 @@ public sealed class LearnBindingDialog : Dialog
             // side is written.
             if (BindingPointElement.SelectedIndex >= 0)
             {
-                Data.Settings.SetTargetObject(TargetSource.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e());
+                Data.Settings.SetTargetObject(TargetSource.__nca16e56a6977fe8dc0ed0c96().GetStoredName());
                 Data.Settings.SetTargetBindingPointName(BindingPointElement.SelectedItem.Name);
             }
         }

@@ -1451,17 +1451,17 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
 
     #region Bindings
 
-    string IBindingSource.__nd289ea480e73ac87b084f36e()
+    string IBindingSource.GetStoredName()
     {
         return string.Format(StringTable2.Lookup(-1952162679), ReadName());
     }
 
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+    string IBindingSource.GetBindingDisplayName()
     {
         return ReadName();
     }
 
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+    IEnumerable<string> IBindingSource.GetBindingAliases()
     {
         yield break;
     }
@@ -1471,12 +1471,12 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         return AppInfo.HasEdition(FeatureFlag.Bindings);
     }
 
-    bool IBindingSource.__nc33d0a79aac608246642db13()
+    bool IBindingSource.CanBindAsTarget()
     {
         return true;
     }
 
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+    int IBindingSource.GetIndexLevelCount()
     {
         return 0;
     }
@@ -1484,7 +1484,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
     /// <summary>
     /// The adapter is created on first request and reused after that.
     /// </summary>
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
+    BindingSource IBindingSource.ResolveBindingPoints(int[] indices)
     {
         if (bindingSource == null)
             bindingSource = new BindingSourceAdapter(this);

@@ -203,7 +203,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
 
     #region IBindingSource Members
 
-    string IBindingSource.__nd289ea480e73ac87b084f36e()
+    string IBindingSource.GetStoredName()
     {
         if (IsInput)
             return "Input: " + this.Name;
@@ -211,12 +211,12 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
             return "Output: " + this.Name;
     }
 
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+    string IBindingSource.GetBindingDisplayName()
     {
-        return ((BindingSource)this).__n85c92a235eb4ba2cc6043d49();
+        return ((BindingSource)this).GetBindingDisplayName();
     }
 
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+    IEnumerable<string> IBindingSource.GetBindingAliases()
     {
         return SplitAliases();
     }
@@ -230,27 +230,27 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
     /// Always false and zero points here, so callers see no indexed labels; the indexed members
     /// below throw for that reason.
     /// </summary>
-    bool IBindingSource.__nc33d0a79aac608246642db13()
+    bool IBindingSource.CanBindAsTarget()
     {
         return false;
     }
 
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+    int IBindingSource.GetIndexLevelCount()
     {
         return 0;
     }
 
-    string IBindingSource.__n76a298253528f84c9280ebb9(int index)
+    string IBindingSource.GetIndexLevelName(int index)
     {
         throw new NotSupportedException();
     }
 
-    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
+    IEnumerable<int> IBindingSource.GetIndexLevelValues(int index)
     {
         throw new NotSupportedException();
     }
 
-    string IBindingSource.__nbd824af3c355cc4531522082(int index, int chained)
+    string IBindingSource.GetIndexValueText(int index, int chained)
     {
         throw new NotSupportedException();
     }
@@ -258,7 +258,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
     /// <summary>
     /// The chained instances are ignored; this source is always its own reader.
     /// </summary>
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] chained)
+    BindingSource IBindingSource.ResolveBindingPoints(int[] chained)
     {
         return this;
     }
@@ -285,7 +285,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
 
     #region BindingSource Members
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49()
+    string BindingSource.GetBindingDisplayName()
     {
         return Localizer.Localize("Input: ") + Name;
     }

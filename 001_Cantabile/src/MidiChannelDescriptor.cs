@@ -11,19 +11,19 @@ internal sealed class MidiChannelDescriptor : IBindingSource
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public string __nd289ea480e73ac87b084f36e()
+        public string GetStoredName()
         {
             return StringTable2.Lookup(-1952162089);
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public string __n85c92a235eb4ba2cc6043d49()
+        public string GetBindingDisplayName()
         {
             return Localizer.Localize(StringTable2.Lookup(-1952162057));
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public System.Collections.Generic.IEnumerable<string> __n9b169f024526e1b0b79ed45e()
+        public System.Collections.Generic.IEnumerable<string> GetBindingAliases()
         {
             yield break;
         }
@@ -35,12 +35,12 @@ internal sealed class MidiChannelDescriptor : IBindingSource
         }
 
         [System.Runtime.CompilerServices.SpecialName]
-        public bool __nc33d0a79aac608246642db13()
+        public bool CanBindAsTarget()
         {
             return true;
         }
 
-        public int __n0dcb05221b0b32f18cd81cb6()
+        public int GetIndexLevelCount()
         {
             return 2;
         }
@@ -48,7 +48,7 @@ internal sealed class MidiChannelDescriptor : IBindingSource
         /// <summary>
         /// Groups other than 0 and 1 have no name and yield null.
         /// </summary>
-        public string __n76a298253528f84c9280ebb9(int group)
+        public string GetIndexLevelName(int group)
         {
             switch (group)
             {
@@ -60,7 +60,7 @@ internal sealed class MidiChannelDescriptor : IBindingSource
             return null;
         }
 
-        public System.Collections.Generic.IEnumerable<int> __n5858dddef8a5a5ed474e5e2b(int group)
+        public System.Collections.Generic.IEnumerable<int> GetIndexLevelValues(int group)
         {
             if (group == 0)
             {
@@ -72,7 +72,7 @@ internal sealed class MidiChannelDescriptor : IBindingSource
             return System.Linq.Enumerable.Range(0, 33);
         }
 
-        public string __nbd824af3c355cc4531522082(int group, int index)
+        public string GetIndexValueText(int group, int index)
         {
             switch (group)
             {
@@ -89,7 +89,7 @@ internal sealed class MidiChannelDescriptor : IBindingSource
             return null;
         }
 
-        public BindingSource __n934dbc3c738c3946ac501a42(int[] path)
+        public BindingSource ResolveBindingPoints(int[] path)
         {
             // A null or short path defaults the missing coordinates to 0, so an empty path selects
             // the first item of group 0.

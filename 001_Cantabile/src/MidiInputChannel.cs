@@ -188,17 +188,17 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
         return ((this.node != null) && this.node.IsActive());
     }
 
-    string IBindingSource.__nd289ea480e73ac87b084f36e()
+    string IBindingSource.GetStoredName()
     {
         return (StringTable2.cca(-1952118451) + base.Name);
     }
 
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+    string IBindingSource.GetBindingDisplayName()
     {
         return base.Name;
     }
 
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+    IEnumerable<string> IBindingSource.GetBindingAliases()
     {
         return base.GetAliasList();
     }
@@ -208,12 +208,12 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
         return false;
     }
 
-    bool IBindingSource.__nc33d0a79aac608246642db13()
+    bool IBindingSource.CanBindAsTarget()
     {
         return true;
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49()
+    string BindingSource.GetBindingDisplayName()
     {
         return base.Name;
     }
@@ -243,27 +243,27 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
         return this;
     }
 
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+    int IBindingSource.GetIndexLevelCount()
     {
         return 0;
     }
 
-    string IBindingSource.__n76a298253528f84c9280ebb9(int index)
+    string IBindingSource.GetIndexLevelName(int index)
     {
         throw new InvalidOperationException();
     }
 
-    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
+    IEnumerable<int> IBindingSource.GetIndexLevelValues(int index)
     {
         throw new InvalidOperationException();
     }
 
-    string IBindingSource.__nbd824af3c355cc4531522082(int index, int value)
+    string IBindingSource.GetIndexValueText(int index, int value)
     {
         throw new InvalidOperationException();
     }
 
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
+    BindingSource IBindingSource.ResolveBindingPoints(int[] indices)
     {
         return this;
     }

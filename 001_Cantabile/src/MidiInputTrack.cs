@@ -136,7 +136,7 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		return this;
 	}
 
-	public string __n85c92a235eb4ba2cc6043d49()
+	public string GetBindingDisplayName()
 	{
 		return Name;
 	}
@@ -168,17 +168,17 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		return _inputBindings;
 	}
 
-	string IBindingSource.__nd289ea480e73ac87b084f36e()
+	string IBindingSource.GetStoredName()
 	{
 		return StringTable2.GetString(-1952087892) + Name;
 	}
 
-	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+	string IBindingSource.GetBindingDisplayName()
 	{
-		return __n85c92a235eb4ba2cc6043d49();
+		return GetBindingDisplayName();
 	}
 
-	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+	IEnumerable<string> IBindingSource.GetBindingAliases()
 	{
 		return GetAliasList();
 	}
@@ -188,17 +188,17 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		return true;
 	}
 
-	bool IBindingSource.__nc33d0a79aac608246642db13()
+	bool IBindingSource.CanBindAsTarget()
 	{
 		return false;
 	}
 
-	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+	int IBindingSource.GetIndexLevelCount()
 	{
 		return 0;
 	}
 
-	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] path)
+	BindingSource IBindingSource.ResolveBindingPoints(int[] path)
 	{
 		return this;
 	}

@@ -708,7 +708,7 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
     public string GetTitle()
     {
         // The cast throws InvalidCastException if the route does not implement IBindingSource.
-        return ((IBindingSource)_binding).__n85c92a235eb4ba2cc6043d49();
+        return ((IBindingSource)_binding).GetBindingDisplayName();
     }
 
     [Command("insert.createBinding")]

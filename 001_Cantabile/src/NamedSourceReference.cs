@@ -11,19 +11,19 @@ internal sealed partial class NamedSourceReference : IBindingSource, IHasInputPo
 		_portName = portName;
 	}
 
-	string IBindingSource.__nd289ea480e73ac87b084f36e()
+	string IBindingSource.GetStoredName()
 	{
 		// The id combines owner kind, owner name and port name, so the same port name on different
 		// owners stays distinct.
 		return string.Format(StringTable2.GetString(-1952061274), _owner.GetKind().ToString(), _owner.ReadName(), _portName);
 	}
 
-	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+	string IBindingSource.GetBindingDisplayName()
 	{
-		return __n85c92a235eb4ba2cc6043d49();
+		return GetBindingDisplayName();
 	}
 
-	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+	IEnumerable<string> IBindingSource.GetBindingAliases()
 	{
 		yield break;
 	}
@@ -33,18 +33,18 @@ internal sealed partial class NamedSourceReference : IBindingSource, IHasInputPo
 		return false;
 	}
 
-	bool IBindingSource.__nc33d0a79aac608246642db13()
+	bool IBindingSource.CanBindAsTarget()
 	{
 		// Availability depends on the routing bindings edition, not on the port's state.
 		return AppInfo.HasEdition(FeatureFlag.RoutingBindings);
 	}
 
-	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+	int IBindingSource.GetIndexLevelCount()
 	{
 		return 0;
 	}
 
-	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] path)
+	BindingSource IBindingSource.ResolveBindingPoints(int[] path)
 	{
 		return this;
 	}
@@ -54,7 +54,7 @@ internal sealed partial class NamedSourceReference : IBindingSource, IHasInputPo
 		return this;
 	}
 
-	public string __n85c92a235eb4ba2cc6043d49()
+	public string GetBindingDisplayName()
 	{
 		return _owner.FormatOutputTitle(_portName);
 	}

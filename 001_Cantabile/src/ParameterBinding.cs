@@ -390,7 +390,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return null;
 		}
-		BindingSource bindingSource = route.__n934dbc3c738c3946ac501a42(this.sourceIndices);
+		BindingSource bindingSource = route.ResolveBindingPoints(this.sourceIndices);
 		if (bindingSource == null)
 		{
 			return null;
@@ -404,16 +404,16 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 
 	public BindingSource FindTargetByName(string name)
 	{
-		IBindingSource route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.__nc33d0a79aac608246642db13() && x.__nd289ea480e73ac87b084f36e() == name);
+		IBindingSource route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.CanBindAsTarget() && x.GetStoredName() == name);
 		if (route == null)
 		{
-			route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.__nc33d0a79aac608246642db13() && x.__n9b169f024526e1b0b79ed45e().Contains(name, StringComparer.CurrentCultureIgnoreCase));
+			route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.CanBindAsTarget() && x.GetBindingAliases().Contains(name, StringComparer.CurrentCultureIgnoreCase));
 		}
 		if (route == null)
 		{
 			return null;
 		}
-		return route.__n934dbc3c738c3946ac501a42(this.targetIndices);
+		return route.ResolveBindingPoints(this.targetIndices);
 	}
 
 	public BindingSource FindTargetBindingPoint()
@@ -422,7 +422,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return null;
 		}
-		IBindingSource route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.__nc33d0a79aac608246642db13() && x.__nd289ea480e73ac87b084f36e() == this.GetTargetObject());
+		IBindingSource route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault((IBindingSource x) => x.CanBindAsTarget() && x.GetStoredName() == this.GetTargetObject());
 		if (route == null)
 		{
 			route = this.GetSourceContainer().EnumerateRoutes(false).FirstOrDefault(new Func<IBindingSource, bool>(this.IsTargetAlternateMatch));
@@ -431,7 +431,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return null;
 		}
-		BindingSource bindingSource = route.__n934dbc3c738c3946ac501a42(this.targetIndices);
+		BindingSource bindingSource = route.ResolveBindingPoints(this.targetIndices);
 		if (bindingSource == null)
 		{
 			return null;
@@ -1609,11 +1609,11 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 
 	public bool MatchesName(BindingSource bindingSource)
 	{
-		if (this.GetSourceObject() == bindingSource.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e() || bindingSource.__nca16e56a6977fe8dc0ed0c96().__n9b169f024526e1b0b79ed45e().Contains(this.GetSourceObject()))
+		if (this.GetSourceObject() == bindingSource.__nca16e56a6977fe8dc0ed0c96().GetStoredName() || bindingSource.__nca16e56a6977fe8dc0ed0c96().GetBindingAliases().Contains(this.GetSourceObject()))
 		{
 			return true;
 		}
-		if (this.GetTargetObject() == bindingSource.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e() || bindingSource.__nca16e56a6977fe8dc0ed0c96().__n9b169f024526e1b0b79ed45e().Contains(this.GetTargetObject()))
+		if (this.GetTargetObject() == bindingSource.__nca16e56a6977fe8dc0ed0c96().GetStoredName() || bindingSource.__nca16e56a6977fe8dc0ed0c96().GetBindingAliases().Contains(this.GetTargetObject()))
 		{
 			return true;
 		}
@@ -2141,7 +2141,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return false;
 		}
-		if (this.boundSource.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e() != routeName)
+		if (this.boundSource.__nca16e56a6977fe8dc0ed0c96().GetStoredName() != routeName)
 		{
 			return false;
 		}
@@ -2859,7 +2859,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 	public string GetSourceDisplayName()
 	{
 		BindingSource source = this.FindSourceTarget();
-		string text = (source == null) ? this.GetSourceObject() : source.__n85c92a235eb4ba2cc6043d49();
+		string text = (source == null) ? this.GetSourceObject() : source.GetBindingDisplayName();
 		if (!string.IsNullOrEmpty(this.GetSourceBindingName()))
 		{
 			text = text + StringTable2.Get(-1952086947) + this.GetSourceBindingName();
@@ -2893,7 +2893,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return StringTable2.Get(-1952086969);
 		}
-		string text = target.__n85c92a235eb4ba2cc6043d49();
+		string text = target.GetBindingDisplayName();
 		if (!string.IsNullOrEmpty(this.GetTargetBindingName()))
 		{
 			text = text + StringTable2.Get(-1952086947) + this.GetTargetBindingName();
@@ -2939,17 +2939,17 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 
 	private bool IsSourceMatch(IBindingSource x)
 	{
-		return x.__n7b1c92a38126d36a3ff79155() && x.__nd289ea480e73ac87b084f36e() == this.GetSourceObject();
+		return x.__n7b1c92a38126d36a3ff79155() && x.GetStoredName() == this.GetSourceObject();
 	}
 
 	private bool IsSourceAlternateMatch(IBindingSource x)
 	{
-		return x.__n7b1c92a38126d36a3ff79155() && x.__n9b169f024526e1b0b79ed45e().Contains(this.GetSourceObject(), StringComparer.CurrentCultureIgnoreCase);
+		return x.__n7b1c92a38126d36a3ff79155() && x.GetBindingAliases().Contains(this.GetSourceObject(), StringComparer.CurrentCultureIgnoreCase);
 	}
 
 	private bool IsTargetAlternateMatch(IBindingSource x)
 	{
-		return x.__nc33d0a79aac608246642db13() && x.__n9b169f024526e1b0b79ed45e().Contains(this.GetTargetObject(), StringComparer.CurrentCultureIgnoreCase);
+		return x.CanBindAsTarget() && x.GetBindingAliases().Contains(this.GetTargetObject(), StringComparer.CurrentCultureIgnoreCase);
 	}
 
 	internal int groupNumber;

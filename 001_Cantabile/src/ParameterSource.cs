@@ -16,13 +16,13 @@ sealed class ParameterSource : IBindingSource, IChainHolder, BindingSource {
         this.pinName = pinName;
         this.isInput = isInput;
     }
-    string IBindingSource.__nd289ea480e73ac87b084f36e() {
+    string IBindingSource.GetStoredName() {
         return string.Format(StringTable2.Get(-1952061203), new object[] { target.GetKind().ToString(), target.ReadName(), isInput ? StringTable2.Get(-1952061302) : StringTable2.Get(-1952061285), pinName });
     }
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49() {
+    string IBindingSource.GetBindingDisplayName() {
         return ResolveTargetName();
     }
-    System.Collections.Generic.IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e() {
+    System.Collections.Generic.IEnumerable<string> IBindingSource.GetBindingAliases() {
         yield break;
     }
     bool IBindingSource.__n7b1c92a38126d36a3ff79155() {
@@ -30,26 +30,26 @@ sealed class ParameterSource : IBindingSource, IChainHolder, BindingSource {
         // edition feature.
         return target.GetKind() == Cantabile.Racks.RoutableObjectKind.InputPortProvider || AppInfo.HasEdition(FeatureFlag.RoutingBindings);
     }
-    bool IBindingSource.__nc33d0a79aac608246642db13() {
+    bool IBindingSource.CanBindAsTarget() {
         return false;
     }
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6() {
+    int IBindingSource.GetIndexLevelCount() {
         return 0;
     }
     /// <summary>
     /// Since IsIndexed is false, callers should never ask for index details; these throw to make
     /// such calls fail loudly.
     /// </summary>
-    string IBindingSource.__n76a298253528f84c9280ebb9(int index) {
+    string IBindingSource.GetIndexLevelName(int index) {
         throw new System.NotSupportedException();
     }
-    System.Collections.Generic.IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index) {
+    System.Collections.Generic.IEnumerable<int> IBindingSource.GetIndexLevelValues(int index) {
         throw new System.NotSupportedException();
     }
-    string IBindingSource.__nbd824af3c355cc4531522082(int index, int value) {
+    string IBindingSource.GetIndexValueText(int index, int value) {
         throw new System.NotSupportedException();
     }
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices) {
+    BindingSource IBindingSource.ResolveBindingPoints(int[] indices) {
         return this;
     }
     IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() {
@@ -67,7 +67,7 @@ sealed class ParameterSource : IBindingSource, IChainHolder, BindingSource {
     public System.Collections.Generic.IEnumerable<string> EnumerateNames() {
         yield break;
     }
-    string BindingSource.__n85c92a235eb4ba2cc6043d49() {
+    string BindingSource.GetBindingDisplayName() {
         return ResolveTargetName();
     }
     /// <summary>

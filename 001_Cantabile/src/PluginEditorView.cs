@@ -628,7 +628,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 
 	public string GetTitle()
 	{
-		return ((IBindingSource)this.plugin).__nd289ea480e73ac87b084f36e();
+		return ((IBindingSource)this.plugin).GetStoredName();
 	}
 
 	[CommandState("edit.SoloControl")]

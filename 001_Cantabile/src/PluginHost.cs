@@ -1943,17 +1943,17 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return GetHost() as RackDocument;
 	}
 
-	string IBindingSource.__nd289ea480e73ac87b084f36e()
+	string IBindingSource.GetStoredName()
 	{
 		return string.Format(StringTable2.cca(-1952159933), ReadName());
 	}
 
-	string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+	string IBindingSource.GetBindingDisplayName()
 	{
 		return ReadName();
 	}
 
-	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+	IEnumerable<string> IBindingSource.GetBindingAliases()
 	{
 		yield break;
 	}
@@ -1963,32 +1963,32 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return AppInfo.HasEdition(FeatureFlag.Ports);
 	}
 
-	bool IBindingSource.__nc33d0a79aac608246642db13()
+	bool IBindingSource.CanBindAsTarget()
 	{
 		return true;
 	}
 
-	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+	int IBindingSource.GetIndexLevelCount()
 	{
 		return 0;
 	}
 
-	string IBindingSource.__n76a298253528f84c9280ebb9(int a)
+	string IBindingSource.GetIndexLevelName(int a)
 	{
 		throw new NotSupportedException();
 	}
 
-	IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int a)
+	IEnumerable<int> IBindingSource.GetIndexLevelValues(int a)
 	{
 		throw new NotSupportedException();
 	}
 
-	string IBindingSource.__nbd824af3c355cc4531522082(int a, int b)
+	string IBindingSource.GetIndexValueText(int a, int b)
 	{
 		throw new NotSupportedException();
 	}
 
-	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] a)
+	BindingSource IBindingSource.ResolveBindingPoints(int[] a)
 	{
 		if (this.bindingSource==null)
 			this.bindingSource=new StateAdapter(this);

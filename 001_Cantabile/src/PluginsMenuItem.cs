@@ -29,7 +29,7 @@ internal sealed class PluginsMenuItem : MenuItem
         if (context != null)
         {
             // Get the binding source
-            var source = context.Document.__n934dbc3c738c3946ac501a42(null);
+            var source = context.Document.ResolveBindingPoints(null);
 
             List<ParameterBinding> bindings = new List<ParameterBinding>();
             foreach (int index in context.Session.Indices)
@@ -40,7 +40,7 @@ internal sealed class PluginsMenuItem : MenuItem
                 {
                     foreach (var binding in rack.GetMidiAssignments().GetBindings())
                     {
-                        if (binding.GetTargetObject() == context.Document.__nd289ea480e73ac87b084f36e())
+                        if (binding.GetTargetObject() == context.Document.GetStoredName())
                         {
                             if (binding.GetTargetBindingPointName() == name)
                             {
@@ -159,21 +159,21 @@ internal sealed class PluginsMenuItem : MenuItem
 
         // Global plug-ins are looked up by name first; if none matches, the rack's routes are
         // tried, so a route named like a global plug-in is never reached.
-        var target = HostController.GetInstance().EnumeratePlugins().FirstOrDefault(x => x.__nd289ea480e73ac87b084f36e() == targetName);
+        var target = HostController.GetInstance().EnumeratePlugins().FirstOrDefault(x => x.GetStoredName() == targetName);
         bool isGlobal = true;
         if (target == null)
         {
             if (rack == null)
                 return null;
 
-            target = rack.EnumerateRoutes(false).FirstOrDefault(x => x.__nd289ea480e73ac87b084f36e() == targetName);
+            target = rack.EnumerateRoutes(false).FirstOrDefault(x => x.GetStoredName() == targetName);
             if (target == null)
                 return null;
 
             isGlobal = false;
         }
 
-        if (!target.__nc33d0a79aac608246642db13())
+        if (!target.CanBindAsTarget())
             return null;
 
         var context = new ViewContext() { Session = selection, Document = target };

@@ -1624,8 +1624,8 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
         {
             // Assignments are removed before the removal is put on the undo stack, while the
             // objects are still at these indices.
-            EnumerableExtensions2.ForEach(indices.Select(i => GetObjects()[i]).OfType<IBindingSource>(), source => GetMidiAssignments().RemoveAssignments(source.__nd289ea480e73ac87b084f36e()));
-            EnumerableExtensions2.ForEach(indices.SelectMany(i => GetObjects()[i].GetRoutes()).Where(route => !string.IsNullOrEmpty(route.GetLabel())).OfType<IBindingSource>(), source => GetMidiAssignments().RemoveAssignments(source.__nd289ea480e73ac87b084f36e()));
+            EnumerableExtensions2.ForEach(indices.Select(i => GetObjects()[i]).OfType<IBindingSource>(), source => GetMidiAssignments().RemoveAssignments(source.GetStoredName()));
+            EnumerableExtensions2.ForEach(indices.SelectMany(i => GetObjects()[i].GetRoutes()).Where(route => !string.IsNullOrEmpty(route.GetLabel())).OfType<IBindingSource>(), source => GetMidiAssignments().RemoveAssignments(source.GetStoredName()));
         }
 
         var removal = new RouteCollection(this, indices.Select(i => GetObjects()[i]), removeAssignments);
@@ -1660,7 +1660,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
         // Removing assignments and relabelling form one batch, so a single undo restores both.
         undoManager.BeginBatch(Localizer.Localize(StringTable2.Get(-1952158436)));
         if (string.IsNullOrEmpty(label))
-            GetMidiAssignments().RemoveAssignments(((BindingSource)route).__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e());
+            GetMidiAssignments().RemoveAssignments(((BindingSource)route).__nca16e56a6977fe8dc0ed0c96().GetStoredName());
         undoManager.ShowScreen(this, new RenameAction(route, label));
         undoManager.EndBatch();
     }
@@ -1672,7 +1672,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
 
     public void RemoveRoute(Connection route)
     {
-        GetMidiAssignments().RemoveAssignments(((BindingSource)route).__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e());
+        GetMidiAssignments().RemoveAssignments(((BindingSource)route).__nca16e56a6977fe8dc0ed0c96().GetStoredName());
         undoManager.ShowScreen(this, new ListRemovalCommand(route));
     }
 

@@ -1417,17 +1417,17 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         return null;
     }
 
-    string IBindingSource.__nd289ea480e73ac87b084f36e()
+    string IBindingSource.GetStoredName()
     {
         return string.Format("<RackHost {0}>", ReadName());
     }
 
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+    string IBindingSource.GetBindingDisplayName()
     {
         return ReadName();
     }
 
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+    IEnumerable<string> IBindingSource.GetBindingAliases()
     {
         yield break;
     }
@@ -1437,7 +1437,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         return AppInfo.HasEdition(FeatureFlag.PluginParameterReadback);
     }
 
-    bool IBindingSource.__nc33d0a79aac608246642db13()
+    bool IBindingSource.CanBindAsTarget()
     {
         return true;
     }
@@ -1520,14 +1520,14 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
     {
     }
 
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+    int IBindingSource.GetIndexLevelCount()
     {
         return 0;
     }
 
     private ItemEditorAdapter _pluginHandler;
 
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indexes)
+    BindingSource IBindingSource.ResolveBindingPoints(int[] indexes)
     {
         if (_pluginHandler == null)
         {

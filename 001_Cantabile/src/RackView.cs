@@ -643,7 +643,7 @@ public sealed class RackView : NavigableListRow, IProvideCommandTarget, IBinding
 
 	public string GetTitle()
 	{
-		return ((IBindingSource)rackHost).__n85c92a235eb4ba2cc6043d49();
+		return ((IBindingSource)rackHost).GetBindingDisplayName();
 	}
 
 	bool IBindingHost.__naf8fbde428d30b68a1b9acdf()

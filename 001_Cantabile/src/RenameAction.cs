@@ -19,12 +19,12 @@ internal sealed class RenameAction : ReversibleAction<RackDocument>
         string oldBindingId = null;
         IBindingSource source = _connection;
         if (source != null)
-            oldBindingId = source.__nd289ea480e73ac87b084f36e();
+            oldBindingId = source.GetStoredName();
 
         _connection.SetName(_newName);
 
         if (source != null)
-            _renameToken = document.GetMidiAssignments().RenameBinding(oldBindingId, source.__nd289ea480e73ac87b084f36e());
+            _renameToken = document.GetMidiAssignments().RenameBinding(oldBindingId, source.GetStoredName());
     }
 
     /// <summary>

@@ -18,11 +18,11 @@ internal sealed class ScopeTransition : ReversibleAction<RackDocument> {
     private string GetBindingName() {
         IBindingSource bindingSource = target as IBindingSource;
         if (bindingSource != null) {
-            return bindingSource.__nd289ea480e73ac87b084f36e();
+            return bindingSource.GetStoredName();
         }
         BindingSource source = (object)target as BindingSource;
         if (source != null) {
-            return source.__nca16e56a6977fe8dc0ed0c96().__nd289ea480e73ac87b084f36e();
+            return source.__nca16e56a6977fe8dc0ed0c96().GetStoredName();
         }
         return null;
     }

@@ -57,7 +57,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
         get { return _source; }
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
+    string BindingSource.GetBindingDisplayName() => Caption;
 
     public string Caption
     {

@@ -128,11 +128,11 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
             subscriptions.Notify(25);
         }
     }
-    string IBindingSource.__nd289ea480e73ac87b084f36e()
+    string IBindingSource.GetStoredName()
     {
         return StringTable2.cca(-1952057679);
     }
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+    IEnumerable<string> IBindingSource.GetBindingAliases()
     {
         yield break;
     }
@@ -140,27 +140,27 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
     {
         return AppInfo.HasEdition(FeatureFlag.Patches);
     }
-    bool IBindingSource.__nc33d0a79aac608246642db13()
+    bool IBindingSource.CanBindAsTarget()
     {
         return true;
     }
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+    int IBindingSource.GetIndexLevelCount()
     {
         return 0;
     }
-    string IBindingSource.__n76a298253528f84c9280ebb9(int index)
+    string IBindingSource.GetIndexLevelName(int index)
     {
         throw new NotImplementedException();
     }
-    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
+    IEnumerable<int> IBindingSource.GetIndexLevelValues(int index)
     {
         throw new NotImplementedException();
     }
-    string IBindingSource.__nbd824af3c355cc4531522082(int index, int value)
+    string IBindingSource.GetIndexValueText(int index, int value)
     {
         throw new NotImplementedException();
     }
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
+    BindingSource IBindingSource.ResolveBindingPoints(int[] indices)
     {
         return this;
     }
@@ -168,7 +168,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
     {
         return this;
     }
-    public string __n85c92a235eb4ba2cc6043d49()
+    public string GetBindingDisplayName()
     {
         return Localizer.Localize(StringTable2.cca(-1952057508));
     }

@@ -26,6 +26,6 @@ internal sealed class StateAdapter : ControllerBindingSource
 
 	protected override string GetDisplayName()
 	{
-		return ((IBindingSource)_host).__nd289ea480e73ac87b084f36e();
+		return ((IBindingSource)_host).GetStoredName();
 	}
 }

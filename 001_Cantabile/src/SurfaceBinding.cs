@@ -63,14 +63,14 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 			_feedbackQueue.Notify(id);
 	}
 
-	string IBindingSource.__nd289ea480e73ac87b084f36e()
+	string IBindingSource.GetStoredName()
 	{
 		return StringTable2.Get(-1952061641);
 	}
 
-	string IBindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
+	string IBindingSource.GetBindingDisplayName() => Caption;
 
-	IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+	IEnumerable<string> IBindingSource.GetBindingAliases()
 	{
 		yield break;
 	}
@@ -80,17 +80,17 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		return AppInfo.HasEdition(FeatureFlag.GainBindings);
 	}
 
-	bool IBindingSource.__nc33d0a79aac608246642db13()
+	bool IBindingSource.CanBindAsTarget()
 	{
 		return true;
 	}
 
-	int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+	int IBindingSource.GetIndexLevelCount()
 	{
 		return 0;
 	}
 
-	BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] indices)
+	BindingSource IBindingSource.ResolveBindingPoints(int[] indices)
 	{
 		return this;
 	}
@@ -100,7 +100,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		return this;
 	}
 
-	string BindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
+	string BindingSource.GetBindingDisplayName() => Caption;
 
 	public string Caption => Localizer.Localize(StringTable2.Get(-1952061479));
 

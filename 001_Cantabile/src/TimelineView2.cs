@@ -815,7 +815,7 @@ public sealed class TimelineView2 : LinearLayout, IProvideCommandTarget, IProvid
         if (_mediaPlayer == null)
             return null;
 
-        return ((IBindingSource)_mediaPlayer).__nd289ea480e73ac87b084f36e();
+        return ((IBindingSource)_mediaPlayer).GetStoredName();
     }
 
     RackDocument IDocumentHost.GetDocument()

@@ -176,7 +176,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49()
+    string BindingSource.GetBindingDisplayName()
     {
         {
             // Rack index 0 means the song itself. Higher rack indexes are 1-based into the song's

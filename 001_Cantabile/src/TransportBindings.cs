@@ -136,17 +136,17 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         _notifier.Notify((int)BindingId.Tempo);
     }
 
-    string IBindingSource.__nd289ea480e73ac87b084f36e()
+    string IBindingSource.GetStoredName()
     {
         return groupName;
     }
 
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49()
+    string IBindingSource.GetBindingDisplayName()
     {
         { return Name; }
     }
 
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+    IEnumerable<string> IBindingSource.GetBindingAliases()
     {
         yield break;
     }
@@ -157,17 +157,17 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         return AppInfo.HasEdition(FeatureFlag.TransportBindings);
     }
 
-    bool IBindingSource.__nc33d0a79aac608246642db13()
+    bool IBindingSource.CanBindAsTarget()
     {
         return true;
     }
 
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+    int IBindingSource.GetIndexLevelCount()
     {
         return 0;
     }
 
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] parameters)
+    BindingSource IBindingSource.ResolveBindingPoints(int[] parameters)
     {
         return this;
     }
@@ -300,7 +300,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         return this;
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49() => Name;
+    string BindingSource.GetBindingDisplayName() => Name;
 
     public string Name
     {

@@ -296,7 +296,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         return GetRouteTarget();
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49()
+    string BindingSource.GetBindingDisplayName()
     {
         return GetLabel();
     }

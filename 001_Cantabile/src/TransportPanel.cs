@@ -671,7 +671,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 	
 	string ITitled.GetTitle()
 	{
-		return ((IBindingSource)this.player).__nd289ea480e73ac87b084f36e();
+		return ((IBindingSource)this.player).GetStoredName();
 	}
 	
 	[GuiKit.CommandStateAttribute("edit.SoloControl")]

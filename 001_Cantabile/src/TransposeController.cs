@@ -122,11 +122,11 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         }
     }
 
-    string IBindingSource.__nd289ea480e73ac87b084f36e() => displayName;
+    string IBindingSource.GetStoredName() => displayName;
 
-    string IBindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
+    string IBindingSource.GetBindingDisplayName() => Caption;
 
-    IEnumerable<string> IBindingSource.__n9b169f024526e1b0b79ed45e()
+    IEnumerable<string> IBindingSource.GetBindingAliases()
     {
         yield break;
     }
@@ -136,7 +136,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         return AppInfo.HasEdition(FeatureFlag.Bindings);
     }
 
-    bool IBindingSource.__nc33d0a79aac608246642db13()
+    bool IBindingSource.CanBindAsTarget()
     {
         return true;
     }
@@ -144,27 +144,27 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
     /// <summary>
     /// Zero instances means the instance lookups below are never expected to be called.
     /// </summary>
-    int IBindingSource.__n0dcb05221b0b32f18cd81cb6()
+    int IBindingSource.GetIndexLevelCount()
     {
         return 0;
     }
 
-    string IBindingSource.__n76a298253528f84c9280ebb9(int index)
+    string IBindingSource.GetIndexLevelName(int index)
     {
         throw new NotSupportedException();
     }
 
-    IEnumerable<int> IBindingSource.__n5858dddef8a5a5ed474e5e2b(int index)
+    IEnumerable<int> IBindingSource.GetIndexLevelValues(int index)
     {
         throw new NotSupportedException();
     }
 
-    string IBindingSource.__nbd824af3c355cc4531522082(int index, int subIndex)
+    string IBindingSource.GetIndexValueText(int index, int subIndex)
     {
         throw new NotSupportedException();
     }
 
-    BindingSource IBindingSource.__n934dbc3c738c3946ac501a42(int[] path)
+    BindingSource IBindingSource.ResolveBindingPoints(int[] path)
     {
         return this;
     }
@@ -174,7 +174,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         return this;
     }
 
-    string BindingSource.__n85c92a235eb4ba2cc6043d49() => Caption;
+    string BindingSource.GetBindingDisplayName() => Caption;
 
     public string Caption => Localizer.Localize(StringTable2.Get(-1952064818));
 

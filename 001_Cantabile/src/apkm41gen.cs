@@ -519,11 +519,11 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         this.host = host;
     }
 
-    string global::IBindingSource.__nd289ea480e73ac87b084f36e() => Name;
-    string global::IBindingSource.__n85c92a235eb4ba2cc6043d49() => Category;
-    global::System.Collections.Generic.IEnumerable<string> global::IBindingSource.__n9b169f024526e1b0b79ed45e() => Tags;
+    string global::IBindingSource.GetStoredName() => Name;
+    string global::IBindingSource.GetBindingDisplayName() => Category;
+    global::System.Collections.Generic.IEnumerable<string> global::IBindingSource.GetBindingAliases() => Tags;
     bool global::IBindingSource.__n7b1c92a38126d36a3ff79155() => HasEditor;
-    bool global::IBindingSource.__nc33d0a79aac608246642db13() => IsAvailable;
+    bool global::IBindingSource.CanBindAsTarget() => IsAvailable;
 
     public string Name {
         get { return global::StringTable2.Get(-1952163394); }
@@ -545,11 +545,11 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         get { return true; }
     }
 
-    public global::System.Int32 __n0dcb05221b0b32f18cd81cb6() {
+    public global::System.Int32 GetIndexLevelCount() {
         return 2;
     }
 
-    public global::System.String __n76a298253528f84c9280ebb9(global::System.Int32 pin) {
+    public global::System.String GetIndexLevelName(global::System.Int32 pin) {
         switch (pin) {
         case 0:
             return global::StringTable2.Get(-1952162234);
@@ -560,7 +560,7 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         }
     }
 
-    public global::System.Collections.Generic.IEnumerable<global::System.Int32> __n5858dddef8a5a5ed474e5e2b(global::System.Int32 pin) {
+    public global::System.Collections.Generic.IEnumerable<global::System.Int32> GetIndexLevelValues(global::System.Int32 pin) {
         if (pin == 0) {
             // Pin 0 takes values 0 to 31 and pin 1 takes 0 to 32; pin 1 labels show value plus
             // one, so 0 shows as 1.
@@ -570,7 +570,7 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         return global::System.Linq.Enumerable.Range(0, 33);
     }
 
-    public global::System.String __nbd824af3c355cc4531522082(global::System.Int32 pin, global::System.Int32 value) {
+    public global::System.String GetIndexValueText(global::System.Int32 pin, global::System.Int32 value) {
         switch (pin) {
         case 0:
             // A value of 0 on pin 0 gets its own label instead of the numbered form.
@@ -586,7 +586,7 @@ internal sealed class PluginDescriptor2 : global::IBindingSource {
         }
     }
 
-    public global::BindingSource __n934dbc3c738c3946ac501a42(global::System.Int32[] pinValues) {
+    public global::BindingSource ResolveBindingPoints(global::System.Int32[] pinValues) {
         int secondValue = 0;
         int firstValue = 0;
 
