@@ -50,7 +50,7 @@ public class AppBindingTests
 			IBindingSource input = InputOf(song, port);
 
 			var metronome = new MetronomeController(host);
-			BindingPoint beat = ((IBindingSource)metronome).ResolveBindingPoints(new int[0]).__nc6135a8a190dc6da04dde951(false, true).First();
+			BindingPoint beat = ((IBindingSource)metronome).ResolveBindingPoints(new int[0]).ListBindingPoints(false, true).First();
 
 			// As the binding list's "add" command does: insert through the undoable list, then fill it in.
 			var list = song.GetMidiAssignments();
@@ -68,7 +68,7 @@ public class AppBindingTests
 			binding.SetSourceMidiEventKind(MidiControllerEventKind.PitchBend);
 			Assert.Equal((0f, 16383f), (binding.SourceRangeMin, binding.SourceRangeMax));
 			binding.SetSourceMidiEventKind(MidiControllerEventKind.Controller);
-			string channel3 = binding.FindSourceTarget().__nc6135a8a190dc6da04dde951(true, false).ElementAt(3).Name;
+			string channel3 = binding.FindSourceTarget().ListBindingPoints(true, false).ElementAt(3).Name;
 			binding.SetSourceBindingPointName(channel3);
 			binding.SetSourceController(7);
 			binding.SetTargetObject(((IBindingSource)metronome).GetStoredName());
@@ -135,7 +135,7 @@ public class AppBindingTests
 			Assert.Equal(sources.Length, sources.Select(s => s.GetStoredName()).Distinct().Count());
 			Assert.Same(host.GetExtensionManager(), Assert.Single(sources, s => s.__n7b1c92a38126d36a3ff79155()));
 			foreach (var s in sources)
-				Assert.NotEmpty(s.ResolveBindingPoints(new int[s.GetIndexLevelCount()]).__nc6135a8a190dc6da04dde951(true, true));
+				Assert.NotEmpty(s.ResolveBindingPoints(new int[s.GetIndexLevelCount()]).ListBindingPoints(true, true));
 		});
 	}
 
@@ -182,7 +182,7 @@ public class AppBindingTests
 		binding.SetSourceController(7);
 		var target = (IBindingSource)player;
 		binding.SetTargetObject(target.GetStoredName());
-		binding.SetTargetBindingPointName(target.ResolveBindingPoints(null).__nc6135a8a190dc6da04dde951(false, true).Single(p => p.Id == id).Name);
+		binding.SetTargetBindingPointName(target.ResolveBindingPoints(null).ListBindingPoints(false, true).Single(p => p.Id == id).Name);
 		return binding;
 	}
 
@@ -297,7 +297,7 @@ public class AppBindingTests
 
 			// A controller to an index point: the encoding and its speed, shown in percent.
 			binding.SetSourceMidiEventKind(MidiControllerEventKind.Controller);
-			binding.SetTargetBindingPointName(((IBindingSource)player).ResolveBindingPoints(null).__nc6135a8a190dc6da04dde951(false, true).Single(p => p.Id == FileIndex).Name);
+			binding.SetTargetBindingPointName(((IBindingSource)player).ResolveBindingPoints(null).ListBindingPoints(false, true).Single(p => p.Id == FileIndex).Name);
 			Assert.Equal(BindingMode.EncodedIndex, binding.GetMode());
 			EditMode(binding, d =>
 			{
@@ -491,7 +491,7 @@ public class AppBindingTests
 			host.NewSong();
 			// A binding from the keystroke source, its key as the binding row's hot-key dialog writes it.
 			var keys = host.GetExtensionManager();
-			BindingPoint press = ((BindingSource)keys).__nc6135a8a190dc6da04dde951(true, false).First();
+			BindingPoint press = ((BindingSource)keys).ListBindingPoints(true, false).First();
 			var binding = new ParameterBinding();
 			host.GetCurrentSong().GetMidiAssignments().InsertBinding(null, -1, binding);
 			binding.SetSourceObject(((IBindingSource)keys).GetStoredName());
@@ -533,12 +533,12 @@ public class AppBindingTests
 				// The song-states source as EnumeratePlugins builds it behind the States edition; a binding sets its
 				// "select by index" point (16, the even one of its pair: asked at once) to 0.
 				var states = (IBindingTarget)new ProjectPanel(host);
-				states.__n65a3c93ce8406ce44ad137a2(16, 0, 0, 0);
+				states.SetBindingValue(16, 0, 0, 0);
 				// While the request is outstanding the source reports the requested state.
-				Assert.Equal(0f, states.__n21ff4eb60e60b9be9ee6a447(16));
+				Assert.Equal(0f, states.GetBindingValue(16));
 				// The shell names the request in its notification popup and takes it up when the popup closes;
 				// unlicensed, the change itself then stops at the RackStates edition check.
-				Assert.True(Ui.Pump(() => states.__n21ff4eb60e60b9be9ee6a447(16) == 1f));
+				Assert.True(Ui.Pump(() => states.GetBindingValue(16) == 1f));
 				Assert.Same(second, song.GetCurrentState());
 			}
 			finally
@@ -561,9 +561,9 @@ public class AppBindingTests
 			try
 			{
 				// The metronome source's "flash the tempo" switch (17), as a binding sets it and reads it back.
-				metronome.__n65a3c93ce8406ce44ad137a2(17, was ? 0f : 1f, 0, 0);
+				metronome.SetBindingValue(17, was ? 0f : 1f, 0, 0);
 				Assert.Equal(!was, flash.GetFlashingEnabled());
-				Assert.Equal(was ? 0f : 1f, metronome.__n21ff4eb60e60b9be9ee6a447(17));
+				Assert.Equal(was ? 0f : 1f, metronome.GetBindingValue(17));
 			}
 			finally
 			{
@@ -582,9 +582,9 @@ public class AppBindingTests
 			host.NewSong();
 			var metronome = (IBindingTarget)new MetronomeController(host);
 			// The metronome's denominator index (16), as a binding sets it and reads it back: 2 is a quarter note.
-			metronome.__n65a3c93ce8406ce44ad137a2(16, 2f, 0, 0);
+			metronome.SetBindingValue(16, 2f, 0, 0);
 			Assert.Equal(4, host.GetCurrentSong().Metronome.TimeSignature.Denominator);
-			Assert.Equal(2f, metronome.__n21ff4eb60e60b9be9ee6a447(16));
+			Assert.Equal(2f, metronome.GetBindingValue(16));
 		});
 	}
 

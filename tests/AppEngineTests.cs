@@ -159,16 +159,16 @@ public class AppEngineTests
 		// The transport's binding source, as HostController lists it among its built-in sources.
 		var points = new TransportBindings(host);
 		const int Play = 0, PlayStop = 3, PlayRewind = 4, Playing = 17, Tempo = 21;
-		points.__n65a3c93ce8406ce44ad137a2(Play, 1, 0, 0);
+		points.SetBindingValue(Play, 1, 0, 0);
 		Assert.Equal(TransportState.Playing, engine.GetTransport().GetTransportState());
-		Assert.Equal(1f, points.__n21ff4eb60e60b9be9ee6a447(Playing));
+		Assert.Equal(1f, points.GetBindingValue(Playing));
 		// A switch binding's off value stops the transport where it is, or rewinds it.
-		points.__n65a3c93ce8406ce44ad137a2(PlayStop, 0, 0, 0);
+		points.SetBindingValue(PlayStop, 0, 0, 0);
 		Assert.Equal(TransportState.Paused, engine.GetTransport().GetTransportState());
-		points.__n65a3c93ce8406ce44ad137a2(PlayRewind, 1, 0, 0);
-		points.__n65a3c93ce8406ce44ad137a2(PlayRewind, 0, 0, 0);
+		points.SetBindingValue(PlayRewind, 1, 0, 0);
+		points.SetBindingValue(PlayRewind, 0, 0, 0);
 		Assert.Equal(TransportState.Stopped, engine.GetTransport().GetTransportState());
-		Assert.Equal((float)host.GetCurrentSong().Metronome.Tempo, points.__n21ff4eb60e60b9be9ee6a447(Tempo));
+		Assert.Equal((float)host.GetCurrentSong().Metronome.Tempo, points.GetBindingValue(Tempo));
 	});
 
 	[Fact]

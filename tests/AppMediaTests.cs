@@ -211,13 +211,13 @@ public class AppMediaTests
 		var notified = new List<int>();
 		points.Updater.KeyNotified += notified.Add;
 		const int OutputGain = 0, InputGain = 1, NextOctave = 6, Transpose = 8;
-		points.__n65a3c93ce8406ce44ad137a2(InputGain, 0.5f, 0, 0);
-		points.__n65a3c93ce8406ce44ad137a2(OutputGain, 0.25f, 0, 0);
-		points.__n65a3c93ce8406ce44ad137a2(Transpose, 4.6f, 0, 0);
-		points.__n65a3c93ce8406ce44ad137a2(NextOctave, 1, 0, 0);
+		points.SetBindingValue(InputGain, 0.5f, 0, 0);
+		points.SetBindingValue(OutputGain, 0.25f, 0, 0);
+		points.SetBindingValue(Transpose, 4.6f, 0, 0);
+		points.SetBindingValue(NextOctave, 1, 0, 0);
 		var song = host.GetCurrentSong();
 		Assert.Equal((0.5f, 0.25f, 12), (song.GetFirstEntryPoint().GetInputGain(), song.GetFirstOutput().GetOutputGain(), song.GetFirstEntryPoint().Transpose));
-		Assert.Equal(12f, points.__n21ff4eb60e60b9be9ee6a447(Transpose));
+		Assert.Equal(12f, points.GetBindingValue(Transpose));
 		Assert.Equal(new[] { InputGain, OutputGain, Transpose, Transpose }, notified);
 	});
 
@@ -344,13 +344,13 @@ public class AppMediaTests
 		var first = (IBindingTarget)byIndex.ResolveBindingPoints(new[] { 0, 0 });
 		var second = (IBindingTarget)byIndex.ResolveBindingPoints(new[] { 0, 1 });
 		const int FileIndex = 14;
-		second.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
+		second.SetBindingValue(FileIndex, 1, 0, 0);
 		Assert.Equal(0, player.SelectedFileIndex);
-		first.__n65a3c93ce8406ce44ad137a2(FileIndex, 1, 0, 0);
+		first.SetBindingValue(FileIndex, 1, 0, 0);
 		Assert.Equal(1, player.SelectedFileIndex);
 		// It looks the player up on each use: in a new song with no player the value is dropped.
 		host.NewSong();
-		first.__n65a3c93ce8406ce44ad137a2(FileIndex, 0, 0, 0);
+		first.SetBindingValue(FileIndex, 0, 0, 0);
 		Assert.Equal(1, player.SelectedFileIndex);
 	});
 

@@ -695,7 +695,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         selector.AddItems(Enumerable.Repeat<IBindingSource>(null, 1)
             .Concat(binding.GetSourceContainer().EnumerateRoutes(true).Where(item => item.__n7b1c92a38126d36a3ff79155()).OrderBy(item => item.GetBindingDisplayName())));
         BindingSource source = binding.FindSourceTarget();
-        selector.SelectItem(source?.__nca16e56a6977fe8dc0ed0c96());
+        selector.SelectItem(source?.GetResolvedFrom());
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952068183)));
         selector.ShowPopup(sourceObjectButton, Gravity.Right);
     }
@@ -717,9 +717,9 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             // inside the item action.
             GuiKit.PostedCallback.Invoke(new Action(EditSourceParameter));
         });
-        selector.AddItems(source.__nc6135a8a190dc6da04dde951(true, false));
-        selector.SetSelectedIndex(EnumerableExtensions.FindFirstIndex(source.__nc6135a8a190dc6da04dde951(true, false), point => point.Name == binding.GetSourceBindingPointName()));
-        selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084652)) + source.__n1e45798f8283c76fdcc6dc64(false));
+        selector.AddItems(source.ListBindingPoints(true, false));
+        selector.SetSelectedIndex(EnumerableExtensions.FindFirstIndex(source.ListBindingPoints(true, false), point => point.Name == binding.GetSourceBindingPointName()));
+        selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084652)) + source.GetPickerDescription(false));
         selector.ShowPopup(sourcePointButton, Gravity.Right);
         return true;
     }
@@ -731,7 +731,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         {
             return false;
         }
-        List<BindingPoint> points = source.__nc6135a8a190dc6da04dde951(true, false).ToList();
+        List<BindingPoint> points = source.ListBindingPoints(true, false).ToList();
         // The typed number is bounded by the number of points the source offers. Index 0 maps to
         // one fixed name, and any other index maps to a formatted name.
         int index = IntRangeParser.ParseIntInRange(text, 0, points.Count - 1);
@@ -944,7 +944,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         });
         selector.AddItems(binding.GetSourceContainer().EnumerateRoutes(true).Where(item => item.CanBindAsTarget()).OrderBy(item => item.GetBindingDisplayName()));
         BindingSource target = binding.FindTargetBindingPoint();
-        selector.SelectItem(target?.__nca16e56a6977fe8dc0ed0c96());
+        selector.SelectItem(target?.GetResolvedFrom());
         selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084492)));
         selector.ShowPopup(targetObjectButton, Gravity.Right);
         return true;
@@ -969,9 +969,9 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         PopupListSelector<BindingPoint> selector = new PopupListSelector<BindingPoint>();
         selector.SetItemText(point => point.Label);
         selector.SetItemAction(point => binding.SetTargetBindingPointName(point.Name));
-        selector.AddItems(target.__nc6135a8a190dc6da04dde951(false, true));
-        selector.SetSelectedIndex(EnumerableExtensions.FindFirstIndex(target.__nc6135a8a190dc6da04dde951(false, true), point => point.Name == binding.GetTargetBindingPointName()));
-        selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084652)) + target.__n1e45798f8283c76fdcc6dc64(true));
+        selector.AddItems(target.ListBindingPoints(false, true));
+        selector.SetSelectedIndex(EnumerableExtensions.FindFirstIndex(target.ListBindingPoints(false, true), point => point.Name == binding.GetTargetBindingPointName()));
+        selector.SetFilterText(Localizer.Localize(StringTable2.cca(-1952084652)) + target.GetPickerDescription(true));
         selector.ShowPopup(targetPointButton, Gravity.Right);
         return true;
     }

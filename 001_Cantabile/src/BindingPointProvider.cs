@@ -115,7 +115,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         {
             return this;
         }
-        IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+        IBindingSource BindingSource.GetResolvedFrom()
         {
             return this;
         }
@@ -126,7 +126,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             return Localizer.Localize(StringTable2.Lookup(-1952059743));
         }
 
-        public string __n1e45798f8283c76fdcc6dc64(bool state)
+        public string GetPickerDescription(bool state)
         {
             if (state)
             {
@@ -139,7 +139,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
         /// Ids 0 and 1 are always present; 2 and 3 only with commands; 4 also requires the
         /// rack-states edition flag.
         /// </summary>
-        public System.Collections.Generic.IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeCommands, bool includeExtended)
+        public System.Collections.Generic.IEnumerable<BindingPoint> ListBindingPoints(bool includeCommands, bool includeExtended)
         {
             yield return new BindingPoint(0, StringTable2.Lookup(-1952061715), Localizer.Localize(StringTable2.Lookup(-1952059857)), Cantabile.BindingPointKind.GainLevel, Cantabile.BindingPointParameterKind.None);
             yield return new BindingPoint(1, StringTable2.Lookup(-1952061817), Localizer.Localize(StringTable2.Lookup(-1952059687)), Cantabile.BindingPointKind.GainLevel, Cantabile.BindingPointParameterKind.None);
@@ -165,7 +165,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             return _changeTracker;
         }
 
-        public void __n65a3c93ce8406ce44ad137a2(int bindingPoint, float value, uint timestamp, int source)
+        public void SetBindingValue(int bindingPoint, float value, uint timestamp, int source)
         {
             switch ((BindingPointId)bindingPoint)
             {
@@ -184,7 +184,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             }
         }
 
-        public float __n21ff4eb60e60b9be9ee6a447(int bindingPoint)
+        public float GetBindingValue(int bindingPoint)
         {
             switch ((BindingPointId)bindingPoint)
             {
@@ -197,7 +197,7 @@ internal sealed partial class BindingPointProvider : IBindingSource, IBindingTar
             throw new System.NotImplementedException(StringTable2.Lookup(-1952059576));
         }
 
-        public FloatRange __nebcecbef9298a68c78d6a31e(int bindingPoint)
+        public FloatRange GetBindingRange(int bindingPoint)
         {
             throw new System.NotImplementedException(StringTable2.Lookup(-1952059539));
         }

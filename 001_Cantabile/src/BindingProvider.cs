@@ -28,7 +28,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		OffSyncIndex = 3,
 	}
 
-	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+	IBindingSource BindingSource.GetResolvedFrom()
 	{
 		return this;
 	}
@@ -43,7 +43,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		return Localizer.Localize(StringTable2.cca(-1952087123));
 	}
 
-	public string __n1e45798f8283c76fdcc6dc64(bool state)
+	public string GetPickerDescription(bool state)
 	{
 		if (state)
 		{
@@ -55,7 +55,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		}
 	}
 
-	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeSecondary, bool includeTrigger)
+	public IEnumerable<BindingPoint> ListBindingPoints(bool includeSecondary, bool includeTrigger)
 	{
 		if (includeTrigger)
 		{
@@ -82,7 +82,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		host.NotifyDocuments(ItemName, 2, value);
 	}
 
-	public void __n65a3c93ce8406ce44ad137a2(int bindingPointKey, float value, uint source, int parameter)
+	public void SetBindingValue(int bindingPointKey, float value, uint source, int parameter)
 	{
 		// The returned song is not used.
 		host.GetCurrentSong();
@@ -105,7 +105,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		}
 	}
 
-	public float __n21ff4eb60e60b9be9ee6a447(int bindingPointKey)
+	public float GetBindingValue(int bindingPointKey)
 	{
 		// Only the off-sync index reports a value, always 0; reading any other key throws.
 		if ((BindingPointKeys)bindingPointKey == BindingPointKeys.OffSyncIndex)
@@ -115,7 +115,7 @@ internal sealed class BindingProvider : IBindingSource, IBindingTarget, BindingS
 		throw new NotImplementedException(StringTable2.cca(-1952087991));
 	}
 
-	public FloatRange __nebcecbef9298a68c78d6a31e(int bindingPointKey)
+	public FloatRange GetBindingRange(int bindingPointKey)
 	{
 		throw new NotImplementedException(StringTable2.cca(-1952087950));
 	}

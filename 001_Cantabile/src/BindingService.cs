@@ -115,7 +115,7 @@ internal sealed class BindingService : RouteHandler
 				// the pass 0 points always precede the pass 1 points for the same source.
 				for (int pass = 0; pass < 2; pass++)
 				{
-					foreach (var ep in a.__nc6135a8a190dc6da04dde951(pass == 1, pass != 1))
+					foreach (var ep in a.ListBindingPoints(pass == 1, pass != 1))
 					{
 						string name = t.GetStoredName() + "." + ep.Name;
 						string kind = ToCamelCase(ep.Kind.ToString());
@@ -497,7 +497,7 @@ internal sealed class BindingService : RouteHandler
 			case BindingPointKind.Command:
 				// Commands always send 1. For Popup and TriggerNumber points, commandIndex selects
 				// the entry, and it stays 0 for every other parameter kind.
-				cp.__n65a3c93ce8406ce44ad137a2(ep.Id, 1f, AudioEngine.SystemTimeMS(), commandIndex);
+				cp.SetBindingValue(ep.Id, 1f, AudioEngine.SystemTimeMS(), commandIndex);
 				break;
 
 			case BindingPointKind.Switch:
@@ -506,7 +506,7 @@ internal sealed class BindingService : RouteHandler
 				{
 					// With no value, the switch toggles: a current value below 0.5 becomes on, and
 					// anything else becomes off.
-					v = cp.__n21ff4eb60e60b9be9ee6a447(ep.Id) < 0.5f;
+					v = cp.GetBindingValue(ep.Id) < 0.5f;
 				}
 				else
 				{
@@ -520,7 +520,7 @@ internal sealed class BindingService : RouteHandler
 					}
 				}
 
-				cp.__n65a3c93ce8406ce44ad137a2(ep.Id, v ? 1 : 0, AudioEngine.SystemTimeMS(), commandIndex);
+				cp.SetBindingValue(ep.Id, v ? 1 : 0, AudioEngine.SystemTimeMS(), commandIndex);
 				break;
 
 			case BindingPointKind.Float:
@@ -535,7 +535,7 @@ internal sealed class BindingService : RouteHandler
 					throw new InvalidOperationException("Binding expects a numeric value but a non numeric value was supplied");
 				}
 
-				cp.__n65a3c93ce8406ce44ad137a2(ep.Id, dblVal, AudioEngine.SystemTimeMS(), commandIndex);
+				cp.SetBindingValue(ep.Id, dblVal, AudioEngine.SystemTimeMS(), commandIndex);
 				break;
 
 
@@ -554,7 +554,7 @@ internal sealed class BindingService : RouteHandler
 					throw new InvalidOperationException("Binding expects a numeric value but a non numeric value was supplied");
 				}
 
-				cp.__n65a3c93ce8406ce44ad137a2(ep.Id, intVal, AudioEngine.SystemTimeMS(), commandIndex);
+				cp.SetBindingValue(ep.Id, intVal, AudioEngine.SystemTimeMS(), commandIndex);
 				break;
 
 			case BindingPointKind.Variant:		// Can't set variant/object
@@ -629,11 +629,11 @@ internal sealed class BindingService : RouteHandler
 				// Switches read as on only strictly above 0.5. This differs from the toggle test
 				// in Invoke, so a stored value of exactly 0.5 reads as off here but is also
 				// switched off by a toggle.
-				return ((IBindingTarget)proc).__n21ff4eb60e60b9be9ee6a447(bp.Id) > 0.5f;
+				return ((IBindingTarget)proc).GetBindingValue(bp.Id) > 0.5f;
 
 			case BindingPointKind.Float:
 			case BindingPointKind.GainLevel:
-				return ((IBindingTarget)proc).__n21ff4eb60e60b9be9ee6a447(bp.Id);
+				return ((IBindingTarget)proc).GetBindingValue(bp.Id);
 
 			case BindingPointKind.Integer:
 			case BindingPointKind.Index:
@@ -641,7 +641,7 @@ internal sealed class BindingService : RouteHandler
 			case BindingPointKind.ProgramNumber:
 			case BindingPointKind.BankedProgramNumber:
 				// Integer kinds are stored as floats and truncated toward zero, so 3.9 reads as 3.
-				return (int)((IBindingTarget)proc).__n21ff4eb60e60b9be9ee6a447(bp.Id);
+				return (int)((IBindingTarget)proc).GetBindingValue(bp.Id);
 
 			case BindingPointKind.Variant:
 			case BindingPointKind.Object:

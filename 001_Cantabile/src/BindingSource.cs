@@ -6,14 +6,14 @@ using System.Collections.Generic;
 public interface BindingSource
 {
     /// <summary>The source this was resolved from.</summary>
-    IBindingSource __nca16e56a6977fe8dc0ed0c96();
+    IBindingSource GetResolvedFrom();
 
     /// <summary>Display name.</summary>
     string GetBindingDisplayName();
 
     /// <summary>Description shown when picking a source (false) or a target (true).</summary>
-    string __n1e45798f8283c76fdcc6dc64(bool target);
+    string GetPickerDescription(bool target);
 
     /// <summary>Binding points usable as a source and/or as a target.</summary>
-    IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool sources, bool targets);
+    IEnumerable<BindingPoint> ListBindingPoints(bool sources, bool targets);
 }

@@ -553,7 +553,7 @@ internal sealed class ScriptDescriptor : IBindingSource, IBindingTarget, Binding
     global::System.Collections.Generic.IEnumerable<string> IBindingSource.GetBindingAliases() {
         yield break;
     }
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() {
+    IBindingSource BindingSource.GetResolvedFrom() {
         return this;
     }
     string BindingSource.GetBindingDisplayName() {
@@ -577,16 +577,16 @@ internal sealed class ScriptDescriptor : IBindingSource, IBindingTarget, Binding
     string IBindingSource.GetIndexValueText(int index, int subIndex) {
         throw new global::System.InvalidOperationException();
     }
-    FloatRange IBindingTarget.__nebcecbef9298a68c78d6a31e(int index) {
+    FloatRange IBindingTarget.GetBindingRange(int index) {
         throw new global::System.InvalidOperationException();
     }
-    float IBindingTarget.__n21ff4eb60e60b9be9ee6a447(int index) {
+    float IBindingTarget.GetBindingValue(int index) {
         throw new global::System.InvalidOperationException();
     }
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool flag) {
+    string BindingSource.GetPickerDescription(bool flag) {
         return Localizer.Localize(StringTable2.cca(-1952061759));
     }
-    global::System.Collections.Generic.IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool ignored, bool includeHidden) {
+    global::System.Collections.Generic.IEnumerable<BindingPoint> BindingSource.ListBindingPoints(bool ignored, bool includeHidden) {
         // The single script binding point is exposed only when hidden points are requested.
         // Otherwise the sequence is empty.
         if (includeHidden) {
@@ -606,7 +606,7 @@ internal sealed class ScriptDescriptor : IBindingSource, IBindingTarget, Binding
     /// <summary>
     /// Values sent to this target are discarded.
     /// </summary>
-    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(int index, float value, uint time, int flags) {
+    void IBindingTarget.SetBindingValue(int index, float value, uint time, int flags) {
     }
 }
 /// <summary>

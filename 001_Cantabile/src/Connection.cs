@@ -423,14 +423,14 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
     int IBindingSource.GetIndexLevelCount() => 0;
     BindingSource IBindingSource.ResolveBindingPoints(int[] indices) => this;
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() => this;
+    IBindingSource BindingSource.GetResolvedFrom() => this;
     string BindingSource.GetBindingDisplayName() => _label;
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool target) => GetTitle();
-    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool sources, bool targets) => GetBindingPoints(sources, targets);
+    string BindingSource.GetPickerDescription(bool target) => GetTitle();
+    IEnumerable<BindingPoint> BindingSource.ListBindingPoints(bool sources, bool targets) => GetBindingPoints(sources, targets);
 
-    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(int id, float value, uint time, int index) => ExecuteCommand(id, value, time, index);
-    float IBindingTarget.__n21ff4eb60e60b9be9ee6a447(int id) => GetParameterValue(id);
-    FloatRange IBindingTarget.__nebcecbef9298a68c78d6a31e(int id) => GetParameterRange(id);
+    void IBindingTarget.SetBindingValue(int id, float value, uint time, int index) => ExecuteCommand(id, value, time, index);
+    float IBindingTarget.GetBindingValue(int id) => GetParameterValue(id);
+    FloatRange IBindingTarget.GetBindingRange(int id) => GetParameterRange(id);
 
     #endregion
 

@@ -194,12 +194,12 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     string BindingSource.GetBindingDisplayName() => this.SecondaryText();
 
     [System.Runtime.CompilerServices.SpecialName]
-    public IBindingSource __nca16e56a6977fe8dc0ed0c96()
+    public IBindingSource GetResolvedFrom()
     {
         return this;
     }
 
-    public string __n1e45798f8283c76fdcc6dc64(bool active)
+    public string GetPickerDescription(bool active)
     {
         if (active)
         {
@@ -213,7 +213,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// Advanced points cover the selection and step commands; the disabled group holds remove,
     /// reload and the four current-value outputs. Ids 18 and 19 use unlocalized descriptions.
     /// </summary>
-    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeDisabled, bool includeAdvanced)
+    public IEnumerable<BindingPoint> ListBindingPoints(bool includeDisabled, bool includeAdvanced)
     {
         if (includeAdvanced)
         {
@@ -265,7 +265,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// Does nothing when no rack is attached. Remove and reload are matched first; every other id
     /// is treated as a pair.
     /// </summary>
-    public void __n65a3c93ce8406ce44ad137a2(int id, float value, uint flags, int index)
+    public void SetBindingValue(int id, float value, uint flags, int index)
     {
         var source = this.CurrentSource();
         if (source == null)
@@ -387,7 +387,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// the current state. A missing state gives -1 from IndexOf, and a missing program gives -1 or
     /// 127 depending on the id.
     /// </summary>
-    public float __n21ff4eb60e60b9be9ee6a447(int id)
+    public float GetBindingValue(int id)
     {
         var source = this.CurrentSource();
         if (source == null)
@@ -464,7 +464,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
         throw new NotImplementedException(StringTable2.Get(-1952061835));
     }
 
-    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
+    public FloatRange GetBindingRange(int id)
     {
         switch ((BindingId)id)
         {

@@ -259,7 +259,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
         }
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return GetDataSource();
     }
@@ -274,7 +274,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
         return _cd;
     }
 
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool withType)
+    string BindingSource.GetPickerDescription(bool withType)
     {
         return Localizer.Localize(StringTable2.Get(-1952079013));
     }
@@ -283,7 +283,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// The order and the flags decide what a controller lists. Extended adds exclusive mute,
     /// program commands and the editors. Indexed adds the program, metadata and run state readouts.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool includeIndexed, bool includeExtended)
+    IEnumerable<BindingPoint> BindingSource.ListBindingPoints(bool includeIndexed, bool includeExtended)
     {
         yield return new BindingPoint(
             (int)BindingCommand.Suspend,
@@ -533,7 +533,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// Applies a controller value. Switch ids treat a value above one half as on. Any id without a
     /// case, or any call with no target, is ignored.
     /// </summary>
-    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(int id, float value, uint flags, int parameter)
+    void IBindingTarget.SetBindingValue(int id, float value, uint flags, int parameter)
     {
         var plugin = GetTarget();
         if (plugin == null)
@@ -650,7 +650,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// Returns 0 when there is no target or the level index is invalid. Ids with no numeric value
     /// throw, including the command points, Name, UserNotes and MetadataText.
     /// </summary>
-    public float __n21ff4eb60e60b9be9ee6a447(int id)
+    public float GetBindingValue(int id)
     {
         var plugin = GetTarget();
         if (plugin == null)
@@ -749,7 +749,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// Level ids always span 0..1. Ids not listed here throw, including Gain, ProgramIndex and the
     /// switches, so callers must not rely on a range for those.
     /// </summary>
-    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
+    public FloatRange GetBindingRange(int id)
     {
         if (id >= 1000)
             return new FloatRange(0, 1);

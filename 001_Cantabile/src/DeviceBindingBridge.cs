@@ -220,7 +220,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         }
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return GetDescriptor();
     }
@@ -235,7 +235,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         return updateDebouncer;
     }
 
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool a)
+    string BindingSource.GetPickerDescription(bool a)
     {
         return Localizer.Localize(StringTable2.Lookup(-1952079013));
     }
@@ -244,7 +244,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
     /// Point ids 4, 5 and 6 can be listed twice when both flags are set, once with the extended
     /// label and once with the meter label.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool includeMeters, bool includeExtended)
+    IEnumerable<BindingPoint> BindingSource.ListBindingPoints(bool includeMeters, bool includeExtended)
     {
         if (includeExtended)
         {
@@ -287,7 +287,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         yield return new BindingPoint(17, StringTable2.Lookup(-1952163479), StringTable2.Lookup(-1952088030), BindingPointKind.Integer, BindingPointParameterKind.None);
     }
 
-    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(int id, float value, uint mask, int sender)
+    void IBindingTarget.SetBindingValue(int id, float value, uint mask, int sender)
     {
         var host = GetSource();
         if (host == null)
@@ -383,7 +383,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         }
     }
 
-    float IBindingTarget.__n21ff4eb60e60b9be9ee6a447(int id)
+    float IBindingTarget.GetBindingValue(int id)
     {
         var host = GetSource();
         if (host == null)
@@ -462,7 +462,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
     /// Only these three points declare a range. Any other id throws, so callers must ask only for
     /// these.
     /// </summary>
-    FloatRange IBindingTarget.__nebcecbef9298a68c78d6a31e(int id)
+    FloatRange IBindingTarget.GetBindingRange(int id)
     {
         switch ((PointId)id)
         {

@@ -10,7 +10,7 @@ internal static class ItemLookupExtensions {
 				name = resolver.__n835efde98bad407fc46a9b76(isOutput, code);
 			}
 		}
-		foreach (BindingPoint item in source.__nc6135a8a190dc6da04dde951(!isOutput, isOutput)) {
+		foreach (BindingPoint item in source.ListBindingPoints(!isOutput, isOutput)) {
 			if (item.Name == name) {
 				return item;
 			}
@@ -27,7 +27,7 @@ internal static class ItemLookupExtensions {
 				return text;
 			}
 		}
-		foreach (BindingPoint item in source.__nc6135a8a190dc6da04dde951(!isOutput, isOutput)) {
+		foreach (BindingPoint item in source.ListBindingPoints(!isOutput, isOutput)) {
 			if (item.Id == code) {
 				return item.Name;
 			}

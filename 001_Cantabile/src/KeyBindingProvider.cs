@@ -71,7 +71,7 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 		return this;
 	}
 
-	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+	IBindingSource BindingSource.GetResolvedFrom()
 	{
 		return this;
 	}
@@ -83,7 +83,7 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 		get { return Localizer.Localize(StringTable2.Get(-1952059895)); }
 	}
 
-	public string __n1e45798f8283c76fdcc6dc64(bool detailed)
+	public string GetPickerDescription(bool detailed)
 	{
 		return Localizer.Localize(StringTable2.Get(-1952059845));
 	}
@@ -92,7 +92,7 @@ public sealed class KeyBindingProvider : IBindingSource, IKeystrokeBinding, Bind
 	/// Default key commands are numbered 0 to 5; these numbers are the command ids matched in
 	/// TriggerBinding.
 	/// </summary>
-	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool forSource, bool forTarget)
+	public IEnumerable<BindingPoint> ListBindingPoints(bool forSource, bool forTarget)
 	{
 		yield return new BindingPoint(0, StringTable2.Get(-1952061115), Localizer.Localize(StringTable2.Get(-1952061062)), BindingPointKind.Command, BindingPointParameterKind.Keystoke) { IsCommand = false };
 		yield return new BindingPoint(1, StringTable2.Get(-1952061154), Localizer.Localize(StringTable2.Get(-1952061175)), BindingPointKind.Command, BindingPointParameterKind.Keystoke) { IsCommand = false };

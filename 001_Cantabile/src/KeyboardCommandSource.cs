@@ -14,12 +14,12 @@ internal sealed class KeyboardCommandSource : IBindingTarget, BindingSource
         _source = source;
     }
 
-    public string __n1e45798f8283c76fdcc6dc64(bool web)
+    public string GetPickerDescription(bool web)
     {
         return Localizer.Localize("control_surface_cantabile_auto");
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() => Target;
+    IBindingSource BindingSource.GetResolvedFrom() => Target;
 
     public IBindingSource Target
     {
@@ -39,7 +39,7 @@ internal sealed class KeyboardCommandSource : IBindingTarget, BindingSource
         }
     }
 
-    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool forEditor, bool includeOptional)
+    public IEnumerable<BindingPoint> ListBindingPoints(bool forEditor, bool includeOptional)
     {
         // The key commands are optional, so a caller that asks only for required points gets an
         // empty sequence.
@@ -70,17 +70,17 @@ internal sealed class KeyboardCommandSource : IBindingTarget, BindingSource
     /// <summary>
     /// Command-only source: it has no ranged targets and no levels, so both lookups throw.
     /// </summary>
-    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
+    public FloatRange GetBindingRange(int id)
     {
         throw new NotImplementedException("Not supported");
     }
 
-    public float __n21ff4eb60e60b9be9ee6a447(int id)
+    public float GetBindingValue(int id)
     {
         throw new NotImplementedException();
     }
 
-    public void __n65a3c93ce8406ce44ad137a2(int id, float value, uint param, int controller)
+    public void SetBindingValue(int id, float value, uint param, int controller)
     {
         // Value, param and controller are ignored; any trigger of a known id sends its key once.
         switch (id)

@@ -101,7 +101,7 @@ public sealed class LearnBindingDialog : Dialog
             {
                 // Non-message entries store a binding point Id in Index, so the label is looked up
                 // by Id here.
-                var preset = Source.__nc6135a8a190dc6da04dde951(true, false).FirstOrDefault(x => x.Id == Index);
+                var preset = Source.ListBindingPoints(true, false).FirstOrDefault(x => x.Id == Index);
                 return string.Format("{0} / Preset {1}", Source.GetBindingDisplayName(), preset.Label);
             }
         }
@@ -269,7 +269,7 @@ public sealed class LearnBindingDialog : Dialog
         BindingPointElement.Items.Clear();
 
         Dictionary<int, BindingPoint> AvailablePortSpecs = new Dictionary<int, BindingPoint>();
-        foreach (var i in TargetSource.__nc6135a8a190dc6da04dde951(false, true))
+        foreach (var i in TargetSource.ListBindingPoints(false, true))
         {
             AvailablePortSpecs.Add(i.Id, i);
         }
@@ -448,7 +448,7 @@ public sealed class LearnBindingDialog : Dialog
             BindingSource source = Result.Source;
 
             // Fill in the record
-            Data.Settings.SetSourceObject(source.__nca16e56a6977fe8dc0ed0c96().GetStoredName());
+            Data.Settings.SetSourceObject(source.GetResolvedFrom().GetStoredName());
             Data.Settings.SetSourceBindingPointName(source.GetNameByCode(false, Result.Index));
             Data.Settings.SetSourceMidiEventKind(Result.EventKind);
             Data.Settings.SetSourceController(Result.Data);
@@ -457,7 +457,7 @@ public sealed class LearnBindingDialog : Dialog
             // side is written.
             if (BindingPointElement.SelectedIndex >= 0)
             {
-                Data.Settings.SetTargetObject(TargetSource.__nca16e56a6977fe8dc0ed0c96().GetStoredName());
+                Data.Settings.SetTargetObject(TargetSource.GetResolvedFrom().GetStoredName());
                 Data.Settings.SetTargetBindingPointName(BindingPointElement.SelectedItem.Name);
             }
         }

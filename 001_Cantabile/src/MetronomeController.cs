@@ -125,7 +125,7 @@ internal sealed class MetronomeController : IBindingSource, IBindingTarget, Bind
     /// value is taken as normalised 0..1 for the Absolute points, a raw index for the Index points,
     /// and a plain number for the Assign points.
     /// </summary>
-    public void __n65a3c93ce8406ce44ad137a2(int point, float value, uint timestamp, int nChannels) {
+    public void SetBindingValue(int point, float value, uint timestamp, int nChannels) {
         if (host.GetCurrentSong() == null)
             return;
 
@@ -302,7 +302,7 @@ internal sealed class MetronomeController : IBindingSource, IBindingTarget, Bind
     /// Returns 0 for every point while no song is loaded; points with no readback, such as the
     /// commands, throw.
     /// </summary>
-    public float __n21ff4eb60e60b9be9ee6a447(int point) {
+    public float GetBindingValue(int point) {
         if (host.GetCurrentSong() == null)
             return 0;
 
@@ -383,7 +383,7 @@ internal sealed class MetronomeController : IBindingSource, IBindingTarget, Bind
     /// <summary>
     /// Only the points that accept numbers have a range; the others throw.
     /// </summary>
-    public FloatRange __nebcecbef9298a68c78d6a31e(int point) {
+    public FloatRange GetBindingRange(int point) {
         switch ((MetronomeCommand)point) {
             case MetronomeCommand.TempoAssign:
                 return new FloatRange(30, 300);
@@ -449,7 +449,7 @@ internal sealed class MetronomeController : IBindingSource, IBindingTarget, Bind
         return this;
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() {
+    IBindingSource BindingSource.GetResolvedFrom() {
         return this;
     }
 
@@ -459,7 +459,7 @@ internal sealed class MetronomeController : IBindingSource, IBindingTarget, Bind
         get { return Localizer.Localize(StringTable2.cca(-1952061379)); }
     }
 
-    public string __n1e45798f8283c76fdcc6dc64(bool detailed) {
+    public string GetPickerDescription(bool detailed) {
         return StringTable2.cca(-1952061395);
     }
 
@@ -467,7 +467,7 @@ internal sealed class MetronomeController : IBindingSource, IBindingTarget, Bind
     /// The first group is listed only when includeOptional is set; toggle, tempo and gain are
     /// always listed.
     /// </summary>
-    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool isSource, bool includeOptional) {
+    public IEnumerable<BindingPoint> ListBindingPoints(bool isSource, bool includeOptional) {
         if (includeOptional) {
             yield return new BindingPoint((int)MetronomeCommand.TempoInc, StringTable2.cca(-1952062397), Localizer.Localize(StringTable2.cca(-1952062353)), BindingPointKind.Command, BindingPointParameterKind.None);
             yield return new BindingPoint((int)MetronomeCommand.TempoDec, StringTable2.cca(-1952062438), Localizer.Localize(StringTable2.cca(-1952062458)), BindingPointKind.Command, BindingPointParameterKind.None);

@@ -267,7 +267,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
 
     #region BindingSource Members
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return this;
     }
@@ -290,7 +290,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
         return Localizer.Localize("Input: ") + Name;
     }
 
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool plural)
+    string BindingSource.GetPickerDescription(bool plural)
     {
         return Localizer.Localize("Input");
     }
@@ -299,7 +299,7 @@ public sealed class MidiBindingSource : ChannelDescriptor, ChannelBase, IBinding
     /// Nothing is yielded unless includeNone is set; output is ignored. Index -1 is the enable
     /// point, indices 0 to 15 are notes shown as 1 to 16.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool includeNone, bool output)
+    IEnumerable<BindingPoint> BindingSource.ListBindingPoints(bool includeNone, bool output)
     {
         if (includeNone)
         {

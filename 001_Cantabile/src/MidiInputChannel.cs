@@ -218,7 +218,7 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
         return base.Name;
     }
 
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool flag)
+    string BindingSource.GetPickerDescription(bool flag)
     {
         return Localizer.Localize(StringTable2.cca(-1952061259));
     }
@@ -227,7 +227,7 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
     /// Points exist only when includeAll is set: one per MIDI channel, labelled 1 to 16 for indices
     /// 0 to 15.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool flag, bool includeAll)
+    IEnumerable<BindingPoint> BindingSource.ListBindingPoints(bool flag, bool includeAll)
     {
         if (includeAll)
         {
@@ -238,7 +238,7 @@ public sealed class MidiInputChannel : MidiDeviceBase, IBindingSource, IHasInput
         }
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return this;
     }

@@ -131,7 +131,7 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		_deviceHooks = null;
 	}
 
-	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+	IBindingSource BindingSource.GetResolvedFrom()
 	{
 		return this;
 	}
@@ -141,12 +141,12 @@ public sealed partial class MidiInputTrack : MidiDeviceBase, IBindingSource, ICh
 		return Name;
 	}
 
-	public string __n1e45798f8283c76fdcc6dc64(bool verbose)
+	public string GetPickerDescription(bool verbose)
 	{
 		return Localizer.Localize(StringTable2.GetString(-1952061259));
 	}
 
-	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeSources, bool includeTargets)
+	public IEnumerable<BindingPoint> ListBindingPoints(bool includeSources, bool includeTargets)
 	{
 		// This port only exposes source points, so a request for targets alone yields nothing.
 		if (!includeSources)

@@ -49,7 +49,7 @@ internal sealed partial class NamedSourceReference : IBindingSource, IHasInputPo
 		return this;
 	}
 
-	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+	IBindingSource BindingSource.GetResolvedFrom()
 	{
 		return this;
 	}
@@ -59,12 +59,12 @@ internal sealed partial class NamedSourceReference : IBindingSource, IHasInputPo
 		return _owner.FormatOutputTitle(_portName);
 	}
 
-	public string __n1e45798f8283c76fdcc6dc64(bool verbose)
+	public string GetPickerDescription(bool verbose)
 	{
 		return Localizer.Localize(StringTable2.GetString(-1952061259));
 	}
 
-	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeSources, bool includeTargets)
+	public IEnumerable<BindingPoint> ListBindingPoints(bool includeSources, bool includeTargets)
 	{
 		// This reference only offers target points, the opposite of the input port.
 		if (!includeTargets)

@@ -646,7 +646,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			BindingSource source = this.FindSourceTarget();
 			if (source != null)
 			{
-				BindingPoint bindingPoint = source.__nc6135a8a190dc6da04dde951(true, false).FirstOrDefault();
+				BindingPoint bindingPoint = source.ListBindingPoints(true, false).FirstOrDefault();
 				if (!bindingPoint.IsNone())
 				{
 					this.sourceBindingPointName = bindingPoint.Name;
@@ -754,7 +754,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			BindingSource target = this.FindTargetBindingPoint();
 			if (target != null)
 			{
-				BindingPoint bindingPoint = target.__nc6135a8a190dc6da04dde951(false, true).FirstOrDefault();
+				BindingPoint bindingPoint = target.ListBindingPoints(false, true).FirstOrDefault();
 				if (!bindingPoint.IsNone())
 				{
 					this.targetBindingPointName = bindingPoint.Name;
@@ -1326,7 +1326,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		case BindingPointKind.Float:
 		case BindingPointKind.Integer:
 		{
-			FloatRange range = (this.FindSourceTarget() as IBindingTarget).__nebcecbef9298a68c78d6a31e(this.GetSourceBindingInfo().Id);
+			FloatRange range = (this.FindSourceTarget() as IBindingTarget).GetBindingRange(this.GetSourceBindingInfo().Id);
 			minValue = range.Min;
 			maxValue = range.Max;
 			return;
@@ -1399,7 +1399,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		case BindingPointKind.Float:
 		case BindingPointKind.Integer:
 		{
-			FloatRange range = (this.FindTargetBindingPoint() as IBindingTarget).__nebcecbef9298a68c78d6a31e(this.GetTargetBindingInfo().Id);
+			FloatRange range = (this.FindTargetBindingPoint() as IBindingTarget).GetBindingRange(this.GetTargetBindingInfo().Id);
 			minValue = range.Min;
 			maxValue = range.Max;
 			return;
@@ -1421,7 +1421,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			return new FloatRange(0f, MidiControllerEventInfo.GetResolution(this.targetMidiEventKind, -1) - 1);
 		case BindingPointKind.Float:
 		case BindingPointKind.Integer:
-			return (this.FindTargetBindingPoint() as IBindingTarget).__nebcecbef9298a68c78d6a31e(this.GetTargetBindingInfo().Id);
+			return (this.FindTargetBindingPoint() as IBindingTarget).GetBindingRange(this.GetTargetBindingInfo().Id);
 		default:
 			return FloatRange.Zero;
 		}
@@ -1435,7 +1435,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			return new FloatRange(0f, MidiControllerEventInfo.GetResolution(this.sourceMidiEventKind, this.sourceController) - 1);
 		case BindingPointKind.Float:
 		case BindingPointKind.Integer:
-			return (this.FindSourceTarget() as IBindingTarget).__nebcecbef9298a68c78d6a31e(this.GetSourceBindingInfo().Id);
+			return (this.FindSourceTarget() as IBindingTarget).GetBindingRange(this.GetSourceBindingInfo().Id);
 		default:
 			return FloatRange.Zero;
 		}
@@ -1609,11 +1609,11 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 
 	public bool MatchesName(BindingSource bindingSource)
 	{
-		if (this.GetSourceObject() == bindingSource.__nca16e56a6977fe8dc0ed0c96().GetStoredName() || bindingSource.__nca16e56a6977fe8dc0ed0c96().GetBindingAliases().Contains(this.GetSourceObject()))
+		if (this.GetSourceObject() == bindingSource.GetResolvedFrom().GetStoredName() || bindingSource.GetResolvedFrom().GetBindingAliases().Contains(this.GetSourceObject()))
 		{
 			return true;
 		}
-		if (this.GetTargetObject() == bindingSource.__nca16e56a6977fe8dc0ed0c96().GetStoredName() || bindingSource.__nca16e56a6977fe8dc0ed0c96().GetBindingAliases().Contains(this.GetTargetObject()))
+		if (this.GetTargetObject() == bindingSource.GetResolvedFrom().GetStoredName() || bindingSource.GetResolvedFrom().GetBindingAliases().Contains(this.GetTargetObject()))
 		{
 			return true;
 		}
@@ -2141,7 +2141,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		{
 			return false;
 		}
-		if (this.boundSource.__nca16e56a6977fe8dc0ed0c96().GetStoredName() != routeName)
+		if (this.boundSource.GetResolvedFrom().GetStoredName() != routeName)
 		{
 			return false;
 		}
@@ -2330,7 +2330,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 				}
 				else
 				{
-					value = ((this.boundTarget as IBindingTarget).__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id) == 0f) ? 1f : 0f;
+					value = ((this.boundTarget as IBindingTarget).GetBindingValue(this.targetPoint.Id) == 0f) ? 1f : 0f;
 				}
 				break;
 			}
@@ -2494,7 +2494,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		// instead.
 		case BindingMode.EncodedMapping:
 		{
-			float current = ((IBindingTarget)this.boundTarget).__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id);
+			float current = ((IBindingTarget)this.boundTarget).GetBindingValue(this.targetPoint.Id);
 			if (this.targetPoint.Kind == BindingPointKind.GainLevel)
 			{
 				TimelineRulerConfig gainCurve2 = HostController.GetInstance().GetMidiGainCurve();
@@ -2535,7 +2535,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		// treated as 0.
 		case BindingMode.EncodedIndex:
 		{
-			int index = (int)((IBindingTarget)this.boundTarget).__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id);
+			int index = (int)((IBindingTarget)this.boundTarget).GetBindingValue(this.targetPoint.Id);
 			if (index < 0)
 			{
 				index = 0;
@@ -2677,7 +2677,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		bool jumpPrevention = this.controllerEncoding == ControllerEncoding.AbsoluteWithJumpPrevention && this.mode == BindingMode.EncodedMapping;
 		if (jumpPrevention)
 		{
-			float current = target.__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id);
+			float current = target.GetBindingValue(this.targetPoint.Id);
 			if (current != this.jumpLastSetValue)
 			{
 				bool crossed = (this.jumpLastReceivedValue <= current && value >= current) || (this.jumpLastReceivedValue >= current && value <= current);
@@ -2702,7 +2702,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		}
 		try
 		{
-			target.__n65a3c93ce8406ce44ad137a2(this.targetPoint.Id, value, routeId, this.targetParameter);
+			target.SetBindingValue(this.targetPoint.Id, value, routeId, this.targetParameter);
 		}
 		finally
 		{
@@ -2714,7 +2714,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		}
 		if (jumpPrevention)
 		{
-			this.jumpLastSetValue = target.__n21ff4eb60e60b9be9ee6a447(this.targetPoint.Id);
+			this.jumpLastSetValue = target.GetBindingValue(this.targetPoint.Id);
 			this.jumpLastReceivedValue = this.jumpLastSetValue;
 		}
 	}
@@ -2788,7 +2788,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		IBindingTarget bindingTarget = this.boundSource as IBindingTarget;
 		if (bindingTarget != null)
 		{
-			value = bindingTarget.__n21ff4eb60e60b9be9ee6a447(this.sourcePoint.Id);
+			value = bindingTarget.GetBindingValue(this.sourcePoint.Id);
 		}
 		this.SendValue(value, null, AudioEngine.SystemTimeMS(), default(uint?));
 	}
@@ -2839,7 +2839,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 				IBindingTarget bindingTarget = this.FindSourceTarget() as IBindingTarget;
 				if (bindingTarget != null)
 				{
-					return bindingTarget.__n21ff4eb60e60b9be9ee6a447(this.GetSourceBindingInfo().Id);
+					return bindingTarget.GetBindingValue(this.GetSourceBindingInfo().Id);
 				}
 			}
 			break;

@@ -52,7 +52,7 @@ sealed class ParameterSource : IBindingSource, IChainHolder, BindingSource {
     BindingSource IBindingSource.ResolveBindingPoints(int[] indices) {
         return this;
     }
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() {
+    IBindingSource BindingSource.GetResolvedFrom() {
         return this;
     }
     public string ResolveTargetName() {
@@ -89,13 +89,13 @@ sealed class ParameterSource : IBindingSource, IChainHolder, BindingSource {
         }
         return target.FindOutput(b);
     }
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool shortForm) {
+    string BindingSource.GetPickerDescription(bool shortForm) {
         return Localizer.Localize(StringTable2.Get(-1952061259));
     }
     /// <summary>
     /// Only MIDI binding points exist; without MIDI the sequence is empty.
     /// </summary>
-    System.Collections.Generic.IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool includeMidi, bool withValues) {
+    System.Collections.Generic.IEnumerable<BindingPoint> BindingSource.ListBindingPoints(bool includeMidi, bool withValues) {
         if (!includeMidi) {
             yield break;
         }

@@ -1660,7 +1660,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
         // Removing assignments and relabelling form one batch, so a single undo restores both.
         undoManager.BeginBatch(Localizer.Localize(StringTable2.Get(-1952158436)));
         if (string.IsNullOrEmpty(label))
-            GetMidiAssignments().RemoveAssignments(((BindingSource)route).__nca16e56a6977fe8dc0ed0c96().GetStoredName());
+            GetMidiAssignments().RemoveAssignments(((BindingSource)route).GetResolvedFrom().GetStoredName());
         undoManager.ShowScreen(this, new RenameAction(route, label));
         undoManager.EndBatch();
     }
@@ -1672,7 +1672,7 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
 
     public void RemoveRoute(Connection route)
     {
-        GetMidiAssignments().RemoveAssignments(((BindingSource)route).__nca16e56a6977fe8dc0ed0c96().GetStoredName());
+        GetMidiAssignments().RemoveAssignments(((BindingSource)route).GetResolvedFrom().GetStoredName());
         undoManager.ShowScreen(this, new ListRemovalCommand(route));
     }
 

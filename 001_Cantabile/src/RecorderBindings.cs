@@ -27,7 +27,7 @@ internal sealed class RecorderBindings : IBindingSource, IBindingTarget, Binding
 
 	public static string DisplayName = StringTable2.cca(-1952059485);
 
-	public void __n65a3c93ce8406ce44ad137a2(int pointId, float value, uint flags, int channel)
+	public void SetBindingValue(int pointId, float value, uint flags, int channel)
 	{
 		// With no current song every control change is ignored.
 		if (_host.GetCurrentSong() == null)
@@ -82,7 +82,7 @@ internal sealed class RecorderBindings : IBindingSource, IBindingTarget, Binding
 		}
 	}
 
-	public float __n21ff4eb60e60b9be9ee6a447(int pointId)
+	public float GetBindingValue(int pointId)
 	{
 		AutoRecorder recorder = _host.GetAutosaveService();
 		switch ((PointId)pointId)
@@ -97,7 +97,7 @@ internal sealed class RecorderBindings : IBindingSource, IBindingTarget, Binding
 		throw new NotSupportedException(StringTable2.cca(-1952060343));
 	}
 
-	public FloatRange __nebcecbef9298a68c78d6a31e(int pointId)
+	public FloatRange GetBindingRange(int pointId)
 	{
 		throw new NotSupportedException(StringTable2.cca(-1952060307));
 	}
@@ -152,7 +152,7 @@ internal sealed class RecorderBindings : IBindingSource, IBindingTarget, Binding
 		return this;
 	}
 
-	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+	IBindingSource BindingSource.GetResolvedFrom()
 	{
 		return this;
 	}
@@ -167,12 +167,12 @@ internal sealed class RecorderBindings : IBindingSource, IBindingTarget, Binding
 		return _subscriptions;
 	}
 
-	public string __n1e45798f8283c76fdcc6dc64(bool active)
+	public string GetPickerDescription(bool active)
 	{
 		return StringTable2.cca(-1952061395);
 	}
 
-	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool forEditing, bool includeOptional)
+	public IEnumerable<BindingPoint> ListBindingPoints(bool forEditing, bool includeOptional)
 	{
 		yield return new BindingPoint(0, StringTable2.cca(-1952059604), Localizer.Localize(StringTable2.cca(-1952059430)), BindingPointKind.Switch, BindingPointParameterKind.None);
 		yield return new BindingPoint(1, StringTable2.cca(-1952059454), Localizer.Localize(StringTable2.cca(-1952059413)), BindingPointKind.Switch, BindingPointParameterKind.None);

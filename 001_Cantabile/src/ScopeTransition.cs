@@ -22,7 +22,7 @@ internal sealed class ScopeTransition : ReversibleAction<RackDocument> {
         }
         BindingSource source = (object)target as BindingSource;
         if (source != null) {
-            return source.__nca16e56a6977fe8dc0ed0c96().GetStoredName();
+            return source.GetResolvedFrom().GetStoredName();
         }
         return null;
     }

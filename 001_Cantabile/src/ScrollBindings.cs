@@ -45,12 +45,12 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
         _source = source;
     }
 
-    public string __n1e45798f8283c76fdcc6dc64(bool enabled)
+    public string GetPickerDescription(bool enabled)
     {
         return Localizer.Localize(StringTable2.cca(-1951926752));
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96() => Host;
+    IBindingSource BindingSource.GetResolvedFrom() => Host;
 
     public IBindingSource Host
     {
@@ -68,7 +68,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
     /// Yields nothing unless includeAdvanced is set. A point guarded by AppInfo.HasEdition appears
     /// only in editions with that feature.
     /// </summary>
-    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeDynamic, bool includeAdvanced)
+    public IEnumerable<BindingPoint> ListBindingPoints(bool includeDynamic, bool includeAdvanced)
     {
         if (!includeAdvanced)
             yield break;
@@ -125,7 +125,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
     /// <summary>
     /// Only SongPosition has a range. Any other id throws, so call this only for Float points.
     /// </summary>
-    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
+    public FloatRange GetBindingRange(int id)
     {
         var command = (BindingCommand)id;
         if (command == BindingCommand.SongPosition)
@@ -136,7 +136,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
     /// <summary>
     /// Switches read back as 1 or 0. Ids without a case, such as the pure commands, throw.
     /// </summary>
-    public float __n21ff4eb60e60b9be9ee6a447(int id)
+    public float GetBindingValue(int id)
     {
         switch ((BindingCommand)id)
         {
@@ -193,7 +193,7 @@ internal sealed class ScrollBindings : IBindingTarget, BindingSource
     /// Switches go on when the value is above half and off otherwise. Commands act on every call,
     /// whatever the value.
     /// </summary>
-    public void __n65a3c93ce8406ce44ad137a2(int id, float value, uint timestamp, int origin)
+    public void SetBindingValue(int id, float value, uint timestamp, int origin)
     {
         switch ((BindingCommand)id)
         {

@@ -164,7 +164,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
     {
         return this;
     }
-    public IBindingSource __nca16e56a6977fe8dc0ed0c96()
+    public IBindingSource GetResolvedFrom()
     {
         return this;
     }
@@ -172,7 +172,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
     {
         return Localizer.Localize(StringTable2.cca(-1952057508));
     }
-    public string __n1e45798f8283c76fdcc6dc64(bool detailed)
+    public string GetPickerDescription(bool detailed)
     {
         return Localizer.Localize(StringTable2.cca(-1952057523));
     }
@@ -182,7 +182,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
     /// both flags are false. Each id must match a BindingKind value used in ExecuteCommand,
     /// GetValue or the value provider.
     /// </summary>
-    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeExtendedBindings, bool includeIndexBindings)
+    public IEnumerable<BindingPoint> ListBindingPoints(bool includeExtendedBindings, bool includeIndexBindings)
     {
         if (includeIndexBindings)
         {
@@ -232,7 +232,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
     /// The low bit of bindingId marks the variant: an even id is the primary form, and an odd id is
     /// its pair. Clearing the bit maps both forms onto one case.
     /// </summary>
-    public void __n65a3c93ce8406ce44ad137a2(int bindingId, float value, uint flags, int index)
+    public void SetBindingValue(int bindingId, float value, uint flags, int index)
     {
         SetListModel setList = host.GetCurrentSetList();
         // With no list or an empty list there is nothing to select, so every command is ignored.
@@ -336,7 +336,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
     /// Readable binding values. Positions are normalized for slider kinds and raw for index kinds.
     /// IndexOf returns -1 when the item is not in the list. Any id not handled here throws.
     /// </summary>
-    public float __n21ff4eb60e60b9be9ee6a447(int bindingId)
+    public float GetBindingValue(int bindingId)
     {
         SetListModel setList = host.GetCurrentSetList();
         if (setList == null)
@@ -417,7 +417,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
     /// Only the three normalized kinds have a range, always 0..1. Calling this for any other
     /// binding throws.
     /// </summary>
-    public FloatRange __nebcecbef9298a68c78d6a31e(int bindingId)
+    public FloatRange GetBindingRange(int bindingId)
     {
         BindingKind kind = (BindingKind)bindingId;
         if (kind != BindingKind.SelectLinear && kind != BindingKind.SelectLinearWrap && kind != BindingKind.SelectedSongProgramIndex)

@@ -95,7 +95,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		return this;
 	}
 
-	IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+	IBindingSource BindingSource.GetResolvedFrom()
 	{
 		return this;
 	}
@@ -104,7 +104,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 
 	public string Caption => Localizer.Localize(StringTable2.Get(-1952061479));
 
-	public string __n1e45798f8283c76fdcc6dc64(bool compact)
+	public string GetPickerDescription(bool compact)
 	{
 		return Localizer.Localize(StringTable2.Get(-1952061499));
 	}
@@ -113,7 +113,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 	/// Ids 0 and 1 are fixed for master output and master input; channel ids start at 1000 so the
 	/// two ranges never overlap.
 	/// </summary>
-	public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool add_listener, bool add_notifier)
+	public IEnumerable<BindingPoint> ListBindingPoints(bool add_listener, bool add_notifier)
 	{
 		yield return new BindingPoint(0, InterfaceText.BindingList_GainLevel_MasterOutputGain, Localizer.Localize(InterfaceText.BindingList_GainLevel_MasterOutputGain), BindingPointKind.GainLevel, BindingPointParameterKind.None);
 		yield return new BindingPoint(1, InterfaceText.BindingList_GainLevel_MasterInputGain, Localizer.Localize(InterfaceText.BindingList_GainLevel_MasterInputGain), BindingPointKind.GainLevel, BindingPointParameterKind.None);
@@ -144,7 +144,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 	/// Ids 0 and 1 are cast onto GainItem; any other id is looked up as a channel, and unknown or
 	/// missing channels are ignored.
 	/// </summary>
-	public void __n65a3c93ce8406ce44ad137a2(int itemId, float value, uint flags, int source)
+	public void SetBindingValue(int itemId, float value, uint flags, int source)
 	{
 		switch ((GainItem)itemId)
 		{
@@ -219,7 +219,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		return channel;
 	}
 
-	public float __n21ff4eb60e60b9be9ee6a447(int itemId)
+	public float GetBindingValue(int itemId)
 	{
 		switch ((GainItem)itemId)
 		{

@@ -86,7 +86,7 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
         return this;
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return this;
     }
@@ -96,12 +96,12 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
         return Localizer.Localize(StringTable2.GetString(-1952063101));
     }
 
-    public string __n1e45798f8283c76fdcc6dc64(bool state)
+    public string GetPickerDescription(bool state)
     {
         return Localizer.Localize(StringTable2.GetString(-1952063050));
     }
 
-    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool asSource, bool includeOptional)
+    public IEnumerable<BindingPoint> ListBindingPoints(bool asSource, bool includeOptional)
     {
         if (includeOptional)
         {
@@ -126,7 +126,7 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
         yield break;
     }
 
-    public void __n65a3c93ce8406ce44ad137a2(int id, float value, uint flags, int extra)
+    public void SetBindingValue(int id, float value, uint flags, int extra)
     {
         switch ((BindingId)id)
         {
@@ -149,12 +149,12 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
     /// <summary>
     /// Only object values are exposed, so float reads are always refused.
     /// </summary>
-    public float __n21ff4eb60e60b9be9ee6a447(int id)
+    public float GetBindingValue(int id)
     {
         throw new NotSupportedException(StringTable2.GetString(-1952063067));
     }
 
-    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
+    public FloatRange GetBindingRange(int id)
     {
         throw new NotSupportedException(StringTable2.GetString(-1952061870));
     }

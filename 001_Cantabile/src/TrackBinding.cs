@@ -188,12 +188,12 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(bool full)
+    string BindingSource.GetPickerDescription(bool full)
     {
         return Localizer.Localize(StringTable2.Get(-1952079013));
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return _descriptor;
     }
@@ -223,7 +223,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
     /// The order here is the order shown to the user. Transport commands appear only when asked
     /// for, and name, category and description appear only with selection.
     /// </summary>
-    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(bool withSelection, bool withTransport)
+    IEnumerable<BindingPoint> BindingSource.ListBindingPoints(bool withSelection, bool withTransport)
     {
         yield return new BindingPoint(4, StringTable2.Get(-1952163311), Localizer.Localize(StringTable2.Get(-1952132733)), BindingPointKind.GainLevel, BindingPointParameterKind.None);
         yield return new BindingPoint(8, StringTable2.Get(-1952163729), Localizer.Localize(StringTable2.Get(-1952163742)), BindingPointKind.Float, BindingPointParameterKind.None);
@@ -259,7 +259,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         yield return new BindingPoint(19, StringTable2.Get(-1952163479), StringTable2.Get(-1952088030), BindingPointKind.Integer, BindingPointParameterKind.None);
     }
 
-    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(int id, float value, uint flags, int context)
+    void IBindingTarget.SetBindingValue(int id, float value, uint flags, int context)
     {
         var slot = GetSlot();
         if (slot == null)
@@ -383,7 +383,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    public float __n21ff4eb60e60b9be9ee6a447(int id)
+    public float GetBindingValue(int id)
     {
         var slot = GetSlot();
         if (slot == null)
@@ -442,7 +442,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    public FloatRange __nebcecbef9298a68c78d6a31e(int id)
+    public FloatRange GetBindingRange(int id)
     {
         switch ((BindingId)id)
         {

@@ -172,7 +172,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         return this;
     }
 
-    public void __n65a3c93ce8406ce44ad137a2(int cmd, float value, uint channelMask, int commandPointIndex)
+    public void SetBindingValue(int cmd, float value, uint channelMask, int commandPointIndex)
     {
         // Commands are ignored when there is no song or no active transport.
         if (_host.GetCurrentSong() == null)
@@ -215,7 +215,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         }
     }
 
-    public float __n21ff4eb60e60b9be9ee6a447(int propertyId)
+    public float GetBindingValue(int propertyId)
     {
         if (_host.GetCurrentSong() == null)
             return 0;
@@ -270,7 +270,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         }
     }
 
-    public FloatRange __nebcecbef9298a68c78d6a31e(int propertyId)
+    public FloatRange GetBindingRange(int propertyId)
     {
         switch ((BindingId)propertyId)
         {
@@ -295,7 +295,7 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         }
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return this;
     }
@@ -314,14 +314,14 @@ internal sealed class TransportBindings : IBindingSource, IBindingTarget, Bindin
         get { return _notifier; }
     }
 
-    public string __n1e45798f8283c76fdcc6dc64(bool brief)
+    public string GetPickerDescription(bool brief)
     {
         if (brief)
             return StringTable2.cca(-1952061395);
         return Localizer.Localize(StringTable2.cca(-1952087320));
     }
 
-    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool includeOptions, bool includeRange)
+    public IEnumerable<BindingPoint> ListBindingPoints(bool includeOptions, bool includeRange)
     {
         // Ids 0-4 are the direct transport commands. Ids 5-10 are options handled only through
         // IsCompatible; Execute ignores them.

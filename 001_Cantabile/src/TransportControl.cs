@@ -291,7 +291,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         }
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return GetRouteTarget();
     }
@@ -311,13 +311,13 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         }
     }
 
-    string BindingSource.__n1e45798f8283c76fdcc6dc64(
+    string BindingSource.GetPickerDescription(
         bool caps)
     {
         return Localizer.Localize(StringTable2.cca(-1952079013));
     }
 
-    IEnumerable<BindingPoint> BindingSource.__nc6135a8a190dc6da04dde951(
+    IEnumerable<BindingPoint> BindingSource.ListBindingPoints(
         bool includeAdvanced,
         bool extendedBindings)
     {
@@ -379,7 +379,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         yield return new BindingPoint((int)Bind.Color, StringTable2.cca(-1952163479), StringTable2.cca(-1952088030), BindingPointKind.Integer, BindingPointParameterKind.None);
     }
 
-    void IBindingTarget.__n65a3c93ce8406ce44ad137a2(
+    void IBindingTarget.SetBindingValue(
         int binding,
         float value,
         uint flags,
@@ -545,7 +545,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         }
     }
 
-    public float __n21ff4eb60e60b9be9ee6a447(int binding)
+    public float GetBindingValue(int binding)
     {
         var player = GetSource();
 
@@ -649,7 +649,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
     /// Only bindings listed here have a range; any other, Gain and the index bindings included,
     /// throws.
     /// </summary>
-    public FloatRange __nebcecbef9298a68c78d6a31e(int binding)
+    public FloatRange GetBindingRange(int binding)
     {
         switch ((Bind)binding)
         {

@@ -169,7 +169,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         return this;
     }
 
-    IBindingSource BindingSource.__nca16e56a6977fe8dc0ed0c96()
+    IBindingSource BindingSource.GetResolvedFrom()
     {
         return this;
     }
@@ -178,14 +178,14 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
 
     public string Caption => Localizer.Localize(StringTable2.Get(-1952064818));
 
-    public string __n1e45798f8283c76fdcc6dc64(bool state)
+    public string GetPickerDescription(bool state)
     {
         if (state)
             return Localizer.Localize(StringTable2.Get(-1952061499));
         return Localizer.Localize(StringTable2.Get(-1952059558));
     }
 
-    public IEnumerable<BindingPoint> __nc6135a8a190dc6da04dde951(bool showHidden, bool showAdvanced)
+    public IEnumerable<BindingPoint> ListBindingPoints(bool showHidden, bool showAdvanced)
     {
         yield return new BindingPoint((int)BindingIds.OutputGain, StringTable2.Get(-1952061715), Localizer.Localize(StringTable2.Get(-1952059857)), BindingPointKind.GainLevel, BindingPointParameterKind.None);
         yield return new BindingPoint((int)BindingIds.InputGain, StringTable2.Get(-1952061817), Localizer.Localize(StringTable2.Get(-1952059687)), BindingPointKind.GainLevel, BindingPointParameterKind.None);
@@ -226,7 +226,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
     /// <summary>
     /// Does nothing when no song is loaded. Hidden and song-file ids are accepted and ignored.
     /// </summary>
-    public void __n65a3c93ce8406ce44ad137a2(int bindingId, float value, uint flags, int instance)
+    public void SetBindingValue(int bindingId, float value, uint flags, int instance)
     {
         var song = _hostController.GetCurrentSong();
         if (song == null)
@@ -303,7 +303,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
     /// Only the two gains and transpose have a value; any other id throws, though with no song
     /// every id returns 0.
     /// </summary>
-    public float __n21ff4eb60e60b9be9ee6a447(int bindingId)
+    public float GetBindingValue(int bindingId)
     {
         var song = _hostController.GetCurrentSong();
         if (song == null)
@@ -325,7 +325,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         }
     }
 
-    public FloatRange __nebcecbef9298a68c78d6a31e(int bindingId)
+    public FloatRange GetBindingRange(int bindingId)
     {
         // Only transpose has a range, -64 to 63 semitones; other ids throw.
         if ((BindingIds)bindingId == BindingIds.Transpose)
