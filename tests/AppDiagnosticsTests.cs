@@ -149,7 +149,7 @@ public class AppDiagnosticsTests
 		foreach (int name in new[] { -1952119586, -1952119606 })
 		{
 			Assert.True(((DynamicBinderBase)engine.GetVariables()).TryGetChildValue(StringTable2.Get(name), out var figure));
-			Assert.NotEqual(double.NaN.ToString(), ((IBindingNotifier)figure).__ne73818991b8df327a4caffd1());
+			Assert.NotEqual(double.NaN.ToString(), ((IBindingNotifier)figure).GetNotifierValue());
 		}
 	});
 }

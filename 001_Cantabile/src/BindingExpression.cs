@@ -173,7 +173,7 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
     {
         if (_knownVars != null)
         {
-            _knownVars.ForEach(x => x.__n3e835acfcc040f178a48edf0(this));
+            _knownVars.ForEach(x => x.RemoveValueListener(this));
             _knownVars.Clear();
         }
     }
@@ -188,13 +188,13 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
         if (_knownVars == null)
             _knownVars = new List<IBindingNotifier>();
         // The notifier is remembered so that the next evaluation can unregister this listener
-        // through __n3e835acfcc040f178a48edf0.
+        // through RemoveValueListener.
         _knownVars.Add(watcher);
 
-        watcher.__n57ab0fb1529d74259422bbb2(this);
+        watcher.AddValueListener(this);
         // The value handed back to the expression is what the notifier's
-        // __ne73818991b8df327a4caffd1 returns, not the notifier object itself.
-        return watcher.__ne73818991b8df327a4caffd1();
+        // GetNotifierValue returns, not the notifier object itself.
+        return watcher.GetNotifierValue();
     }
 
     void IChangeListener.__n21818a748be5da238a0db9d7(IBindingNotifier o)
@@ -207,13 +207,13 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
         }
     }
 
-    System.Object IBindingNotifier.__ne73818991b8df327a4caffd1()
+    System.Object IBindingNotifier.GetNotifierValue()
     {
         // An expression cannot be used as a value source through this member; it always throws.
         throw new NotSupportedException();
     }
 
-    void IBindingNotifier.__n57ab0fb1529d74259422bbb2(IChangeListener a)
+    void IBindingNotifier.AddValueListener(IChangeListener a)
     {
         // The listener list is created on first registration.
         if (_changed == null)
@@ -221,7 +221,7 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
         _changed.Add(a);
     }
 
-    void IBindingNotifier.__n3e835acfcc040f178a48edf0(IChangeListener towatch)
+    void IBindingNotifier.RemoveValueListener(IChangeListener towatch)
     {
         if (_changed != null)
             _changed.RemoveMatching(towatch);

@@ -174,7 +174,7 @@ public sealed class BindingTemplate
         {
             foreach (var p in parts.OfType<BindingSegment>())
             {
-                ((IBindingNotifier)p.binding).__n57ab0fb1529d74259422bbb2(parts);
+                ((IBindingNotifier)p.binding).AddValueListener(parts);
             }
         }
     }
@@ -204,7 +204,7 @@ public sealed class BindingTemplate
                 // Remove bindings
                 foreach (var p in parts.OfType<BindingSegment>())
                 {
-                    ((IBindingNotifier)p.binding).__n3e835acfcc040f178a48edf0(parts);
+                    ((IBindingNotifier)p.binding).RemoveValueListener(parts);
                 }
             }
         }

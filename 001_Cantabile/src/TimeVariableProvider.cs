@@ -252,7 +252,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
             this.Getter = callback;
         }
 
-        object IBindingNotifier.__ne73818991b8df327a4caffd1() => 
+        object IBindingNotifier.GetNotifierValue() => 
             this.Getter();
 
         public void NotifyChanged()
@@ -264,7 +264,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
             }
         }
 
-        void IBindingNotifier.__n57ab0fb1529d74259422bbb2(IChangeListener callback)
+        void IBindingNotifier.AddValueListener(IChangeListener callback)
         {
             if (this.m_Callbacks == null)
             {
@@ -273,7 +273,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
             this.m_Callbacks.Add(callback);
         }
 
-        void IBindingNotifier.__n3e835acfcc040f178a48edf0(IChangeListener callback)
+        void IBindingNotifier.RemoveValueListener(IChangeListener callback)
         {
             if (this.m_Callbacks != null)
             {
