@@ -1259,12 +1259,12 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         };
     }
 
-    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
+    bool IBindingHost.KeepsBindingObject()
     {
         return false;
     }
 
-    object IBindingHost.__n2199850ec9b582bccaaf36a4()
+    object IBindingHost.GetBindingObject()
     {
         return binding;
     }

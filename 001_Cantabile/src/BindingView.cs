@@ -174,12 +174,12 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
     /// Returning false means focus on this row always forwards the block to the shell in
     /// WorkspaceLayout.OnChildFocus.
     /// </summary>
-    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
+    bool IBindingHost.KeepsBindingObject()
     {
         return false;
     }
 
-    object IBindingHost.__n2199850ec9b582bccaaf36a4()
+    object IBindingHost.GetBindingObject()
     {
         return this.block;
     }

@@ -568,12 +568,12 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
 
     string ITitled.GetTitle() { return Messages.MetronomeTitle; }
 
-    bool IBindingHost.__naf8fbde428d30b68a1b9acdf() { return false; }
+    bool IBindingHost.KeepsBindingObject() { return false; }
 
     /// <summary>
     /// Throws when no session is set, because JamCore is dereferenced.
     /// </summary>
-    object IBindingHost.__n2199850ec9b582bccaaf36a4() { return JamCore.Metronome; }
+    object IBindingHost.GetBindingObject() { return JamCore.Metronome; }
 
     bool Num_Input(string str)
     {

@@ -562,12 +562,12 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
         }
     }
 
-    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
+    bool IBindingHost.KeepsBindingObject()
     {
         return false;
     }
 
-    object IBindingHost.__n2199850ec9b582bccaaf36a4()
+    object IBindingHost.GetBindingObject()
     {
         return _binding;
     }

@@ -94,12 +94,12 @@ public sealed class TrackPanel : NavigableListRow, GuiKit.IProvideCommandTarget,
     /// <summary>
     /// Rows of this kind can never be dragged.
     /// </summary>
-    public bool __naf8fbde428d30b68a1b9acdf()
+    public bool KeepsBindingObject()
     {
         return false;
     }
 
-    public object __n2199850ec9b582bccaaf36a4()
+    public object GetBindingObject()
     {
         return this.m_Strip;
     }

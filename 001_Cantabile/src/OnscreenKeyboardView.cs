@@ -242,12 +242,12 @@ public sealed class OnscreenKeyboardView : LinearLayout, IBindingHost
         TrackPopupMenu(m, at == null ? new Vector(5, 5) : at.Value, clickKind);
     }
 
-    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
+    bool IBindingHost.KeepsBindingObject()
     {
         return false;
     }
 
-    object IBindingHost.__n2199850ec9b582bccaaf36a4()
+    object IBindingHost.GetBindingObject()
     {
         if (_octaveSource == null)
             return null;

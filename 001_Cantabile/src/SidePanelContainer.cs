@@ -178,7 +178,7 @@ public sealed class SidePanelView : ChannelPanel, IBindingHost
     {
         return SuperviewOfType<WorkspaceLayout>().GetSidebarPanel().GetMainPane().RoutingPanel;
     }
-    bool IBindingHost.__naf8fbde428d30b68a1b9acdf()
+    bool IBindingHost.KeepsBindingObject()
     {
         return true;
     }

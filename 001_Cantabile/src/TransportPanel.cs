@@ -628,12 +628,12 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		return Localizer.Localize(StringTable2.cca(-1952131687));
 	}
 	
-	bool IBindingHost.__naf8fbde428d30b68a1b9acdf ()
+	bool IBindingHost.KeepsBindingObject ()
 	{
 		return false;
 	}
 	
-	object IBindingHost.__n2199850ec9b582bccaaf36a4 ()
+	object IBindingHost.GetBindingObject ()
 	{
 		return this.player;
 	}

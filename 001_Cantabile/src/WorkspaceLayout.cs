@@ -247,11 +247,11 @@ internal sealed class WorkspaceLayout : LinearLayout, IProvideCommandTarget
             IBindingHost host = a as IBindingHost;
             if (host != null)
             {
-                if (host.__naf8fbde428d30b68a1b9acdf())
+                if (host.KeepsBindingObject())
                 {
                     return;
                 }
-                AppHost.Shell.SetActiveObject(host.__n2199850ec9b582bccaaf36a4());
+                AppHost.Shell.SetActiveObject(host.GetBindingObject());
                 return;
             }
             else
