@@ -645,7 +645,7 @@ internal sealed class BindingService : RouteHandler
 
 			case BindingPointKind.Variant:
 			case BindingPointKind.Object:
-				return ((IValueProvider)proc).__nf15eec13b80012269ba64e0e(bp.Id);
+				return ((IValueProvider)proc).GetObjectValue(bp.Id);
 		}
 
 		return null;

@@ -442,7 +442,7 @@ internal abstract partial class ControllerBase : IBindingSource, IBindingTarget,
     /// <summary>
     /// Only CurrentName has a text value; any other id throws.
     /// </summary>
-    public object __nf15eec13b80012269ba64e0e(int id)
+    public object GetObjectValue(int id)
     {
         var source = this.CurrentSource();
         if (source == null)

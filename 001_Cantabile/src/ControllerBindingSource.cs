@@ -723,7 +723,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
     /// Serves only the text points. With no target it returns an empty string, even for ids it
     /// would otherwise reject.
     /// </summary>
-    object IValueProvider.__nf15eec13b80012269ba64e0e(int id)
+    object IValueProvider.GetObjectValue(int id)
     {
         var plugin = GetTarget();
         if (plugin == null)

@@ -436,7 +436,7 @@ internal abstract class DeviceBindingBridge : IBindingTarget, BindingSource, IVa
         }
     }
 
-    object IValueProvider.__nf15eec13b80012269ba64e0e(int id)
+    object IValueProvider.GetObjectValue(int id)
     {
         var host = GetSource();
         if (host == null)

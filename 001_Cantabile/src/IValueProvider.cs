@@ -3,5 +3,5 @@
 /// </summary>
 public interface IValueProvider
 {
-    object __nf15eec13b80012269ba64e0e(int id);
+    object GetObjectValue(int id);
 }

@@ -2781,7 +2781,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			{
 				return;
 			}
-			this.SendValue(0f, valueProvider.__nf15eec13b80012269ba64e0e(this.sourcePoint.Id), AudioEngine.SystemTimeMS(), default(uint?));
+			this.SendValue(0f, valueProvider.GetObjectValue(this.sourcePoint.Id), AudioEngine.SystemTimeMS(), default(uint?));
 			return;
 		}
 		float value = 1f;
@@ -2832,7 +2832,7 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 			{
 				return null;
 			}
-			return (this.FindSourceTarget() as IValueProvider).__nf15eec13b80012269ba64e0e(this.GetSourceBindingInfo().Id);
+			return (this.FindSourceTarget() as IValueProvider).GetObjectValue(this.GetSourceBindingInfo().Id);
 		default:
 			if (this.sourceParameter == null)
 			{

@@ -390,7 +390,7 @@ internal sealed partial class SelectionBindingProvider : IBindingSource, IBindin
             throw new NotImplementedException(StringTable2.cca(-1952057482));
         }
     }
-    object IValueProvider.__nf15eec13b80012269ba64e0e(int bindingId)
+    object IValueProvider.GetObjectValue(int bindingId)
     {
         SetListModel setList = host.GetCurrentSetList();
         if (setList == null)

@@ -164,7 +164,7 @@ internal sealed class SurfaceBindings : IBindingSource, IBindingTarget, BindingS
         return _subscriptions;
     }
 
-    public object __nf15eec13b80012269ba64e0e(int id)
+    public object GetObjectValue(int id)
     {
         switch ((BindingId)id)
         {

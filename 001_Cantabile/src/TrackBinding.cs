@@ -420,7 +420,7 @@ internal sealed partial class TrackBinding : IBindingTarget, BindingSource, IVal
         }
     }
 
-    object IValueProvider.__nf15eec13b80012269ba64e0e(int id)
+    object IValueProvider.GetObjectValue(int id)
     {
         var slot = GetSlot();
         if (slot == null)

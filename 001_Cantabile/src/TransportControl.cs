@@ -619,7 +619,7 @@ internal abstract class TransportControl : IBindingTarget, BindingSource, IValue
         }
     }
 
-    object IValueProvider.__nf15eec13b80012269ba64e0e(
+    object IValueProvider.GetObjectValue(
         int binding)
     {
         var player = GetSource();

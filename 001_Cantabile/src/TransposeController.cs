@@ -334,7 +334,7 @@ sealed class TransposeController : IBindingSource, IBindingTarget, BindingSource
         throw new NotImplementedException(StringTable2.Get(-1952057993));
     }
 
-    public object __nf15eec13b80012269ba64e0e(int bindingId)
+    public object GetObjectValue(int bindingId)
     {
         var song = _hostController.GetCurrentSong();
         if (song == null)
