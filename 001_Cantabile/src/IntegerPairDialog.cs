@@ -74,8 +74,7 @@ public sealed class IntegerPairDialog : Dialog
     {
         // Out-of-range or unparsable entries keep the dialog open with an error instead of closing
         // with bad values.
-        bool flag = !this.firstValueField.IsValid || !this.secondValueField.IsValid;
-        if (flag)
+        if (!this.firstValueField.IsValid || !this.secondValueField.IsValid)
         {
             MessageBox.Error(Localizer.Localize(StringTable2.cca(-1952090716)));
         }

@@ -164,8 +164,7 @@ internal sealed class ShowNoteEditorDialog : GuiKit.Dialog
                                 // Seeds the dialog with the current path so browsing starts from
                                 // the previously chosen image.
                                 fileDialog.FileName = this.imageFileField.Text;
-                                bool flag = fileDialog.PromptOpen();
-                                if (flag)
+                                if (fileDialog.PromptOpen())
                                 {
                                     this.imageFileField.Text = fileDialog.FileName;
                                     // Focus returns to the field so the picked path can be
@@ -185,8 +184,7 @@ internal sealed class ShowNoteEditorDialog : GuiKit.Dialog
         };
         // The first time the editor opens there is no saved placement and the default position is
         // kept.
-        bool flag = AppHost.Shell.ShowNotesEditorWindowPlacement != null;
-        if (flag)
+        if (AppHost.Shell.ShowNotesEditorWindowPlacement != null)
         {
             base.Placement = AppHost.Shell.ShowNotesEditorWindowPlacement;
         }
@@ -232,8 +230,7 @@ internal sealed class ShowNoteEditorDialog : GuiKit.Dialog
 
     public override void OnOK()
     {
-        bool flag = this.owner != null;
-        if (flag)
+        if (this.owner != null)
         {
             // Routing through the owner lets the collection wrap the edit in its own modification
             // handling.

@@ -27,8 +27,7 @@ internal static class PropertyBagExtensions
     public static void SetSingleString(this ChannelBase s, object property, string value)
     {
         // A null value passes null through rather than a one-element list holding null.
-        bool flag = value == null;
-        if (flag)
+        if (value == null)
         {
             s.__nbb4e5007a53029b001d968fd(property, null);
         }

@@ -18,8 +18,7 @@ internal class StateSetRemoteService : RouteHandler
     {
         // Unhooks from the old document before switching, otherwise it would keep posting events
         // for a document no longer attached.
-        var flag = this._document != null && this._hookEvents;
-        if (flag)
+        if (this._document != null && this._hookEvents)
         {
             this._document.UnsubscribeStateAdded(new System.Action<int, Scene>(this.OnStateAdded));
             this._document.UnsubscribeStateChanged(new System.Action<int, Scene>(this.OnStateChanged));
@@ -33,8 +32,7 @@ internal class StateSetRemoteService : RouteHandler
         this._hookEvents = hookEvents;
         // With hookEvents false the routes still answer requests, but nothing is pushed on
         // changes.
-        var flag2 = this._document != null && this._hookEvents;
-        if (flag2)
+        if (this._document != null && this._hookEvents)
         {
             this._document.SubscribeStateAdded(new System.Action<int, Scene>(this.OnStateAdded));
             this._document.SubscribeStateChanged(new System.Action<int, Scene>(this.OnStateChanged));
@@ -140,8 +138,7 @@ internal class StateSetRemoteService : RouteHandler
         {
             // Index is zero-based; for a layout of 3 states, 0 to 2 are valid and 3 returns HTTP
             // 400.
-            bool flag2 = index < 0 || index >= this._document.GetStates().Count;
-            if (flag2)
+            if (index < 0 || index >= this._document.GetStates().Count)
             {
                 // Answers with 400 so a bad request is reported to the client instead of failing
                 // inside the service.
@@ -160,8 +157,7 @@ internal class StateSetRemoteService : RouteHandler
         {
             // Looks up by program number rather than list position; no match gives 400.
             Scene state = this._document.FindStateById(pr);
-            bool flag2 = state == null;
-            if (flag2)
+            if (state == null)
             {
                 throw new HttpStatusException(400, string.Format("No state found with program number {0}", pr));
             }
