@@ -24,7 +24,7 @@ internal sealed partial class BytecodeEncoder
 				continue;
 			}
 
-			ValueToken node = new ValueToken( ( string )null );
+			ValueToken node = new ValueToken( null );
 			node.SetAllowDeclarations( true );
 			// This call must move i forward, or the loop never ends.
 			node.Parse( ObjectDescription, ref i );
