@@ -115,7 +115,7 @@ internal sealed class ConnectionCollector
 					// count as used.
 					var states = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00();
 					foreach (var state in document.GetStates()
-						.Select(scene => (MidiRoute.RouteState)states.__ncf9c111bd95ccc5525f14af6(scene.GetId()))
+						.Select(scene => (MidiRoute.RouteState)states.ExportState(scene.GetId()))
 						.Where(x => x != null))
 					{
 						if (states.__n4062e85849c1255482517b30(4))
@@ -133,7 +133,7 @@ internal sealed class ConnectionCollector
 
 					var states = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00();
 					foreach (var state in document.GetStates()
-						.Select(scene => (AudioRouteObject.RouteState)states.__ncf9c111bd95ccc5525f14af6(scene.GetId()))
+						.Select(scene => (AudioRouteObject.RouteState)states.ExportState(scene.GetId()))
 						.Where(x => x != null))
 					{
 						if (states.__n4062e85849c1255482517b30(4))

@@ -203,7 +203,7 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 			if (sourceStates.__n4062e85849c1255482517b30(2))
 			{
 				var distinctEventNames = GetDocument().GetStates()
-					.Select(x => sourceStates.__ncf9c111bd95ccc5525f14af6(x.GetId()))
+					.Select(x => sourceStates.ExportState(x.GetId()))
 					.Where(x => x != null)
 					.OfType<TriggerSlot.SavedState>()
 					.Where(x => x.Enabled)
@@ -223,7 +223,7 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 		// complete before it is copied.
 		foreach (var scene in GetDocument().GetStates())
 		{
-			var controllerTargetInfo = (TriggerSlot.SavedState)sourceStates.__ncf9c111bd95ccc5525f14af6(scene.GetId());
+			var controllerTargetInfo = (TriggerSlot.SavedState)sourceStates.ExportState(scene.GetId());
 			if (controllerTargetInfo != null)
 			{
 				if (!sourceStates.__n4062e85849c1255482517b30(8))
@@ -244,7 +244,7 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 
 				var nt = new ParameterBinding.SavedState();
 				CopyControllerMapping(controllerTargetInfo, nt);
-				targetStates.__n1c9d314cd89549995e3d63cf(scene.GetId(), nt);
+				targetStates.ImportState(scene.GetId(), nt);
 			}
 		}
 	}

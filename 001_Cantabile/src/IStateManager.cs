@@ -30,8 +30,6 @@ public interface IStateManager
     bool __n4062e85849c1255482517b30(int index) => GetBehaviourFlag(index);
     void __n3d08085882b64efc3f5901c4(int index, bool state) => SetExternalBehaviourFlag(index, state);
     bool __nb30ea2a6048992774a5da1b1(int index) => GetExternalBehaviourFlag(index);
-    object __ncf9c111bd95ccc5525f14af6(long stateId) => ExportState(stateId);
-    void __n1c9d314cd89549995e3d63cf(long stateId, object state) => ImportState(stateId, state);
     void SetCurrentStateId(long stateId) => SaveObjectState(stateId);
     object GetState(long stateId) => ExportState(stateId);
     void SetState(long stateId, object state) => ImportState(stateId, state);

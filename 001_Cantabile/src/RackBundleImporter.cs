@@ -624,7 +624,7 @@ internal sealed class RackBundleImporter
 						{
 							state.BankData2 = DeflateHelper.Compress(bank);
 						}
-						stateManager.__n1c9d314cd89549995e3d63cf(stateNode.GetValue<int>(StringTable2.cca(-1951935895), 0), state);
+						stateManager.ImportState(stateNode.GetValue<int>(StringTable2.cca(-1951935895), 0), state);
 					}
 				}
 				finally
@@ -796,7 +796,7 @@ internal sealed class RackBundleImporter
 							hostState.RunMode = Cantabile.RunMode.Running;
 						}
 						hostState.OutputGain = stateNode.GetValue<float>(StringTable2.cca(-1952132733), 0f);
-						stateManager.__n1c9d314cd89549995e3d63cf(stateId, hostState);
+						stateManager.ImportState(stateId, hostState);
 						if (audioRoute != null)
 						{
 							IStateManager audioStates;
@@ -804,7 +804,7 @@ internal sealed class RackBundleImporter
 							AudioRouteObject.RouteState audioState;
 							audioState = new AudioRouteObject.RouteState();
 							audioState.enabled = stateNode.GetValue<bool>(StringTable2.cca(-1951935662), false);
-							audioStates.__n1c9d314cd89549995e3d63cf(stateId, audioState);
+							audioStates.ImportState(stateId, audioState);
 						}
 						if (midiRoute != null)
 						{
@@ -819,7 +819,7 @@ internal sealed class RackBundleImporter
 							midiState.keyRangeMax = stateNode.GetValue<int>(StringTable2.cca(-1951935768), 127);
 							midiState.transpose = stateNode.GetValue<int>(StringTable2.cca(-1952065429), 0);
 							midiState.enabled = midiState.sourcePort != null;
-							midiStates.__n1c9d314cd89549995e3d63cf(stateId, midiState);
+							midiStates.ImportState(stateId, midiState);
 						}
 					}
 				}
@@ -951,7 +951,7 @@ internal sealed class RackBundleImporter
 									SettingsNode stateNode = enumerator3.Current;
 									sendState = new AudioRouteObject.RouteState();
 									sendState.gainLevel = stateNode.GetValue<float>(sendNode.name == StringTable2.cca(-1951935703) ? StringTable2.cca(-1951935545) : StringTable2.cca(-1951935526), 0f);
-									stateManager.__n1c9d314cd89549995e3d63cf(stateNode.GetValue<long>(StringTable2.cca(-1951935895), 0L), sendState);
+									stateManager.ImportState(stateNode.GetValue<long>(StringTable2.cca(-1951935895), 0L), sendState);
 								}
 							}
 							finally
@@ -1148,7 +1148,7 @@ internal sealed class RackBundleImporter
 						TriggerSlot.SavedState triggerState;
 						triggerState = new TriggerSlot.SavedState();
 						triggerState.Enabled = !stateNode.GetValue<bool>(StringTable2.cca(-1952159840), false);
-						stateManager.__n1c9d314cd89549995e3d63cf(stateNode.GetValue<long>(StringTable2.cca(-1951935895), 0L), triggerState);
+						stateManager.ImportState(stateNode.GetValue<long>(StringTable2.cca(-1951935895), 0L), triggerState);
 					}
 				}
 				finally
@@ -1367,7 +1367,7 @@ internal sealed class RackBundleImporter
 							{
 								playerState.SelectedFileName2 = null;
 							}
-							stateManager.__n1c9d314cd89549995e3d63cf(stateNode.GetValue<long>(StringTable2.cca(-1951935895), 0L), playerState);
+							stateManager.ImportState(stateNode.GetValue<long>(StringTable2.cca(-1951935895), 0L), playerState);
 						}
 					}
 					finally
@@ -1426,7 +1426,7 @@ internal sealed class RackBundleImporter
 	private bool IsEnabledInState(MidiRoute route, long stateId)
 	{
 		MidiRoute.RouteState state;
-		state = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00().__ncf9c111bd95ccc5525f14af6(stateId) as MidiRoute.RouteState;
+		state = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00().ExportState(stateId) as MidiRoute.RouteState;
 		return state != null && state.enabled;
 	}
 	
@@ -1540,7 +1540,7 @@ internal sealed class RackBundleImporter
 						routeState.keyRangeMax = route.KeyRangeMax;
 						routeState.transpose = route.Transpose;
 						routeState.userNotes = route.UserNotes;
-						stateManager.__n1c9d314cd89549995e3d63cf(stateNode.GetValue<long>(StringTable2.cca(-1951935895), 0L), routeState);
+						stateManager.ImportState(stateNode.GetValue<long>(StringTable2.cca(-1951935895), 0L), routeState);
 					}
 				}
 				finally
@@ -1579,9 +1579,9 @@ internal sealed class RackBundleImporter
 										if (this.IsEnabledInState(otherRoute, stateId))
 										{
 											MidiRoute.RouteState routeState;
-											routeState = (MidiRoute.RouteState) ((IStatefulObject)otherRoute).__n8de3457eeeeafd52df393f00().__ncf9c111bd95ccc5525f14af6(stateId);
+											routeState = (MidiRoute.RouteState) ((IStatefulObject)otherRoute).__n8de3457eeeeafd52df393f00().ExportState(stateId);
 											routeState.userNotes = otherRoute.UserNotes;
-											((IStatefulObject)keptRoute).__n8de3457eeeeafd52df393f00().__n1c9d314cd89549995e3d63cf(stateId, routeState);
+											((IStatefulObject)keptRoute).__n8de3457eeeeafd52df393f00().ImportState(stateId, routeState);
 										}
 									}
 								}
@@ -2322,7 +2322,7 @@ internal sealed class RackBundleImporter
 									ParameterBinding.SavedState bindingState;
 									bindingState = new ParameterBinding.SavedState();
 									bindingState.enabled = stateValue.Value == StringTable2.cca(-1952124302);
-									stateManager.__n1c9d314cd89549995e3d63cf(int.Parse(stateValue.Key.Substring(10), System.Globalization.CultureInfo.InvariantCulture), bindingState);
+									stateManager.ImportState(int.Parse(stateValue.Key.Substring(10), System.Globalization.CultureInfo.InvariantCulture), bindingState);
 								}
 							}
 							finally
@@ -2414,14 +2414,14 @@ internal sealed class RackBundleImporter
 						IStateManager stateManager;
 						stateManager = ((IStatefulObject)host).__n8de3457eeeeafd52df393f00();
 						RackHost2.RackHostState hostState;
-						hostState = (RackHost2.RackHostState) stateManager.__ncf9c111bd95ccc5525f14af6(scene.GetId());
+						hostState = (RackHost2.RackHostState) stateManager.ExportState(scene.GetId());
 						if (hostState == null)
 						{
 							hostState = new RackHost2.RackHostState();
 							hostState.RunMode = Cantabile.RunMode.Suspended;
 						}
 						hostState.SelectedState = scene.GetName();
-						stateManager.__n1c9d314cd89549995e3d63cf(scene.GetId(), hostState);
+						stateManager.ImportState(scene.GetId(), hostState);
 						host.EmbeddedRack.GetStates().AddItem(Serializer.DeepCopy(scene));
 					}
 				}
@@ -2445,7 +2445,7 @@ internal sealed class RackBundleImporter
 					metronomeState.Tempo2 = metronomeNode.GetValue<int>(StringTable2.cca(-1952064580), 0);
 					metronomeState.TimeSignature2 = new TimeSignature2(metronomeNode.GetValue<int>(StringTable2.cca(-1951933675), 0), metronomeNode.GetValue<int>(StringTable2.cca(-1951933694), 0));
 					metronomeState.MasterTransportId2 = transportId;
-					((IStatefulObject)this.song.Metronome).__n8de3457eeeeafd52df393f00().__n1c9d314cd89549995e3d63cf(scene.GetId(), metronomeState);
+					((IStatefulObject)this.song.Metronome).__n8de3457eeeeafd52df393f00().ImportState(scene.GetId(), metronomeState);
 				}
 			}
 		}

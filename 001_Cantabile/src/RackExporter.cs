@@ -349,7 +349,7 @@ internal sealed class RackExporter
         {
             ForEachScene(scene =>
             {
-                var state = (MidiRoute.RouteState)stateReader.__ncf9c111bd95ccc5525f14af6(scene.GetId());
+                var state = (MidiRoute.RouteState)stateReader.ExportState(scene.GetId());
                 if (state == null)
                     return;
                 // A state is skipped when it is disabled, or when the route is off and the 1 flag
@@ -383,7 +383,7 @@ internal sealed class RackExporter
 
         ForEachScene(scene =>
         {
-            var state = (AudioRouteObject.RouteState)stateReader.__ncf9c111bd95ccc5525f14af6(scene.GetId());
+            var state = (AudioRouteObject.RouteState)stateReader.ExportState(scene.GetId());
             if (state == null)
                 return;
             if (!connection.Enabled && !stateReader.__n4062e85849c1255482517b30(1) || !state.enabled)
@@ -470,7 +470,7 @@ internal sealed class RackExporter
         {
             ForEachScene(scene =>
             {
-                var state = (RackHost2.RackHostState)stateReader.__ncf9c111bd95ccc5525f14af6(scene.GetId());
+                var state = (RackHost2.RackHostState)stateReader.ExportState(scene.GetId());
                 if (state == null)
                     return;
                 if (!string.IsNullOrEmpty(state.SelectedState) && rack.FindStateByName(state.SelectedState) == null)
@@ -511,7 +511,7 @@ internal sealed class RackExporter
                 {
                     ForEachScene(scene =>
                     {
-                        var state = (ParameterBinding.SavedState)stateReader.__ncf9c111bd95ccc5525f14af6(scene.GetId());
+                        var state = (ParameterBinding.SavedState)stateReader.ExportState(scene.GetId());
                         if (state == null)
                             return;
                         if (!binding.IsEnabled() && !stateReader.__n4062e85849c1255482517b30(1) || !state.enabled)
