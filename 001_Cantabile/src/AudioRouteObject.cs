@@ -302,9 +302,9 @@ internal sealed class AudioRouteObject : Connection, IStatefulObject, IStateful<
 
     #region IStatefulObject Members
 
-    public string __n4b52f7df25d4610ce5a07d19() => string.Format(StringTable2.Lookup(-1952163289), ((IStatefulObject)GetSourceObject()).__n4b52f7df25d4610ce5a07d19(), sourcePort);
+    public string GetStateTitle() => string.Format(StringTable2.Lookup(-1952163289), ((IStatefulObject)GetSourceObject()).GetStateTitle(), sourcePort);
 
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         return new[] {
             new IndexedText(1, Localizer.Localize(StringTable2.Lookup(-1952088050))),
@@ -315,12 +315,12 @@ internal sealed class AudioRouteObject : Connection, IStatefulObject, IStateful<
         };
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return _stateStore;
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+    string IStatefulObject.GetObjectKindName()
     {
         return Localizer.Localize(StringTable2.Lookup(-1952163318));
     }

@@ -113,7 +113,7 @@ internal sealed class ConnectionCollector
 					// Each scene may store its own route state, and scenes with none are skipped.
 					// The flag checks on 4 and 2 decide whether a scene's target and source ports
 					// count as used.
-					var states = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00();
+					var states = ((IStatefulObject)route).GetStateManager();
 					foreach (var state in document.GetStates()
 						.Select(scene => (MidiRoute.RouteState)states.ExportState(scene.GetId()))
 						.Where(x => x != null))
@@ -131,7 +131,7 @@ internal sealed class ConnectionCollector
 					removeAudioTarget(route.GetTargetKind(), route.GetTargetName(), route.GetTargetPort());
 					removeAudioSource(source, route.GetSourcePort());
 
-					var states = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00();
+					var states = ((IStatefulObject)route).GetStateManager();
 					foreach (var state in document.GetStates()
 						.Select(scene => (AudioRouteObject.RouteState)states.ExportState(scene.GetId()))
 						.Where(x => x != null))

@@ -183,8 +183,8 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 
 		// Per-state flags are carried across to the binding. Some target flags combine two source
 		// flags.
-		var sourceStates = ((IStatefulObject)item).__n8de3457eeeeafd52df393f00();
-		var targetStates = ((IStatefulObject)binding).__n8de3457eeeeafd52df393f00();
+		var sourceStates = ((IStatefulObject)item).GetStateManager();
+		var targetStates = ((IStatefulObject)binding).GetStateManager();
 		targetStates.__nf28f6b86204ea08da742aac9(1, sourceStates.__n4062e85849c1255482517b30(1));
 		targetStates.__nf28f6b86204ea08da742aac9(4, sourceStates.__n4062e85849c1255482517b30(64));
 		targetStates.__nf28f6b86204ea08da742aac9(8, sourceStates.__n4062e85849c1255482517b30(8) || sourceStates.__n4062e85849c1255482517b30(4));

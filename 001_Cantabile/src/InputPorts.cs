@@ -403,14 +403,14 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     #endregion
 
     #region IHaveDefaultObjectName
-    public string __n4b52f7df25d4610ce5a07d19()
+    public string GetStateTitle()
     {
         return string.Format(StringTable2.cca(-1952163064), UniqueId);
     }
     #endregion
 
     #region IHaveStateManager
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         // The numbers are the same flag bits checked in LoadState and MergeStates, and they must
         // stay in step with them.
@@ -422,12 +422,12 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         };
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return _stateManager;
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+    string IStatefulObject.GetObjectKindName()
     {
         return Localizer.Localize(StringTable2.cca(-1952115309));
     }

@@ -1413,12 +1413,12 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         GetHost().MarkModified(modified, ModifySource.MediaPlayerStateManager);
     }
 
-    public string __n4b52f7df25d4610ce5a07d19()
+    public string GetStateTitle()
     {
         return string.Format(StringTable2.Lookup(-1952162679), UniqueId);
     }
 
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         yield return new IndexedText(128, Localizer.Localize(StringTable2.Lookup(-1952161908)));
         yield return new IndexedText(512, Localizer.Localize(StringTable2.Lookup(-1952119031)));
@@ -1432,12 +1432,12 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         yield return new IndexedText(32, Localizer.Localize(StringTable2.Lookup(-1952088030)));
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return stateManager;
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+    string IStatefulObject.GetObjectKindName()
     {
         return Localizer.Localize(StringTable2.Lookup(-1952162657));
     }

@@ -304,12 +304,12 @@ public sealed class MetronomeModule : IStatefulObject, IStateful<MetronomeModule
 		_song.MarkModified(modified, ModifySource.MetronomeStateManager);
 	}
 
-	public string __n4b52f7df25d4610ce5a07d19()
+	public string GetStateTitle()
 	{
 		return StringTable2.Get(-1952130471);
 	}
 
-	IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+	IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
 	{
 		yield return new IndexedText(1, Localizer.Localize(StringTable2.Get(-1952090133)));
 		yield return new IndexedText(2, Localizer.Localize(StringTable2.Get(-1952064580)));
@@ -320,12 +320,12 @@ public sealed class MetronomeModule : IStatefulObject, IStateful<MetronomeModule
 			yield return new IndexedText(8, Localizer.Localize(StringTable2.Get(-1952161718)));
 	}
 
-	string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+	string IStatefulObject.GetObjectKindName()
 	{
 		return Localizer.Localize(StringTable2.Get(-1952061379));
 	}
 
-	IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+	IStateManager IStatefulObject.GetStateManager()
 	{
 		return _stateManager;
 	}

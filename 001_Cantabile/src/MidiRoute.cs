@@ -844,12 +844,12 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
         }
     }
 
-    public string __n4b52f7df25d4610ce5a07d19()
+    public string GetStateTitle()
     {
-        return string.Format(StringTable2.Get(-1952161550), ((IStatefulObject)GetParent()).__n4b52f7df25d4610ce5a07d19(), Name);
+        return string.Format(StringTable2.Get(-1952161550), ((IStatefulObject)GetParent()).GetStateTitle(), Name);
     }
 
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         return new IndexedText[]
         {
@@ -868,12 +868,12 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
         };
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return _stateManager;
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+    string IStatefulObject.GetObjectKindName()
     {
         return Localizer.Localize(StringTable2.Get(-1952161773));
     }

@@ -403,7 +403,7 @@ public sealed class OnscreenKeyboardState : IStatefulObject, IStateful<OnscreenK
         m_settings.MarkModified(dirty, Cantabile.Racks.ModifySource.OnscreenKeyboardStateManager);
     }
 
-    public string __n4b52f7df25d4610ce5a07d19()
+    public string GetStateTitle()
     {
         return StringTable2.Get(-1952161440);
     }
@@ -412,7 +412,7 @@ public sealed class OnscreenKeyboardState : IStatefulObject, IStateful<OnscreenK
     /// The indices 1 and 2 here are the flag values tested in LoadState and MergeStates. They have
     /// to stay in step.
     /// </summary>
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         return new[]
                {
@@ -421,12 +421,12 @@ public sealed class OnscreenKeyboardState : IStatefulObject, IStateful<OnscreenK
                };
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return this.m_stateManager;
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+    string IStatefulObject.GetObjectKindName()
     {
         return Localizer.Localize(StringTable2.Get(-1952078528));
     }

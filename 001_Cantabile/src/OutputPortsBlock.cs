@@ -687,26 +687,26 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
         GetContainer().MarkModified(value, ModifySource.OutputPortsStateManager);
     }
 
-    public string __n4b52f7df25d4610ce5a07d19()
+    public string GetStateTitle()
     {
         return string.Format("Behaviour: {0}", StateSummary);
     }
 
     #region Saved State Handling
 
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         yield return new IndexedText(1, Localizer.Localize("Output Gain"));
         yield return new IndexedText(2, Localizer.Localize("User Notes"));
         yield return new IndexedText(4, Localizer.Localize("Color"));
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return stateManager;
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b() { return Localizer.Localize("Patch Loads"); }
+    string IStatefulObject.GetObjectKindName() { return Localizer.Localize("Patch Loads"); }
     RackDocument IStatefulObject.GetDocument() { return GetContainer() as RackDocument; }
 
     /// <summary>

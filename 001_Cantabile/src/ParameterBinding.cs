@@ -1929,12 +1929,12 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		}
 	}
 
-	public string __n4b52f7df25d4610ce5a07d19()
+	public string GetStateTitle()
 	{
 		return string.Format(StringTable2.Get(-1952087640), this.uniqueId);
 	}
 
-	IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+	IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
 	{
 		if (this.GetRackNode() == null)
 		{
@@ -1948,12 +1948,12 @@ public sealed class ParameterBinding : IStatefulObject, IStateful<ParameterBindi
 		yield return new IndexedText(32, Localizer.Localize(StringTable2.Get(-1952087850)));
 	}
 
-	IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+	IStateManager IStatefulObject.GetStateManager()
 	{
 		return this.stateStore;
 	}
 
-	string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+	string IStatefulObject.GetObjectKindName()
 	{
 		return Localizer.Localize(StringTable2.Get(-1952087622));
 	}

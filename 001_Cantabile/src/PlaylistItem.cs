@@ -270,17 +270,17 @@ public sealed class PlaylistItem : IStatefulObject, IStateful<PlaylistItem.Playl
         items.Move(from, to);
     }
 
-    public string __n4b52f7df25d4610ce5a07d19()
+    public string GetStateTitle()
     {
         return string.Format(StringTable2.Get(-1952087640), UniqueId);
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+    string IStatefulObject.GetObjectKindName()
     {
         return Localizer.Localize(StringTable2.Get(-1952087029));
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return stateManager;
     }
@@ -298,7 +298,7 @@ public sealed class PlaylistItem : IStatefulObject, IStateful<PlaylistItem.Playl
         set => SetSlotColor(value);
     }
 
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         // With no owner, the entry offers no state flags to switch.
         if (GetOwner() == null)

@@ -1899,17 +1899,17 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		return temp;
 	}
 
-	IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+	IStateManager IStatefulObject.GetStateManager()
 	{
 		return stateManager;
 	}
 
-	public string __n4b52f7df25d4610ce5a07d19()
+	public string GetStateTitle()
 	{
 		return string.Format(StringTable2.cca(-1952159933), UniqueId);
 	}
 
-	IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+	IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
 	{
 		yield return new IndexedText(1, Localizer.Localize(StringTable2.cca(-1952161285)));
 		yield return new IndexedText(0x800, Localizer.Localize(StringTable2.cca(-1952119031)));
@@ -1933,7 +1933,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		}
 	}
 
-	string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+	string IStatefulObject.GetObjectKindName()
 	{
 		return Localizer.Localize(StringTable2.cca(-1952089382));
 	}

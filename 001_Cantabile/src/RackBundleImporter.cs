@@ -582,7 +582,7 @@ internal sealed class RackBundleImporter
 				previousUsesMidi = usesMidi;
 				previousInfo = info;
 				IStateManager stateManager;
-				stateManager = ((IStatefulObject)plugin).__n8de3457eeeeafd52df393f00();
+				stateManager = ((IStatefulObject)plugin).GetStateManager();
 				int flags;
 				flags = pluginNode.GetValue<int>(StringTable2.cca(-1951937103), 0);
 				stateManager.__nf28f6b86204ea08da742aac9(16, (flags & 4) != 0);
@@ -762,18 +762,18 @@ internal sealed class RackBundleImporter
 				{
 					int flags;
 					flags = rackNode.GetValue<int>(StringTable2.cca(-1951937103), 0);
-					stateManager = ((IStatefulObject)host).__n8de3457eeeeafd52df393f00();
+					stateManager = ((IStatefulObject)host).GetStateManager();
 					stateManager.__nf28f6b86204ea08da742aac9(1, (flags & 1) != 0);
 					stateManager.__nf28f6b86204ea08da742aac9(4, (flags & 8) != 0);
 					if (audioRoute != null)
 					{
-						((IStatefulObject)audioRoute).__n8de3457eeeeafd52df393f00().__nf28f6b86204ea08da742aac9(1, (flags & 2) != 0);
+						((IStatefulObject)audioRoute).GetStateManager().__nf28f6b86204ea08da742aac9(1, (flags & 2) != 0);
 					}
 					if (midiRoute != null)
 					{
-						((IStatefulObject)midiRoute).__n8de3457eeeeafd52df393f00().__nf28f6b86204ea08da742aac9(2, (flags & 4) != 0);
-						((IStatefulObject)midiRoute).__n8de3457eeeeafd52df393f00().__nf28f6b86204ea08da742aac9(128, (flags & 16) != 0);
-						((IStatefulObject)midiRoute).__n8de3457eeeeafd52df393f00().__nf28f6b86204ea08da742aac9(256, (flags & 32) != 0);
+						((IStatefulObject)midiRoute).GetStateManager().__nf28f6b86204ea08da742aac9(2, (flags & 4) != 0);
+						((IStatefulObject)midiRoute).GetStateManager().__nf28f6b86204ea08da742aac9(128, (flags & 16) != 0);
+						((IStatefulObject)midiRoute).GetStateManager().__nf28f6b86204ea08da742aac9(256, (flags & 32) != 0);
 					}
 				}
 				System.Collections.Generic.IEnumerator<SettingsNode> enumerator2 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
@@ -800,7 +800,7 @@ internal sealed class RackBundleImporter
 						if (audioRoute != null)
 						{
 							IStateManager audioStates;
-							audioStates = ((IStatefulObject)audioRoute).__n8de3457eeeeafd52df393f00();
+							audioStates = ((IStatefulObject)audioRoute).GetStateManager();
 							AudioRouteObject.RouteState audioState;
 							audioState = new AudioRouteObject.RouteState();
 							audioState.enabled = stateNode.GetValue<bool>(StringTable2.cca(-1951935662), false);
@@ -809,7 +809,7 @@ internal sealed class RackBundleImporter
 						if (midiRoute != null)
 						{
 							IStateManager midiStates;
-							midiStates = ((IStatefulObject)midiRoute).__n8de3457eeeeafd52df393f00();
+							midiStates = ((IStatefulObject)midiRoute).GetStateManager();
 							MidiRoute.RouteState midiState;
 							midiState = new MidiRoute.RouteState();
 							midiState.sourceChannelMask = (uint) stateNode.GetValue<int>(StringTable2.cca(-1951935796), 65535);
@@ -932,7 +932,7 @@ internal sealed class RackBundleImporter
 							sendRoute.SetGainLevel(sendNode.GetValue<float>(StringTable2.cca(-1951935686), 0f));
 							host.GetRoutes().AddItem(sendRoute);
 							IStateManager stateManager;
-							stateManager = ((IStatefulObject)sendRoute).__n8de3457eeeeafd52df393f00();
+							stateManager = ((IStatefulObject)sendRoute).GetStateManager();
 							flags = rackNode.GetValue<int>(StringTable2.cca(-1951937103), 0);
 							if (sendNode.name == StringTable2.cca(-1951935703))
 							{
@@ -1136,7 +1136,7 @@ internal sealed class RackBundleImporter
 				trigger.SetPreDelay(triggerNode.GetValue<int>(StringTable2.cca(-1951936418), 0));
 				trigger.SetPostDelay(triggerNode.GetValue<int>(StringTable2.cca(-1951936433), 0));
 				IStateManager stateManager;
-				stateManager = ((IStatefulObject)trigger).__n8de3457eeeeafd52df393f00();
+				stateManager = ((IStatefulObject)trigger).GetStateManager();
 				stateManager.__nf28f6b86204ea08da742aac9(4, false);
 				System.Collections.Generic.IEnumerator<SettingsNode> enumerator2 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
 				try
@@ -1342,7 +1342,7 @@ internal sealed class RackBundleImporter
 				}
 				{
 					IStateManager stateManager;
-					stateManager = ((IStatefulObject)player).__n8de3457eeeeafd52df393f00();
+					stateManager = ((IStatefulObject)player).GetStateManager();
 					stateManager.__nf28f6b86204ea08da742aac9(64, false);
 					stateManager.__nf28f6b86204ea08da742aac9(2, false);
 					stateManager.__nf28f6b86204ea08da742aac9(8, false);
@@ -1416,7 +1416,7 @@ internal sealed class RackBundleImporter
 		{
 			return false;
 		}
-		if (!((IStatefulObject)route).__n8de3457eeeeafd52df393f00().__n4062e85849c1255482517b30(1))
+		if (!((IStatefulObject)route).GetStateManager().__n4062e85849c1255482517b30(1))
 		{
 			return false;
 		}
@@ -1426,7 +1426,7 @@ internal sealed class RackBundleImporter
 	private bool IsEnabledInState(MidiRoute route, long stateId)
 	{
 		MidiRoute.RouteState state;
-		state = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00().ExportState(stateId) as MidiRoute.RouteState;
+		state = ((IStatefulObject)route).GetStateManager().ExportState(stateId) as MidiRoute.RouteState;
 		return state != null && state.enabled;
 	}
 	
@@ -1519,7 +1519,7 @@ internal sealed class RackBundleImporter
 					this.LoadBindings(this.document, bindingsNode, StringTable2.cca(-1951936029), string.Format(StringTable2.cca(-1951936105), routeNode.name));
 				}
 				IStateManager stateManager;
-				stateManager = ((IStatefulObject)route).__n8de3457eeeeafd52df393f00();
+				stateManager = ((IStatefulObject)route).GetStateManager();
 				stateManager.__nf28f6b86204ea08da742aac9(512, false);
 				stateManager.__nf28f6b86204ea08da742aac9(1024, true);
 				System.Collections.Generic.IEnumerator<SettingsNode> enumerator2 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
@@ -1579,9 +1579,9 @@ internal sealed class RackBundleImporter
 										if (this.IsEnabledInState(otherRoute, stateId))
 										{
 											MidiRoute.RouteState routeState;
-											routeState = (MidiRoute.RouteState) ((IStatefulObject)otherRoute).__n8de3457eeeeafd52df393f00().ExportState(stateId);
+											routeState = (MidiRoute.RouteState) ((IStatefulObject)otherRoute).GetStateManager().ExportState(stateId);
 											routeState.userNotes = otherRoute.UserNotes;
-											((IStatefulObject)keptRoute).__n8de3457eeeeafd52df393f00().ImportState(stateId, routeState);
+											((IStatefulObject)keptRoute).GetStateManager().ImportState(stateId, routeState);
 										}
 									}
 								}
@@ -2308,7 +2308,7 @@ internal sealed class RackBundleImporter
 							binding.TargetRangeMax = 284f;
 						}
 						IStateManager stateManager;
-						stateManager = ((IStatefulObject)binding).__n8de3457eeeeafd52df393f00();
+						stateManager = ((IStatefulObject)binding).GetStateManager();
 						if (bindingNode.GetValue<bool>(StringTable2.cca(-1951933584), false))
 						{
 							stateManager.__nf28f6b86204ea08da742aac9(1, true);
@@ -2366,7 +2366,7 @@ internal sealed class RackBundleImporter
 		}
 		this.LoadBindings(this.document, metronomeNode.GetOrAddChild(StringTable2.cca(-1951933487), true), StringTable2.cca(-1952061420), StringTable2.cca(-1952061420));
 		IStateManager stateManager;
-		stateManager = ((IStatefulObject)this.song.Metronome).__n8de3457eeeeafd52df393f00();
+		stateManager = ((IStatefulObject)this.song.Metronome).GetStateManager();
 		int flags;
 		flags = metronomeNode.GetValue<int>(StringTable2.cca(-1951937103), 3);
 		stateManager.__nf28f6b86204ea08da742aac9(2, (flags & 1) != 0);
@@ -2412,7 +2412,7 @@ internal sealed class RackBundleImporter
 					{
 						RackHost2 host = enumerator2.Current;
 						IStateManager stateManager;
-						stateManager = ((IStatefulObject)host).__n8de3457eeeeafd52df393f00();
+						stateManager = ((IStatefulObject)host).GetStateManager();
 						RackHost2.RackHostState hostState;
 						hostState = (RackHost2.RackHostState) stateManager.ExportState(scene.GetId());
 						if (hostState == null)
@@ -2445,7 +2445,7 @@ internal sealed class RackBundleImporter
 					metronomeState.Tempo2 = metronomeNode.GetValue<int>(StringTable2.cca(-1952064580), 0);
 					metronomeState.TimeSignature2 = new TimeSignature2(metronomeNode.GetValue<int>(StringTable2.cca(-1951933675), 0), metronomeNode.GetValue<int>(StringTable2.cca(-1951933694), 0));
 					metronomeState.MasterTransportId2 = transportId;
-					((IStatefulObject)this.song.Metronome).__n8de3457eeeeafd52df393f00().ImportState(scene.GetId(), metronomeState);
+					((IStatefulObject)this.song.Metronome).GetStateManager().ImportState(scene.GetId(), metronomeState);
 				}
 			}
 		}

@@ -344,7 +344,7 @@ internal sealed class RackExporter
         }
 
         // Check the saved states
-        IStateManager stateReader = ((IStatefulObject)connection).__n8de3457eeeeafd52df393f00();
+        IStateManager stateReader = ((IStatefulObject)connection).GetStateManager();
         if (connection is MidiRoute)
         {
             ForEachScene(scene =>
@@ -465,7 +465,7 @@ internal sealed class RackExporter
             Report(StringTable2.cca(-1951929035), new object[] { host.RackState, rack.GetNameOrFileName() });
         }
 
-        IStateManager stateReader = ((IStatefulObject)host).__n8de3457eeeeafd52df393f00();
+        IStateManager stateReader = ((IStatefulObject)host).GetStateManager();
         if (stateReader.__n4062e85849c1255482517b30(2))
         {
             ForEachScene(scene =>
@@ -506,7 +506,7 @@ internal sealed class RackExporter
 
             if (AppInfo.HasEdition(FeatureFlag.States))
             {
-                IStateManager stateReader = ((IStatefulObject)binding).__n8de3457eeeeafd52df393f00();
+                IStateManager stateReader = ((IStatefulObject)binding).GetStateManager();
                 if (stateReader.__n4062e85849c1255482517b30(8))
                 {
                     ForEachScene(scene =>

@@ -1294,7 +1294,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         GetHost().MarkModified(flag, ModifySource.RackHostStateManager);
     }
     
-    public string __n4b52f7df25d4610ce5a07d19()
+    public string GetStateTitle()
     {
         return string.Format("<RackHost {0}>", UniqueId);
     }
@@ -1302,7 +1302,7 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
     [Configurable("stateManager", IsRequired = true)]
     private ObjectStateStore<RackHostState> _stateManager;
 
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         if (IsEmpty)
             yield break;
@@ -1323,12 +1323,12 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         yield return new IndexedText(32, Localizer.Localize("Color"));
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return _stateManager;
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+    string IStatefulObject.GetObjectKindName()
     {
         return Localizer.Localize(StringTable2.cca(-1952059743));
     }

@@ -210,7 +210,7 @@ public sealed class TextNote : IStatefulObject, IStateful<TextNote.NoteState>
         }
     }
 
-    IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+    IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
     {
         yield return new IndexedText(StateText, Localizer.Localize(StringTable2.Get(-1952180524)));
         yield return new IndexedText(StateImage, Localizer.Localize(StringTable2.Get(-1952180535)));
@@ -218,17 +218,17 @@ public sealed class TextNote : IStatefulObject, IStateful<TextNote.NoteState>
         yield return new IndexedText(StateVisibility, Localizer.Localize(StringTable2.Get(-1952141159)));
     }
 
-    public string __n4b52f7df25d4610ce5a07d19()
+    public string GetStateTitle()
     {
         return string.Format(StringTable2.Get(-1952180511), UniqueId);
     }
 
-    IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+    IStateManager IStatefulObject.GetStateManager()
     {
         return _stateManager;
     }
 
-    string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+    string IStatefulObject.GetObjectKindName()
     {
         return Localizer.Localize(StringTable2.Get(-1952113922));
     }

@@ -490,7 +490,7 @@ public sealed class TriggerSlot : IStatefulObject, IStateful<TriggerSlot.SavedSt
 	{
 	}
 
-	public string __n4b52f7df25d4610ce5a07d19()
+	public string GetStateTitle()
 	{
 		return String.Format(AppResources.TriggerNumber, UniqueId);
 	}
@@ -499,7 +499,7 @@ public sealed class TriggerSlot : IStatefulObject, IStateful<TriggerSlot.SavedSt
 	/// The numbers given here are the same flag bits that LoadState and MergeStates test, one name
 	/// per group.
 	/// </summary>
-	IEnumerable<IndexedText> IStatefulObject.__nc36fe113c5fd98462a19910e()
+	IEnumerable<IndexedText> IStatefulObject.GetBehaviourSettings()
 	{
 		yield return new IndexedText(1, Localizer.Localize(StringTable2.GetString(-1952088050)));
 		yield return new IndexedText(2, Localizer.Localize(StringTable2.GetString(-1952059845)));
@@ -510,12 +510,12 @@ public sealed class TriggerSlot : IStatefulObject, IStateful<TriggerSlot.SavedSt
 		yield return new IndexedText(64, Localizer.Localize(StringTable2.GetString(-1952088030)));
 	}
 
-	IStateManager IStatefulObject.__n8de3457eeeeafd52df393f00()
+	IStateManager IStatefulObject.GetStateManager()
 	{
 		return _StateManager;
 	}
 
-	string IStatefulObject.__nb15e9a41abb2ee7edd20556b()
+	string IStatefulObject.GetObjectKindName()
 	{
 		return Localizer.Localize(StringTable2.GetString(-1952059558));
 	}
