@@ -119,24 +119,20 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
 
     public string GetSourcePort() => sourcePort;
     public void SetSourcePort(string value) => ChangeRouting(() => sourcePort = value);
-    public void oio(string value) => SetSourcePort(value);
     public void SetSource(string port) => SetSourcePort(port);
     public void SetPortName(string port) => SetSourcePort(port);
     public void SetFile(string port) => SetSourcePort(port);
 
     public RoutableObjectKind GetTargetKind() => targetKind;
     public void SetTargetKind(RoutableObjectKind value) => ChangeRouting(() => targetKind = value);
-    public void oiq(RoutableObjectKind value) => SetTargetKind(value);
 
     public string GetTargetName() => targetName;
     public string GetTargetObjectName() => targetName;
     public void SetTargetName(string value) => ChangeRouting(() => targetName = value);
-    public void ois(string value) => SetTargetName(value);
 
     public string GetTargetPort() => targetPort;
     public string GetTargetPortName() => targetPort;
     public void SetTargetPort(string value) => ChangeRouting(() => targetPort = value);
-    public void oiu(string value) => SetTargetPort(value);
     public void SetPluginName(string port) => SetTargetPort(port);
 
     /// <summary>

@@ -1308,10 +1308,10 @@ internal sealed class RackBundleImporter
 						{
 							MidiRoute outputRoute;
 							outputRoute = new MidiRoute();
-							outputRoute.oio(StringTable2.cca(-1952139211));
-							outputRoute.oiq(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
-							outputRoute.ois(StringTable2.cca(-1952162868));
-							outputRoute.oiu(targetName);
+							outputRoute.SetSourcePort(StringTable2.cca(-1952139211));
+							outputRoute.SetTargetKind(Cantabile.Racks.RoutableObjectKind.OutputPortProvider);
+							outputRoute.SetTargetName(StringTable2.cca(-1952162868));
+							outputRoute.SetTargetPort(targetName);
 							player.GetRoutes().AddItem(outputRoute);
 						}
 						trackSettings.SetSpeed(trackNode.GetValue<int>(StringTable2.cca(-1951936330), 100) / 100f);
@@ -1394,7 +1394,7 @@ internal sealed class RackBundleImporter
 			return Localizer.Localize(StringTable2.cca(-1952083527));
 		}
 		MonitorItemBase port;
-		port = RackObjectBase.yka(HostController.GetInstance().GetAudioEngine().MidiInputPorts, name);
+		port = RackObjectBase.FindByName(HostController.GetInstance().GetAudioEngine().MidiInputPorts, name);
 		if (port != null)
 		{
 			return port.Name;
