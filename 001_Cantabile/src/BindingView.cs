@@ -158,11 +158,11 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
         this.block = a;
         this.block.AddChangedHandler(new Action(this.Refresh));
         this.levelMeter.SetLevelProvider(a.GetGainRouter());
-        this.portsHandler.SetProject(this.block.ked() as Rack);
+        this.portsHandler.SetProject(this.block.GetHost() as Rack);
         this.Refresh();
         // The slider's tag names a different target depending on whether the owning rack passes
         // IsAdaRack.
-        if (a.ked().IsAdaRack())
+        if (a.GetHost().IsAdaRack())
         {
             this.gainSlider.Tag = new IndexSelection(StringTable2.cca(-1952059732), new int[1]);
             return;
@@ -189,7 +189,7 @@ public sealed class BindingView : NavigableListRow, IBindingHost, IProvideComman
     /// </summary>
     private Menu BuildMenu()
     {
-        if (this.block.ked().IsAdaRack())
+        if (this.block.GetHost().IsAdaRack())
         {
             return new Menu(null)
             {

@@ -32,9 +32,9 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
     public AudioOutput2 GetRoutingSource()
     {
-        if (ked() is Rack)
+        if (GetHost() is Rack)
             return _meters;
-        return kej().GetAudioInputMeters();
+        return GetHostInfo().GetAudioInputMeters();
     }
 
     #region IRackComponent
@@ -44,7 +44,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
     private MidiBindingSource get_routing_target(string name)
     {
-        var rack = ked() as Rack;
+        var rack = GetHost() as Rack;
         if (rack != null)
         {
             // Exact match on the described name wins over an alias match, so a port whose alias
@@ -58,7 +58,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
     private AudioPort2 get_audio_routing_target(string name)
     {
-        var rack = ked() as Rack;
+        var rack = GetHost() as Rack;
         if (rack != null)
         {
             // Same lookup order as the MIDI case: exact described name first, then
@@ -81,16 +81,16 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         IEnumerable<string> a = Enumerable.Empty<string>();
         // When excludeLockedTargets is true, the enabled input tracks are listed only if the
         // parent can deactivate; with it false, that check is skipped.
-        if (ked().CanDeactivate() || !excludeLockedTargets)
+        if (GetHost().CanDeactivate() || !excludeLockedTargets)
         {
-            if (ked().CanActivate() && kej() != null)
+            if (GetHost().CanActivate() && GetHostInfo() != null)
             {
-                a = kej().MidiInputPorts.Where(apt => apt.Enabled).Select(apt => apt.Name);
+                a = GetHostInfo().MidiInputPorts.Where(apt => apt.Enabled).Select(apt => apt.Name);
             }
         }
 
         // Rack outputs
-        if (ked() is Rack des)
+        if (GetHost() is Rack des)
         {
             // Rack MIDI inputs are appended after the track names, so a name present in both
             // appears twice in the result.
@@ -109,11 +109,11 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         if (r != null)
             return r.GetFilterChain();
 
-        if (ked().CanActivate() && kej() != null)
+        if (GetHost().CanActivate() && GetHostInfo() != null)
         {
-            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().MidiInputPorts, name);
-            if (bdp != null)
-                return bdp.GetInputBindings();
+            MidiInputTrack track = (MidiInputTrack)RackObjectBase.FindByName(GetHostInfo().MidiInputPorts, name);
+            if (track != null)
+                return track.GetInputBindings();
         }
         return null;
     }
@@ -125,10 +125,10 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         if (r != null)
             return r.GetRouter();
 
-        if (ked().CanActivate() && kej() != null)
+        if (GetHost().CanActivate() && GetHostInfo() != null)
         {
-            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().MidiInputPorts, name);
-            if (bdp != null && mp_to_midi_in.TryGetValue(bdp, out PortBinding binding))
+            MidiInputTrack track = (MidiInputTrack)RackObjectBase.FindByName(GetHostInfo().MidiInputPorts, name);
+            if (track != null && mp_to_midi_in.TryGetValue(track, out PortBinding binding))
                 return binding.GetDisplayNode();
         }
         return null;
@@ -138,14 +138,14 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     {
         // Input ports
         IEnumerable<string> a = Enumerable.Empty<string>();
-        if (ked().CanDeactivate() || !excludeLockedTargets)
+        if (GetHost().CanDeactivate() || !excludeLockedTargets)
         {
-            if (kej() != null && ked().CanActivate())
-                a = kej().AudioInputPorts.Where(apt => apt.Enabled).Select(apt => apt.Name);
+            if (GetHostInfo() != null && GetHost().CanActivate())
+                a = GetHostInfo().AudioInputPorts.Where(apt => apt.Enabled).Select(apt => apt.Name);
         }
 
         // Rack outputs
-        if (ked() is Rack des)
+        if (GetHost() is Rack des)
         {
             return a.Concat(des.GetAudioPorts().Where(r => r.IsInput).Select(w => w.Describe()));
         }
@@ -155,9 +155,9 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
     public override AudioNode __n09cacebb1f2661d8c35fb832(string name)
     {
-        // Returns null with no kej() even for rack audio ports, unlike the MIDI lookups, which
+        // Returns null with no GetHostInfo() even for rack audio ports, unlike the MIDI lookups, which
         // still resolve rack ports in that case.
-        if (kej() == null)
+        if (GetHostInfo() == null)
             return null;
 
         // Rack outputs
@@ -165,9 +165,9 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         if (r != null)
             return r.GetPrimaryBusAsBai();
 
-        if (kej() != null && ked().CanActivate())
+        if (GetHostInfo() != null && GetHost().CanActivate())
         {
-            MidiRouterNode port = (MidiRouterNode)RackObjectBase.yka(kej().AudioInputPorts, name);
+            MidiRouterNode port = (MidiRouterNode)RackObjectBase.FindByName(GetHostInfo().AudioInputPorts, name);
             if (port != null)
                 return port.GetInputBus();
         }
@@ -180,11 +180,11 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         if (r != null)
             return r.Describe();
 
-        if (kej() != null && ked().CanActivate())
+        if (GetHostInfo() != null && GetHost().CanActivate())
         {
-            MidiInputTrack bdp = (MidiInputTrack)RackObjectBase.yka(kej().MidiInputPorts, name);
-            if (bdp != null)
-                return bdp.Name;
+            MidiInputTrack track = (MidiInputTrack)RackObjectBase.FindByName(GetHostInfo().MidiInputPorts, name);
+            if (track != null)
+                return track.Name;
         }
         return null;
     }
@@ -195,9 +195,9 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         if (r != null)
             return r.Describe();
 
-        if (kej() != null && ked().CanActivate())
+        if (GetHostInfo() != null && GetHost().CanActivate())
         {
-            MidiRouterNode port = (MidiRouterNode)RackObjectBase.yka(kej().AudioInputPorts, name);
+            MidiRouterNode port = (MidiRouterNode)RackObjectBase.FindByName(GetHostInfo().AudioInputPorts, name);
             if (port != null)
                 return port.Name;
         }
@@ -236,16 +236,16 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     void deployment_SetInputGain()
     {
         // Inside a Rack the gain goes to every channel group and every rack audio input bus.
-        // Otherwise it is handed to kej() as a single value.
-        if (ked() is Rack des)
+        // Otherwise it is handed to GetHostInfo() as a single value.
+        if (GetHost() is Rack des)
         {
             EnumerableExtensions2.ForEach(port_to_deployment.Values, ds => ds.GetRouteGroup().SetGain(_inputGain));
             EnumerableExtensions2.ForEach(des.GetAudioPorts().Where(rr => rr.IsInput), deployment_SetPortGain);
             return;
         }
 
-        if (kej() != null)
-            kej().SetInputGainScale(_inputGain);
+        if (GetHostInfo() != null)
+            GetHostInfo().SetInputGainScale(_inputGain);
     }
 
     [Configurable("transpose")]
@@ -281,11 +281,11 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     {
         // Meters are reset first so repeated rebuilds do not add the same meter nodes twice.
         _meters.Reset();
-        if (ked().CanActivate())
+        if (GetHost().CanActivate())
         {
-            foreach (MidiRouterNode port in kej().AudioInputPorts.Where(port => port.Enabled))
+            foreach (MidiRouterNode port in GetHostInfo().AudioInputPorts.Where(port => port.Enabled))
             {
-                ChannelGroup ds = new ChannelGroup(kej(), port);
+                ChannelGroup ds = new ChannelGroup(GetHostInfo(), port);
                 // Overwrites by key, so a port already present from an earlier build without
                 // ClearBindings gets its group replaced without disposal.
                 port_to_deployment[port] = ds;
@@ -293,7 +293,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
             }
         }
 
-        if (ked() is Rack des)
+        if (GetHost() is Rack des)
         {
             EnumerableExtensions2.ForEach(des.GetAudioPorts().Where(apt => apt.IsInput), apt => _meters.AddAllChildren(apt.GetPrimaryRoute()));
         }
@@ -302,11 +302,11 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         // gain reaches the newly built groups and rack buses.
         deployment_SetInputGain();
 
-        if (ked().CanActivate())
+        if (GetHost().CanActivate())
         {
-            foreach (MidiInputTrack port in kej().MidiInputPorts.Where(port => port.Enabled))
+            foreach (MidiInputTrack port in GetHostInfo().MidiInputPorts.Where(port => port.Enabled))
             {
-                PortBinding ds = new PortBinding(kej(), port.GetRouter(), port.Name);
+                PortBinding ds = new PortBinding(GetHostInfo(), port.GetRouter(), port.Name);
                 // Only enabled tracks get a binding; GetInputDisplay relies on this set.
                 mp_to_midi_in[port] = ds;
             }
@@ -398,7 +398,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
     void IStateful<InputPortsState>.SetModified(bool modified)
     {
-        ked().MarkModified(modified, ModifySource.InputPortsStateManager);
+        GetHost().MarkModified(modified, ModifySource.InputPortsStateManager);
     }
     #endregion
 
@@ -434,7 +434,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
     RackDocument IStatefulObject.GetDocument()
     {
-        return ked() as RackDocument;
+        return GetHost() as RackDocument;
     }
     #endregion
 
@@ -448,7 +448,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         foreach (PortBinding ds in mp_to_midi_in.Values)
             yield return ds.GetConnection();
 
-        var rack = ked() as Rack;
+        var rack = GetHost() as Rack;
         if (rack != null)
         {
             foreach (AudioPort2 port in rack.GetAudioPorts().Where(apt => apt.IsInput))
@@ -478,7 +478,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
     public ActivityState GetHostContext()
     {
-        return ked().GetStoragePath();
+        return GetHost().GetStoragePath();
     }
 
     public override string FormatLabel(string name)

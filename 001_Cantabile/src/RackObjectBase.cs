@@ -30,22 +30,18 @@ public abstract class RackObjectBase : RoutableObject
     #region Host rack and engine
 
     public RackBase GetContainer() => GetHost();
-    public RackBase ked() => GetHost();
 
     // The engine of the active rack (null while the rack is not active)
     public MetronomeSettings GetPortNamesRack() => GetHostInfo();
-    public MetronomeSettings kej() => GetHostInfo();
 
     // Text shown as the object's state title
     protected string StateSummary => ReadName();
 
     // The engine port of that name, or null
-    public static MonitorItemBase yka(IEnumerable<MonitorItemBase> items, string name)
+    public static MonitorItemBase FindByName(IEnumerable<MonitorItemBase> items, string name)
     {
         return items?.FirstOrDefault(x => x.Name == name);
     }
-
-    protected static MonitorItemBase FindByName(IEnumerable<MonitorItemBase> items, string name) => yka(items, name);
 
     #endregion
 
