@@ -61,11 +61,11 @@ public sealed class ItemPickerDialog5 : GuiKit.Dialog, RoutingPanel.IRoutingHost
 		return rack.BuildAudioPortsForFiles();
 	}
 
-	public IChannelCollection CreateGroup(bool secondary)
+	public IChannelCollection CreateGroup(bool primary)
 	{
-		// Primary groups are disallowed by IsPrimaryAllowed, so only secondary requests reach this
-		// throw.
-		if (secondary)
+		// Primary groups are disallowed by IsPrimaryAllowed, so the panel never makes the request
+		// that reaches this throw.
+		if (primary)
 			throw new InvalidOperationException();
 		return new ChannelGroup2();
 	}
