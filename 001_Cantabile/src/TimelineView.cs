@@ -1381,7 +1381,7 @@ internal sealed partial class TimelineView : LinearLayout
         if (Keyboard.IsKeyPressed(KeyControl) && delta.X == 0)
         {
             // Control with a vertical wheel zooms around the time under the pointer; wheel down
-            // zooms in, wheel up zooms out, 5% a notch.
+            // zooms out, wheel up zooms in, 5% a notch.
             ZoomAroundPoint(delta.Y < 0 ? 1.05f : 0.95f, viewport.PixelToTime(position.X));
         }
         else if (delta.X == 0)

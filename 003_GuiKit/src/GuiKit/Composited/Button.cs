@@ -35,7 +35,7 @@ namespace GuiKit.Composited {
         }
 
         /// <summary>
-        /// mImage must be non-null here, as it is dereferenced without a check.
+        /// DoesNeedRedraw is an extension method, which answers false for a null image.
         /// </summary>
         protected override void OnControlStateChanged(ControlState oldState) {
             if (mImage.DoesNeedRedraw(oldState, ControlState))

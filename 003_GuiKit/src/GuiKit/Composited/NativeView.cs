@@ -204,7 +204,7 @@ namespace GuiKit.Composited
 		
 		internal override void OnHostChanged(IViewHost host)
 		{
-			// GetHost still returns the host from before base.OnHostChanged runs below.
+			// View.SetHost has already set the new host, so GetHost returns it; host is the previous one.
 			if(GetHost() != null)
 			{
 				Win32.SetParent(cropWindow.Handle, GetHost().Handle);
@@ -215,7 +215,6 @@ namespace GuiKit.Composited
 				// This is needed, otherwise some gibberish will happen in the OS (window always focused, etc)
 				cropWindow.Park();
  			}
-			// Must run last so the checks above still see the previous host.
 			base.OnHostChanged(host);
 		}
 		
