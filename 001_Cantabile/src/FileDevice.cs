@@ -27,8 +27,6 @@ public sealed class FileDevice : DeviceControl
         return _tracks;
     }
 
-    public List<Track> ovq() => GetTracks();
-
     // One output pin per track
     public List<Track> GetPins() => GetTracks();
 
@@ -59,8 +57,6 @@ public sealed class FileDevice : DeviceControl
 
         // The track holds events
         public bool HasEvents() => !string.IsNullOrEmpty(GetEventSummary());
-
-        public bool ovu() => HasEvents();
 
         // The native handle of the track's output pin
         IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)

@@ -51,14 +51,14 @@ public sealed class SoundFontSelectDialog : Dialog
                             {
                                 // Combo items are 0-based mapping indices but are shown 1-based.
                                 // Index 0 with name "Piano" shows as "Audio Device 1 - Piano".
-                                var mapping = this.device.ovq()[index];
+                                var mapping = this.device.GetTracks()[index];
                                 var name = mapping.GetName();
                                 if (string.IsNullOrEmpty(name))
                                     return string.Format("Audio Device {0}", index + 1);
                                 else
                                     return string.Format("Audio Device {0} - {1}", index + 1, name);
                             },
-                            LoadItems = Enumerable.Range(0, this.device.ovq().Count),
+                            LoadItems = Enumerable.Range(0, this.device.GetTracks().Count),
                             SelectedItem=settings.SourceTrack,
                         },
 
@@ -97,12 +97,12 @@ public sealed class SoundFontSelectDialog : Dialog
         });
 
         // Fixup default
-        if (settings.SourceTrack >= 0 && settings.SourceTrack < device.ovq().Count)
+        if (settings.SourceTrack >= 0 && settings.SourceTrack < device.GetTracks().Count)
         {
             // SourceTrack can be negative or past the current mapping count, so it is only used as
             // an index after the range check.
-            var mapping = device.ovq()[settings.SourceTrack];
-            if (mapping.ovu() && settings.PortName == null && this.portCombo.Items.Count > 1)
+            var mapping = device.GetTracks()[settings.SourceTrack];
+            if (mapping.HasEvents() && settings.PortName == null && this.portCombo.Items.Count > 1)
             {
                 // Item 0 is the null "Use Default" entry, which is always present, so this selects
                 // the first real port at item 1.
