@@ -29,7 +29,7 @@ static class AppInfo
     public static string GetCopyright()
     {
         var asm = Assembly.GetEntryAssembly();
-        var copyright = (AssemblyCopyrightAttribute)AttributeHelper.cvu<object>(asm.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true));
+        var copyright = (AssemblyCopyrightAttribute)AttributeHelper.GetFirst<object>(asm.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true));
         if (copyright != null)
         {
             return copyright.Copyright;

@@ -23,9 +23,4 @@ internal static class AttributeHelper
         }
         return default(T);
     }
-
-    public static T cvu<T>(IEnumerable<T> items)
-    {
-        return GetFirst(items);
-    }
 }
