@@ -183,15 +183,15 @@ internal static partial class Serializer
         {
             r = new aqu(stream, FixupOptions(options));
             object val = r.Parse(type);
-            r.oso();
+            r.CheckEndOfInput();
             return val;
         }
         catch (Exception x)
         {
             // Parse errors are logged and rethrown as RouteException, carrying the stream position
             // and line/column.
-            var pos = r is null ? default(LineColumn) : r.osn();
-            var filePos = r is null ? default : r.osk();
+            var pos = r is null ? default(LineColumn) : r.GetTokenPosition();
+            var filePos = r is null ? default : r.GetContextPath();
             Console.WriteLine("{0}, filePos: {1}, {2}", pos, filePos, x.ToString());
             throw new RouteException(x, filePos, pos);
         }
@@ -217,12 +217,12 @@ internal static partial class Serializer
         {
             r = new aqu(stream, FixupOptions(options));
             r.ParseInto(val);
-            r.oso();
+            r.CheckEndOfInput();
         }
         catch (Exception x)
         {
-            var pos = r is null ? default(LineColumn) : r.osn();
-            var filePos = r is null ? default : r.osk();
+            var pos = r is null ? default(LineColumn) : r.GetTokenPosition();
+            var filePos = r is null ? default : r.GetContextPath();
             Console.WriteLine("{0}, filePos: {1}, {2}", pos, filePos, x.ToString());
             throw new RouteException(x, filePos, pos);
         }

@@ -89,19 +89,19 @@ internal sealed class aqu : IJsonReader
     }
 
     // Dotted path of the keys being read, for error messages
-    public string osk()
+    public string GetContextPath()
     {
         return string.Join(".", _context);
     }
 
     // Position of the current token
-    public LineColumn osn()
+    public LineColumn GetTokenPosition()
     {
         return _tokenizer.TokenStart;
     }
 
     // Checks that all input has been read
-    public void oso()
+    public void CheckEndOfInput()
     {
         _tokenizer.ExpectToken(Token.EOF);
     }
