@@ -361,7 +361,7 @@ internal static partial class Serializer
 
     public static void RegisterReader(Type type, Func<IJsonReader, Type, object> fn)
     {
-        aqu.osh.Set(type, fn);
+        aqu.Readers.Set(type, fn);
     }
 
     public static void RegisterReader<T>(Func<IJsonReader, Type, T> fn)
@@ -381,7 +381,7 @@ internal static partial class Serializer
 
     public static void RegisterFallbackReader(Type type, Action<IJsonReader, object> fn)
     {
-        aqu.osi.Set(type, fn);
+        aqu.IntoReaders.Set(type, fn);
     }
 
     public static void RegisterFallbackReader<T>(Action<IJsonReader, object> fn)
@@ -391,7 +391,7 @@ internal static partial class Serializer
 
     public static void RegisterKeyedReader(Type type, Func<IJsonReader, string, object> fn)
     {
-        aqu.osj.Set(type, fn);
+        aqu.KeyedReaders.Set(type, fn);
     }
 
     public static void SetWriterResolver(Func<Type, Action<IJsonWriter, object>> configureWriter)
@@ -401,12 +401,12 @@ internal static partial class Serializer
 
     public static void SetReaderResolver(Func<Type, Func<IJsonReader, Type, object>> configureTypeReader)
     {
-        aqu.osg = configureTypeReader;
+        aqu.ReaderResolver = configureTypeReader;
     }
 
     public static void SetLiteralResolver(Func<Type, Action<IJsonReader, object>> configureIJsonReader)
     {
-        aqu.osf = configureIJsonReader;
+        aqu.IntoReaderResolver = configureIJsonReader;
     }
 
     /// <summary>

@@ -13,28 +13,28 @@ using PetaJson;
 internal sealed class aqu : IJsonReader
 {
     // Into-reader resolver (fills an existing instance)
-    public static Func<Type, Action<IJsonReader, object>> osf;
+    public static Func<Type, Action<IJsonReader, object>> IntoReaderResolver;
 
     // Reader resolver (value types)
-    public static Func<Type, Func<IJsonReader, Type, object>> osg;
+    public static Func<Type, Func<IJsonReader, Type, object>> ReaderResolver;
 
     // Registered readers
-    public static LockedCache<Type, Func<IJsonReader, Type, object>> osh = new LockedCache<Type, Func<IJsonReader, Type, object>>();
+    public static LockedCache<Type, Func<IJsonReader, Type, object>> Readers = new LockedCache<Type, Func<IJsonReader, Type, object>>();
 
     // Registered and resolved into-readers
-    public static LockedCache<Type, Action<IJsonReader, object>> osi = new LockedCache<Type, Action<IJsonReader, object>>();
+    public static LockedCache<Type, Action<IJsonReader, object>> IntoReaders = new LockedCache<Type, Action<IJsonReader, object>>();
 
     // Keyed readers: given a key of the dictionary (null on the first try) they create the
     // instance to read into, or return null while they need another key
-    public static LockedCache<Type, Func<IJsonReader, string, object>> osj = new LockedCache<Type, Func<IJsonReader, string, object>>();
+    public static LockedCache<Type, Func<IJsonReader, string, object>> KeyedReaders = new LockedCache<Type, Func<IJsonReader, string, object>>();
 
     static aqu()
     {
         Func<IJsonReader, Type, object> literal = (r, t) => r.ReadLiteral(o => Convert.ChangeType(o, t, CultureInfo.InvariantCulture));
         foreach (var t in new[] { typeof(string), typeof(char), typeof(bool), typeof(byte), typeof(sbyte), typeof(short), typeof(ushort), typeof(int), typeof(uint), typeof(long), typeof(ulong), typeof(decimal), typeof(float), typeof(double) })
-            osh.Set(t, literal);
-        osh.Set(typeof(DateTime), (r, t) => r.ReadLiteral(o => ReflectionHelpers.FromUnixMilliseconds(Convert.ToInt64(o, CultureInfo.InvariantCulture))));
-        osh.Set(typeof(byte[]), (r, t) => r.ReadLiteral(o => Convert.FromBase64String((string)o)));
+            Readers.Set(t, literal);
+        Readers.Set(typeof(DateTime), (r, t) => r.ReadLiteral(o => ReflectionHelpers.FromUnixMilliseconds(Convert.ToInt64(o, CultureInfo.InvariantCulture))));
+        Readers.Set(typeof(byte[]), (r, t) => r.ReadLiteral(o => Convert.FromBase64String((string)o)));
     }
 
     JsonReader _tokenizer;
@@ -155,11 +155,11 @@ internal sealed class aqu : IJsonReader
         type = Nullable.GetUnderlyingType(type) ?? type;
 
         Func<IJsonReader, Type, object> parser;
-        if (osh.TryGet(type, out parser))
+        if (Readers.TryGet(type, out parser))
             return parser(this, type);
 
         Func<IJsonReader, string, object> factory;
-        if (osj.TryGet(type, out factory))
+        if (KeyedReaders.TryGet(type, out factory))
         {
             object instance = CreateFromFactory(factory);
             ParseInto(instance);
@@ -208,7 +208,7 @@ internal sealed class aqu : IJsonReader
 
         if (type.IsValueType)
         {
-            var valueParser = osh.GetOrAdd(type, () => osg == null ? null : osg(type));
+            var valueParser = Readers.GetOrAdd(type, () => ReaderResolver == null ? null : ReaderResolver(type));
             if (valueParser != null)
                 return valueParser(this, type);
         }
@@ -264,7 +264,7 @@ internal sealed class aqu : IJsonReader
         Type type = into.GetType();
 
         Action<IJsonReader, object> intoParser;
-        if (osi.TryGet(type, out intoParser))
+        if (IntoReaders.TryGet(type, out intoParser))
         {
             intoParser(this, into);
             return;
@@ -305,7 +305,7 @@ internal sealed class aqu : IJsonReader
             return;
         }
 
-        intoParser = osi.GetOrAdd(type, () => osf == null ? null : osf(type));
+        intoParser = IntoReaders.GetOrAdd(type, () => IntoReaderResolver == null ? null : IntoReaderResolver(type));
         if (intoParser == null)
             throw new InvalidOperationException(string.Format("Don't know how to read into type '{0}'", type.FullName));
         intoParser(this, into);
