@@ -21,9 +21,9 @@ internal static partial class Serializer
     {
         SetCompactOutput(true);
         SetIncludeNulls(false);
-        SetWriterResolver(axh.qri);
-        SetReaderResolver(axh.qrj);
-        SetLiteralResolver(axh.qrm);
+        SetWriterResolver(axh.ResolveWriter);
+        SetReaderResolver(axh.ResolveReader);
+        SetLiteralResolver(axh.ResolveIntoReader);
     }
 
     #region Helpers

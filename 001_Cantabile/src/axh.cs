@@ -8,7 +8,7 @@ using PetaJson;
 internal static class axh
 {
     // Writer of a type without a registered writer
-    public static Action<IJsonWriter, object> qri(Type type)
+    public static Action<IJsonWriter, object> ResolveWriter(Type type)
     {
         var write = JsonObjectMapper.FindWriteMethod(type);
         if (write != null)
@@ -25,7 +25,7 @@ internal static class axh
     }
 
     // Reader of a value type without a registered reader
-    public static Func<IJsonReader, Type, object> qrj(Type type)
+    public static Func<IJsonReader, Type, object> ResolveReader(Type type)
     {
         var read = JsonObjectMapper.FindReadMethod(type);
         if (read != null)
@@ -49,7 +49,7 @@ internal static class axh
     }
 
     // Into-reader of a type without a registered one
-    public static Action<IJsonReader, object> qrm(Type type)
+    public static Action<IJsonReader, object> ResolveIntoReader(Type type)
     {
         var mapper = JsonObjectMapper.ForType(type);
         if (mapper == null)
