@@ -118,10 +118,10 @@ internal sealed class ConnectionCollector
 						.Select(scene => (MidiRoute.RouteState)states.ExportState(scene.GetId()))
 						.Where(x => x != null))
 					{
-						if (states.__n4062e85849c1255482517b30(4))
+						if (states.GetBehaviourFlag(4))
 							removeMidiTarget(state.targetKind, state.targetName, state.targetPort);
 
-						if (states.__n4062e85849c1255482517b30(2))
+						if (states.GetBehaviourFlag(2))
 							removeMidiSource(source, state.sourcePort);
 					}
 				}
@@ -136,10 +136,10 @@ internal sealed class ConnectionCollector
 						.Select(scene => (AudioRouteObject.RouteState)states.ExportState(scene.GetId()))
 						.Where(x => x != null))
 					{
-						if (states.__n4062e85849c1255482517b30(4))
+						if (states.GetBehaviourFlag(4))
 							removeAudioTarget(state.targetKind, state.targetName, state.targetPort);
 
-						if (states.__n4062e85849c1255482517b30(2))
+						if (states.GetBehaviourFlag(2))
 							removeAudioSource(source, state.sourcePort);
 					}
 				}

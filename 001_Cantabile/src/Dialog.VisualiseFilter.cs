@@ -185,22 +185,22 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 		// flags.
 		var sourceStates = ((IStatefulObject)item).GetStateManager();
 		var targetStates = ((IStatefulObject)binding).GetStateManager();
-		targetStates.__nf28f6b86204ea08da742aac9(1, sourceStates.__n4062e85849c1255482517b30(1));
-		targetStates.__nf28f6b86204ea08da742aac9(4, sourceStates.__n4062e85849c1255482517b30(64));
-		targetStates.__nf28f6b86204ea08da742aac9(8, sourceStates.__n4062e85849c1255482517b30(8) || sourceStates.__n4062e85849c1255482517b30(4));
-		targetStates.__nf28f6b86204ea08da742aac9(2, sourceStates.__n4062e85849c1255482517b30(32));
-		targetStates.__nf28f6b86204ea08da742aac9(16, sourceStates.__n4062e85849c1255482517b30(16));
-		targetStates.__n3d08085882b64efc3f5901c4(1, sourceStates.__nb30ea2a6048992774a5da1b1(1));
-		targetStates.__n3d08085882b64efc3f5901c4(4, sourceStates.__nb30ea2a6048992774a5da1b1(64));
-		targetStates.__n3d08085882b64efc3f5901c4(8, sourceStates.__nb30ea2a6048992774a5da1b1(8) || sourceStates.__nb30ea2a6048992774a5da1b1(4));
-		targetStates.__n3d08085882b64efc3f5901c4(2, sourceStates.__nb30ea2a6048992774a5da1b1(32));
-		targetStates.__n3d08085882b64efc3f5901c4(16, sourceStates.__nb30ea2a6048992774a5da1b1(16));
+		targetStates.SetBehaviourFlag(1, sourceStates.GetBehaviourFlag(1));
+		targetStates.SetBehaviourFlag(4, sourceStates.GetBehaviourFlag(64));
+		targetStates.SetBehaviourFlag(8, sourceStates.GetBehaviourFlag(8) || sourceStates.GetBehaviourFlag(4));
+		targetStates.SetBehaviourFlag(2, sourceStates.GetBehaviourFlag(32));
+		targetStates.SetBehaviourFlag(16, sourceStates.GetBehaviourFlag(16));
+		targetStates.SetExternalBehaviourFlag(1, sourceStates.GetExternalBehaviourFlag(1));
+		targetStates.SetExternalBehaviourFlag(4, sourceStates.GetExternalBehaviourFlag(64));
+		targetStates.SetExternalBehaviourFlag(8, sourceStates.GetExternalBehaviourFlag(8) || sourceStates.GetExternalBehaviourFlag(4));
+		targetStates.SetExternalBehaviourFlag(2, sourceStates.GetExternalBehaviourFlag(32));
+		targetStates.SetExternalBehaviourFlag(16, sourceStates.GetExternalBehaviourFlag(16));
 
 		// Chaining is disabled once any converted trigger's enabled states use more than one
 		// distinct event. It is also disabled when the second flag check below is true.
 		if (canChainShortcuts)
 		{
-			if (sourceStates.__n4062e85849c1255482517b30(2))
+			if (sourceStates.GetBehaviourFlag(2))
 			{
 				var distinctEventNames = GetDocument().GetStates()
 					.Select(x => sourceStates.ExportState(x.GetId()))
@@ -214,7 +214,7 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 					canChainShortcuts = false;
 			}
 
-			if (sourceStates.__nb30ea2a6048992774a5da1b1(2))
+			if (sourceStates.GetExternalBehaviourFlag(2))
 				canChainShortcuts = false;
 		}
 
@@ -226,7 +226,7 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 			var controllerTargetInfo = (TriggerSlot.SavedState)sourceStates.ExportState(scene.GetId());
 			if (controllerTargetInfo != null)
 			{
-				if (!sourceStates.__n4062e85849c1255482517b30(8))
+				if (!sourceStates.GetBehaviourFlag(8))
 				{
 					controllerTargetInfo.TargetChannel = item.GetTargetChannel();
 					controllerTargetInfo.TargetKind = item.GetTargetKind();
@@ -235,7 +235,7 @@ public sealed class TriggerMappingCollection : List<TriggerSlot>
 					controllerTargetInfo.ScriptCommand = item.GetScriptCommand();
 					controllerTargetInfo.ScriptWorkingDirectory = item.GetScriptWorkingDirectory();
 				}
-				if (!sourceStates.__n4062e85849c1255482517b30(4))
+				if (!sourceStates.GetBehaviourFlag(4))
 				{
 					controllerTargetInfo.Action = item.GetAction();
 					controllerTargetInfo.Controller = item.GetController();

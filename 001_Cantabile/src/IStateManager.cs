@@ -26,10 +26,6 @@ public interface IStateManager
     void UnregisterBehaviour();
 
     // The same operations under the names other callers use
-    void __nf28f6b86204ea08da742aac9(int index, bool state) => SetBehaviourFlag(index, state);
-    bool __n4062e85849c1255482517b30(int index) => GetBehaviourFlag(index);
-    void __n3d08085882b64efc3f5901c4(int index, bool state) => SetExternalBehaviourFlag(index, state);
-    bool __nb30ea2a6048992774a5da1b1(int index) => GetExternalBehaviourFlag(index);
     void SetCurrentStateId(long stateId) => SaveObjectState(stateId);
     object GetState(long stateId) => ExportState(stateId);
     void SetState(long stateId, object state) => ImportState(stateId, state);

@@ -585,10 +585,10 @@ internal sealed class RackBundleImporter
 				stateManager = ((IStatefulObject)plugin).GetStateManager();
 				int flags;
 				flags = pluginNode.GetValue<int>(StringTable2.cca(-1951937103), 0);
-				stateManager.__nf28f6b86204ea08da742aac9(16, (flags & 4) != 0);
-				stateManager.__nf28f6b86204ea08da742aac9(64, (flags & 4) != 0);
-				stateManager.__nf28f6b86204ea08da742aac9(1, (flags & 8) != 0);
-				stateManager.__nf28f6b86204ea08da742aac9(4, (flags & 16) != 0);
+				stateManager.SetBehaviourFlag(16, (flags & 4) != 0);
+				stateManager.SetBehaviourFlag(64, (flags & 4) != 0);
+				stateManager.SetBehaviourFlag(1, (flags & 8) != 0);
+				stateManager.SetBehaviourFlag(4, (flags & 16) != 0);
 				System.Collections.Generic.IEnumerator<SettingsNode> enumerator2 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
 				try
 				{
@@ -763,17 +763,17 @@ internal sealed class RackBundleImporter
 					int flags;
 					flags = rackNode.GetValue<int>(StringTable2.cca(-1951937103), 0);
 					stateManager = ((IStatefulObject)host).GetStateManager();
-					stateManager.__nf28f6b86204ea08da742aac9(1, (flags & 1) != 0);
-					stateManager.__nf28f6b86204ea08da742aac9(4, (flags & 8) != 0);
+					stateManager.SetBehaviourFlag(1, (flags & 1) != 0);
+					stateManager.SetBehaviourFlag(4, (flags & 8) != 0);
 					if (audioRoute != null)
 					{
-						((IStatefulObject)audioRoute).GetStateManager().__nf28f6b86204ea08da742aac9(1, (flags & 2) != 0);
+						((IStatefulObject)audioRoute).GetStateManager().SetBehaviourFlag(1, (flags & 2) != 0);
 					}
 					if (midiRoute != null)
 					{
-						((IStatefulObject)midiRoute).GetStateManager().__nf28f6b86204ea08da742aac9(2, (flags & 4) != 0);
-						((IStatefulObject)midiRoute).GetStateManager().__nf28f6b86204ea08da742aac9(128, (flags & 16) != 0);
-						((IStatefulObject)midiRoute).GetStateManager().__nf28f6b86204ea08da742aac9(256, (flags & 32) != 0);
+						((IStatefulObject)midiRoute).GetStateManager().SetBehaviourFlag(2, (flags & 4) != 0);
+						((IStatefulObject)midiRoute).GetStateManager().SetBehaviourFlag(128, (flags & 16) != 0);
+						((IStatefulObject)midiRoute).GetStateManager().SetBehaviourFlag(256, (flags & 32) != 0);
 					}
 				}
 				System.Collections.Generic.IEnumerator<SettingsNode> enumerator2 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
@@ -936,11 +936,11 @@ internal sealed class RackBundleImporter
 							flags = rackNode.GetValue<int>(StringTable2.cca(-1951937103), 0);
 							if (sendNode.name == StringTable2.cca(-1951935703))
 							{
-								stateManager.__nf28f6b86204ea08da742aac9(8, (flags & 64) != 0);
+								stateManager.SetBehaviourFlag(8, (flags & 64) != 0);
 							}
 							else
 							{
-								stateManager.__nf28f6b86204ea08da742aac9(8, (flags & 128) != 0);
+								stateManager.SetBehaviourFlag(8, (flags & 128) != 0);
 							}
 							System.Collections.Generic.IEnumerator<SettingsNode> enumerator3 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
 							try
@@ -1137,7 +1137,7 @@ internal sealed class RackBundleImporter
 				trigger.SetPostDelay(triggerNode.GetValue<int>(StringTable2.cca(-1951936433), 0));
 				IStateManager stateManager;
 				stateManager = ((IStatefulObject)trigger).GetStateManager();
-				stateManager.__nf28f6b86204ea08da742aac9(4, false);
+				stateManager.SetBehaviourFlag(4, false);
 				System.Collections.Generic.IEnumerator<SettingsNode> enumerator2 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
 				try
 				{
@@ -1343,9 +1343,9 @@ internal sealed class RackBundleImporter
 				{
 					IStateManager stateManager;
 					stateManager = ((IStatefulObject)player).GetStateManager();
-					stateManager.__nf28f6b86204ea08da742aac9(64, false);
-					stateManager.__nf28f6b86204ea08da742aac9(2, false);
-					stateManager.__nf28f6b86204ea08da742aac9(8, false);
+					stateManager.SetBehaviourFlag(64, false);
+					stateManager.SetBehaviourFlag(2, false);
+					stateManager.SetBehaviourFlag(8, false);
 					System.Collections.Generic.IEnumerator<SettingsNode> enumerator4 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
 					try
 					{
@@ -1416,7 +1416,7 @@ internal sealed class RackBundleImporter
 		{
 			return false;
 		}
-		if (!((IStatefulObject)route).GetStateManager().__n4062e85849c1255482517b30(1))
+		if (!((IStatefulObject)route).GetStateManager().GetBehaviourFlag(1))
 		{
 			return false;
 		}
@@ -1520,8 +1520,8 @@ internal sealed class RackBundleImporter
 				}
 				IStateManager stateManager;
 				stateManager = ((IStatefulObject)route).GetStateManager();
-				stateManager.__nf28f6b86204ea08da742aac9(512, false);
-				stateManager.__nf28f6b86204ea08da742aac9(1024, true);
+				stateManager.SetBehaviourFlag(512, false);
+				stateManager.SetBehaviourFlag(1024, true);
 				System.Collections.Generic.IEnumerator<SettingsNode> enumerator2 = default(System.Collections.Generic.IEnumerator<SettingsNode>);
 				try
 				{
@@ -2311,7 +2311,7 @@ internal sealed class RackBundleImporter
 						stateManager = ((IStatefulObject)binding).GetStateManager();
 						if (bindingNode.GetValue<bool>(StringTable2.cca(-1951933584), false))
 						{
-							stateManager.__nf28f6b86204ea08da742aac9(1, true);
+							stateManager.SetBehaviourFlag(1, true);
 							System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<string, string>> enumerator2 = default(System.Collections.Generic.IEnumerator<System.Collections.Generic.KeyValuePair<string, string>>);
 							try
 							{
@@ -2369,8 +2369,8 @@ internal sealed class RackBundleImporter
 		stateManager = ((IStatefulObject)this.song.Metronome).GetStateManager();
 		int flags;
 		flags = metronomeNode.GetValue<int>(StringTable2.cca(-1951937103), 3);
-		stateManager.__nf28f6b86204ea08da742aac9(2, (flags & 1) != 0);
-		stateManager.__nf28f6b86204ea08da742aac9(1, (flags & 2) != 0);
+		stateManager.SetBehaviourFlag(2, (flags & 1) != 0);
+		stateManager.SetBehaviourFlag(1, (flags & 2) != 0);
 	}
 	
 	private void LoadGlobalBindings()

@@ -354,15 +354,15 @@ internal sealed class RackExporter
                     return;
                 // A state is skipped when it is disabled, or when the route is off and the 1 flag
                 // is not set on the state reader.
-                if (!connection.Enabled && !stateReader.__n4062e85849c1255482517b30(1) || !state.enabled)
+                if (!connection.Enabled && !stateReader.GetBehaviourFlag(1) || !state.enabled)
                     return;
 
-                if (stateReader.__n4062e85849c1255482517b30(2) && connection.GetOwner().GetInputLabel(state.sourcePort) == null)
+                if (stateReader.GetBehaviourFlag(2) && connection.GetOwner().GetInputLabel(state.sourcePort) == null)
                 {
                     Report(StringTable2.cca(-1951929335), new object[] { state.sourcePort });
                 }
 
-                if (stateReader.__n4062e85849c1255482517b30(4))
+                if (stateReader.GetBehaviourFlag(4))
                 {
                     RoutableObject target = connection.GetOwner().GetHost().FindObject(state.targetKind, state.targetName);
                     if (target == null)
@@ -386,15 +386,15 @@ internal sealed class RackExporter
             var state = (AudioRouteObject.RouteState)stateReader.ExportState(scene.GetId());
             if (state == null)
                 return;
-            if (!connection.Enabled && !stateReader.__n4062e85849c1255482517b30(1) || !state.enabled)
+            if (!connection.Enabled && !stateReader.GetBehaviourFlag(1) || !state.enabled)
                 return;
 
-            if (stateReader.__n4062e85849c1255482517b30(2) && connection.GetOwner().GetPortLabel(state.sourcePort) == null)
+            if (stateReader.GetBehaviourFlag(2) && connection.GetOwner().GetPortLabel(state.sourcePort) == null)
             {
                 Report(StringTable2.cca(-1951929174), new object[] { state.sourcePort });
             }
 
-            if (stateReader.__n4062e85849c1255482517b30(4))
+            if (stateReader.GetBehaviourFlag(4))
             {
                 RoutableObject target = connection.GetOwner().GetHost().FindObject(state.targetKind, state.targetName);
                 if (target == null)
@@ -466,7 +466,7 @@ internal sealed class RackExporter
         }
 
         IStateManager stateReader = ((IStatefulObject)host).GetStateManager();
-        if (stateReader.__n4062e85849c1255482517b30(2))
+        if (stateReader.GetBehaviourFlag(2))
         {
             ForEachScene(scene =>
             {
@@ -507,14 +507,14 @@ internal sealed class RackExporter
             if (AppInfo.HasEdition(FeatureFlag.States))
             {
                 IStateManager stateReader = ((IStatefulObject)binding).GetStateManager();
-                if (stateReader.__n4062e85849c1255482517b30(8))
+                if (stateReader.GetBehaviourFlag(8))
                 {
                     ForEachScene(scene =>
                     {
                         var state = (ParameterBinding.SavedState)stateReader.ExportState(scene.GetId());
                         if (state == null)
                             return;
-                        if (!binding.IsEnabled() && !stateReader.__n4062e85849c1255482517b30(1) || !state.enabled)
+                        if (!binding.IsEnabled() && !stateReader.GetBehaviourFlag(1) || !state.enabled)
                             return;
                         if (!string.IsNullOrEmpty(state.targetObject) && binding.FindTargetByName(state.targetObject) == null)
                         {
