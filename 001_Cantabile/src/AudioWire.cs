@@ -16,10 +16,10 @@ public sealed class AudioWire : AttachableObject, IAttachable, ILifecycle
         // handle.
         if (this.target != null)
         {
-            this.target.__n5e98ab16f030d9167e02323f();
+            this.target.Detach();
         }
         this.target = value;
-        this.MakeArgument(1, this.target != null ? this.target.__ncca4c36de2b291511b068807(this) : default(System.IntPtr));
+        this.MakeArgument(1, this.target != null ? this.target.Attach(this) : default(System.IntPtr));
     }
 
     public bool IsLocked()
@@ -51,14 +51,14 @@ public sealed class AudioWire : AttachableObject, IAttachable, ILifecycle
         this.SetLocked(false);
     }
 
-    nint IAttachable.__ncca4c36de2b291511b068807(object owner)
+    nint IAttachable.Attach(object owner)
     {
         // The owner is recorded on attach and cleared by the detach method below.
         this.attachedOwner = owner;
         return base.MakeArgument(0);
     }
 
-    void IAttachable.__n5e98ab16f030d9167e02323f()
+    void IAttachable.Detach()
     {
         this.attachedOwner = null;
     }

@@ -476,13 +476,13 @@ public sealed class BindableHandle : NativeObject, IAttachable {
     public BindableHandle(object owner, nint handle) : base(handle) {
         this.owner = owner;
     }
-    nint IAttachable.__ncca4c36de2b291511b068807(object target) {
+    nint IAttachable.Attach(object target) {
         // The attached target is held until detach, which keeps it reachable for as long as the
         // native side is attached.
         this.attached = target;
         return base.MakeArgument(0);
     }
-    void IAttachable.__n5e98ab16f030d9167e02323f() {
+    void IAttachable.Detach() {
         this.attached = null;
     }
 }

@@ -213,13 +213,13 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 	/// Attach stores the target and returns the native result for index 8. Detach only drops the
 	/// reference and sends nothing to the native object.
 	/// </summary>
-	IntPtr IAttachable.__ncca4c36de2b291511b068807(object target)
+	IntPtr IAttachable.Attach(object target)
 	{
 		_attachedTo = target;
 		return MakeArgument(8);
 	}
 
-	void IAttachable.__n5e98ab16f030d9167e02323f()
+	void IAttachable.Detach()
 	{
 		_attachedTo = null;
 	}

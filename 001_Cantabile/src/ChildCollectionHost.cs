@@ -32,11 +32,11 @@ public sealed class ChildCollectionHost : AttachableObject, IAttachable
     {
         // Detaches the previous source first so it drops its owner before a new one is attached.
         if (_source != null)
-            _source.__n5e98ab16f030d9167e02323f();
+            _source.Detach();
 
         _source = source;
         // Null attaches nothing and sends a zero pointer to native property 2.
-        MakeArgument(2, _source == null ? IntPtr.Zero : _source.__ncca4c36de2b291511b068807(this));
+        MakeArgument(2, _source == null ? IntPtr.Zero : _source.Attach(this));
     }
 
     // The action to perform when the trigger fires (or null for none)
@@ -61,12 +61,12 @@ public sealed class ChildCollectionHost : AttachableObject, IAttachable
         MakeArgument(5);
     }
 
-    IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
+    IntPtr IAttachable.Attach(object owner)
     {
         _owner = owner;
         return MakeArgument(3);
     }
-    void IAttachable.__n5e98ab16f030d9167e02323f()
+    void IAttachable.Detach()
     {
         _owner = null;
     }

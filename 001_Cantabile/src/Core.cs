@@ -168,13 +168,13 @@ public sealed class ChannelGroup : AttachableObject, IAttachable, PetaJson.IJson
     /// Remembers the wrapper that attached, and returns this group's native handle so the parent
     /// can link to it.
     /// </summary>
-    IntPtr IAttachable.__ncca4c36de2b291511b068807(object wrapper)
+    IntPtr IAttachable.Attach(object wrapper)
     {
         _wrapper=wrapper;
         return MakeArgument(1);
     }
     
-    void IAttachable.__n5e98ab16f030d9167e02323f()
+    void IAttachable.Detach()
     {
         _wrapper=null;
     }

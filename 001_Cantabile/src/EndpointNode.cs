@@ -102,13 +102,13 @@ public sealed class EndpointNode : AttachableObject, IAttachable
         /// <summary>
         /// Records the owner and hands it argument slot 2 as the attachment handle.
         /// </summary>
-        nint IAttachable.__ncca4c36de2b291511b068807(object owner)
+        nint IAttachable.Attach(object owner)
         {
             _owner = owner;
             return MakeArgument(2);
         }
 
-        void IAttachable.__n5e98ab16f030d9167e02323f()
+        void IAttachable.Detach()
         {
             _owner = null;
         }

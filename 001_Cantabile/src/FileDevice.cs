@@ -59,12 +59,12 @@ public sealed class FileDevice : DeviceControl
         public bool HasEvents() => !string.IsNullOrEmpty(GetEventSummary());
 
         // The native handle of the track's output pin
-        IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
+        IntPtr IAttachable.Attach(object owner)
         {
             return _device.MakeArgument(7, _index);
         }
 
-        void IAttachable.__n5e98ab16f030d9167e02323f()
+        void IAttachable.Detach()
         {
         }
     }

@@ -31,14 +31,14 @@ internal sealed class HandleBinding : AttachableObject, IAttachable
         MakeArgument(2);
     }
 
-    IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
+    IntPtr IAttachable.Attach(object owner)
     {
         _owner = owner;
         // Records the owner, then returns the handle the owner binds to.
         return MakeArgument(0);
     }
 
-    void IAttachable.__n5e98ab16f030d9167e02323f()
+    void IAttachable.Detach()
     {
         _owner = null;
     }

@@ -7,11 +7,8 @@ using System;
 public interface IAttachable
 {
     // Attach to an owner, returning the native handle
-    IntPtr __ncca4c36de2b291511b068807(object owner);
+    IntPtr Attach(object owner);
 
     // Detach from the owner
-    void __n5e98ab16f030d9167e02323f();
-
-    IntPtr Attach(object owner) => __ncca4c36de2b291511b068807(owner);
-    void Detach() => __n5e98ab16f030d9167e02323f();
+    void Detach();
 }

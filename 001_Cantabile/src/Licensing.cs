@@ -263,13 +263,13 @@ public sealed class MidiControllerOutput : AttachableObject, IAttachable
     /// Attaching stores the owner and returns the native handle argument. Detach only clears the
     /// stored owner.
     /// </summary>
-    IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
+    IntPtr IAttachable.Attach(object owner)
     {
         m_Attached = owner;
         return MakeArgument(0);
     }
 
-    void IAttachable.__n5e98ab16f030d9167e02323f()
+    void IAttachable.Detach()
     {
         m_Attached = null;
     }

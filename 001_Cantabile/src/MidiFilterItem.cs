@@ -212,13 +212,13 @@ public abstract class MidiFilterItem : NativeObject, PetaJson.IJsonWriting, IAtt
     }
 
     // Holds the owner control that is displaying this MidiFilter
-    IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
+    IntPtr IAttachable.Attach(object owner)
     {
         _owner = owner;
         return MakeArgument(1);
     }
 
-    void IAttachable.__n5e98ab16f030d9167e02323f()
+    void IAttachable.Detach()
     {
         _owner = null;
     }

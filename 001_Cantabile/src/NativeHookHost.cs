@@ -30,7 +30,7 @@ public sealed class NativeHookHost : AttachableObject, IAttachable, IHandleProvi
             // In the non-owning case the hook's own attach result is stored in slot nIndex.
             m_hooks.AfterInsert = (nIndex, hook) =>
             {
-                SetPointer(nIndex, hook.__ncca4c36de2b291511b068807(this));
+                SetPointer(nIndex, hook.Attach(this));
             };
             m_hooks.AfterRemove = OnHookReleased;
         }
@@ -75,13 +75,13 @@ public sealed class NativeHookHost : AttachableObject, IAttachable, IHandleProvi
         return m_hooks;
     }
 
-    IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
+    IntPtr IAttachable.Attach(object owner)
     {
         m_owner = owner;
         return MakeArgument(0);
     }
 
-    void IAttachable.__n5e98ab16f030d9167e02323f()
+    void IAttachable.Detach()
     {
         m_owner = null;
     }
@@ -154,7 +154,7 @@ public sealed class NativeHookHost : AttachableObject, IAttachable, IHandleProvi
             binding.SetContainer(GetContainer());
             binding.SetLabel(GetLabel());
         }
-        SetPointer(nIndex, ((IAttachable)binding).__ncca4c36de2b291511b068807(this));
+        SetPointer(nIndex, ((IAttachable)binding).Attach(this));
     }
 
     void OnHookRemoved(int nIndex, IAttachable hook)
@@ -166,13 +166,13 @@ public sealed class NativeHookHost : AttachableObject, IAttachable, IHandleProvi
         m_bindings.Remove(hook);
         binding.SetContainer(null);
         binding.Tag = null;
-        ((IAttachable)binding).__n5e98ab16f030d9167e02323f();
+        ((IAttachable)binding).Detach();
         ResetOption(nIndex);
     }
 
     void OnHookReleased(int nIndex, IAttachable hook)
     {
-        hook.__n5e98ab16f030d9167e02323f();
+        hook.Detach();
         ResetOption(nIndex);
     }
 }

@@ -27,8 +27,8 @@ public sealed class NativeObject2 : NativeObject, IHandleProvider
     public void SetNativeResource(IAttachable value)
     {
         if (_disposableUiReference != null)
-            _disposableUiReference.__n5e98ab16f030d9167e02323f();
+            _disposableUiReference.Detach();
         _disposableUiReference = value;
-        MakeArgument(1, _disposableUiReference == null ? IntPtr.Zero : _disposableUiReference.__ncca4c36de2b291511b068807(this));
+        MakeArgument(1, _disposableUiReference == null ? IntPtr.Zero : _disposableUiReference.Attach(this));
     }
 }

@@ -36,9 +36,9 @@ public sealed class NativeWindowItem : AttachableObject, IClockDevice, IAttachab
     {
         // The previous parent is detached before the new one is attached.
         if (_parent != null)
-            _parent.__n5e98ab16f030d9167e02323f();
+            _parent.Detach();
         _parent = parent;
-        MakeArgument(2, _parent == null ? IntPtr.Zero : _parent.__ncca4c36de2b291511b068807(this));
+        MakeArgument(2, _parent == null ? IntPtr.Zero : _parent.Attach(this));
     }
 
     public NativeHookHost GetHost()
@@ -104,13 +104,13 @@ public sealed class NativeWindowItem : AttachableObject, IClockDevice, IAttachab
     /// <summary>
     /// Records the owner that attached this object.
     /// </summary>
-    IntPtr IAttachable.__ncca4c36de2b291511b068807(object owner)
+    IntPtr IAttachable.Attach(object owner)
     {
         _attachedOwner = owner;
         return MakeArgument(4);
     }
 
-    void IAttachable.__n5e98ab16f030d9167e02323f()
+    void IAttachable.Detach()
     {
         _attachedOwner = null;
     }

@@ -646,12 +646,12 @@ public sealed class ProcessorSlot : global::AttachableObject, global::IAttachabl
         MakeArgument(2, value);
     }
 
-    global::System.IntPtr global::IAttachable.__ncca4c36de2b291511b068807(object owner) {
+    global::System.IntPtr global::IAttachable.Attach(object owner) {
         attachedOwner = owner;
         return MakeArgument(3);
     }
 
-    void global::IAttachable.__n5e98ab16f030d9167e02323f() {
+    void global::IAttachable.Detach() {
         attachedOwner = null;
     }
 }
