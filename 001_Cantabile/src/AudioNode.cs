@@ -6,9 +6,7 @@ using System;
 /// </summary>
 public interface AudioNode
 {
-    IntPtr __n19e47021c51335edb26b5c1f();
+    IntPtr GetNativeHandle();
 
     int GetChannelCount();
-
-    IntPtr GetNativeHandle() => __n19e47021c51335edb26b5c1f();
 }

@@ -40,7 +40,7 @@ public sealed class AudioStreamHost : DeviceControl, AudioNode
         MakeArgument(4, _latency = value);
     }
 
-    IntPtr AudioNode.__n19e47021c51335edb26b5c1f()
+    IntPtr AudioNode.GetNativeHandle()
     {
         return MakeArgument(0);
     }

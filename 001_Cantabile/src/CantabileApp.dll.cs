@@ -159,7 +159,7 @@ public sealed class AudioEngine : NativeObject, AudioNode {
         this.sourceProvider = value;
         // Native code receives the provider's handle, and a null provider is sent as a zero
         // handle.
-        base.MakeArgument(8, value != null ? value.__n19e47021c51335edb26b5c1f() : global::System.IntPtr.Zero);
+        base.MakeArgument(8, value != null ? value.GetNativeHandle() : global::System.IntPtr.Zero);
     }
     public AudioNode AsProvider() {
         return this;
@@ -325,7 +325,7 @@ public sealed class AudioEngine : NativeObject, AudioNode {
     public bool TryLoadPlugin(string path) {
         return base.MakeArgument(26, path) != global::System.IntPtr.Zero;
     }
-    nint AudioNode.__n19e47021c51335edb26b5c1f() {
+    nint AudioNode.GetNativeHandle() {
         return (System.IntPtr) base.MakeArgument(12);
     }
     int AudioNode.GetChannelCount() {

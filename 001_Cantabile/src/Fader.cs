@@ -18,7 +18,7 @@ internal sealed class Fader : AttachableObject, AudioNode {
 	public void SetTarget(AudioNode node) {
 		target = node;
 		// A null target is forwarded as IntPtr.Zero, while the field still records null.
-		MakeArgument(0, (node == null) ? IntPtr.Zero : node.__n19e47021c51335edb26b5c1f());
+		MakeArgument(0, (node == null) ? IntPtr.Zero : node.GetNativeHandle());
 	}
 
 	public float GetLevel() {
@@ -43,7 +43,7 @@ internal sealed class Fader : AttachableObject, AudioNode {
 		MakeArgument(2, value);
 	}
 
-	IntPtr AudioNode.__n19e47021c51335edb26b5c1f() {
+	IntPtr AudioNode.GetNativeHandle() {
 		return MakeArgument(3);
 	}
 

@@ -5,5 +5,5 @@ using System;
 /// </summary>
 public interface IHandleProvider
 {
-    IntPtr __n19e47021c51335edb26b5c1f();
+    IntPtr GetNativeHandle();
 }

@@ -234,7 +234,7 @@ public sealed class MidiControllerOutput : AttachableObject, IAttachable
         MidiEvent evt = message.ToNative();
         // A null source is passed to native code as IntPtr.Zero. Only a NativeHookHost source also
         // gets the message recorded, and that happens after injection.
-        CoreInterop.InjectMidi(GetHandle(), source == null ? IntPtr.Zero : source.__n19e47021c51335edb26b5c1f(), immediate, ref evt);
+        CoreInterop.InjectMidi(GetHandle(), source == null ? IntPtr.Zero : source.GetNativeHandle(), immediate, ref evt);
 
         if (source is NativeHookHost hookHost)
             hookHost.RecordEvent(message);

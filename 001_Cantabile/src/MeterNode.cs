@@ -102,7 +102,7 @@ sealed class MeterNode : AttachableObject, AudioNode, AudioOutput2
         return this.levels[channel];
     }
 
-    nint AudioNode.__n19e47021c51335edb26b5c1f()
+    nint AudioNode.GetNativeHandle()
     {
         return base.MakeArgument(0);
     }

@@ -48,7 +48,7 @@ public sealed class MixerChannelGroup : AttachableObject, ILifecycle, AudioNode
     {
         this._parent = parent;
         // The native side is given the parent's handle, or zero when detached.
-        this.MakeArgument(1, (parent == null) ? IntPtr.Zero : parent.__n19e47021c51335edb26b5c1f());
+        this.MakeArgument(1, (parent == null) ? IntPtr.Zero : parent.GetNativeHandle());
     }
 
     public ObservableList2<ItemContainer> GetChannels()
@@ -56,7 +56,7 @@ public sealed class MixerChannelGroup : AttachableObject, ILifecycle, AudioNode
         return this._channels;
     }
 
-    IntPtr AudioNode.__n19e47021c51335edb26b5c1f()
+    IntPtr AudioNode.GetNativeHandle()
     {
         return this.MakeArgument(0);
     }

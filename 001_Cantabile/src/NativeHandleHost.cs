@@ -18,10 +18,10 @@ internal sealed class NativeHandleHost : AttachableObject, AudioNode
 	{
 		_child = child;
 		// A null child is passed to the native side as a zero handle.
-		MakeArgument(0, child == null ? IntPtr.Zero : child.__n19e47021c51335edb26b5c1f());
+		MakeArgument(0, child == null ? IntPtr.Zero : child.GetNativeHandle());
 	}
 
-	IntPtr AudioNode.__n19e47021c51335edb26b5c1f()
+	IntPtr AudioNode.GetNativeHandle()
 	{
 		return MakeArgument(1);
 	}

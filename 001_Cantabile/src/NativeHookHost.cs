@@ -86,7 +86,7 @@ public sealed class NativeHookHost : AttachableObject, IAttachable, IHandleProvi
         m_owner = null;
     }
 
-    IntPtr IHandleProvider.__n19e47021c51335edb26b5c1f()
+    IntPtr IHandleProvider.GetNativeHandle()
     {
         return MakeArgument(1);
     }

@@ -10,7 +10,7 @@ public sealed class NativeObject2 : NativeObject, IHandleProvider
         _ctx = ctx;
     }
 
-    IntPtr IHandleProvider.__n19e47021c51335edb26b5c1f()
+    IntPtr IHandleProvider.GetNativeHandle()
     {
         return MakeArgument(0);
     }

@@ -21,7 +21,7 @@ public sealed class NativeObjectProperties : NativeObject
 	{
 		_target = target;
 		// A null target is passed to native code as a zero handle.
-		MakeArgument(0, _target == null ? IntPtr.Zero : _target.__n19e47021c51335edb26b5c1f());
+		MakeArgument(0, _target == null ? IntPtr.Zero : _target.GetNativeHandle());
 	}
 
 	public bool IsEnabled()

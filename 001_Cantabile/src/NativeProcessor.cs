@@ -73,6 +73,6 @@ public sealed class NativeProcessor : NativeObject
     public void SetHandle(IHandleProvider value)
     {
         handle = value;
-        MakeArgument(2, value == null ? IntPtr.Zero : value.__n19e47021c51335edb26b5c1f());
+        MakeArgument(2, value == null ? IntPtr.Zero : value.GetNativeHandle());
     }
 }

@@ -370,7 +370,7 @@ public sealed class NativeSession : AttachableObject, AudioNode, ILabelSource
     public string GetShortName(int index) => GetStringOption(47, index).Trim();
     public string GetLongName(int index) => GetStringOption(48, index).Trim();
 
-    IntPtr AudioNode.__n19e47021c51335edb26b5c1f() => MakeArgument(0);
+    IntPtr AudioNode.GetNativeHandle() => MakeArgument(0);
     int AudioNode.GetChannelCount() => GetBusCount();
 
     IntPtr ILabelSource.GetNativeHandle() => MakeArgument(1);

@@ -115,7 +115,7 @@ public sealed class NativeWindowItem : AttachableObject, IClockDevice, IAttachab
         _attachedOwner = null;
     }
 
-    IntPtr IHandleProvider.__n19e47021c51335edb26b5c1f()
+    IntPtr IHandleProvider.GetNativeHandle()
     {
         return MakeArgument(5);
     }

@@ -51,7 +51,7 @@ public sealed class PanFadeEffect : NativeObject
     public void SetTarget(AudioNode target)
     {
         _target = target;
-        MakeArgument(0, _target == null ? IntPtr.Zero : _target.__n19e47021c51335edb26b5c1f());
+        MakeArgument(0, _target == null ? IntPtr.Zero : _target.GetNativeHandle());
     }
 
     public int GetSlot()

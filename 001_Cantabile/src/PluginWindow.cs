@@ -99,7 +99,7 @@ public sealed class PluginWindow : AttachableObject, AudioNode
         }
     }
 
-    IntPtr AudioNode.__n19e47021c51335edb26b5c1f()
+    IntPtr AudioNode.GetNativeHandle()
     {
         return MakeArgument(0);
     }
