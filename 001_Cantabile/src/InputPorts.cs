@@ -27,7 +27,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
 
     protected override void __ne1689c54fbee58da09faecec()
     {
-        __n06b5ed649744493e105d249a(_stateManager.GetExternalBehaviourFlag(8), ModifySource.SlotColor);
+        ModifyObject(_stateManager.GetExternalBehaviourFlag(8), ModifySource.SlotColor);
     }
 
     public AudioOutput2 GetRoutingSource()
@@ -217,9 +217,9 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         _inputGain = value;
         if (IsActive())
             deployment_SetInputGain();
-        __n2590983462f004c3de489d99();
+        OnModified();
         // Flag 1 matches the gain bit used in LoadState, MergeStates and the state option list.
-        __n06b5ed649744493e105d249a(_stateManager.GetExternalBehaviourFlag(1), ModifySource.InputPortsGain);
+        ModifyObject(_stateManager.GetExternalBehaviourFlag(1), ModifySource.InputPortsGain);
         InputGainValueChanged?.Invoke();
     }
 
@@ -258,10 +258,10 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
             // event last.
             _transpose = value;
             TransposeValueChanged?.Invoke();
-            __n2590983462f004c3de489d99();
+            OnModified();
             // Flag 2 matches the transpose bit used in LoadState, MergeStates and the state option
             // list.
-            __n06b5ed649744493e105d249a(_stateManager.GetExternalBehaviourFlag(2), ModifySource.InputPortsTranspose);
+            ModifyObject(_stateManager.GetExternalBehaviourFlag(2), ModifySource.InputPortsTranspose);
         }
     }
 

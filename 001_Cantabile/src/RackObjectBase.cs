@@ -58,11 +58,9 @@ public abstract class RackObjectBase : RoutableObject
 
     // Tell the views the object changed
     protected void OnModified() => OnChanged();
-    protected void __n2590983462f004c3de489d99() => OnChanged();
 
     // Mark the rack modified by a change of a setting
     protected void ModifyObject(bool modified, ModifySource source) => OnModified(modified, source);
-    protected void __n06b5ed649744493e105d249a(bool modified, ModifySource source) => OnModified(modified, source);
 
     protected sealed override void OnColorChanged() => __ne1689c54fbee58da09faecec();
     protected virtual void __ne1689c54fbee58da09faecec() => OnConstruct();
