@@ -770,11 +770,11 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             if (provider != null)
             {
                 PopupListSelector<int> selector = new PopupListSelector<int>();
-                selector.SetItemText(index => provider.__n2d2522b4809148d684b81d59(index));
+                selector.SetItemText(index => provider.GetItemLabel(index));
                 selector.SetItemAction(index => binding.SetSourceController(index));
-                selector.AddItems(provider.__ne480aa444cd6b33156376500());
+                selector.AddItems(provider.GetIndices());
                 selector.SelectItem(binding.GetSourceController());
-                selector.SetFilterText(provider.__n884d99358c9c70e059427bc8());
+                selector.SetFilterText(provider.GroupTitle());
                 selector.ShowPopup(sourceKindButton, Gravity.Right);
                 return true;
             }
@@ -995,11 +995,11 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
             if (provider != null)
             {
                 PopupListSelector<int> selector = new PopupListSelector<int>();
-                selector.SetItemText(index => provider.__n2d2522b4809148d684b81d59(index));
+                selector.SetItemText(index => provider.GetItemLabel(index));
                 selector.SetItemAction(index => binding.SetTargetParameter(index));
-                selector.AddItems(provider.__ne480aa444cd6b33156376500());
+                selector.AddItems(provider.GetIndices());
                 selector.SelectItem(binding.GetTargetParameter());
-                selector.SetFilterText(provider.__n884d99358c9c70e059427bc8());
+                selector.SetFilterText(provider.GroupTitle());
                 selector.ShowPopup(targetKindButton, Gravity.Right);
                 return true;
             }
