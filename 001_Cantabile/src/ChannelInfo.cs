@@ -16,17 +16,17 @@ internal sealed class ChannelInfo
     /// rather than the stored setting.
     /// </summary>
     [Configurable("isInput")] public bool IsInput { get { return collection.__ne097eceea17289181e32b985(); } }
-    [Configurable("enabled")] public bool Enabled { get { return collection.__n931f70339e089e3b37dd4cee() && collection.Enabled; } }
-    [Configurable("default")] public bool Default { get { return collection.__nf68642cf8537e23bf92312a5() && collection.Default; } }
+    [Configurable("enabled")] public bool Enabled { get { return collection.RequiresSave() && collection.Enabled; } }
+    [Configurable("default")] public bool Default { get { return collection.HasDefault() && collection.Default; } }
     [Configurable("name")] public string Name { get { return collection.Name; } }
-    [Configurable("aliases")] public string Aliases { get { return collection.__nff12fe130c07d1679e4467b4() ? collection.Aliases : null; } }
+    [Configurable("aliases")] public string Aliases { get { return collection.IsVisibleInUi() ? collection.Aliases : null; } }
     [Configurable("channels")] public IEnumerable<MappingDescriptor> Channels
     {
         get
         {
             // The mapping is lazy: each enumeration creates new MappingDescriptor objects, so
             // descriptors are not shared between enumerations.
-            return collection.__nea96aea07705d3078afd7ba0().Select(CreateMapping);
+            return collection.GetItems().Select(CreateMapping);
         }
     }
     private MappingDescriptor CreateMapping(ConfigurationBase configuration)

@@ -38,12 +38,4 @@ public interface IChannelCollection
     bool HasDefault() => IsMonoChannel();
 
     bool __ne097eceea17289181e32b985() => IsPrimary();
-
-    bool __n931f70339e089e3b37dd4cee() => RequiresSave();
-
-    bool __nf68642cf8537e23bf92312a5() => HasDefault();
-
-    bool __nff12fe130c07d1679e4467b4() => IsVisibleInUi();
-
-    IEnumerable<ConfigurationBase> __nea96aea07705d3078afd7ba0() => GetItems();
 }

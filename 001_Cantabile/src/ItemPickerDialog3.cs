@@ -88,7 +88,7 @@ public sealed class ItemPickerDialog3 : Dialog, RoutingPanel.IRoutingHost
 			if (relay.Name.Contains('\\'))
 				continue;
 
-			foreach (ConfigurationBase channel in relay.__nea96aea07705d3078afd7ba0())
+			foreach (ConfigurationBase channel in relay.GetItems())
 				yield return new KeyValuePair2(string.Format(StringTable2.cca(-1952092575), relay.Name, channel.Name), string.Format(Localizer.Localize(StringTable2.cca(-1952078983)), relay.Name, channel.Name));
 		}
 	}
