@@ -33,7 +33,7 @@ public sealed class AudioWire : AttachableObject, IAttachable, ILifecycle
         this.MakeArgument(2, value);
     }
 
-    public void __n0e099b0d55e841bd63c54cf8(global::System.Action action)
+    public void WhenComplete(global::System.Action action)
     {
         // The field keeps the wrapper referenced until it runs, and the wrapper clears the field
         // afterwards. A newer call replaces any pending action.
@@ -41,12 +41,12 @@ public sealed class AudioWire : AttachableObject, IAttachable, ILifecycle
         this.MakeArgument(3, this.pendingAction);
     }
 
-    public void __n12ffcab87ee8cb704e57cd40()
+    public void Release()
     {
         this.MakeArgument(4);
     }
 
-    public void __n59c1b104470c58c201b87c9b()
+    public void Start()
     {
         this.SetLocked(false);
     }

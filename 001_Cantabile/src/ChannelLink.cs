@@ -62,7 +62,7 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 	/// Clears the cached state directly instead of calling SetEnabled, so index 0 is not sent; only
 	/// index 2 reaches the native object.
 	/// </summary>
-	public void __n12ffcab87ee8cb704e57cd40()
+	public void Release()
 	{
 		_syncCallback = null;
 		_enabled = false;
@@ -73,7 +73,7 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 	/// The wrapper is kept in _syncCallback, so it stays referenced until it has run or Shutdown
 	/// clears it. If the callback throws, the field is not cleared.
 	/// </summary>
-	public void __n0e099b0d55e841bd63c54cf8(Action callback)
+	public void WhenComplete(Action callback)
 	{
 		_syncCallback = () =>
 		{
@@ -227,7 +227,7 @@ public sealed class ChannelLink : NativeObject, IAttachable, ILifecycle
 	/// <summary>
 	/// This is the only path shown that turns the link back on after Shutdown.
 	/// </summary>
-	void ILifecycle.__n59c1b104470c58c201b87c9b()
+	void ILifecycle.Start()
 	{
 		SetEnabled(true);
 	}

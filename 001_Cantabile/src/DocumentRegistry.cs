@@ -285,7 +285,7 @@ public sealed class ItemRegistry
 				{
 					registryEntry.Suspended = false;
 					registryEntry.Paused = false;
-					((ILifecycle)doc).__n59c1b104470c58c201b87c9b();
+					((ILifecycle)doc).Start();
 				}
 				DebugLog.Error(StringTable2.cca(-1952155983));
 				this.LogCounts();
@@ -319,7 +319,7 @@ public sealed class ItemRegistry
 			{
 				if (!registryEntry.Paused)
 				{
-					((ILifecycle)doc).__n12ffcab87ee8cb704e57cd40();
+					((ILifecycle)doc).Release();
 					registryEntry.Suspended = true;
 					registryEntry.Paused = true;
 					this.host.GetAudioEngine().GetDispatcher().Flush();

@@ -21,7 +21,7 @@ static class EnumerableExtensions3
         This.Where(x => x != null).ForEach(op =>
         {
             count++;
-            op.__n0e099b0d55e841bd63c54cf8(fnAdvance);
+            op.WhenComplete(fnAdvance);
         });
 
         // Drops the initial hold; this call fires the action only if all handlers have already
@@ -31,11 +31,11 @@ static class EnumerableExtensions3
 
     public static void ReleaseAll(this IEnumerable<ILifecycle> This)
     {
-        This.Where(x => x != null).ForEach(op => op.__n12ffcab87ee8cb704e57cd40());
+        This.Where(x => x != null).ForEach(op => op.Release());
     }
 
     public static void StartAll(this IEnumerable<ILifecycle> This)
     {
-        This.Where(x => x != null).ForEach(op => op.__n59c1b104470c58c201b87c9b());
+        This.Where(x => x != null).ForEach(op => op.Start());
     }
 }

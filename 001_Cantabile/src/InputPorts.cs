@@ -459,19 +459,19 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         }
     }
 
-    void ILifecycle.__n0e099b0d55e841bd63c54cf8(Action callback)
+    void ILifecycle.WhenComplete(Action callback)
     {
         // The callback is passed to WhenAllComplete together with every child from
         // GetLifecycleChildren.
         EnumerableExtensions3.WhenAllComplete(GetLifecycleChildren(), callback);
     }
 
-    void ILifecycle.__n12ffcab87ee8cb704e57cd40()
+    void ILifecycle.Release()
     {
         EnumerableExtensions3.ReleaseAll(GetLifecycleChildren());
     }
 
-    void ILifecycle.__n59c1b104470c58c201b87c9b()
+    void ILifecycle.Start()
     {
         EnumerableExtensions3.StartAll(GetLifecycleChildren());
     }

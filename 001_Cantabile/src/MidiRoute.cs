@@ -1262,7 +1262,7 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
                 connector.GetHooks().Remove(previous);
             }
 
-            settings.__n0e099b0d55e841bd63c54cf8(OnSettingsClosed);
+            settings.WhenComplete(OnSettingsClosed);
         }
 
         void OnSettingsClosed()
@@ -1282,7 +1282,7 @@ public sealed class MidiRoute : Connection, FilterDocument, IDescribable, ILogSo
         /// </summary>
         public void Teardown()
         {
-            settings.__n12ffcab87ee8cb704e57cd40();
+            settings.Release();
             endpoint.GetItems().Remove(settings);
             if (connector != null)
             {

@@ -175,20 +175,20 @@ public sealed class MixerChannelGroup : AttachableObject, ILifecycle, AudioNode
         writer.SetIndentLevel(writer.GetIndentLevel() - 1);
     }
 
-    void ILifecycle.__n0e099b0d55e841bd63c54cf8(Action callback)
+    void ILifecycle.WhenComplete(Action callback)
     {
         // Setting the active factor to 0 mutes the group; the callback is not invoked here.
         this._activeFactor = 0f;
         this.RefreshChannels();
     }
 
-    void ILifecycle.__n12ffcab87ee8cb704e57cd40()
+    void ILifecycle.Release()
     {
         this._activeFactor = 0f;
         this.RefreshChannels();
     }
 
-    void ILifecycle.__n59c1b104470c58c201b87c9b()
+    void ILifecycle.Start()
     {
         // Restores the active factor to 1, so effective gain is volume times gain again.
         this._activeFactor = 1f;

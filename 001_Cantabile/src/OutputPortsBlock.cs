@@ -734,17 +734,17 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
 
     #endregion
 
-    void ILifecycle.__n0e099b0d55e841bd63c54cf8(Action callback)
+    void ILifecycle.WhenComplete(Action callback)
     {
         EnumerableExtensions3.WhenAllComplete(EnumerateLifecycleObjects(), callback);
     }
 
-    void ILifecycle.__n12ffcab87ee8cb704e57cd40()
+    void ILifecycle.Release()
     {
         EnumerableExtensions3.ReleaseAll(EnumerateLifecycleObjects());
     }
 
-    void ILifecycle.__n59c1b104470c58c201b87c9b()
+    void ILifecycle.Start()
     {
         EnumerableExtensions3.StartAll(EnumerateLifecycleObjects());
     }

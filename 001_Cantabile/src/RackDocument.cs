@@ -1777,17 +1777,17 @@ public abstract class RackDocument : RackBase, PetaJson.IJsonWriting, ILifecycle
         return GetObjects().OfType<ILifecycle>();
     }
 
-    void ILifecycle.__n0e099b0d55e841bd63c54cf8(Action action)
+    void ILifecycle.WhenComplete(Action action)
     {
         EnumerableExtensions3.WhenAllComplete(GetLifecycleItems(), action);
     }
 
-    void ILifecycle.__n12ffcab87ee8cb704e57cd40()
+    void ILifecycle.Release()
     {
         EnumerableExtensions3.ReleaseAll(GetLifecycleItems());
     }
 
-    void ILifecycle.__n59c1b104470c58c201b87c9b()
+    void ILifecycle.Start()
     {
         EnumerableExtensions3.StartAll(GetLifecycleItems());
     }

@@ -1348,17 +1348,17 @@ public sealed class RackHost2 : RoutableObject, IStatefulObject, IStateful<RackH
         }
     }
 
-    void ILifecycle.__n0e099b0d55e841bd63c54cf8(Action fn)
+    void ILifecycle.WhenComplete(Action fn)
     {
         EnumerableExtensions3.WhenAllComplete(_AllPEs, fn);
     }
 
-    void ILifecycle.__n12ffcab87ee8cb704e57cd40()
+    void ILifecycle.Release()
     {
         EnumerableExtensions3.ReleaseAll(_AllPEs);
     }
 
-    void ILifecycle.__n59c1b104470c58c201b87c9b()
+    void ILifecycle.Start()
     {
         EnumerableExtensions3.StartAll(_AllPEs);
     }
