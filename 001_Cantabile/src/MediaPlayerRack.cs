@@ -1602,7 +1602,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
 
     #region View model
 
-    string IViewModel.__na155cd8c11df9e12ada0a125()
+    string IViewModel.GetQualifiedName()
     {
         return ReadName();
     }
@@ -1612,7 +1612,7 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         return StringTable2.Lookup(-1952162434) + ReadName();
     }
 
-    HostTransport IViewModel.__n7d23cc72b56fa06b242692ea()
+    HostTransport IViewModel.GetTransport()
     {
         if (CurrentSource() != null)
             return CurrentSource().GetLink();
@@ -1620,12 +1620,12 @@ public sealed class MediaPlayerRack : RoutableObject, IDescribable, IChildrenSou
         return null;
     }
 
-    void IViewModel.__n0026ab848d95e1f251fa32b2()
+    void IViewModel.OnDeactivated()
     {
         OnChanged();
     }
 
-    void IViewModel.__n58c8b0c115d4e9efe78a8e02()
+    void IViewModel.OnActivated()
     {
         OnChanged();
     }

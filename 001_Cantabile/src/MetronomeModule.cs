@@ -340,21 +340,21 @@ public sealed class MetronomeModule : IStatefulObject, IStateful<MetronomeModule
 		return Localizer.Localize(StringTable2.Get(-1952061379));
 	}
 
-	string IViewModel.__na155cd8c11df9e12ada0a125()
+	string IViewModel.GetQualifiedName()
 	{
 		return StringTable2.Get(-1952130471);
 	}
 
-	HostTransport IViewModel.__n7d23cc72b56fa06b242692ea()
+	HostTransport IViewModel.GetTransport()
 	{
 		return _tempoMap.GetLink();
 	}
 
-	void IViewModel.__n58c8b0c115d4e9efe78a8e02()
+	void IViewModel.OnActivated()
 	{
 	}
 
-	void IViewModel.__n0026ab848d95e1f251fa32b2()
+	void IViewModel.OnDeactivated()
 	{
 	}
 

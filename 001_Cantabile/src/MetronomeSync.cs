@@ -53,12 +53,12 @@ public sealed class MetronomeSync : IViewModel
         controller.RemoveForwardingSlot(_clockForwardingSettings);
     }
 
-    HostTransport IViewModel.__n7d23cc72b56fa06b242692ea()
+    HostTransport IViewModel.GetTransport()
     {
         return _myClockGenerator.GetLink();
     }
 
-    string IViewModel.__na155cd8c11df9e12ada0a125()
+    string IViewModel.GetQualifiedName()
     {
         return Strings.Category_ClockSettings;
     }
@@ -68,11 +68,11 @@ public sealed class MetronomeSync : IViewModel
         return Localizer.Localize(Shared.MetronomeUI.Metronome);
     }
 
-    void IViewModel.__n58c8b0c115d4e9efe78a8e02()
+    void IViewModel.OnActivated()
     {
     }
 
-    void IViewModel.__n0026ab848d95e1f251fa32b2()
+    void IViewModel.OnDeactivated()
     {
     }
 

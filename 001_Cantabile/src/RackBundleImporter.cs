@@ -2361,7 +2361,7 @@ internal sealed class RackBundleImporter
 		{
 			this.song.GetSessionController().SetCurrent(System.Linq.Enumerable.FirstOrDefault<IViewModel>(this.song.EnumerateTracks(), delegate(IViewModel c)
 			{
-				return c.__na155cd8c11df9e12ada0a125() == StringTable2.cca(-1952161671);
+				return c.GetQualifiedName() == StringTable2.cca(-1952161671);
 			} ));
 		}
 		this.LoadBindings(this.document, metronomeNode.GetOrAddChild(StringTable2.cca(-1951933487), true), StringTable2.cca(-1952061420), StringTable2.cca(-1952061420));
@@ -2438,7 +2438,7 @@ internal sealed class RackBundleImporter
 					IViewModel transport;
 					if (!metronomeNode.GetValue<bool>(StringTable2.cca(-1951936148), false) && this.stateTransports.TryGetValue(scene.GetId(), out transport))
 					{
-						transportId = transport.__na155cd8c11df9e12ada0a125();
+						transportId = transport.GetQualifiedName();
 					}
 					MetronomeModule.SavedState metronomeState;
 					metronomeState = new MetronomeModule.SavedState();

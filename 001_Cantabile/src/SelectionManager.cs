@@ -78,7 +78,7 @@ public sealed class SelectionManager
 	public void Register(IViewModel a)
 	{
 		BeginBatch();
-		HostTransport item = a.__n7d23cc72b56fa06b242692ea();
+		HostTransport item = a.GetTransport();
 		// Registering the same view model twice throws, since Dictionary.Add rejects duplicate
 		// keys.
 		entries.Add(a, item);
@@ -114,7 +114,7 @@ public sealed class SelectionManager
 
 	internal void ReplaceEntry(IViewModel a)
 	{
-		HostTransport newItem = a.__n7d23cc72b56fa06b242692ea();
+		HostTransport newItem = a.GetTransport();
 		HostTransport oldItem;
 
 		if (!entries.TryGetValue(a, out oldItem))
@@ -184,8 +184,8 @@ public sealed class SelectionManager
 		}
 		// The tracker selects the transport only if it is still bound to this tracker, so a
 		// transport attached elsewhere is not selected.
-		bool editing = current != null && current.__n7d23cc72b56fa06b242692ea() != null && current.__n7d23cc72b56fa06b242692ea().GetSlaveClock() == tracker;
-		tracker.SetSelectedItem(editing ? current.__n7d23cc72b56fa06b242692ea() : null);
+		bool editing = current != null && current.GetTransport() != null && current.GetTransport().GetSlaveClock() == tracker;
+		tracker.SetSelectedItem(editing ? current.GetTransport() : null);
 
 		// Listeners hear only a real change, and only after the old item's hook and before the new
 		// one's.
@@ -193,7 +193,7 @@ public sealed class SelectionManager
 		{
 			if (previous != null)
 			{
-				previous.__n0026ab848d95e1f251fa32b2();
+				previous.OnDeactivated();
 			}
 			if (changed != null)
 			{
@@ -201,7 +201,7 @@ public sealed class SelectionManager
 			}
 			if (current != null)
 			{
-				current.__n58c8b0c115d4e9efe78a8e02();
+				current.OnActivated();
 			}
 		}
 	}
@@ -231,7 +231,7 @@ public sealed class SelectionManager
 
 		if (current != null)
 		{
-			return current.__na155cd8c11df9e12ada0a125();
+			return current.GetQualifiedName();
 		}
 
 		return null;
@@ -245,7 +245,7 @@ public sealed class SelectionManager
 			return;
 		}
 
-		SetCurrent(Enumerable.FirstOrDefault<IViewModel>(entries.Keys, item => item.__na155cd8c11df9e12ada0a125() == a));
+		SetCurrent(Enumerable.FirstOrDefault<IViewModel>(entries.Keys, item => item.GetQualifiedName() == a));
 	}
 
 	internal void Attach()

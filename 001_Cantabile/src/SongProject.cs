@@ -307,7 +307,7 @@ public sealed class SongProject : RackDocument
     /// </summary>
     public override void RefreshStates()
     {
-        ((IViewModel)this.Metronome).__n7d23cc72b56fa06b242692ea().Rewind();
+        ((IViewModel)this.Metronome).GetTransport().Rewind();
         base.RefreshStates();
     }
 
