@@ -28,10 +28,4 @@ public interface ChannelBase
     void WriteMidiDevices(object context, List<string> devices)
     {
     }
-
-    ChannelGroup __n11ea04a83396dca5cb449482() => GetMidiFilter();
-
-    List<string> __n7114a508f296542e0bdf903e(object context) => ReadMidiDevices(context);
-
-    void __nbb4e5007a53029b001d968fd(object context, List<string> devices) => WriteMidiDevices(context, devices);
 }

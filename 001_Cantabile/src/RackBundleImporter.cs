@@ -717,7 +717,7 @@ internal sealed class RackBundleImporter
 					{
 						return c.IsInput;
 					}					);
-					this.LoadMidiFilterItems(inputPort.__n11ea04a83396dca5cb449482(), filterNode);
+					this.LoadMidiFilterItems(inputPort.GetMidiFilter(), filterNode);
 				}
 				RackHost2 host;
 				host = new RackHost2();

@@ -8,7 +8,7 @@ internal static class PropertyBagExtensions
 {
     public static string GetSingleString(this ChannelBase s, object property)
     {
-        List<string> list = s.__n7114a508f296542e0bdf903e(property);
+        List<string> list = s.ReadMidiDevices(property);
         string result;
         // Null and multi-value lists both yield null, so callers cannot tell absent from
         // ambiguous.
@@ -29,11 +29,11 @@ internal static class PropertyBagExtensions
         // A null value passes null through rather than a one-element list holding null.
         if (value == null)
         {
-            s.__nbb4e5007a53029b001d968fd(property, null);
+            s.WriteMidiDevices(property, null);
         }
         else
         {
-            s.__nbb4e5007a53029b001d968fd(property, new List<string>
+            s.WriteMidiDevices(property, new List<string>
             {
                 value
             });
