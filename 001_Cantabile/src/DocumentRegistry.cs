@@ -95,7 +95,7 @@ public sealed class ItemRegistry
 			{
 				if (loadAction != null)
 				{
-					loadAction.__n38e1d4ea8f13dafaa1d28cae(registryEntry.Item);
+					loadAction.OnDocumentLoaded(registryEntry.Item);
 				}
 				else
 				{
@@ -133,7 +133,7 @@ public sealed class ItemRegistry
 			{
 				if (loadAction != null)
 				{
-					loadAction.__n38e1d4ea8f13dafaa1d28cae(registryEntry.Item);
+					loadAction.OnDocumentLoaded(registryEntry.Item);
 				}
 				else
 				{
@@ -191,7 +191,7 @@ public sealed class ItemRegistry
 			registryEntry.Item.isDirty = true;
 			if (saveAction != null)
 			{
-				saveAction.__nb57c2ea81e9a23a378614ce1(registryEntry.Item);
+				saveAction.OnDocumentUnloading(registryEntry.Item);
 			}
 			else
 			{
@@ -208,7 +208,7 @@ public sealed class ItemRegistry
 			}
 			if (saveAction != null)
 			{
-				saveAction.__n38e1d4ea8f13dafaa1d28cae(registryEntry.Item);
+				saveAction.OnDocumentLoaded(registryEntry.Item);
 			}
 			else
 			{
@@ -255,7 +255,7 @@ public sealed class ItemRegistry
 			this.LogCounts();
 			if (unloadAction != null)
 			{
-				unloadAction.__nb57c2ea81e9a23a378614ce1(registryEntry.Item);
+				unloadAction.OnDocumentUnloading(registryEntry.Item);
 			}
 			else
 			{

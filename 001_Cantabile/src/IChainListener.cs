@@ -4,8 +4,8 @@
 public interface IChainListener
 {
     // A document has been loaded
-    void __n38e1d4ea8f13dafaa1d28cae(RackDocument doc);
+    void OnDocumentLoaded(RackDocument doc);
 
     // A document is being unloaded
-    void __nb57c2ea81e9a23a378614ce1(RackDocument doc);
+    void OnDocumentUnloading(RackDocument doc);
 }

@@ -25,7 +25,7 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 		_progress = host.GetActiveLayout();
 	}
 
-	void IChainListener.__n38e1d4ea8f13dafaa1d28cae(RackDocument doc)
+	void IChainListener.OnDocumentLoaded(RackDocument doc)
 	{
 		_chains.Add(doc);
 		_totalObjectCount += doc.GetObjects().Count;
@@ -36,7 +36,7 @@ sealed class RackTreeLoader : IChainListener, IActivationListener, FrameEventArg
 	/// Only chains that were already activated are deactivated, because activation happens in list
 	/// order.
 	/// </summary>
-	void IChainListener.__nb57c2ea81e9a23a378614ce1(RackDocument doc)
+	void IChainListener.OnDocumentUnloading(RackDocument doc)
 	{
 		if (_chains.IndexOf(doc) < _activatedChainCount)
 			doc.Deactivate();
