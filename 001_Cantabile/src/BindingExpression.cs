@@ -197,13 +197,13 @@ internal sealed class BindingExpression : IChangeListener, IBindingNotifier
         return watcher.GetNotifierValue();
     }
 
-    void IChangeListener.__n21818a748be5da238a0db9d7(IBindingNotifier o)
+    void IChangeListener.OnValueChanged(IBindingNotifier o)
     {
         if (_changed != null)
         {
             // Each listener is called with this expression rather than with the notifier that
             // changed, so listeners see the expression as the source.
-            EnumerableExtensions2.ForEach<IChangeListener>(_changed.GetItems(), x => x.__n21818a748be5da238a0db9d7(this));
+            EnumerableExtensions2.ForEach<IChangeListener>(_changed.GetItems(), x => x.OnValueChanged(this));
         }
     }
 

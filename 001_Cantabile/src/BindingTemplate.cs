@@ -239,7 +239,7 @@ public sealed class BindingTemplate
             _owner = owner;
         }
 
-        void IChangeListener.__n21818a748be5da238a0db9d7(IBindingNotifier source)
+        void IChangeListener.OnValueChanged(IBindingNotifier source)
         {
             _owner.OnChanged(this);
         }

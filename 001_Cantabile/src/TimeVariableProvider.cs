@@ -283,7 +283,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
 
         private void RunCallback(IChangeListener callback)
         {
-            callback.__n21818a748be5da238a0db9d7(this);
+            callback.OnValueChanged(this);
         }
     }
 }
