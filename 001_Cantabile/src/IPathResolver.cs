@@ -4,8 +4,8 @@
 public interface IPathResolver
 {
     // Path to id (-1 when unknown)
-    int __nec3b12e7a3f1fdc3d299e36c(bool isOutput, string path);
+    int PathToId(bool isOutput, string path);
 
     // Id to path (null when it has none)
-    string __n835efde98bad407fc46a9b76(bool isOutput, int id);
+    string IdToPath(bool isOutput, int id);
 }

@@ -4,10 +4,10 @@ using Cantabile.Core;
 internal static class ItemLookupExtensions {
 	public static BindingPoint FindItemByName(this BindingSource source, bool isOutput, string name) {
 		if (source is IPathResolver resolver) {
-			int code = resolver.__nec3b12e7a3f1fdc3d299e36c(isOutput, name);
+			int code = resolver.PathToId(isOutput, name);
 			// Only a code of 0 or more replaces name; otherwise the name as given is searched.
 			if (code >= 0) {
-				name = resolver.__n835efde98bad407fc46a9b76(isOutput, code);
+				name = resolver.IdToPath(isOutput, code);
 			}
 		}
 		foreach (BindingPoint item in source.ListBindingPoints(!isOutput, isOutput)) {
@@ -21,7 +21,7 @@ internal static class ItemLookupExtensions {
 
 	public static string GetNameByCode(this BindingSource source, bool isOutput, int code) {
 		if (source is IPathResolver resolver) {
-			string text = resolver.__n835efde98bad407fc46a9b76(isOutput, code);
+			string text = resolver.IdToPath(isOutput, code);
 			// A null from the resolver falls back to scanning the items by Id.
 			if (text != null) {
 				return text;

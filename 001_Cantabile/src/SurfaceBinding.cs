@@ -243,7 +243,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 	/// Returns -1 when the prefix does not match or no enabled channel fits; the 10-character skip
 	/// must match the prefix length.
 	/// </summary>
-	int IPathResolver.__nec3b12e7a3f1fdc3d299e36c(bool option, string path)
+	int IPathResolver.PathToId(bool option, string path)
 	{
 		if (!path.StartsWith(StringTable2.Get(-1952061508)))
 			return -1;
@@ -255,7 +255,7 @@ internal sealed partial class SurfaceBinding : IBindingSource, IBindingTarget, B
 		return GetItemId(channel);
 	}
 
-	string IPathResolver.__n835efde98bad407fc46a9b76(bool option, int itemId)
+	string IPathResolver.IdToPath(bool option, int itemId)
 	{
 		// Master ids (below 1000) have no path of their own and return null.
 		if (itemId < 1000)
