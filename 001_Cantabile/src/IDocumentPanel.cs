@@ -4,5 +4,5 @@
 /// </summary>
 public interface IDocumentPanel
 {
-    bool __n746bf2608d35882bfeb7aded(string text);
+    bool AcceptTypedText(string text);
 }

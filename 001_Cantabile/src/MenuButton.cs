@@ -248,7 +248,7 @@ class MenuButton : GuiKit.Composited.Button, IDocumentPanel
         }
     }
 
-    public bool __n746bf2608d35882bfeb7aded(string path)
+    public bool AcceptTypedText(string path)
     {
         // Returns false when no predicate is set.
         return FilterPredicate != null && FilterPredicate(path);

@@ -578,7 +578,7 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
     bool Num_Input(string str)
     {
         // Typed tempo text is passed to the slider's own input parsing.
-        return ((IDocumentPanel)m_numTempo).__n746bf2608d35882bfeb7aded(str);
+        return ((IDocumentPanel)m_numTempo).AcceptTypedText(str);
     }
 
     void DecrementTempo()
@@ -664,7 +664,7 @@ sealed class MetronomeToolbar : LinearLayout, IBindingHost, ITitled
             Multiline = false;
         }
 
-        bool IDocumentPanel.__n746bf2608d35882bfeb7aded(string text)
+        bool IDocumentPanel.AcceptTypedText(string text)
         {
             // A button without a validator rejects all input.
             return Validator != null && Validator(text);

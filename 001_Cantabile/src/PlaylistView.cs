@@ -636,7 +636,7 @@ public sealed partial class PlaylistView : LinearLayout, IListProvider, IListPro
 	/// Returns false when no single song is selected. Text that parses to a negative number throws
 	/// FormatException.
 	/// </summary>
-	public bool __n746bf2608d35882bfeb7aded(string programNumber)
+	public bool AcceptTypedText(string programNumber)
 	{
 		var n = GetCommands().GetSingleSelectedIndex();
 		if (n < 0)

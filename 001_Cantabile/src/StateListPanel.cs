@@ -853,7 +853,7 @@ public class StateListPanel : LinearLayout, IListProvider, IListProviderWithMove
         }
     }
 
-    public bool __n746bf2608d35882bfeb7aded(string text)
+    public bool AcceptTypedText(string text)
     {
         int index = GetCurrentSelectedItem();
         if (index < 0)

@@ -972,7 +972,7 @@ internal sealed partial class ValueSlider : GuiKit.Composited.View, IDocumentPan
         return base.OnPreviewPointerEvent(targetView, evt, pointerID, posTranslated);
     }
 
-    bool IDocumentPanel.__n746bf2608d35882bfeb7aded(string val)
+    bool IDocumentPanel.AcceptTypedText(string val)
     {
         double parsed;
         try

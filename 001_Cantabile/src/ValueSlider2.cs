@@ -489,7 +489,7 @@ internal sealed class ValueSlider2 : View, IDocumentPanel
         return base.OnPreviewPointerEvent(sender, pe, pointerId, ptDevice);
     }
 
-    bool IDocumentPanel.__n746bf2608d35882bfeb7aded(string text)
+    bool IDocumentPanel.AcceptTypedText(string text)
     {
         double newRawValue;
         try
