@@ -177,14 +177,14 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             _cd.Notify((int)BindingCommand.Gain);
         }
 
-        float pan = plugin != null ? plugin.__nff1aee3282b4c32d127a57bf() : 0;
+        float pan = plugin != null ? plugin.GetPanPosition() : 0;
         if (_pan != pan)
         {
             _pan = pan;
             _cd.Notify((int)BindingCommand.Pan);
         }
 
-        float balance = plugin != null ? plugin.__n63852d7d008ef8ccd1f2a8cb() : 0;
+        float balance = plugin != null ? plugin.GetFadePosition() : 0;
         if (_balance != balance)
         {
             _balance = balance;
@@ -212,7 +212,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             _cd.Notify((int)BindingCommand.ConstrainRandomization);
         }
 
-        float mix = plugin != null ? plugin.__needb3e2b535bce136645f06b() : 0;
+        float mix = plugin != null ? plugin.GetWetDryBalance() : 0;
         if (_mix != mix)
         {
             _mix = mix;
@@ -609,13 +609,13 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
                 plugin.SetGain(value);
                 return;
             case BindingCommand.Mix:
-                plugin.__n7fcf63a93e03f399f30974d2(value);
+                plugin.SetWetDryBalance(value);
                 return;
             case BindingCommand.Pan:
-                plugin.__na28d512e76b8b6dfedb77796(value);
+                plugin.SetPanPosition(value);
                 return;
             case BindingCommand.Balance:
-                plugin.__nb829e3141258ddbd8fde93b5(value);
+                plugin.SetFadePosition(value);
                 return;
             case BindingCommand.MorphPosition:
                 plugin.SetMorphPosition(value);
@@ -695,11 +695,11 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             case BindingCommand.Gain:
                 return plugin.GetGain();
             case BindingCommand.Mix:
-                return plugin.__needb3e2b535bce136645f06b();
+                return plugin.GetWetDryBalance();
             case BindingCommand.Pan:
-                return plugin.__nff1aee3282b4c32d127a57bf();
+                return plugin.GetPanPosition();
             case BindingCommand.Balance:
-                return plugin.__n63852d7d008ef8ccd1f2a8cb();
+                return plugin.GetFadePosition();
             case BindingCommand.MorphPosition:
                 return plugin.GetMorphPosition();
             case BindingCommand.ConstrainRandomization:

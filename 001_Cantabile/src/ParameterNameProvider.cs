@@ -69,14 +69,14 @@ internal sealed class ParameterNameProvider : SliderBase {
 			plugin.SetGain(value);
 			break;
 		case -8:
-			plugin.__n7fcf63a93e03f399f30974d2(value);
+			plugin.SetWetDryBalance(value);
 			break;
 		case -9:
 			// Maps 0..1 onto -1..1, so 0.25 becomes -0.5 and 0.5 becomes 0.
-			plugin.__na28d512e76b8b6dfedb77796(value * 2f - 1f);
+			plugin.SetPanPosition(value * 2f - 1f);
 			break;
 		case -10:
-			plugin.__nb829e3141258ddbd8fde93b5(value * 2f - 1f);
+			plugin.SetFadePosition(value * 2f - 1f);
 			break;
 		}
 	}

@@ -66,7 +66,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 		this.expressionSlider.SetLabel(null);
 		this.expressionSlider.ID = 10;
 		// The expression value goes straight to the plugin as a float, with no mapping step.
-		this.expressionSlider.ValueChanged = value => this.plugin.__n7fcf63a93e03f399f30974d2((float)value);
+		this.expressionSlider.ValueChanged = value => this.plugin.SetWetDryBalance((float)value);
 		this.expressionSlider.SetUnitText(Localizer.Localize(StringTable2.cca(-1952139371)));
 		this.expressionSlider.ValueToText = FormatPercent;
 		// Typed text is a percentage, so "50" becomes 0.5.
@@ -372,9 +372,9 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 
 		// TrySetValue is used for gain, where the other sliders use SetValue.
 		this.gainSlider.TrySetValue(this.plugin.GetGain());
-		this.expressionSlider.SetValue(this.plugin.__needb3e2b535bce136645f06b());
-		this.balanceSlider.SetValue(this.plugin.__nff1aee3282b4c32d127a57bf());
-		this.panSlider.SetValue(this.plugin.__n63852d7d008ef8ccd1f2a8cb());
+		this.expressionSlider.SetValue(this.plugin.GetWetDryBalance());
+		this.balanceSlider.SetValue(this.plugin.GetPanPosition());
+		this.panSlider.SetValue(this.plugin.GetFadePosition());
 
 		this.notesButton.Text = string.IsNullOrEmpty(this.plugin.GetUserNotes()) ? StringTable2.cca(-1952062836) : this.plugin.GetUserNotes();
 
@@ -716,11 +716,11 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 
 	void OnBalanceChanged(double newValue)
 	{
-		this.plugin.__na28d512e76b8b6dfedb77796((float)newValue);
+		this.plugin.SetPanPosition((float)newValue);
 	}
 	void OnPanChanged(double newValue)
 	{
-		this.plugin.__nb829e3141258ddbd8fde93b5((float)newValue);
+		this.plugin.SetFadePosition((float)newValue);
 	}
 
 	void EditNotes()

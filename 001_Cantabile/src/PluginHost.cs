@@ -1217,12 +1217,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		OnModified(stateManager.GetExternalBehaviourFlag(1), ModifySource.PluginAudioBypass);
 	}
 
-	public float __needb3e2b535bce136645f06b()
+	public float GetWetDryBalance()
 	{
 		return wetDryBalance;
 	}
 
-	public void __n7fcf63a93e03f399f30974d2(float val)
+	public void SetWetDryBalance(float val)
 	{
 		if (wetDryBalance==val)
 			return;
@@ -1233,12 +1233,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		OnModified(stateManager.GetExternalBehaviourFlag(32), ModifySource.PluginWetDry);
 	}
 
-	public float __nff1aee3282b4c32d127a57bf()
+	public float GetPanPosition()
 	{
 		return panPosition;
 	}
 
-	public void __na28d512e76b8b6dfedb77796(float val)
+	public void SetPanPosition(float val)
 	{
 		panPosition=val;
 
@@ -1250,12 +1250,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		OnModified(stateManager.GetExternalBehaviourFlag(64), ModifySource.PluginPan);
 	}
 
-	public float __n63852d7d008ef8ccd1f2a8cb()
+	public float GetFadePosition()
 	{
 		return fadePosition;
 	}
 
-	public void __nb829e3141258ddbd8fde93b5(float val)
+	public void SetFadePosition(float val)
 	{
 		fadePosition=val;
 
@@ -1688,9 +1688,9 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		st.SoloControl = __n137c1e99a2edaaf005e7e4df();
 		st.SelectedProgram2 = SelectedProgram;
 		st.GainLevel = GetGain();
-		st.WetDryBalance = __needb3e2b535bce136645f06b();
-		st.PanPosition = __nff1aee3282b4c32d127a57bf();
-		st.FadePosition = __n63852d7d008ef8ccd1f2a8cb();
+		st.WetDryBalance = GetWetDryBalance();
+		st.PanPosition = GetPanPosition();
+		st.FadePosition = GetFadePosition();
 		st.MorphPosition = GetMorphPosition();
 		// The bank is stored in the blob cache only when mask bit 0x4 is set. Otherwise the state
 		// keeps no bank reference, and DisposeState releases nothing for it.
@@ -1769,12 +1769,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 			SetMorphPosition(state.MorphPosition);
 
 		if (mask.Contains(0x00000020))
-			__n7fcf63a93e03f399f30974d2(state.WetDryBalance);
+			SetWetDryBalance(state.WetDryBalance);
 
 		if (mask.Contains(0x00000040))
 		{
-			__na28d512e76b8b6dfedb77796(state.PanPosition);
-			__nb829e3141258ddbd8fde93b5(state.FadePosition);
+			SetPanPosition(state.PanPosition);
+			SetFadePosition(state.FadePosition);
 		}
 
 		if (mask.Contains(0x00000080))

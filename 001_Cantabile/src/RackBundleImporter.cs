@@ -483,15 +483,15 @@ internal sealed class RackBundleImporter
 				plugin.SetGain(1f);
 				if (info != null && info.InputChannelCount == 0)
 				{
-					plugin.__n7fcf63a93e03f399f30974d2(pluginNode.GetOrAddChild(StringTable2.cca(-1951937322), true).GetValue<float>(StringTable2.cca(-1951937357), 0f));
+					plugin.SetWetDryBalance(pluginNode.GetOrAddChild(StringTable2.cca(-1951937322), true).GetValue<float>(StringTable2.cca(-1951937357), 0f));
 				}
 				else
 				{
-					plugin.__n7fcf63a93e03f399f30974d2(pluginNode.GetOrAddChild(StringTable2.cca(-1951937322), true).GetValue<float>(StringTable2.cca(-1951937370), 0f));
+					plugin.SetWetDryBalance(pluginNode.GetOrAddChild(StringTable2.cca(-1951937322), true).GetValue<float>(StringTable2.cca(-1951937370), 0f));
 					plugin.SetGain(pluginNode.GetOrAddChild(StringTable2.cca(-1951937322), true).GetValue<float>(StringTable2.cca(-1951937357), 0f) + pluginNode.GetOrAddChild(StringTable2.cca(-1951937322), true).GetValue<float>(StringTable2.cca(-1951937198), 0f));
 				}
-				plugin.__na28d512e76b8b6dfedb77796(pluginNode.GetOrAddChild(StringTable2.cca(-1951937322), true).GetValue<float>(StringTable2.cca(-1952131549), 0f) * 2f - 1f);
-				plugin.__nb829e3141258ddbd8fde93b5(0f);
+				plugin.SetPanPosition(pluginNode.GetOrAddChild(StringTable2.cca(-1951937322), true).GetValue<float>(StringTable2.cca(-1952131549), 0f) * 2f - 1f);
+				plugin.SetFadePosition(0f);
 				plugin.SetAudioBypass(pluginNode.GetValue<bool>(StringTable2.cca(-1951937215), false));
 				plugin.SelectedProgram = pluginNode.GetValue<int>(StringTable2.cca(-1951937167), 0);
 				plugin.SetSwitchPresetOnProgramChange(pluginNode.GetValue<bool>(StringTable2.cca(-1951937249), false));
