@@ -156,14 +156,14 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             _cd.Notify((int)BindingCommand.Bypass);
         }
 
-        bool mute = plugin != null ? plugin.__n093b196472beccbe064f86f3() : false;
+        bool mute = plugin != null ? plugin.GetSolo() : false;
         if (_mute == null || _mute != mute)
         {
             _mute = mute;
             _cd.Notify((int)BindingCommand.Mute);
         }
 
-        bool solo = plugin != null ? plugin.__n137c1e99a2edaaf005e7e4df() : false;
+        bool solo = plugin != null ? plugin.GetSoloControl() : false;
         if (_solo == null || _solo != solo)
         {
             _solo = solo;
@@ -562,7 +562,7 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
                 plugin.SetAudioBypass(ParameterBinding.IsAboveHalf(value));
                 return;
             case BindingCommand.Mute:
-                plugin.__nbb852997e54d0c8e3405192a(ParameterBinding.IsAboveHalf(value));
+                plugin.SetSolo(ParameterBinding.IsAboveHalf(value));
                 return;
             case BindingCommand.ExclusiveMute:
                 plugin.GetHost().SetExclusiveEnabled(plugin, ParameterBinding.IsAboveHalf(value));
@@ -679,9 +679,9 @@ internal abstract class ControllerBindingSource : IBindingTarget, BindingSource,
             // Exclusive mute reads back the plain mute state, because both points share that one
             // flag.
             case BindingCommand.ExclusiveMute:
-                return plugin.__n093b196472beccbe064f86f3() ? 1 : 0;
+                return plugin.GetSolo() ? 1 : 0;
             case BindingCommand.Solo:
-                return plugin.__n137c1e99a2edaaf005e7e4df() ? 1 : 0;
+                return plugin.GetSoloControl() ? 1 : 0;
             case BindingCommand.IsRunning:
                 return plugin.GetRunMode() == RunMode.Running ? 1 : 0;
             case BindingCommand.IsStopped:

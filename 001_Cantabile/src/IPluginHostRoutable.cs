@@ -4,15 +4,15 @@
 /// </summary>
 public interface IPluginHostRoutable
 {
-    bool GetSoloEnabled() => this is PluginHost plugin ? plugin.__n093b196472beccbe064f86f3() : this is MediaPlayerRack player && player.Solo;
+    bool GetSoloEnabled() => this is PluginHost plugin ? plugin.GetSolo() : this is MediaPlayerRack player && player.Solo;
 
     void SetSoloEnabled(bool value)
     {
         if (this is PluginHost plugin)
-            plugin.__nbb852997e54d0c8e3405192a(value);
+            plugin.SetSolo(value);
         else if (this is MediaPlayerRack player)
             player.Solo = value;
     }
 
-    bool GetSoloControlEnabled() => this is PluginHost plugin ? plugin.__n137c1e99a2edaaf005e7e4df() : this is MediaPlayerRack player && player.SoloControl;
+    bool GetSoloControlEnabled() => this is PluginHost plugin ? plugin.GetSoloControl() : this is MediaPlayerRack player && player.SoloControl;
 }

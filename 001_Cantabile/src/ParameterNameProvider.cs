@@ -53,7 +53,7 @@ internal sealed class ParameterNameProvider : SliderBase {
 			plugin.SetAudioBypass(value >= 0.5f);
 			break;
 		case -3:
-			plugin.__nbb852997e54d0c8e3405192a(value >= 0.5f);
+			plugin.SetSolo(value >= 0.5f);
 			break;
 		case -4:
 			plugin.GetHost().SetExclusiveEnabled(plugin, value >= 0.5f);

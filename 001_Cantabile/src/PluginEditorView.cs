@@ -634,13 +634,13 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 	[CommandState("edit.SoloControl")]
 	public CommandState GetSoloCommandState()
 	{
-		return this.plugin.__n137c1e99a2edaaf005e7e4df() ? CommandState.Ticked : CommandState.Unticked;
+		return this.plugin.GetSoloControl() ? CommandState.Ticked : CommandState.Unticked;
 	}
 
 	[Command("edit.SoloControl")]
 	public void ToggleSolo()
 	{
-		this.plugin.SetSoloControl(!this.plugin.__n137c1e99a2edaaf005e7e4df());
+		this.plugin.SetSoloControl(!this.plugin.GetSoloControl());
 	}
 
 	/// <summary>
@@ -652,11 +652,11 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 		bool ctrlDown = Keyboard.IsKeyPressed(KeyControl);
 		if (ctrlDown)
 		{
-			this.plugin.__nbb852997e54d0c8e3405192a(!this.plugin.__n093b196472beccbe064f86f3());
+			this.plugin.SetSolo(!this.plugin.GetSolo());
 			return;
 		}
 
-		this.plugin.GetHost().SetExclusiveEnabled(this.plugin, !this.plugin.__n093b196472beccbe064f86f3());
+		this.plugin.GetHost().SetExclusiveEnabled(this.plugin, !this.plugin.GetSolo());
 	}
 
 	void ResetAudioPorts()

@@ -1684,8 +1684,8 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		var st=new PluginState();
 		st.RunMode = GetRunMode();
 		st.AudioBypass = GetAudioBypass();
-		st.Solo = __n093b196472beccbe064f86f3();
-		st.SoloControl = __n137c1e99a2edaaf005e7e4df();
+		st.Solo = GetSolo();
+		st.SoloControl = GetSoloControl();
 		st.SelectedProgram2 = SelectedProgram;
 		st.GainLevel = GetGain();
 		st.WetDryBalance = GetWetDryBalance();
@@ -2177,12 +2177,12 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		}
 	}
 
-	public bool __n093b196472beccbe064f86f3()
+	public bool GetSolo()
 	{
 		return solo;
 	}
 
-	public void __nbb852997e54d0c8e3405192a(bool val)
+	public void SetSolo(bool val)
 	{
 		GetHost().RecordChange(StringTable2.cca(-1952162453));
 		solo=val;
@@ -2190,7 +2190,7 @@ public sealed class PluginHost: RoutableObject, IDescribable, IChildrenSource, I
 		OnModified(stateManager.GetExternalBehaviourFlag(2048), ModifySource.PluginSolo);
 	}
 
-	public bool __n137c1e99a2edaaf005e7e4df()
+	public bool GetSoloControl()
 	{
 		return soloControl;
 	}
