@@ -436,8 +436,6 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
     public void OffStatusChanged(Action handler) => _statusChanged -= handler;
     public void OnDeviceNameChanged(Action handler) => _deviceNameChanged += handler;
     public void OffDeviceNameChanged(Action handler) => _deviceNameChanged -= handler;
-    public void __n8e15a6ef0e8c143fff264b57(Action handler) => OnDeviceNameChanged(handler);
-    public void __nc2d0deafbc32c21dbb874010(Action handler) => OffDeviceNameChanged(handler);
 
     public void AddNameChangedHandler(Action handler) => _nameChanged += handler;
     public void RemoveNameChangedHandler(Action handler) => _nameChanged -= handler;
@@ -445,8 +443,6 @@ public abstract class Connection : IJsonWriting, IBindingSource, BindingSource, 
     // Raised when the route leaves its owner
     public void AddClosedHandler(Action handler) => _closed += handler;
     public void RemoveClosedHandler(Action handler) => _closed -= handler;
-    public void __n45c1cf42e3eb4087b76124d2(Action handler) => AddClosedHandler(handler);
-    public void __n9e740ba2b3b1db152e82a32c(Action handler) => RemoveClosedHandler(handler);
 
     void RaiseNameChanged()
     {

@@ -95,8 +95,8 @@ public sealed partial class MidiRouteDialog : Dialog
         {
             this.route.RemoveChangeListener(new Action(this.OnRouteChanged));
             this.route.RemoveNameChangedHandler(new Action(this.UpdateTitle));
-            this.route.__nc2d0deafbc32c21dbb874010(new Action(this.UpdateTitle));
-            this.route.__n9e740ba2b3b1db152e82a32c(new Action(this.OnRouteRemoved));
+            this.route.OffDeviceNameChanged(new Action(this.UpdateTitle));
+            this.route.RemoveClosedHandler(new Action(this.OnRouteRemoved));
             this.route.SetRouteBinding(null);
         }
         this.route = newRoute;
@@ -108,8 +108,8 @@ public sealed partial class MidiRouteDialog : Dialog
             this.UpdateTitle();
             this.route.AddChangeListener(new Action(this.OnRouteChanged));
             this.route.AddNameChangedHandler(new Action(this.UpdateTitle));
-            this.route.__n8e15a6ef0e8c143fff264b57(new Action(this.UpdateTitle));
-            this.route.__n45c1cf42e3eb4087b76124d2(new Action(this.OnRouteRemoved));
+            this.route.OnDeviceNameChanged(new Action(this.UpdateTitle));
+            this.route.AddClosedHandler(new Action(this.OnRouteRemoved));
             if (this.bindCheck.Checked)
             {
                 this.route.SetRouteBinding(this.bindingEndpoint);
