@@ -288,12 +288,12 @@ internal sealed class MetronomeController : IBindingSource, IBindingTarget, Bind
 
             case MetronomeCommand.NextMarker:
                 if (host.ControllerLink != null)
-                    host.ControllerLink.__n7d74ba0769ba352bb4602973(ParameterBinding.IsAboveHalf(value));
+                    host.ControllerLink.SetFlashingEnabled(ParameterBinding.IsAboveHalf(value));
                 break;
             
             case MetronomeCommand.PreviousMarker:
                 if (host.ControllerLink != null)
-                    host.ControllerLink.__n435899c7e2afc5684a984495(ParameterBinding.IsAboveHalf(value));
+                    host.ControllerLink.SetFlashWhenStopped(ParameterBinding.IsAboveHalf(value));
                 break;
         }
     }
@@ -367,12 +367,12 @@ internal sealed class MetronomeController : IBindingSource, IBindingTarget, Bind
 
             case MetronomeCommand.NextMarker:
                 if (host.ControllerLink != null)
-                    return host.ControllerLink.__n12cb260bbf3ce06ddfd0f06a() ? 1 : 0;
+                    return host.ControllerLink.GetFlashingEnabled() ? 1 : 0;
                 return 0;
 
             case MetronomeCommand.PreviousMarker:
                 if (host.ControllerLink != null)
-                    return host.ControllerLink.__n607c4e7338dab36489a0ac66() ? 1 : 0;
+                    return host.ControllerLink.GetFlashWhenStopped() ? 1 : 0;
                 return 0;
 
             default:
