@@ -34,7 +34,7 @@ public sealed class BusyDialogController : ILoadProgress
 
     public bool ReportProgress(FrameEventArgs e)
     {
-        if (dialog == null && e.__n851d4e2e229b9e2fffaa2d44() > 0)
+        if (dialog == null && e.GetPluginCount() > 0)
         {
             DateTime now = DateTime.UtcNow;
             // The dialog opens only after a load has run longer than one second since MarkStart,

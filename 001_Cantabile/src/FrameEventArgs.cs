@@ -13,7 +13,6 @@ public interface FrameEventArgs
     int GetLoadingPluginCount();
 
     // Progress display terms: plug-in n of count, the plug-in being loaded, plug-ins done
-    int __n851d4e2e229b9e2fffaa2d44() => GetPluginCount();
     int GetIndex() => GetLoadingPluginCount();
     int GetCount() => GetPluginCount();
     PluginHost GetItem() => GetLastPlugin();
