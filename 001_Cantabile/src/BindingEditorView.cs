@@ -457,7 +457,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         else if (sourcePoint.ParameterKind != BindingPointParameterKind.None)
         {
             IIndexProvider sourceOptions = binding.GetSourceEnumOptions();
-            sourceKindButton.Text = sourceOptions.__nc97c4e78c1a926d77e68c23a(binding.GetSourceController());
+            sourceKindButton.Text = sourceOptions.FormatIndexLabel(binding.GetSourceController());
             sourceValueButton.Text = StringTable2.cca(-1952062836);
             sourceKindButton.Visible = true;
             sourceValueButton.Visible = false;
@@ -538,7 +538,7 @@ public sealed class BindingEditorView : NavigableListRow, IProvideCommandTarget,
         else if (targetPoint.ParameterKind != BindingPointParameterKind.None)
         {
             IIndexProvider targetOptions = binding.GetTargetEnumOptions();
-            targetKindButton.Text = targetOptions.__nc97c4e78c1a926d77e68c23a(binding.GetTargetParameter());
+            targetKindButton.Text = targetOptions.FormatIndexLabel(binding.GetTargetParameter());
             targetValueButton.Text = StringTable2.cca(-1952062836);
             targetKindButton.Visible = true;
             targetValueButton.Visible = false;

@@ -7,6 +7,5 @@ public interface IIndexProvider : IndexProviderBase
     string FormatIndexLabel(int index);
     int ParseIndex(string text);
 
-    string __nc97c4e78c1a926d77e68c23a(int index) => FormatIndexLabel(index);
     string GetText(int index) => FormatIndexLabel(index);
 }
