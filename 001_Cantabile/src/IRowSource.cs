@@ -7,5 +7,5 @@ public interface IRowSource
     int GetRowCount();
 
     // The active row, or -1
-    int __n84f20029bbefefd81131b9ae();
+    int GetActiveRow();
 }

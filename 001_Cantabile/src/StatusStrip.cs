@@ -145,7 +145,7 @@ internal sealed class StatusStrip : View, AnimationTimer.IListener
         }
 
         SetDotCount(m_bindingSource.GetRowCount());
-        SetActiveIndex(m_bindingSource.__n84f20029bbefefd81131b9ae());
+        SetActiveIndex(m_bindingSource.GetActiveRow());
     }
 
     public Size GetDotSize()

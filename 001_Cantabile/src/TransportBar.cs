@@ -321,7 +321,7 @@ class TransportBar : View, IRowSource
             return transport.GetTimeSignature().TimeSigNumerator;
     }
 
-    int IRowSource.__n84f20029bbefefd81131b9ae()
+    int IRowSource.GetActiveRow()
     {
         var transport = HostController.GetInstance().GetAudioEngine().GetTransport();
         if (transport == null)
