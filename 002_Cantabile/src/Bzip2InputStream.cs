@@ -281,14 +281,14 @@ sealed class Bzip2InputStream : Stream
             this.storedBlockCrc = this.ReadInt32();
             this.blockRandomised = (this.GetBits(1) == 1);
             this.GetAndMoveToFrontDecode();
-            this.blockCrc.__nb02604281508a7f8a543d608();
+            this.blockCrc.TakeChecksum();
             this.currentState = 1;
         }
     }
 
     private void EndBlock()
     {
-        this.computedBlockCrc = (int)this.blockCrc.__nb02604281508a7f8a543d608();
+        this.computedBlockCrc = (int)this.blockCrc.TakeChecksum();
         if (this.storedBlockCrc != this.computedBlockCrc)
         {
             ThrowCrcError();

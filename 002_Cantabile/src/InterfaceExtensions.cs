@@ -9,7 +9,7 @@ internal static class InterfaceExtensions
 	/// Takes the checksum a checksumming byte writer has gathered and restarts it, so one call
 	/// both reads a block's CRC and prepares for the next block.
 	/// </summary>
-	public static uint __nb02604281508a7f8a543d608(this IByteWriter writer)
+	public static uint TakeChecksum(this IByteWriter writer)
 	{
 		var crc = writer as ModelBitDecoder;
 		if (crc == null)
