@@ -319,7 +319,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
     {
         // The base release runs before the groups are detached and the meters reset. The
         // dictionaries are kept so ClearBindings can dispose their entries afterwards.
-        base.__n47cf4f5a1534fc455a6af906();
+        base.OnDeactivated();
         EnumerableExtensions2.ForEach(port_to_deployment.Values, ds => ds.DetachFromRoute());
         _meters.Reset();
         EnumerableExtensions2.ForEach(mp_to_midi_in.Values, ds => ds.Detach());

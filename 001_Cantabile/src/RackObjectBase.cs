@@ -98,8 +98,7 @@ public abstract class RackObjectBase : RoutableObject
     public virtual void OnActivated() => _active = true;
 
     // Detach the bindings (subclasses call the base first); they are kept until cleared
-    public virtual void ReleaseBindings() => __n47cf4f5a1534fc455a6af906();
-    public void __n47cf4f5a1534fc455a6af906() => OnDeactivated();
+    public virtual void ReleaseBindings() => OnDeactivated();
     public virtual void OnDeactivated() => _active = false;
 
     // Release the detached bindings
