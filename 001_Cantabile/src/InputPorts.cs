@@ -100,7 +100,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         return a;
     }
 
-    public override ChildCollectionHost __nd2dedc0850300936d896a39e(string name)
+    public override ChildCollectionHost GetMidiSource(string name)
     {
         // Rack outputs
         var r = get_routing_target(name);
@@ -153,7 +153,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         return a;
     }
 
-    public override AudioNode __n09cacebb1f2661d8c35fb832(string name)
+    public override AudioNode GetAudioSource(string name)
     {
         // Returns null with no GetHostInfo() even for rack audio ports, unlike the MIDI lookups, which
         // still resolve rack ports in that case.

@@ -117,10 +117,10 @@ public abstract class RackObjectBase : RoutableObject
     public override IEnumerable<string> GetSecondaryPorts(bool includeInactive) => GetAvailableOutputNames(includeInactive);
     public override IEnumerable<string> GetBackupPorts(bool includeInactive) => GetOutputNames(includeInactive);
     public override IEnumerable<string> GetAuxiliaryPorts(bool includeInactive) => GetAvailableBusNames(includeInactive);
-    public override ChildCollectionHost FindInput(string name) => __nd2dedc0850300936d896a39e(name) ?? GetPortSource(name);
+    public override ChildCollectionHost FindInput(string name) => GetMidiSource(name) ?? GetPortSource(name);
     public override ConnectionNode FindChild(string name) => GetInputDisplay(name);
     public override NativeHookHost FindHook(string name) => GetPortTarget(name);
-    public override AudioNode FindAudioNode(string name) => __n09cacebb1f2661d8c35fb832(name);
+    public override AudioNode FindAudioNode(string name) => GetAudioSource(name);
     public override MixerChannelGroup FindDevice(string name) => GetBusSource(name);
     public override string GetInputLabel(string name) => GetChannelName(name);
     public override string GetOutputLabel(string name) => ResolvePortName(name);
@@ -133,9 +133,9 @@ public abstract class RackObjectBase : RoutableObject
     // MIDI and audio sources
     public virtual IEnumerable<string> GetInputNames(bool excludeLockedTargets) => Enumerable.Empty<string>();
     public virtual IEnumerable<string> GetOutputNames(bool excludeLockedTargets) => Enumerable.Empty<string>();
-    public virtual ChildCollectionHost __nd2dedc0850300936d896a39e(string name) => null;
+    public virtual ChildCollectionHost GetMidiSource(string name) => null;
     public virtual ConnectionNode GetInputDisplay(string name) => null;
-    public virtual AudioNode __n09cacebb1f2661d8c35fb832(string name) => null;
+    public virtual AudioNode GetAudioSource(string name) => null;
     public virtual string GetChannelName(string name) => null;
     public virtual string GetOutputName(string name) => null;
     public virtual string FormatLabel(string name) => name;
