@@ -28,7 +28,7 @@ public sealed class AssignmentBlock : ConfigurationBase
         return m_assignments;
     }
 
-    public IEnumerable<AssignmentRecord> __n7114a508f296542e0bdf903e(object context)
+    public IEnumerable<AssignmentRecord> GetAssignments(object context)
     {
         return m_assignments;
     }
@@ -37,13 +37,13 @@ public sealed class AssignmentBlock : ConfigurationBase
     /// Replaces the whole list. Cast throws on the first record that is not a ChannelMixSettings,
     /// and by then the list has already been cleared.
     /// </summary>
-    public void __nbb4e5007a53029b001d968fd(object context, IEnumerable<AssignmentRecord> records)
+    public void SetAssignments(object context, IEnumerable<AssignmentRecord> records)
     {
         m_assignments.Clear();
         m_assignments.AddRange(records.Cast<ChannelMixSettings>());
     }
 
-    public AssignmentRecord __n3614f2327692f289c71beb2d()
+    public AssignmentRecord CreateAssignment()
     {
         return new ChannelMixSettings();
     }

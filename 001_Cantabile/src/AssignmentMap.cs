@@ -35,19 +35,19 @@ public sealed class AssignmentMap : ConfigurationBase, IJsonWriting
 			_Assignments.Remove(key);
 	}
 
-	public IEnumerable<AssignmentRecord> __n7114a508f296542e0bdf903e(object tag)
+	public IEnumerable<AssignmentRecord> GetAssignments(object tag)
 	{
 		return GetAssignments((string)tag);
 	}
 
-	public void __nbb4e5007a53029b001d968fd(object tag, IEnumerable<AssignmentRecord> values)
+	public void SetAssignments(object tag, IEnumerable<AssignmentRecord> values)
 	{
 		var values2 = GetAssignments((string)tag);
 		values2.Clear();
 		values2.AddRange(values.Cast<ChannelSettings>());
 	}
 
-	public AssignmentRecord __n3614f2327692f289c71beb2d()
+	public AssignmentRecord CreateAssignment()
 	{
 		return new ChannelSettings();
 	}

@@ -11,19 +11,16 @@ public interface ConfigurationBase
     string Name { get; set; }
 
     // The assignments for a context
-    IEnumerable<AssignmentRecord> __n7114a508f296542e0bdf903e(object context) => Enumerable.Empty<AssignmentRecord>();
+    IEnumerable<AssignmentRecord> GetAssignments(object context) => Enumerable.Empty<AssignmentRecord>();
 
     // Replaces the assignments for a context
-    void __nbb4e5007a53029b001d968fd(object context, IEnumerable<AssignmentRecord> records)
+    void SetAssignments(object context, IEnumerable<AssignmentRecord> records)
     {
     }
 
     // A new, unattached assignment of the kind this item keeps
-    AssignmentRecord __n3614f2327692f289c71beb2d() => throw new NotSupportedException();
+    AssignmentRecord CreateAssignment() => throw new NotSupportedException();
 
-    IEnumerable<AssignmentRecord> GetAssignments(object context) => __n7114a508f296542e0bdf903e(context);
-    void SetAssignments(object context, IEnumerable<AssignmentRecord> records) => __nbb4e5007a53029b001d968fd(context, records);
-    void ApplyRoutes(object context, IEnumerable<AssignmentRecord> records) => __nbb4e5007a53029b001d968fd(context, records);
-    AssignmentRecord CreateAssignment() => __n3614f2327692f289c71beb2d();
-    AssignmentRecord CreateRoute() => __n3614f2327692f289c71beb2d();
+    void ApplyRoutes(object context, IEnumerable<AssignmentRecord> records) => SetAssignments(context, records);
+    AssignmentRecord CreateRoute() => CreateAssignment();
 }

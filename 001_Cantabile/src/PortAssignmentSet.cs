@@ -62,7 +62,7 @@ public sealed class PortAssignmentSet : ConfigurationBase
         }
     }
 
-    public IEnumerable<AssignmentRecord> __n7114a508f296542e0bdf903e(object eventClosure)
+    public IEnumerable<AssignmentRecord> GetAssignments(object eventClosure)
     {
         yield break;
     }
