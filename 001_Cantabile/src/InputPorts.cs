@@ -25,7 +25,7 @@ public sealed class InputPorts : RackObjectBase, IStatefulObject, IStateful<Inpu
         _stateManager = new ObjectStateStore<InputPortsState>(this, 2, 15);
     }
 
-    protected override void __ne1689c54fbee58da09faecec()
+    protected override void OnSlotColorChanged()
     {
         ModifyObject(_stateManager.GetExternalBehaviourFlag(8), ModifySource.SlotColor);
     }

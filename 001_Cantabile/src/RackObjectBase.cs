@@ -62,8 +62,8 @@ public abstract class RackObjectBase : RoutableObject
     // Mark the rack modified by a change of a setting
     protected void ModifyObject(bool modified, ModifySource source) => OnModified(modified, source);
 
-    protected sealed override void OnColorChanged() => __ne1689c54fbee58da09faecec();
-    protected virtual void __ne1689c54fbee58da09faecec() => OnConstruct();
+    protected sealed override void OnColorChanged() => OnSlotColorChanged();
+    protected virtual void OnSlotColorChanged() => OnConstruct();
     protected virtual void OnConstruct()
     {
     }
