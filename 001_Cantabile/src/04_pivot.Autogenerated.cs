@@ -8,7 +8,7 @@ internal abstract class PlaybackBinding
 {
     public abstract DeviceControl GetIndicator();
     public abstract SongSettings GetModel();
-    public abstract void Attach(PluginChain p0);
+    public abstract void Attach(PluginChain chain);
     public abstract void Detach();
     public abstract void Refresh();
     protected PlaybackBinding()
