@@ -521,7 +521,7 @@ public sealed class LearnBindingDialog : Dialog
         OnLearnedEvent(learned);
 
         // Remove any old events
-        LearnedEvents.Items.RemoveAll((obi) => ((obi == null) || ((learned.Timestamp - obi.Timestamp) > 2000)));
+        LearnedEvents.Items.RemoveAll((entry) => ((entry == null) || ((learned.Timestamp - entry.Timestamp) > 2000)));
     }
 
     void OnPortEvent(IChainHolder Source, MidiControllerEventInfo Message)
@@ -569,7 +569,7 @@ public sealed class LearnBindingDialog : Dialog
         OnLearnedEvent(learned);
 
         // Remove any old events
-        LearnedEvents.Items.RemoveAll((obi) => ((obi == null) || ((learned.Timestamp - obi.Timestamp) > 2000)));
+        LearnedEvents.Items.RemoveAll((entry) => ((entry == null) || ((learned.Timestamp - entry.Timestamp) > 2000)));
     }
 
     void OnDoubleClick()
