@@ -134,7 +134,7 @@ public sealed class PluginLibrary
 
     /// <summary>
     /// Hidden state is keyed by file name. Every cache drawn from the visible plug-ins is reset
-    /// here.
+    /// here, through ResetAll.
     /// </summary>
     public void SetHidden(AudioDeviceInfo info, bool flag)
     {
@@ -152,14 +152,7 @@ public sealed class PluginLibrary
             _hiddenPluginsByFileName.RemoveAll(x => x == fileName);
         }
 
-        _hiddenPluginsCache = null;
-        _visiblePluginsCache = null;
-        _pluginsById = null;
-        _effectsCache = null;
-        _instrumentsCache = null;
-        _otherPluginsCache = null;
-        _favouritesCache = null;
-        _recentItemsCache = null;
+        ResetAll(_allPlugins);
     }
 
     public bool IsHidden(AudioDeviceInfo info)
@@ -230,8 +223,8 @@ public sealed class PluginLibrary
     // Lookup a specific plugin
     public AudioDeviceInfo FindPlugin(string subType, string filePath)
     {
-        // The id lookup is built from visible plug-ins only and is reset by ResetAll and
-        // SetHidden.
+        // The id lookup is built from visible plug-ins only and is reset by ResetAll, which
+        // SetHidden calls.
         if (_pluginsById == null)
         {
             // Ids match case-insensitively, so ids differing only in case share one list.
