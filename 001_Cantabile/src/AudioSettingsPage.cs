@@ -315,14 +315,14 @@ class AudioSettingsPage : OptionsPage
 
         // The driver spec is assigned even when session creation failed, so a driver that failed
         // to open is still recorded.
-        s.AudioDriverSpec = selectedDriver;
+        s.AudioDriverSpec = GetSelectedDriver();
 
         // Buffer size and sample rate are pushed only when a session exists. With no session the
         // combos are empty and disabled, and their SelectedItem would not be a value the driver
         // offered.
         if (session != null)
         {
-            s.SetDriverSettings(selectedDriver, new AudioConfig()
+            s.SetDriverSettings(GetSelectedDriver(), new AudioConfig()
             {
                 BufferSize = BufferSizeCombo.SelectedItem,
                 SampleRate = SampleRateCombo.SelectedItem,
@@ -360,7 +360,7 @@ class AudioSettingsPage : OptionsPage
             }
             else
             {
-                var d = HostController.GetInstance().GetAudioEngine().FindMultiDriverConfig(selectedDriver) as AudioDriverSetup;
+                var d = HostController.GetInstance().GetAudioEngine().FindMultiDriverConfig(GetSelectedDriver()) as AudioDriverSetup;
                 if (d != null)
                 {
                     var dlg = new DeviceSettingsDialog(d);
