@@ -138,19 +138,23 @@ public class AppEngineTests
 	});
 
 	[Fact]
-	public void DriverChangeStopsTheEngineOnlyWhenTheLastSuspensionEnds() => Running((host, engine) =>
+	public void DriverChangeRestartsTheEngineOnlyWhenTheLastSuspensionEnds() => Running((host, engine) =>
 	{
 		// The callback that the session hands the driver; the stand-in's driver never calls it.
-		var changed = (Action)typeof(AudioSession).GetField("nativeCallback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(engine.GetAudioCore().GetHostPlugin());
+		var session = engine.GetAudioCore().GetHostPlugin();
+		var changed = (Action)typeof(AudioSession).GetField("nativeCallback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(session);
 		host.SetSuspended(true);
 		host.SetSuspended(true);
 		changed();
 		changed();
 		host.SetSuspended(false);
 		Assert.True(engine.IsRunning());
-		// The held-back restart runs once, when nothing holds a suspension: the engine stops and the user is told.
+		Assert.Same(session, engine.GetAudioCore().GetHostPlugin());
+		// The held-back restart runs once, when nothing holds a suspension: the engine stops, starts on a new
+		// session and the user is told.
 		host.SetSuspended(false);
-		Assert.False(engine.IsRunning());
+		Assert.True(engine.IsRunning());
+		Assert.NotSame(session, engine.GetAudioCore().GetHostPlugin());
 	}, errorsReported: 1);
 
 	[Fact]

@@ -959,9 +959,13 @@ public sealed class HostController
             // inside Deactivate cannot reach zero and start a second restart.
             m_suspendCount++;
             DebugLog.Info(StringTable2.Get(-1952065509));
+            // As in RestartAudio, an engine stopped meanwhile is left stopped.
+            bool wasRunning = m_audioEngine.IsRunning();
             Deactivate();
             m_suspendCount--;
             m_restartPending = false;
+            if (wasRunning)
+                StartAudio();
             ErrorReported(StringTable2.Get(-1952065327));
         }
     }
