@@ -611,4 +611,18 @@ public class AppBindingTests
 			}
 		});
 	}
+
+	[Fact]
+	public void ControllerBarBindingsItemTakesTheCreateBindingCommandState()
+	{
+		Ui.Run(() =>
+		{
+			var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
+			var menu = (Menu)typeof(CustomButtonsPanel).GetMethod("BuildContextMenu", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(workspace.GetMeterPanel(), new object[] { null });
+			var item = menu.Items.OfType<PluginsMenuItem>().Single();
+			menu.Dispose();
+			// As the menu asks the shell for its item's state: without the bindings edition the workspace hides it.
+			Assert.Equal(CommandState.Hidden, AppStart.Shell().GetCommandTarget().GetCommandState(item.CommandId));
+		});
+	}
 }

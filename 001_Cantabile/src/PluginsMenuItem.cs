@@ -13,7 +13,7 @@ internal sealed class PluginsMenuItem : MenuItem
     private Menu _parentMenu;
 
     public PluginsMenuItem()
-        : base(Resources.Strings.Menus_Song_CreateSong, "CreateSongState")
+        : base(Localizer.Localize("menuID_CreateParametricBinding"), "insert.createBinding")
     {
     }
 
