@@ -318,28 +318,26 @@ internal sealed class RackExporter
             }
 
             // A route with no target name or with the default target kind has nothing to resolve,
-            // so target checks stop here. The saved states below are still checked.
-            if (string.IsNullOrEmpty(connection.GetTargetName()) || connection.GetTargetKind() == default(RoutableObjectKind))
-                return;
-
-            // Check the target
-            RoutableObject target = connection.GetOwner().GetHost().FindObject(connection.GetTargetKind(), connection.GetTargetName());
-            if (target == null)
+            // so target checks are skipped. The saved states below are still checked.
+            if (!string.IsNullOrEmpty(connection.GetTargetName()) && connection.GetTargetKind() != default(RoutableObjectKind))
             {
-                Report(StringTable2.cca(-1951929126), new object[] { connection.GetTargetKind().ToString(), connection.GetTargetName() });
-                return;
-            }
-
-            if (connection is AudioRouteObject)
-            {
-                if (target.GetAuxiliaryLabel(connection.GetTargetPort()) == null)
+                // Check the target
+                RoutableObject target = connection.GetOwner().GetHost().FindObject(connection.GetTargetKind(), connection.GetTargetName());
+                if (target == null)
                 {
-                    Report(StringTable2.cca(-1951927456), new object[] { connection.GetTargetPort(), target.ReadName() });
+                    Report(StringTable2.cca(-1951929126), new object[] { connection.GetTargetKind().ToString(), connection.GetTargetName() });
                 }
-            }
-            else if (target.GetOutputLabel(connection.GetTargetPort()) == null)
-            {
-                Report(StringTable2.cca(-1951929114), new object[] { connection.GetTargetPort(), target.ReadName() });
+                else if (connection is AudioRouteObject)
+                {
+                    if (target.GetAuxiliaryLabel(connection.GetTargetPort()) == null)
+                    {
+                        Report(StringTable2.cca(-1951927456), new object[] { connection.GetTargetPort(), target.ReadName() });
+                    }
+                }
+                else if (target.GetOutputLabel(connection.GetTargetPort()) == null)
+                {
+                    Report(StringTable2.cca(-1951929114), new object[] { connection.GetTargetPort(), target.ReadName() });
+                }
             }
         }
 
