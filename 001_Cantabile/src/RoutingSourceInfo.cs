@@ -9,9 +9,9 @@ public sealed class RoutingSourceInfo
 {
 	public RoutingSourceInfo(Connection route)
 	{
-		// route.GetSource() is dereferenced here, before the null check below it.
-		SourceName = route.GetSource().ReadName();
-		SourceKind = route.GetSource().GetKind();
+		// A route with no source keeps a null name and the None kind.
+		SourceName = route.GetSource()?.ReadName();
+		SourceKind = route.GetSourceKind();
 		Route = route;
 
 		if (route.GetSource() != null)
