@@ -454,4 +454,19 @@ public class AppAudioTests
 		Assert.Contains("Application Info:", text, StringComparison.Ordinal);
 		Assert.EndsWith("audio test line\r\n", text, StringComparison.Ordinal);
 	}
+
+	[Fact]
+	public void ClockGeneratorGridFollowsTheSongsTimeSignature()
+	{
+		_ = AppStart.Host;
+		Ui.Run(() =>
+		{
+			// As a song builds its clock sync in the editions that have it.
+			var song = new SongProject();
+			var sync = new MetronomeSync(song);
+			song.Metronome.TimeSignature = new TimeSignature2(3, 8);
+			var clock = (ClockSyncDevice)AppRoutingTests.Field(sync, "_myClockGenerator");
+			Assert.Equal((3, 8), (clock.GetGridColumns(), clock.GetGridRows()));
+		});
+	}
 }

@@ -10,7 +10,7 @@ public sealed class MetronomeSync : IViewModel
     public MetronomeSync(SongProject host)
     {
         _clock = host;
-        _clock.Metronome.TempoChanged += OnHostMetronomeTempoChanged;
+        _clock.Metronome.TimeSignatureChanged += OnHostMetronomeTimeSignatureChanged;
 
         _myClockGenerator.SetLinkedDevice(_clockForwardingSettings);
         // Re-evaluates the forwarding target whenever the active transport changes.
@@ -76,7 +76,7 @@ public sealed class MetronomeSync : IViewModel
     {
     }
 
-    private void OnHostMetronomeTempoChanged()
+    private void OnHostMetronomeTimeSignatureChanged()
     {
         // Keeps the generator's grid in step with the time signature, as beats per bar and beat
         // unit.
