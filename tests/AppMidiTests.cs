@@ -550,4 +550,27 @@ public class AppMidiTests
 			host.CloseCurrentSong();
 		}
 	});
+
+	[Fact]
+	public void FilterDialogMarksNoFilterOnTheChainWhilePreviewIsOff()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var route = new MidiRoute();
+			var sostenuto = new SostenutoFilter();
+			route.GetMidiFilter().GetItems().Add(sostenuto);
+			var dlg = new MidiFilterDialog(route.GetMidiFilter());
+			try
+			{
+				// The dialog opens on the first filter, with preview off.
+				Assert.Same(sostenuto, Field(dlg, "_selectedFilter"));
+				Assert.Null(route.GetMidiFilter().GetSelected());
+			}
+			finally
+			{
+				dlg.Close();
+			}
+		});
+	}
 }

@@ -505,7 +505,9 @@ public sealed class MidiFilterDialog : Dialog
 				return;
 
 			_selectedFilter = newSel;
-			_filterContext.SetSelected(newSel);
+			// The filter is marked on the chain only while previewing, as StartPreview does.
+			if (_isPreview)
+				_filterContext.SetSelected(newSel);
 
 			grpOptions.Text = MidiFilterItem.GetDisplayName(newSel.GetItemType()).Replace(" Filter", string.Empty);	// Group header text
 
