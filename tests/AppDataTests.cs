@@ -120,4 +120,10 @@ public class AppDataTests
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	static void AddGarbage(WeakReferenceList<object> list) => list.Add(new object());
 
+	[Fact]
+	public void MusicalPositionTextKeepsAFractionalBeat()
+	{
+		// One-based text, zero-based position: bar 2, beat 1.5.
+		Assert.Equal<object>(new MusicalPosition(1, 0.5), MusicalPosition.ParseJson("2:1.5"));
+	}
 }

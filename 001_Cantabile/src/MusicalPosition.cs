@@ -88,14 +88,14 @@ public struct MusicalPosition
         return string.Format(StringTable2.cca(-1952128371), Measure + 1, Beat + 1);
     }
 
-    public static TimeSignature2 ParseJson(string literal)
+    public static MusicalPosition ParseJson(string literal)
     {
         try
         {
             var parts = literal.Split(':');
             // The text values are one-based and stored zero-based. Any split, index or number
             // failure is caught below.
-            return new TimeSignature2(int.Parse(parts[0]) - 1, int.Parse(parts[1]) - 1);
+            return new MusicalPosition(int.Parse(parts[0]) - 1, double.Parse(parts[1]) - 1);
         }
         catch
         {
