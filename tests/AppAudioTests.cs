@@ -469,4 +469,13 @@ public class AppAudioTests
 			Assert.Equal((3, 8), (clock.GetGridColumns(), clock.GetGridRows()));
 		});
 	}
+
+	[Fact]
+	public void DisposedChainGivesUpItsNativeHandleSoTheFinalizerCannotFreeItAgain()
+	{
+		var _ = AppStart.Host;
+		var chain = new PluginChain(new SamplingProfiler.NamedTarget("chain", 0));
+		chain.Dispose();
+		Assert.Equal(IntPtr.Zero, chain.GetHandle());
+	}
 }

@@ -49,6 +49,8 @@ public class NativeObject : IDisposable
 		{
 			ReleaseNative();
 			CoreInterop.Interop_dispose(_handle);
+			_handle = IntPtr.Zero;
+			GC.SuppressFinalize(this);
 		}
 	}
 
