@@ -657,4 +657,12 @@ public class AppDocumentTests : IDisposable
 			Assert.Equal("<p>0{ songs}</p>", page.ToString());
 		});
 	}
+
+	[Fact]
+	public void TemplateTestsTheTruthOfAQueriedList() => Ui.Run(() =>
+	{
+		// The set list's Songs is a query; an empty one is false.
+		var shim = new Cantabile.ReportingShims.SetListShim(new SetListModel());
+		Assert.Equal("True", new ContextStack(TokenParser.ParseText("t", "{!Songs}"), shim).RenderToString());
+	});
 }

@@ -153,7 +153,6 @@ static class ObjectUtils
 		if (enumerable != null)
 		{
 			var enumerator = enumerable.GetEnumerator();
-			enumerator.Reset();
 			return enumerator.MoveNext();
 		}
 
