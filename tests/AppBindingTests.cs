@@ -625,4 +625,50 @@ public class AppBindingTests
 			Assert.Equal(CommandState.Hidden, AppStart.Shell().GetCommandTarget().GetCommandState(item.CommandId));
 		});
 	}
+
+	// Stands for a binding from the surface's text source whose target refreshes a shown variable, as the set
+	// list's next-song target refreshes the set list status.
+	sealed class RefreshingTarget : ITriggerable
+	{
+		public Action Refresh;
+		public void Trigger() { }
+		public void Trigger(float value) { }
+		public void Trigger(object value) => Refresh?.Invoke();
+	}
+
+	[Fact]
+	public void ShownTextFollowsAChangeWhoseTextBindingRefreshesAnotherVariable()
+	{
+		Ui.Run(() =>
+		{
+			AppStart.Shell();
+			var variables = AppStart.Host.GetAudioEngine().GetVariables();
+			string song = "A";
+			variables.SetVariable("W3Song", () => song);
+			variables.SetVariable("W3Status", () => song + " next");
+			var surface = (IKeystrokeBinding)new SurfaceBindings(AppStart.Host);
+			var target = new RefreshingTarget();
+			// The text source's point 5 watches an expression; its change reaches the binding first.
+			surface.AddListener(5, "[W3Song]", target);
+			target.Refresh = () => variables.Notify("W3Status");
+			var status = new ExpressionDialog("[W3Status]");
+			var dialog = new ExpressionDialog("[W3Song]");
+			try
+			{
+				status.Show();
+				dialog.Show();
+				song = "B";
+				variables.Notify("W3Song");
+				Assert.Equal("B", ((GuiKit.Forms.TextField)Field(dialog, "resultField")).Text);
+			}
+			finally
+			{
+				dialog.Close();
+				status.Close();
+				surface.RemoveListener(target);
+				variables.RemoveVariable("W3Song");
+				variables.RemoveVariable("W3Status");
+			}
+		});
+	}
 }

@@ -212,7 +212,8 @@ public sealed class BindingTemplate
 
     void BatchedChanged()
     {
-        foreach (var set in _changedSets)
+        // A copy, because an action may change another variable and so queue another list.
+        foreach (var set in _changedSets.ToList())
         {
             foreach (var action in set.changeActions)
             {
