@@ -551,6 +551,42 @@ public class AppMidiTests
 		}
 	});
 
+	// The row's MIDI filter button runs the MIDI filters command, as the plug-in row's filter button and the menu's
+	// MIDI filters item do; the shell hands it to the window content, here a recorder.
+	[Fact]
+	public void RouteRowFilterButtonRunsTheMidiFiltersCommand() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		var workspace = shell.Content;
+		var recorder = new CommandRecorder();
+		try
+		{
+			var route = new MidiRoute { Enabled = true };
+			host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().AddItem(route);
+			var row = new MidiRouteView();
+			row.SetRoute(route);
+			shell.Content = recorder;
+			((GuiKit.Composited.Button)Field(row, "btnMidiFilter")).Click();
+			Assert.Equal(new[] { StringTable2.Get(-1952079907) }, recorder.Commands);
+		}
+		finally
+		{
+			shell.Content = workspace;
+			host.CloseCurrentSong();
+		}
+	});
+
+	sealed class CommandRecorder : GuiKit.Composited.View, GuiKit.IProvideCommandTarget, GuiKit.ICommandTarget
+	{
+		public readonly List<string> Commands = new List<string>();
+		public GuiKit.ICommandTarget GetCommandTarget(string command) => this;
+		public GuiKit.CommandState GetCommandState(string command) => GuiKit.CommandState.Enabled;
+		public string GetCommandText(string command) => null;
+		public bool ExecuteCommand(string command, object param) { Commands.Add(command); return true; }
+	}
+
 	[Fact]
 	public void FilterDialogMarksNoFilterOnTheChainWhilePreviewIsOff()
 	{

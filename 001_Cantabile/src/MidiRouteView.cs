@@ -114,7 +114,7 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
                         btnMidiFilter = new ImageToggleButton(Localizer.Localize(StringTable2.Get(-1952088861)), StringTable2.Get(-1952139442), StringTable2.Get(-1952139423))
                         {
                             ID = 8,
-                            Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand("Rename", null),
+                            Click = () => AppHost.Shell.GetCommandDispatcher().ExecuteCommand(StringTable2.Get(-1952079907), null),
                             TakesFocus = true,
                             TakesFocusOnClick = true,
                             TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.Get(-1952088861)), Localizer.Localize(StringTable2.Get(-1952186187))),
