@@ -578,6 +578,34 @@ public class AppMidiTests
 		}
 	});
 
+	// The Delete item of a route row's menu sends the track list's delete command.
+	[Fact]
+	public void RouteRowMenuDeleteItemSendsTheListsDeleteCommand() => Ui.Run(() =>
+	{
+		var shell = AppStart.Shell();
+		var host = AppStart.Host;
+		host.NewSong();
+		var workspace = shell.Content;
+		var recorder = new CommandRecorder();
+		try
+		{
+			var route = new MidiRoute { Enabled = true };
+			host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().AddItem(route);
+			var row = new MidiRouteView();
+			row.SetRoute(route);
+			shell.Content = recorder;
+			GuiKit.Menu.CommandWindow = shell;
+			var title = (string)typeof(AppHost).Assembly.GetType("Localizer").GetMethod("Localize").Invoke(null, new object[] { "menuID_Delete" });
+			((GuiKit.Menu)Call(row, "OnTogglePopup")).Items.OfType<GuiKit.MenuItem>().Single(m => m.Title == title).PerformClick();
+			Assert.Equal(new[] { "edit.delete" }, recorder.Commands);
+		}
+		finally
+		{
+			shell.Content = workspace;
+			host.CloseCurrentSong();
+		}
+	});
+
 	sealed class CommandRecorder : GuiKit.Composited.View, GuiKit.IProvideCommandTarget, GuiKit.ICommandTarget
 	{
 		public readonly List<string> Commands = new List<string>();

@@ -528,13 +528,13 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
                     new MenuItem(Localizer.Localize("menuID_ClearKeyRange"), "ClearKeyRange"){ Hidden =  !AppInfo.HasEdition(FeatureFlag.Bindings_AdvancedMidi)},
                     new MenuSeparator(){ Hidden =  !AppInfo.HasEdition(FeatureFlag.Bindings_AdvancedMidi) },
 
-                    new MenuItem(Localizer.Localize("menuID_Cut"), "Cut"),
-                    new MenuItem(Localizer.Localize("menuID_CopyToClipboard"), "Copy"),
-                    new MenuItem(Localizer.Localize("menuID_Paste"), "Paste"),
+                    new MenuItem(Localizer.Localize("menuID_Cut"), "edit.cut"),
+                    new MenuItem(Localizer.Localize("menuID_CopyToClipboard"), "edit.copy"),
+                    new MenuItem(Localizer.Localize("menuID_Paste"), "edit.paste"),
                     new MenuItem(Localizer.Localize("menuUserNotes_Title"), "UserNotes"),
                     new MenuSeparator(),
-                    new MenuItem(Localizer.Localize("menuID_Delete"), "Delete"),
-                    new MenuItem(Localizer.Localize("menuID_CreateParametricBinding"), "CreateBinding"),
+                    new MenuItem(Localizer.Localize("menuID_Delete"), "edit.delete"),
+                    new MenuItem(Localizer.Localize("menuID_CreateParametricBinding"), "insert.createBinding"),
                 };
                 _midiMenu = menu;
             }
@@ -548,13 +548,13 @@ public sealed class MidiRouteView : NavigableListRow, IBindingHost, IProvideComm
                 menu = new Menu((string)null);
                 menu.InitItems = new MenuBase[]
                 {
-                    new MenuItem(Localizer.Localize("menuID_Cut"), "Cut"),
-                    new MenuItem(Localizer.Localize("menuID_CopyToClipboard"), "Copy"),
-                    new MenuItem(Localizer.Localize("menuID_Paste"), "Paste"),
+                    new MenuItem(Localizer.Localize("menuID_Cut"), "edit.cut"),
+                    new MenuItem(Localizer.Localize("menuID_CopyToClipboard"), "edit.copy"),
+                    new MenuItem(Localizer.Localize("menuID_Paste"), "edit.paste"),
                     new MenuItem(Localizer.Localize("menuUserNotes_Title"), "UserNotes"),
                     new MenuSeparator(),
-                    new MenuItem(Localizer.Localize("menuID_Delete"), "Delete"),
-                    new MenuItem(Localizer.Localize("menuID_CreateParametricBinding"), "CreateBinding"),
+                    new MenuItem(Localizer.Localize("menuID_Delete"), "edit.delete"),
+                    new MenuItem(Localizer.Localize("menuID_CreateParametricBinding"), "insert.createBinding"),
                 };
                 _regularMenu = menu;
             }
