@@ -265,4 +265,34 @@ public class AppPluginTests : IDisposable
 		}
 		Assert.Same(beta, lib.FindPlugin("beta", null));
 	});
+
+	// The plug-in's row in the song's rack area.
+	static PluginEditorView RackRow(PluginHost plugin)
+	{
+		var workspace = (WorkspaceLayout)typeof(AppHost).GetMethod("GetWorkspace", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AppStart.Shell(), null);
+		return (PluginEditorView)workspace.GetSidebarPanel().GetMainPane().RoutingPanel.GetItemView(AppStart.Host.GetCurrentSong().GetObjects().IndexOf(plugin));
+	}
+
+	// With program numbers shown from 0 (the base program number option), typing 3 on the row's
+	// program button selects the program shown as 3.
+	[Fact]
+	public void TypedProgramNumberFollowsTheBaseProgramNumber() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		AppStart.Host.NewSong();
+		var plugin = InsertThroughSelector("Beta");
+		var button = RackRow(plugin).AllSubViews(false).OfType<MenuButton>().Single(b => b.ID == 7);
+		int offset = ProgramNumberConverter.ProgramNumberOffset;
+		try
+		{
+			ProgramNumberConverter.ProgramNumberOffset = 0;
+			Assert.True(button.AcceptTypedText("3"));
+		}
+		finally
+		{
+			ProgramNumberConverter.ProgramNumberOffset = offset;
+		}
+		Assert.Equal(3, plugin.GetPluginInstance().GetOffset());
+	});
 }

@@ -426,7 +426,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 
 	/// <summary>
 	/// The typed number is parsed within the range from the offset up to the program count plus the
-	/// offset. The result is then reduced by one before it is applied as the program index.
+	/// offset. The result is then reduced by the offset before it is applied as the program index.
 	/// </summary>
 	bool OnProgramTextEntered(string text)
 	{
@@ -434,7 +434,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 		if (this.plugin.GetPluginInstance() == null)
 			return false;
 
-		int newProgram = IntRangeParser.ParseIntInRange(text, ProgramNumberConverter.ProgramNumberOffset, this.plugin.GetPluginInstance().GetLatency()+ProgramNumberConverter.ProgramNumberOffset)-1;
+		int newProgram = IntRangeParser.ParseIntInRange(text, ProgramNumberConverter.ProgramNumberOffset, this.plugin.GetPluginInstance().GetLatency()+ProgramNumberConverter.ProgramNumberOffset)-ProgramNumberConverter.ProgramNumberOffset;
 		this.plugin.GetPluginInstance().SeekTo(newProgram);
 		return true;
 	}
