@@ -295,4 +295,38 @@ public class AppPluginTests : IDisposable
 		}
 		Assert.Equal(3, plugin.GetPluginInstance().GetOffset());
 	});
+
+	// Clearing the search box goes back to the category chosen before the search, with that category's plug-ins.
+	[Fact]
+	public void ClearingTheSearchShowsTheCategoryChosenBefore() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		var lib = AppStart.Host.GetCommandRouter();
+		var group = lib.DefaultGroup;
+		var beta = lib.FindPlugin("beta", null);
+		var dlg = new PluginSelectorDialog(lib);
+		try
+		{
+			lib.SetFavourite(beta, true);
+			lib.DefaultGroup = Cantabile.PluginGroup.Favourites;
+			dlg.Show();
+			var grid = (ListView<AudioDeviceInfo>)typeof(PluginSelectorDialog).GetField("_pluginGrid", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
+			var search = (TextField)typeof(PluginSelectorDialog).GetField("_searchText", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dlg);
+			Assert.Equal(new[] { beta }, grid.Items);
+			// Typed and then deleted, as the edit box reports each change.
+			search.Text = "gam";
+			search.OnChanged();
+			Assert.Equal(new[] { "Gamma" }, grid.Items.Select(p => p.Name));
+			search.Text = "";
+			search.OnChanged();
+			Assert.Equal(new[] { beta }, grid.Items);
+		}
+		finally
+		{
+			dlg.Close();
+			lib.SetFavourite(beta, false);
+			lib.DefaultGroup = group;
+		}
+	});
 }

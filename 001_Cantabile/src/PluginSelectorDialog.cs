@@ -239,9 +239,13 @@ public sealed class PluginSelectorDialog : Dialog
         if (_searchText.Text.Length == 0)
         {
             // Index 0 is the search-results category. Only a real category remembered before the
-            // search began is restored.
+            // search began is restored, and reloaded as a click on it would.
             if (_lastCategorySelectedIndex > 0)
+            {
                 _categoryList.SelectedIndex = _lastCategorySelectedIndex;
+                _categoryList.OnSelectionChanged();
+                return;
+            }
 
             _pluginGrid.Items.Clear();
             _pluginGrid.Items.AddRange(_provider.GetAllPlugins());
