@@ -329,4 +329,31 @@ public class AppPluginTests : IDisposable
 			lib.DefaultGroup = group;
 		}
 	});
+	[System.Runtime.InteropServices.DllImport("user32.dll")]
+	static extern bool SetKeyboardState(byte[] state);
+
+	// Ctrl+click on the rack row's pan slider puts the pan back to its default: centre.
+	[Fact]
+	public void CtrlClickOnTheRowsPanSliderCentresThePan() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		ScanFromOptionsPage(dir);
+		AppStart.Host.NewSong();
+		var plugin = InsertThroughSelector("Beta");
+		var pan = RackRow(plugin).AllSubViews(false).OfType<ValueSlider2>().Single(s => s.ID == 12);
+		plugin.SetFadePosition(-0.5f);
+		var keys = new byte[256];
+		try
+		{
+			keys[KeyCodes.control] = 0x80;
+			SetKeyboardState(keys);
+			typeof(ValueSlider2).GetMethod("OnPointerEvent", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pan, new object[] { PointerEvent.Down, 0, new Vector() });
+		}
+		finally
+		{
+			keys[KeyCodes.control] = 0;
+			SetKeyboardState(keys);
+		}
+		Assert.Equal(0f, plugin.GetFadePosition());
+	});
 }

@@ -117,7 +117,7 @@ public sealed class PluginEditorView : NavigableListRow, IProvideCommandTarget, 
 		};
 		this.panSlider.FromInternal = value => (value + 1) / 2;
 		this.panSlider.SetValue(0);
-		this.panSlider.SetDefaultValue(1);
+		this.panSlider.SetDefaultValue(0);
 		this.panSlider.ValueChanged = this.OnPanChanged;
 		this.panSlider.TooltipInfo = new TooltipInfo(Localizer.Localize(StringTable2.cca(-1952131448)), Localizer.Localize(StringTable2.cca(-1952131395)));
 		this.panSlider.Tag = new IndexSelection(new int[] { 14 });

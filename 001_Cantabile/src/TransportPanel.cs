@@ -205,7 +205,7 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 		this.fadeSlider.ToInternal = TransportPanel.ValueConverters.BalanceToCurveFunc ?? (TransportPanel.ValueConverters.BalanceToCurveFunc = new System.Func<System.Double, System.Double>(TransportPanel.ValueConverters.Instance.ToBalanceCurve));
 		this.fadeSlider.FromInternal = TransportPanel.ValueConverters.BalanceFromCurveFunc ?? (TransportPanel.ValueConverters.BalanceFromCurveFunc = new System.Func<System.Double, System.Double>(TransportPanel.ValueConverters.Instance.FromBalanceCurve));
 		this.fadeSlider.SetValue(0);
-		this.fadeSlider.SetDefaultValue(1);
+		this.fadeSlider.SetDefaultValue(0);
 		this.fadeSlider.ValueChanged = new System.Action<System.Double>(this.OnFadeChanged);
 		this.fadeSlider.TooltipInfo = new GuiKit.TooltipInfo(Localizer.Localize(StringTable2.cca(-1952131448)), Localizer.Localize(StringTable2.cca(-1952131395)));
 		this.fadeSlider.Tag = new IndexSelection(new System.Int32[] {11});
