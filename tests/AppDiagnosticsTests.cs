@@ -152,4 +152,31 @@ public class AppDiagnosticsTests
 			Assert.NotEqual(double.NaN.ToString(), ((IBindingNotifier)figure).GetNotifierValue());
 		}
 	});
+
+	// The tempo dialog refuses a tempo outside 30 to 300: OK shows an error and leaves the dialog open, and the tempo given stays.
+	[Fact]
+	public void TempoDialogRefusesATempoOutOfRange() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var dlg = new IntegerInputDialog2();
+		dlg.SetValue(120);
+		var shown = new System.Collections.Generic.List<string>();
+		bool open = false;
+		PostedCallback.Invoke(() =>
+		{
+			((GuiKit.Forms.View)dlg.Content).AllSubViews().OfType<GuiKit.Forms.IntegerField>().Single().Text = "500";
+			dlg.OnOK();
+			open = dlg.Visible;
+			if (open)
+				dlg.Close();
+		});
+		var timer = AppStartTests.ConfirmMessageBoxes(shown.Add);
+		bool ok;
+		try { ok = dlg.DoModal(); }
+		finally { timer.Dispose(); }
+		Assert.False(ok);
+		Assert.True(open);
+		Assert.Single(shown);
+		Assert.Equal(120, dlg.GetValue());
+	});
 }

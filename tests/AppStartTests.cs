@@ -318,7 +318,7 @@ public class AppStartTests
 	/// <summary>
 	/// A started timer that confirms each native message box once it is up, handing on its text.
 	/// </summary>
-	static GuiKit.Timer ConfirmMessageBoxes(Action<string> shown)
+	internal static GuiKit.Timer ConfirmMessageBoxes(Action<string> shown)
 	{
 		var timer = new GuiKit.Timer(0.2, t =>
 		{

@@ -50,6 +50,13 @@ public sealed class IntegerInputDialog2 : Dialog
 
     public override void OnOK()
     {
+        // An entry outside the range keeps the dialog open with an error.
+        if (!_region.IsValid)
+        {
+            MessageBox.Error(string.Format(Localizer.Localize(StringTable2.Get(-1951932455)), _region.MinValue, _region.MaxValue));
+            return;
+        }
+
         // Only OK copies the field into the result, so Cancel keeps the value given to SetValue.
         _resultRegion = _region.Value;
         base.OnOK();
