@@ -366,4 +366,14 @@ public class AppMediaTests
 		file.SetLoopCount(3);
 		Assert.True(song.IsModifiedFlag());
 	});
+
+	// The first media player's file, as a display shows it before any song is open.
+	[Fact]
+	public void FirstMediaFileVariableIsEmptyWithNoSongLoaded() => Ui.Run(() =>
+	{
+		var host = AppStart.Host;
+		host.CloseCurrentSong();
+		Assert.True(((DynamicBinderBase)host.GetAudioEngine().GetVariables()).TryGetChildValue(StringTable2.Get(-1952066301), out var file));
+		Assert.Null(((IBindingNotifier)file).GetNotifierValue());
+	});
 }

@@ -503,9 +503,8 @@ public sealed class HostController
 
     private string GetFirstMediaFile()
     {
-        // GetCurrentSong is not checked for null here; the callers reach this through variables
-        // that may be evaluated while no song is loaded.
-        MediaPlayerRack player = GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().FirstOrDefault();
+        // The callers reach this through variables that may be evaluated while no song is loaded.
+        MediaPlayerRack player = GetCurrentSong() == null ? null : GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().FirstOrDefault();
         if (player == null)
             return null;
         if (player.CurrentFile() == null)
