@@ -376,4 +376,14 @@ public class AppMediaTests
 		Assert.True(((DynamicBinderBase)host.GetAudioEngine().GetVariables()).TryGetChildValue(StringTable2.Get(-1952066301), out var file));
 		Assert.Null(((IBindingNotifier)file).GetNotifierValue());
 	});
+
+	// The session's media file, as a display shows it once the song is closed.
+	[Fact]
+	public void SessionMediaFileVariableIsEmptyWithNoSongLoaded() => Ui.Run(() =>
+	{
+		var host = AppStart.Host;
+		host.CloseCurrentSong();
+		Assert.True(((DynamicBinderBase)host.GetAudioEngine().GetVariables()).TryGetChildValue(StringTable2.Get(-1952066138), out var file));
+		Assert.Null(((IBindingNotifier)file).GetNotifierValue());
+	});
 }

@@ -524,7 +524,7 @@ public sealed class HostController
 
     private string GetSessionMediaFile()
     {
-        MediaPlayerRack player = GetCurrentSong().GetSessionController().GetCurrent() as MediaPlayerRack;
+        MediaPlayerRack player = GetCurrentSong() == null ? null : GetCurrentSong().GetSessionController().GetCurrent() as MediaPlayerRack;
         if (player == null)
             return null;
         if (player.CurrentFile() == null)
