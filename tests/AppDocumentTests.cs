@@ -665,4 +665,11 @@ public class AppDocumentTests : IDisposable
 		var shim = new Cantabile.ReportingShims.SetListShim(new SetListModel());
 		Assert.Equal("True", new ContextStack(TokenParser.ParseText("t", "{!Songs}"), shim).RenderToString());
 	});
+
+	[Fact]
+	public void TemplateTestsTheTruthOfADate()
+	{
+		// A date has no boolean form; like any object it is true.
+		Assert.Equal("False", new ContextStack(TokenParser.ParseText("t", "{!When}"), new { When = new DateTime(2024, 5, 1) }).RenderToString());
+	}
 }

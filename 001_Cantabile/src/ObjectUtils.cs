@@ -160,7 +160,15 @@ static class ObjectUtils
 		if (type.IsClass || type.IsInterface)
 			return true;
 
-		return Convert.ToBoolean(value);
+		// A struct with no boolean form (a date, a character, a GUID) is true, as an object is.
+		try
+		{
+			return Convert.ToBoolean(value);
+		}
+		catch (InvalidCastException)
+		{
+			return true;
+		}
 	}
 
 	internal static string ToStringOrEmpty(object value)
