@@ -131,4 +131,14 @@ public class AppExpressionTests
 		// length() takes any object and counts null as 1.
 		Assert.Equal("1", template.Resolve("[length(null)]", null));
 	}
+
+	// Weeks start on Sunday and the first, partial week of the month is week 1.
+	static int WeekOfMonth(DateTime now) => (now.Day - 1 + (int)new DateTime(now.Year, now.Month, 1).DayOfWeek) / 7 + 1;
+
+	[Fact]
+	public void WeekOfMonthVariableCountsWeeksWithinTheMonth()
+	{
+		var template = new BindingTemplate(new ExpressionHost());
+		Assert.Equal(WeekOfMonth(DateTime.Now).ToString(), template.Resolve("[NowWeekOfMonth]", null));
+	}
 }
