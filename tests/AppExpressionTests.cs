@@ -141,4 +141,12 @@ public class AppExpressionTests
 		var template = new BindingTemplate(new ExpressionHost());
 		Assert.Equal(WeekOfMonth(DateTime.Now).ToString(), template.Resolve("[NowWeekOfMonth]", null));
 	}
+
+	[Fact]
+	public void WeekOfMonthPaddedVariableIsPaddedAndTheNumberVariableIsNot()
+	{
+		var template = new BindingTemplate(new ExpressionHost());
+		int week = WeekOfMonth(DateTime.Now);
+		Assert.Equal($"{week:00} {week}", template.Resolve("[NowWeekOfMonthPadded] [NowWeekOfMonthNumber]", null));
+	}
 }

@@ -178,8 +178,8 @@ public sealed class TimeVariableProvider : DynamicBinderBase
         this.SetVariable("NowYearShort", () => (this.m_Now.Year % 100).ToString("00"));
         this.SetVariable("NowYear", () => this.m_Now.Year.ToString("0000"));
         this.SetVariable("NowWeekOfMonth", () => this.GetWeekOfMonth().ToString());
-        this.SetVariable("NowWeekOfMonthNumber", () => this.GetWeekOfMonth().ToString("00"));
-        this.SetVariable("NowWeekOfMonthPadded", () => this.GetWeekOfMonthNumber().ToString());
+        this.SetVariable("NowWeekOfMonthNumber", () => this.GetWeekOfMonthNumber().ToString());
+        this.SetVariable("NowWeekOfMonthPadded", () => this.GetWeekOfMonth().ToString("00"));
         this.SetVariable("NowWeekOfMonthNumberPadded", () => this.GetWeekOfMonthNumber().ToString("00"));
         this.SetVariable("NowHour12", () => this.GetHourNumber12().ToString("D"));
         this.SetVariable("NowHour12Padded", () => this.GetHourNumber12().ToString("00"));
