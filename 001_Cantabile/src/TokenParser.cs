@@ -68,11 +68,10 @@ internal sealed class TokenParser
 
                         _cp.ExpectCloseBrace();
                         node.trueBranch = ParseStatements();
-                        // Unlike the if statement, the else of a foreach needs its own closing
-                        // brace before its body.
+                        // As in the if statement, the lexer takes the whole {else} tag, brace
+                        // included, so its body follows at once.
                         if (_cp.TryAccept(TokenKind.Else))
                         {
-							_cp.ExpectCloseBrace();
 							node.falseBranch = ParseStatements();
                         }
 						_cp.ExpectAndAdvance(TokenKind.closeForEach);
