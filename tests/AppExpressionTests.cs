@@ -135,18 +135,12 @@ public class AppExpressionTests
 	// Weeks start on Sunday and the first, partial week of the month is week 1.
 	static int WeekOfMonth(DateTime now) => (now.Day - 1 + (int)new DateTime(now.Year, now.Month, 1).DayOfWeek) / 7 + 1;
 
+	// The week within the month, plain and padded, as every other X/XPadded pair of variables gives it.
 	[Fact]
-	public void WeekOfMonthVariableCountsWeeksWithinTheMonth()
-	{
-		var template = new BindingTemplate(new ExpressionHost());
-		Assert.Equal(WeekOfMonth(DateTime.Now).ToString(), template.Resolve("[NowWeekOfMonth]", null));
-	}
-
-	[Fact]
-	public void WeekOfMonthPaddedVariableIsPaddedAndTheNumberVariableIsNot()
+	public void WeekOfMonthVariablesCountWeeksWithinTheMonthAndOnlyThePaddedOneIsPadded()
 	{
 		var template = new BindingTemplate(new ExpressionHost());
 		int week = WeekOfMonth(DateTime.Now);
-		Assert.Equal($"{week:00} {week}", template.Resolve("[NowWeekOfMonthPadded] [NowWeekOfMonthNumber]", null));
+		Assert.Equal($"{week} {week:00} {week}", template.Resolve("[NowWeekOfMonth] [NowWeekOfMonthPadded] [NowWeekOfMonthNumber]", null));
 	}
 }

@@ -367,23 +367,17 @@ public class AppMediaTests
 		Assert.True(song.IsModifiedFlag());
 	});
 
-	// The first media player's file, as a display shows it before any song is open.
+	// The first media player's file and the session's media file, as a display shows them before any song is open
+	// or once the song is closed.
 	[Fact]
-	public void FirstMediaFileVariableIsEmptyWithNoSongLoaded() => Ui.Run(() =>
+	public void MediaFileVariablesAreEmptyWithNoSongLoaded() => Ui.Run(() =>
 	{
 		var host = AppStart.Host;
 		host.CloseCurrentSong();
-		Assert.True(((DynamicBinderBase)host.GetAudioEngine().GetVariables()).TryGetChildValue(StringTable2.Get(-1952066301), out var file));
-		Assert.Null(((IBindingNotifier)file).GetNotifierValue());
-	});
-
-	// The session's media file, as a display shows it once the song is closed.
-	[Fact]
-	public void SessionMediaFileVariableIsEmptyWithNoSongLoaded() => Ui.Run(() =>
-	{
-		var host = AppStart.Host;
-		host.CloseCurrentSong();
-		Assert.True(((DynamicBinderBase)host.GetAudioEngine().GetVariables()).TryGetChildValue(StringTable2.Get(-1952066138), out var file));
-		Assert.Null(((IBindingNotifier)file).GetNotifierValue());
+		foreach (var id in new[] { -1952066301, -1952066138 })
+		{
+			Assert.True(((DynamicBinderBase)host.GetAudioEngine().GetVariables()).TryGetChildValue(StringTable2.Get(id), out var file));
+			Assert.Null(((IBindingNotifier)file).GetNotifierValue());
+		}
 	});
 }

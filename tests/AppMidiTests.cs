@@ -552,9 +552,10 @@ public class AppMidiTests
 	});
 
 	// The row's MIDI filter button runs the MIDI filters command, as the plug-in row's filter button and the menu's
-	// MIDI filters item do; the shell hands it to the window content, here a recorder.
+	// MIDI filters item do, and its menu's Delete item the track list's delete command; the shell hands them to the
+	// window content, here a recorder.
 	[Fact]
-	public void RouteRowFilterButtonRunsTheMidiFiltersCommand() => Ui.Run(() =>
+	public void RouteRowFilterButtonAndMenuRunTheCommandsTheirHandlersTake() => Ui.Run(() =>
 	{
 		var shell = AppStart.Shell();
 		var host = AppStart.Host;
@@ -569,35 +570,10 @@ public class AppMidiTests
 			row.SetRoute(route);
 			shell.Content = recorder;
 			((GuiKit.Composited.Button)Field(row, "btnMidiFilter")).Click();
-			Assert.Equal(new[] { StringTable2.Get(-1952079907) }, recorder.Commands);
-		}
-		finally
-		{
-			shell.Content = workspace;
-			host.CloseCurrentSong();
-		}
-	});
-
-	// The Delete item of a route row's menu sends the track list's delete command.
-	[Fact]
-	public void RouteRowMenuDeleteItemSendsTheListsDeleteCommand() => Ui.Run(() =>
-	{
-		var shell = AppStart.Shell();
-		var host = AppStart.Host;
-		host.NewSong();
-		var workspace = shell.Content;
-		var recorder = new CommandRecorder();
-		try
-		{
-			var route = new MidiRoute { Enabled = true };
-			host.GetCurrentSong().GetFirstEntryPoint().GetRoutes().AddItem(route);
-			var row = new MidiRouteView();
-			row.SetRoute(route);
-			shell.Content = recorder;
 			GuiKit.Menu.CommandWindow = shell;
 			var title = (string)typeof(AppHost).Assembly.GetType("Localizer").GetMethod("Localize").Invoke(null, new object[] { "menuID_Delete" });
 			((GuiKit.Menu)Call(row, "OnTogglePopup")).Items.OfType<GuiKit.MenuItem>().Single(m => m.Title == title).PerformClick();
-			Assert.Equal(new[] { "edit.delete" }, recorder.Commands);
+			Assert.Equal(new[] { StringTable2.Get(-1952079907), "edit.delete" }, recorder.Commands);
 		}
 		finally
 		{
