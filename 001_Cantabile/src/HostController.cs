@@ -504,7 +504,7 @@ public sealed class HostController
     private string GetFirstMediaFile()
     {
         // The callers reach this through variables that may be evaluated while no song is loaded.
-        MediaPlayerRack player = GetCurrentSong() == null ? null : GetCurrentSong().GetObjects().OfType<MediaPlayerRack>().FirstOrDefault();
+        MediaPlayerRack player = GetCurrentSong()?.GetObjects().OfType<MediaPlayerRack>().FirstOrDefault();
         if (player == null)
             return null;
         if (player.CurrentFile() == null)
@@ -524,7 +524,7 @@ public sealed class HostController
 
     private string GetSessionMediaFile()
     {
-        MediaPlayerRack player = GetCurrentSong() == null ? null : GetCurrentSong().GetSessionController().GetCurrent() as MediaPlayerRack;
+        MediaPlayerRack player = GetCurrentSong()?.GetSessionController().GetCurrent() as MediaPlayerRack;
         if (player == null)
             return null;
         if (player.CurrentFile() == null)

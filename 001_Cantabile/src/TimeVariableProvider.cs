@@ -142,7 +142,7 @@ public sealed class TimeVariableProvider : DynamicBinderBase
     }
 
     private int GetWeekOfMonth() => 
-        this.GetWeek_Iso8601(this.m_Now) - this.GetWeek_Iso8601(new DateTime(this.m_Now.Year, this.m_Now.Month, 1)) + 1;
+        this.GetWeekOfMonthNumber();
 
     /// <summary>
     /// Same counting as GetWeek_Iso8601, but starting from the first of the current month, so the
