@@ -571,7 +571,7 @@ public class AppMidiTests
 			shell.Content = recorder;
 			((GuiKit.Composited.Button)Field(row, "btnMidiFilter")).Click();
 			GuiKit.Menu.CommandWindow = shell;
-			var title = (string)typeof(AppHost).Assembly.GetType("Localizer").GetMethod("Localize").Invoke(null, new object[] { "menuID_Delete" });
+			var title = AppStartTests.Localize("menuID_Delete");
 			((GuiKit.Menu)Call(row, "OnTogglePopup")).Items.OfType<GuiKit.MenuItem>().Single(m => m.Title == title).PerformClick();
 			Assert.Equal(new[] { StringTable2.Get(-1952079907), "edit.delete" }, recorder.Commands);
 		}

@@ -457,7 +457,7 @@ public class AppStartTests
 	});
 
 	// The program's Localizer (002 holds one of the same name).
-	static string Localize(string text) =>
+	internal static string Localize(string text) =>
 		(string)typeof(AppHost).Assembly.GetType("Localizer").GetMethod("Localize").Invoke(null, new object[] { text });
 
 	[System.Runtime.InteropServices.DllImport("user32.dll")]
