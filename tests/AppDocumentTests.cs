@@ -207,6 +207,13 @@ public class AppDocumentTests : IDisposable
 			Assert.Single(errors);
 			Assert.NotNull(host.GetCurrentSong());
 			Assert.Null(host.GetCurrentSong().GetFilePath());
+
+			// A song that reads but has no input or output block is refused as well, and not kept loaded.
+			string empty = Path.Combine(dir, "NoPorts.cantabileSong");
+			File.WriteAllText(empty, "{ \"objects\": [] }");
+			Assert.False(host.OpenSong(empty, null));
+			Assert.Equal(2, errors.Count);
+			Assert.Null(host.GetDocumentStore().GetItem<SongProject>(empty));
 		});
 	}
 

@@ -1709,10 +1709,13 @@ public sealed class HostController
 
                         loader.LoadChains();
 
-                        // A song with no entry point or no output is rejected; this goes through
-                        // the same failure path as a load error.
+                        // A song with no entry point or no output is released and rejected; this
+                        // goes through the same failure path as a load error.
                         if (song.GetFirstEntryPoint() == null || song.GetFirstOutput() == null)
+                        {
+                            m_registry.ReleaseItem(song, null);
                             throw new InvalidOperationException(StringTable2.Get(-1952063599));
+                        }
 
                         SwitchSong(song, false);
                     }
