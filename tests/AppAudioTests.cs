@@ -237,6 +237,35 @@ public class AppAudioTests
 		}
 	}
 
+	// Records the samples the capture posts, without running the handler.
+	sealed class PostedSamples : System.Threading.SynchronizationContext
+	{
+		public readonly List<SamplingProfiler.SampleRecord> Samples = new List<SamplingProfiler.SampleRecord>();
+		public override void Post(System.Threading.SendOrPostCallback d, object state) => Samples.Add((SamplingProfiler.SampleRecord)state);
+	}
+
+	[Fact]
+	public unsafe void ProfilerSampleIsNotChangedAfterItIsPosted()
+	{
+		var profiler = new SamplingProfiler(AppStart.Host.GetAudioEngine().GetAudioCore());
+		var posted = new PostedSamples();
+		const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+		typeof(SamplingProfiler).GetField("_synchronizationContext", Private).SetValue(profiler, posted);
+		// A scope begun in the first sample ends after the next cycle has opened a second sample 2 s later.
+		var events = new[]
+		{
+			new RawEvent { Kind = EventKind.Context, Value = (IntPtr)1 },
+			new RawEvent { Kind = EventKind.CycleStart, Ticks = 0, Value = (IntPtr)0 },
+			new RawEvent { Kind = EventKind.BeginScope, Ticks = 10, Value = (IntPtr)2 },
+			new RawEvent { Kind = EventKind.CycleStart, Ticks = 100, Value = (IntPtr)2000 },
+			new RawEvent { Kind = EventKind.EndScope, Ticks = 150, Value = (IntPtr)2 },
+		};
+		fixed (RawEvent* p = events)
+			typeof(SamplingProfiler).GetMethod("ProcessEvents", Private).Invoke(profiler, new object[] { System.Reflection.Pointer.Box(p, typeof(RawEvent*)), events.Length });
+		var scope = Assert.Single(Assert.Single(posted.Samples).Children);
+		Assert.Equal(0u, scope.Count);
+	}
+
 	[Fact]
 	public void PortLayoutsAndDriverSettingsRoundTripThroughSettings()
 	{

@@ -382,7 +382,7 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
 
                         _cycleStartTicks = p->Ticks;
                         // Trackers that survive across samples are pointed at the new sample,
-                        // while their open frames stay on their own stacks.
+                        // and at a boundary they drop the frames still open in the old one.
                         foreach (var tracker in _trackers.Values)
                             tracker.SetSample(_currentSample);
                     }
@@ -503,6 +503,13 @@ public sealed class SamplingProfiler : IItemSource, IDisposable
 
         public void SetSample(SampleRecord sample)
         {
+            // Frames still open at a sample boundary hold nodes of the record just posted to the
+            // UI thread, so they are dropped rather than finished in it.
+            if (_sample != null && _sample != sample)
+            {
+                _current = null;
+                _stack.Clear();
+            }
             _sample = sample;
         }
 
