@@ -301,6 +301,21 @@ public class AppMediaTests
 	});
 
 	[Fact]
+	public void TypedFileNumberSelectsThatFileAndOnePastTheLastIsRefused() => Ui.Run(() =>
+	{
+		AppStart.Shell();
+		var player = new MediaPlayerRack();
+		player.AddFiles(new[] { MediaFile("a"), MediaFile("b") });
+		var strip = new TransportPanel();
+		strip.Bind(player);
+		var button = (MenuButton)Field(strip, "fileButton");
+		Assert.True(button.AcceptTypedText("2"));
+		Assert.Equal(1, player.GetSelectedIndex());
+		Assert.Throws<FormatException>(() => button.AcceptTypedText("3"));
+		Assert.Equal(1, player.GetSelectedIndex());
+	});
+
+	[Fact]
 	public void TransportRangeOfABindingIsWrittenAsItsListenerReadsIt() => Ui.Run(() =>
 	{
 		AppStart.Shell();

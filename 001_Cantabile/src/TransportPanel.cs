@@ -531,9 +531,9 @@ public sealed class TransportPanel : NavigableListRow, GuiKit.IProvideCommandTar
 			return false;
 		}
 		
-		// The typed number is one-based. Subtracting 1 makes an entry of 0 give -1, the same value
-		// as the first popup row.
-		int i = IntRangeParser.ParseIntInRange(a, ((int?)(0)), ((int?)(this.player.GetFiles().Count + 1))) - 1;
+		// The typed number is one-based, up to the file count. Subtracting 1 makes an entry of 0
+		// give -1, the same value as the first popup row.
+		int i = IntRangeParser.ParseIntInRange(a, ((int?)(0)), ((int?)(this.player.GetFiles().Count))) - 1;
 		this.player.SelectFile(i);
 		return true;
 	}
