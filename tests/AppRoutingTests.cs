@@ -280,6 +280,14 @@ public class AppRoutingTests
 	});
 
 	[Fact]
+	public void OutputsOfASongThatIsNotActiveFindNoPortSource() => Ui.Run(() =>
+	{
+		// A song read but never made current has no engine ports, so the outputs' lookup finds nothing.
+		var song = new SongProject();
+		Assert.Null(song.GetFirstOutput().FindInput("Main Keyboard"));
+	});
+
+	[Fact]
 	public void InputGainFaderSetsThePortsGainAndIsSavedWithTheSong() => OnNewSong("fader.cantabileSong", (host, file) =>
 	{
 		var song = host.GetCurrentSong();

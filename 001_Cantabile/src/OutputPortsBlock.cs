@@ -153,7 +153,7 @@ public sealed class OutputPortsBlock : RackObjectBase, IStatefulObject, IStatefu
     {
         // Named output channels are checked before the rack's own MIDI ports, so a channel wins
         // when both share a name.
-        var channel = FindByName(GetPortNamesRack().MidiOutputPorts, portName);
+        var channel = FindByName(GetPortNamesRack()?.MidiOutputPorts, portName);
         if (channel != null)
         {
             return ((MidiInputChannel)channel).GetMapper();
