@@ -100,9 +100,9 @@ public sealed class TimeVariableProvider : DynamicBinderBase
             this.Notify("NowTime");
             this.Notify("NowDay");
             this.Notify("NowDayPadded");
-            // The week variables are notified only on a day change that also crosses a week start
-            // from GetWeek_Iso8601.
-            if (this.GetWeek_Iso8601(now) != this.GetWeek_Iso8601(this.m_LastTick))
+            // The week variables are notified on a day change that crosses a week start from
+            // GetWeek_Iso8601 or a month start, where their count starts again at 1.
+            if (this.GetWeek_Iso8601(now) != this.GetWeek_Iso8601(this.m_LastTick) || now.Month != this.m_LastTick.Month)
             {
                 this.Notify("NowWeekOfMonth");
                 this.Notify("NowWeekOfMonthNumber");
