@@ -249,8 +249,7 @@ public class AppAudioTests
 	{
 		var profiler = new SamplingProfiler(AppStart.Host.GetAudioEngine().GetAudioCore());
 		var posted = new PostedSamples();
-		const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-		typeof(SamplingProfiler).GetField("_synchronizationContext", Private).SetValue(profiler, posted);
+		typeof(SamplingProfiler).GetField("_synchronizationContext", AppRoutingTests.Private).SetValue(profiler, posted);
 		// A scope begun in the first sample ends after the next cycle has opened a second sample 2 s later.
 		var events = new[]
 		{
@@ -261,7 +260,7 @@ public class AppAudioTests
 			new RawEvent { Kind = EventKind.EndScope, Ticks = 150, Value = (IntPtr)2 },
 		};
 		fixed (RawEvent* p = events)
-			typeof(SamplingProfiler).GetMethod("ProcessEvents", Private).Invoke(profiler, new object[] { System.Reflection.Pointer.Box(p, typeof(RawEvent*)), events.Length });
+			typeof(SamplingProfiler).GetMethod("ProcessEvents", AppRoutingTests.Private).Invoke(profiler, new object[] { System.Reflection.Pointer.Box(p, typeof(RawEvent*)), events.Length });
 		var scope = Assert.Single(Assert.Single(posted.Samples).Children);
 		Assert.Equal(0u, scope.Count);
 	}
